@@ -42,7 +42,7 @@ namespace Sebeke
             {
                 Id = e.Id, From = e.From, To = e.To, Route = e.Route, Length = e.Length,
                 DiameterMm = e.DiameterMm, UpInvert = e.UpInvert, DownInvert = e.DownInvert,
-                Roughness = e.Roughness
+                Roughness = e.Roughness, OriginalDiameterMm = e.DiameterMm
             }).ToList();
             var incoming = candidate.ToLookup(e => e.To);
             var changed = new HashSet<string>();
