@@ -23,6 +23,7 @@ namespace Gssoft.Gscad.Colors
             if (method == ColorMethod.ByBlock || index == 0) return new Color { method = ColorMethod.ByBlock, index = 0 };
             return new Color { method = ColorMethod.ByAci, index = index };
         }
+        public EntityColor EntityColor => new EntityColor(index, rgb);
         public static Color FromRgb(byte red, byte green, byte blue) => new Color { method = ColorMethod.ByColor, index = -1, rgb = red << 16 | green << 8 | blue };
         public override bool Equals(object o) => o is Color c && c.method == method && c.index == index && c.rgb == rgb;
         public override int GetHashCode() => index ^ rgb;
@@ -32,6 +33,8 @@ namespace Gssoft.Gscad.Colors
     public struct EntityColor
     {
         public short ColorIndex { get; }
-        public EntityColor(short colorIndex) { ColorIndex = colorIndex; }
+        internal int Rgb { get; }
+        internal EntityColor(short colorIndex, int rgb) { ColorIndex = colorIndex; Rgb = rgb; }
+        public override string ToString() => ColorIndex >= 0 ? ColorIndex.ToString() : (Rgb >> 16 & 255) + "," + (Rgb >> 8 & 255) + "," + (Rgb & 255);
     }
 }

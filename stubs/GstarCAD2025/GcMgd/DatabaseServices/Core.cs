@@ -66,11 +66,14 @@ namespace Gssoft.Gscad.DatabaseServices
     static class State
     {
         static readonly MethodInfo Memberwise = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
-        internal static IEnumerable<FieldInfo> Fields(Type t)
+        static readonly Dictionary<Type, FieldInfo[]> fields = new Dictionary<Type, FieldInfo[]>();
+        internal static FieldInfo[] Fields(Type t)
         {
-            for (; t != null && t != typeof(object); t = t.BaseType)
-                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsNotSerialized) yield return f;
+            lock (fields) if (fields.TryGetValue(t, out var r)) return r;
+            var l = new List<FieldInfo>();
+            for (var b = t; b != null && b != typeof(object); b = b.BaseType)
+                l.AddRange(b.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Where(f => !f.IsNotSerialized));
+            lock (fields) return fields[t] = l.ToArray();
         }
         internal static bool Plain(Type t) => t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal) || t == typeof(DateTime);
         static readonly Dictionary<Type, bool> flat = new Dictionary<Type, bool>();
@@ -80,13 +83,13 @@ namespace Gssoft.Gscad.DatabaseServices
             if (Plain(t)) return true;
             if (!t.IsValueType) return false;
             lock (flat) if (flat.TryGetValue(t, out var r)) return r;
-            var v = t == typeof(ObjectId) || Fields(t).All(f => f.FieldType != t && Flat(f.FieldType));
+            var v = t == typeof(ObjectId) || t == typeof(TypedValue) || Fields(t).All(f => f.FieldType != t && Flat(f.FieldType));
             lock (flat) flat[t] = v;
             return v;
         }
         internal static object Copy(object v)
         {
-            if (v == null || v is Database || v is Delegate || Flat(v.GetType())) return v;
+            if (v == null || v is Database || v is Delegate || v is Colors.Color || Flat(v.GetType())) return v;
             if (v is Array a) { var r = (Array)a.Clone(); for (int i = 0; i < r.Length; i++) r.SetValue(Copy(a.GetValue(i)), i); return r; }
             if (v is IList l) { var r = (IList)Activator.CreateInstance(v.GetType()); foreach (var x in l) r.Add(Copy(x)); return r; }
             var c = Memberwise.Invoke(v, null);
@@ -100,7 +103,7 @@ namespace Gssoft.Gscad.DatabaseServices
         }
     }
 
-    public abstract class DBObject : RXObject
+    public abstract class DBObject : GraphicsInterface.Drawable
     {
         [NonSerialized] internal Database Db;
         internal long H;
@@ -111,7 +114,7 @@ namespace Gssoft.Gscad.DatabaseServices
         [NonSerialized] internal bool Write;
 
         public ObjectId ObjectId => Db == null ? ObjectId.Null : new ObjectId(Db, H);
-        public ObjectId Id => ObjectId;
+        public override ObjectId Id => ObjectId;
         public ObjectId OwnerId { get => Db == null || Owner == 0 ? ObjectId.Null : new ObjectId(Db, Owner); set => Owner = value.H; }
         public Handle Handle => new Handle(H);
         public Database Database => Db;
@@ -176,6 +179,8 @@ namespace Gssoft.Gscad.DatabaseServices
             var c = Snapshot(); c.Db = null; c.H = 0; c.Owner = 0; c.ExtDict = 0; c.Erased = false;
             return c;
         }
+        /// <summary>Called once the object is resident, to make the objects it owns.</summary>
+        internal virtual void Added() { }
         public override void Dispose() { }
     }
 

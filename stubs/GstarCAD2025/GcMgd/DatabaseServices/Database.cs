@@ -75,6 +75,7 @@ namespace Gssoft.Gscad.DatabaseServices
             o.Db = this; o.H = Next++; o.Owner = owner; o.Write = true;
             Objects[o.H] = o;
             tm.TopTransaction?.AddNewlyCreatedDBObject(o, true);
+            o.Added();
             return o.ObjectId;
         }
         internal void Touch(DBObject o) => tm.TopTransaction?.Remember(o);
@@ -157,10 +158,12 @@ namespace Gssoft.Gscad.DatabaseServices
     {
         static readonly CultureInfo C = CultureInfo.InvariantCulture;
         internal static Type TypeOf(string name) => typeof(Store).Assembly.GetType(name) ?? Type.GetType(name, true);
+        /// <summary>A field's name, an auto-property's backing field named after its property.</summary>
+        static string Name(System.Reflection.FieldInfo f) => f.Name.StartsWith("<") ? f.Name.Substring(1, f.Name.IndexOf('>') - 1) : f.Name;
         internal static void Fields(XElement e, object o)
         {
             foreach (var f in State.Fields(o.GetType()))
-            { var v = f.GetValue(o); if (v != null && !(v is Delegate)) e.Add(Value(new XElement("f", new XAttribute("n", f.Name)), f.FieldType, v)); }
+            { var v = f.GetValue(o); if (v != null && !(v is Delegate)) e.Add(Value(new XElement("f", new XAttribute("n", Name(f))), f.FieldType, v)); }
         }
         static XElement Value(XElement e, Type declared, object v)
         {
@@ -179,7 +182,7 @@ namespace Gssoft.Gscad.DatabaseServices
         }
         internal static void Fill(XElement e, object o, Database db)
         {
-            var fs = State.Fields(o.GetType()).ToDictionary(f => f.Name);
+            var fs = State.Fields(o.GetType()).ToDictionary(Name);
             foreach (var x in e.Elements("f"))
                 if (fs.TryGetValue((string)x.Attribute("n"), out var f)) f.SetValue(o, Read(x, f.FieldType, db));
         }

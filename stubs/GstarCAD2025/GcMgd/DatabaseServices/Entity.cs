@@ -53,6 +53,8 @@ namespace Gssoft.Gscad.DatabaseServices
             var s = new StringBuilder();
             s.Append(GetType().Name.ToUpperInvariant()).Append("  Handle = ").Append(Handle).Append("  Layer: ").Append(layer);
             if (!color.IsByLayer) s.Append("  Color: ").Append(color);
+            var shown = GraphicsInterface.DrawableOverrule.DisplayColor(this);
+            if (shown != null) s.Append("  Shown in color: ").Append(shown);
             s.Append("\n  ").Append(Describe());
             if (Xd.Count > 0) s.Append("\n  XData: ").Append(string.Join(" ", Xd.Select(v => v.TypeCode + "=" + Convert.ToString(v.Value, CultureInfo.InvariantCulture))));
             return s.ToString();
@@ -203,6 +205,7 @@ namespace Gssoft.Gscad.DatabaseServices
         public double Angle => new Vector2d(b.X - a.X, b.Y - a.Y).Angle;
         public Vector3d Delta => b - a;
         internal override List<Seg> Segs() => new List<Seg> { new Seg(a, b, 0, 0, Length) };
+        internal override string Describe() => "From: " + P(a) + "  To: " + P(b) + "  Length: " + Length.ToString("0.####", CultureInfo.InvariantCulture);
         public override void TransformBy(Matrix3d m) { Db?.Touch(this); a = a.TransformBy(m); b = b.TransformBy(m); }
     }
 }

@@ -54,6 +54,7 @@ namespace Gssoft.Gscad.DatabaseServices
         public bool IsFrozen { get; set; }
         public bool IsLocked { get; set; }
         public bool IsPlottable { get; set; } = true;
+        public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
         public ObjectId LinetypeObjectId { get; set; }
     }
 
@@ -160,6 +161,8 @@ namespace Gssoft.Gscad.DatabaseServices
         internal long Block;
         public string LayoutName { get; set; }
         public int TabOrder { get; set; }
+        /// <summary>Paper size in millimetres (ISO A1 landscape unless set).</summary>
+        public Point2d PlotPaperSize { get; set; } = new Point2d(841, 594);
         public ObjectId BlockTableRecordId => Block == 0 ? ObjectId.Null : new ObjectId(Db, Block);
         public bool ModelType => LayoutName == "Model";
     }
