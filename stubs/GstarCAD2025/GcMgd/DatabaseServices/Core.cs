@@ -10,20 +10,18 @@ using RxException = Gssoft.Gscad.Runtime.Exception;
 
 namespace Gssoft.Gscad.DatabaseServices
 {
-    public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
+    public enum OpenMode { ForRead = 0, ForWrite = 1 }
 
     public struct Handle
     {
-        public long Value { get; }
+        internal long Value { get; }
         public Handle(long value) { Value = value; }
         public override string ToString() => Value.ToString("X");
-        public static bool operator ==(Handle a, Handle b) => a.Value == b.Value;
-        public static bool operator !=(Handle a, Handle b) => a.Value != b.Value;
         public override bool Equals(object o) => o is Handle h && h.Value == Value;
         public override int GetHashCode() => Value.GetHashCode();
     }
 
-    public struct ObjectId : IComparable<ObjectId>
+    public struct ObjectId
     {
         internal readonly Database Db;
         internal readonly long H;
@@ -31,7 +29,6 @@ namespace Gssoft.Gscad.DatabaseServices
         public static ObjectId Null => default(ObjectId);
         public bool IsNull => Db == null;
         internal DBObject Target => Db != null && Db.Objects.TryGetValue(H, out var o) ? o : null;
-        public bool IsValid => Target != null;
         public bool IsErased => Target?.IsErased ?? !IsNull;
         public Handle Handle => new Handle(H);
         public Database Database => Db;
@@ -42,8 +39,6 @@ namespace Gssoft.Gscad.DatabaseServices
             var t = Db?.TransactionManager.TopTransaction;
             return t != null ? t.GetObject(this, mode, openErased) : Transaction.Open(this, mode, openErased, null);
         }
-        public DBObject Open(OpenMode mode) => GetObject(mode);
-        public int CompareTo(ObjectId o) => H.CompareTo(o.H);
         public static bool operator ==(ObjectId a, ObjectId b) => a.Db == b.Db && a.H == b.H;
         public static bool operator !=(ObjectId a, ObjectId b) => !(a == b);
         public override bool Equals(object o) => o is ObjectId i && i == this;
@@ -53,13 +48,7 @@ namespace Gssoft.Gscad.DatabaseServices
 
     public class ObjectIdCollection : List<ObjectId>
     {
-        public ObjectIdCollection() { }
         public ObjectIdCollection(ObjectId[] ids) : base(ids) { }
-    }
-
-    public class DBObjectCollection : List<DBObject>, IDisposable
-    {
-        public void Dispose() { }
     }
 
     /// <summary>Deep copies of object state: snapshots for rollback/undo, clones, restoring.</summary>
@@ -115,17 +104,13 @@ namespace Gssoft.Gscad.DatabaseServices
 
         public ObjectId ObjectId => Db == null ? ObjectId.Null : new ObjectId(Db, H);
         public override ObjectId Id => ObjectId;
-        public ObjectId OwnerId { get => Db == null || Owner == 0 ? ObjectId.Null : new ObjectId(Db, Owner); set => Owner = value.H; }
         public Handle Handle => new Handle(H);
         public Database Database => Db;
         public bool IsErased => Erased;
-        public bool IsNewObject => Db == null;
         public bool IsWriteEnabled => Write;
-        public bool IsReadEnabled => true;
         public ObjectId ExtensionDictionary => ExtDict == 0 ? ObjectId.Null : new ObjectId(Db, ExtDict);
 
         public void UpgradeOpen() { Db?.Touch(this); Write = true; }
-        public void DowngradeOpen() => Write = false;
         public void Erase() => Erase(true);
         public void Erase(bool erasing)
         {
@@ -184,25 +169,21 @@ namespace Gssoft.Gscad.DatabaseServices
         public override void Dispose() { }
     }
 
-    public enum DxfCode { Start = 0, Text = 1, LayerName = 8, ExtendedDataRegAppName = 1001, ExtendedDataAsciiString = 1000, ExtendedDataReal = 1040, ExtendedDataInteger32 = 1071 }
+    public enum DxfCode { Start = 0 }
 
     public struct TypedValue
     {
-        public short TypeCode { get; }
+        internal short TypeCode { get; }
         public object Value { get; }
         public TypedValue(int typeCode, object value) { TypeCode = (short)typeCode; Value = value; }
-        public TypedValue(int typeCode) : this(typeCode, null) { }
-        public override string ToString() => "(" + TypeCode + "," + Value + ")";
     }
 
-    public sealed class ResultBuffer : IEnumerable, IDisposable
+    public sealed class ResultBuffer : IDisposable
     {
         readonly List<TypedValue> items = new List<TypedValue>();
         public ResultBuffer() { }
         public ResultBuffer(params TypedValue[] values) { items.AddRange(values); }
-        public void Add(TypedValue v) => items.Add(v);
         public TypedValue[] AsArray() => items.ToArray();
-        public IEnumerator GetEnumerator() => items.GetEnumerator();
         public void Dispose() { }
     }
 
@@ -212,11 +193,7 @@ namespace Gssoft.Gscad.DatabaseServices
         internal readonly List<Transaction> Stack = new List<Transaction>();
         internal TransactionManager(Database db) { Db = db; }
         public Transaction StartTransaction() { var t = new Transaction(this); Stack.Add(t); return t; }
-        public Transaction StartOpenCloseTransaction() => StartTransaction();
         public Transaction TopTransaction => Stack.LastOrDefault();
-        public int NumberOfActiveTransactions => Stack.Count;
-        public DBObject GetObject(ObjectId id, OpenMode mode) => id.GetObject(mode);
-        public void AddNewlyCreatedDBObject(DBObject o, bool add) => TopTransaction?.AddNewlyCreatedDBObject(o, add);
         public virtual void QueueForGraphicsFlush() { }
     }
 
@@ -228,11 +205,9 @@ namespace Gssoft.Gscad.DatabaseServices
         internal readonly Dictionary<DBObject, DBObject> Before = new Dictionary<DBObject, DBObject>();
         bool done;
         internal Transaction(TransactionManager tm) { this.tm = tm; }
-        public TransactionManager TransactionManager => tm;
 
         public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false);
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => Open(id, mode, openErased, this);
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer) => Open(id, mode, openErased, this);
 
         internal static DBObject Open(ObjectId id, OpenMode mode, bool openErased, Transaction t)
         {
@@ -260,7 +235,7 @@ namespace Gssoft.Gscad.DatabaseServices
             if (outer != null) { foreach (var kv in Before) if (!outer.Before.ContainsKey(kv.Key)) outer.Before[kv.Key] = kv.Value; }
             else tm.Db.Committed(Before);
         }
-        public void Abort()
+        internal void Abort()
         {
             if (done) return;
             done = true; tm.Stack.Remove(this);

@@ -12,17 +12,15 @@ using Gssoft.Gscad.Runtime;
 namespace Gssoft.Gscad.DatabaseServices
 {
     public enum DwgVersion { Current, Newest, AC1027, AC1032 }
-    public enum FileOpenMode { OpenForReadAndReadShare, OpenForReadAndWriteNoShare, OpenForReadAndAllShare, OpenTryForReadShare }
+    public enum FileOpenMode { OpenForReadAndAllShare }
 
     public class Database : IDisposable
     {
         [NonSerialized] internal Dictionary<long, DBObject> Objects = new Dictionary<long, DBObject>();
         [NonSerialized] readonly TransactionManager tm;
         internal long Next = 1;
-        internal long BlockTbl, LayerTbl, StyleTbl, LtypeTbl, RegAppTbl, DimTbl, Nod, LayoutDict, CurLayer, CurStyle;
-        public string Filename { get; private set; } = "";
+        internal long BlockTbl, LayerTbl, StyleTbl, RegAppTbl, Nod, LayoutDict;
 
-        public Database() : this(true, false) { }
         public Database(bool buildDefaultDrawing, bool noDocument)
         {
             tm = new TransactionManager(this);
@@ -35,14 +33,9 @@ namespace Gssoft.Gscad.DatabaseServices
         public ObjectId BlockTableId => Id(BlockTbl);
         public ObjectId LayerTableId => Id(LayerTbl);
         public ObjectId TextStyleTableId => Id(StyleTbl);
-        public ObjectId LinetypeTableId => Id(LtypeTbl);
         public ObjectId RegAppTableId => Id(RegAppTbl);
-        public ObjectId DimStyleTableId => Id(DimTbl);
         public ObjectId NamedObjectsDictionaryId => Id(Nod);
         public ObjectId LayoutDictionaryId => Id(LayoutDict);
-        public ObjectId Clayer { get => Id(CurLayer); set => CurLayer = value.H; }
-        public ObjectId Textstyle { get => Id(CurStyle); set => CurStyle = value.H; }
-        public ObjectId CurrentSpaceId => Id(Table(BlockTbl).Get(BlockTableRecord.ModelSpace));
 
         SymbolTable Table(long h) => (SymbolTable)Objects[h];
 
@@ -50,20 +43,17 @@ namespace Gssoft.Gscad.DatabaseServices
         void Build()
         {
             BlockTbl = Add(new BlockTable(), 0).H; LayerTbl = Add(new LayerTable(), 0).H; StyleTbl = Add(new TextStyleTable(), 0).H;
-            LtypeTbl = Add(new LinetypeTable(), 0).H; RegAppTbl = Add(new RegAppTable(), 0).H; DimTbl = Add(new DimStyleTable(), 0).H;
+            RegAppTbl = Add(new RegAppTable(), 0).H;
             Nod = Add(new DBDictionary(), 0).H;
             var nod = (DBDictionary)Objects[Nod];
             LayoutDict = nod.SetAt("ACAD_LAYOUT", new DBDictionary()).H;
-            CurLayer = Table(LayerTbl).Add(new LayerTableRecord { Name = "0" }).H;
-            CurStyle = Table(StyleTbl).Add(new TextStyleTableRecord { Name = "Standard" }).H;
-            foreach (var n in new[] { "ByBlock", "ByLayer", "Continuous" }) Table(LtypeTbl).Add(new LinetypeTableRecord { Name = n });
+            Table(LayerTbl).Add(new LayerTableRecord { Name = "0" });
+            Table(StyleTbl).Add(new TextStyleTableRecord { Name = "Standard" });
             Table(RegAppTbl).Add(new RegAppTableRecord { Name = "ACAD" });
-            Table(DimTbl).Add(new DimStyleTableRecord { Name = "Standard" });
-            int tab = 0;
             foreach (var (block, layout) in new[] { (BlockTableRecord.ModelSpace, "Model"), (BlockTableRecord.PaperSpace, "Layout1") })
             {
                 var b = Table(BlockTbl).Add(new BlockTableRecord { Name = block });
-                var l = new Layout { LayoutName = layout, TabOrder = tab++, Block = b.H };
+                var l = new Layout { LayoutName = layout, Block = b.H };
                 ((BlockTableRecord)Objects[b.H]).LayoutH = ((DBDictionary)Objects[LayoutDict]).SetAt(layout, l).H;
             }
         }
@@ -84,11 +74,6 @@ namespace Gssoft.Gscad.DatabaseServices
         {
             if (Objects.ContainsKey(handle.Value)) return Id(handle.Value);
             throw new Runtime.Exception(ErrorStatus.KeyNotFound, "Unknown handle " + handle);
-        }
-        public bool TryGetObjectId(Handle handle, out ObjectId id)
-        {
-            id = Objects.ContainsKey(handle.Value) ? Id(handle.Value) : ObjectId.Null;
-            return !id.IsNull;
         }
 
         // ---- per-command undo history (the host's U / REDO) ----
@@ -127,9 +112,7 @@ namespace Gssoft.Gscad.DatabaseServices
             { var e = new XElement("o", new XAttribute("t", o.GetType().FullName)); Store.Fields(e, o); root.Add(e); }
             using (var w = XmlWriter.Create(fileName, new XmlWriterSettings { Indent = true, NewLineHandling = NewLineHandling.Entitize }))
                 root.Save(w);
-            Filename = fileName;
         }
-        public void SaveAs(string fileName, bool bakAndRename, DwgVersion version, object security) => SaveAs(fileName, version);
 
         public void ReadDwgFile(string fileName, FileOpenMode mode, bool allowCPConversion, string password)
         {
@@ -146,9 +129,7 @@ namespace Gssoft.Gscad.DatabaseServices
                 o.Db = this;
                 Objects[o.H] = o;
             }
-            Filename = fileName;
         }
-        public void ReadDwgFile(string fileName, FileShare share, bool allowCPConversion, string password) => ReadDwgFile(fileName, FileOpenMode.OpenForReadAndAllShare, allowCPConversion, password);
         public void CloseInput(bool closeFile) { }
         public void Dispose() { }
     }

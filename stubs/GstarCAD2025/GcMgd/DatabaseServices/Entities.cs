@@ -16,22 +16,16 @@ namespace Gssoft.Gscad.DatabaseServices
         List<Vtx> v = new List<Vtx>();
         bool closed;
         public double Elevation { get; set; }
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public Polyline() { }
-        public Polyline(int vertices) { }
         public int NumberOfVertices => v.Count;
         public override bool Closed { get => closed; set { Db?.Touch(this); closed = value; } }
         public double Length => Segs().Sum(s => s.Length);
         public double ConstantWidth { get => v.Count == 0 ? 0 : v[0].W0; set { Db?.Touch(this); for (int i = 0; i < v.Count; i++) v[i] = new Vtx { P = v[i].P, Bulge = v[i].Bulge, W0 = value, W1 = value }; } }
         public void AddVertexAt(int index, Point2d p, double bulge, double startWidth, double endWidth)
         { Db?.Touch(this); v.Insert(index, new Vtx { P = p, Bulge = bulge, W0 = startWidth, W1 = endWidth }); }
-        public void RemoveVertexAt(int index) { Db?.Touch(this); v.RemoveAt(index); }
         Vtx At(int i) { if (i < 0 || i >= v.Count) throw new RxException(ErrorStatus.InvalidInput, "Vertex index out of range"); return v[i]; }
         public Point2d GetPoint2dAt(int i) => At(i).P;
         public Point3d GetPoint3dAt(int i) { var p = At(i).P; return new Point3d(p.X, p.Y, Elevation); }
         public double GetBulgeAt(int i) => At(i).Bulge;
-        public void SetPointAt(int i, Point2d p) { var x = At(i); Db?.Touch(this); x.P = p; v[i] = x; }
-        public void SetBulgeAt(int i, double bulge) { var x = At(i); Db?.Touch(this); x.Bulge = bulge; v[i] = x; }
         internal override List<Seg> Segs()
         {
             var r = new List<Seg>(); int n = v.Count;
@@ -61,9 +55,7 @@ namespace Gssoft.Gscad.DatabaseServices
         public Circle(Point3d center, Vector3d normal, double radius) { c = center; r = radius; }
         public Point3d Center { get => c; set { Db?.Touch(this); c = value; } }
         public double Radius { get => r; set { Db?.Touch(this); r = value; } }
-        public Vector3d Normal => Vector3d.ZAxis;
         public override bool Closed => true;
-        public double Circumference => 2 * Math.PI * r;
         internal override List<Seg> Segs()
         {
             Point3d a = c + new Vector3d(r, 0, 0), b = c - new Vector3d(r, 0, 0);
@@ -71,30 +63,6 @@ namespace Gssoft.Gscad.DatabaseServices
         }
         public override void TransformBy(Matrix3d m) { Db?.Touch(this); c = c.TransformBy(m); r *= m.Scale; }
         internal override string Describe() => "Center: " + P(c) + "  Radius: " + r.ToString("0.####", CultureInfo.InvariantCulture);
-    }
-
-    public sealed class Arc : Curve
-    {
-        Point3d c; double r, a0, a1;
-        public Arc() { }
-        public Arc(Point3d center, double radius, double startAngle, double endAngle) { c = center; r = radius; a0 = startAngle; a1 = endAngle; }
-        public Point3d Center { get => c; set { Db?.Touch(this); c = value; } }
-        public double Radius { get => r; set { Db?.Touch(this); r = value; } }
-        public double StartAngle { get => a0; set { Db?.Touch(this); a0 = value; } }
-        public double EndAngle { get => a1; set { Db?.Touch(this); a1 = value; } }
-        double Sweep { get { var s = a1 - a0; while (s <= 0) s += 2 * Math.PI; while (s > 2 * Math.PI) s -= 2 * Math.PI; return s; } }
-        public double Length => r * Sweep;
-        Point3d On(double a) => c + new Vector3d(r * Math.Cos(a), r * Math.Sin(a), 0);
-        internal override List<Seg> Segs() => new List<Seg> { new Seg(On(a0), On(a0 + Sweep / 2), Math.Tan(Sweep / 8), a0, a0 + Sweep / 2), new Seg(On(a0 + Sweep / 2), On(a0 + Sweep), Math.Tan(Sweep / 8), a0 + Sweep / 2, a0 + Sweep) };
-        public override void TransformBy(Matrix3d m)
-        {
-            Db?.Touch(this);
-            var s = On(a0).TransformBy(m); var e = On(a0 + Sweep).TransformBy(m); c = c.TransformBy(m); r *= m.Scale;
-            var flip = Vector3d.XAxis.TransformBy(m).CrossProduct(Vector3d.YAxis.TransformBy(m)).Z < 0;
-            double sa = Math.Atan2(s.Y - c.Y, s.X - c.X), ea = Math.Atan2(e.Y - c.Y, e.X - c.X);
-            a0 = flip ? ea : sa; a1 = flip ? sa : ea;
-            if (a0 < 0) a0 += 2 * Math.PI; if (a1 < 0) a1 += 2 * Math.PI;
-        }
     }
 
     public class DBPoint : Entity
@@ -108,62 +76,45 @@ namespace Gssoft.Gscad.DatabaseServices
         internal override string Describe() => "Position: " + P(p);
     }
 
-    public enum TextHorizontalMode { TextLeft = 0, TextCenter = 1, TextRight = 2, TextAlign = 3, TextMid = 4, TextFit = 5 }
-    public enum TextVerticalMode { TextBase = 0, TextBottom = 1, TextVerticalMid = 2, TextTop = 3 }
-    public enum AttachmentPoint { TopLeft = 1, TopCenter, TopRight, MiddleLeft, MiddleCenter, MiddleRight, BottomLeft, BottomCenter, BottomRight }
 
     /// <summary>Single-line text. Its box is Height tall and, per character, Height * WidthFactor wide.</summary>
     public class DBText : Entity
     {
-        Point3d pos, align; string text = ""; double height = 2.5, rot, width = 1;
+        Point3d pos; string text = ""; double height = 2.5, rot, width = 1;
         internal long StyleH;
-        TextHorizontalMode hm; TextVerticalMode vm;
         public Point3d Position { get => pos; set { Db?.Touch(this); pos = value; } }
-        public Point3d AlignmentPoint { get => align; set { Db?.Touch(this); align = value; } }
         public string TextString { get => text; set { Db?.Touch(this); text = value ?? ""; } }
         public double Height { get => height; set { Db?.Touch(this); height = value; } }
         public double Rotation { get => rot; set { Db?.Touch(this); rot = value; } }
         public double WidthFactor { get => width; set { Db?.Touch(this); width = value; } }
-        public TextHorizontalMode HorizontalMode { get => hm; set { Db?.Touch(this); hm = value; } }
-        public TextVerticalMode VerticalMode { get => vm; set { Db?.Touch(this); vm = value; } }
         public ObjectId TextStyleId { get => StyleH == 0 ? ObjectId.Null : new ObjectId(Db, StyleH); set => StyleH = value.H; }
-        public void AdjustAlignment(Database db) { }
-        bool Aligned => hm != TextHorizontalMode.TextLeft || vm != TextVerticalMode.TextBase;
         internal override IEnumerable<Point3d> Bounds()
         {
-            double w = text.Length * height * width, x0 = 0, y0 = 0;
-            if (Aligned)
-            {
-                x0 = hm == TextHorizontalMode.TextCenter || hm == TextHorizontalMode.TextMid ? -w / 2 : hm == TextHorizontalMode.TextRight ? -w : 0;
-                y0 = vm == TextVerticalMode.TextVerticalMid || hm == TextHorizontalMode.TextMid ? -height / 2 : vm == TextVerticalMode.TextTop ? -height : 0;
-            }
-            var o = Aligned ? align : pos; var m = Matrix3d.Rotation(rot, Vector3d.ZAxis, o);
-            foreach (var (x, y) in new[] { (x0, y0), (x0 + w, y0), (x0 + w, y0 + height), (x0, y0 + height) })
-                yield return new Point3d(o.X + x, o.Y + y, o.Z).TransformBy(m);
+            double w = text.Length * height * width; var m = Matrix3d.Rotation(rot, Vector3d.ZAxis, pos);
+            foreach (var (x, y) in new[] { (0, 0), (w, 0), (w, height), (0, height) })
+                yield return new Point3d(pos.X + x, pos.Y + y, pos.Z).TransformBy(m);
         }
         public override void TransformBy(Matrix3d m)
         {
             Db?.Touch(this);
             var d = Vector3d.XAxis.TransformBy(m); rot += Math.Atan2(d.Y, d.X); height *= m.Scale;
-            pos = pos.TransformBy(m); align = align.TransformBy(m);
+            pos = pos.TransformBy(m);
         }
-        internal override string Describe() => "Text: \"" + text + "\"  Position: " + P(Aligned ? align : pos) + "  Height: " + height.ToString(CultureInfo.InvariantCulture);
+        internal override string Describe() => "Text: \"" + text + "\"  Position: " + P(pos) + "  Height: " + height.ToString(CultureInfo.InvariantCulture);
     }
 
     /// <summary>Paragraph text: lines split at "\P" or new lines, each TextHeight tall, wrapped at Width when set.</summary>
     public sealed class MText : Entity
     {
         Point3d loc; string contents = ""; double height = 2.5, width, rot;
-        AttachmentPoint attach = AttachmentPoint.TopLeft;
         public Point3d Location { get => loc; set { Db?.Touch(this); loc = value; } }
         public string Contents { get => contents; set { Db?.Touch(this); contents = value ?? ""; } }
         public string Text => contents.Replace("\\P", "\n");
         public double TextHeight { get => height; set { Db?.Touch(this); height = value; } }
         public double Width { get => width; set { Db?.Touch(this); width = value; } }
         public double Rotation { get => rot; set { Db?.Touch(this); rot = value; } }
-        public AttachmentPoint Attachment { get => attach; set { Db?.Touch(this); attach = value; } }
-        public double ActualWidth => Lines().Select(l => l.Length * height).DefaultIfEmpty(0).Max();
-        public double ActualHeight => Lines().Count * height * 5 / 3 - height * 2 / 3;
+        double ActualWidth => Lines().Select(l => l.Length * height).DefaultIfEmpty(0).Max();
+        double ActualHeight => Lines().Count * height * 5 / 3 - height * 2 / 3;
         List<string> Lines()
         {
             var r = new List<string>(); int per = width > 0 ? Math.Max(1, (int)(width / height)) : int.MaxValue;
@@ -173,8 +124,7 @@ namespace Gssoft.Gscad.DatabaseServices
         internal override IEnumerable<Point3d> Bounds()
         {
             double w = width > 0 ? Math.Max(width, ActualWidth) : ActualWidth, h = ActualHeight;
-            int a = (int)attach - 1;
-            double x0 = -w * (a % 3) / 2, y0 = -h + h * (a / 3) / 2;
+            double x0 = 0, y0 = -h;
             var m = Matrix3d.Rotation(rot, Vector3d.ZAxis, loc);
             foreach (var (x, y) in new[] { (x0, y0), (x0 + w, y0), (x0 + w, y0 + h), (x0, y0 + h) })
                 yield return new Point3d(loc.X + x, loc.Y + y, loc.Z).TransformBy(m);
@@ -190,16 +140,15 @@ namespace Gssoft.Gscad.DatabaseServices
     /// <summary>An insert of a block definition, placed by position, rotation and scale.</summary>
     public class BlockReference : Entity
     {
-        Point3d pos; double rot; internal double Sx = 1, Sy = 1, Sz = 1;
+        Point3d pos; double rot; internal double Sx = 1;
         internal long Block;
         public BlockReference(Point3d position, ObjectId blockTableRecord) { pos = position; Block = blockTableRecord.H; }
         internal BlockReference() { }
         public Point3d Position { get => pos; set { Db?.Touch(this); pos = value; } }
         public double Rotation { get => rot; set { Db?.Touch(this); rot = value; } }
-        public Scale3d ScaleFactors { get => new Scale3d(Sx, Sy, Sz); set { Db?.Touch(this); Sx = value.X; Sy = value.Y; Sz = value.Z; } }
         public ObjectId BlockTableRecord => Block == 0 ? ObjectId.Null : new ObjectId(Db, Block);
         public string Name => Db != null && Db.Objects.TryGetValue(Block, out var b) ? ((BlockTableRecord)b).Name : "";
-        public Matrix3d BlockTransform => Matrix3d.Displacement(pos - Point3d.Origin) * Matrix3d.Rotation(rot, Vector3d.ZAxis, Point3d.Origin) * Matrix3d.Scaling(Sx, Point3d.Origin);
+        Matrix3d BlockTransform => Matrix3d.Mul(Matrix3d.Mul(Matrix3d.Displacement(pos - Point3d.Origin), Matrix3d.Rotation(rot, Vector3d.ZAxis, Point3d.Origin)), Matrix3d.Scaling(Sx, Point3d.Origin));
         internal override IEnumerable<Point3d> Bounds()
         {
             var ents = Db != null && Db.Objects.TryGetValue(Block, out var b) ? ((BlockTableRecord)b).Select(i => i.Target).OfType<Entity>().ToList() : new List<Entity>();
@@ -211,16 +160,9 @@ namespace Gssoft.Gscad.DatabaseServices
         public override void TransformBy(Matrix3d m)
         {
             Db?.Touch(this);
-            var d = Vector3d.XAxis.TransformBy(m); rot += Math.Atan2(d.Y, d.X); var s = m.Scale; Sx *= s; Sy *= s; Sz *= s; pos = pos.TransformBy(m);
+            var d = Vector3d.XAxis.TransformBy(m); rot += Math.Atan2(d.Y, d.X); Sx *= m.Scale; pos = pos.TransformBy(m);
         }
         internal override string Describe() => "Block: " + Name + "  Position: " + P(pos);
-    }
-
-    public struct Scale3d
-    {
-        public double X, Y, Z;
-        public Scale3d(double s) : this(s, s, s) { }
-        public Scale3d(double x, double y, double z) { X = x; Y = y; Z = z; }
     }
 
     /// <summary>A masking frame: a closed outline of points.</summary>
@@ -242,11 +184,9 @@ namespace Gssoft.Gscad.DatabaseServices
         List<Point3d> outline = new List<Point3d>();
         double area;
         public string PatternName { get; private set; } = "";
-        public HatchPatternType PatternType { get; private set; }
         public bool Associative { get; set; }
-        public int NumberOfLoops => loops.Count;
         public double Area => area;
-        public void SetHatchPattern(HatchPatternType type, string name) { Db?.Touch(this); PatternType = type; PatternName = name; }
+        public void SetHatchPattern(HatchPatternType type, string name) { Db?.Touch(this); PatternName = name; }
         public void AppendLoop(HatchLoopTypes type, ObjectIdCollection ids) { Db?.Touch(this); loops.AddRange(ids.Select(i => i.H)); EvaluateHatch(true); }
         public void EvaluateHatch(bool underEstimateNumLines)
         {
@@ -334,7 +274,6 @@ namespace Gssoft.Gscad.DatabaseServices
     /// <summary>A vertex of a 3D polyline: a point owned by the polyline.</summary>
     public sealed class PolylineVertex3d : DBPoint
     {
-        public PolylineVertex3d() { }
         public PolylineVertex3d(Point3d position) : base(position) { }
     }
 
@@ -345,7 +284,6 @@ namespace Gssoft.Gscad.DatabaseServices
         public Face() { }
         public Face(Point3d a, Point3d b, Point3d c, Point3d d, bool e0, bool e1, bool e2, bool e3) { v = new[] { a, b, c, d }; }
         public Point3d GetVertexAt(short i) => v[i];
-        public void SetVertexAt(short i, Point3d p) { Db?.Touch(this); v[i] = p; }
         internal override IEnumerable<Point3d> Bounds() => v;
         public override void TransformBy(Matrix3d m) { Db?.Touch(this); v = v.Select(p => p.TransformBy(m)).ToArray(); }
     }

@@ -14,7 +14,7 @@ namespace Gssoft.Gscad.DatabaseServices
 {
     public abstract class Entity : DBObject
     {
-        internal string layer = "0", linetype = "ByLayer";
+        internal string layer = "0";
         internal Color color = Color.FromColorIndex(ColorMethod.ByLayer, 256);
         public string Layer { get => layer; set { Db?.Touch(this); layer = value; } }
         public ObjectId LayerId
@@ -24,11 +24,7 @@ namespace Gssoft.Gscad.DatabaseServices
         }
         public Color Color { get => color; set { Db?.Touch(this); color = value; } }
         public int ColorIndex { get => color.ColorIndex; set => Color = Color.FromColorIndex(ColorMethod.ByAci, (short)value); }
-        public string Linetype { get => linetype; set { Db?.Touch(this); linetype = value; } }
-        public double LinetypeScale { get; set; } = 1;
-        public LineWeight LineWeight { get; set; } = LineWeight.ByLayer;
         public bool Visible { get; set; } = true;
-        public ObjectId BlockId => OwnerId;
 
         /// <summary>The points that bound the entity (in world coordinates).</summary>
         internal abstract IEnumerable<Point3d> Bounds();
@@ -43,7 +39,6 @@ namespace Gssoft.Gscad.DatabaseServices
         }
         /// <summary>Moves every point of the entity through the transform.</summary>
         public abstract void TransformBy(Matrix3d m);
-        public Entity GetTransformedCopy(Matrix3d m) { var c = (Entity)Clone(); c.TransformBy(m); return c; }
         public void Highlight() { }
         public void Unhighlight() { }
 
@@ -96,12 +91,6 @@ namespace Gssoft.Gscad.DatabaseServices
             var c = Center; var a0 = Math.Atan2(A.Y - c.Y, A.X - c.X) + Sweep * f; var r = Radius;
             return new Point3d(c.X + r * Math.Cos(a0), c.Y + r * Math.Sin(a0), A.Z + (B.Z - A.Z) * f);
         }
-        public Vector3d Tangent(double f)
-        {
-            if (!IsArc) return B - A;
-            var p = At(f); var c = Center; var v = new Vector3d(-(p.Y - c.Y), p.X - c.X, 0);
-            return (Bulge > 0 ? v : -v).GetNormal() * Length;
-        }
         /// <summary>The fraction (0..1) of the point of the segment nearest to <paramref name="p"/>.</summary>
         public double Nearest(Point3d p)
         {
@@ -136,37 +125,13 @@ namespace Gssoft.Gscad.DatabaseServices
         /// <summary>The curve as segments, in order, covering StartParam..EndParam.</summary>
         internal abstract List<Seg> Segs();
         public virtual bool Closed { get => false; set { } }
-        public virtual Point3d StartPoint { get => GetPointAtParameter(StartParam); set { } }
-        public virtual Point3d EndPoint { get => GetPointAtParameter(EndParam); set { } }
-        public virtual double StartParam => Segs().FirstOrDefault().P0;
+        public virtual Point3d StartPoint { get => Segs()[0].A; set { } }
+        public virtual Point3d EndPoint { get => Segs().Last().B; set { } }
         public virtual double EndParam => Segs().Count == 0 ? 0 : Segs().Last().P1;
         public virtual double Area { get { var s = Segs(); return Math.Abs(s.Sum(x => x.Area2) + (s.Count > 0 ? Close(s).Area2 : 0)) / 2; } }
         static Seg Close(List<Seg> s) => new Seg(s.Last().B, s[0].A, 0, 0, 0);
         internal override IEnumerable<Point3d> Bounds() => Segs().SelectMany(s => s.Bounds());
 
-        int SegAt(double param)
-        {
-            var s = Segs(); if (s.Count == 0) throw new RxException(ErrorStatus.InvalidInput, "Empty curve");
-            for (int i = 0; i < s.Count; i++) if (param <= s[i].P1 + 1e-12) return i;
-            return s.Count - 1;
-        }
-        static double Frac(Seg s, double param) => s.P1 == s.P0 ? 0 : Math.Max(0, Math.Min(1, (param - s.P0) / (s.P1 - s.P0)));
-        void CheckParam(double param) { if (param < StartParam - 1e-9 || param > EndParam + 1e-9) throw new RxException(ErrorStatus.InvalidInput, "Parameter out of range"); }
-
-        public virtual Point3d GetPointAtParameter(double param) { CheckParam(param); var s = Segs()[SegAt(param)]; return s.At(Frac(s, param)); }
-        public virtual double GetDistanceAtParameter(double param)
-        {
-            CheckParam(param); var s = Segs(); int i = SegAt(param);
-            return s.Take(i).Sum(x => x.Length) + s[i].Length * Frac(s[i], param);
-        }
-        public virtual double GetParameterAtDistance(double dist)
-        {
-            var s = Segs();
-            foreach (var x in s) { if (dist <= x.Length + 1e-12) return x.P0 + (x.Length == 0 ? 0 : (x.P1 - x.P0) * Math.Max(0, dist) / x.Length); dist -= x.Length; }
-            throw new RxException(ErrorStatus.InvalidInput, "Distance out of range");
-        }
-        public Point3d GetPointAtDist(double dist) => GetPointAtParameter(GetParameterAtDistance(dist));
-        public double GetDistAtPoint(Point3d p) => GetDistanceAtParameter(GetParameterAtPoint(p));
         public virtual double GetParameterAtPoint(Point3d p)
         {
             var (seg, f, q) = Nearest(p);
@@ -186,9 +151,6 @@ namespace Gssoft.Gscad.DatabaseServices
             if (extend && this is Line && s.Count == 1) { var d = s[0].B - s[0].A; var l = d.DotProduct(d); return l == 0 ? s[0].A : s[0].A + d * ((p - s[0].A).DotProduct(d) / l); }
             return Nearest(p).q;
         }
-        public Point3d GetClosestPointTo(Point3d p, Vector3d direction, bool extend) => GetClosestPointTo(p, extend);
-        public Vector3d GetFirstDerivative(double param) { var s = Segs()[SegAt(param)]; return s.Tangent(Frac(s, param)) / (s.P1 == s.P0 ? 1 : s.P1 - s.P0); }
-        public Vector3d GetFirstDerivative(Point3d p) => GetFirstDerivative(GetParameterAtPoint(p));
 
         internal override string Describe() => base.Describe() + "  Length: " + Segs().Sum(x => x.Length).ToString("0.####", CultureInfo.InvariantCulture)
             + (Closed ? "  Area: " + Area.ToString("0.####", CultureInfo.InvariantCulture) : "");
@@ -202,8 +164,6 @@ namespace Gssoft.Gscad.DatabaseServices
         public override Point3d StartPoint { get => a; set { Db?.Touch(this); a = value; } }
         public override Point3d EndPoint { get => b; set { Db?.Touch(this); b = value; } }
         public double Length => a.DistanceTo(b);
-        public double Angle => new Vector2d(b.X - a.X, b.Y - a.Y).Angle;
-        public Vector3d Delta => b - a;
         internal override List<Seg> Segs() => new List<Seg> { new Seg(a, b, 0, 0, Length) };
         internal override string Describe() => "From: " + P(a) + "  To: " + P(b) + "  Length: " + Length.ToString("0.####", CultureInfo.InvariantCulture);
         public override void TransformBy(Matrix3d m) { Db?.Touch(this); a = a.TransformBy(m); b = b.TransformBy(m); }

@@ -22,7 +22,6 @@ namespace Gssoft.Gscad.DatabaseServices
         internal List<long> Recs = new List<long>();
         internal long Get(string name) => Recs.FirstOrDefault(h => Db.Objects.TryGetValue(h, out var o) && !o.Erased && string.Equals(((SymbolTableRecord)o).name, name, StringComparison.OrdinalIgnoreCase));
         public bool Has(string name) => Get(name) != 0;
-        public bool Has(ObjectId id) => Recs.Contains(id.H) && !id.IsErased;
         public ObjectId this[string name] { get { var h = Get(name); if (h == 0) throw new RxException(ErrorStatus.KeyNotFound, name); return new ObjectId(Db, h); } }
         public ObjectId Add(SymbolTableRecord r)
         {
@@ -39,20 +38,16 @@ namespace Gssoft.Gscad.DatabaseServices
     public sealed class BlockTable : SymbolTable { }
     public sealed class LayerTable : SymbolTable { }
     public sealed class TextStyleTable : SymbolTable { }
-    public sealed class LinetypeTable : SymbolTable { }
     public sealed class RegAppTable : SymbolTable { }
+    /// <summary>Named by the project's files only; a drawing here has no dimension styles.</summary>
     public sealed class DimStyleTable : SymbolTable { }
 
     public sealed class RegAppTableRecord : SymbolTableRecord { }
-    public sealed class LinetypeTableRecord : SymbolTableRecord { }
-    public sealed class DimStyleTableRecord : SymbolTableRecord { }
 
     public sealed class LayerTableRecord : SymbolTableRecord
     {
         public Colors.Color Color { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByAci, 7);
         public bool IsOff { get; set; }
-        public bool IsFrozen { get; set; }
-        public bool IsLocked { get; set; }
         public bool IsPlottable { get; set; } = true;
         public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
         public ObjectId LinetypeObjectId { get; set; }
@@ -61,8 +56,6 @@ namespace Gssoft.Gscad.DatabaseServices
     public sealed class TextStyleTableRecord : SymbolTableRecord
     {
         public string FileName { get; set; } = "txt";
-        public double TextSize { get; set; }
-        public double XScale { get; set; } = 1;
     }
 
     /// <summary>A block: model space, a paper space, or a named block; iterating it gives its live entities.</summary>
@@ -73,8 +66,6 @@ namespace Gssoft.Gscad.DatabaseServices
         internal List<long> Ents = new List<long>();
         internal long LayoutH, DrawOrder;
         public Point3d Origin { get; set; }
-        public bool IsLayout => LayoutH != 0;
-        public ObjectId LayoutId => LayoutH == 0 ? ObjectId.Null : new ObjectId(Db, LayoutH);
         public ObjectId AppendEntity(Entity e)
         {
             Db.Touch(this);
@@ -103,12 +94,6 @@ namespace Gssoft.Gscad.DatabaseServices
             Db?.Touch(this);
             foreach (var id in ids) { Top.Remove(id.H); Top.Add(id.H); }
         }
-        public void MoveToBottom(ObjectIdCollection ids) { Db?.Touch(this); foreach (var id in ids) Top.Remove(id.H); }
-        public ObjectIdCollection GetFullDrawOrder(byte honorSortEntsMask)
-        {
-            var b = (BlockTableRecord)Db.Objects[Owner];
-            return new ObjectIdCollection(b.Where(i => !Top.Contains(i.H)).Concat(Top.Select(h => new ObjectId(Db, h)).Where(i => !i.IsErased)).ToArray());
-        }
     }
 
     public struct DBDictionaryEntry
@@ -125,7 +110,6 @@ namespace Gssoft.Gscad.DatabaseServices
         internal List<long> Values = new List<long>();
         int Find(string key) => Keys.FindIndex(k => string.Equals(k, key, StringComparison.OrdinalIgnoreCase)) is int i && i >= 0 && !new ObjectId(Db, Values[i]).IsErased ? i : -1;
         public bool Contains(string key) => Find(key) >= 0;
-        public bool Contains(ObjectId id) => Values.Contains(id.H) && !id.IsErased;
         public int Count => Enumerable.Count(this);
         public ObjectId GetAt(string key) { var i = Find(key); if (i < 0) throw new RxException(ErrorStatus.KeyNotFound, key); return new ObjectId(Db, Values[i]); }
         public ObjectId SetAt(string key, DBObject value)
@@ -139,7 +123,6 @@ namespace Gssoft.Gscad.DatabaseServices
             return value.ObjectId;
         }
         public void Remove(string key) { var i = Find(key); if (i < 0) throw new RxException(ErrorStatus.KeyNotFound, key); Db.Touch(this); Keys.RemoveAt(i); Values.RemoveAt(i); }
-        public void Remove(ObjectId id) { var i = Values.IndexOf(id.H); if (i >= 0) { Db.Touch(this); Keys.RemoveAt(i); Values.RemoveAt(i); } }
         public IEnumerator<DBDictionaryEntry> GetEnumerator() =>
             Keys.Select((k, i) => new DBDictionaryEntry(k, new ObjectId(Db, Values[i]))).Where(e => !e.Value.IsErased).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -160,11 +143,10 @@ namespace Gssoft.Gscad.DatabaseServices
     {
         internal long Block;
         public string LayoutName { get; set; }
-        public int TabOrder { get; set; }
         /// <summary>Paper size in millimetres (ISO A1 landscape unless set).</summary>
         public Point2d PlotPaperSize { get; set; } = new Point2d(841, 594);
+        public bool ModelType => Block != 0 && ((SymbolTableRecord)Db.Objects[Block]).name == BlockTableRecord.ModelSpace;
         public ObjectId BlockTableRecordId => Block == 0 ? ObjectId.Null : new ObjectId(Db, Block);
-        public bool ModelType => LayoutName == "Model";
     }
 
     /// <summary>Creates layouts in the working database, each with its own paper space block.</summary>
@@ -173,7 +155,7 @@ namespace Gssoft.Gscad.DatabaseServices
         public static LayoutManager Current { get; } = new LayoutManager();
         public ObjectId CreateLayout(string name)
         {
-            var db = HostApplicationServices.WorkingDatabase ?? throw new RxException(ErrorStatus.NoActiveTransactions, "No working database");
+            var db = HostApplicationServices.WorkingDatabase ?? throw new RxException(ErrorStatus.NoDatabase, "No working database");
             using (var t = db.TransactionManager.StartTransaction())
             {
                 var dict = (DBDictionary)t.GetObject(db.LayoutDictionaryId, OpenMode.ForWrite);
@@ -182,7 +164,7 @@ namespace Gssoft.Gscad.DatabaseServices
                 int n = 0; while (bt.Has(BlockTableRecord.PaperSpace + n)) n++;
                 var b = new BlockTableRecord { Name = BlockTableRecord.PaperSpace + n };
                 bt.Add(b);
-                var l = new Layout { LayoutName = name, TabOrder = dict.Count, Block = b.H };
+                var l = new Layout { LayoutName = name, Block = b.H };
                 b.LayoutH = dict.SetAt(name, l).H;
                 t.Commit();
                 return l.ObjectId;

@@ -17,20 +17,20 @@ namespace Gssoft.Gscad.GraphicsInterface
 
     public class DrawableTraits
     {
-        public short Color { get; set; } = 256;
         EntityColor trueColor;
         internal bool TrueColorSet;
         public EntityColor TrueColor { get => trueColor; set { trueColor = value; TrueColorSet = true; } }
-        public string Layer { get; set; }
     }
 
-    public class SubEntityTraits : DrawableTraits { }
+    public class SubEntityTraits : DrawableTraits
+    {
+        public short Color { get; set; } = 256;
+    }
 
     public class WorldGeometry
     {
         internal int Count;
         public bool WorldLine(Point3d start, Point3d end) { Count++; return true; }
-        public bool Polyline(Point3dCollection points, Vector3d normal, long subEntityMarker) { Count++; return true; }
         public bool Draw(Drawable drawable) { Count++; return true; }
     }
 
@@ -38,13 +38,11 @@ namespace Gssoft.Gscad.GraphicsInterface
     {
         public WorldGeometry Geometry { get; } = new WorldGeometry();
         public SubEntityTraits SubEntityTraits { get; } = new SubEntityTraits();
-        public bool RegenAbort => false;
     }
 
     public abstract class DrawableOverrule : Overrule
     {
         public virtual int SetAttributes(Drawable drawable, DrawableTraits traits) => 0;
-        public virtual bool WorldDraw(Drawable drawable, WorldDraw wd) => true;
 
         /// <summary>The colour the registered drawable overrules give <paramref name="e"/> on screen, if any.</summary>
         internal static EntityColor? DisplayColor(Entity e)

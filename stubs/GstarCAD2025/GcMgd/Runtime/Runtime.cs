@@ -5,17 +5,16 @@ namespace Gssoft.Gscad.Runtime
 {
     public interface IExtensionApplication { void Initialize(); void Terminate(); }
 
-    [Flags] public enum CommandFlags { Modal = 0, Transparent = 1, UsePickSet = 2, Redraw = 4, NoUndoMarker = 0x100, NoBlockEditor = 0x200 }
+    [Flags] public enum CommandFlags { Modal = 0, UsePickSet = 2, Redraw = 4, NoUndoMarker = 0x100, NoBlockEditor = 0x200 }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public sealed class CommandMethodAttribute : Attribute
     {
         public string GlobalName { get; }
-        public string GroupName { get; }
         public CommandFlags Flags { get; }
         public CommandMethodAttribute(string globalName) : this(null, globalName, CommandFlags.Modal) { }
         public CommandMethodAttribute(string globalName, CommandFlags flags) : this(null, globalName, flags) { }
-        public CommandMethodAttribute(string groupName, string globalName, CommandFlags flags) { GroupName = groupName; GlobalName = globalName; Flags = flags; }
+        public CommandMethodAttribute(string groupName, string globalName, CommandFlags flags) { GlobalName = globalName; Flags = flags; }
     }
 
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
@@ -32,7 +31,7 @@ namespace Gssoft.Gscad.Runtime
         public ExtensionApplicationAttribute(Type type) { Type = type; }
     }
 
-    public enum ErrorStatus { OK = 0, InvalidInput, WasErased, NotOpenForWrite, KeyNotFound, DuplicateKey, NullObjectId, InvalidKey, WrongDatabase, NotApplicable, FileNotFound, BadDwgFile, NoActiveTransactions, UserBreak }
+    public enum ErrorStatus { OK = 0, InvalidInput, WasErased, KeyNotFound, DuplicateKey, NullObjectId, FileNotFound, BadDwgFile, NoDatabase }
 
     public class Exception : System.Exception
     {
@@ -46,14 +45,12 @@ namespace Gssoft.Gscad.Runtime
     {
         internal readonly Type Type;
         RXClass(Type t) { Type = t; }
-        public string Name => Type.Name;
-        public string DxfName => Type.Name.ToUpperInvariant();
-        public bool IsDerivedFrom(RXClass other) => other != null && other.Type.IsAssignableFrom(Type);
-        public static RXClass Of(Type t) => t == null ? null : new RXClass(t);
-        public override bool Equals(object o) => o is RXClass c && c.Type == Type;
-        public override int GetHashCode() => Type.GetHashCode();
-        public static bool operator ==(RXClass a, RXClass b) => ReferenceEquals(a, b) || (a?.Equals(b) ?? false);
-        public static bool operator !=(RXClass a, RXClass b) => !(a == b);
+        string Bare => Type.Name.StartsWith("DB") ? Type.Name.Substring(2) : Type.Name;
+        /// <summary>The native class name, e.g. AcDbLine, AcDbText, AcDbTextStyleTableRecord.</summary>
+        public string Name => "AcDb" + Bare;
+        /// <summary>The DXF entity name selection filters match (LINE, TEXT, LWPOLYLINE, INSERT ...).</summary>
+        internal string DxfName => Type.Name == "Polyline" ? "LWPOLYLINE" : Type.Name == "Polyline3d" ? "POLYLINE" : Type.Name == "BlockReference" ? "INSERT" : Type.Name == "Face" ? "3DFACE" : Bare.ToUpperInvariant();
+        internal static RXClass Of(Type t) => t == null ? null : new RXClass(t);
     }
 
     public abstract class RXObject : IDisposable
