@@ -33,11 +33,10 @@ namespace Gssoft.Gscad.DatabaseServices
         public Handle Handle => new Handle(H);
         public Database Database => Db;
         public RXClass ObjectClass => RXClass.Of(Target?.GetType());
-        public DBObject GetObject(OpenMode mode) => GetObject(mode, false);
-        public DBObject GetObject(OpenMode mode, bool openErased)
+        public DBObject GetObject(OpenMode mode)
         {
             var t = Db?.TransactionManager.TopTransaction;
-            return t != null ? t.GetObject(this, mode, openErased) : Transaction.Open(this, mode, openErased, null);
+            return t != null ? t.GetObject(this, mode) : Transaction.Open(this, mode, false, null);
         }
         public static bool operator ==(ObjectId a, ObjectId b) => a.Db == b.Db && a.H == b.H;
         public static bool operator !=(ObjectId a, ObjectId b) => !(a == b);
@@ -181,7 +180,6 @@ namespace Gssoft.Gscad.DatabaseServices
     public sealed class ResultBuffer : IDisposable
     {
         readonly List<TypedValue> items = new List<TypedValue>();
-        public ResultBuffer() { }
         public ResultBuffer(params TypedValue[] values) { items.AddRange(values); }
         public TypedValue[] AsArray() => items.ToArray();
         public void Dispose() { }
