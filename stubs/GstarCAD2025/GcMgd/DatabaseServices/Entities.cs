@@ -245,7 +245,7 @@ namespace Gssoft.Gscad.DatabaseServices
         List<Point3d> pending = new List<Point3d>();
         List<long> verts = new List<long>();
         bool closed;
-        public Polyline3d() { }
+        internal Polyline3d() { }
         public Polyline3d(Poly3dType type, Point3dCollection vertices, bool closed) { pending.AddRange(vertices); this.closed = closed; }
         public override bool Closed { get => closed; set { Db?.Touch(this); closed = value; } }
         internal override void Added()
@@ -274,6 +274,7 @@ namespace Gssoft.Gscad.DatabaseServices
     /// <summary>A vertex of a 3D polyline: a point owned by the polyline.</summary>
     public sealed class PolylineVertex3d : DBPoint
     {
+        internal PolylineVertex3d() { }
         public PolylineVertex3d(Point3d position) : base(position) { }
     }
 
@@ -281,7 +282,7 @@ namespace Gssoft.Gscad.DatabaseServices
     public sealed class Face : Entity
     {
         Point3d[] v = new Point3d[4];
-        public Face() { }
+        internal Face() { }
         public Face(Point3d a, Point3d b, Point3d c, Point3d d, bool e0, bool e1, bool e2, bool e3) { v = new[] { a, b, c, d }; }
         public Point3d GetVertexAt(short i) => v[i];
         internal override IEnumerable<Point3d> Bounds() => v;

@@ -46,7 +46,7 @@ namespace Gssoft.Gscad.DatabaseServices
         internal virtual string ListText()
         {
             var s = new StringBuilder();
-            s.Append(GetType().Name.ToUpperInvariant()).Append("  Handle = ").Append(Handle).Append("  Layer: ").Append(layer);
+            s.Append(RXClass.Of(GetType()).DxfName).Append("  Handle = ").Append(Handle).Append("  Layer: ").Append(layer);
             if (!color.IsByLayer) s.Append("  Color: ").Append(color);
             var shown = GraphicsInterface.DrawableOverrule.DisplayColor(this);
             if (shown != null) s.Append("  Shown in color: ").Append(shown);
