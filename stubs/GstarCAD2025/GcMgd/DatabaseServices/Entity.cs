@@ -26,6 +26,8 @@ namespace Gssoft.Gscad.DatabaseServices
         public int ColorIndex { get => color.ColorIndex; set => Color = Color.FromColorIndex(ColorMethod.ByAci, (short)value); }
         public bool Visible { get; set; } = true;
 
+        /// <summary>Gives the entity the drawing's defaults: layer 0 (the current layer here), colour by layer.</summary>
+        public void SetDatabaseDefaults(Database db) { Db?.Touch(this); layer = "0"; color = Color.FromColorIndex(ColorMethod.ByLayer, 256); }
         /// <summary>The points that bound the entity (in world coordinates).</summary>
         internal abstract IEnumerable<Point3d> Bounds();
         public Extents3d GeometricExtents

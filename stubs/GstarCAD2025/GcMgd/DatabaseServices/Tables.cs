@@ -73,6 +73,8 @@ namespace Gssoft.Gscad.DatabaseServices
             Ents.Add(id.H);
             return id;
         }
+        public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool forceValidity) =>
+            new ObjectIdCollection(Db.Objects.Values.OfType<BlockReference>().Where(r => r.Block == H && !r.Erased).Select(r => r.ObjectId).ToArray());
         public ObjectId DrawOrderTableId
         {
             get
@@ -83,6 +85,17 @@ namespace Gssoft.Gscad.DatabaseServices
         }
         public IEnumerator<ObjectId> GetEnumerator() => Ents.Select(h => new ObjectId(Db, h)).Where(i => !i.IsErased).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    /// <summary>A view of the drawing: where it looks from, at what, and how much it shows.</summary>
+    public sealed class ViewTableRecord : SymbolTableRecord
+    {
+        public Vector3d ViewDirection { get; set; } = Vector3d.ZAxis;
+        public Point3d Target { get; set; }
+        public double ViewTwist { get; set; }
+        public Point2d CenterPoint { get; set; }
+        public double Width { get; set; } = 1;
+        public double Height { get; set; } = 1;
     }
 
     /// <summary>The drawing order of a block's entities: those moved to the top are drawn last.</summary>
