@@ -51,7 +51,7 @@ namespace Gssoft.Gscad.DatabaseServices
     }
 
     /// <summary>Deep copies of object state: snapshots for rollback/undo, clones, restoring.</summary>
-    static class State
+    static class ObjectState
     {
         static readonly MethodInfo Memberwise = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
         static readonly Dictionary<Type, FieldInfo[]> fields = new Dictionary<Type, FieldInfo[]>();
@@ -156,8 +156,8 @@ namespace Gssoft.Gscad.DatabaseServices
         }
 
         /// <summary>A detached deep copy of this object's state.</summary>
-        internal DBObject Snapshot() => (DBObject)State.Copy(this);
-        internal void Restore(DBObject snap) { var db = Db; State.CopyInto(snap, this); Db = db; }
+        internal DBObject Snapshot() => (DBObject)ObjectState.Copy(this);
+        internal void Restore(DBObject snap) { var db = Db; ObjectState.CopyInto(snap, this); Db = db; }
         public virtual DBObject Clone()
         {
             var c = Snapshot(); c.Db = null; c.H = 0; c.Owner = 0; c.ExtDict = 0; c.Erased = false;

@@ -107,9 +107,9 @@ namespace Gssoft.Gscad.DatabaseServices
         public void SaveAs(string fileName, DwgVersion version)
         {
             var root = new XElement("drawing");
-            Store.Fields(root, this);
+            DrawingFile.Fields(root, this);
             foreach (var o in Objects.Values.Where(o => !o.Erased))
-            { var e = new XElement("o", new XAttribute("t", o.GetType().FullName)); Store.Fields(e, o); root.Add(e); }
+            { var e = new XElement("o", new XAttribute("t", o.GetType().FullName)); DrawingFile.Fields(e, o); root.Add(e); }
             using (var w = XmlWriter.Create(fileName, new XmlWriterSettings { Indent = true, NewLineHandling = NewLineHandling.Entitize }))
                 root.Save(w);
         }
@@ -121,11 +121,11 @@ namespace Gssoft.Gscad.DatabaseServices
             catch (System.Exception ex) when (ex is IOException || ex is XmlException || ex is UnauthorizedAccessException)
             { throw new Runtime.Exception(File.Exists(fileName) ? ErrorStatus.BadDwgFile : ErrorStatus.FileNotFound, ex.Message); }
             Objects.Clear();
-            Store.Fill(root, this, this);
+            DrawingFile.Fill(root, this, this);
             foreach (var e in root.Elements("o"))
             {
-                var o = (DBObject)Activator.CreateInstance(Store.TypeOf((string)e.Attribute("t")), true);
-                Store.Fill(e, o, this);
+                var o = (DBObject)Activator.CreateInstance(DrawingFile.TypeOf((string)e.Attribute("t")), true);
+                DrawingFile.Fill(e, o, this);
                 o.Db = this;
                 Objects[o.H] = o;
             }
@@ -135,24 +135,24 @@ namespace Gssoft.Gscad.DatabaseServices
     }
 
     /// <summary>Writes and reads object fields as XML elements (plain values as attributes, ids as handles).</summary>
-    static class Store
+    static class DrawingFile
     {
         static readonly CultureInfo C = CultureInfo.InvariantCulture;
-        internal static Type TypeOf(string name) => typeof(Store).Assembly.GetType(name) ?? Type.GetType(name, true);
+        internal static Type TypeOf(string name) => typeof(DrawingFile).Assembly.GetType(name) ?? Type.GetType(name, true);
         /// <summary>A field's name, an auto-property's backing field named after its property.</summary>
         static string Name(System.Reflection.FieldInfo f) => f.Name.StartsWith("<") ? f.Name.Substring(1, f.Name.IndexOf('>') - 1) : f.Name;
         internal static void Fields(XElement e, object o)
         {
-            foreach (var f in State.Fields(o.GetType()))
+            foreach (var f in ObjectState.Fields(o.GetType()))
             { var v = f.GetValue(o); if (v != null && !(v is Delegate)) e.Add(Value(new XElement("f", new XAttribute("n", Name(f))), f.FieldType, v)); }
         }
         static XElement Value(XElement e, Type declared, object v)
         {
             var t = v.GetType();
-            if (t != declared) e.Add(new XAttribute("t", t.Assembly == typeof(Store).Assembly ? t.FullName : t.AssemblyQualifiedName));
+            if (t != declared) e.Add(new XAttribute("t", t.Assembly == typeof(DrawingFile).Assembly ? t.FullName : t.AssemblyQualifiedName));
             if (v is ObjectId id) e.Add(new XAttribute("v", id.H));
             else if (v is double d) e.Add(new XAttribute("v", d.ToString("R", C)));
-            else if (State.Plain(t)) e.Add(new XAttribute("v", Convert.ToString(v, C)));
+            else if (ObjectState.Plain(t)) e.Add(new XAttribute("v", Convert.ToString(v, C)));
             else if (v is System.Collections.IList l)
             {
                 var it = t.IsArray ? t.GetElementType() : t.GetGenericArguments().FirstOrDefault() ?? typeof(object);
@@ -163,7 +163,7 @@ namespace Gssoft.Gscad.DatabaseServices
         }
         internal static void Fill(XElement e, object o, Database db)
         {
-            var fs = State.Fields(o.GetType()).ToDictionary(Name);
+            var fs = ObjectState.Fields(o.GetType()).ToDictionary(Name);
             foreach (var x in e.Elements("f"))
                 if (fs.TryGetValue((string)x.Attribute("n"), out var f)) f.SetValue(o, Read(x, f.FieldType, db));
         }
@@ -174,7 +174,7 @@ namespace Gssoft.Gscad.DatabaseServices
             var v = (string)e.Attribute("v");
             if (t == typeof(ObjectId)) { var h = long.Parse(v, C); return h == 0 ? ObjectId.Null : new ObjectId(db, h); }
             if (t.IsEnum) return Enum.Parse(t, v);
-            if (State.Plain(t)) return Convert.ChangeType(v, t, C);
+            if (ObjectState.Plain(t)) return Convert.ChangeType(v, t, C);
             if (t.IsArray)
             {
                 var items = e.Elements("i").ToList(); var a = Array.CreateInstance(t.GetElementType(), items.Count);
