@@ -76,7 +76,6 @@ namespace Gssoft.Gscad.DatabaseServices
         internal override string Describe() => "Position: " + P(p);
     }
 
-
     /// <summary>Single-line text. Its box is Height tall and, per character, Height * WidthFactor wide.</summary>
     public class DBText : Entity
     {
