@@ -50,6 +50,7 @@ namespace Gcad
             Profile(profile);
             OnUi(() =>
             {
+                CommandLine.Clear();
                 CommandLine.Script = CommandLine.Echo = script;
                 CommandLine.Execute = Execute;
                 Open(drawing ?? template, drawing ?? "Drawing1.dwg");

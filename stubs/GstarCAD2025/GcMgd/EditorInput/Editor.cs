@@ -269,18 +269,3 @@ namespace Gssoft.Gscad.EditorInput
         internal static readonly WorldDraw NoDraw = new WorldDraw();
     }
 }
-
-namespace Gssoft.Gscad.DatabaseServices
-{
-    /// <summary>A view of the drawing as the editor gives and takes it (GetCurrentView / SetCurrentView).</summary>
-    public sealed class ViewTableRecord : IDisposable
-    {
-        public Point2d CenterPoint { get; set; }
-        public double Height { get; set; }
-        public double Width { get; set; }
-        public Vector3d ViewDirection { get; set; } = Vector3d.ZAxis;
-        public Point3d Target { get; set; }
-        public double ViewTwist { get; set; }
-        public void Dispose() { }
-    }
-}

@@ -46,6 +46,8 @@ namespace Gssoft.Gscad.Internal
         internal static void Drop(string text) { if (pending.StartsWith(text)) pending = pending.Substring(text.Length); }
 
         internal static void Send(string text) { lock (sent) sent.Append(text); }
+        /// <summary>A new session: nothing unread, nothing sent.</summary>
+        internal static void Clear() { lock (sent) { pending = ""; sent.Clear(); lineStart = true; } }
 
         /// <summary>At the command prompt: puts the text sent by SendStringToExecute before what is still unread.</summary>
         internal static void TakeSent()
