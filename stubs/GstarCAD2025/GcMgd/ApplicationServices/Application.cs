@@ -15,8 +15,8 @@ namespace Gssoft.Gscad.ApplicationServices.Core
     {
         public static DocumentCollection DocumentManager { get; } = new DocumentCollection();
         public static void ShowAlertDialog(string message) => Dialogs.Alert(message);
-        public static DialogResult ShowModalDialog(Form formToShow) => Dialogs.Modal(formToShow);
-        public static void ShowModelessDialog(Form formToShow) => Dialogs.Modeless(formToShow);
+        public static DialogResult ShowModalDialog(Form formToShow) => formToShow.ShowDialog();
+        public static void ShowModelessDialog(Form formToShow) => formToShow.Show();
     }
 }
 

@@ -27,8 +27,6 @@ namespace Gssoft.Gscad.Interop
         /// <summary>Watches, on the calling (UI) thread, for modal windows to answer from the command line.</summary>
         internal static void Install() => Application.Idle += (s, e) => { if (CommandLine.Script) DriveModal(); };
 
-        internal static DialogResult Modal(Form f) => f.ShowDialog();
-        internal static void Modeless(Form f) => f.Show();
         internal static void Alert(string message)
         {
             if (CommandLine.Script) CommandLine.Write("\n** " + message + " **\n");
