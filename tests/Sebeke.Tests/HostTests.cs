@@ -6,7 +6,6 @@ using Gssoft.Gscad.DatabaseServices;
 using Gssoft.Gscad.Geometry;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 public class HostTests
 {
