@@ -18,14 +18,28 @@ namespace Sebeke
 {
     public partial class Plugin : IExtensionApplication
     {
-        private class Node { public ObjectId Id; public string Key; public Point3d P; public double Ground; public double Invert; public string Name; public bool GroundAuto; public double LabelX = 5, LabelY = -0.8; public string GroundStatus = "Manuel"; }
+        private class Node { public ObjectId Id; public string Key; public Point3d P; public double Ground; public double Invert; public string Name; public bool GroundAuto; public double LabelX = 5, LabelY = -0.8; public string GroundStatus = "Manuel";
+            public Point3d Label { get { return P + new Vector3d(LabelX, LabelY, 0); } set { LabelX = value.X - P.X; LabelY = value.Y - P.Y; } } }
         private class Pipe
         {
             public ObjectId Id; public string A, B, Route, Key; public double Diameter, Za, Zb;
             public bool LockA, LockB, LockDiameter;
             public double N = .013; public string Role = "Ana"; public string Material = "";
+            public double Length; public double PlainLength { get { return Length; } set { Length = value; } }
+            public string Start { get { return A; } set { A = value; } } public string End { get { return B; } set { B = value; } }
+            public string NodeA { get { return A; } set { A = value; } } public string NodeB { get { return B; } set { B = value; } }
+            public string UpperNode { get { return A; } set { A = value; } } public string DownstreamNode { get { return B; } set { B = value; } }
+            public string SourceNodeKey { get { return A; } set { A = value; } } public string TargetNodeKey { get { return B; } set { B = value; } }
+            public string Key1 { get { return A; } set { A = value; } } public string Key2 { get { return B; } set { B = value; } }
+            public string Na { get { return A; } set { A = value; } } public string Nb { get { return B; } set { B = value; } }
+            public string StartNode { get { return A; } set { A = value; } } public string To { get { return B; } set { B = value; } }
+            public string IncomingNode { get { return A; } set { A = value; } } public string OutgoingNode { get { return B; } set { B = value; } }
+            public double UpInvert { get { return Za; } set { Za = value; } } public double DownInvert { get { return Zb; } set { Zb = value; } }
+            public double StartInvert { get { return Za; } set { Za = value; } } public double SegmentEndInvert { get { return Zb; } set { Zb = value; } }
+            public double DiameterMm { get { return Diameter; } set { Diameter = value; } } public double Roughness { get { return N; } set { N = value; } }
         }
-        private class Model { public List<Node> Nodes = new List<Node>(); public List<Pipe> Pipes = new List<Pipe>(); public List<ObjectId> Labels = new List<ObjectId>(); public List<DBPoint> Profiles = new List<DBPoint>(); public List<Basin> Basins = new List<Basin>(); }
+        private class Model { public List<Node> Nodes = new List<Node>(); public List<Pipe> Pipes = new List<Pipe>(); public List<ObjectId> Labels = new List<ObjectId>(); public List<DBPoint> Profiles = new List<DBPoint>(); public List<Basin> Basins = new List<Basin>();
+            public ObjectId Drawing; public Node Node(string key) { return Nodes.FirstOrDefault(n => n.Key == key); } }
         private class Basin { public ObjectId Id; public BasinInput Input; }
         private class Fields : Form
         {
