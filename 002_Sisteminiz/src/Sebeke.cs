@@ -166,11 +166,21 @@ namespace Sebeke
             if (!id.IsNull) Run((t, b, m) =>
             {
                 var line = (Polyline)t.GetObject(id, OpenMode.ForWrite);
+                DrawDefaults defaults = DrawSettings(t, m, true); if (defaults == null) return;
+                SaveDrawSettings(t, b, defaults);
                 // Açık veya kapalı fark etmez; ilk modelde yalnız çizgi biçiminde korunur.
-                if (line.Closed) line.Closed = false;
+                var points = Enumerable.Range(0, line.NumberOfVertices).Select(i => line.GetPoint3dAt(i)).ToList(); if (line.Closed) points.Add(points[0]);
+                if (defaults.Reverse) points.Reverse();
                 // Bilgi kaybetmemek için satır satır değil toplu dönüşüm.
-                line.AddVertexAt(0, new Point2d(line.GetPoint3dAt(0).X, line.GetPoint3dAt(0).Y), 0.1, 0, 0);
-                line.AddVertexAt(line.NumberOfVertices, new Point2d(line.EndPoint.X, line.EndPoint.Y), 0.1, -1, 0.1);
+                Node from = Near(m, points[0]) ?? NewNode(t, b, m, points[0], defaults.Ground, defaults.Depth);
+                for (int i = 1; i < points.Count; i++)
+                    for (int k = 1, parts = Math.Max(1, (int)Math.Ceiling(points[i - 1].DistanceTo(points[i]) / defaults.Spacing - 1e-9)); k <= parts; k++)
+                    {
+                        Point3d q = points[i - 1] + (points[i] - points[i - 1]) * ((double)k / parts);
+                        Node to = Near(m, q) ?? NewNode(t, b, m, q, defaults.Ground, defaults.Depth); if (to.Key == from.Key) continue;
+                        NewPipe(t, b, m, from, to, defaults.Diameter, defaults.Name, from.Invert, to.Invert, defaults.Material); from = to;
+                    }
+                line.Erase();
             });
         }
         [CommandMethod("SBTASI")]

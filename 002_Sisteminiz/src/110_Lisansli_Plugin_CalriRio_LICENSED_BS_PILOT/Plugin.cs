@@ -85,7 +85,7 @@ namespace Sebeke
             }
             if (pendingRender10 != null)
                 WriteRecord10(t, Doc.Database, "BSH_RENDER10",
-                    pendingRender10.Select(x => x.Key + "\t" + x.Value));
+                    pendingRender10.Select(x => x.Key + "|" + x.Value + "|" + (counts.ContainsKey(x.Key) ? counts[x.Key] : 0)));
             renderOwner10 = null;
             dirtyRender10 = null;
             pendingRender10 = null;

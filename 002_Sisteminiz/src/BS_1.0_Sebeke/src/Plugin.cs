@@ -19,7 +19,6 @@ namespace Sebeke
 {
     public partial class Plugin : IExtensionApplication
     {
-        const string BasinRecord122 = "BSH_BASIN_PIPES122";
         static Document Doc => CoreApp.DocumentManager.MdiActiveDocument;
         static System.Collections.Generic.List<string> ReadBasinPipes122(Entity entity, string[] data)
         {

@@ -434,10 +434,5 @@ namespace Sebeke
                     || Model.m.Nodes.Any(n => n.Id == i.Id && (n.Key == p.A || n.Key == p.B));
             }
         }
-
-        private sealed partial class PickScope
-        {
-            public PromptEntityResult pick;
-        }
     }
 }

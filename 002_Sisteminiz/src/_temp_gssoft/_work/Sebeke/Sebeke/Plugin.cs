@@ -44,7 +44,7 @@ var occupied=texts.Except(ordered).Select(tx=>tx.GeometricExtents).ToList();
 int unresolved=0;foreach(var tx in ordered){tx.UpgradeOpen();var parts=Data(tx);
 if(parts[0]=="L"&&labelOffsets.TryGetValue(parts[2],out var manualOffset)&&manualOffset.Length>1e-8){occupied.Add(tx.GeometricExtents);continue;}
 double angle=invertAngles09[tx.ObjectId];double height=tx.Height;double gap=.12*height;var center=TextCenter09(tx);
-Func<bool> clear=()=>{var e=tx.GeometricExtents;return!occupied.Any(x=>TextBoxesOverlap(e,x,gap))&&!locked10.Any(x=>TextBoxesOverlap(e,x,gap));};
+Func<bool> clear=()=>{var e=tx.GeometricExtents;return!occupied.Any(x=>TextBoxesOverlap(e,x,gap))&&!locked10.Any(x=>TextBoxesOverlap(e,((Entity)t.GetObject(x,OpenMode.ForRead)).GeometricExtents,gap));};
 if(!clear()){
 double textAngle=angle+Math.PI/2;if(textAngle>Math.PI/2)textAngle-=Math.PI;
 PlaceText09(tx,center,textAngle,height);
