@@ -34,7 +34,7 @@ namespace Sebeke
         static void RefreshInTransaction(Document d, Transaction t, Model m)
         {
             Database db = d.Database; var b = (BlockTableRecord)t.GetObject(m.Drawing.IsNull ? Space(t, db).ObjectId : m.Drawing, OpenMode.ForWrite);
-            RegisterOwner10(t, db); ReferenceLayers(t, db); CaptureLabels(t, m);
+            RegisterOwner10(t, db); ReferenceLayers(t, db); UpdateTerrain(t, m); CaptureLabels(t, m);
             try { PrepareRender10(t, m); RenderReference(t, b, m); FinishRender10(t, b); } finally { ClearRender10(); }
             RenderRouteNames123(t, b, m); UpdateSketches(t, b, m); ResolvePlanTextCollisions(t, b); ResolveCallouts131(t, b, m);
             DrawRevisionMarks10(t, b, m); ApplyRouteVisibility123(t, m); SystemLayers12(t, db);

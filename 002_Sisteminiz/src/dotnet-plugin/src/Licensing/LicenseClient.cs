@@ -79,6 +79,8 @@ namespace RenbeRo.Licensing
                 return S(result,"deviceId");
             }
         }
+        public bool Request(string name) { try { Enroll(name); lastMessage="Aktivasyon isteği gönderildi. Yönetici onayından sonra doğrulayın."; return true; } catch(Exception ex) { lastMessage="Aktivasyon isteği gönderilemedi: "+ex.Message; return false; } }
+        public bool Verify(string name) { return Check(true); }
         public bool Check(bool force) { return Check(force,true); }
         public bool Check(bool force,bool network)
         {
