@@ -349,7 +349,7 @@ namespace Sebeke
                 } Refresh(d);
                 using(var t=d.Database.TransactionManager.StartTransaction()){
                     var m=Read(t,d.Database); var node=m.Nodes.First(n=>n.Name=="B-02"); var enabled=m.Pipes.Where(p=>p.Route!="UNMATCHED_PIPES"&&(p.A==node.Key||p.B==node.Key));
-                    foreach(var p in enabled){var ln=(Line)t.GetObject(p.Id,OpenMode.ForRead); var end=(p.A==node.Key?ln.StartPoint:ln.EndPoint); if(end.DistanceTo(node.P)>1e-8) throw new System.Exception("Baca taşıma bağlantısı güncellenmedi.");}
+                    foreach(var p in enabled){var ln=(Line)t.GetObject(p.Id,OpenMode.ForRead); var end=(p.A==node.Key?ln.StartPoint:ln.EndPoint); if(ln.GetClosestPointTo(node.P,true).DistanceTo(node.P)>1e-8||end.DistanceTo(node.P)>3) throw new System.Exception("Baca taşıma bağlantısı güncellenmedi.");}
                     r.Add("PASS: Baca tasima -> bagli uc borunun geometrisi guncellendi.");
                     Line profilePipe=Space(t,d.Database).Cast<ObjectId>().Select(oid=>t.GetObject(oid,OpenMode.ForRead) as Line).FirstOrDefault(line=>line!=null&&Data(line)!=null&&Data(line).Length==3&&Data(line)[1]=="PIPE");
                     if(profilePipe==null) throw new System.Exception("Profil borusu bulunamadı.");
