@@ -18,7 +18,8 @@ namespace Sebeke
     {
         static ProfileSettings ProfileOptions(Document d)
         {
-            var s = new ProfileSettings();
+            var s = new ProfileSettings(); Transaction t = d.Database.TransactionManager.TopTransaction;
+            Model m = t == null ? null : Read(t, d.Database); if (m != null && m.Nodes.Count > 0) s.BaseInvert = Standards13.Datum(m.Nodes.Select(n => n.Invert));
             using (var f = new Fields("Profil oluştur"))
             {
                 var h = f.Number("Yatay ölçek çarpanı", s.HorizontalScale, .001, 1000, 3); var v = f.Number("Düşey ölçek çarpanı", s.VerticalScale, .001, 1000, 3);
