@@ -1,0 +1,171 @@
+// The core network commands run in the stand-in host as a user types them, then the drawing is read back.
+using System.IO;
+using System.Linq;
+using Gssoft.Gscad.DatabaseServices;
+using Gssoft.Gscad.Geometry;
+using Xunit;
+
+namespace Sebeke.Tests
+{
+    public class CoreCommandTests
+    {
+        static PluginHost Example() { var h = new PluginHost(); h.Run("SBORNEK"); return h; }
+        static string[] Node(PluginHost h, string name) => h.Records("N").Single(n => n[4] == name);
+        static Point3d Center(PluginHost h, string name) =>
+            h.Read(t => ((Circle)h.Entities(t).Single(x => x.Value != null && x.Value[0] == "N" && x.Value[4] == name).Key).Center);
+
+        [Fact]
+        public void ExampleDrawsTheNetworkItsLabelsAndProfile()
+        {
+            using (var h = Example())
+            {
+                Assert.Equal(new[] { "B-01", "B-02", "B-03", "B-04" }, h.Records("N").Select(n => n[4]).OrderBy(n => n));
+                Assert.Equal(new[] { "ANA1", "ANA1", "YAN1" }, h.Records("P").Select(p => p[4]).OrderBy(r => r));
+                Assert.Equal(4, h.Records("L").Count(l => l.Length == 3 && l[1] == "PIPE"));
+                Assert.Contains("Örnek için", h.Run("SBORNEK"));
+            }
+        }
+
+        [Fact]
+        public void DrawingARouteChainsNewManholesWithPipes()
+        {
+            using (var h = new PluginHost())
+            {
+                h.Run("SBHAT", "", "0,0", "30,0", "60,10", "");
+                Assert.Equal(3, h.Records("N").Count);
+                var pipes = h.Records("P");
+                Assert.Equal(2, pipes.Count);
+                Assert.All(pipes, p => Assert.Equal(new[] { "A-01", "300", "BB" }, new[] { p[4], p[5], p[10] }));
+                Assert.Equal(pipes[0][3], pipes[1][2]);
+            }
+        }
+
+        [Fact]
+        public void PolylineBecomesARouteSplitAtTheSpacing()
+        {
+            using (var h = new PluginHost())
+            {
+                h.Read(t =>
+                {
+                    var pl = new Polyline(); pl.AddVertexAt(0, new Point2d(0, 0), 0, 0, 0); pl.AddVertexAt(1, new Point2d(40, 0), 0, 0, 0); pl.AddVertexAt(2, new Point2d(40, 70), 0, 0, 0);
+                    var bt = (BlockTable)t.GetObject(h.Database.BlockTableId, OpenMode.ForRead);
+                    ((BlockTableRecord)t.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForWrite)).AppendEntity(pl); t.AddNewlyCreatedDBObject(pl, true); t.Commit(); return 0;
+                });
+                h.Run("SBPOLY", "20,0", "");
+                Assert.Equal(4, h.Records("N").Count);
+                Assert.Equal(3, h.Records("P").Count);
+                Assert.Empty(h.Read(t => h.Entities(t).Where(x => x.Key is Polyline && x.Value == null).ToList()));
+            }
+        }
+
+        [Fact]
+        public void ManholeInsertedOnAPipeSplitsIt()
+        {
+            using (var h = Example())
+            {
+                h.Run("SBEKLE", "20,0", "20,0");
+                Assert.Equal(5, h.Records("N").Count);
+                Assert.Equal(3, h.Records("P").Count(p => p[4] == "ANA1"));
+                Point3d c = Center(h, "B-05");
+                Assert.True(System.Math.Abs(c.Y) < 1e-9 && c.X > 15 && c.X < 25);
+            }
+        }
+
+        [Fact]
+        public void MovedManholeTakesItsPipeEndAlong()
+        {
+            using (var h = Example())
+            {
+                h.Run("SBTASI", "100,-0.5", "110,5");
+                Assert.Equal(new Point3d(110, 5, 0), Center(h, "B-03"));
+                string key = Node(h, "B-03")[1];
+                Line pipe = h.Read(t => (Line)h.Entities(t).Single(x => x.Value != null && x.Value[0] == "P" && x.Value[3] == key).Key);
+                Assert.True(pipe.GetClosestPointTo(new Point3d(110, 5, 0), true).DistanceTo(new Point3d(110, 5, 0)) < 1e-8);
+            }
+        }
+
+        [Fact]
+        public void LevelsAndPipeEndsAreEditedAndChecked()
+        {
+            using (var h = Example())
+            {
+                Assert.Contains("4 baca, 3 boru; 0 uyarı", h.Run("SBKONTROL"));
+                h.Run("SBKOT", "100,-0.5", "103.5", "99.5");
+                Assert.Equal(new[] { "103.5", "99.5" }, Node(h, "B-03").Skip(2).Take(2));
+                h.Run("SBBORU", "50,20", "200", "98", "", "PVC");
+                Assert.Equal(new[] { "200", "98", "99.2", "PVC" }, h.Records("P").Single(p => p[4] == "YAN1").Where((v, i) => i == 5 || i == 6 || i == 7 || i == 10));
+                Assert.Contains("YAN1: sıfır/ters eğim", h.Run("SBKONTROL"));
+            }
+        }
+
+        // The plan's name labels of the first two manholes.
+        static System.Collections.Generic.List<DBText> Names(PluginHost h, Transaction t) =>
+            h.Entities(t).Where(x => x.Key is DBText && x.Value != null && x.Value[1] == "TEXT" && x.Value[2].StartsWith("N:")).Select(x => (DBText)x.Key).Where(x => x.TextString == "B-01" || x.TextString == "B-02").ToList();
+
+        [Fact]
+        public void RefreshRedrawsLostLabelsAndKeepsMovedOnes()
+        {
+            using (var h = Example())
+            {
+                h.Read(t =>
+                {
+                    foreach (var x in Names(h, t)) { x.UpgradeOpen(); if (x.TextString == "B-01") x.Erase(); else x.TransformBy(Matrix3d.Displacement(new Vector3d(0, -8, 0))); }
+                    t.Commit(); return 0;
+                });
+                Point3d moved = h.Read(t => Names(h, t).Single(x => x.TextString == "B-02").Position);
+                h.Run("SBYENILE");
+                var names = h.Read(t => Names(h, t));
+                Assert.Equal(2, names.Count);
+                Assert.Equal(moved, names.Single(x => x.TextString == "B-02").Position);
+            }
+        }
+
+        [Fact]
+        public void ProfileDrawsTheRoutePipesResolvingToThePlan()
+        {
+            using (var h = Example())
+            {
+                h.Run("SBPROFIL", "20,0", "");
+                var lines = h.Records("SP").Where(r => r[1] == "PIPE").ToList();
+                Assert.Equal(2, lines.Count);
+                var handles = h.Read(t => h.Entities(t).Where(x => x.Value != null && x.Value[0] == "P" && x.Value[4] == "ANA1").Select(x => x.Key.Handle.ToString()).ToList());
+                Assert.Equal(handles.OrderBy(x => x), lines.Select(r => r[2]).OrderBy(x => x));
+            }
+        }
+
+        [Fact]
+        public void PaletteButtonsSendTheirCommands()
+        {
+            using (var h = new PluginHost())
+            {
+                Assert.Contains("[Bağlantı denetle]", h.Run("SBPANEL").Replace("[  ", "["));
+                h.Run("[Örnek oluştur]");
+                Assert.Equal(4, h.Records("N").Count);
+            }
+        }
+
+        [Fact]
+        public void SelfTestPassesOnTheExample()
+        {
+            using (var h = Example())
+            {
+                string output = h.Run("SBTEST");
+                Assert.Equal(4, output.Split('\n').Count(l => l.StartsWith("PASS")));
+                Assert.DoesNotContain("FAIL", output);
+            }
+        }
+
+        [Fact]
+        public void NetworkSurvivesSaveAndReopen()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "sebeke-roundtrip.dwg");
+            string[][] before;
+            using (var h = Example()) { before = h.Records("P").ToArray(); h.Run("SAVEAS", path); }
+            using (var h = new PluginHost(path))
+            {
+                Assert.Equal(before.Select(p => string.Join("|", p)).OrderBy(x => x), h.Records("P").Select(p => string.Join("|", p)).OrderBy(x => x));
+                Assert.Contains("4 baca, 3 boru", h.Run("SBKONTROL"));
+            }
+        }
+    }
+}
