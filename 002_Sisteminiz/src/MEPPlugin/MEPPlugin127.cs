@@ -47,7 +47,7 @@ namespace Sebeke
         private static Document liveDocument;
         private static string undoPipe;
         private static string undoMaterial;
-        private static List<string> undoLog;
+        private static List<string> undoLog = new List<string>();
         private static readonly Dictionary<string, Image> commandIcons = new Dictionary<string, Image>(StringComparer.Ordinal);
         private static readonly Color BrandBackground = Color.FromArgb(18, 25, 34);
         private static readonly Color BrandSurface = Color.FromArgb(29, 40, 52);
