@@ -16,6 +16,7 @@ using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using System.Security.Cryptography;
 using System.Web.Script.Serialization;
+using Exception = System.Exception;
 
 namespace Sebeke
 {

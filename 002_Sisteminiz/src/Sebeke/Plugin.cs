@@ -17,6 +17,7 @@ using Gssoft.Gscad.ApplicationServices;
 using Gssoft.Gscad.DatabaseServices;
 using Gssoft.Gscad.Geometry;
 using Gssoft.Gscad.Runtime;
+using Exception = System.Exception;
 namespace Sebeke
 {
     public partial class Plugin : IExtensionApplication
