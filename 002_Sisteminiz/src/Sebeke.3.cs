@@ -20,7 +20,7 @@ namespace Sebeke
     {
         static void UpdateSketches(Transaction t, BlockTableRecord b, Model m)
         {
-            var sketches = b.Cast<ObjectId>().Select(t.GetObject).OfType<DBPoint>().Where(e => Data(e) != null && Data(e)[0] == "SKETCH08").ToList();
+            var sketches = b.Cast<ObjectId>().Select(id => t.GetObject(id, OpenMode.ForRead)).OfType<DBPoint>().Where(e => Data(e) != null && Data(e)[0] == "SKETCH08").ToList();
             if (sketches.Count == 0) return;
             EnsurePlanLayer(t, "SB_KROKI", 7);
             var nodes = LogicalNodes(m);
