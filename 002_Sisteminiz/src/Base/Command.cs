@@ -27,7 +27,7 @@ namespace Sebeke
             }
             catch (OperationCanceledException) { }
             catch (System.Exception ex) { Log10("Run", ex.ToString()); Notice(ex.Message); }
-            finally { busy = old; ClearRender10(); }
+            finally { busy = old; }
         }
         static void Refresh(Document d) { Run(d, null); }
         // Redraws every label, profile and sketch of the model that changed since the last drawing.
