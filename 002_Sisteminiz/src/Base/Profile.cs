@@ -73,7 +73,7 @@ namespace Sebeke
         {
             string key = first.Id.Handle.ToString(); var c = new[] { new Point3d(x0, y0, 0), new Point3d(x0 + width, y0, 0), new Point3d(x0 + width, y0 + height, 0), new Point3d(x0, y0 + height, 0) };
             for (int i = 0; i < 4; i++) ProfileLine(t, b, "PAPER", key, c[i], c[(i + 1) % 4], "TurProfTablo");
-            ProfileText(t, b, "DATUM", key, "Kıyas kotu=" + compareGround.ToString("0.000", DraftCulture), new Point3d(x0, y0 - 2.5, 0), 0);
+            if (compareGround != 0) ProfileText(t, b, "DATUM", key, "Kıyas kotu=" + compareGround.ToString("0.000", DraftCulture), new Point3d(x0, y0 - 2.5, 0), 0);
             if (titleBlock) ProfileText(t, b, "TITLE", key, "BOYKESİT — " + first.Route, new Point3d(x0, y0 + height + 2, 0), 0);
         }
         static void DrawVerticalTicks(Transaction t, BlockTableRecord b, double x0, double y0, double vs, double height)
