@@ -6,8 +6,6 @@ using Gssoft.Gscad.DatabaseServices;
 using Gssoft.Gscad.Geometry;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 public class HostTests
 {
     static ObjectId[] Lines(Database db)
