@@ -61,6 +61,15 @@ namespace Sebeke
             if (d.Length >= 3 && d[1] == "PIPE") return m.Pipes.FirstOrDefault(x => x.Id.Handle.ToString() == d[2]);
             return m.Pipes.FirstOrDefault(x => d.Skip(1).Any(v => v == x.Key || v.Length > 2 && v[1] == ':' && v.Substring(2) == x.Key));
         }
+        // A manhole's invert is the lowest end of the pipes that meet in it.
+        static void SyncInverts(Transaction t, Model m)
+        {
+            foreach (var n in m.Nodes)
+            {
+                var ends = m.Pipes.Where(p => p.A == n.Key || p.B == n.Key).Select(p => p.A == n.Key ? p.Za : p.Zb).ToList();
+                if (ends.Count > 0 && ends.Min() != n.Invert) { n.Invert = ends.Min(); SaveNode(t, n); }
+            }
+        }
         static Node Near(Model m, Point3d p) { return m.Nodes.Where(n => n.P.DistanceTo(p) < 1.5).OrderBy(n => n.P.DistanceTo(p)).FirstOrDefault(); }
         // One route's pipes in flow order, upstream first.
         static List<Pipe> Ordered(List<Pipe> pipes)

@@ -55,7 +55,7 @@ namespace Sebeke
         private static readonly Color BrandOrange = Color.FromArgb(240, 145, 36);
         private static readonly Dictionary<Document, DeletionSnapshot> deletionSnapshots = new Dictionary<Document, DeletionSnapshot>();
         private static string eraseTestKey;
-        private static string eraseRoute;
+        private static string eraseRoute = "TEST-ERASE";
         private static readonly List<string> eraseLog = new List<string>();
         private static bool addingRelated;
         private static readonly Dictionary<ObjectId, double> invertAngles09 = new Dictionary<ObjectId, double>();
