@@ -6,7 +6,6 @@ using Gssoft.Gscad.DatabaseServices;
 using Gssoft.Gscad.Geometry;
 using Xunit;
 
-
 public class HostTests
 {
     static ObjectId[] Lines(Database db)

@@ -47,7 +47,7 @@ namespace Sebeke
         private static Document liveDocument;
         private static string undoPipe;
         private static string undoMaterial;
-        private static List<string> undoLog;
+        private static List<string> undoLog = new List<string>();
         private static readonly Dictionary<string, Image> commandIcons = new Dictionary<string, Image>(StringComparer.Ordinal);
         private static readonly Color BrandBackground = Color.FromArgb(18, 25, 34);
         private static readonly Color BrandSurface = Color.FromArgb(29, 40, 52);
@@ -55,7 +55,7 @@ namespace Sebeke
         private static readonly Color BrandOrange = Color.FromArgb(240, 145, 36);
         private static readonly Dictionary<Document, DeletionSnapshot> deletionSnapshots = new Dictionary<Document, DeletionSnapshot>();
         private static string eraseTestKey;
-        private static string eraseRoute;
+        private static string eraseRoute = "TEST-ERASE";
         private static readonly List<string> eraseLog = new List<string>();
         private static bool addingRelated;
         private static readonly Dictionary<ObjectId, double> invertAngles09 = new Dictionary<ObjectId, double>();
