@@ -80,7 +80,7 @@ namespace Sebeke
         var created=NewPipe(t,b,m,nodeA,nodeB,diameter,first.Route,first.Za,last.Zb);
         created.Material=first.Material;created.N=first.N;created.Role=first.Role;created.LockA=first.LockA;
         created.LockB=last.LockB;created.LockDiameter=first.LockDiameter || last.LockDiameter;SavePipe(t,created);
-        foreach(var basin in m.Basins.Where(delegate(Basin x){return x.EffectiveLine==first.Key || x.EffectiveLine==last.Key;})){
+        foreach(var basin in m.Basins.Where(delegate(Basin x){return x.Input.Pipes.Contains(first.Key) || x.Input.Pipes.Contains(last.Key);})){
           basin.Input.Pipes=basin.Input.Pipes.Where(delegate(string p){return p!=first.Key && p!=last.Key;}).Concat(new[]{created.Key}).Distinct().ToList();
           SaveBasin(t,basin);}
         foreach(var profile in m.Profiles){

@@ -19,7 +19,8 @@ namespace Sebeke
     public partial class Plugin : IExtensionApplication
     {
         private class Node { public ObjectId Id; public string Key; public Point3d P; public double Ground; public double Invert; public string Name; public bool GroundAuto; public double LabelX = 5, LabelY = -0.8; public string GroundStatus = "Manuel";
-            public Point3d Label { get { return P + new Vector3d(LabelX, LabelY, 0); } set { LabelX = value.X - P.X; LabelY = value.Y - P.Y; } } }
+            public Point3d Label { get { return P + new Vector3d(LabelX, LabelY, 0); } set { LabelX = value.X - P.X; LabelY = value.Y - P.Y; } }
+            public string Kind = ""; }
         private class Pipe
         {
             public ObjectId Id; public string A, B, Route, Key; public double Diameter, Za, Zb;
@@ -37,9 +38,11 @@ namespace Sebeke
             public double UpInvert { get { return Za; } set { Za = value; } } public double DownInvert { get { return Zb; } set { Zb = value; } }
             public double StartInvert { get { return Za; } set { Za = value; } } public double SegmentEndInvert { get { return Zb; } set { Zb = value; } }
             public double DiameterMm { get { return Diameter; } set { Diameter = value; } } public double Roughness { get { return N; } set { N = value; } }
+            public string Name { get { return Route; } set { Route = value; } } public double Xa, Ya, Xb, Yb; public bool IsManhole { get { return A == B; } }
         }
         private class Model { public List<Node> Nodes = new List<Node>(); public List<Pipe> Pipes = new List<Pipe>(); public List<ObjectId> Labels = new List<ObjectId>(); public List<DBPoint> Profiles = new List<DBPoint>(); public List<Basin> Basins = new List<Basin>();
-            public ObjectId Drawing; public Node Node(string key) { return Nodes.FirstOrDefault(n => n.Key == key); } }
+            public ObjectId Drawing; public Node Node(string key) { return Nodes.FirstOrDefault(n => n.Key == key); }
+            public List<HydraulicDemand> Demands { get { return demands ?? (demands = Basins.Where(b => b.Input.Kind == "Atiksu").Select(b => new HydraulicDemand { Id = b.Id, Basin = b }).ToList()); } } List<HydraulicDemand> demands; }
         private class Basin { public ObjectId Id; public BasinInput Input; }
         private class Fields : Form
         {
@@ -61,9 +64,11 @@ namespace Sebeke
             public NumericUpDown Number(string label, double value, double min, double max, int digits) { NumericUpDown n = new NumericUpDown { Minimum = (decimal)min, Maximum = (decimal)max, DecimalPlaces = digits, Value = (decimal)Math.Max(min, Math.Min(max, value)), Increment = digits > 0 ? new decimal(1, 0, 0, false, 2) : new decimal(1) }; Add(label, n); return n; }
             public TextBox String(string label, string value) { TextBox t = new TextBox { Text = value, MaxLength = 100 }; Add(label, t); return t; }
             public CheckBox Flag(string label, bool value) { CheckBox c = new CheckBox { Checked = value }; Add(label, c); return c; }
+            public decimal Value { get { return table.Controls.OfType<NumericUpDown>().Select(n => n.Value).LastOrDefault(); } } public bool Checked { get { return table.Controls.OfType<CheckBox>().Select(c => c.Checked).LastOrDefault(); } }
         }
         private class Point3dHolder { public Point3d P; }
-        private class ProjectIssue { public ObjectId Id; public string Level, Element, Message; public ProjectIssue(ObjectId id, string level, string element, string message) { Id = id; Level = level; Element = element; Message = message; } }
+        private class ProjectIssue { public ObjectId Id; public string Level, Element, Message; public ProjectIssue(ObjectId id, string level, string element, string message) { Id = id; Level = level; Element = element; Message = message; }
+            public string Key { get { return Id.IsNull || Id.IsErased ? "" : Get(Data(Id.GetObject(OpenMode.ForRead) as Entity), 1); } } }
         private class PlanOptions { public bool WholeNumbers = false; public int Scale = 500; public string Institution = "ILBANK"; public string Source = "Kullanıcı İLBANK örneği; hesap kriterleri doğrulanmadı"; }
         private class SheetFormula { public string Formula; public double Cached; public SheetFormula(string formula, double cached) { Formula = formula; Cached = cached; } }
         private class DiameterOptions { public double[] Sizes = new double[] { 200, 250, 300, 400, 500, 600, 800, 1000, 1200, 1400, 1600, 1800, 2000 }; public bool AutoGrow = true; public bool DownstreamLock = true; }

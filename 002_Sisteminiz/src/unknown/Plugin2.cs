@@ -189,7 +189,7 @@ namespace Sebeke
                     using (Fields fields = new Fields("Karşılaştırılacak revizyon"))
                     {
                         ComboBox combo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 430 };
-                        foreach (string name in archiveNames.Reverse())
+                        foreach (string name in Enumerable.Reverse(archiveNames))
                         {
                             string[] record = ReadRecord10(tr, Doc.Database, name);
                             combo.Items.Add(name + " | " + record[0]);
@@ -197,7 +197,7 @@ namespace Sebeke
                         combo.SelectedIndex = 0;
                         fields.Add("Tarih / açıklama", combo);
                         if (ShowBrandedDialog(fields) != DialogResult.OK) return;
-                        selected = archiveNames.Reverse().ElementAt(combo.SelectedIndex);
+                        selected = Enumerable.Reverse(archiveNames).ElementAt(combo.SelectedIndex);
                     }
                     Dictionary<string, string> before = ReadRecord10(tr, Doc.Database, selected).Skip(1)
                         .Select(v => v.Split(new char[] { '\t' }, 2))

@@ -83,7 +83,7 @@ namespace Sebeke
         [CommandMethod("SBPROFILKOT")]
         public void ProfileInvert()
         { if (!RequireLicense()) return; var pick = Doc.Editor.GetEntity("\nDüzenlenecek boykesitte boru çizgisini seçin: "); if (pick.Status != PromptStatus.OK) return; Run((t, b, m) => { var p = ResolvePipe(t, m, pick.ObjectId); if (p == null || p.Za == null || p.Zb == null) throw new Exception("Profil kotu bulunan boru çizgisi seçin."); var d = new DataTable(); foreach (var c in new[] { "Sınır", "Menba", "Mansap", "Boy (m)" }) d.Columns.Add(c); d.Rows.Add("Çizgi kilitli değilse", S(p.Za), S(p.Zb), S(Length(m, p))); var c1 = new DataTable(); foreach (var c in new[] { "İlk uç kilidi", "Son uç kilidi" }) c1.Columns.Add(c); c1.Rows.Add(p.LockA ? "Korunur" : "Açık", p.LockB ? "Korunur" : "Açık"); if (!Preview("Profil kot aralığı", d, "", false) || !Preview("Profil kilit durumu", c1, "Kilitli uçlar profil ölçeğinden değiştirilemez; bağlı borularla otomatik taşınmaz.")) return; var local = DrawingStyle(t).Institution != "ISKI"; var min = local ? RequiredDouble("İlk çizgi alt sınırı (Z)") : RequiredPositiveDouble("İlk çizgi minimum yüksekliği (m)"); var max = local ? RequiredDouble("Son çizgi üst sınırı (Z)") : RequiredPositiveDouble("Son çizgi maksimum yüksekliği (m)"); if (min >= max) throw new Exception("Üst sınır alt sınırdan büyük olmalıdır."); double length = Length(m, p); if (length <= 0) throw new Exception("Profil boyu sıfır."); var menba = new Gssoft.Gscad.Geometry.Point3d(p.Xa, p.Ya, min + length * (max - min) / (max - p.Zb)); var mansap = new Gssoft.Gscad.Geometry.Point3d(p.Xb, p.Yb, menba.Z + length * (p.Zb - p.Za) / (max - p.Zb)); if (menba.Z > max || mansap.Z > max || mansap.Z < min || menba.Z < min - 1e-8) throw new Exception("Seçilen kot aralığı doğrusal profili dışarı taşıyor."); var table = new DataTable(); foreach (var c in new[] { "Boru", "Yeni ilk uç", "Yeni son uç" }) table.Columns.Add(c); table.Rows.Add(PipeTitle(m, p), S(menba.Z), S(mansap.Z)); if (!Preview("Profil kotu önizlemesi", table, "Çizginin plan geometrisi silinmez. Km ve boru boyu değiştirilmez.")) return; p.Za = menba.Z; p.Zb = mansap.Z; SavePipe(t, p); }); }
-        static double Length(Model m, Pipe p) { var a = m.Nodes.First(n => Norm(n.Name) == Norm(p.IncomingNode)); var b = m.Nodes.First(n => Norm(n.Name) == Norm(p.OutgoingNode)); return a.P.DistanceTo(b.P); }
+        static double Length(Model m, Pipe p) { var a = m.Nodes.First(n => n.Key == p.IncomingNode); var b = m.Nodes.First(n => n.Key == p.OutgoingNode); return a.P.DistanceTo(b.P); }
 
         static void OpenLiveTable()
         {
@@ -154,7 +154,7 @@ namespace Sebeke
             Run((t, b, m) =>
             {
                 var o = (Polyline)t.GetObject(id, OpenMode.ForRead);
-                var poly = Area(o); if (Math.Abs(poly) < 1e-6) throw new Exception("Alanı sıfır olan poligon seçildi.");
+                var poly = o.Area; if (Math.Abs(poly) < 1e-6) throw new Exception("Alanı sıfır olan poligon seçildi.");
                 using (var f = new Fields("Atıksu taban alanı yüklemesi"))
                 {
                     var cap = f.Number("Kapasite (L/s/ha)", .05, .000001, 10, 6); var peak = f.Number("Daire sayısı", 1, 1, 10000000, 0);
@@ -164,11 +164,11 @@ namespace Sebeke
                     var t1 = new DataTable(); foreach(var c in new[]{"Hesap alanı","Taban kapasitesi"}) t1.Columns.Add(c); t1.Rows.Add(F(area) + " ha", F(total) + " L/s");
                     var t2 = new DataTable(); foreach (var c in new[] { "Kaynak ekleme", "Seçilen qₚ", "Debi biçimi", "Revizyon kapısı" }) t2.Columns.Add(c); t2.Rows.Add(F(total) + " L/s", F(total) + " L/s", "uzunluk²/zaman", "Taban alan kapasitesi");
                     if (!Preview("Atıksu pik debisi", t1, "") || !Preview("Atıksu hidrolik kaynağı", t2, "Bu değer tüketim tabanını gösterir; Q=˷*")) return;
-                    var poly2 = Area(o); if (Math.Abs(poly2 - poly) > Math.Max(.001, Math.Abs(poly) * .00001)) throw new Exception("Atıksu havza sınırı hesaplama sırasında değişti; hesap iptal edildi. Yeniden seçip önizleyin.");
+                    var poly2 = o.Area; if (Math.Abs(poly2 - poly) > Math.Max(.001, Math.Abs(poly) * .00001)) throw new Exception("Atıksu havza sınırı hesaplama sırasında değişti; hesap iptal edildi. Yeniden seçip önizleyin.");
                     var ownerId = ResolveDemand(t, m, null, id);
                     if (ownerId.IsNull || !m.Demands.Any(d => d.Id == ownerId)) throw new Exception("Havza bir düğüm veya boruyla eşleştirilemedi.");
                     var d0 = m.Demands.First(x => x.Id == ownerId); d0.CapH = cap.Value; d0.Throughput = cap.Value; d0.Peaking = 1; d0.Population = f.Value; d0.Source = HydraulicDemand.CapacitySource; d0.PopulationFromDistrict = 0; SaveDemand(t, d0);
-                    if (!f.Checked && m.Demands.Any(x => x.Id != ownerId)) Info("Bu alan daha küçük havzalara bölünmedi; değer fiilen borularla ilişkilendirilmiştir. Ana havza hidrolik hesaba dahil edilmeyecek.");
+                    if (!f.Checked && m.Demands.Any(x => x.Id != ownerId)) Note("Bu alan daha küçük havzalara bölünmedi; değer fiilen borularla ilişkilendirilmiştir. Ana havza hidrolik hesaba dahil edilmeyecek.");
                 }
             });
         }

@@ -53,7 +53,7 @@ namespace Sebeke
     n.GroundStatus=status;SaveNode(t,n);
    }
   }
-  static bool Preview(string title,DataTable table,string note,bool allowed)
+  static bool Preview(string title,DataTable table,string note,bool allowed=true)
   {
    using(var f=new Form{Text=title,Width=1100,Height=620,StartPosition=FormStartPosition.CenterParent}){
     var g=new DataGridView{Dock=DockStyle.Fill,DataSource=table,ReadOnly=true,AllowUserToAddRows=false,AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.AllCells};

@@ -113,7 +113,7 @@ namespace Sebeke
                 ShowIssues10(rows,"Arazi yöneticisi — SBARAZI: bağla; SBARAZIKES: ayır");
             }}catch(Exception e){Log10("TerrainManager",e.ToString());Notice(e.Message);}
         }
-        static void RefreshStages10(int count,string[] names,Action[] stages)
+        static void RefreshStages10(int count,string[] names,params Action[] stages)
         {
             stages=stages.Select((u,i)=>(Action)delegate{
                 if((i==4||i==6)&&CurrentDocLockMode()!=DocumentLockMode.ExclusiveWrite)Log10("DocumentLockBug","Aşama "+(i+1)+" yalnızca okuyucu kilidinde çalışıyor; açık MarkForWrite ve Commit sınırı gerekir.");
