@@ -84,6 +84,16 @@ namespace Gssoft.Gscad.DatabaseServices
             CopyInto(v, c);
             return c;
         }
+        /// <summary>Whether two objects hold equal state, field by field.</summary>
+        internal static bool Same(object a, object b)
+        {
+            if (a == null || b == null || a is Database || a is Delegate) return ReferenceEquals(a, b);
+            var t = a.GetType();
+            if (t != b.GetType()) return false;
+            if (Plain(t) || t == typeof(ObjectId)) return a.Equals(b);
+            if (a is IList x) { var y = (IList)b; return x.Count == y.Count && Enumerable.Range(0, x.Count).All(i => Same(x[i], y[i])); }
+            return Fields(t).All(f => Same(f.GetValue(a), f.GetValue(b)));
+        }
         /// <summary>Copies every field of <paramref name="from"/> (deeply) into <paramref name="to"/>.</summary>
         internal static void CopyInto(object from, object to)
         {

@@ -76,7 +76,7 @@ namespace Gssoft.Gscad.DatabaseServices
             throw new Runtime.Exception(ErrorStatus.KeyNotFound, "Unknown handle " + handle);
         }
 
-        // ---- per-command undo history (the host's U / REDO) ----
+        // ---- per-command undo history (the host's U / REDO): a step holds the objects a command changed ----
         [NonSerialized] Dictionary<DBObject, DBObject> command;
         [NonSerialized] readonly Stack<List<(DBObject obj, DBObject before, DBObject after)>> undo = new Stack<List<(DBObject, DBObject, DBObject)>>(), redo = new Stack<List<(DBObject, DBObject, DBObject)>>();
         internal void Committed(Dictionary<DBObject, DBObject> before)
@@ -87,7 +87,7 @@ namespace Gssoft.Gscad.DatabaseServices
         internal void EndCommand()
         {
             if (command == null) return;
-            var step = command.Select(kv => (kv.Key, kv.Value, kv.Key.Snapshot())).ToList();
+            var step = command.Where(kv => !ObjectState.Same(kv.Value, kv.Key)).Select(kv => (kv.Key, kv.Value, kv.Key.Snapshot())).ToList();
             command = null;
             if (step.Count == 0) return;
             undo.Push(step); redo.Clear();

@@ -10,11 +10,12 @@ namespace Gssoft.Gscad.Runtime
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public sealed class CommandMethodAttribute : Attribute
     {
+        public string GroupName { get; }
         public string GlobalName { get; }
         public CommandFlags Flags { get; }
         public CommandMethodAttribute(string globalName) : this(null, globalName, CommandFlags.Modal) { }
         public CommandMethodAttribute(string globalName, CommandFlags flags) : this(null, globalName, flags) { }
-        public CommandMethodAttribute(string groupName, string globalName, CommandFlags flags) { GlobalName = globalName; Flags = flags; }
+        public CommandMethodAttribute(string groupName, string globalName, CommandFlags flags) { GroupName = groupName; GlobalName = globalName; Flags = flags; }
     }
 
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
