@@ -158,7 +158,7 @@ namespace Gcad
             var declared = a.GetCustomAttributes(typeof(CommandClassAttribute), false).Select(x => ((CommandClassAttribute)x).Type).ToArray();
             foreach (var m in (declared.Length > 0 ? declared : types).SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly)))
                 foreach (CommandMethodAttribute at in m.GetCustomAttributes(typeof(CommandMethodAttribute), false))
-                    commands[at.GlobalName] = (m, at.Flags);
+                    { commands[at.GlobalName] = (m, at.Flags); if (at.GroupName != null) commands[at.GroupName] = (m, at.Flags); }
             var ext = (ExtensionApplicationAttribute)a.GetCustomAttribute(typeof(ExtensionApplicationAttribute));
             foreach (var t in ext != null ? new[] { ext.Type } : types.Where(t => typeof(IExtensionApplication).IsAssignableFrom(t) && !t.IsAbstract && !t.IsInterface))
             {

@@ -35,7 +35,8 @@ namespace Gssoft.Gscad.ApplicationServices
     public sealed class DocumentCollection : IEnumerable
     {
         readonly List<Document> docs = new List<Document>();
-        public Document MdiActiveDocument { get; private set; }
+        Document active;
+        public Document MdiActiveDocument { get => active; private set { active = value; if (value != null) HostApplicationServices.WorkingDatabase = value.Database; } }
         public IEnumerator GetEnumerator() => docs.GetEnumerator();
         public event DocumentCollectionEventHandler DocumentCreated, DocumentToBeDestroyed;
 
