@@ -38,7 +38,7 @@ namespace Sebeke
             public double UpInvert { get { return Za; } set { Za = value; } } public double DownInvert { get { return Zb; } set { Zb = value; } }
             public double StartInvert { get { return Za; } set { Za = value; } } public double SegmentEndInvert { get { return Zb; } set { Zb = value; } }
             public double DiameterMm { get { return Diameter; } set { Diameter = value; } } public double Roughness { get { return N; } set { N = value; } }
-            public string Name { get { return Route; } set { Route = value; } } public double Xa, Ya, Xb, Yb; public bool IsManhole { get { return A == B; } }
+            public string Name { get { return Route; } set { Route = value; } } public double Xa, Ya, Xb, Yb; public bool IsManhole { get { return A == B; } } public double Slope { get { return Length > 0 ? (Za - Zb) / Length : 0; } }
         }
         private class Model { public List<Node> Nodes = new List<Node>(); public List<Pipe> Pipes = new List<Pipe>(); public List<ObjectId> Labels = new List<ObjectId>(); public List<DBPoint> Profiles = new List<DBPoint>(); public List<Basin> Basins = new List<Basin>();
             public ObjectId Drawing; public Node Node(string key) { return Nodes.FirstOrDefault(n => n.Key == key); }
