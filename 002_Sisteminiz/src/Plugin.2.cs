@@ -89,7 +89,7 @@ namespace Sebeke {
 
                             bool wholeLength = drawn.OfType<DBText>().Any(x => {
                                 string[] data = Data(x);
-                                return data != null && data.Contains(joined.Key) && !x.TextString.Contains(".");
+                                return data != null && data.Contains("L:" + joined.Key) && !x.TextString.Contains(".");
                             });
                             AssertTest(wholeLength, authority + " 1/" + scale + ": plan boyu tam sayı", log);
 
