@@ -94,7 +94,7 @@ namespace Sebeke {
                             AssertTest(wholeLength, authority + " 1/" + scale + ": plan boyu tam sayı", log);
 
                             if (authority == "ILBANK") {
-                                Circle circle = drawn.OfType<Circle>().First(x => x.Center.DistanceTo(first.P) < 1e-6);
+                                Circle circle = drawn.OfType<Circle>().First(x => Get(Data(x), 1) == "CALLOUT" && Get(Data(x), 2) == first.Key);
                                 DBText label = drawn.OfType<DBText>().First(x => x.TextString == first.Name);
                                 using (var copy = (DBText)label.Clone()) {
                                     copy.TransformBy(Matrix3d.Rotation(-label.Rotation, Vector3d.ZAxis, circle.Center));
