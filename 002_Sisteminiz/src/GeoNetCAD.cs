@@ -38,7 +38,7 @@ namespace Sebeke {
    visit=n=>{if(!seen.Add(n.Key))return;result.Add(n);
     foreach(var p in m.Pipes.Where(p=>p.A==n.Key).OrderBy(p=>p.Route).ThenBy(p=>p.Name))visit(m.Node(p.B));
     foreach(var p in m.Pipes.Where(p=>p.B==n.Key).OrderBy(p=>p.Route).ThenBy(p=>p.Name))visit(m.Node(p.A));};
-   foreach(var n in m.Nodes.Where(n=>n.Kind=="Giriş").OrderBy(n=>n.P.X).ThenBy(n=>n.P.Y))visit(n);
+   foreach(var n in m.Nodes.Where(n=>!m.Pipes.Any(p=>p.A==n.Key)).OrderBy(n=>n.P.X).ThenBy(n=>n.P.Y))visit(n);
    foreach(var n in m.Nodes.OrderBy(n=>n.P.X).ThenBy(n=>n.P.Y))visit(n);return result;}
   [CommandMethod("SBNUMARA")] public void RenumberNodes(){
    if(!RequireLicense())return;

@@ -17,10 +17,9 @@ namespace Sebeke
     {
         static string LastRouteName, LastRoutePrefix; static bool LastRouteReverse; static bool iski10;
         static string Get(string[] d, int i) { return d != null && i >= 0 && i < d.Length ? d[i] : ""; }
-        // What Read derives for the route commands: each pipe's plan ends, and the outlets ("Giriş": no pipe leaves them), where numbering starts.
+        // Each pipe's plan ends, as Read finds them.
         static void ReadRouteFields(Model m, Dictionary<string, Node> nodes)
         {
-            var leaving = new HashSet<string>(m.Pipes.Select(p => p.A)); foreach (var n in m.Nodes) n.Kind = leaving.Contains(n.Key) ? "" : "Giriş";
             foreach (var p in m.Pipes) if (nodes.ContainsKey(p.A) && nodes.ContainsKey(p.B)) { p.Xa = nodes[p.A].P.X; p.Ya = nodes[p.A].P.Y; p.Xb = nodes[p.B].P.X; p.Yb = nodes[p.B].P.Y; }
         }
         // The route of a picked plan / profile pipe or pipe label; its name and prefix (the name before its last '-') become the route form's defaults.

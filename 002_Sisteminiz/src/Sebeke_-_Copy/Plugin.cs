@@ -19,8 +19,7 @@ namespace Sebeke
     public partial class Plugin : IExtensionApplication
     {
         private class Node { public ObjectId Id; public string Key; public Point3d P; public double Ground; public double Invert; public string Name; public bool GroundAuto; public double LabelX = 5, LabelY = -0.8; public string GroundStatus = "Manuel";
-            public Point3d Label { get { return P + new Vector3d(LabelX, LabelY, 0); } set { LabelX = value.X - P.X; LabelY = value.Y - P.Y; } }
-            public string Kind = ""; }
+            public Point3d Label { get { return P + new Vector3d(LabelX, LabelY, 0); } set { LabelX = value.X - P.X; LabelY = value.Y - P.Y; } } }
         private class Pipe
         {
             public ObjectId Id; public string A, B, Route, Key; public double Diameter, Za, Zb;
