@@ -75,7 +75,7 @@ namespace Sebeke
                 RefreshInTransaction(Doc, t, loaded);
                 AssertTest(firstCreatedLabel.Length > 0 && firstCreatedLabel.All(id => !id.IsErased), "Değişmeyen ana şebeke ve profil elemanları yeniden üretilmez", results);
                 loaded = Read(t, Doc.Database); Pipe changed2 = loaded.Pipes.First(); string key = "P:" + changed2.Key;
-                ObjectId[] replacedLabels = loaded.Labels.Where(id => OwnerMatches10((Curve)t.GetObject(id, OpenMode.ForRead), key)).ToArray();
+                ObjectId[] replacedLabels = loaded.Labels.Where(id => OwnerMatches10((Entity)t.GetObject(id, OpenMode.ForRead), key)).ToArray();
                 changed2.Material = "TEST10"; SavePipe(t, changed2); RefreshInTransaction(Doc, t, Read(t, Doc.Database));
                 AssertTest(replacedLabels.Length > 0 && replacedLabels.All(id => id.IsErased), "Değişen borunun etiketleri yeniden üretilir", results);
                 var altCenter = new Line(new Point3d(5000, 5000, 0), new Point3d(5010, 5000, 0)); Add(t, space, altCenter, "SB_VERI");
