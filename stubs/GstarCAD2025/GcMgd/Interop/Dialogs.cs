@@ -41,7 +41,7 @@ namespace Gssoft.Gscad.Interop
             try
             {
                 var all = Controls(f).ToList();
-                if (all.OfType<ProgressBar>().Any()) { Print(f); while (Open(f)) { Application.DoEvents(); Thread.Sleep(20); } return; }
+                if (all.OfType<ProgressBar>().Any()) { Print(f); var full = DateTime.MaxValue; while (Open(f) && DateTime.Now < full) { Application.DoEvents(); Thread.Sleep(20); if (full == DateTime.MaxValue && all.OfType<ProgressBar>().All(p => p.Value >= p.Maximum)) full = DateTime.Now.AddSeconds(1); } if (!Open(f)) return; }
                 bool file = f.GetType().FullName.StartsWith("System.Windows.Forms.CommonDialog");
                 if (file) CommandLine.Write("\n=== " + f.Text + " ===\n");
                 else Print(f);
