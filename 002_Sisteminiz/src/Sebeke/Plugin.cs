@@ -202,12 +202,7 @@ namespace Sebeke
             CloseVisual124(document);
             try
             {
-                document.CommandEnded -= Ended;
-                document.CommandWillStart -= BeforeCommand;
-                document.CommandCancelled -= ClearDeletion;
-                document.CommandFailed -= ClearDeletion;
-                document.Editor.SelectionAdded -= SelectRelated;
-                hooked.Remove(document);
+                Unhook(document);
                 deletionSnapshots.Remove(document);
                 terrainCache10.Remove(document.Database.BlockTableId);
                 if (liveDocument == document && liveForm != null) liveForm.Close();
