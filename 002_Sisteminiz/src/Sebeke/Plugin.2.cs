@@ -70,7 +70,7 @@ namespace Sebeke
                     try
                     {
                         Directory.CreateDirectory(LicenseFolder);
-                        File.WriteAllText(Path.Combine(LicenseFolder, "server.txt"), url.Text.Trim());
+                        File.WriteAllText(Path.Combine(LicenseFolder, "server.txt"), url.Text.Trim()); licenseClient = null;
                         var c = LicenseInstance();
                         bool ok = c.Verify(name.Text.Trim());
                         info.Text = c.Message;
@@ -84,7 +84,7 @@ namespace Sebeke
                     try
                     {
                         Directory.CreateDirectory(LicenseFolder);
-                        File.WriteAllText(Path.Combine(LicenseFolder, "server.txt"), url.Text.Trim());
+                        File.WriteAllText(Path.Combine(LicenseFolder, "server.txt"), url.Text.Trim()); licenseClient = null;
                         var c = LicenseInstance();
                         bool ok = c.Request(name.Text.Trim());
                         info.Text = c.Message;

@@ -30,7 +30,8 @@ namespace RenbeRo.Licensing
             string machine;
             using(var key=RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,RegistryView.Registry64).OpenSubKey(@"SOFTWARE\Microsoft\Cryptography"))
                 machine=Convert.ToString(key.GetValue("MachineGuid"));
-            return Hash(Encoding.UTF8.GetBytes(machine+"|"+WindowsIdentity.GetCurrent().User.Value));
+            string user;try{user=WindowsIdentity.GetCurrent().User.Value;}catch(NotImplementedException){user=Environment.UserDomainName+"\\"+Environment.UserName;} // Mono has no user SIDs
+            return Hash(Encoding.UTF8.GetBytes(machine+"|"+user));
         }
         public static string Hash(byte[] bytes)
         {
