@@ -3,7 +3,7 @@
 // forms and palettes) printed field by field and answered from the command line:
 //   Label=value      fills the field after that label (text, number, check box 1/0, list choice)
 //   Column[row]=value a grid cell (row from 0; the row after the last adds one), or checks item row of a list
-//   [Button text]    clicks that button;   empty line: the accept button (or closes);   CANCEL: the cancel button
+//   [Button text]    clicks that button (a window left open is printed again);   empty line: the accept button (or closes);   CANCEL: the cancel button
 //   a file dialog takes the file name as the answer.
 using System;
 using System.Collections.Generic;
@@ -55,6 +55,7 @@ namespace Gssoft.Gscad.Interop
                     else if (s.Trim() == "") Accept(f, buttons);
                     else if (file) { FileName(all).Text = s.Trim(); Accept(f, buttons); }
                     else if (!Apply(f, s.Trim())) CommandLine.Write("No such field or button: " + s + "\n");
+                    else if (s.Trim().StartsWith("[") && Open(f)) Print(f);
                 }
             }
             finally { driven.Remove(f); }
