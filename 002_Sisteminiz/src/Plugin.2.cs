@@ -89,12 +89,12 @@ namespace Sebeke {
 
                             bool wholeLength = drawn.OfType<DBText>().Any(x => {
                                 string[] data = Data(x);
-                                return data != null && data.Contains(joined.Key) && !x.TextString.Contains(".");
+                                return data != null && data.Contains("L:" + joined.Key) && !x.TextString.Contains(".");
                             });
                             AssertTest(wholeLength, authority + " 1/" + scale + ": plan boyu tam sayı", log);
 
                             if (authority == "ILBANK") {
-                                Circle circle = drawn.OfType<Circle>().First(x => x.Center.DistanceTo(first.P) < 1e-6);
+                                Circle circle = drawn.OfType<Circle>().First(x => Get(Data(x), 1) == "CALLOUT" && Get(Data(x), 2) == first.Key);
                                 DBText label = drawn.OfType<DBText>().First(x => x.TextString == first.Name);
                                 using (var copy = (DBText)label.Clone()) {
                                     copy.TransformBy(Matrix3d.Rotation(-label.Rotation, Vector3d.ZAxis, circle.Center));
