@@ -18,11 +18,17 @@ namespace Sebeke
         public string Key, From, To;
         public double Length, DiameterMm, GroundA, GroundB, Za, Zb, MinSlope13, MaxSlope13, MaxDrop13;
         public bool LockA, LockB;
+        public string Route, Title; public object Id; public double Slope, MinCover, MinCoverB, MinOutOfFlowDepth, Subbase; public bool EqualSlope; public string Phase; public double[] MaterialAvailableDiameters;
+        public double Diameter { get { return DiameterMm; } set { DiameterMm = value; } } public double MinSlope { get { return MinSlope13; } set { MinSlope13 = value; } } public double MaxSlope { get { return MaxSlope13; } set { MaxSlope13 = value; } }
+        public string SourceNodeKey { get { return From; } set { From = value; } } public string TargetNodeKey { get { return To; } set { To = value; } }
+        public DesignEdge() { }
+        public DesignEdge(string key, string from, string to, string route, object id, string title) { Key = key; From = from; To = to; Route = route; Id = id; Title = title; }
     }
     public class DesignProposal
     {
         public string Key;
         public double Za;
         public double Zb;
+        public string Pipe { get { return Key; } } public string EdgeId { get { return Key; } }
     }
 }

@@ -84,5 +84,15 @@ namespace Sebeke
             if (changed) throw new InvalidOperationException("Kot kısıtları çözülemedi.");
             return edges.Select((e, i) => new DesignProposal { Key = e.Key, Za = e.LockA ? e.Za : upper[2 * i], Zb = e.LockB ? e.Zb : upper[2 * i + 1] }).ToList();
         }
+
+        // One pipe on its own, when the joined constraints cannot all be met: locked ends stay, a free end moves only as
+        // far as the pipe's own minimum slope (MinSlope13) needs.
+        public static DesignProposal Partial(DesignEdge e)
+        {
+            double za = e.Za, zb = e.Zb, need = e.MinSlope13 * e.Length;
+            if (za - zb < need && !e.LockB) zb = za - need;
+            else if (za - zb < need && !e.LockA) za = zb + need;
+            return new DesignProposal { Key = e.Key, Za = za, Zb = zb };
+        }
     }
 }

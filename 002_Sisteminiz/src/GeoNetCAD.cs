@@ -98,7 +98,7 @@ namespace Sebeke {
     var inp=m.Pipes.Where(p=>p.B==node.Key).ToList();var outs=m.Pipes.Where(p=>p.A==node.Key).ToList();
     if(!inp.Any(p=>changed.Contains(p.Key))&&!outs.Any(p=>changed.Contains(p.Key)))continue;
     var groupIn=inp.Where(p=>p.LockB).ToList();if(groupIn.Count==0)groupIn=inp;
-    double zi=groupIn.Count>0?groupIn.Min(p=>p.Zb+p.Diameter/1000):outs.Min(p=>p.Za+p.Diameter/1000);
+    double zi=groupIn.Count>0?groupIn.Min(p=>p.Zb+(old.ContainsKey(p.Key)?old[p.Key]:p.Diameter)/1000):outs.Min(p=>p.Za+(old.ContainsKey(p.Key)?old[p.Key]:p.Diameter)/1000);
     foreach(var p in inp.Concat(outs)){
      if (crownScope131!=null && !crownScope131.Contains(p.Key)) continue;
      bool own=p.A==node.Key;double target=zi-p.Diameter/1000;

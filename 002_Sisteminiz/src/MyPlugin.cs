@@ -174,7 +174,7 @@ namespace Sebeke
 
         static List<DesignEdge> DesignInput(Model m)
         {
-            return m.Pipes.Select(p => new DesignEdge(p.Key, p.NodeA, p.NodeB, p.Route, p.Id, PipeTitle(m, p)) { Za = p.Za, Zb = p.Zb, LockA = p.LockA, LockB = p.LockB, Diameter = p.Diameter, Slope = p.Slope, MinSlope = p.MinSlope, MaxSlope = p.MaxSlope, EqualSlope = p.EqualSlope, MinCover = p.MinCover, MinCoverB = p.MinCoverB, MinOutOfFlowDepth = p.MinOutOfFlowDepth, Phase = p.Phase, Subbase = p.Subbase, SourceNodeKey = p.SourceNodeKey, TargetNodeKey = p.TargetNodeKey, MaterialAvailableDiameters = p.MaterialAvailableDiameters }).ToList();
+            return m.Pipes.Select(p => new DesignEdge(p.Key, p.NodeA, p.NodeB, p.Route, p.Id, PipeTitle(m, p)) { Za = p.Za, Zb = p.Zb, LockA = p.LockA, LockB = p.LockB, Diameter = p.Diameter, Slope = p.Slope, MinSlope = p.MinSlope, MaxSlope = p.MaxSlope, EqualSlope = p.EqualSlope, MinCover = p.MinCover, MinCoverB = p.MinCoverB, MinOutOfFlowDepth = p.MinOutOfFlowDepth, Phase = p.Phase, Subbase = p.Subbase, SourceNodeKey = p.SourceNodeKey, TargetNodeKey = p.TargetNodeKey, MaterialAvailableDiameters = p.MaterialAvailableDiameters, Length = p.Length, GroundA = m.Node(p.A)?.Ground ?? double.NaN, GroundB = m.Node(p.B)?.Ground ?? double.NaN }).ToList();
         }
 
         [CommandMethod("SBTASARIM")]

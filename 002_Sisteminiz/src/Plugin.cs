@@ -130,7 +130,7 @@ namespace Sebeke
     try{GuardDiameterRelations(t,m,old);}catch{blocked=true;}AssertTest(!blocked,"Manuel çap daralması düzenlemeyi engellemeden uyarılır",lines);p.Diameter=ds;
     AssertTest(DiameterRelations(m).All(kv=>kv.Value<1e-8),"Değişmeyen bağlantı kilidi ihlal etmez",lines);}
     using(var t=Doc.Database.TransactionManager.StartTransaction()){var m=Read(t,Doc.Database);var settings=DiameterSettings(t);
-    var proposal=DiameterDesigner.Propose(DiameterEdges(m),m.Pipes.Select(p=>p.Key),new string[0],settings.Sizes,true,.75,20,0,(edges,set)=>Simulate(t,m,edges,set),false);
+    var proposal=DiameterDesigner.Propose(DiameterEdges(m),m.Pipes.Select(p=>p.Key),new string[0],settings.Sizes,true,.75,20,0,(edges,set)=>ComputeMethod(t,m,edges,set),false);
     AssertTest(proposal.Count==m.Pipes.Count,"CAD modelinden tüm çap önerileri hesaplanır",lines);
     AssertTest(proposal.All(r=>r.Pipe.DiameterMm>=r.Pipe.OriginalDiameterMm),"CAD önerisinde hiçbir çap küçülmez",lines);
     AssertTest(DiameterDesigner.Reductions(proposal.Select(r=>r.Pipe)).All(x=>x.Value<1e-8),"CAD önerisi akış yönünde küçülmez",lines);

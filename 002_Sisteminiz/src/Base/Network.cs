@@ -31,6 +31,7 @@ namespace Sebeke
             }
             var nodes = m.Nodes.GroupBy(n => n.Key).ToDictionary(g => g.Key, g => g.First());
             foreach (var p in m.Pipes) if (nodes.ContainsKey(p.A) && nodes.ContainsKey(p.B)) p.Length = nodes[p.A].P.DistanceTo(nodes[p.B].P);
+            foreach (var h in m.Basins) h.Input.OutNode = m.Pipes.Where(p => h.Input.Pipes.Contains(p.Key) && !m.Pipes.Any(q => q.A == p.B && h.Input.Pipes.Contains(q.Key))).Select(p => p.B).FirstOrDefault();
             return m;
         }
         static Node NewNode(Transaction t, BlockTableRecord b, Model m, Point3d p, double ground, double depth)

@@ -34,6 +34,8 @@ namespace Sebeke
             double orient=(b.X-a.X)*(c.Y-a.Y)-(b.Y-a.Y)*(c.X-a.X);
             return orient>0 ? det>1e-14 : det<-1e-14;
         }
+        public static TerrainSurface FromPoints(List<SurveyPoint> source,double maxSpan,Action<double> progress,System.Threading.CancellationToken token)
+        { return FromPoints(source,maxSpan,percent=>{token.ThrowIfCancellationRequested();progress(percent/100.0);}); }
         public static TerrainSurface FromPoints(List<SurveyPoint> source,double maxSpan,Action<int> progress=null)
         {
             List<SurveyPoint> points=new List<SurveyPoint>();

@@ -37,6 +37,7 @@ namespace Sebeke
             public double UpInvert { get { return Za; } set { Za = value; } } public double DownInvert { get { return Zb; } set { Zb = value; } }
             public double StartInvert { get { return Za; } set { Za = value; } } public double SegmentEndInvert { get { return Zb; } set { Zb = value; } }
             public double DiameterMm { get { return Diameter; } set { Diameter = value; } } public double Roughness { get { return N; } set { N = value; } }
+            public double WaterLevel { get { return Zb; } } public double MinSlope, MaxSlope, MinCover, MinCoverB, MinOutOfFlowDepth, Subbase; public bool EqualSlope; public string Phase; public double[] MaterialAvailableDiameters;
         }
         private class Model { public List<Node> Nodes = new List<Node>(); public List<Pipe> Pipes = new List<Pipe>(); public List<ObjectId> Labels = new List<ObjectId>(); public List<DBPoint> Profiles = new List<DBPoint>(); public List<Basin> Basins = new List<Basin>();
             public ObjectId Drawing; public Node Node(string key) { return Nodes.FirstOrDefault(n => n.Key == key); } }
@@ -63,7 +64,8 @@ namespace Sebeke
             public CheckBox Flag(string label, bool value) { CheckBox c = new CheckBox { Checked = value }; Add(label, c); return c; }
         }
         private class Point3dHolder { public Point3d P; }
-        private class ProjectIssue { public ObjectId Id; public string Level, Element, Message; public ProjectIssue(ObjectId id, string level, string element, string message) { Id = id; Level = level; Element = element; Message = message; } }
+        private class ProjectIssue { public ObjectId Id; public string Level, Element, Message; public ProjectIssue(ObjectId id, string level, string element, string message) { Id = id; Level = level; Element = element; Message = message; }
+            public string Scope; }
         private class PlanOptions { public bool WholeNumbers = false; public int Scale = 500; public string Institution = "ILBANK"; public string Source = "Kullanıcı İLBANK örneği; hesap kriterleri doğrulanmadı"; }
         private class SheetFormula { public string Formula; public double Cached; public SheetFormula(string formula, double cached) { Formula = formula; Cached = cached; } }
         private class DiameterOptions { public double[] Sizes = new double[] { 200, 250, 300, 400, 500, 600, 800, 1000, 1200, 1400, 1600, 1800, 2000 }; public bool AutoGrow = true; public bool DownstreamLock = true; }

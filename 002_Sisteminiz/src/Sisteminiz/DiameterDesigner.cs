@@ -46,6 +46,7 @@ namespace Sebeke
             }).ToList();
             var incoming = candidate.ToLookup(e => e.To);
             var changed = new HashSet<string>();
+            var flows = new Dictionary<string, double>(); var shortfall = new HashSet<string>();
 
             Action<EdgeInput, double> apply = (e, q) =>
             {
@@ -53,6 +54,7 @@ namespace Sebeke
                     ? incoming[e.From].Select(p => p.DiameterMm).DefaultIfEmpty(0).Max()
                     : 0;
                 if (!target.Contains(e.Id)) return;
+                flows[e.Id] = q;
                 if (permissive && e.UpInvert <= e.DownInvert) return;
                 if (e.UpInvert <= e.DownInvert)
                     throw new InvalidOperationException($"Sıfır/ters eğim çap artırarak düzeltilemez: {e.Route} / {e.Id}");
@@ -73,7 +75,7 @@ namespace Sebeke
                     return;
                 }
                 var chosen = catalog.FirstOrDefault(d => d + 1e-8 >= required && fits(d));
-                if (chosen == 0 && permissive) return;
+                if (chosen == 0 && permissive) { shortfall.Add(e.Id); chosen = Math.Max(e.DiameterMm, catalog.Last()); }
                 if (chosen == 0)
                     throw new InvalidOperationException($"Katalogda yeterli çap yok (en büyük {catalog.Last()} mm): {e.Route} / {e.Id}");
                 if (chosen > e.DiameterMm + 1e-8) changed.Add(e.Id);
@@ -92,6 +94,15 @@ namespace Sebeke
                     Hydraulic = new HydraulicResult { DepthRatio = double.NaN, Velocity = double.NaN,
                         FullLs = double.NaN, Warning = "Hesap tamamlanamadı: " + ex.Message } }).ToList();
             }
+            // Permissive: every pipe sized here gets a result; no result, or no catalog size that fits, is said in its warning.
+            if (permissive)
+                foreach (var e in candidate.Where(x => flows.ContainsKey(x.Id)))
+                {
+                    var r = result.FirstOrDefault(x => x.Pipe.Id == e.Id);
+                    if (r == null) result.Add(r = new EdgeResult { Pipe = e, TotalLs = flows[e.Id], LocalLs = double.NaN, UpstreamLs = double.NaN,
+                        Hydraulic = new HydraulicResult { DepthRatio = double.NaN, Velocity = double.NaN, FullLs = double.NaN, Warning = "Hesap sonucu yok; çap yeterliliği doğrulanmadı" } });
+                    if (shortfall.Contains(e.Id) && string.IsNullOrEmpty(r.Hydraulic.Warning)) r.Hydraulic.Warning = $"Katalogda yeterli çap yok (en büyük {catalog.Last()} mm)";
+                }
             if (downstreamLock && !permissive)
             {
                 var decrease = Reductions(candidate);

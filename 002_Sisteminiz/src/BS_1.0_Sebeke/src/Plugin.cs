@@ -91,7 +91,7 @@ namespace Sebeke
                     var pl=new Polyline(); pl.AddVertexAt(0,new Point2d(-5,10),0,0,0); pl.AddVertexAt(1,new Point2d(45,10),0,0,0); pl.AddVertexAt(2,new Point2d(45,30),0,0,0); pl.AddVertexAt(3,new Point2d(-5,30),0,0,0); pl.Closed=true; var basin=new Basin{Id=Add(t,s,pl,"SB_VERI"),Input=new BasinInput{Id=Guid.NewGuid().ToString("N"),Name="H1",AreaM2=1000,DirectLs=18,Pipes=new System.Collections.Generic.List<string>{main.Key,branch.Key}}}; SaveBasin(t,basin); m.Basins.Add(basin);
                     var calcs=Compute(t,m);
                     AssertTest(Math.Abs(calcs.Last().TotalLs-18)<1e-8,"Yan kol debileri 18 L/s olarak çıkışta korunur",log);
-                    AssertTest(Math.Abs(calcs.First(x=>x.Pipe==branch).LocalLs-10)<1e-8,"50/90 uzunluk payı 10 L/s",log);
+                    AssertTest(Math.Abs(calcs.First(x=>x.Pipe.Id==branch.Key).LocalLs-10)<1e-8,"50/90 uzunluk payı 10 L/s",log);
                     var src=new DBPoint(new Point3d(0,-160,0)); Add(t,s,src,"SB_VERI"); Put(src,new[]{"R","ANA1","95","5"});
                     SplitPipe(t,s,m,main,new Point3d(25,0,0));
                     AssertTest(basin.Input.Pipes.Count==3,"Bölme sonrası havza iki yeni boruya bağlandı",log);
@@ -110,7 +110,7 @@ namespace Sebeke
                 using(var t=doc.Database.TransactionManager.StartTransaction())
                 {
                     var m=Read(t,doc.Database); AssertTest(Math.Abs(Compute(t,m).Last().TotalLs-18)<1e-8,"Taşıma sonrası dağılım toplamı korundu",log);
-                    var n=m.Nodes.First(x=>x.Name=="B-02"); AssertTest(m.Pipes.Where(p=>p.UpperNode==n.Key || p.DownstreamNode==n.Key).All(p=>p.A.DistanceTo(n.P)<1e-6),"Bağlı plan geometrisi güncellendi",log);
+                    var n=m.Nodes.First(x=>x.Name=="B-02"); AssertTest(m.Pipes.Where(p=>p.UpperNode==n.Key || p.DownstreamNode==n.Key).All(p=>((Line)t.GetObject(p.Id,OpenMode.ForRead)).GetClosestPointTo(n.P,true).DistanceTo(n.P)<1e-6),"Bağlı plan geometrisi güncellendi",log);
                     var pick=Space(t,doc.Database).Cast<ObjectId>().Select(id=>t.GetObject(id,OpenMode.ForRead) as Line).First(l=>l!=null && Data(l)!=null && Data(l).Length==3 && Data(l)[1]=="PIPE");
                     AssertTest(ResolvePipe(t,m,pick.ObjectId)!=null,"Profil-plan boru kimliği çözüldü",log);
                     var data=Results(m,Compute(t,m)); AssertTest(data.Rows.Count==4,"Hesap tablosu dört boruyu içeriyor",log);
@@ -138,9 +138,9 @@ namespace Sebeke
             CoreApp.ShowAlertDialog(message);
         }
         [CommandMethod("SBOZELLIK")] public void Properties()
-        { if(!RequireLicense()) return; var pick=Doc.Editor.GetEntity("\nPlan bacası veya plan/profil borusu seçin: "); if(pick.Status!=PromptStatus.OK) return; Run((t,_,m)=>ShowProperties(t,m,pick.ObjectId)); }
+        { if(!RequireLicense()) return; var pick=Doc.Editor.GetEntity("\nPlan bacası veya plan/profil borusu seçin: "); if(pick.Status!=PromptStatus.OK) return; Run(new PropertiesEditor{pick=pick}.Edit); }
         [CommandMethod("SBTERS")] public void Reverse()
-        { if(!RequireLicense()) return; ObjectId id=Pick("Akış yönü değiştirilecek hattan boru seçin: ",typeof(Line)); if(id.IsNull) return; Run((t,_,m)=>ReversePipe(t,m,id)); }
+        { if(!RequireLicense()) return; ObjectId id=Pick("Akış yönü değiştirilecek hattan boru seçin: ",typeof(Line)); if(id.IsNull) return; Run(new ReverseCommand{id=id}.Reverse); }
 
         static void ValidateBoundary(Polyline pl)
         {
@@ -163,15 +163,15 @@ namespace Sebeke
             return d1*d2<=0 && d3*d4<=0 && Math.Max(Math.Min(a.X,b.X),Math.Min(c.X,d.X))<=Math.Min(Math.Max(a.X,b.X),Math.Max(c.X,d.X))+1e-9 && Math.Max(Math.Min(a.Y,b.Y),Math.Min(c.Y,d.Y))<=Math.Min(Math.Max(a.Y,b.Y),Math.Max(c.Y,d.Y))+1e-9;
         }
         [CommandMethod("SBHAVZA")] public void Catchment()
-        { if(!RequireLicense()) return; ObjectId id=Pick("Kapalı havza polyline seçin: ",typeof(Polyline)); if(id.IsNull) return; Run((t,_,m)=>CreateBasin(t,m,id)); }
+        { if(!RequireLicense()) return; ObjectId id=Pick("Kapalı havza polyline seçin: ",typeof(Polyline)); if(id.IsNull) return; Run(new BasinEditor{id=id}.Edit); }
         [CommandMethod("SBATAMA")] public void Assign()
-        { if(!RequireLicense()) return; ObjectId id=Pick("Boru atanacak havza sınırı: ",typeof(Polyline)); if(id.IsNull) return; Run((t,_,m)=>AssignPipes(t,m,id)); }
+        { if(!RequireLicense()) return; ObjectId id=Pick("Boru atanacak havza sınırı: ",typeof(Polyline)); if(id.IsNull) return; Run(new BasinAssignment{id=id}.Assign); }
 
         static List<EdgeResult> Compute(Transaction t, Model m)
         {
             foreach(Basin b in m.Basins) ValidateBoundary((Polyline)t.GetObject(b.Id,OpenMode.ForRead));
             var nodes=m.Nodes.GroupBy(n=>n.Key).ToDictionary(g=>g.Key,g=>g.First());
-            var edges=m.Pipes.Select(p=>new EdgeInput{Id=p.Key,Downstream=p.DownstreamNode,Upstream=p.UpperNode,Length=p.Length,Diameter=p.Diameter}).ToList();
+            var edges=m.Pipes.Select(new EdgeInputBuilder{nodes=nodes}.Build).ToList();
             var results=ComputeMethod(t,m,edges,null);
             return results;
         }
@@ -181,7 +181,7 @@ namespace Sebeke
             var d = new DataTable();
             foreach(var c in new[]{"Hat","Menba","Mansap","Uzunluk m","İç çap mm","Eğim %","Manning n","Yerel L/s","Menba L/s","Toplam L/s","Tam dolu L/s","y/D","Hız m/s","Durum"}) d.Columns.Add(c);
             foreach(var r in results) {
-                Pipe p=r.Pipe; d.Rows.Add(p.Route, m.Nodes.First(n=>n.Key==p.UpperNode).Name, m.Nodes.First(n=>n.Key==p.DownstreamNode).Name, S(p.Length), S(p.DiameterMm), S(100*(p.UpInvert-p.DownInvert)/p.Length), p.Roughness.ToString("0.0000"), S(r.LocalLs), S(r.UpstreamLs), S(r.TotalLs), S(r.Hydraulic.FullLs), S(r.Hydraulic.DepthRatio), S(r.Hydraulic.Velocity), string.IsNullOrEmpty(r.Hydraulic.Warning) ? "Ön hesap; kurum kontrolü yok" : r.Hydraulic.Warning);
+                Pipe p=m.Pipes.First(x=>x.Key==r.Pipe.Id); d.Rows.Add(p.Route, m.Nodes.First(n=>n.Key==p.UpperNode).Name, m.Nodes.First(n=>n.Key==p.DownstreamNode).Name, S(p.Length), S(p.DiameterMm), S(100*(p.UpInvert-p.DownInvert)/p.Length), p.Roughness.ToString("0.0000"), S(r.LocalLs), S(r.UpstreamLs), S(r.TotalLs), S(r.Hydraulic.FullLs), S(r.Hydraulic.DepthRatio), S(r.Hydraulic.Velocity), string.IsNullOrEmpty(r.Hydraulic.Warning) ? "Ön hesap; kurum kontrolü yok" : r.Hydraulic.Warning);
             }
             return d;
         }

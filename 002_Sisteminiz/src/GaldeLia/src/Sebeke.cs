@@ -13,6 +13,7 @@ using Gssoft.Gscad.DatabaseServices;
 using Gssoft.Gscad.EditorInput;
 using Gssoft.Gscad.Geometry;
 using Gssoft.Gscad.Runtime;
+using Criteria = Sebeke.DesignCriteria;
 
 namespace Sebeke
 {
@@ -111,7 +112,7 @@ namespace Sebeke
                         List<double> selected = new List<double>();
                         foreach (object item in list.CheckedItems)
                             selected.Add((double)item);
-                        options.Sizes = selected.OrderBy(d => d).ToList(); options.AutoGrow = grow.Checked; options.DownstreamLock = lockDown.Checked; form.DialogResult = DialogResult.OK;
+                        options.Sizes = selected.OrderBy(d => d).ToArray(); options.AutoGrow = grow.Checked; options.DownstreamLock = lockDown.Checked; form.DialogResult = DialogResult.OK;
                     };
                     if (ShowBrandedDialog(form) != DialogResult.OK) return;
                     SaveDiameterSettings(t, b, options); Doc.Editor.WriteMessage("\nÇap kataloğu kaydedildi. Mevcut borular değiştirilmedi; SBHESAP ile öneriyi inceleyin.");
@@ -120,7 +121,7 @@ namespace Sebeke
         }
         static List<EdgeInput> DiameterEdges(Model m)
         {
-            return m.Pipes.Select(p => new EdgeInput { Id = p.Key, From = p.A, To = p.B, DiameterMm = p.Diameter }).ToList();
+            return m.Pipes.Select(new EdgeInputBuilder { nodes = m.Nodes.GroupBy(n => n.Key).ToDictionary(g => g.Key, g => g.First()) }.Build).ToList();
         }
         static Dictionary<string, double> DiameterRelations(Model m)
         {
@@ -164,7 +165,7 @@ namespace Sebeke
             List<EdgeResult> previewResults = null; try { previewResults = Compute(t, m); } catch (System.Exception ex) { Doc.Editor.WriteMessage("\nYeni çap/kot hesabı: " + ex.Message); }
             DataTable preview = new DataTable();
             foreach (string name in new[] { "Boru", "Eski mm", "Yeni mm", "Neden", "Doluluk %", "Hız m/s", "Kontrol" }) preview.Columns.Add(name);
-            foreach (Pipe p in changed) { EdgeResult r = previewResults == null ? null : previewResults.FirstOrDefault(x => x.Pipe.Id == p.Key); preview.Rows.Add(PipeTitle(m, p), S(old[p.Key]), S(p.Diameter), reasons[p.Key] + (selected.Contains(p) ? "" : " (seçim dışı mansap)"), r == null ? "Hesap yok" : S(r.Hydraulic.DepthRatio * 100), r == null ? "Hesap yok" : S(r.Hydraulic.Velocity), string.Join("; ", impact.Where(i => i.Element == p.Id).Select(i => i.Message))); }
+            foreach (Pipe p in changed) { EdgeResult r = previewResults == null ? null : previewResults.FirstOrDefault(x => x.Pipe.Id == p.Key); preview.Rows.Add(PipeTitle(m, p), S(old[p.Key]), S(p.Diameter), reasons[p.Key] + (selected.Contains(p) ? "" : " (seçim dışı mansap)"), r == null ? "Hesap yok" : S(r.Hydraulic.DepthRatio * 100), r == null ? "Hesap yok" : S(r.Hydraulic.Velocity), string.Join("; ", impact.Where(i => i.Id == p.Id).Select(i => i.Message))); }
             List<ProjectIssue> blockers = impact.Where(i => i.Level == "Engel").ToList(); foreach (ProjectIssue i in blockers.Where(x => x.Scope == null || x.Scope == "Element")) preview.Rows.Add(i.Element, "—", "—", "Proje engeli", "—", "—", i.Message);
             if (!Preview("Çap büyütme — " + changed.Count + " boru", preview, "Yalnız katalogdaki eşit/büyük çaplar kullanılır. Büyüyen çaplarda bağlantı üst iç kotları hizalanır; kilit çakışmaları uyarılır. Seçim dışı borular korunur; mansap çap devamlılığı sağlanamazsa uyarılır. Hız sınırları çap büyütme nedeni değildir. Kriter aşımı uygulanmayı engellemez; İptal hiçbir çapı değiştirmez.", true)) return;
             List<string> trace = ReadRecord10(t, Doc.Database, "BSH_DIAM_TRACE10").Where(l => !string.IsNullOrEmpty(l) && l.IndexOf("\t") > 0).ToList();
