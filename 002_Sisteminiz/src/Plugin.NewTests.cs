@@ -126,7 +126,7 @@ namespace Sebeke
                         "Her parsel borusunda kapalı üçgen akış oku var", f);
                     foreach (Polyline arrow in arrows)
                     {
-                        ParcelEdge edgeFound = parcelModel.Edges.First(e => Data(e)[6] == Id(arrow));
+                        ParcelEdge edgeFound = parcelModel.Edges.First(e => e.Key == Data(arrow)[2]);
                         Point3d from = parcelModel.Nodes.First(n => n.Key == edgeFound.A).P;
                         Point3d to = parcelModel.Nodes.First(n => n.Key == edgeFound.B).P;
                         Point3d tip = arrow.GetPoint3dAt(0);

@@ -174,7 +174,7 @@ namespace Sebeke
                 dlg.Controls.Add(ok); dlg.Controls.Add(cancel);
                 if (dlg.ShowDialog() != DialogResult.OK) return;
                 CopyOffset12(t, b, m, source.Text.Trim(), name.Text.Trim(),
-                    N(off.Text), N(dz.Text), connect.Checked, N(shift.Text));
+                    Num(off.Text), Num(dz.Text), connect.Checked, Num(shift.Text));
             });
         }
 
@@ -211,7 +211,7 @@ namespace Sebeke
                     bas.Input = new BasinInput { Id = Guid.NewGuid().ToString("N"), Name = "AT-H", Kind = "Atiksu", DirectLs = 12,
                         Pipes = new List<string> { w.Key } };
                     SaveBasin(t, bas); m.Basins.Add(bas);
-                    AssertTest(Compute(t, Read(t, Doc.Database)).First(x => x.Id == w.Id).TotalLs == 12,
+                    AssertTest(Compute(t, Read(t, Doc.Database)).First(x => x.Id == w.Key).TotalLs == 12,
                         "Kaynak sistemde gerçek 12 L/s debi var", results);
                     var original = Snapshot(m);
 
@@ -231,7 +231,7 @@ namespace Sebeke
 
                     CopyOffset12(t, b, m, "TEST12", "Y-TEST12", 2, -1, true, 0);
                     AssertTest(Active12(t, Doc.Database) == "AT", "Ofsetten sonra kaynak sistem etkin kalır", results);
-                    AssertTest(m.Pipes.All(p => Snapshot(m) == original),
+                    AssertTest(m.Pipes.All(p => Snapshot(m)["P" + p.Key] == original["P" + p.Key]),
                         "Kaynak borular değiştirilmez", results);
                     SetActive12(t, Doc.Database, "YS");
                     var ym = Read(t, Doc.Database);

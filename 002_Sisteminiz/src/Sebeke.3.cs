@@ -181,6 +181,7 @@ namespace Sebeke
                 if (d[0] == "PE08") m.Edges.Add(new ParcelEdge { Id = id, Key = d[1], Group = d[2], A = d[3], B = d[4], Diameter = Num(d[5]), Material = d[6] });
                 if (d[0] == "PL08") m.Labels.Add(id);
             }
+            foreach (var n in m.Nodes) { var c = m.Nodes.Where(x => x.Parent == n.Key).ToList(); n.N = c.Count; n.Child = c.Count > 0 ? c[0].Key : ""; }
             return m;
         }
         static void SaveParcelNode(Transaction t, ParcelNode n) { Put((Entity)t.GetObject(n.Id, OpenMode.ForWrite), "PN08", n.Key, n.Group, F(n.Z), n.Parent, F(n.Denom), F(n.Sign), n.Network, n.FollowNetwork ? "1" : "0"); }

@@ -239,14 +239,14 @@ namespace Sebeke
                 var o = t.GetObject(r.ObjectId, OpenMode.ForRead) as BlockReference;
                 var p = Marker(o);
                 if (p == null || p.Kind != "PL08NODE") return;
-                var n = ReadParcels(t, b).FindNode(p.K);
+                var pm = ReadParcels(t, b); var n = pm.FindNode(p.K);
                 if (n == null || n.Network != "") return;
                 var oldInvert = n.ManualInvert;
                 var oldParent = n.Parent;
                 if (ParcelNodeForm(t, n) == null) return;
                 n.FollowNetwork = false;
-                if (oldInvert != n.ManualInvert || oldParent != n.Parent) ParcelRecalculateFrom(m, n);
-                RenderLocked(delegate () { Save(t, m); RenderParcels(t, b); });
+                if (oldInvert != n.ManualInvert || oldParent != n.Parent) ParcelRecalculateFrom(pm, n);
+                RenderLocked(delegate () { Save(t, pm); RenderParcels(t, b); });
             });
         }
         static void DeleteParcel()
@@ -257,7 +257,7 @@ namespace Sebeke
             {
                 var e = t.GetObject(r.ObjectId, OpenMode.ForRead) as Line;
                 var block = t.GetObject(r.ObjectId, OpenMode.ForRead) as BlockReference;
-                var id = e == null ? "" : BoundedText(e.XData, D.ControlKeyData, "", 255);
+                var id = e == null ? "" : (Data(e)?.ElementAtOrDefault(1) ?? "");
                 string key;
                 if (block != null)
                 {
@@ -309,7 +309,7 @@ namespace Sebeke
                     if (g != null) { t.GetObject(g.Id, OpenMode.ForWrite).Erase(); result.Groups.Remove(g); }
                 }
                 else if (node != null) ParcelDeleteCascade(t, result, start);
-                RenderLocked(delegate () { Save(t, m); RenderParcels(t, b); });
+                RenderLocked(delegate () { Save(t, result); RenderParcels(t, b); });
                 Doc.Editor.WriteMessage("\nParsel silindi.");
             });
         }

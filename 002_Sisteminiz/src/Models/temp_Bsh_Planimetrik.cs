@@ -30,7 +30,7 @@ namespace Sebeke
             foreach(var c in results)
             {
                 var e=c.Pipe;
-                var p=m.Pipes.First(q=>q.Id==e.Id);
+                var p=m.Pipes.First(q=>q.Key==e.Id);
                 var up=m.Nodes.First(n=>n.Key==e.From);
                 var down=m.Nodes.First(n=>n.Key==e.To);
                 double area=0,inflow=0;
@@ -61,7 +61,7 @@ namespace Sebeke
             }
             return sheet;
         }
-        static void ProfileAll13(){var p=Doc.Editor.GetPoint("\nToplu profil başlangıcı: ");if(p.Status!=PromptStatus.OK)return;Run((t,b,m)=>{double x=p.Value.X,y=p.Value.Y;foreach(var e in m.Pipes.OrderBy(q=>q.Id)){ if(Node(m,e.From).P.X<=Node(m,e.To).P.X)BuildProfile(t,m,e.Id,x,y);else BuildProfile(t,m,e.Id,x+1950,y);if(m.Pipes.Min(q=>q.Id)==e.Id)y-=120;else y-=128;}});Layouts13();}
+        static void ProfileAll13(){var p=Doc.Editor.GetPoint("\nToplu profil başlangıcı: ");if(p.Status!=PromptStatus.OK)return;Run((t,b,m)=>{double x=p.Value.X,y=p.Value.Y;foreach(var e in m.Pipes.OrderBy(q=>q.Id)){ if(m.Node(e.A).P.X<=m.Node(e.To).P.X)BuildProfile(t,m,e.Id,x,y);else BuildProfile(t,m,e.Id,x+1950,y);if(m.Pipes.Min(q=>q.Id)==e.Id)y-=120;else y-=128;}});Layouts13();}
         static void Layouts13()
         {
             try

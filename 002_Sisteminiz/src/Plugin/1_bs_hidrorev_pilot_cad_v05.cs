@@ -127,7 +127,7 @@ namespace Sebeke
             List<Pipe> pipes = ProfilePipes(m, data);
             if (pipes.Count == 0) throw new System.Exception("Pafta profili boş.");
             double hStep = Num(data[4]), start = Num(data[3]), datum = Num(data[2]);
-            var nodes = pipes.SelectMany(p => new[] { p.A, p.B }).Distinct().Select(id => m.Nodes[id]).ToList();
+            var nodes = pipes.SelectMany(p => new[] { p.A, p.B }).Distinct().Select(id => m.Node(id)).ToList();
             double left = marker.Position.X - 32.0;
             double right = marker.Position.X + pipes.Sum(p => p.PlainLength) * hStep + 12.0;
             double bottom = marker.Position.Y - 4.0;

@@ -63,7 +63,8 @@ namespace Sebeke
             public CheckBox Flag(string label, bool value) { CheckBox c = new CheckBox { Checked = value }; Add(label, c); return c; }
         }
         private class Point3dHolder { public Point3d P; }
-        private class ProjectIssue { public ObjectId Id; public string Level, Element, Message; public ProjectIssue(ObjectId id, string level, string element, string message) { Id = id; Level = level; Element = element; Message = message; } }
+        private class ProjectIssue { public ObjectId Id; public string Level, Element, Message; public ProjectIssue(ObjectId id, string level, string element, string message) { Id = id; Level = level; Element = element; Message = message; }
+            public string File; public double Value; public string Pipe { get { return Element; } set { Element = value; } } public ProjectIssue() { } }
         private class PlanOptions { public bool WholeNumbers = false; public int Scale = 500; public string Institution = "ILBANK"; public string Source = "Kullanıcı İLBANK örneği; hesap kriterleri doğrulanmadı"; }
         private class SheetFormula { public string Formula; public double Cached; public SheetFormula(string formula, double cached) { Formula = formula; Cached = cached; } }
         private class DiameterOptions { public double[] Sizes = new double[] { 200, 250, 300, 400, 500, 600, 800, 1000, 1200, 1400, 1600, 1800, 2000 }; public bool AutoGrow = true; public bool DownstreamLock = true; }
@@ -78,14 +79,18 @@ namespace Sebeke
             public ObjectId Id; public string Key, Group; public Point3d P; public double Z;
             public bool FollowNetwork; public string Parent = "", Network = "";
             public double Denom = 200, Sign = -1;
+            public int N; public string Child = ""; public double ManualInvert { get { return Z; } set { Z = value; } }
         }
-        private class ParcelEdge { public ObjectId Id; public string Key, Group, A, B, Material = "BB"; public double Diameter = 200; }
+        private class ParcelEdge { public ObjectId Id; public string Key, Group, A, B, Material = "BB"; public double Diameter = 200;
+            public string GroupKey { get { return Group; } } public string Start { get { return A; } } public string End { get { return B; } } }
         private class ParcelGroup { public ObjectId Id; public string Key, Name; }
-        private class ParcelModel { public List<ParcelNode> Nodes = new List<ParcelNode>(); public List<ParcelEdge> Edges = new List<ParcelEdge>(); public List<ParcelGroup> Groups = new List<ParcelGroup>(); public List<ObjectId> Labels = new List<ObjectId>(); }
+        private class ParcelModel { public List<ParcelNode> Nodes = new List<ParcelNode>(); public List<ParcelEdge> Edges = new List<ParcelEdge>(); public List<ParcelGroup> Groups = new List<ParcelGroup>(); public List<ObjectId> Labels = new List<ObjectId>();
+            public ParcelNode FindNode(string key) { return Nodes.FirstOrDefault(n => n.Key == key); } }
         private class ParcelOptions {
             public bool Reverse = false, AskNetwork;
             public string Prefix = "P", Group = "", Material = "BB";
             public double StartZ = 100, Denom = 200, Diameter = 200;
+            public string GroupKey { get { return Group; } }
         }
         private class TerrainCache10 {
             public string Hash; public TerrainSurface Surface; public int Sources, Points, Builds, Hits;

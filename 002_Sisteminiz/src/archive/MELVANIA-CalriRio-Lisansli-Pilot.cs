@@ -17,6 +17,7 @@ namespace Sebeke
     {
         private sealed partial class ProfileStartScope
         {
+            public ObjectId id;
             public void PlaceProfileStart(Transaction t, BlockTableRecord b, Model m)
             {
                 Pipe p = m.Pipes.FirstOrDefault(x => x.Id == id);

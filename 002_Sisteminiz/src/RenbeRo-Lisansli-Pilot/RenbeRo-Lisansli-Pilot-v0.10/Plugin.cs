@@ -76,7 +76,7 @@ public partial class Plugin : IExtensionApplication
             var to=m.Nodes.First(n=>n.Key==edge.To);
             double local=0,pack=0;
             var inherited=new HashSet<string>(kinds[edge.From]);var q=new HashSet<double>(flows[edge.From]);
-            foreach(var b in m.Basins.Where(b=>b.Discharge==edge.Id))
+            foreach(var b in m.Basins.Where(b=>b.Input.Pipes.Contains(edge.Id)))
             {
                 var input=b.Input;inherited.Add(input.Kind);
                 if(input.Kind=="Yagmur")

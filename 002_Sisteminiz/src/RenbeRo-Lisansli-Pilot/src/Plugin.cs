@@ -129,7 +129,7 @@ namespace Sebeke
      foreach(var p in m.Pipes){var x=designed.First(d=>d.Key==p.Key);p.Za=x.Za;p.Zb=x.Zb;SavePipe(t,p);}
      AssertTest(m.Pipes.Where(p=>p.LockA).All(p=>before[p.Key]==p.Za),"CAD tasarım uygulaması kilitli uçları korur",results);
      var issues=Audit(t,m,c);AssertTest(!issues.Any(i=>i.Message.Contains("Eğim sınır")||i.Message.Contains("örtüsü yetersiz")||i.Message.Contains("kot eşiği")),"Tasarım eğim örtü ve birleşim kontrollerini sağlar",results);
-     foreach(var n in m.Nodes){n.Invert=m.Pipes.Where(p=>p.A.Owner==n.Name||p.B.Owner==n.Name).Select(p=>(p.A.Owner==n.Name?p.Za:p.Zb)-p.Diameter/2).Min();SaveNode(t,n);}
+     foreach(var n in m.Nodes){n.Invert=m.Pipes.Where(p=>p.A==n.Key||p.B==n.Key).Select(p=>(p.A==n.Key?p.Za:p.Zb)-p.Diameter/2).Min();SaveNode(t,n);}
      t.Commit();}
     Refresh(Doc);
     using(var t=Doc.Database.TransactionManager.StartTransaction()){

@@ -25,6 +25,7 @@ namespace Sebeke
     {
         private sealed partial class ProfileSettingsScope
         {
+            public ObjectId id;
             public void Edit(Transaction t, BlockTableRecord b, Model m)
             {
                 Pipe p = ResolvePipe(t, m, id);
