@@ -73,7 +73,7 @@ public static class RibbonMaker {
   private static void Write(ZipArchive z,string n,XDocument x) { z.GetEntry(n).Delete(); using(Stream s=z.CreateEntry(n).Open()) x.Save(s); }
 }
 internal sealed class ProfileGuard {
-  private const string Own="MELVANIA-CalriRio-2025";
+  private const string Own="RenbeRo-2025";
   private readonly Dictionary<string,string> originals=new Dictionary<string,string>();
   public static ProfileGuard Capture(string folder) {
     ProfileGuard guard=new ProfileGuard();
