@@ -13,6 +13,8 @@ namespace Sebeke.Tests
 {
     // The installer's jobs, each through RenbeRo-Kurulum.exe's own code: under mono as a process, or its Main
     // in this process where a message box or the setup window must be answered (the watcher below answers them).
+    // Alone, not beside the in-process host tests: both use this process's windows and GstarCAD's profile key.
+    [CollectionDefinition(nameof(InstallerTests), DisableParallelization = true), Collection(nameof(InstallerTests))]
     public class InstallerTests
     {
         static readonly Assembly Setup = Assembly.Load("RenbeRo-Kurulum");
@@ -37,7 +39,7 @@ namespace Sebeke.Tests
             while (!t.Join(200))
                 try
                 {
-                    foreach (Form f in Application.OpenForms.Cast<Form>().ToArray().Where(seen.Add))
+                    foreach (Form f in Application.OpenForms.Cast<Form>().ToArray().Where(f => f.Text.StartsWith("RenbeRo") && seen.Add(f)))
                         f.BeginInvoke((Action)(() => { if (f.GetType().Name == "MessageBoxForm") { boxes.Add(f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f) as string); f.DialogResult = DialogResult.Yes; } else drive(f); }));
                 }
                 catch (InvalidOperationException) { }
