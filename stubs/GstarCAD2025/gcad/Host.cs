@@ -328,6 +328,7 @@ namespace Gcad
                 foreach (var f in Forms.Application.OpenForms.Cast<Forms.Form>().ToList()) f.Close();
                 foreach (var app in apps) app.Terminate();
                 if (Doc != null) Application.DocumentManager.Close(Doc);
+                CommandLine.Script = CommandLine.Echo = false;
                 return 0;
             });
         }
