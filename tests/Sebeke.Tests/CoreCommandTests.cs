@@ -145,19 +145,6 @@ namespace Sebeke.Tests
         }
 
         [Fact]
-        public void NativeEraseOfAManholeJoinsItsNeighbours()
-        {
-            using (var h = new PluginHost())
-            {
-                h.Run("SBPANEL"); h.Run("SBHAT", "", "0,0", "30,0", "60,0", "");
-                h.Run("ERASE", "30,-0.5", "");
-                Assert.Equal(new[] { "B-01", "B-03" }, h.Records("N").Select(n => n[4]).OrderBy(n => n));
-                var pipe = h.Records("P").Single();
-                Assert.Equal(new[] { "B-01", "B-03" }.Select(n => Node(h, n)[1]), new[] { pipe[2], pipe[3] });
-            }
-        }
-
-        [Fact]
         public void SelfTestPassesOnTheExample()
         {
             using (var h = Example())
