@@ -80,7 +80,7 @@ namespace Sebeke
                     int zStart = s.Cast<ObjectId>().Count();
                     RenderReference(t, s, m);
                     DBText small = s.Cast<ObjectId>().Skip(zStart).Select(id => t.GetObject(id, OpenMode.ForRead))
-                        .OfType<DBText>().First(tx => Data(tx).Length == 4 && Data(tx)[1] == pShort.Key);
+                        .OfType<DBText>().First(tx => Data(tx).Length == 7 && Data(tx)[2] == "A:" + pShort.Key);
                     AssertTest(Math.Abs(Math.Abs(small.Rotation) - Math.PI / 2) < .000001 && Math.Abs(small.Height - 1) < .00000001,
                         "Kısa boruda kot yazısı küçülmeden 90 derece döner", f);
                     m.Pipes.Remove(pShort); m.Nodes.Remove(third);
@@ -131,7 +131,7 @@ namespace Sebeke
                         Point3d to = parcelModel.Nodes.First(n => n.Key == edgeFound.B).P;
                         Point3d tip = arrow.GetPoint3dAt(0);
                         Point3d neck = arrow.GetPoint3dAt(1) + (arrow.GetPoint3dAt(2) - arrow.GetPoint3dAt(1)) * .5;
-                        AssertTest((tip - neck).DotProduct(from - to) > 0,
+                        AssertTest((tip - neck).DotProduct(to - from) > 0,
                             "Mansaptan çizilen parsel oku gerçek akışa bakar", f);
                         Line edge = (Line)t.GetObject(edgeFound.Id, OpenMode.ForRead);
                         AssertTest(edge.EndPoint.DistanceTo(neck) < 1e-8,

@@ -79,7 +79,7 @@ namespace Sebeke
         }
         static void DropHatch(Transaction t, BlockTableRecord b, Model m, Node node)
         {
-            var incoming = m.Pipes.Where(p => p.B == node.Key).ToList(); var outgoing = m.Pipes.Where(p => p.A == node.Key).ToList(); if (!incoming.Any(p => p.Diameter > 1e-8)) return;
+            var incoming = m.Pipes.Where(p => p.B == node.Key).ToList(); var outgoing = m.Pipes.Where(p => p.A == node.Key).ToList(); if (!incoming.Any(p => outgoing.Any(o => Math.Abs(p.Zb - o.Za) > 1e-8))) return;
             EnsurePlanLayer(t, "SB_BACA_DUSU", 1);
             var c = node.P;
             var bnd = new Polyline();

@@ -62,7 +62,7 @@ namespace Sebeke
                         Vector3d direction = (end.P - start.P).GetNormal();
                         Line boundaryLine = (Line)t.GetObject(item.Id, OpenMode.ForRead);
                         Polyline flow = image.Labels.Select(x => t.GetObject(x, OpenMode.ForRead))
-                            .OfType<Polyline>().First(x => x.Layer.Contains("SebekeAkYonuOku"));
+                            .OfType<Polyline>().First(x => Data(x)[1] == "ARROW" && Data(x)[2] == item.Key);
                         AssertTest(Math.Abs(boundaryLine.StartPoint.DistanceTo(start.P) -
                             ParcelClearance(t, start, direction, null)) < 1e-8,
                             "Bacadan çıkan çizgi kare sınırında başlar", failures);
@@ -109,7 +109,7 @@ namespace Sebeke
                     SaveParcelNode(t, previous); RenderParcels(t, space);
                     image = ReadParcels(t, space);
                     ParcelNode restored = image.Nodes.First(x =>
-                        x.Id == previous.Id);
+                        x.Key == previous.Key);
                     AssertTest(t.GetObject(restored.Id, OpenMode.ForRead) is BlockReference &&
                         restored.Parent == previous.Parent &&
                         restored.Group == previous.Group,

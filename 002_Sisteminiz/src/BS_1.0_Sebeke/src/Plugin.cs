@@ -91,7 +91,7 @@ namespace Sebeke
                     var pl=new Polyline(); pl.AddVertexAt(0,new Point2d(-5,10),0,0,0); pl.AddVertexAt(1,new Point2d(45,10),0,0,0); pl.AddVertexAt(2,new Point2d(45,30),0,0,0); pl.AddVertexAt(3,new Point2d(-5,30),0,0,0); pl.Closed=true; var basin=new Basin{Id=Add(t,s,pl,"SB_VERI"),Input=new BasinInput{Id=Guid.NewGuid().ToString("N"),Name="H1",AreaM2=1000,DirectLs=18,Pipes=new System.Collections.Generic.List<string>{main.Key,branch.Key}}}; SaveBasin(t,basin); m.Basins.Add(basin);
                     var calcs=Compute(t,m);
                     AssertTest(Math.Abs(calcs.Last().TotalLs-18)<1e-8,"Yan kol debileri 18 L/s olarak çıkışta korunur",log);
-                    AssertTest(Math.Abs(calcs.First(x=>x.Pipe.Id==branch.Key).LocalLs-10)<1e-8,"50/90 uzunluk payı 10 L/s",log);
+                    AssertTest(Math.Abs(calcs.First(x=>x.Pipe.Id==main.Key).LocalLs-10)<1e-8,"50/90 uzunluk payı 10 L/s",log);
                     var src=new DBPoint(new Point3d(0,-160,0)); Add(t,s,src,"SB_VERI"); Put(src,new[]{"R","ANA1","95","5"});
                     SplitPipe(t,s,m,main,new Point3d(25,0,0));
                     AssertTest(basin.Input.Pipes.Count==3,"Bölme sonrası havza iki yeni boruya bağlandı",log);

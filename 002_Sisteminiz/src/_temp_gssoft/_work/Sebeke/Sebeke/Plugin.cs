@@ -39,7 +39,7 @@ static bool PlanText09(DBText tx){var d=Data(tx);return d!=null&&d.Length>=3&&d[
 static void ResolvePlanTextCollisions(Transaction t,BlockTableRecord b){
 var locked10=RestoreLocks10(t,b);
 var texts=b.Cast<ObjectId>().Select(id=>t.GetObject(id,OpenMode.ForRead)).OfType<DBText>().Where(PlanText09).ToList();
-var ordered=texts.Where(tx=>Data(tx)[0]=="TEXT").OrderBy(tx=>Data(tx)[2],StringComparer.Ordinal).ToList();
+var ordered=texts.Where(tx=>invertAngles09.ContainsKey(tx.ObjectId)).OrderBy(tx=>Data(tx)[2],StringComparer.Ordinal).ToList();
 var occupied=texts.Except(ordered).Select(tx=>tx.GeometricExtents).ToList();
 int unresolved=0;foreach(var tx in ordered){tx.UpgradeOpen();var parts=Data(tx);
 if(parts[0]=="L"&&labelOffsets.TryGetValue(parts[2],out var manualOffset)&&manualOffset.Length>1e-8){occupied.Add(tx.GeometricExtents);continue;}
