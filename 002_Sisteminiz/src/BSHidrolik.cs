@@ -33,7 +33,7 @@ public partial class Plugin : Gssoft.Gscad.Runtime.IExtensionApplication {
       var m=Read(t,Doc.Database);var issues=SafeAudit(t,m);ParcelAudit10(t,m,issues);
       if(!CalculationStatus10(t,m).StartsWith("Güncel"))issues.Add(new ProjectIssue(Gssoft.Gscad.DatabaseServices.ObjectId.Null,"Engel","Hesap",CalculationStatus10(t,m)));
       if(ReadRecord10(t,Doc.Database,"BSH_TITLE10").Length<4)issues.Add(new ProjectIssue(Gssoft.Gscad.DatabaseServices.ObjectId.Null,"Uyarı","Antet","SBANTET ile proje bilgilerini girin."));
-      foreach(var r in m.Pipes.Select(p=>p.Route).Distinct())if(!m.Profiles.Any(v=>v.Layer==("SB-PROFİL-"+r))&&!m.Profiles.Any(v=>v.Layer==("SB-PROFIL-"+r)))issues.Add(new ProjectIssue(Gssoft.Gscad.DatabaseServices.ObjectId.Null,"Uyarı",r,"Bu hat için profil bulunmuyor."));
+      foreach(var r in m.Pipes.Select(p=>p.Route).Distinct())if(!m.Profiles.Any(v=>ProfileData(v)[1]==r))issues.Add(new ProjectIssue(Gssoft.Gscad.DatabaseServices.ObjectId.Null,"Uyarı",r,"Bu hat için profil bulunmuyor."));
       CrossingSourceIssues10(t,issues);
       foreach(var c in Crossings10(t,m))if(c.Violates)issues.Add(new ProjectIssue(c.Pipe.Id,"Engel",PipeTitle(m,c.Pipe),CrossingMessage10(c)));
       var dict=(Gssoft.Gscad.DatabaseServices.DBDictionary)t.GetObject(Doc.Database.LayoutDictionaryId,Gssoft.Gscad.DatabaseServices.OpenMode.ForRead);

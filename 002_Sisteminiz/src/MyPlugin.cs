@@ -75,7 +75,7 @@ namespace Sebeke
             {
                 if (n.GroundAuto && n.GroundStatus != "Arazi") issues.Add(new ProjectIssue(n.Id, "Engel", n.Name, "Kapak kotu güncel değil: " + n.GroundStatus));
                 if (!m.Pipes.Any(p => p.NodeA == n.Key || p.NodeB == n.Key)) issues.Add(new ProjectIssue(n.Id, "Uyarı", n.Name, "Bağlantısız baca."));
-                if (m.Pipes.Count(p => p.NodeB == n.Key) > 1) issues.Add(new ProjectIssue(n.Id, "Engel", n.Name, "Birden çok mansap çıkışı; dal şebeke akışı bölünemez."));
+                if (m.Pipes.Count(p => p.NodeA == n.Key) > 1) issues.Add(new ProjectIssue(n.Id, "Engel", n.Name, "Birden çok mansap çıkışı; dal şebeke akışı bölünemez."));
                 // Akış kotlarında yalnız küçük ölçüm gürültüsü ±1 mm sayısal sınır olarak kabul edilir.
                 var inflow = m.Pipes.Where(p => p.NodeB == n.Key).ToList();
                 foreach (var outgoing in m.Pipes.Where(p => p.NodeA == n.Key))
