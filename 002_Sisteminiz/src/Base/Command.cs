@@ -36,7 +36,7 @@ namespace Sebeke
             Database db = d.Database; var b = (BlockTableRecord)t.GetObject(m.Drawing.IsNull ? Space(t, db).ObjectId : m.Drawing, OpenMode.ForWrite);
             RegisterOwner10(t, db); ReferenceLayers(t, db); UpdateTerrain(t, m); CaptureLabels(t, m);
             try { PrepareRender10(t, m); RenderReference(t, b, m); FinishRender10(t, b); } finally { ClearRender10(); }
-            RenderRouteNames123(t, b, m); UpdateSketches(t, b, m); ResolvePlanTextCollisions(t, b); ResolveCallouts131(t, b, m);
+            RenderRouteNames123(t, b, m); UpdateSketches(t, b, m); RenderParcels(t, b); ResolvePlanTextCollisions(t, b); ResolveCallouts131(t, b, m);
             DrawRevisionMarks10(t, b, m); ApplyRouteVisibility123(t, m); SystemLayers12(t, db);
         }
         static ObjectId Pick(string prompt, Type type)

@@ -59,7 +59,7 @@ public partial class Plugin : IExtensionApplication
     }
     static DataTable ReferenceResults(Model m, List<EdgeResult> results, bool rain)
     {
-        return Tables13(m, results, rain);
+        return LegacyResults13(m, results, rain);
     }
 
     static DataTable LegacyResults13(Model m, List<EdgeResult> results, bool rain)

@@ -76,7 +76,7 @@ namespace Sebeke
      if(ShowBrandedDialog(f)!=DialogResult.OK)return;span=(double)spanInput.Value;step=(double)stepInput.Value;}
     var pr=Doc.Editor.GetSelection(new PromptSelectionOptions{MessageForAdding="\nArazi noktaları / kotlu polylineler VEYA 3DFACE yüzeylerini seçin: "});
     if(pr.Status!=PromptStatus.OK)return;var ids=pr.Value.GetObjectIds();
-    Run((t,sp,m)=>{DBPoint marker=Setting(t,"T");if(marker!=null)SaveTerrainValues(t,marker,new[]{"T",F(span),F(step)}.Concat(ids.Select(i=>i.Handle.ToString())).ToArray());
+    Run((t,sp,m)=>{DBPoint marker=Setting(t,"T");if(marker==null){marker=new DBPoint(Point3d.Origin){Visible=false};Add(t,sp,marker,"SB_VERI");}SaveTerrainValues(t,marker,new[]{"T",F(span),F(step)}.Concat(ids.Select(i=>i.Handle.ToString())).ToArray());
      activeTerrain=BuildTerrain(t,ids,span,step);
      int ok=0,bad=0;foreach(Node n in m.Nodes){n.GroundAuto=true;double z;bool good=activeTerrain.Height(n.P.X,n.P.Y,out z);if(good){n.Ground=z;ok++;}else bad++;n.GroundStatus=good?"Arazi":"Yüzey dışında";SaveNode(t,n);}
      Doc.Editor.WriteMessage("\nArazi aktarıldı: "+ok+" nokta güncellendi, "+bad+" nokta yüzey dışında.");});

@@ -26,7 +26,7 @@ static double ParcelClearance(Transaction t,ParcelNode n,Vector3d direction,Mode
 if(!string.IsNullOrEmpty(n.Network)){var main=(network??Read(t,Doc.Database)).Nodes.FirstOrDefault(x=>SameId(text(t,x.Id),n.Network));if(main!=null)return ((Circle)t.GetObject(main.Id,OpenMode.ForRead)).Radius;}var block=t.GetObject(n.Id,OpenMode.ForRead)as BlockReference;double angle=block==null?0:block.Rotation;var u=new Vector3d(Math.Cos(angle),Math.Sin(angle),0);var v=new Vector3d(-u.Y,u.X,0);return .4/Math.Max(Math.Abs(direction.DotProduct(u)),Math.Abs(direction.DotProduct(v)));}
 static void SetParcelAnchorChoice(ParcelNode n,Node main,bool useNetwork){n.FollowNetwork=useNetwork;if(useNetwork){n.Parent="";n.Z=main.Invert;}}
 static void ChooseParcelAnchor(ParcelNode n,Model network,ParcelOptions options){
-if(!options.AskNetwork||n.Network=="")return;var main=network.Nodes.FirstOrDefault(x=>SameId(x.Name,n.Network));if(main==null)return;
+if(!options.AskNetwork||n.Network=="")return;var main=network.Nodes.FirstOrDefault(x=>SameId(x.Key,n.Network));if(main==null)return;
 var choice=MessageBox.Show("Şebeke bacasının akar kotuna bağlanılsın mı?\n\nBaca: "+main.Name+"\nŞebeke akar kotu: "+D2(main.Invert)+"\nParselin hesaplanan / başlangıç kotu: "+D2(n.Z)+"\n\nEvet: şebeke akar kotunu kullan ve sonraki revizyonları takip et.\nHayır: parselin kendi kotunu ve eğim bağıntısını koru.\nİptal: bu çizim işlemini geri al.","Kuzey CalriRio | Parsel bağlantısı",MessageBoxButtons.YesNoCancel,MessageBoxIcon.Question);
 if(choice==DialogResult.Cancel)throw new OperationCanceledException();
 SetParcelAnchorChoice(n,main,choice==DialogResult.Yes);
