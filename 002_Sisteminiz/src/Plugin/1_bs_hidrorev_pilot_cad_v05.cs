@@ -138,7 +138,7 @@ namespace Sebeke
         }
 
         [CommandMethod("SBPAFTALAYOUT")]
-        public void SheetLayouts() { if (!RequireLicense()) return; Layouts13(); }
+        public void SheetLayouts() { if (!RequireLicense()) return; OldSheetLayouts13(); }
 
         public void OldSheetLayouts13()
         {
