@@ -30,7 +30,7 @@ public partial class Plugin : IExtensionApplication
                 var m=Read(t,Doc.Database);var results=Compute(t,m);
                 AssertTest(ReferenceResults(m,results,false).Columns.Count==20,"Atıksu cetveli 20 sütun",r);
                 AssertTest(ReferenceResults(m,results,false).Rows.Count==4,"Atıksu cetveli tüm boruları içeriyor",r);
-                m.Basins[0].Input.Kind="Yagmur";m.Basins[0].Input.Runoff=0.7;m.Basins[0].Input.IntensityMmH=36;
+                m.Basins[0].Input.Kind="Yagmur";m.Basins[0].Input.Runoff=0.7;m.Basins[0].Input.IntensityMmH=36;m.Basins[0].Input.DurationMin=10;
                 var rain=ReferenceResults(m,Compute(t,m),true);
                 AssertTest(rain.Columns.Count==25&&rain.Rows.Count==4,"Yağmursuyu cetveli 25 sütun ve mansap tür aktarımı",r);
                 AssertTest(Math.Abs(double.Parse(Convert.ToString(rain.Rows[rain.Rows.Count-1][9]))-0.1)<1e-8,"Kümülatif havza alanı 0.1 ha",r);

@@ -48,7 +48,7 @@ namespace Sebeke
     double z;string status;
     try{if(activeTerrain==null)status=string.IsNullOrEmpty(terrainError)?"Arazi bağlantısı yok":terrainError;
      else if(activeTerrain.Height(n.P.X,n.P.Y,out z)){n.Ground=z;status="Arazi";}
-     else status="Yüzey dışında / üçgen aralığı sınırı aşıldı";}
+     else status="Arazi kaynağı dışında / üçgen aralığı sınırı aşıldı";}
     catch(System.Exception ex){status=ex.Message;}
     n.GroundStatus=status;SaveNode(t,n);
    }

@@ -136,7 +136,7 @@ namespace Sebeke
             {
                 Circle cir; if(!cc.TryGetValue(nd.Key,out cir)) continue;
                 var own=new List<Entity>{cir}; foreach(string pref in new[]{"N:","G:","I:"}) own.AddRange(tx[pref+nd.Key]);
-                if(own.Any(e=>locked.Contains(e.ObjectId))) continue;
+                if(own.Any(e=>locked.Contains(e.ObjectId)||e is DBText&&labelOffsets.TryGetValue(Data(e)[2],out var mo)&&mo.Length>1e-8)) continue;
                 var own2=new HashSet<ObjectId>(own.Select(e=>e.ObjectId)); var bounds=own.Select(e=>e.GeometricExtents).ToArray();
                 Func<Vector3d,bool> fit=tv=>{foreach(var bb0 in bounds){Extents3d bb=new Extents3d(bb0.MinPoint+tv,bb0.MaxPoint+tv);Vector3d pad=new Vector3d(3*k,2*k,0);foreach(var kk in keys(new Extents3d(bb.MinPoint-pad,bb.MaxPoint+pad))){List<Entity> lst;if(!cells.TryGetValue(kk,out lst))continue;foreach(Entity e in lst)if(own2.Contains(e.ObjectId))continue;else if(Overlap(bb,e.GeometricExtents,2,2))return false;}}return true;};
                 if(fit(new Vector3d(0,0,0)))continue; Vector3d best=new Vector3d(0,0,0);bool got=false;
