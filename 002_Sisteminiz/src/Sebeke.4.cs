@@ -307,6 +307,7 @@ namespace Sebeke
                 {
                     var g = result.Groups.FirstOrDefault(delegate (ParcelGroup x) { return x.Key == gk; });
                     if (g != null) { t.GetObject(g.Id, OpenMode.ForWrite).Erase(); result.Groups.Remove(g); }
+                    foreach (var x in result.Nodes.Where(v => v.Group == gk && !result.Edges.Any(r => r.A == v.Key || r.B == v.Key)).ToList()) { Del(t, x.Id); result.Nodes.Remove(x); }
                 }
                 else if (node != null) ParcelDeleteCascade(t, result, start);
                 RenderLocked(delegate () { Save(t, result); RenderParcels(t, b); });

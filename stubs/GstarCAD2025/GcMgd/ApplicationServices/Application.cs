@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
 using Gssoft.Gscad.DatabaseServices;
 using Gssoft.Gscad.EditorInput;
@@ -15,7 +16,13 @@ namespace Gssoft.Gscad.ApplicationServices.Core
     {
         public static DocumentCollection DocumentManager { get; } = new DocumentCollection();
         public static void ShowAlertDialog(string message) => Dialogs.Alert(message);
-        public static DialogResult ShowModalDialog(Form formToShow) => formToShow.ShowDialog();
+        // Mono's editable grid loses the columns after the first two when it sizes its new row's cells, and keeps that new row as an
+        // empty record: such grids keep their widths, and in script mode get rows from the answers only.
+        public static DialogResult ShowModalDialog(Form formToShow)
+        {
+            foreach (var g in formToShow.Controls.OfType<DataGridView>().Where(g => !g.ReadOnly)) { g.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None; g.AllowUserToAddRows &= !CommandLine.Script; }
+            return formToShow.ShowDialog();
+        }
         public static void ShowModelessDialog(Form formToShow) => formToShow.Show();
     }
 }
