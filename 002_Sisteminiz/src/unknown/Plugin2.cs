@@ -147,6 +147,7 @@ namespace Sebeke
             Run((tr, space, model) => ApplyLabelLocks10(tr, space, model, selected, choice));
         }
 
+        [CommandMethod("SBREVIZYON")]
         [CommandMethod("SBARSIV")]
         public void Archive10()
         {

@@ -21,7 +21,7 @@ namespace Gssoft.Gscad.DatabaseServices
         public override int GetHashCode() => Value.GetHashCode();
     }
 
-    public struct ObjectId
+    public struct ObjectId : System.IComparable<ObjectId>
     {
         internal readonly Database Db;
         internal readonly long H;
@@ -43,6 +43,8 @@ namespace Gssoft.Gscad.DatabaseServices
         public override bool Equals(object o) => o is ObjectId i && i == this;
         public override int GetHashCode() => H.GetHashCode();
         public override string ToString() => "(" + H + ")";
+        /// <summary>Ids sort in the order their objects were made (by handle).</summary>
+        public int CompareTo(ObjectId o) => H.CompareTo(o.H);
     }
 
     public class ObjectIdCollection : List<ObjectId>
