@@ -26,7 +26,7 @@ static double ParcelClearance(Transaction t,ParcelNode n,Vector3d direction,Mode
 if(!string.IsNullOrEmpty(n.Network)){var main=(network??Read(t,Doc.Database)).Nodes.FirstOrDefault(x=>SameId(text(t,x.Id),n.Network));if(main!=null)return ((Circle)t.GetObject(main.Id,OpenMode.ForRead)).Radius;}var block=t.GetObject(n.Id,OpenMode.ForRead)as BlockReference;double angle=block==null?0:block.Rotation;var u=new Vector3d(Math.Cos(angle),Math.Sin(angle),0);var v=new Vector3d(-u.Y,u.X,0);return .4/Math.Max(Math.Abs(direction.DotProduct(u)),Math.Abs(direction.DotProduct(v)));}
 static void SetParcelAnchorChoice(ParcelNode n,Node main,bool useNetwork){n.FollowNetwork=useNetwork;if(useNetwork){n.Parent="";n.Z=main.Invert;}}
 static void ChooseParcelAnchor(ParcelNode n,Model network,ParcelOptions options){
-if(!options.AskNetwork||n.Network=="")return;var main=network.Nodes.FirstOrDefault(x=>SameId(x.Name,n.Network));if(main==null)return;
+if(!options.AskNetwork||n.Network=="")return;var main=network.Nodes.FirstOrDefault(x=>SameId(x.Key,n.Network));if(main==null)return;
 var choice=MessageBox.Show("Şebeke bacasının akar kotuna bağlanılsın mı?\n\nBaca: "+main.Name+"\nŞebeke akar kotu: "+D2(main.Invert)+"\nParselin hesaplanan / başlangıç kotu: "+D2(n.Z)+"\n\nEvet: şebeke akar kotunu kullan ve sonraki revizyonları takip et.\nHayır: parselin kendi kotunu ve eğim bağıntısını koru.\nİptal: bu çizim işlemini geri al.","Kuzey CalriRio | Parsel bağlantısı",MessageBoxButtons.YesNoCancel,MessageBoxIcon.Question);
 if(choice==DialogResult.Cancel)throw new OperationCanceledException();
 SetParcelAnchorChoice(n,main,choice==DialogResult.Yes);
@@ -39,7 +39,7 @@ static bool PlanText09(DBText tx){var d=Data(tx);return d!=null&&d.Length>=3&&d[
 static void ResolvePlanTextCollisions(Transaction t,BlockTableRecord b){
 var locked10=RestoreLocks10(t,b);
 var texts=b.Cast<ObjectId>().Select(id=>t.GetObject(id,OpenMode.ForRead)).OfType<DBText>().Where(PlanText09).ToList();
-var ordered=texts.Where(tx=>Data(tx)[0]=="TEXT").OrderBy(tx=>Data(tx)[2],StringComparer.Ordinal).ToList();
+var ordered=texts.Where(tx=>invertAngles09.ContainsKey(tx.ObjectId)).OrderBy(tx=>Data(tx)[2],StringComparer.Ordinal).ToList();
 var occupied=texts.Except(ordered).Select(tx=>tx.GeometricExtents).ToList();
 int unresolved=0;foreach(var tx in ordered){tx.UpgradeOpen();var parts=Data(tx);
 if(parts[0]=="L"&&labelOffsets.TryGetValue(parts[2],out var manualOffset)&&manualOffset.Length>1e-8){occupied.Add(tx.GeometricExtents);continue;}
