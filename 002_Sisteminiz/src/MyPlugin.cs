@@ -75,7 +75,7 @@ namespace Sebeke
             {
                 if (n.GroundAuto && n.GroundStatus != "Arazi") issues.Add(new ProjectIssue(n.Id, "Engel", n.Name, "Kapak kotu güncel değil: " + n.GroundStatus));
                 if (!m.Pipes.Any(p => p.NodeA == n.Key || p.NodeB == n.Key)) issues.Add(new ProjectIssue(n.Id, "Uyarı", n.Name, "Bağlantısız baca."));
-                if (m.Pipes.Count(p => p.NodeB == n.Key) > 1) issues.Add(new ProjectIssue(n.Id, "Engel", n.Name, "Birden çok mansap çıkışı; dal şebeke akışı bölünemez."));
+                if (m.Pipes.Count(p => p.NodeA == n.Key) > 1) issues.Add(new ProjectIssue(n.Id, "Engel", n.Name, "Birden çok mansap çıkışı; dal şebeke akışı bölünemez."));
                 // Akış kotlarında yalnız küçük ölçüm gürültüsü ±1 mm sayısal sınır olarak kabul edilir.
                 var inflow = m.Pipes.Where(p => p.NodeB == n.Key).ToList();
                 foreach (var outgoing in m.Pipes.Where(p => p.NodeA == n.Key))
@@ -174,7 +174,7 @@ namespace Sebeke
 
         static List<DesignEdge> DesignInput(Model m)
         {
-            return m.Pipes.Select(p => new DesignEdge(p.Key, p.NodeA, p.NodeB, p.Route, p.Id, PipeTitle(m, p)) { Za = p.Za, Zb = p.Zb, LockA = p.LockA, LockB = p.LockB, Diameter = p.Diameter, Slope = p.Slope, MinSlope = p.MinSlope, MaxSlope = p.MaxSlope, EqualSlope = p.EqualSlope, MinCover = p.MinCover, MinCoverB = p.MinCoverB, MinOutOfFlowDepth = p.MinOutOfFlowDepth, Phase = p.Phase, Subbase = p.Subbase, SourceNodeKey = p.SourceNodeKey, TargetNodeKey = p.TargetNodeKey, MaterialAvailableDiameters = p.MaterialAvailableDiameters }).ToList();
+            return m.Pipes.Select(p => new DesignEdge(p.Key, p.NodeA, p.NodeB, p.Route, p.Id, PipeTitle(m, p)) { Za = p.Za, Zb = p.Zb, LockA = p.LockA, LockB = p.LockB, Diameter = p.Diameter, Slope = p.Slope, MinSlope = p.MinSlope, MaxSlope = p.MaxSlope, EqualSlope = p.EqualSlope, MinCover = p.MinCover, MinCoverB = p.MinCoverB, MinOutOfFlowDepth = p.MinOutOfFlowDepth, Phase = p.Phase, Subbase = p.Subbase, SourceNodeKey = p.SourceNodeKey, TargetNodeKey = p.TargetNodeKey, MaterialAvailableDiameters = p.MaterialAvailableDiameters, Length = p.Length, GroundA = m.Node(p.A)?.Ground ?? double.NaN, GroundB = m.Node(p.B)?.Ground ?? double.NaN }).ToList();
         }
 
         [CommandMethod("SBTASARIM")]

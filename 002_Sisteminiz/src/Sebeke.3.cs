@@ -79,7 +79,7 @@ namespace Sebeke
         }
         static void DropHatch(Transaction t, BlockTableRecord b, Model m, Node node)
         {
-            var incoming = m.Pipes.Where(p => p.B == node.Key).ToList(); var outgoing = m.Pipes.Where(p => p.A == node.Key).ToList(); if (!incoming.Any(p => p.Diameter > 1e-8)) return;
+            var incoming = m.Pipes.Where(p => p.B == node.Key).ToList(); var outgoing = m.Pipes.Where(p => p.A == node.Key).ToList(); if (!incoming.Any(p => outgoing.Any(o => Math.Abs(p.Zb - o.Za) > 1e-8))) return;
             EnsurePlanLayer(t, "SB_BACA_DUSU", 1);
             var c = node.P;
             var bnd = new Polyline();
@@ -181,6 +181,7 @@ namespace Sebeke
                 if (d[0] == "PE08") m.Edges.Add(new ParcelEdge { Id = id, Key = d[1], Group = d[2], A = d[3], B = d[4], Diameter = Num(d[5]), Material = d[6] });
                 if (d[0] == "PL08") m.Labels.Add(id);
             }
+            foreach (var n in m.Nodes) { var c = m.Nodes.Where(x => x.Parent == n.Key).ToList(); n.N = c.Count; n.Child = c.Count > 0 ? c[0].Key : ""; }
             return m;
         }
         static void SaveParcelNode(Transaction t, ParcelNode n) { Put((Entity)t.GetObject(n.Id, OpenMode.ForWrite), "PN08", n.Key, n.Group, F(n.Z), n.Parent, F(n.Denom), F(n.Sign), n.Network, n.FollowNetwork ? "1" : "0"); }

@@ -36,7 +36,7 @@ namespace Sebeke
             Database db = d.Database; var b = (BlockTableRecord)t.GetObject(m.Drawing.IsNull ? Space(t, db).ObjectId : m.Drawing, OpenMode.ForWrite);
             RegisterOwner10(t, db); ReferenceLayers(t, db); UpdateTerrain(t, m); CaptureLabels(t, m);
             try { PrepareRender10(t, m); RenderReference(t, b, m); FinishRender10(t, b); } finally { ClearRender10(); }
-            RenderRouteNames123(t, b, m); UpdateSketches(t, b, m); ResolvePlanTextCollisions(t, b); ResolveCallouts131(t, b, m);
+            RenderRouteNames123(t, b, m); UpdateSketches(t, b, m); RenderParcels(t, b); ResolvePlanTextCollisions(t, b); ResolveCallouts131(t, b, m);
             DrawRevisionMarks10(t, b, m); ApplyRouteVisibility123(t, m); SystemLayers12(t, db);
         }
         static ObjectId Pick(string prompt, Type type)
@@ -71,13 +71,19 @@ namespace Sebeke
             try { value = AskText(label, value ?? ""); return true; } catch (OperationCanceledException) { return false; }
         }
         static void Note(string message) { Doc.Editor.WriteMessage("\n" + message); }
-        // The document events the plug-in follows (undone again in Closing10).
+        // The document events the plug-in follows (undone again by Unhook, from Closing10 and Terminate).
         static void Hook(Document d)
         {
             if (d == null || !hooked.Add(d)) return;
             d.CommandWillStart += BeforeCommand; d.CommandEnded += Ended;
             d.CommandCancelled += ClearDeletion; d.CommandFailed += ClearDeletion;
             d.Editor.SelectionAdded += SelectRelated;
+        }
+        static void Unhook(Document d)
+        {
+            d.CommandWillStart -= BeforeCommand; d.CommandEnded -= Ended;
+            d.CommandCancelled -= ClearDeletion; d.CommandFailed -= ClearDeletion;
+            d.Editor.SelectionAdded -= SelectRelated; hooked.Remove(d);
         }
         // After a native ERASE the neighbours of erased manholes are joined (same undo step), then labels follow.
         static void Ended(object sender, CommandEventArgs e)
