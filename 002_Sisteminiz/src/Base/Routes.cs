@@ -152,7 +152,12 @@ namespace Sebeke
             {
                 var e = t.GetObject(id, OpenMode.ForRead) as Entity; string[] d = Data(e); renderOwner10 = RenderOwner10(e); if (d == null || d.Length < 3 || d[0] != "L") continue;
                 var heading = Regex.Match(d[2], @"^R:.*:H(\d)$"); var text = e as DBText;
-                if (d[1] == "CALLOUT") CalloutLeader(t, b, new Point3d(Num(d[5]), Num(d[6]), 0), ((Circle)e).Center, .5, ((Circle)e).Radius, e.Layer, d[2]);
+                if (d[1] == "CALLOUT")
+                {
+                    var c = (Circle)e; var node = new Point3d(Num(d[5]), Num(d[6]), 0);
+                    if (node.DistanceTo(c.Center) > .5 + c.Radius) CalloutLeader(t, b, node, c.Center, .5, c.Radius, e.Layer, d[2]);
+                    else { var l = new Line(node, c.Center) { Visible = false }; Add(t, b, l, e.Layer); Put(l, "L", "LEADER", d[2]); } // shown by ResolveCallouts131 once the balloon leaves the manhole
+                }
                 else if (d[1] == "ARROW") { var pl = (Polyline)e; FlowTriangle(t, b, pl.GetPoint3dAt(0), pl.GetPoint3dAt(1), pl.GetPoint3dAt(2), e.Layer, d[2]); e.UpgradeOpen(); e.Erase(); }
                 else if (text != null && d[2].StartsWith("S:")) { text.UpgradeOpen(); text.TextString = text.TextString.Replace("1/", "1:"); }
                 else if (text != null && heading.Success) { text.UpgradeOpen(); text.TextString = titles[int.Parse(heading.Groups[1].Value)]; }
