@@ -270,7 +270,7 @@ namespace Sebeke.Tests
             using (var h = new PluginHost())
             {
                 Clear("plan-test-v09.txt");
-                h.Run("SBTESTV7");
+                Assert.DoesNotContain("FAIL", h.Run("SBTESTV7"));
                 Assert.Equal(30, Log("plan-test-v09.txt").Count(l => l.StartsWith("PASS")));
                 Assert.All(Log("plan-test-v09.txt"), l => Assert.StartsWith("PASS", l));
             }
@@ -279,10 +279,10 @@ namespace Sebeke.Tests
         [Fact]
         public void SelfTestV10Passes()
         {
-            using (var h = Example())
+            using (var h = new PluginHost())
             {
                 Clear("v10-test.txt");
-                h.Run("SBTESTV10", "[İptal — aşama sonunda geri al]");
+                Assert.DoesNotContain("FAIL", h.Run("SBTESTV10", "[İptal — aşama sonunda geri al]"));
                 Assert.Equal(25, Log("v10-test.txt").Length);
                 Assert.All(Log("v10-test.txt"), l => Assert.StartsWith("PASS", l));
             }
