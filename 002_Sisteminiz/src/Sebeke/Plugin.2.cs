@@ -161,8 +161,8 @@ namespace Sebeke
                     "PDF kapalı: elle kriterler korunur", r);
 
                 var rows = ScopedElevations131(tr, m, c13, new List<Pipe> { p });
-                AssertTest(rows.First(v => v.Pipe == p.Key).Za == q.Za &&
-                    rows.First(v => v.Pipe == p.Key).Zb == q.Zb,
+                AssertTest(rows.First(v => v.Pipe == q.Key).Za == q.Za &&
+                    rows.First(v => v.Pipe == q.Key).Zb == q.Zb,
                     "Kot önerisinde seçim dışı boru değişmez", r);
                 p.LockA = true; rows = ScopedElevations131(tr, m, c13, new List<Pipe> { p });
                 AssertTest(rows.First(v => v.Pipe == p.Key).Za == p.Za,
