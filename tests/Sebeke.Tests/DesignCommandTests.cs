@@ -134,6 +134,18 @@ namespace Sebeke.Tests
         }
 
         [Fact]
+        public void DropDesignSplitsASteepPipeWithManholeDrops()
+        {
+            using (var h = Example())
+            {
+                h.Run("SBOZELLIK", "50,-0.5", "Zemin kotu (m)=93", "Referans taban kotu (m)=91", ""); // B-01 → B-02 falls 9 m in 50 m (max 1/6.67)
+                Assert.Contains("DEĞİŞMEYECEK", h.Run("SBDUSUTASARIM", "Tumu", ""));
+                // Two new manholes on ANA1, a 1.5 m drop in the first; its end levels stay.
+                Assert.Equal(new[] { "100-97.5", "91-98", "93.5-91", "96-93.5" }, h.Records("P").Where(p => p[4] == "ANA1").Select(p => p[6] + "-" + p[7]).OrderBy(x => x));
+            }
+        }
+
+        [Fact]
         public void ExampleV8DrawsNetworkParcelsAndSketch()
         {
             using (var h = new PluginHost())
