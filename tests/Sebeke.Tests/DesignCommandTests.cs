@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Gssoft.Gscad.DatabaseServices;
 using Gssoft.Gscad.Geometry;
 using Xunit;
@@ -20,6 +21,13 @@ namespace Sebeke.Tests
             var bt = (BlockTable)t.GetObject(h.Database.BlockTableId, OpenMode.ForRead);
             ((BlockTableRecord)t.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForWrite)).AppendEntity(e); t.AddNewlyCreatedDBObject(e, true); t.Commit(); return 0;
         });
+
+        static void Boundary(PluginHost h)
+        {
+            var pl = new Polyline(); var c = new[] { -5, -10, 105, -10, 105, 45, -5, 45 };
+            for (int i = 0; i < 4; i++) pl.AddVertexAt(i, new Point2d(c[2 * i], c[2 * i + 1]), 0, 0, 0);
+            pl.Closed = true; Append(h, pl);
+        }
 
         [Theory]
         [InlineData("SBTESTV9")] // runs SBTESTV2 .. SBTESTV8 first (SBTESTV6's catalog, SBTESTV8's crowns and parcels)
@@ -68,20 +76,34 @@ namespace Sebeke.Tests
         {
             using (var h = Example())
             {
-                var pl = new Polyline(); var c = new[] { -5, -10, 105, -10, 105, 45, -5, 45 };
-                for (int i = 0; i < 4; i++) pl.AddVertexAt(i, new Point2d(c[2 * i], c[2 * i + 1]), 0, 0, 0);
-                pl.Closed = true; Append(h, pl);
+                Boundary(h);
                 h.Run("SBHAVZA", "-5,10", "Havza adı=H-A", "Atıksu toplam debisi (L/s)=150", "");
                 Assert.Contains("2 boruya", h.Run("SBATAMA", "105,20", "25,0", "50,20", ""));
                 Assert.Equal(new[] { "H-A", "Atiksu", "150" }, h.Records("H").Single().Skip(2).Take(3));
                 // All 150 L/s leave B-02: the 300 mm pipe (full 137 L/s) grows to 400 mm, the others carry 83 and 67 L/s.
                 var calc = h.Run("SBHESAP", "Tumu", "");
                 Assert.Contains("| 300 | 400 |", calc);
+                Assert.Null(typeof(Plugin).GetField("crownScope131", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)); // later alignments not limited to this scope
                 Assert.Equal(new[] { "300", "400", "250" }, new[] { Pipe(h, "ANA1", "100")[5], Pipe(h, "ANA1", "99")[5], Pipe(h, "YAN1", "100")[5] });
                 Assert.Contains("** Güncel", h.Run("SBDURUM"));
                 var explain = h.Run("SBBORUHESAP", "75,0", "");
                 Assert.Contains("0 / 150 / 150", explain);
                 Assert.Contains("Atanmış havza | H-A", explain);
+            }
+        }
+
+        [Fact]
+        public void RainFlowFollowsTheIdfTableWithTravelTime()
+        {
+            using (var h = new PluginHost())
+            {
+                h.Run("SBSISTEM", "Etkin çizim ve hesap sistemi=Yağmursuyu", "", "SBHAT", "", "0,0", "50,0", "100,0", "",
+                    "SBOZELLIK", "25,0", "Mansap taban kotu (m)=97.5", "", "SBOZELLIK", "75,0", "Menba taban kotu (m)=97.5", "Mansap taban kotu (m)=97", "");
+                Boundary(h);
+                h.Run("SBHAVZA", "-5,10", "Yağmursuyu akış katsayısı C=0.6", "Senaryo süresi (dakika)=10", "", "SBATAMA", "105,20", "25,0", "75,0", "",
+                    "SBYAGIS", "Süre dk[0]=5", "Şiddet mm/h[0]=150", "Süre dk[1]=60", "Şiddet mm/h[1]=40", "[Kaydet]");
+                // Inlet 10 min + 50 m at 1.49 m/s = 10.559 min; IDF 138.88 mm/h on 0.605 ha · 0.5 share · C 0.6 = 70.02 L/s.
+                Assert.Contains("| B-01 | B-02 | 0.303 | 0.6 | 10.559 | 138.882 |", h.Run("SBHESAP", "Tumu", ""));
             }
         }
 

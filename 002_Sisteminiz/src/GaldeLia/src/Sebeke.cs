@@ -145,7 +145,7 @@ namespace Sebeke
         static void ProposeDiameters(Transaction t, BlockTableRecord b, Model m, List<Pipe> selected)
         {
             foreach (Basin basin in m.Basins) ValidateBoundary((Polyline)t.GetObject(basin.Id, OpenMode.ForRead));
-            DiameterOptions options = DiameterSettings(t); Criteria criteria = Criteria(t); criteria.Validate(); DBPoint decision = Setting(t, "RULE:" + DrawingStyle(t).Institution); double minimumDiameter = 0; crownScope131 = new HashSet<string>(selected.Select(p => p.Key)); List<EdgeResult> proposals = DiameterDesigner.Propose(DiameterEdges(m), selected.Select(p => p.Key), m.Pipes.Where(p => p.LockDiameter).Select(p => p.Key), EligibleSizes131(t, options.Sizes), options.DownstreamLock, criteria.MaxFill, criteria.MaxVelocity, minimumDiameter, delegate(List<EdgeInput> trial, Action<EdgeInput, double> assign) { return CalibrateCrowns(t, m, m.Pipes, trial, assign, false); }, true, delegate(EdgeInput e, double d) { DBPoint p = Setting(t, "CROWN:" + DrawingStyle(t).Institution); return p == null ? EdgeOperatingCrown(t, m, m.Pipes.First(x => x.Key == e.Id), d, e) : DesignedCrown(t, p, e.From, e.To, Data(p), d); });
+            DiameterOptions options = DiameterSettings(t); Criteria criteria = Criteria(t); criteria.Validate(); DBPoint decision = Setting(t, "RULE:" + DrawingStyle(t).Institution); double minimumDiameter = 0; crownScope131 = new HashSet<string>(selected.Select(p => p.Key)); try { List<EdgeResult> proposals = DiameterDesigner.Propose(DiameterEdges(m), selected.Select(p => p.Key), m.Pipes.Where(p => p.LockDiameter).Select(p => p.Key), EligibleSizes131(t, options.Sizes), options.DownstreamLock, criteria.MaxFill, criteria.MaxVelocity, minimumDiameter, delegate(List<EdgeInput> trial, Action<EdgeInput, double> assign) { return CalibrateCrowns(t, m, m.Pipes, trial, assign, false); }, true, delegate(EdgeInput e, double d) { DBPoint p = Setting(t, "CROWN:" + DrawingStyle(t).Institution); return p == null ? EdgeOperatingCrown(t, m, m.Pipes.First(x => x.Key == e.Id), d, e) : DesignedCrown(t, p, e.From, e.To, Data(p), d); });
             Dictionary<string, double> old = m.Pipes.ToDictionary(p => p.Key, p => p.Diameter);
             Dictionary<string, string> reasons = new Dictionary<string, string>();
             foreach (EdgeResult proposed in proposals)
@@ -172,7 +172,7 @@ namespace Sebeke
             foreach (Pipe p in changed) trace.Add(string.Join("\t", new[] { p.Key, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), F(old[p.Key]), F(p.Diameter), reasons[p.Key] }));
             WriteRecord10(t, Doc.Database, "BSH_DIAM_TRACE10", trace);
             foreach (Pipe p in m.Pipes) { p.Za = profileInvert[p.Key][0]; p.Zb = profileInvert[p.Key][1]; SavePipe(t, p); }
-            ReportIssues(impact);
+            ReportIssues(impact); } finally { crownScope131 = null; }
         }
         static Button CommandButton(string caption, string command)
         {
