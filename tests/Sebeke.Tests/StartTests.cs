@@ -86,5 +86,16 @@ namespace Sebeke.Tests
                 Assert.Contains("=== RenbeRo — Lisans ===", about);
             }
         }
+
+        [Fact]
+        public void SelfTest131EndsWithEveryLinePass()
+        {
+            using (var h = new PluginHost())
+            {
+                var lines = h.Run("SBTESTREV131").Split('\n').Where(l => l.StartsWith("PASS") || l.StartsWith("FAIL")).ToList();
+                Assert.Equal(10, lines.Count);
+                Assert.All(lines, l => Assert.StartsWith("PASS", l));
+            }
+        }
     }
 }

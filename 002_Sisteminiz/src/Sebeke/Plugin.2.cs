@@ -192,7 +192,7 @@ namespace Sebeke
                     .Select(id => tr.GetObject(id, OpenMode.ForWrite) as Entity)
                     .Where(e => e != null).ToList();
                 var txt = dbt.OfType<DBText>()
-                    .First(v => v.TextString == "500 mm" && v.Layer == "BS_BORU_CAP");
+                    .First(v => Get(Data(v), 2) == "D:" + p.Key && v.TextString.StartsWith("Ø500"));
                 Point3d containedAtStart = TextCenter09(txt);
                 a.LabelX = containedAtStart.X - a.P.X;
                 a.LabelY = containedAtStart.Y - a.P.Y;
@@ -200,7 +200,7 @@ namespace Sebeke
                 m = Read(tr, Doc.Database); RefreshInTransaction(Doc, tr, m);
                 var dbc = s.Cast<ObjectId>().Where(id => !id.IsErased)
                     .Select(id => tr.GetObject(id, OpenMode.ForWrite) as DBObject)
-                    .OfType<Circle>().First(v => v.Layer == "BS_BACA");
+                    .OfType<Circle>().First(v => Get(Data(v), 1) == "CALLOUT" && Get(Data(v), 2) == a.Key);
                 AssertTest(dbc.Center.DistanceTo(containedAtStart) > 1,
                     "Çakışan baca balonu otomatik taşınır", r);
                 AssertTest(!TextBoxesOverlap(dbc.GeometricExtents, txt.GeometricExtents, 0),
@@ -209,7 +209,7 @@ namespace Sebeke
                 m = Read(tr, Doc.Database); RefreshInTransaction(Doc, tr, m);
                 dbc = s.Cast<ObjectId>().Where(id => !id.IsErased)
                     .Select(id => tr.GetObject(id, OpenMode.ForWrite) as DBObject)
-                    .OfType<Circle>().First(v => v.Layer == "BS_BACA");
+                    .OfType<Circle>().First(v => Get(Data(v), 1) == "CALLOUT" && Get(Data(v), 2) == a.Key);
                 AssertTest(dbc.Center.DistanceTo(moved) < 1e-6,
                     "Yenilemede otomatik balon konumu sabit kalır", r);
 
