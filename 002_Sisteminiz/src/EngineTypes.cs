@@ -7,9 +7,6 @@ namespace Sebeke
     {
         public string Id, From, To, Route; public double Length, DiameterMm, Roughness = .013, UpInvert, DownInvert, OriginalDiameterMm;
         public string Key { get { return Id; } }
-        public string Upstream { get { return From; } set { From = value; } }
-        public string Downstream { get { return To; } set { To = value; } }
-        public double Diameter { get { return DiameterMm; } set { DiameterMm = value; } }
     }
     public class HydraulicResult { public double DepthRatio, Velocity, FullLs, MaxFreeLs; public string Warning; }
     public class EdgeResult

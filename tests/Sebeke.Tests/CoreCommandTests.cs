@@ -158,7 +158,7 @@ namespace Sebeke.Tests
         [Fact]
         public void NetworkSurvivesSaveAndReopen()
         {
-            string path = Path.Combine(Path.GetTempPath(), "sebeke-roundtrip.dwg");
+            string path = Path.Combine(Path.GetTempPath(), "sebeke-roundtrip-" + System.Guid.NewGuid() + ".dwg");
             string[][] before;
             using (var h = Example()) { before = h.Records("P").ToArray(); h.Run("SAVEAS", path); }
             using (var h = new PluginHost(path))

@@ -102,8 +102,8 @@ namespace Sebeke.Tests
                 Boundary(h);
                 h.Run("SBHAVZA", "-5,10", "Yağmursuyu akış katsayısı C=0.6", "Senaryo süresi (dakika)=10", "", "SBATAMA", "105,20", "25,0", "75,0", "",
                     "SBYAGIS", "Süre dk[0]=5", "Şiddet mm/h[0]=150", "Süre dk[1]=60", "Şiddet mm/h[1]=40", "[Kaydet]");
-                // Inlet 10 min + 50 m at 1.49 m/s = 10.559 min; IDF 138.88 mm/h on 0.605 ha · 0.5 share · C 0.6 = 70.02 L/s.
-                Assert.Contains("| B-01 | B-02 | 0.303 | 0.6 | 10.559 | 138.882 |", h.Run("SBHESAP", "Tumu", ""));
+                // Inlet 10 min + 50 m at 1.49 m/s = 10.559 min; IDF 138.88 mm/h (385.78 L/s/ha) on 0.605 ha · 0.5 share · C 0.6 = 70.02 L/s.
+                Assert.Contains("| B-01 | B-02 | 0.303 | 0.6 | 0.182 | 0.182 | 10.559 | 385.783 | 0 | 70.02 |", h.Run("SBHESAP", "Tumu", ""));
             }
         }
 

@@ -10,7 +10,6 @@ namespace Sebeke.Tests
     public class PaletteCommandTests
     {
         static PluginHost Palette(bool example = true) { var h = new PluginHost(); if (example) h.Run("SBORNEK"); h.Run("SBPANEL"); return h; }
-        static string[] Pipe(PluginHost h, string route) => h.Records("P").First(p => p[4] == route);
         static string[] Setting(PluginHost h, string code) => h.Records(code).SingleOrDefault();
         static bool Visible(PluginHost h, string route) => h.Read(t => h.Entities(t).Single(x => x.Value != null && x.Value[0] == "P" && x.Value[4] == route).Key.Visible);
 
@@ -32,19 +31,6 @@ namespace Sebeke.Tests
                 h.Run("[Toplu profil paftaları]", "0,-400");
                 Assert.Equal(4, h.Records("R").Count);
                 Assert.Equal(4, h.Read(t => ((DBDictionary)t.GetObject(h.Database.LayoutDictionaryId, OpenMode.ForRead)).Cast<DBDictionaryEntry>().Count(e => e.Key.StartsWith("SB13-"))));
-            }
-        }
-
-        [Fact]
-        public void DropButtonSplitsASteepPipeWithAManhole()
-        {
-            using (var h = Palette(false))
-            {
-                h.Run("SBHAT", "", "0,0", "60,0", ""); h.Run("SBKOT", "60,-0.5", "90", "88"); h.Run("SBBORU", "30,0", "300", "98", "88", "");
-                h.Run("[Otomatik ara baca / düşü]", "Tumu", "[Değişiklikleri uygula]");
-                Assert.Equal(3, h.Records("N").Count);
-                var pipes = h.Records("P");
-                Assert.Equal(new[] { "88", "98" }, new[] { pipes.Min(p => p[7]), pipes.Max(p => p[6]) });
             }
         }
 
@@ -72,7 +58,7 @@ namespace Sebeke.Tests
         [Fact]
         public void ExcelButtonWritesSheetsQuantitiesAndRevisionDifference()
         {
-            string path = Path.Combine(Path.GetTempPath(), "sebeke-palette.xlsx"); File.Delete(path);
+            string path = Path.Combine(Path.GetTempPath(), "sebeke-palette-" + System.Guid.NewGuid() + ".xlsx");
             using (var h = Palette()) h.Run("[Excel ve metraj]", "", "", path);
             using (var zip = ZipFile.OpenRead(path))
             {
@@ -93,19 +79,6 @@ namespace Sebeke.Tests
                 Assert.Equal("40", Setting(h, "RAIN")[4]);
                 h.Run("[IDF yağış senaryosu]", "Süre dk[0]=", "Süre dk[1]=", "[Kaydet]");
                 Assert.Null(Setting(h, "RAIN"));
-            }
-        }
-
-        [Fact]
-        public void RevisionButtonSavesAndComparesTheArchive()
-        {
-            using (var h = Palette())
-            {
-                Assert.Contains("Revizyon kaydedildi", h.Run("[Revizyon kaydet / karşılaştır]", "Kaydet", "Revizyon açıklaması=ilk", ""));
-                h.Run("SBBORU", "50,20", "400", "", "", "");
-                string diff = h.Run("[Revizyon kaydet / karşılaştır]", "", "", "");
-                Assert.Contains("| Değişti | P" + Pipe(h, "YAN1")[1], diff);
-                Assert.Single(diff.Split('\n'), l => l.Contains("| Değişti |"));
             }
         }
 

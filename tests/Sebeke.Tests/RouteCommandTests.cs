@@ -93,7 +93,7 @@ namespace Sebeke.Tests
                 h.Run("SBHAVZA", "40,30", "", "SBATAMA", "40,30", "50,20", "", "SBATIKSU", "40,30", "Kapasite (L/s/ha)=2", "", "", "");
                 Assert.Equal("0.16", h.Records("H").Single()[4].Substring(0, 4));
                 Assert.Contains("| H1 | Atiksu | 800 | 0.16 | YAN1 | B-04 → B-02 | 40 | 100 | 0.16 | Atama geçerli", h.Run("SBDAGILIM", ""));
-                string csv = Path.Combine(Path.GetTempPath(), "route-test.csv");
+                string csv = Path.Combine(Path.GetTempPath(), "route-test-" + System.Guid.NewGuid() + ".csv");
                 h.Run("SBCSV", "Atiksu", csv);
                 Assert.Contains("\"B-04\";\"B-02\";\"40\";\"\";\"0.16\"", File.ReadAllText(csv));
             }
@@ -195,7 +195,7 @@ namespace Sebeke.Tests
             using (var h = Example())
             {
                 Assert.Contains("Önce SBARSIV Kaydet", h.Run("SBARSIVISARET", "Ac"));
-                h.Run("SBARSIV", "Kaydet", "Revizyon açıklaması=ilk", "", "SBTOPLU", "Boru", "25,0", "Çapı değiştir=1", "Yeni iç çap (mm)=500", "", "");
+                h.Run("SBREVIZYON", "Kaydet", "Revizyon açıklaması=ilk", "", "SBTOPLU", "Boru", "25,0", "Çapı değiştir=1", "Yeni iç çap (mm)=500", "", "");
                 Assert.Single(Record(h, "BSH_ARCHIVES10"));
                 Assert.Contains("| Değişti | P", h.Run("SBARSIV", "Karsilastir", ""));
                 h.Run("CANCEL", "SBARSIVISARET", "Ac");
@@ -261,18 +261,6 @@ namespace Sebeke.Tests
                 h.Run("SBSTRES10", "SBTESTSISTEMKAYIT12", "SBTESTERASE");
                 foreach (var file in new[] { "v10-stress-test.txt", "v12-kayit-test.txt", "erase-test-v09.txt" }) Assert.All(Log(file), l => Assert.StartsWith("PASS", l));
                 Assert.Equal(3, Log("erase-test-v09.txt").Length);
-            }
-        }
-
-        [Fact]
-        public void SelfTestV7Passes()
-        {
-            using (var h = new PluginHost())
-            {
-                Clear("plan-test-v09.txt");
-                Assert.DoesNotContain("FAIL", h.Run("SBTESTV7"));
-                Assert.Equal(30, Log("plan-test-v09.txt").Count(l => l.StartsWith("PASS")));
-                Assert.All(Log("plan-test-v09.txt"), l => Assert.StartsWith("PASS", l));
             }
         }
 

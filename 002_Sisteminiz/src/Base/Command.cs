@@ -71,19 +71,13 @@ namespace Sebeke
             try { value = AskText(label, value ?? ""); return true; } catch (OperationCanceledException) { return false; }
         }
         static void Note(string message) { Doc.Editor.WriteMessage("\n" + message); }
-        // The document events the plug-in follows (undone again by Unhook, from Closing10 and Terminate).
+        // The document events the plug-in follows (undone again by Closing10 when the document closes).
         static void Hook(Document d)
         {
             if (d == null || !hooked.Add(d)) return;
             d.CommandWillStart += BeforeCommand; d.CommandEnded += Ended;
             d.CommandCancelled += ClearDeletion; d.CommandFailed += ClearDeletion;
             d.Editor.SelectionAdded += SelectRelated;
-        }
-        static void Unhook(Document d)
-        {
-            d.CommandWillStart -= BeforeCommand; d.CommandEnded -= Ended;
-            d.CommandCancelled -= ClearDeletion; d.CommandFailed -= ClearDeletion;
-            d.Editor.SelectionAdded -= SelectRelated; hooked.Remove(d);
         }
         // After a native ERASE the neighbours of erased manholes are joined (same undo step), then labels follow.
         static void Ended(object sender, CommandEventArgs e)

@@ -23,7 +23,6 @@ namespace Sebeke
         {
             DocumentCollection docs = Application.DocumentManager;
             docs.DocumentCreated -= Created; docs.DocumentToBeDestroyed -= Closing10;
-            foreach (Document d in hooked.ToList()) Unhook(d);
             if (colorOverrule124 != null) Overrule.RemoveOverrule(RXObject.GetClass(typeof(Entity)), colorOverrule124);
         }
         static void Created(object sender, DocumentCollectionEventArgs e) { Hook(e.Document); }

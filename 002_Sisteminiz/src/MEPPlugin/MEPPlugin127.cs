@@ -33,10 +33,10 @@ namespace Sebeke
         private static readonly HashSet<Document> hooked = new HashSet<Document>();
         private static Dictionary<string, Vector3d> labelOffsets = new Dictionary<string, Vector3d>();
         private static readonly CultureInfo DraftCulture = CultureInfo.InvariantCulture;
-        private static string[] WasteHeaders = { "Baca başta", "Baca sonda", "Mecra uzunluğu m", "Kendi debisi L/s", "Uç debi L/s", "Yekûn L/s", "Zemin başta", "Zemin sonda", "Akar başta", "Akar sonda",
-                                                 "Derinlik başta", "Derinlik sonda", "Kot farkı m", "Eğim 1/n", "Çap mm", "Doluluk y/D %", "Yarı dolu debi L/s", "Dolu debi L/s", "Hız m/s", "Su derinliği m" };
-        private static string[] RainHeaders = { "Baca dan", "Baca ya", "Havza ha", "Akış emsali C", "Toplanma zamanı dak", "Şiddet mm/h", "Şiddet L/s/ha", "Akış zamanı dak", "İzafi havza ha", "Toplam havza ha", "Çap mm", "Hesap debisi L/s",
-                                                "Mecra eğimi 1/n", "Su derinliği m", "Hız m/s", "Boru boyu m", "Dolu debi L/s", "Doluluk y/D %", "Zemin başta", "Zemin sonda", "Akar başta", "Akar sonda", "Derinlik başta", "Derinlik sonda", "Yarı dolu debi L/s" };
+        private static string[] WasteHeaders = { "Nod", "Kot", "Yon", "Koint", "Roleve aski", "Roleve x", "Roleve y", "Roleve v",
+                                                 "Cap", "Boru ici cap", "Cukurova", "I", "m^2", "m^3", "qiz", "Tumm" };
+        private static string[] RainHeaders = { "Nod", "Kot", "Yon", "Koint", "Roleve aski", "Roleve x", "Roleve y",
+                                                "Roleve v", "Cap", "I", "m^2", "m^3", "qiz", "Tumm" };
 
         private static TerrainSurface activeTerrain;
         private static string terrainError;

@@ -96,7 +96,7 @@ namespace Sebeke {
    var conns=m.Pipes.Where(pp=>(pp.A==n.Key||pp.B==n.Key)&&!route.Contains(pp)).ToList();
    if(conns.Count>0) { DraftText(t,b,D2(station),p(.3,7),1,"TurProfTxt",0,key+"STA"+n.Key);
     for(int i=0;i<conns.Count;i++) { var pipe=conns[i];
-     DraftText(t,b,m.Nodes.First(q=>q.Key==(pipe.A==n.Key?pipe.B:pipe.A)).Name+(pipe.B==n.Key?" → "+n.Name+" BACASINA GELEN KOL":""),p(.3+i*5,31),.85,"TurProfTxt",0,key+"BR"+pipe.Key); }
+     DraftText(t,b,m.Nodes.First(q=>q.Key==(pipe.A==n.Key?pipe.B:pipe.A)).Name,p(.3+i*5,31),.85,"TurProfTxt",0,key+"BR"+pipe.Key); }
     }
    }
   [CommandMethod("SBETIKET")] public void MoveLabel() {

@@ -202,7 +202,12 @@ namespace Sebeke
             CloseVisual124(document);
             try
             {
-                Unhook(document);
+                document.CommandEnded -= Ended;
+                document.CommandWillStart -= BeforeCommand;
+                document.CommandCancelled -= ClearDeletion;
+                document.CommandFailed -= ClearDeletion;
+                document.Editor.SelectionAdded -= SelectRelated;
+                hooked.Remove(document);
                 deletionSnapshots.Remove(document);
                 terrainCache10.Remove(document.Database.BlockTableId);
                 if (liveDocument == document && liveForm != null) liveForm.Close();

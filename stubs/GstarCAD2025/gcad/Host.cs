@@ -326,8 +326,8 @@ namespace Gcad
             OnUi(() =>
             {
                 foreach (var f in Forms.Application.OpenForms.Cast<Forms.Form>().ToList()) f.Close();
-                foreach (var app in apps) app.Terminate();
                 if (Doc != null) Application.DocumentManager.Close(Doc);
+                foreach (var app in apps) app.Terminate();
                 CommandLine.Script = CommandLine.Echo = false;
                 return 0;
             });

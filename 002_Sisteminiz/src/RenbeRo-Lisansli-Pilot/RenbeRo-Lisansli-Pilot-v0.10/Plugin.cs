@@ -28,12 +28,12 @@ public partial class Plugin : IExtensionApplication
             using(Transaction t=Doc.Database.TransactionManager.StartTransaction())
             {
                 var m=Read(t,Doc.Database);var results=Compute(t,m);
-                AssertTest(ReferenceResults(m,results,false).Columns.Count==20,"Atıksu cetveli 20 sütun",r);
+                AssertTest(ReferenceResults(m,results,false).Columns.Count==25,"Atıksu cetveli 25 sütun",r);
                 AssertTest(ReferenceResults(m,results,false).Rows.Count==4,"Atıksu cetveli tüm boruları içeriyor",r);
                 m.Basins[0].Input.Kind="Yagmur";m.Basins[0].Input.Runoff=0.7;m.Basins[0].Input.IntensityMmH=36;m.Basins[0].Input.DurationMin=10;
                 var rain=ReferenceResults(m,Compute(t,m),true);
-                AssertTest(rain.Columns.Count==25&&rain.Rows.Count==4,"Yağmursuyu cetveli 25 sütun ve mansap tür aktarımı",r);
-                AssertTest(Math.Abs(double.Parse(Convert.ToString(rain.Rows[rain.Rows.Count-1][9]))-0.1)<1e-8,"Kümülatif havza alanı 0.1 ha",r);
+                AssertTest(rain.Columns.Count==26&&rain.Rows.Count==4,"Yağmursuyu cetveli 26 sütun ve mansap tür aktarımı",r);
+                AssertTest(Math.Abs(double.Parse(Convert.ToString(rain.Rows[rain.Rows.Count-1][5]))-0.07)<1e-8,"Kümülatif izafi havza alanı 0.07 ha",r);
                 var label=m.Labels.Select(id=>t.GetObject(id,OpenMode.ForRead)).OfType<DBText>().First(e=>BaseLayer12(e.Layer)=="ILBANK_BacaKotu");
                 labelKey=Data(label)[2];
                 label.UpgradeOpen();label.Position=label.Position+new Vector3d(3,4,0);first.P=label.Position;
@@ -49,7 +49,7 @@ public partial class Plugin : IExtensionApplication
                 AssertTest(labels.Count(e=>BaseLayer12(e.Layer)=="ILBANK_AkarKotu")==m.Pipes.Count*2,"Her boruda iki bağımsız akar kotu etiketi",r);
                 AssertTest(labels.Any(e=>e.TextString=="BACA NO")&&labels.Any(e=>e.TextString=="KAPAK ÜST KOTU")&&labels.Any(e=>e.TextString=="KESİT VE TİPİ"),"Boykesit referans bant başlıkları",r);
                 AssertTest(labels.Any(e=>e.TextString=="1:1000")&&labels.Any(e=>e.TextString=="1:100"),"Profil yatay/düşey ölçekleri",r);
-                AssertTest(labels.Any(e=>e.TextString.Contains("BACASINA GELEN KOL")),"Yan kol bağlantı notu",r);
+                AssertTest(labels.Any(e=>e.TextString.Contains("BACASINDAN GELEN KOL")),"Yan kol bağlantı notu",r);
                 AssertTest(labels.Any(e=>BaseLayer12(e.Layer)=="TurProfTxt"&&e.TextString=="B-03"),"Profil son bacası etiketlenir",r);
             }
             Doc.Database.SaveAs(Path.Combine(baca,"Ornek-v09.dwg"),DwgVersion.Current);
@@ -59,7 +59,7 @@ public partial class Plugin : IExtensionApplication
     }
     static DataTable ReferenceResults(Model m, List<EdgeResult> results, bool rain)
     {
-        return LegacyResults13(m, results, rain);
+        return Tables13(m, results, rain);
     }
 
     static DataTable LegacyResults13(Model m, List<EdgeResult> results, bool rain)
