@@ -144,6 +144,21 @@ namespace Sebeke.Tests
         }
 
         [Fact]
+        public void LinesAreEditedBesideALineEndingOnANetworkManhole()
+        {
+            using (var h = new PluginHost())
+            {
+                h.Run("SBORNEK", "SBPARSEL", "", "30,10", "40,10", "50,0", "[Yes]", "", "SBPARSEL", "", "60,20", "70,20", "80,20", "");
+                h.Run("SBPARSELEKLE", "65,20", "65,21", "SBPARSELBACASIL", "70,20", "SBPARSELTERS", "75,20");
+                Assert.Equal(new[] { "30,10>40,10", "40,10>50,0", "65,20>60,20", "80,20>65,20" }, Pipes(h));
+                h.Run("SBPARSELBOL", "41,9", "K");
+                Assert.Equal(new[] { "K-01", "P-01", "P-02" }, h.Records("PG08").Select(g => g[2]).OrderBy(x => x));
+                h.Run("SBPARSELBIRLESTIR", "33,10", "41,9");
+                Assert.Equal(new[] { "K-01", "P-02" }, h.Records("PG08").Select(g => g[2]).OrderBy(x => x));
+            }
+        }
+
+        [Fact]
         public void SystemsSwitchHideAndConvert()
         {
             using (var h = new PluginHost())

@@ -191,7 +191,7 @@ namespace Sebeke
                 }
                 rest.ExceptWith(component);
                 if (m.Nodes.Where(n => component.Contains(n.Key))
-                    .Select(n => n.Network).Distinct().Count() > 1)
+                    .Select(n => n.Network).Where(k => k != "").Distinct().Count() > 1)
                     throw new System.Exception(
                         "Bağlantılı parsel ağı iki farklı şebeke bacasına bağlanamaz.");
             }
