@@ -23,8 +23,7 @@ namespace Sebeke.Tests
         static readonly string Cad = Path.Combine(Repo, "stubs", "GstarCAD2025", "bin", "gcad.exe");
         static readonly string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BS Muhendislik", "RenbeRo");
         static string Up(string d) => File.Exists(Path.Combine(d, "RenbeRo.sln")) ? d : Up(Path.GetDirectoryName(d));
-        static readonly string Tmp = Path.Combine(Path.GetTempPath(), "kurulum-tests");
-        static InstallerTests() { if (Directory.Exists(Tmp)) Directory.Delete(Tmp, true); }
+        static readonly string Tmp = Path.Combine(Path.GetTempPath(), "kurulum-tests-" + Guid.NewGuid().ToString("N"));
         static string Temp() { string d = Path.Combine(Tmp, Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
         static object Call(string name, params object[] a) => P.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, a);
         static void Install(string root) { if (Directory.Exists(root)) Directory.Delete(root, true); Call("Install", root, Cad, true); }
@@ -46,10 +45,13 @@ namespace Sebeke.Tests
             return boxes;
         }
 
-        /// <summary>Runs `mono exe args` with this input; stops it once done() holds (a job that ends on a message box).</summary>
-        static string Mono(string exe, string args, string input = "", string cwd = null, Func<bool> done = null)
+        /// <summary>Runs `mono exe args` with this input; stops it once done() holds (a job that ends on a message box).
+        /// With data, that folder is Mono's local application data (XDG_DATA_HOME), where the default install folder lies.</summary>
+        static string Mono(string exe, string args, string input = "", string cwd = null, Func<bool> done = null, string data = null)
         {
-            var p = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = cwd ?? Path.GetDirectoryName(exe) });
+            var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = cwd ?? Path.GetDirectoryName(exe) };
+            if (data != null) start.EnvironmentVariables["XDG_DATA_HOME"] = data;
+            var p = Process.Start(start);
             var o = p.StandardOutput.ReadToEndAsync(); var e = p.StandardError.ReadToEndAsync();
             p.StandardInput.Write(input); p.StandardInput.Close();
             for (int i = 0; i < 600 && !p.WaitForExit(100); i++) if (done != null && done()) { Thread.Sleep(300); p.Kill(); }
@@ -136,6 +138,23 @@ namespace Sebeke.Tests
             Assert.Equal(new[] { "RenbeRo kaldırıldı. Çizim dosyalarınız korunmuştur." }, boxes);
             Assert.Equal(new[] { "proje.dwg" }, Directory.GetFiles(Root, "*", SearchOption.AllDirectories).Select(Path.GetFileName));
             Assert.Contains("Kurulum klasörü doğrulanamadı.", Main(null, "/remove", Temp()));   // only the default install folder
+        }
+
+        /// <summary>Installs into the default folder under a new local application data folder; returns the install folder.</summary>
+        static string Installed(string data) { string root = Path.Combine(data, "BS Muhendislik", "RenbeRo"); Install(root); return root; }
+        /// <summary>Runs `/remove dir` from the install folder with that local application data; stops on its closing message.</summary>
+        static void Remove(string data, string root, string dir) => Mono(Exe, "/remove " + dir, cwd: root, data: data, done: () => !File.Exists(Path.Combine(root, "RENBERO_INSTALL_1")));
+
+        [Fact]
+        public void Remove_AfterALaunchLeavesAFolderThatSetupTakesAgain()
+        {
+            FirstStart();
+            string data = Temp(), root = Installed(data);
+            Mono(Path.Combine(root, "RenbeRo-1310.exe"), "", "CANCEL\nQUIT\n");   // the launch keeps the normal profile's name in the folder
+            Assert.NotEmpty(Directory.GetFiles(root, "normal-profile-*.txt"));
+            Remove(data, root, "\"" + root + "\"");
+            Assert.Empty(Directory.GetFileSystemEntries(root));
+            Call("Install", root, Cad, true);
         }
 
         [Fact]
