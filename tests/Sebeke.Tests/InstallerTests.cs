@@ -158,6 +158,14 @@ namespace Sebeke.Tests
         }
 
         [Fact]
+        public void Remove_OfTheFolderGivenRelativelyDeletesTheInstall()
+        {
+            string data = Temp(), root = Installed(data);
+            Remove(data, root, ".");
+            Assert.Empty(Directory.GetFileSystemEntries(root));
+        }
+
+        [Fact]
         public void Uninstall_AsksThenRemovesFromACopy()
         {
             Install(Root);
