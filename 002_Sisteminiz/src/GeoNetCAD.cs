@@ -112,7 +112,7 @@ namespace Sebeke {
    foreach(var p in selected){t.GetObject(p.Id,OpenMode.ForWrite).Erase();m.Pipes.Remove(p);}
    foreach(var basin in m.Basins.Where(b=>b.Input.Pipes.Any(keys.Contains))){basin.Input.Pipes.RemoveAll(keys.Contains);SaveBasin(t,basin);if(basin.Input.Pipes.Count==0)Doc.Editor.WriteMessage("\n"+basin.Input.Name+": havzanın boru ataması kalmadı; SBATAMA ile düzenleyin.");}
    foreach(var d in m.Profiles.ToList()){var data=ProfileData(d);
-    if(!m.Pipes.Any(p=>p.A==data[3]||p.B==data[3]||p.A==data[4]||p.B==data[4])){d.UpgradeOpen();d.Erase();m.Profiles.Remove(d);}
+    if(!m.Pipes.Any(p=>p.Route==data[1])){d.UpgradeOpen();d.Erase();m.Profiles.Remove(d);}
     else if(data.Skip(5).Take(2).Any(keys.Contains))Put(d,data.Take(5).ToArray());}
    if(removeOrphans)foreach(var n in m.Nodes.Where(n=>touched.Contains(n.Key)&&!m.Pipes.Any(p=>p.A==n.Key||p.B==n.Key)).ToList()){t.GetObject(n.Id,OpenMode.ForWrite).Erase();m.Nodes.Remove(n);}
   }

@@ -140,6 +140,20 @@ namespace Sebeke.Tests
         }
 
         [Fact]
+        public void DeletingAPipeOrAManholeKeepsTheProfilesOfRoutesThatStillHavePipes()
+        {
+            using (var h = Example())
+            {
+                h.Run("SBSIL", "Boru", "50,20", "[Yes]");
+                Assert.Equal("ANA1", h.Records("R").Single()[1]);
+                h.Run("SBSIL", "Baca", "100,-0.5", "[Yes]");
+                Assert.Equal("ANA1", h.Records("R").Single()[1]);
+                h.Run("SBSIL", "Hat", "25,0", "[Yes]");
+                Assert.Empty(h.Records("R"));
+            }
+        }
+
+        [Fact]
         public void SketchDrawsTheNetworkUnscaled()
         {
             using (var h = Example())
