@@ -154,6 +154,19 @@ namespace Sebeke.Tests
         }
 
         [Fact]
+        public void RoutesRenameAfterANamedRouteIsDeleted()
+        {
+            using (var h = Example())
+            {
+                h.Run("SBHATYONET", "Hat adı yaz[1]=1", "Görünür[1]=0", "[Uygula]", "SBSIL", "Hat", "50,20", "[Yes]");
+                h.Run("SBHATLAR", "Yeni hat adı[0]=ANA7", "[İsimleri uygula]");
+                Assert.Equal(new[] { "ANA7", "ANA7" }, Routes(h));
+                h.Run("SBHATAYAR", "25,0", "", "Yeni hat adı=ANA8", "");
+                Assert.Equal(new[] { "ANA8", "ANA8" }, Routes(h));
+            }
+        }
+
+        [Fact]
         public void SketchDrawsTheNetworkUnscaled()
         {
             using (var h = Example())

@@ -52,7 +52,7 @@ namespace Sebeke
 
         private static void RenameRouteState123(Transaction t,Dictionary<string,string> map)
         {
-            foreach(var record in new[]{HiddenRoutes123, NamedRoutes123}) { var set=Routes123(t,record); WriteRecord10(t,Doc.Database,record,set.Select(v=>map[v]).Distinct()); }
+            foreach(var record in new[]{HiddenRoutes123, NamedRoutes123}) { var set=Routes123(t,record); WriteRecord10(t,Doc.Database,record,set.Where(map.ContainsKey).Select(v=>map[v]).Distinct()); }
         }
         private static HashSet<string> Routes123(Transaction t,string record){ return new HashSet<string>(ReadRecord10(t,Doc.Database,record),StringComparer.Ordinal); }
         private static void RestoreRouteVisibility123(Transaction t)
