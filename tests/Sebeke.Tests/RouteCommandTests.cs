@@ -167,6 +167,20 @@ namespace Sebeke.Tests
         }
 
         [Fact]
+        public void ShowingAllRoutesShowsTheHiddenRoutesManholes()
+        {
+            using (var h = Example())
+            {
+                System.Func<string[]> hidden = () => h.Read(t => h.Entities(t).Where(x => !x.Key.Visible).Select(x => x.Value[0] + x.Value[1]).OrderBy(k => k).ToArray());
+                var before = hidden();
+                h.Run("SBHATYONET", "Görünür[1]=0", "[Uygula]");
+                Assert.Contains("N" + h.Records("N").Single(n => n[4] == "B-04")[1], hidden());
+                h.Run("SBHATYONET", "[Tümünü göster]", "[Uygula]", "SBYENILE");
+                Assert.Equal(before, hidden());
+            }
+        }
+
+        [Fact]
         public void SketchDrawsTheNetworkUnscaled()
         {
             using (var h = Example())

@@ -111,11 +111,12 @@ namespace Sebeke
         {
             var hidden=Routes123(t,HiddenRoutes123);
             var changed=new List<string>();
+            var before=new HashSet<string>(ReadRecord10(t,Doc.Database,HiddenEntities123));
             if(hidden.Count==0){WriteRecord10(t,Doc.Database,HiddenEntities123,changed);return;}
             foreach(var pair in RouteObjects123(t,m)) {
                 if(pair.Value.Count==0||pair.Value.Any(x=>!hidden.Contains(x)))continue;
                 var e=(Entity)t.GetObject(pair.Key,OpenMode.ForRead);
-                if(e.Visible){e.UpgradeOpen();e.Visible=false;changed.Add(e.Handle.ToString());}
+                if(e.Visible){e.UpgradeOpen();e.Visible=false;changed.Add(e.Handle.ToString());} else if(before.Contains(e.Handle.ToString()))changed.Add(e.Handle.ToString());
             }
             WriteRecord10(t,Doc.Database,HiddenEntities123,changed);
         }
