@@ -218,6 +218,20 @@ namespace Sebeke.Tests
         }
 
         [Fact]
+        public void SelectionApplyAsksAgainOnEachUse()
+        {
+            using (var h = Example())
+            {
+                h.Run("SBSECIMPANEL", "25,0");
+                System.Threading.Thread.Sleep(1500);
+                h.Run("SBSECIMUYGULA", "Manning n değişsin=1", "Manning n=0.02", "", "75,0");
+                System.Threading.Thread.Sleep(1500);
+                h.Run("SBSECIMUYGULA", "Çap değişsin=1", "Çap mm=400", "");
+                Assert.Equal(new[] { "250 0.013", "300 0.02", "400 0.013" }, h.Records("P").Select(p => p[5] + " " + p[8]).OrderBy(x => x));
+            }
+        }
+
+        [Fact]
         public void LabelLocksAreKeptAndReleased()
         {
             using (var h = Example())

@@ -111,15 +111,16 @@ namespace Sebeke
         static void ApplySelectionTargets10(Transaction t, BlockTableRecord b, Model m, ObjectId[] ids)
         {
             var pipes = m.Pipes.Where(p => ids.Contains(p.Id)).ToList(); if (pipes.Count == 0) throw new Exception("Seçili boru kalmadı.");
-            if (!changeDiameter10 && !changeN10 && !changeMaterial10)
+            bool cd = changeDiameter10, cn = changeN10, cm = changeMaterial10; double dval = diameterValue10, nval = nValue10; string mval = materialValue10;
+            if (!cd && !cn && !cm)
                 using (var f = new Fields("Seçilen borulara uygula — " + pipes.Count + " boru"))
                 {
                     var dc = f.Flag("Çap değişsin", false); var dv = f.Number("Çap mm", pipes[0].Diameter, 1, 20000, 0); var nc = f.Flag("Manning n değişsin", false); var nv = f.Number("Manning n", pipes[0].N, .001, 1, 4);
                     var mc = f.Flag("Malzeme değişsin", false); var mv = f.String("Malzeme", pipes[0].Material); if (ShowBrandedDialog(f) != DialogResult.OK) return;
-                    changeDiameter10 = dc.Checked; changeN10 = nc.Checked; changeMaterial10 = mc.Checked; diameterValue10 = (double)dv.Value; nValue10 = (double)nv.Value; materialValue10 = mv.Text.Trim();
+                    cd = dc.Checked; cn = nc.Checked; cm = mc.Checked; dval = (double)dv.Value; nval = (double)nv.Value; mval = mv.Text.Trim();
                 }
-            if (!changeDiameter10 && !changeN10 && !changeMaterial10) throw new Exception("Değiştirilecek alanı işaretleyin.");
-            foreach (var p in pipes) { if (changeDiameter10) p.Diameter = diameterValue10; if (changeN10) p.N = nValue10; if (changeMaterial10) p.Material = materialValue10; SavePipe(t, p); }
+            if (!cd && !cn && !cm) throw new Exception("Değiştirilecek alanı işaretleyin.");
+            foreach (var p in pipes) { if (cd) p.Diameter = dval; if (cn) p.N = nval; if (cm) p.Material = mval; SavePipe(t, p); }
             Note(pipes.Count + " boru güncellendi.");
         }
         // SBETIKETKILIT: the chosen label texts keep (Kilitle) or give up (Ac) their place, turn and size.
