@@ -31,6 +31,16 @@ namespace Sebeke.Tests
         }
 
         [Fact]
+        public void BatchDiameterChangeAlignsTheCrownsOfThePickedPipes()
+        {
+            using (var h = Example())
+            {
+                h.Run("SBTOPLU", "Boru", "25,0", "Çapı değiştir=1", "Yeni iç çap (mm)=250", "", "");
+                Assert.Equal(new[] { "ANA1 250 100.05 99.05", "ANA1 300 99 98", "YAN1 250 100 99.2" }, h.Records("P").Select(p => string.Join(" ", p.Skip(4).Take(4))).OrderBy(x => x));
+            }
+        }
+
+        [Fact]
         public void RouteSettingsRenameTheRouteItsTypeAndProfile()
         {
             using (var h = Example())

@@ -51,7 +51,8 @@ namespace Sebeke
             var table = new DataTable(); foreach (var c in new[] { "Boru", "Tip: eski → yeni", "Çap: eski → yeni", "n: eski → yeni", "Çap kilidi" }) table.Columns.Add(c);
             foreach (var p in pipes) table.Rows.Add(PipeTitle(m, p), p.Material + " → " + (type.Checked ? pipeType.Text.Trim() : p.Material), S(p.Diameter) + " → " + S(diameter.Checked && !p.LockDiameter ? (double)di.Value : p.Diameter), S(p.N) + " → " + S(n.Checked ? (double)ni.Value : p.N), p.LockDiameter ? "Mevcut çap korunacak" : "Serbest");
             if (!Preview("Toplu değişiklik önizlemesi", table, pipes.Count + " boru seçildi. Çap değişiminde üst iç kotlar hizalanır; kilitli kotlar korunur. Havza bağlantıları korunur.")) return;
-            foreach (var p in pipes) { if (type.Checked) p.Material = pipeType.Text.Trim(); if (diameter.Checked && !p.LockDiameter) p.Diameter = (double)di.Value; if (n.Checked) p.N = (double)ni.Value; if (lockD.Checked) p.LockDiameter = lockValue.Checked; SavePipe(t, p); } } }); }
+            var old = m.Pipes.ToDictionary(p => p.Key, p => p.Diameter);
+            foreach (var p in pipes) { if (type.Checked) p.Material = pipeType.Text.Trim(); if (diameter.Checked && !p.LockDiameter) p.Diameter = (double)di.Value; if (n.Checked) p.N = (double)ni.Value; if (lockD.Checked) p.LockDiameter = lockValue.Checked; SavePipe(t, p); } crownScope131 = new HashSet<string>(pipes.Select(p => p.Key)); try { AlignChangedCrowns(t, m, old); } finally { crownScope131 = null; } } }); }
         static void RenameMarkers(Transaction t, Model m, IEnumerable<string> oldNames, string name)
         { var old = new HashSet<string>(oldNames.Select(Norm)); foreach (var p in m.Profiles.Where(p => old.Contains(Norm(Get(ProfileData(p), 1))))) { var d = Data(p); d[1] = name; Put(p, d); } }
         [CommandMethod("SBHATAYAR")]
