@@ -167,5 +167,23 @@ namespace Sebeke.Tests
                 Assert.Contains("4 baca, 3 boru", h.Run("SBKONTROL"));
             }
         }
+
+        [Fact]
+        public void ABranchThatLostItsManholeIsReportedAndTheDrawingStillRefreshes()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "sebeke-branch-" + System.Guid.NewGuid() + ".dwg");
+            using (var h = Example())
+            {
+                h.Read(t => { var n = h.Entities(t).Single(x => x.Value != null && x.Value[0] == "N" && x.Value[4] == "B-04").Key; n.UpgradeOpen(); n.Erase(); t.Commit(); return 0; });
+                h.Run("SAVEAS", path);
+            }
+            using (var h = new PluginHost(path))
+            {
+                string output = h.Run("SBKONTROL", "", "SBYENILE");
+                Assert.Contains("YAN1: eksik baca bağlantısı", output);
+                Assert.DoesNotContain("**", output);
+            }
+            File.Delete(path);
+        }
     }
 }

@@ -93,7 +93,7 @@ namespace Sebeke {
    DraftText(t,b,D2(n.Ground-invert),p(.3,13),1,"TurProfTxt",0,key+"DEP"+n.Key);
    DraftText(t,b,D2(station),p(.3,7),1,"TurProfTxt",0,key+"CHAIN"+n.Key);
    DraftLine(t,b,p(0,0),p(0,33),"TurProfTablo",null);
-   var conns=m.Pipes.Where(pp=>(pp.A==n.Key||pp.B==n.Key)&&!route.Contains(pp)).ToList();
+   var conns=m.Pipes.Where(pp=>(pp.A==n.Key||pp.B==n.Key)&&!route.Contains(pp)&&m.Nodes.Any(q=>q.Key==(pp.A==n.Key?pp.B:pp.A))).ToList();
    if(conns.Count>0) { DraftText(t,b,D2(station),p(.3,7),1,"TurProfTxt",0,key+"STA"+n.Key);
     for(int i=0;i<conns.Count;i++) { var pipe=conns[i];
      DraftText(t,b,m.Nodes.First(q=>q.Key==(pipe.A==n.Key?pipe.B:pipe.A)).Name+(pipe.B==n.Key?" → "+n.Name+" BACASINA GELEN KOL":""),p(.3+i*5,31),.85,"TurProfTxt",0,key+"BR"+pipe.Key); }
