@@ -31,6 +31,16 @@ namespace Sebeke.Tests
         }
 
         [Fact]
+        public void BatchDiameterChangeAlignsTheCrownsOfThePickedPipes()
+        {
+            using (var h = Example())
+            {
+                h.Run("SBTOPLU", "Boru", "25,0", "Çapı değiştir=1", "Yeni iç çap (mm)=250", "", "");
+                Assert.Equal(new[] { "ANA1 250 100.05 99.05", "ANA1 300 99 98", "YAN1 250 100 99.2" }, h.Records("P").Select(p => string.Join(" ", p.Skip(4).Take(4))).OrderBy(x => x));
+            }
+        }
+
+        [Fact]
         public void RouteSettingsRenameTheRouteItsTypeAndProfile()
         {
             using (var h = Example())
@@ -140,6 +150,47 @@ namespace Sebeke.Tests
         }
 
         [Fact]
+        public void DeletingAPipeOrAManholeKeepsTheProfilesOfRoutesThatStillHavePipes()
+        {
+            using (var h = Example())
+            {
+                h.Run("SBSIL", "Boru", "50,20", "[Yes]");
+                Assert.Equal("ANA1", h.Records("R").Single()[1]);
+                h.Run("SBSIL", "Baca", "100,-0.5", "[Yes]");
+                Assert.Equal("ANA1", h.Records("R").Single()[1]);
+                h.Run("SBSIL", "Hat", "25,0", "[Yes]");
+                Assert.Empty(h.Records("R"));
+            }
+        }
+
+        [Fact]
+        public void RoutesRenameAfterANamedRouteIsDeleted()
+        {
+            using (var h = Example())
+            {
+                h.Run("SBHATYONET", "Hat adı yaz[1]=1", "Görünür[1]=0", "[Uygula]", "SBSIL", "Hat", "50,20", "[Yes]");
+                h.Run("SBHATLAR", "Yeni hat adı[0]=ANA7", "[İsimleri uygula]");
+                Assert.Equal(new[] { "ANA7", "ANA7" }, Routes(h));
+                h.Run("SBHATAYAR", "25,0", "", "Yeni hat adı=ANA8", "");
+                Assert.Equal(new[] { "ANA8", "ANA8" }, Routes(h));
+            }
+        }
+
+        [Fact]
+        public void ShowingAllRoutesShowsTheHiddenRoutesManholes()
+        {
+            using (var h = Example())
+            {
+                System.Func<string[]> hidden = () => h.Read(t => h.Entities(t).Where(x => !x.Key.Visible).Select(x => x.Value[0] + x.Value[1]).OrderBy(k => k).ToArray());
+                var before = hidden();
+                h.Run("SBHATYONET", "Görünür[1]=0", "[Uygula]");
+                Assert.Contains("N" + h.Records("N").Single(n => n[4] == "B-04")[1], hidden());
+                h.Run("SBHATYONET", "[Tümünü göster]", "[Uygula]", "SBYENILE");
+                Assert.Equal(before, hidden());
+            }
+        }
+
+        [Fact]
         public void SketchDrawsTheNetworkUnscaled()
         {
             using (var h = Example())
@@ -173,6 +224,20 @@ namespace Sebeke.Tests
                 h.Run("Çap mm=1", "#3=450", "[İşaretli alanları seçilen borulara uygula]");
                 h.Run("SBSECIMUYGULA", "Manning n değişsin=1", "Manning n=0.02", "");
                 Assert.Equal(new[] { "250 0.013", "300 0.013", "450 0.02" }, h.Records("P").Select(p => p[5] + " " + p[8]).OrderBy(x => x));
+            }
+        }
+
+        [Fact]
+        public void SelectionApplyAsksAgainOnEachUse()
+        {
+            using (var h = Example())
+            {
+                h.Run("SBSECIMPANEL", "25,0");
+                System.Threading.Thread.Sleep(1500);
+                h.Run("SBSECIMUYGULA", "Manning n değişsin=1", "Manning n=0.02", "", "75,0");
+                System.Threading.Thread.Sleep(1500);
+                h.Run("SBSECIMUYGULA", "Çap değişsin=1", "Çap mm=400", "");
+                Assert.Equal(new[] { "250 0.013", "300 0.02", "400 0.013" }, h.Records("P").Select(p => p[5] + " " + p[8]).OrderBy(x => x));
             }
         }
 
