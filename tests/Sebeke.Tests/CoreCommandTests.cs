@@ -133,6 +133,27 @@ namespace Sebeke.Tests
             }
         }
 
+        // SBPROFIL on ANA1 (grounds 102, 101, 100 at stations 0, 50, 100) at the defaults (datum 96) and at its own scale factors.
+        [Theory]
+        [InlineData(1, 1, 0, -100, 96)]
+        [InlineData(2, 10, 200, -300, 95)]
+        public void ProfileAtItsScalesReadsTheStationsUnderThePipesInsideTheFrameWithTheGround(double hs, double vs, double x0, double y0, double datum)
+        {
+            using (var h = Example())
+            {
+                h.Run("SBPROFIL", "75,0", "Yatay ölçek çarpanı=" + hs, "Düşey ölçek çarpanı=" + vs, "Profil başlangıcı X=" + x0, "Profil başlangıcı Y=" + y0, "Kıyas akar kotu=" + datum, "");
+                var items = h.Read(t => h.Entities(t).Where(x => x.Value != null && x.Value[0] == "SP").ToList());
+                System.Func<double, double> at = s => x0 + s * hs / vs;
+                Assert.Equal(new[] { "Baca 100.00 / 0.00@" + at(0), "Baca 99.00 / 50.00@" + at(50), "Sonraki baca 98.00 / 100.00@" + at(100), "Sonraki baca 99.00 / 50.00@" + at(50) },
+                    items.Where(x => x.Value[1] == "STATION").Select(x => ((DBText)x.Key).TextString + "@" + ((DBText)x.Key).Position.X).OrderBy(s => s));
+                var frame = items.Where(x => x.Value[1] == "PAPER").Select(x => ((Line)x.Key).StartPoint).ToList();
+                Assert.All(items.Where(x => x.Value[1] == "PIPE" || x.Value[1] == "CROWN" || x.Value[1] == "PPIPE").SelectMany(x => new[] { ((Line)x.Key).StartPoint, ((Line)x.Key).EndPoint }),
+                    p => Assert.True(p.X >= frame.Min(c => c.X) && p.X <= frame.Max(c => c.X) && p.Y >= frame.Min(c => c.Y) && p.Y <= frame.Max(c => c.Y), p.ToString()));
+                var ground = items.Where(x => x.Value[1] == "PPIPE").Select(x => (Line)x.Key).SelectMany(l => new[] { l.StartPoint, l.EndPoint }).Select(p => new Point3d(p.X, p.Y, 0)).ToList();
+                Assert.All(new[] { 0.0, 50, 100 }, s => Assert.Contains(new Point3d(at(s), y0 + (102 - s / 50 - datum) * vs, 0), ground));
+            }
+        }
+
         [Fact]
         public void PaletteButtonsSendTheirCommands()
         {

@@ -16,6 +16,9 @@ namespace Sebeke
     }
     public partial class Plugin : IExtensionApplication
     {
+        // The chart being drawn: the settings SBPROFIL last accepted; a station stands at ChartX + station * ChartRatio.
+        static ProfileSettings profileChart = new ProfileSettings();
+        static double ChartRatio { get { return profileChart.HorizontalScale / profileChart.VerticalScale; } }
         static ProfileSettings ProfileOptions(Document d)
         {
             var s = new ProfileSettings(); Transaction t = d.Database.TransactionManager.TopTransaction;
@@ -31,7 +34,7 @@ namespace Sebeke
                 s.HorizontalScale = (double)h.Value; s.VerticalScale = (double)v.Value; s.ChartX = (double)x.Value; s.BaseY = (double)y.Value;
                 s.BaseInvert = (double)bi.Value; s.AxisGround = (double)ag.Value; s.CriticalDepth = (double)cd.Value; s.ComparisonAtStart = cmp.Checked; s.TitleBlock = title.Checked;
             }
-            return s;
+            return profileChart = s;
         }
         // Profile graphics carry "SP", kind, key (node key or plan pipe handle); a profile line "SP","PIPE",handle resolves to its plan pipe.
         static Entity ProfileItem(Transaction t, BlockTableRecord b, string kind, string key, Func<Entity> make, string layer)
@@ -55,30 +58,40 @@ namespace Sebeke
         }
         static ObjectId ProfileAxis(Transaction t, BlockTableRecord b, string key, double along, double x0, double y0)
         {
-            return ProfileItem(t, b, "AXIS", key, () => new Line(new Point3d(x0 + along, y0, 0), new Point3d(x0 + along, y0, 0)), "TurProfCizgi").ObjectId;
+            return ProfileItem(t, b, "AXIS", key, () => new Line(new Point3d(x0 + along * ChartRatio, y0, 0), new Point3d(x0 + along * ChartRatio, y0, 0)), "TurProfCizgi").ObjectId;
         }
+        // The ground over the route's pipe that leaves the manhole, from its ground to the next manhole's. The manhole stands where the chart's
+        // pipe from the previous point ends (the first one at the previous point), on that pipe's route; the last one is a point.
         static ObjectId PPipe(Transaction t, BlockTableRecord b, string key, double previousX, double previousZ, double x0, double y0, double vs, double hRatio)
         {
-            var p = new Point3d(previousX, y0, 0);
-            return ProfileItem(t, b, "PPIPE", key, () => new Line(p, p), "TurProfZemin").ObjectId;
+            Model m = Read(t, b.Database); Pipe into = null; double x = previousX, ground = previousZ;
+            foreach (ObjectId id in b)
+            {
+                var l = t.GetObject(id, OpenMode.ForRead) as Line; var d = Data(l); if (d == null || d.Length != 3 || d[0] != "SP" || d[1] != "PIPE" || Math.Abs(l.StartPoint.X - previousX) > 1e-6) continue;
+                Pipe q = m.Pipes.FirstOrDefault(p => p.B == key && p.Id.Handle.ToString() == d[2]); if (q != null) { into = q; x = l.EndPoint.X; ground = m.Node(key).Ground; }
+            }
+            Pipe next = m.Pipes.FirstOrDefault(p => p.A == key && (into == null || p.Route == into.Route)); double y = y0 + (ground - profileChart.BaseInvert) * vs;
+            var a = new Point3d(x, y, 0); var z = next == null ? a : new Point3d(x + next.Length * hRatio, y0 + (m.Node(next.B).Ground - profileChart.BaseInvert) * vs, 0);
+            return ProfileItem(t, b, "PPIPE", key, () => new Line(a, z), "TurProfZemin").ObjectId;
         }
-        static double MaxLength(List<Pipe> route) { return route.Sum(p => p.Length); }
+        static double MaxLength(List<Pipe> route) { return route.Sum(p => p.Length) * ChartRatio; }
         static double CriticalInvert(double level) { return Math.Round(level, 3); }
         static string CommandLayer(Transaction t, string name, short color) { EnsurePlanLayer(t, name, color); return name; }
         static void DrawProfileLine(Transaction t, BlockTableRecord b, double x1, double y1, double x2, double y2, short color)
         {
             ProfileLine(t, b, "LINE", "", new Point3d(x1, y1, 0), new Point3d(x2, y2, 0), "TurProfCizgi").ColorIndex = color;
         }
+        // The frame: width drawn along the chart, height metres of level over the datum (a tick a metre).
         static void DrawProfilePaper(Transaction t, BlockTableRecord b, double x0, double y0, double width, double startGround, double endGround, double vs, double height, Pipe first, double compareGround, bool titleBlock)
         {
-            string key = first.Id.Handle.ToString(); var c = new[] { new Point3d(x0, y0, 0), new Point3d(x0 + width, y0, 0), new Point3d(x0 + width, y0 + height, 0), new Point3d(x0, y0 + height, 0) };
+            string key = first.Id.Handle.ToString(); height *= vs; var c = new[] { new Point3d(x0, y0, 0), new Point3d(x0 + width, y0, 0), new Point3d(x0 + width, y0 + height, 0), new Point3d(x0, y0 + height, 0) };
             for (int i = 0; i < 4; i++) ProfileLine(t, b, "PAPER", key, c[i], c[(i + 1) % 4], "TurProfTablo");
             if (compareGround != 0) ProfileText(t, b, "DATUM", key, "Kıyas kotu=" + compareGround.ToString("0.000", DraftCulture), new Point3d(x0, y0 - 2.5, 0), 0);
             if (titleBlock) ProfileText(t, b, "TITLE", key, "BOYKESİT — " + first.Route, new Point3d(x0, y0 + height + 2, 0), 0);
         }
         static void DrawVerticalTicks(Transaction t, BlockTableRecord b, double x0, double y0, double vs, double height)
         {
-            for (int i = 0; i * vs <= height + 1e-9; i++)
+            for (int i = 0; i <= height + 1e-9; i++)
                 ProfileItem(t, b, "TICK", F(x0) + ";" + F(y0) + ";" + i, () => new Line(new Point3d(x0 - .5, y0 + i * vs, 0), new Point3d(x0, y0 + i * vs, 0)), "TurProfOlcek");
         }
         // The pipe's invert and crown lines in the chart.
@@ -92,7 +105,7 @@ namespace Sebeke
         static int DrawIntermediateVertices(Transaction t, BlockTableRecord b, Pipe p, double x0, double y0, double vs, double hRatio, double first, double axisGround, double compareY, int counter) { return counter; }
         static void DrawPipeStationLabel(Transaction t, BlockTableRecord b, double x0, double y0, double station, double level, double axisGround, string caption)
         {
-            ProfileText(t, b, "STATION", F(station), caption + " " + level.ToString("0.00", DraftCulture) + " / " + station.ToString("0.00", DraftCulture), new Point3d(x0 + station, y0 - 4, 0), Math.PI / 2);
+            ProfileText(t, b, "STATION", F(station), caption + " " + level.ToString("0.00", DraftCulture) + " / " + station.ToString("0.00", DraftCulture), new Point3d(x0 + station * ChartRatio, y0 - 4, 0), Math.PI / 2);
         }
         // Names the pipe's upstream manhole station with its start invert, over the chart.
         static void DrawProfileVertexLabel(Transaction t, BlockTableRecord b, Pipe p, double x0, double y0, double vs, double hRatio, double first, double compareGround)
