@@ -17,7 +17,7 @@ public partial class Plugin : Gssoft.Gscad.Runtime.IExtensionApplication {
         var x=t.GetObject(id,Gssoft.Gscad.DatabaseServices.OpenMode.ForRead)as Gssoft.Gscad.DatabaseServices.Entity;if(x==null)continue;
         var xd=Data(x);
         if(xd!=null&&xd.Length>0&&xd[0]=="TITLE10"){x.UpgradeOpen();x.Erase();}
-        if(xd!=null&&xd.Length>1&&xd[0]=="V"){var owner=m.Profiles.FirstOrDefault(v=>string.Equals(v.Layer,xd[1],StringComparison.OrdinalIgnoreCase));if(owner!=null)profileId=owner.ObjectId;}}
+        if(xd!=null&&xd.Length>1&&xd[0]=="V"){var owner=m.Profiles.FirstOrDefault(v=>string.Equals(v.Handle.ToString(),xd[1],StringComparison.OrdinalIgnoreCase));if(owner!=null)profileId=owner.ObjectId;}}
       if(profileId.IsNull)continue;
       var profile=m.Profiles.First(v=>v.ObjectId==profileId);
       Gssoft.Gscad.Geometry.Point2d size;double width,height;SheetBounds(m,profile,out size,out width,out height);

@@ -224,6 +224,21 @@ namespace Sebeke.Tests
         }
 
         [Fact]
+        public void RecordedCrossingIsMarkedOnThePlanUntilItsRecordIsRemoved()
+        {
+            using (var h = new PluginHost())
+            {
+                h.Run("SBORNEK"); Add(h, new Line(new Point3d(20, -10, 0), new Point3d(20, 10, 0)));
+                h.Run("SBGECIS", "20,5", "Doğalgaz", "99.5", "99.7", "0.5", "0.2", "0", "SBYENILE");
+                Func<List<Entity>> marks = () => h.Read(t => h.Entities(t).Where(x => x.Key.Layer.EndsWith("SB_ALTYAPI_GECIS") && x.Value[0] == "L").Select(x => x.Key).ToList());
+                Assert.Equal(new Point3d(20, 0, 0), marks().OfType<Circle>().Single().Center);
+                Assert.Contains("Doğalgaz düşey=-0.15", marks().OfType<DBText>().Select(x => x.TextString));
+                h.Run("SBGECISYONET", "#1[0]=1", "[İşaretli kayıt ilişkilerini kaldır]");
+                Assert.Empty(marks());
+            }
+        }
+
+        [Fact]
         public void RuleTableIsSavedAndChecksThePipes()
         {
             using (var h = new PluginHost())
@@ -248,6 +263,38 @@ namespace Sebeke.Tests
                 Assert.Contains("| B-01 | Baca ad etiketi eksik", h.Run("SBSAGLIK", ""));
                 Assert.Contains("4 baca / 3 boru / 1 profil", h.Run("SBONAR", "[Değişiklikleri uygula]"));
                 Assert.DoesNotContain("ad etiketi eksik", h.Run("SBSAGLIK", ""));
+            }
+        }
+
+        // The entities of the SB- print layouts.
+        static List<Entity> Sheets(PluginHost h) => h.Read(t => ((DBDictionary)t.GetObject(h.Database.LayoutDictionaryId, OpenMode.ForRead)).Cast<DBDictionaryEntry>().Where(e => e.Key.StartsWith("SB-"))
+            .SelectMany(e => ((BlockTableRecord)t.GetObject(((Layout)t.GetObject(e.Value, OpenMode.ForRead)).BlockTableRecordId, OpenMode.ForRead)).Cast<ObjectId>()).Select(id => (Entity)t.GetObject(id, OpenMode.ForRead)).ToList());
+
+        [Fact]
+        public void TitleBlockIsWrittenOnThePrintLayoutAndFollowsIt()
+        {
+            using (var h = new PluginHost())
+            {
+                h.Run("SBORNEK", "SBANTET", "Proje adı=Deneme", "Revizyon=R01", "", "SBPAFTALAYOUT");
+                Assert.StartsWith("Deneme | Örnek Proje Ofisi | R01\\PSB-", Sheets(h).OfType<MText>().Single().Contents);
+                h.Run("SBANTET", "Revizyon=R02", "");
+                Assert.StartsWith("Deneme | Örnek Proje Ofisi | R02\\P", Sheets(h).OfType<MText>().Single().Contents);
+            }
+        }
+
+        [Fact]
+        public void PrintLayoutFollowsItsProfileAndSaysWhenItIsGone()
+        {
+            using (var h = new PluginHost())
+            {
+                h.Run("SBORNEK", "SBPAFTALAYOUT");
+                double y = Sheets(h).OfType<Viewport>().Single().ViewCenter.Y;
+                Action<Action<Entity>> marker = change => { h.Read(t => { var e = h.Entities(t).Single(x => x.Value != null && x.Value[0] == "R").Key; e.UpgradeOpen(); change(e); t.Commit(); return 0; }); h.Run("SBYENILE"); };
+                marker(e => e.TransformBy(Matrix3d.Displacement(new Vector3d(0, -50, 0))));
+                Near(y - 50, Sheets(h).OfType<Viewport>().Single().ViewCenter.Y);
+                marker(e => e.Erase());
+                Assert.False(Sheets(h).OfType<Viewport>().Single().On);
+                Assert.Equal("Kaynak profil kaldırıldı", Sheets(h).OfType<DBText>().Single().TextString);
             }
         }
 

@@ -37,6 +37,7 @@ namespace Sebeke
             RegisterOwner10(t, db); ReferenceLayers(t, db); UpdateTerrain(t, m); CaptureLabels(t, m);
             try { PrepareRender10(t, m); RenderReference(t, b, m); FinishRender10(t, b); } finally { ClearRender10(); }
             RenderRouteNames123(t, b, m); UpdateSketches(t, b, m); RenderParcels(t, b); ResolvePlanTextCollisions(t, b); ResolveCallouts131(t, b, m);
+            DrawCrossings10(t, b, m); UpdateSheetViews(t, m); SheetTitles10(t, m);
             DrawRevisionMarks10(t, b, m); ApplyRouteVisibility123(t, m); SystemLayers12(t, db);
         }
         static ObjectId Pick(string prompt, Type type)

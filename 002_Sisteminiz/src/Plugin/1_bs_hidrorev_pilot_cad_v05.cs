@@ -169,6 +169,7 @@ namespace Sebeke
                         Put(vp, "V", markerId.Handle.ToString());
                         DBText title = new DBText { TextString = "ŞEBEKE / " + Data(marker)[1] + " / " + name, Position = new Point3d(15.0, height + 26.0, 0), Height = 3.0 };
                         space.AppendEntity(title); t.AddNewlyCreatedDBObject(title, true); Put(title, "V_TITLE", markerId.Handle.ToString());
+                        SheetTitles10(t, m);
                         t.Commit(); count++;
                     }
                 }

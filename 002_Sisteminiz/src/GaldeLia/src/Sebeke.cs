@@ -36,7 +36,7 @@ namespace Sebeke
                     if (sd == null || sd.Length != 2 || (sd[0] != "V" && sd[0] != "V_TITLE")) continue;
                     if (sd[0] == "V_TITLE")
                     {
-                        DBPoint owner = m.Profiles.FirstOrDefault(p => Data(p)[1] == sd[1]);
+                        DBPoint owner = m.Profiles.FirstOrDefault(p => p.Handle.ToString() == sd[1]);
                         DBText title = e as DBText;
                         if (title != null)
                         {
@@ -53,7 +53,7 @@ namespace Sebeke
                     }
                     Viewport vp = e as Viewport;
                     if (vp == null) continue;
-                    DBPoint o = m.Profiles.FirstOrDefault(p => Data(p)[1] == sd[1]);
+                    DBPoint o = m.Profiles.FirstOrDefault(p => p.Handle.ToString() == sd[1]);
                     if (o == null) { e.UpgradeOpen(); vp.On = false; continue; }
                     try
                     {
