@@ -151,6 +151,19 @@ namespace Sebeke.Tests
                     p => Assert.True(p.X >= frame.Min(c => c.X) && p.X <= frame.Max(c => c.X) && p.Y >= frame.Min(c => c.Y) && p.Y <= frame.Max(c => c.Y), p.ToString()));
                 var ground = items.Where(x => x.Value[1] == "PPIPE").Select(x => (Line)x.Key).SelectMany(l => new[] { l.StartPoint, l.EndPoint }).Select(p => new Point3d(p.X, p.Y, 0)).ToList();
                 Assert.All(new[] { 0.0, 50, 100 }, s => Assert.Contains(new Point3d(at(s), y0 + (102 - s / 50 - datum) * vs, 0), ground));
+                Assert.Equal(new[] { at(0) + "-" + at(50), at(50) + "-" + at(100) }, Axis(h));
+            }
+        }
+        static string[] Axis(PluginHost h) => h.Read(t => h.Entities(t).Where(x => x.Value != null && x.Value[0] == "SP" && x.Value[1] == "AXIS").Select(x => (Line)x.Key)
+            .Where(l => l.Length > 0).OrderBy(l => l.StartPoint.X).Select(l => l.StartPoint.X + "-" + l.EndPoint.X).ToArray());
+
+        [Fact]
+        public void ProfileDrawnAgainElsewhereHasOneWholeAxis()
+        {
+            using (var h = Example())
+            {
+                h.Run("SBPROFIL", "75,0", "Profil başlangıcı X=200", "", "SBPROFIL", "75,0", "");
+                Assert.Equal(new[] { "0-50", "50-100" }, Axis(h));
             }
         }
 

@@ -37,9 +37,10 @@ namespace Sebeke
             return profileChart = s;
         }
         // Profile graphics carry "SP", kind, key (node key or plan pipe handle); a profile line "SP","PIPE",handle resolves to its plan pipe.
+        // An axis is shared only within the drawing of one profile: the cleanup after the first one erases the earlier drawing's.
         static Entity ProfileItem(Transaction t, BlockTableRecord b, string kind, string key, Func<Entity> make, string layer)
         {
-            foreach (ObjectId id in b) { var e = t.GetObject(id, OpenMode.ForRead) as Entity; var d = Data(e); if (d != null && d.Length == 3 && d[0] == "SP" && d[1] == kind && d[2] == key) return e; }
+            foreach (ObjectId id in b) { var e = t.GetObject(id, OpenMode.ForRead) as Entity; var d = Data(e); if (d != null && d.Length == 3 && d[0] == "SP" && d[1] == kind && d[2] == key && (kind != "AXIS" || e.IsNewObject)) return e; }
             Entity n = make(); Add(t, b, n, layer); Put(n, "SP", kind, key); return n;
         }
         static Line ProfileLine(Transaction t, BlockTableRecord b, string kind, string key, Point3d a, Point3d z, string layer)
@@ -54,7 +55,7 @@ namespace Sebeke
         {
             var keys = new HashSet<string>();
             foreach (ObjectId id in pipes) { keys.Add(id.Handle.ToString()); var d = Data(t.GetObject(id, OpenMode.ForRead) as Entity); if (d != null && d.Length > 3) { keys.Add(d[2]); keys.Add(d[3]); } }
-            foreach (ObjectId id in b) { var e = t.GetObject(id, OpenMode.ForRead) as Entity; var d = Data(e); if (d != null && d.Length == 3 && d[0] == "SP" && keys.Contains(d[2])) { e.UpgradeOpen(); e.Erase(); } }
+            foreach (ObjectId id in b) { var e = t.GetObject(id, OpenMode.ForRead) as Entity; var d = Data(e); if (d != null && d.Length == 3 && d[0] == "SP" && keys.Contains(d[2]) && !e.IsNewObject) { e.UpgradeOpen(); e.Erase(); } }
         }
         static ObjectId ProfileAxis(Transaction t, BlockTableRecord b, string key, double along, double x0, double y0)
         {

@@ -119,6 +119,7 @@ namespace Gssoft.Gscad.DatabaseServices
         public Database Database => Db;
         public bool IsErased => Erased;
         public bool IsWriteEnabled => Write;
+        public bool IsNewObject => Db != null && Db.TransactionManager.Stack.Any(t => t.Before.TryGetValue(this, out var s) && s.Erased);
         public ObjectId ExtensionDictionary => ExtDict == 0 ? ObjectId.Null : new ObjectId(Db, ExtDict);
 
         public void UpgradeOpen() { Db?.Touch(this); Write = true; }
