@@ -1,4 +1,3 @@
-using System.Linq;
 using Gssoft.Gscad.ApplicationServices;
 using Gssoft.Gscad.DatabaseServices;
 using Gssoft.Gscad.Runtime;

@@ -169,10 +169,10 @@ namespace Sebeke
                         Put(vp, "V", markerId.Handle.ToString());
                         DBText title = new DBText { TextString = "ŞEBEKE / " + Data(marker)[1] + " / " + name, Position = new Point3d(15.0, height + 26.0, 0), Height = 3.0 };
                         space.AppendEntity(title); t.AddNewlyCreatedDBObject(title, true); Put(title, "V_TITLE", markerId.Handle.ToString());
-                        SheetTitles10(t, m);
                         t.Commit(); count++;
                     }
                 }
+                if (count > 0) using (Transaction t = Doc.Database.TransactionManager.StartTransaction()) { SheetTitles10(t, Read(t, Doc.Database)); t.Commit(); }
                 Doc.Editor.WriteMessage("\n" + count + " baskı yerleşimi oluşturuldu. Kilitli görünüş oranı: 2 kağıt mm / profil çizim birimi. PLOT'ta kağıt birimini mm, baskıyı 1:1 seçin; yazıcı ve uygun kağıt boyutunu belirleyin. Mevcut SB yerleşimleri tekrar oluşturulmaz.");
             }
             catch (System.Exception ex) { Notice(ex.Message); }
