@@ -162,10 +162,16 @@ namespace Sebeke.Tests
         {
             using (var h = Example())
             {
-                h.Run("SBPROFIL", "75,0", "Profil başlangıcı X=200", "", "SBPROFIL", "75,0", "");
+                h.Run("SBPROFIL", "75,0", "Profil başlangıcı X=200", "", "SBPROFIL", "75,0", "", "SBPROFIL", "75,0", "");
                 Assert.Equal(new[] { "0-50", "50-100" }, Axis(h));
+                Assert.Equal("STATION@0=4 TICK@0=21", Marks(h));
+                h.Run("SBPROFIL", "50,20", "Profil başlangıcı X=300", "");
+                Assert.Equal("STATION@0=4 STATION@300=2 TICK@0=21 TICK@300=11", Marks(h));
             }
         }
+        // Station labels and scale ticks counted by the chart they stand at (origin 0 or elsewhere).
+        static string Marks(PluginHost h) => string.Join(" ", h.Read(t => h.Entities(t).Where(x => x.Value != null && x.Value[0] == "SP" && (x.Value[1] == "STATION" || x.Value[1] == "TICK"))
+            .GroupBy(x => x.Value[1] + "@" + ((x.Key is DBText d ? d.Position.X : ((Line)x.Key).StartPoint.X) < 150 ? 0 : 300)).Select(g => g.Key + "=" + g.Count()).OrderBy(s => s, System.StringComparer.Ordinal).ToList()));
 
         [Fact]
         public void PaletteButtonsSendTheirCommands()

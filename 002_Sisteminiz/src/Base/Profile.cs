@@ -13,6 +13,8 @@ namespace Sebeke
     {
         public bool Accepted, ComparisonAtStart, TitleBlock = true;
         public double HorizontalScale = 1, VerticalScale = 1, ChartX, BaseY = -100, BaseInvert, AxisGround, CriticalDepth;
+        // The profile being drawn, keyed as its frame is: the handle of its route's first pipe.
+        public string Key;
     }
     public partial class Plugin : IExtensionApplication
     {
@@ -37,6 +39,7 @@ namespace Sebeke
             return profileChart = s;
         }
         // Profile graphics carry "SP", kind, key (node key or plan pipe handle); a profile line "SP","PIPE",handle resolves to its plan pipe.
+        // Station labels and ticks carry the profile's key, then ";" and their station or index, so that drawing the profile again erases them.
         // An axis is shared only within the drawing of one profile: the cleanup after the first one erases the earlier drawing's.
         static Entity ProfileItem(Transaction t, BlockTableRecord b, string kind, string key, Func<Entity> make, string layer)
         {
@@ -55,7 +58,7 @@ namespace Sebeke
         {
             var keys = new HashSet<string>();
             foreach (ObjectId id in pipes) { keys.Add(id.Handle.ToString()); var d = Data(t.GetObject(id, OpenMode.ForRead) as Entity); if (d != null && d.Length > 3) { keys.Add(d[2]); keys.Add(d[3]); } }
-            foreach (ObjectId id in b) { var e = t.GetObject(id, OpenMode.ForRead) as Entity; var d = Data(e); if (d != null && d.Length == 3 && d[0] == "SP" && keys.Contains(d[2]) && !e.IsNewObject) { e.UpgradeOpen(); e.Erase(); } }
+            foreach (ObjectId id in b) { var e = t.GetObject(id, OpenMode.ForRead) as Entity; var d = Data(e); if (d != null && d.Length == 3 && d[0] == "SP" && keys.Contains(d[2].Split(';')[0]) && !e.IsNewObject) { e.UpgradeOpen(); e.Erase(); } }
         }
         static ObjectId ProfileAxis(Transaction t, BlockTableRecord b, string key, double along, double x0, double y0)
         {
@@ -85,7 +88,7 @@ namespace Sebeke
         // The frame: width drawn along the chart, height metres of level over the datum (a tick a metre).
         static void DrawProfilePaper(Transaction t, BlockTableRecord b, double x0, double y0, double width, double startGround, double endGround, double vs, double height, Pipe first, double compareGround, bool titleBlock)
         {
-            string key = first.Id.Handle.ToString(); height *= vs; var c = new[] { new Point3d(x0, y0, 0), new Point3d(x0 + width, y0, 0), new Point3d(x0 + width, y0 + height, 0), new Point3d(x0, y0 + height, 0) };
+            string key = profileChart.Key = first.Id.Handle.ToString(); height *= vs; var c = new[] { new Point3d(x0, y0, 0), new Point3d(x0 + width, y0, 0), new Point3d(x0 + width, y0 + height, 0), new Point3d(x0, y0 + height, 0) };
             for (int i = 0; i < 4; i++) ProfileLine(t, b, "PAPER", key, c[i], c[(i + 1) % 4], "TurProfTablo");
             if (compareGround != 0) ProfileText(t, b, "DATUM", key, "Kıyas kotu=" + compareGround.ToString("0.000", DraftCulture), new Point3d(x0, y0 - 2.5, 0), 0);
             if (titleBlock) ProfileText(t, b, "TITLE", key, "BOYKESİT — " + first.Route, new Point3d(x0, y0 + height + 2, 0), 0);
@@ -93,7 +96,7 @@ namespace Sebeke
         static void DrawVerticalTicks(Transaction t, BlockTableRecord b, double x0, double y0, double vs, double height)
         {
             for (int i = 0; i <= height + 1e-9; i++)
-                ProfileItem(t, b, "TICK", F(x0) + ";" + F(y0) + ";" + i, () => new Line(new Point3d(x0 - .5, y0 + i * vs, 0), new Point3d(x0, y0 + i * vs, 0)), "TurProfOlcek");
+                ProfileItem(t, b, "TICK", profileChart.Key + ";" + i, () => new Line(new Point3d(x0 - .5, y0 + i * vs, 0), new Point3d(x0, y0 + i * vs, 0)), "TurProfOlcek");
         }
         // The pipe's invert and crown lines in the chart.
         static void DrawDitchProfile(Transaction t, BlockTableRecord b, double xa, double ya, double xb, double yb, double za, double zb, double first, double axisGround, double compareY, double x0, double y0, double vs, double hRatio, Pipe p)
@@ -106,7 +109,7 @@ namespace Sebeke
         static int DrawIntermediateVertices(Transaction t, BlockTableRecord b, Pipe p, double x0, double y0, double vs, double hRatio, double first, double axisGround, double compareY, int counter) { return counter; }
         static void DrawPipeStationLabel(Transaction t, BlockTableRecord b, double x0, double y0, double station, double level, double axisGround, string caption)
         {
-            ProfileText(t, b, "STATION", F(station), caption + " " + level.ToString("0.00", DraftCulture) + " / " + station.ToString("0.00", DraftCulture), new Point3d(x0 + station * ChartRatio, y0 - 4, 0), Math.PI / 2);
+            ProfileText(t, b, "STATION", profileChart.Key + ";" + F(station), caption + " " + level.ToString("0.00", DraftCulture) + " / " + station.ToString("0.00", DraftCulture), new Point3d(x0 + station * ChartRatio, y0 - 4, 0), Math.PI / 2);
         }
         // Names the pipe's upstream manhole station with its start invert, over the chart.
         static void DrawProfileVertexLabel(Transaction t, BlockTableRecord b, Pipe p, double x0, double y0, double vs, double hRatio, double first, double compareGround)
