@@ -167,8 +167,15 @@ namespace Sebeke.Tests
                 Assert.Equal("STATION@0=4 TICK@0=21", Marks(h));
                 h.Run("SBPROFIL", "50,20", "Profil başlangıcı X=300", "");
                 Assert.Equal("STATION@0=4 STATION@300=2 TICK@0=21 TICK@300=11", Marks(h));
+                Assert.Equal("AXIS@0=0-100/100 AXIS@300=300-340/40 PPIPE@0=0-100/100 PPIPE@300=300-340/40", Cover(h));
+                h.Run("SBPROFIL", "75,0", "");
+                Assert.Equal("AXIS@0=0-100/100 AXIS@300=300-340/40 PPIPE@0=0-100/100 PPIPE@300=300-340/40", Cover(h));
             }
         }
+        // What the axis and ground lines of each chart reach and their drawn length: ANA1's share manhole B-02 with YAN1's.
+        static string Cover(PluginHost h) => string.Join(" ", h.Read(t => h.Entities(t).Where(x => x.Value != null && x.Value[0] == "SP" && (x.Value[1] == "AXIS" || x.Value[1] == "PPIPE"))
+            .GroupBy(x => x.Value[1] + "@" + (((Line)x.Key).StartPoint.X < 150 ? 0 : 300), x => (Line)x.Key).Select(g => g.Key + "=" + g.Min(l => System.Math.Min(l.StartPoint.X, l.EndPoint.X))
+            + "-" + g.Max(l => System.Math.Max(l.StartPoint.X, l.EndPoint.X)) + "/" + g.Sum(l => System.Math.Abs(l.EndPoint.X - l.StartPoint.X))).OrderBy(s => s, System.StringComparer.Ordinal).ToList()));
         // Station labels and scale ticks counted by the chart they stand at (origin 0 or elsewhere).
         static string Marks(PluginHost h) => string.Join(" ", h.Read(t => h.Entities(t).Where(x => x.Value != null && x.Value[0] == "SP" && (x.Value[1] == "STATION" || x.Value[1] == "TICK"))
             .GroupBy(x => x.Value[1] + "@" + ((x.Key is DBText d ? d.Position.X : ((Line)x.Key).StartPoint.X) < 150 ? 0 : 300)).Select(g => g.Key + "=" + g.Count()).OrderBy(s => s, System.StringComparer.Ordinal).ToList()));

@@ -38,8 +38,9 @@ namespace Sebeke
             }
             return profileChart = s;
         }
-        // Profile graphics carry "SP", kind, key (node key or plan pipe handle); a profile line "SP","PIPE",handle resolves to its plan pipe.
-        // Station labels and ticks carry the profile's key, then ";" and their station or index, so that drawing the profile again erases them.
+        // Profile graphics carry "SP", kind, key (plan pipe handle); a profile line "SP","PIPE",handle resolves to its plan pipe.
+        // Station labels, ticks, axis and ground lines carry the profile's key, then ";" and their station, index or manhole key, so that drawing
+        // the profile again erases them and another route's profile keeps its own at a manhole the two share.
         // An axis is shared only within the drawing of one profile: the cleanup after the first one erases the earlier drawing's.
         static Entity ProfileItem(Transaction t, BlockTableRecord b, string kind, string key, Func<Entity> make, string layer)
         {
@@ -56,13 +57,19 @@ namespace Sebeke
         }
         static void CleanupProfileVertexLabels(Transaction t, BlockTableRecord b, IEnumerable<ObjectId> pipes)
         {
-            var keys = new HashSet<string>();
+            var keys = new HashSet<string>(); profileChart.Key = pipes.First().Handle.ToString();
             foreach (ObjectId id in pipes) { keys.Add(id.Handle.ToString()); var d = Data(t.GetObject(id, OpenMode.ForRead) as Entity); if (d != null && d.Length > 3) { keys.Add(d[2]); keys.Add(d[3]); } }
-            foreach (ObjectId id in b) { var e = t.GetObject(id, OpenMode.ForRead) as Entity; var d = Data(e); if (d != null && d.Length == 3 && d[0] == "SP" && keys.Contains(d[2].Split(';')[0]) && !e.IsNewObject) { e.UpgradeOpen(); e.Erase(); } }
+            foreach (ObjectId id in b)
+            {
+                var e = t.GetObject(id, OpenMode.ForRead) as Entity; var d = Data(e); if (d == null || d.Length != 3 || d[0] != "SP") continue;
+                // The axis drawn before the profile's key was known takes it now.
+                if (e.IsNewObject && d[2].StartsWith(";")) Put(e, "SP", d[1], profileChart.Key + d[2]);
+                else if (keys.Contains(d[2].Split(';')[0]) && !e.IsNewObject) { e.UpgradeOpen(); e.Erase(); }
+            }
         }
         static ObjectId ProfileAxis(Transaction t, BlockTableRecord b, string key, double along, double x0, double y0)
         {
-            return ProfileItem(t, b, "AXIS", key, () => new Line(new Point3d(x0 + along * ChartRatio, y0, 0), new Point3d(x0 + along * ChartRatio, y0, 0)), "TurProfCizgi").ObjectId;
+            return ProfileItem(t, b, "AXIS", profileChart.Key + ";" + key, () => new Line(new Point3d(x0 + along * ChartRatio, y0, 0), new Point3d(x0 + along * ChartRatio, y0, 0)), "TurProfCizgi").ObjectId;
         }
         // The ground over the route's pipe that leaves the manhole, from its ground to the next manhole's. The manhole stands where the chart's
         // pipe from the previous point ends (the first one at the previous point), on that pipe's route; the last one is a point.
@@ -76,7 +83,7 @@ namespace Sebeke
             }
             Pipe next = m.Pipes.FirstOrDefault(p => p.A == key && (into == null || p.Route == into.Route)); double y = y0 + (ground - profileChart.BaseInvert) * vs;
             var a = new Point3d(x, y, 0); var z = next == null ? a : new Point3d(x + next.Length * hRatio, y0 + (m.Node(next.B).Ground - profileChart.BaseInvert) * vs, 0);
-            return ProfileItem(t, b, "PPIPE", key, () => new Line(a, z), "TurProfZemin").ObjectId;
+            return ProfileItem(t, b, "PPIPE", profileChart.Key + ";" + key, () => new Line(a, z), "TurProfZemin").ObjectId;
         }
         static double MaxLength(List<Pipe> route) { return route.Sum(p => p.Length) * ChartRatio; }
         static double CriticalInvert(double level) { return Math.Round(level, 3); }
