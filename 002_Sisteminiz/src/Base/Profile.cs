@@ -13,7 +13,7 @@ namespace Sebeke
     {
         public bool Accepted, ComparisonAtStart, TitleBlock = true;
         public double HorizontalScale = 1, VerticalScale = 1, ChartX, BaseY = -100, BaseInvert, AxisGround, CriticalDepth;
-        // The profile being drawn, keyed as its frame is: the handle of its route's first pipe.
+        // The profile being drawn, keyed as its frame is: the handle of its route's first pipe (set by the cleanup of its earlier drawing).
         public string Key;
     }
     public partial class Plugin : IExtensionApplication
@@ -95,7 +95,7 @@ namespace Sebeke
         // The frame: width drawn along the chart, height metres of level over the datum (a tick a metre).
         static void DrawProfilePaper(Transaction t, BlockTableRecord b, double x0, double y0, double width, double startGround, double endGround, double vs, double height, Pipe first, double compareGround, bool titleBlock)
         {
-            string key = profileChart.Key = first.Id.Handle.ToString(); height *= vs; var c = new[] { new Point3d(x0, y0, 0), new Point3d(x0 + width, y0, 0), new Point3d(x0 + width, y0 + height, 0), new Point3d(x0, y0 + height, 0) };
+            string key = first.Id.Handle.ToString(); height *= vs; var c = new[] { new Point3d(x0, y0, 0), new Point3d(x0 + width, y0, 0), new Point3d(x0 + width, y0 + height, 0), new Point3d(x0, y0 + height, 0) };
             for (int i = 0; i < 4; i++) ProfileLine(t, b, "PAPER", key, c[i], c[(i + 1) % 4], "TurProfTablo");
             if (compareGround != 0) ProfileText(t, b, "DATUM", key, "Kıyas kotu=" + compareGround.ToString("0.000", DraftCulture), new Point3d(x0, y0 - 2.5, 0), 0);
             if (titleBlock) ProfileText(t, b, "TITLE", key, "BOYKESİT — " + first.Route, new Point3d(x0, y0 + height + 2, 0), 0);
