@@ -41,10 +41,9 @@ namespace Sebeke
         // Profile graphics carry "SP", kind, key (plan pipe handle); a profile line "SP","PIPE",handle resolves to its plan pipe.
         // Station labels, ticks, axis and ground lines carry the profile's key, then ";" and their station, index or manhole key, so that drawing
         // the profile again erases them and another route's profile keeps its own at a manhole the two share.
-        // An axis is shared only within the drawing of one profile: the cleanup after the first one erases the earlier drawing's.
         static Entity ProfileItem(Transaction t, BlockTableRecord b, string kind, string key, Func<Entity> make, string layer)
         {
-            foreach (ObjectId id in b) { var e = t.GetObject(id, OpenMode.ForRead) as Entity; var d = Data(e); if (d != null && d.Length == 3 && d[0] == "SP" && d[1] == kind && d[2] == key && (kind != "AXIS" || e.IsNewObject)) return e; }
+            foreach (ObjectId id in b) { var e = t.GetObject(id, OpenMode.ForRead) as Entity; var d = Data(e); if (d != null && d.Length == 3 && d[0] == "SP" && d[1] == kind && d[2] == key) return e; }
             Entity n = make(); Add(t, b, n, layer); Put(n, "SP", kind, key); return n;
         }
         static Line ProfileLine(Transaction t, BlockTableRecord b, string kind, string key, Point3d a, Point3d z, string layer)
