@@ -61,7 +61,7 @@ namespace Sebeke
                     r.LocalLs=r.UpstreamLs=r.TotalLs=0;
                     if(ensure!=null)ensure(r.Pipe,0);
                     r.Hydraulic=NetworkEngine.Hydraulics(r.Pipe,0);
-                    r.RainDuration=pathDuration;r.RainIntensity=DemandMethods.Intensity(pathDuration,durations,intensities);
+                    r.RainDuration=pathDuration;r.RainIntensity=DemandMethods.Intensity(Math.Max(pathDuration,durations[0]),durations,intensities);
                     duration[r.Pipe.To]=Math.Max(duration[r.Pipe.To],pathDuration);continue;
                 }
                 var d=Math.Max(pathDuration,durations[0]);

@@ -35,7 +35,7 @@ namespace Sebeke {
   static List<Node> LogicalNodes(Model m){
    var result=new List<Node>();var seen=new HashSet<string>();
    Action<Node> visit=null;
-   visit=n=>{if(!seen.Add(n.Key))return;result.Add(n);
+   visit=n=>{if(n==null||!seen.Add(n.Key))return;result.Add(n);
     foreach(var p in m.Pipes.Where(p=>p.A==n.Key).OrderBy(p=>p.Route).ThenBy(p=>p.Name))visit(m.Node(p.B));
     foreach(var p in m.Pipes.Where(p=>p.B==n.Key).OrderBy(p=>p.Route).ThenBy(p=>p.Name))visit(m.Node(p.A));};
    foreach(var n in m.Nodes.Where(n=>!m.Pipes.Any(p=>p.A==n.Key)).OrderBy(n=>n.P.X).ThenBy(n=>n.P.Y))visit(n);
@@ -84,7 +84,7 @@ namespace Sebeke {
     foreach(var r in results){
      var p=m.Pipes.First(x=>x.Key==r.Key);var u=m.Node(p.A);var d=m.Node(p.B);
      double limit=p.LockA?p.Za:u.Ground-c.MinCover-p.Diameter/1000-c.Wall;
-     var set=m.Pipes.Where(o=>o.A==u.Key).ToList();if(!p.LockA&&set.Count>0)limit=Math.Min(limit,set.Min(o=>o.Za));
+     var set=m.Pipes.Where(o=>o.B==u.Key).ToList();if(!p.LockA&&set.Count>0)limit=Math.Min(limit,set.Min(o=>o.Zb));
      double zb=p.LockB?p.Zb:Math.Min(d.Ground-c.MinCover-p.Diameter/1000-c.Wall,limit-c.MinSlope*Length(m,p));
      if(p.LockB&&!p.LockA)limit=Math.Max(limit,zb+c.MinSlope*Length(m,p));
      proposed[p.Key]=new DesignProposal{Key=p.Key,Za=limit,Zb=zb};}

@@ -47,7 +47,7 @@ namespace Sebeke
             {
                 var dt=new DataTable();string[] hdr={"No","Düzey","Eleman","Açıklama","İzlenecek adım"};foreach(var h in hdr)dt.Columns.Add(h);for(int i=0;i<issues.Count;i++){var x=issues[i];dt.Rows.Add(i.ToString(),x.Level,x.Element,x.Message,IssueHelp10(x.Message));}
                 var g=new DataGridView{Dock=DockStyle.Fill,DataSource=dt,ReadOnly=true,AllowUserToAddRows=false,AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.AllCells,SelectionMode=DataGridViewSelectionMode.FullRowSelect};
-                var filter=new TextBox{Dock=DockStyle.Top};filter.TextChanged+=delegate{dt.DefaultView.RowFilter="No like '%"+filter.Text.Replace("'","''")+"%' or Düzey like '%"+filter.Text.Replace("'","''")+"%' or Eleman like '%"+filter.Text.Replace("'","''")+"%' or Açıklama like '%"+filter.Text.Replace("'","''")+"%'";};
+                var filter=new TextBox{Dock=DockStyle.Top};filter.TextChanged+=delegate{var q=System.Text.RegularExpressions.Regex.Replace(filter.Text,@"[\[\]*%]","[$0]").Replace("'","''");dt.DefaultView.RowFilter="No like '%"+q+"%' or Düzey like '%"+q+"%' or Eleman like '%"+q+"%' or Açıklama like '%"+q+"%'";};
                 var ok=new Button{Text="Seçili bulguyu çizimde göster",Dock=DockStyle.Bottom,Height=40};ObjectId target=ObjectId.Null;Action choose=delegate{var visible=g.SelectedRows.Count>0?g.SelectedRows[0].Index:(g.CurrentRow!=null?g.CurrentRow.Index:-1);if(visible>=0&&int.TryParse(dt.DefaultView[visible]["No"].ToString(),out visible)&&visible>=0&&visible<issues.Count)target=issues[visible].Id;};
                 ok.Click+=delegate{choose();f.DialogResult=DialogResult.OK;};g.CellDoubleClick+=delegate{choose();f.DialogResult=DialogResult.OK;};
                 f.Controls.Add(g);f.Controls.Add(filter);f.Controls.Add(new Label{Dock=DockStyle.Top,Height=42,Text=issues.Count+" bulgu. Filtre: düzey, hat/eleman veya açıklama yazın. Çift tıklayarak çizime gidin."});f.Controls.Add(ok);ShowBrandedDialog(f);if(!target.IsNull)ZoomIssue(target);
@@ -107,6 +107,6 @@ namespace Sebeke
         }
         static string CrossingMessage10(Crossing10 c){return c.Name+": "+(c.IsCrossing?"kesişim":"yaklaşım")+"; düşey dış açıklık "+S(c.Gap)+" m; yatay dış açıklık "+S(c.HorizontalGap)+" m. Denetlenen sınır: "+(c.IsCrossing?"düşey "+S(c.Required):"yatay "+S(c.RequiredHorizontal))+" m.";}
         [CommandMethod("SBGECISKONTROL")]
-        public void CrossingCheck10(){if(!RequireLicense())return;try{using(var t=Doc.Database.TransactionManager.StartTransaction()){var m=Read(t,Doc.Database);var issues=Crossings10(t,m).Select(c=>new ProjectIssue(c.Pipe.Id,c.IsCrossing?"Engel":"Uyarı",c.Name,CrossingMessage10(c))).ToList();CrossingSourceIssues10(t,issues);ShowIssues10(issues,"Altyapı geçişleri ve yatay yaklaşım");}}catch(System.Exception ex){Notice(ex.Message);}}
+        public void CrossingCheck10(){if(!RequireLicense())return;try{using(var t=Doc.Database.TransactionManager.StartTransaction()){var m=Read(t,Doc.Database);var issues=Crossings10(t,m).Where(c=>c.Violates).Select(c=>new ProjectIssue(c.Pipe.Id,c.IsCrossing?"Engel":"Uyarı",c.Name,CrossingMessage10(c))).ToList();CrossingSourceIssues10(t,issues);ShowIssues10(issues,"Altyapı geçişleri ve yatay yaklaşım");}}catch(System.Exception ex){Notice(ex.Message);}}
     }
 }

@@ -380,7 +380,7 @@ namespace Sebeke
                 r.m = m;
                 double a = 500d / Ask("Yatay ölçek 1 /", 1000d);
                 double c = 500d / Ask("Düşey ölçek 1 /", 100d);
-                if (a <= 0d || c <= 0d) throw new System.Exception("Ölçek pozitif olmalı.");
+                if (a <= 0d || c <= 0d || double.IsInfinity(a) || double.IsInfinity(c)) throw new System.Exception("Ölçek pozitif olmalı.");
                 double d = point.Value.Y;
                 var groups = r.m.Pipes.GroupBy(p => p.Route)
                     .OrderBy(g => g.Any(p => p.Role == "Ana") ? 0 : 1)

@@ -152,7 +152,7 @@ namespace Sebeke
                 var picked = m.Pipes.FirstOrDefault(p => p.Id == id);
                 if (picked == null || Data((Entity)t.GetObject(id, OpenMode.ForRead)) == null)
                     throw new Exception("Yalnız çizimde işaretli hat borusu seçin.");
-                var dlg = new GForm("Ofsetli Hat Oluştur", 560, 300);
+                using (var dlg = new GForm("Ofsetli Hat Oluştur", 560, 300)) {
                 var source = new TextBox { Text = picked.Route };
                 var name = new TextBox { Text = picked.Route == "SEBEKE" ? picked.Route + "_OFSET" : picked.Route };
                 var off = new TextBox { Text = "2.00" };
@@ -174,7 +174,7 @@ namespace Sebeke
                 dlg.Controls.Add(ok); dlg.Controls.Add(cancel);
                 if (dlg.ShowDialog() != DialogResult.OK) return;
                 CopyOffset12(t, b, m, source.Text.Trim(), name.Text.Trim(),
-                    Num(off.Text), Num(dz.Text), connect.Checked, Num(shift.Text));
+                    Num(off.Text), Num(dz.Text), connect.Checked, Num(shift.Text)); }
             });
         }
 

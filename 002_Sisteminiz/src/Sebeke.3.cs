@@ -32,7 +32,7 @@ namespace Sebeke
             {
                 var shift = sk.Position - Point3d.Origin;
                 foreach (var p in m.Pipes) { if (!positions.ContainsKey(p.A) || !positions.ContainsKey(p.B)) continue; DraftLine(t, b, positions[p.A] + shift, positions[p.B] + shift, "SB_KROKI", null); }
-                foreach (var gr in m.Pipes.GroupBy(p => p.Route)) { var seg = gr.Where(q => Math.Abs(q.Length) > 1e-8).ToList(); if (seg.Count == 0) continue; var p = seg[seg.Count / 2]; var mid = positions[p.A] + (positions[p.B] - positions[p.A]) * .5 + shift; DraftText(t, b, gr.Key + "  L=" + gr.Sum(x => x.Length).ToString("0.00", DraftCulture) + " m", mid + Vector3d.YAxis * 2, 1, "SB_KROKI", 0, null); }
+                foreach (var gr in m.Pipes.GroupBy(p => p.Route)) { var seg = gr.Where(q => Math.Abs(q.Length) > 1e-8 && positions.ContainsKey(q.A) && positions.ContainsKey(q.B)).ToList(); if (seg.Count == 0) continue; var p = seg[seg.Count / 2]; var mid = positions[p.A] + (positions[p.B] - positions[p.A]) * .5 + shift; DraftText(t, b, gr.Key + "  L=" + gr.Sum(x => x.Length).ToString("0.00", DraftCulture) + " m", mid + Vector3d.YAxis * 2, 1, "SB_KROKI", 0, null); }
                 DraftText(t, b, "ŞEMATİK ŞEBEKE — ÖLÇEKSİZ", sk.Position + new Vector3d(0, -8, 0), 1, "SB_KROKI", 0, null);
             }
         }

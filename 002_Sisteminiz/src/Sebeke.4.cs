@@ -274,6 +274,7 @@ namespace Sebeke
                 ParcelEdge edge;
                 ParcelNode node;
                 string gk;
+                var answer = DialogResult.No;
                 if (e != null)
                 {
                     if (id == "") return;
@@ -281,7 +282,7 @@ namespace Sebeke
                     if (edge == null) return;
                     node = null;
                     gk = edge.Group;
-                    if (result.Edges.Any(delegate (ParcelEdge x) { return x.A == edge.B; }) && MessageBox.Show("Bu parsel borusunu izleyen mansap boruları da silinsin mi? Hayır: yalnız bu boru", "Parsel", MessageBoxButtons.YesNoCancel) != DialogResult.Yes) return;
+                    if (result.Edges.Any(delegate (ParcelEdge x) { return x.A == edge.B; }) && (answer = MessageBox.Show("Bu parsel borusunu izleyen mansap boruları da silinsin mi? Hayır: yalnız bu boru", "Parsel", MessageBoxButtons.YesNoCancel)) == DialogResult.Cancel) return;
                 }
                 else
                 {
@@ -302,12 +303,15 @@ namespace Sebeke
                 }
                 else start = edge.A;
                 result.Edges.Remove(edge);
+                // Yes: the downstream pipes that follow this one go too, with the squares they leave bare.
+                for (var next = answer == DialogResult.Yes ? result.Edges.FirstOrDefault(x => x.A == edge.B) : null; next != null; next = result.Edges.FirstOrDefault(x => x.A == next.B))
+                { Del(t, next.Id); result.Edges.Remove(next); ParcelDeleteCascade(t, result, next.A); }
                 var count = result.Edges.Count(delegate (ParcelEdge x) { return x.Group == gk; });
                 if (count == 0)
                 {
                     var g = result.Groups.FirstOrDefault(delegate (ParcelGroup x) { return x.Key == gk; });
                     if (g != null) { t.GetObject(g.Id, OpenMode.ForWrite).Erase(); result.Groups.Remove(g); }
-                    foreach (var x in result.Nodes.Where(v => v.Group == gk && !result.Edges.Any(r => r.A == v.Key || r.B == v.Key)).ToList()) { Del(t, x.Id); result.Nodes.Remove(x); }
+                    foreach (var x in result.Nodes.Where(v => v.Group == gk && !result.Edges.Any(w => w.A == v.Key || w.B == v.Key)).ToList()) { Del(t, x.Id); result.Nodes.Remove(x); }
                 }
                 else if (node != null) ParcelDeleteCascade(t, result, start);
                 RenderLocked(delegate () { Save(t, result); RenderParcels(t, b); });

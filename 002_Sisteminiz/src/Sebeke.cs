@@ -235,11 +235,11 @@ namespace Sebeke
                 Node a = m.Nodes.FirstOrDefault(x => x.Key == p.A), c = m.Nodes.FirstOrDefault(x => x.Key == p.B); double r = Math.Max(0.1, Math.Min(.9, line.GetParameterAtPoint(nearest) / line.EndParam)); Point3d mid = new Point3d(a.P.X + (c.P.X - a.P.X) * r, a.P.Y + (c.P.Y - a.P.Y) * r, 0);
                 double midGround = a.Ground + (c.Ground - a.Ground) * r, midInvert = a.Invert + (c.Invert - a.Invert) * r;
                 Node n = NewNode(t, b, m, mid, midGround, midGround - midInvert);
-                // Bölme oranını ara dip kotuna aktarma; mevcut boru uçlarını
-                // aynen koru ve derinlik/zemin bilgisini arazi/tasarım sınırıyla hesapla.
+                // Mevcut boru uçlarını aynen koru; iki yeni boru ara bacada
+                // bölme oranıyla bulunan ara dip kotunda birleşir.
                 line.Erase(); m.Pipes.Remove(p);
-                NewPipe(t, b, m, a, n, p.Diameter, p.Route, p.Za, c.Invert, p.Material);
-                NewPipe(t, b, m, n, c, p.Diameter, p.Route, c.Invert, p.Zb, p.Material);
+                NewPipe(t, b, m, a, n, p.Diameter, p.Route, p.Za, midInvert, p.Material);
+                NewPipe(t, b, m, n, c, p.Diameter, p.Route, midInvert, p.Zb, p.Material);
             });
         }
         [CommandMethod("SBPROFIL")]

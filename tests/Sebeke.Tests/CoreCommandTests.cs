@@ -68,6 +68,8 @@ namespace Sebeke.Tests
                 Assert.Equal(3, h.Records("P").Count(p => p[4] == "ANA1"));
                 Point3d c = Center(h, "B-05");
                 Assert.True(System.Math.Abs(c.Y) < 1e-9 && c.X > 15 && c.X < 25);
+                var b5 = h.Records("N").Single(n => n[4] == "B-05");
+                Assert.Equal(new[] { b5[3], b5[3] }, h.Records("P").Where(p => p[2] == b5[1] || p[3] == b5[1]).Select(p => p[p[2] == b5[1] ? 6 : 7]));
             }
         }
 

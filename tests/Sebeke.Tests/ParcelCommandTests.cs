@@ -133,13 +133,17 @@ namespace Sebeke.Tests
         {
             using (var h = new PluginHost())
             {
-                h.Run("SBORNEK", "SBPARSEL", "Mansaptan menbaya çiz=1", "", "50,0", "[Yes]", "50,-10", "60,-10", "");
+                h.Run("SBORNEK", "SBPARSEL", "Mansaptan menbaya çiz=1", "", "50,0", "[Yes]", "50,-10", "60,-10", "70,-10", "");
                 Near(99, Levels(h)["50,0"]);
                 Assert.Contains("0 bulgu", h.Run("SBPARSELKONTROL", ""));
                 h.Run("SBPARSELAYAR", "50,-10", "Akar kotu=98.5", "");
                 Assert.Contains("ters eğim", h.Run("SBPARSELKONTROL", ""));
+                h.Run("SBSIL", "Parsel", "65,-10", "[Cancel]");
+                Assert.Equal(3, h.Records("PE08").Count);
+                h.Run("SBSIL", "Parsel", "65,-10", "[No]");
+                Assert.Equal(2, h.Records("PE08").Count);
                 h.Run("SBSIL", "Parsel", "55,-10", "[Yes]");
-                Assert.Single(h.Records("PE08"));
+                Assert.Empty(h.Records("PE08"));
             }
         }
 
@@ -230,7 +234,9 @@ namespace Sebeke.Tests
             {
                 h.Run("SBORNEK"); Add(h, new Line(new Point3d(20, -10, 0), new Point3d(20, 10, 0)));
                 h.Run("SBGECIS", "20,5", "Doğalgaz", "99.5", "99.7", "0.5", "0.2", "0");
-                string check = h.Run("SBGECISKONTROL", "");
+                string check = h.Run("SBGECISKONTROL", "#2=[", "");
+                Assert.Contains("1 bulgu", check);
+                Assert.DoesNotContain("**", check);
                 Assert.Contains("Doğalgaz: kesişim", check);
                 Assert.Contains("Denetlenen sınır: düşey 0.5", check);
                 h.Run("SBGECISYONET", "#1[0]=1", "[İşaretli kayıt ilişkilerini kaldır]");
@@ -325,6 +331,13 @@ namespace Sebeke.Tests
                     .SelectMany(e => ((BlockTableRecord)t.GetObject(((Layout)t.GetObject(e.Value, OpenMode.ForRead)).BlockTableRecordId, OpenMode.ForRead)).Cast<ObjectId>())
                     .Select(id => t.GetObject(id, OpenMode.ForRead)).OfType<Viewport>().Single());
                 Assert.True(vp.Locked && vp.On && vp.CustomScale == 2);
+            }
+            using (var h = new PluginHost())
+            {
+                h.Run("SBORNEK", "ERASE", "25,0", "75,0", "");
+                Assert.Contains("Hat boş", h.Run("SBPAFTALAYOUT"));
+                Assert.Contains("Hat boş", h.Run("SBPAFTALAYOUT"));
+                Assert.Empty(Sheets(h));
             }
         }
     }

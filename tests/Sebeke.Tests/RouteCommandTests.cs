@@ -87,10 +87,11 @@ namespace Sebeke.Tests
         {
             using (var h = Example())
             {
-                h.Run("SBPROFILKOT", "12.5,-106.5", "", "", "90", "200", "");
-                var p = h.Records("P").Single(x => x[2] == h.Records("N").Single(n => n[4] == "B-01")[1]);
-                Assert.Equal(144.455, double.Parse(p[6], System.Globalization.CultureInfo.InvariantCulture), 3);
-                Assert.Equal(143.960, double.Parse(p[7], System.Globalization.CultureInfo.InvariantCulture), 3);
+                System.Func<string[]> pipe = () => h.Records("P").Single(x => x[2] == h.Records("N").Single(n => n[4] == "B-01")[1]);
+                h.Run("SBPROFILKOT", "12.5,-106.5", "", "", "98.5", "100.5", "");
+                Assert.Equal(new[] { "100.5", "98.5" }, pipe().Skip(6).Take(2));
+                h.Run("SBOZELLIK", "25,0", "Menba kotunu kilitle=1", "", "SBPROFILKOT", "12.5,-106.5", "", "", "99", "100.7", "");
+                Assert.Equal(new[] { "100.5", "99" }, pipe().Skip(6).Take(2));
             }
         }
 
@@ -200,6 +201,9 @@ namespace Sebeke.Tests
                 var texts = h.Read(t => h.Entities(t).Where(x => x.Key.Layer.EndsWith("SB_KROKI")).Select(x => x.Key).OfType<DBText>().Select(x => x.TextString).ToList());
                 Assert.Contains("ŞEMATİK ŞEBEKE — ÖLÇEKSİZ", texts);
                 Assert.Contains("ANA1  L=100.00 m", texts);
+                h.Read(t => { var n = h.Entities(t).Single(x => x.Value != null && x.Value[0] == "N" && x.Value[4] == "B-04").Key; n.UpgradeOpen(); n.Erase(); t.Commit(); return 0; });
+                Assert.DoesNotContain("**", h.Run("SBKROKI", "300,100"));
+                Assert.Equal(2, h.Read(t => h.Entities(t).Count(x => x.Key is DBText d && d.TextString == "ANA1  L=100.00 m")));
             }
         }
         [Fact]
@@ -296,8 +300,10 @@ namespace Sebeke.Tests
             using (var h = Example())
             {
                 h.Run("SBETIKET", "3.7,-5.2", "10,-10");
-                var n = h.Records("N").Single(x => x[4] == "B-01");
-                Assert.Equal(new[] { "15", "-10.8" }, n.Skip(5).Take(2));
+                System.Func<string[]> n = () => h.Records("N").Single(x => x[4] == "B-01");
+                Assert.Equal(new[] { "10", "-10" }, n().Skip(5).Take(2));
+                h.Run("SBPLANAYAR", "Plan ölçeği 1 /=1000", "", "SBETIKET", "12,-10", "20,-20");
+                Assert.Equal(new[] { "20", "-20" }, n().Skip(5).Take(2));
                 Assert.Equal(new Point3d(0, 0, 0), h.Read(t => ((Circle)h.Entities(t).Single(x => x.Value != null && x.Value[0] == "N" && x.Value[4] == "B-01").Key).Center));
             }
         }
@@ -335,7 +341,7 @@ namespace Sebeke.Tests
             using (var h = new PluginHost())
             {
                 Clear("v10-test.txt");
-                Assert.DoesNotContain("FAIL", h.Run("SBTESTV10", "[İptal — aşama sonunda geri al]"));
+                Assert.DoesNotContain("FAIL", h.Run("SBTESTV10"));
                 Assert.Equal(25, Log("v10-test.txt").Length);
                 Assert.All(Log("v10-test.txt"), l => Assert.StartsWith("PASS", l));
             }

@@ -28,6 +28,12 @@ namespace Sebeke.Tests
             s.RecoverBreakline10(new List<SurveyPoint> { P(0, 0), P(20, 0) });
             Assert.True(s.Height(10, 0, out z)); Assert.Equal(0, z, 9);
             Assert.Contains("kesişiyor", Assert.Throws<InvalidOperationException>(() => s.RecoverBreakline10(new List<SurveyPoint> { P(10, -2), P(10, 2, 10) })).Message);
+            // A breakline that fails after its first segment leaves the surface as it was.
+            var t = TerrainSurface.FromPoints(new List<SurveyPoint> { P(0, 0), P(10, -2), P(20, 0), P(10, 2, 10) }, 100);
+            var faces = new List<SurveyTriangle>(t.Faces);
+            Assert.Throws<InvalidOperationException>(() => t.RecoverBreakline10(new List<SurveyPoint> { P(0, 0), P(20, 0), P(30, 30) }));
+            Assert.Equal(faces, t.Faces);
+            Assert.True(t.Height(10, 0, out z)); Assert.Equal(5, z, 9);
             Assert.Contains("çelişkili", Assert.Throws<InvalidOperationException>(() => TerrainSurface.FromPoints(new List<SurveyPoint> { P(0, 0), P(1, 0), P(0, 1), P(0, 0, 1) }, 100)).Message);
         }
 

@@ -86,20 +86,25 @@ namespace Sebeke
         // SBHATSEC's pick: while the cursor moves, the route(s) under it are highlighted and named in the tool tip.
         static PromptEntityResult PickRouteHover124()
         {
-            Document d = Doc; Dictionary<ObjectId, HashSet<string>> owners; var lit = new List<Entity>(); string last = null;
+            Document d = Doc; Dictionary<ObjectId, HashSet<string>> owners; var lit = new List<ObjectId>(); string last = null;
             using (var t = d.Database.TransactionManager.StartTransaction()) owners = RouteObjects123(t, Read(t, d.Database));
             var routes = owners.SelectMany(o => o.Value.Select(r => new { r, o.Key })).ToLookup(x => x.r, x => x.Key);
+            // The highlighted entities are kept by id and opened again to take their highlight off.
+            Action unlight = () => { using (var t = d.Database.TransactionManager.StartTransaction()) foreach (var id in lit.Where(i => !i.IsErased)) ((Entity)t.GetObject(id, OpenMode.ForRead)).Unhighlight(); lit.Clear(); };
             PointMonitorEventHandler hover = (s, e) =>
             {
                 var names = new HashSet<string>(e.Context.GetPickedEntities().SelectMany(p => p.GetObjectIds()).Where(owners.ContainsKey).SelectMany(id => owners[id]));
-                string now = string.Join(" | ", names.OrderBy(x => x)); if (now == last) return; last = now;
-                lit.ForEach(x => x.Unhighlight()); lit.Clear(); if (names.Count == 0) return;
-                using (var t = d.Database.TransactionManager.StartTransaction())
-                    foreach (var id in names.SelectMany(r => routes[r]).Distinct().Where(i => !i.IsErased)) { var x = (Entity)t.GetObject(id, OpenMode.ForRead); if (x.Visible) { x.Highlight(); lit.Add(x); } }
-                e.AppendToolTipText("Hat: " + now + (names.Count > 1 ? " (ortak baca; seçim için boruya gelin)" : ""));
+                string now = string.Join(" | ", names.OrderBy(x => x));
+                if (now != last)
+                {
+                    last = now; unlight();
+                    using (var t = d.Database.TransactionManager.StartTransaction())
+                        foreach (var id in names.SelectMany(r => routes[r]).Distinct().Where(i => !i.IsErased)) { var x = (Entity)t.GetObject(id, OpenMode.ForRead); if (x.Visible) { x.Highlight(); lit.Add(id); } }
+                }
+                if (names.Count > 0) e.AppendToolTipText("Hat: " + now + (names.Count > 1 ? " (ortak baca; seçim için boruya gelin)" : ""));
             };
             d.Editor.PointMonitor += hover;
-            try { return d.Editor.GetEntity("\nSeçilecek hattın borusu veya boru etiketi: "); } finally { d.Editor.PointMonitor -= hover; lit.ForEach(x => x.Unhighlight()); }
+            try { return d.Editor.GetEntity("\nSeçilecek hattın borusu veya boru etiketi: "); } finally { d.Editor.PointMonitor -= hover; unlight(); }
         }
         static bool OwnerMatches10(Entity e, string owner) { return RenderOwner10(e) == owner; }
         static ObjectId[] SelectedIds() { var r = Doc.Editor.SelectImplied(); return r.Status == PromptStatus.OK ? r.Value.GetObjectIds() : new ObjectId[0]; }

@@ -99,6 +99,7 @@ namespace Sebeke
         }
         public void RecoverBreakline10(List<SurveyPoint> chain)
         {
+            List<SurveyTriangle> faces=Faces.ToList(); List<SurveyPoint[]> edges=protectedEdges10.ToList(); try{
             for(int i=1;i<chain.Count;i++)
             {
                 SurveyPoint a=chain[i-1],b=chain[i];
@@ -116,6 +117,7 @@ namespace Sebeke
                     throw new InvalidOperationException("Kırık çizgi ile yüzey uç kotları çelişiyor.");
                 for(int k=1;k<seq.Count;k++) RecoverEdge10(seq[k-1],seq[k]);
             }
+            }catch{Faces.Clear();Faces.AddRange(faces);protectedEdges10.Clear();protectedEdges10.AddRange(edges);indexedCount=-1;throw;}
             indexedCount=-1;
         }
         private void RecoverEdge10(SurveyPoint a,SurveyPoint b)

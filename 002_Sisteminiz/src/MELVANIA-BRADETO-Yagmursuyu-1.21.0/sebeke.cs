@@ -57,12 +57,13 @@ namespace Sebeke
         private static HashSet<string> Routes123(Transaction t,string record){ return new HashSet<string>(ReadRecord10(t,Doc.Database,record),StringComparer.Ordinal); }
         private static void RestoreRouteVisibility123(Transaction t)
         {
+            var kept=new List<string>();
             foreach(var s in ReadRecord10(t,Doc.Database,HiddenEntities123))
             { long h; if(!long.TryParse(s,NumberStyles.HexNumber,CultureInfo.InvariantCulture,out h))continue;
               try{var id=Doc.Database.GetObjectId(false,new Handle(h),0); if(id.IsNull||id.IsErased)continue; var e=t.GetObject(id,OpenMode.ForRead)as Entity;
-                if(e!=null&&Data(e)!=null&&!e.Visible){e.UpgradeOpen();e.Visible=true;}}catch(Gssoft.Gscad.Runtime.Exception){}
+                if(e!=null&&Data(e)!=null&&!e.Visible){e.UpgradeOpen();e.Visible=true;}}catch(Gssoft.Gscad.Runtime.Exception){kept.Add(s);}
             }
-            WriteRecord10(t,Doc.Database,HiddenEntities123,new string[0]);
+            WriteRecord10(t,Doc.Database,HiddenEntities123,kept);
         }
         private static Dictionary<ObjectId,HashSet<string>> RouteObjects123(Transaction t,Model m)
         {

@@ -155,6 +155,7 @@ namespace Sebeke
                     using (Transaction t = Doc.Database.TransactionManager.StartTransaction())
                     { DBDictionary layouts = (DBDictionary)t.GetObject(Doc.Database.LayoutDictionaryId, OpenMode.ForRead); if (layouts.Contains(name)) continue; }
                     ObjectId layoutId = LayoutManager.Current.CreateLayout(name);
+                    try {
                     using (Transaction t = Doc.Database.TransactionManager.StartTransaction())
                     {
                         Model m = Read(t, Doc.Database);
@@ -171,6 +172,7 @@ namespace Sebeke
                         space.AppendEntity(title); t.AddNewlyCreatedDBObject(title, true); Put(title, "V_TITLE", markerId.Handle.ToString());
                         t.Commit(); count++;
                     }
+                    } catch { LayoutManager.Current.DeleteLayout(name); throw; }
                 }
                 if (count > 0) using (Transaction t = Doc.Database.TransactionManager.StartTransaction()) { SheetTitles10(t, Read(t, Doc.Database)); t.Commit(); }
                 Doc.Editor.WriteMessage("\n" + count + " baskı yerleşimi oluşturuldu. Kilitli görünüş oranı: 2 kağıt mm / profil çizim birimi. PLOT'ta kağıt birimini mm, baskıyı 1:1 seçin; yazıcı ve uygun kağıt boyutunu belirleyin. Mevcut SB yerleşimleri tekrar oluşturulmaz.");

@@ -91,7 +91,7 @@ namespace Sebeke
                 AssertTest(revisions.Rows.Count == 1 && Convert.ToString(revisions.Rows[0][1]) == "Değişti", "Arşivden Excel revizyon farkı çap değişimini bulur", results);
                 loaded.Pipes[0].Diameter -= 100;
                 bool cancelled = false; int completedStages = 0; try { using (var nested = Doc.Database.TransactionManager.StartTransaction()) { RefreshStages10(1000, new[] { "Test değişikliği", "İptal sonrası çalışmamalı" }, () => WriteRecord10(nested, Doc.Database, "BSH_CANCEL_TEST10", "OLMAMALI"), () => completedStages = 1); nested.Commit(); } } catch (OperationCanceledException) { cancelled = true; }
-                AssertTest(cancelled && completedStages == 1 && ReadRecord10(t, Doc.Database, "BSH_CANCEL_TEST10").Length == 0, "CAD aşama iptali kalan işleri durdurur ve kayıt değişikliğini geri alır", results);
+                AssertTest(!cancelled && completedStages == 1 && ReadRecord10(t, Doc.Database, "BSH_CANCEL_TEST10").Length == 1, "CAD aşamaları bitince pencere kapanır; iptal edilmeyen iş korunur", results);
                 ValidateRule10("ILBANK", "*", "BB", "200", "500", "40", ".3", "15", "1", "Deneme / 2026 / 1"); AssertTest(true, "Kaynaklı çap kuralı kabul edilir", results);
                 bool badRule = false; try { ValidateRule10("ILBANK", "*", "BB", "500", "200", "40", ".3", "15", "1", ""); } catch { badRule = true; }
                 AssertTest(badRule, "Kaynağı eksik ve aralığı ters kural reddedilir", results);

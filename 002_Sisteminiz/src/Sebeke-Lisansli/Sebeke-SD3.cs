@@ -119,7 +119,7 @@ namespace Sebeke {
    var current=((Circle)t.GetObject(node.Id,OpenMode.ForRead)).Center;
    var p=normal.Value;
    double ratio=DrawingStyle(t).Scale/500.0;
-   var v=new Vector3d((p.X-current.X)/ratio,(p.Y-current.Y)/ratio,0);
+   var v=new Vector3d(p.X-current.X-node.LabelX,p.Y-current.Y-node.LabelY,0);
    var c=(Circle)t.GetObject(node.Id,OpenMode.ForWrite);
    var old=c.Center;
    c.Center=p+new Vector3d(2*ratio,0,0);

@@ -64,7 +64,7 @@ namespace Sebeke
             public NumericUpDown Number(string label, double value, double min, double max, int digits) { NumericUpDown n = new NumericUpDown { Minimum = (decimal)min, Maximum = (decimal)max, DecimalPlaces = digits, Value = (decimal)Math.Max(min, Math.Min(max, value)), Increment = digits > 0 ? new decimal(1, 0, 0, false, 2) : new decimal(1) }; Add(label, n); return n; }
             public TextBox String(string label, string value) { TextBox t = new TextBox { Text = value, MaxLength = 100 }; Add(label, t); return t; }
             public CheckBox Flag(string label, bool value) { CheckBox c = new CheckBox { Checked = value }; Add(label, c); return c; }
-            public decimal Value { get { return table.Controls.OfType<NumericUpDown>().Select(n => n.Value).LastOrDefault(); } } public bool Checked { get { return table.Controls.OfType<CheckBox>().Select(c => c.Checked).LastOrDefault(); } }
+            public bool Checked { get { return table.Controls.OfType<CheckBox>().Select(c => c.Checked).LastOrDefault(); } }
         }
         private class Point3dHolder { public Point3d P; }
         private class ProjectIssue { public ObjectId Id; public string Level, Element, Message; public ProjectIssue(ObjectId id, string level, string element, string message) { Id = id; Level = level; Element = element; Message = message; }

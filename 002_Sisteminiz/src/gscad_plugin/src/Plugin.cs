@@ -129,7 +129,7 @@ namespace Sebeke
                 using(var timer=new Timer{Interval=80}){timer.Tick+=delegate
                 {
                     if(running||cancelled||next>=stages.Length)return;running=true;
-                    try{label.Text=names[next];stages[next]();progress.Value=++next;if(next>=stages.Length)timer.Stop();}
+                    try{label.Text=names[next];stages[next]();progress.Value=++next;if(next>=stages.Length){timer.Stop();f.Close();}}
                     catch(TargetInvocationException e){error=e.InnerException??e;timer.Stop();f.Close();}
                     catch(Exception e){error=e;timer.Stop();f.Close();}
                     finally{running=false;}

@@ -125,7 +125,7 @@ namespace Sebeke
             var c = ents.Where(e=>e is DBText&&PlanText09((DBText)e)||e is Circle&&Data(e)!=null&&Data(e).Length>=3&&Data(e)[1]=="CALLOUT").ToList();
             var cc = c.OfType<Circle>().Where(e=>{var d=Data(e); return d!=null&&d.Length>=3&&d[1]=="CALLOUT";}).GroupBy(e=>Data(e)[2]).ToDictionary(g=>g.Key,g=>g.First());
             var tx = c.OfType<DBText>().Where(e=>Data(e).Length>=3).ToLookup(e=>Data(e)[2]);
-            var ln = ents.OfType<Line>().Where(e=>Data(e)!=null&&Data(e).Length>=3&&Data(e)[1]=="LEADER").ToLookup(e=>Data(e)[2]);
+            var ln = b.Cast<ObjectId>().Where(id=>!id.IsErased).Select(id=>t.GetObject(id, OpenMode.ForRead)).OfType<Line>().Where(e=>Data(e)!=null&&Data(e).Length>=3&&Data(e)[1]=="LEADER").ToLookup(e=>Data(e)[2]);
             var locked = RestoreLocks10(t,b); double k=DrawingStyle(t).Scale/500.0; double cell=Math.Max(1,12*k);
             var cells=new Dictionary<string,List<Entity>>();
             Func<Extents3d,IEnumerable<string>> keys=ex=>{long ix0=(long)Math.Floor(ex.MinPoint.X/cell),iy0=(long)Math.Floor(ex.MinPoint.Y/cell),ix1=(long)Math.Floor(ex.MaxPoint.X/cell),iy1=(long)Math.Floor(ex.MaxPoint.Y/cell);var res=new List<string>();for(long ix=ix0;ix<=ix1;ix++)for(long iy=iy0;iy<=iy1;iy++)res.Add(ix+"/"+iy);return res;};

@@ -162,7 +162,7 @@ namespace Gssoft.Gscad.DatabaseServices
         public ObjectId BlockTableRecordId => Block == 0 ? ObjectId.Null : new ObjectId(Db, Block);
     }
 
-    /// <summary>Creates layouts in the working database, each with its own paper space block.</summary>
+    /// <summary>Creates and deletes layouts in the working database, each with its own paper space block.</summary>
     public sealed class LayoutManager
     {
         public static LayoutManager Current { get; } = new LayoutManager();
@@ -181,6 +181,18 @@ namespace Gssoft.Gscad.DatabaseServices
                 b.LayoutH = dict.SetAt(name, l).H;
                 t.Commit();
                 return l.ObjectId;
+            }
+        }
+        /// <summary>Deletes the layout and its paper space block.</summary>
+        public void DeleteLayout(string name)
+        {
+            var db = HostApplicationServices.WorkingDatabase ?? throw new RxException(ErrorStatus.NoDatabase, "No working database");
+            using (var t = db.TransactionManager.StartTransaction())
+            {
+                var dict = (DBDictionary)t.GetObject(db.LayoutDictionaryId, OpenMode.ForWrite);
+                var l = (Layout)t.GetObject(dict.GetAt(name), OpenMode.ForWrite);
+                dict.Remove(name); t.GetObject(l.BlockTableRecordId, OpenMode.ForWrite).Erase(); l.Erase();
+                t.Commit();
             }
         }
     }
