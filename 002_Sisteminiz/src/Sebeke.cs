@@ -231,7 +231,7 @@ namespace Sebeke
             {
                 Pipe p = ResolvePipe(t, m, id); if (p == null) return; PromptPointResult pr = Doc.Editor.GetPoint("\nAra baca: "); if (pr.Status != PromptStatus.OK) return;
                 Line line = (Line)t.GetObject(p.Id, OpenMode.ForWrite);
-                Point3d nearest = line.GetClosestPointTo(pr.Value, false); if (pr.Value.DistanceTo(nearest) > 3) Note("Boru üzerine seçin.");
+                Point3d nearest = line.GetClosestPointTo(pr.Value, false); if (pr.Value.DistanceTo(nearest) > 3) { Note("Boru üzerine seçin."); return; }
                 Node a = m.Nodes.FirstOrDefault(x => x.Key == p.A), c = m.Nodes.FirstOrDefault(x => x.Key == p.B); double r = Math.Max(0.1, Math.Min(.9, line.GetParameterAtPoint(nearest) / line.EndParam)); Point3d mid = new Point3d(a.P.X + (c.P.X - a.P.X) * r, a.P.Y + (c.P.Y - a.P.Y) * r, 0);
                 double midGround = a.Ground + (c.Ground - a.Ground) * r, midInvert = a.Invert + (c.Invert - a.Invert) * r;
                 Node n = NewNode(t, b, m, mid, midGround, midGround - midInvert);

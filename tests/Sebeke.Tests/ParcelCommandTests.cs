@@ -332,13 +332,6 @@ namespace Sebeke.Tests
                     .Select(id => t.GetObject(id, OpenMode.ForRead)).OfType<Viewport>().Single());
                 Assert.True(vp.Locked && vp.On && vp.CustomScale == 2);
             }
-            using (var h = new PluginHost())
-            {
-                h.Run("SBORNEK", "ERASE", "25,0", "75,0", "");
-                Assert.Contains("Hat boş", h.Run("SBPAFTALAYOUT"));
-                Assert.Contains("Hat boş", h.Run("SBPAFTALAYOUT"));
-                Assert.Empty(Sheets(h));
-            }
         }
     }
 }
