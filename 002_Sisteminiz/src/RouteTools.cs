@@ -30,6 +30,7 @@ namespace Sebeke
         {
             var edges = source.ToList();
             if (!edges.Any(e => e.Id == first) || !edges.Any(e => e.Id == last)) throw new InvalidOperationException("Aralık uçları bulunamadı.");
+            bool fork = false;
             Func<string, string, List<string>> walk = delegate (string a, string b)
             {
                 var route = new List<string>();
@@ -39,13 +40,13 @@ namespace Sebeke
                     route.Add(e.Id);
                     if (e.Id == b) return route;
                     var next = edges.Where(x => x.From == e.To).ToList();
-                    if (next.Count > 1) throw new InvalidOperationException("Aralık akış yönünde tek olmalı.");
+                    if (next.Count > 1) { fork = true; return null; }
                     e = next.FirstOrDefault();
                 }
                 return null;
             };
             var downstream = walk(first, last) ?? walk(last, first);
-            if (downstream == null) throw new InvalidOperationException("Seçilen borular aynı akış yolu üzerinde değil.");
+            if (downstream == null) throw new InvalidOperationException(fork ? "Aralık akış yönünde tek olmalı." : "Seçilen borular aynı akış yolu üzerinde değil.");
             return downstream;
         }
     }

@@ -27,6 +27,9 @@ namespace Sebeke.Tests
             {
                 h.Run("SBTOPLU", "Hat", "25,0", "Çapı değiştir=1", "Yeni iç çap (mm)=400", "", "");
                 Assert.Equal(new[] { "ANA1 400", "ANA1 400", "YAN1 250" }, h.Records("P").Select(p => p[4] + " " + p[5]).OrderBy(x => x));
+                h.Run("SBHAT", "", "100,0", "150,0", "", "SBHAT", "", "100,0", "100,-40", "");
+                h.Run("SBTOPLU", "Aralik", "75,0", "25,0", "Çapı değiştir=1", "Yeni iç çap (mm)=500", "", "");
+                Assert.Equal(new[] { "500", "500" }, h.Records("P").Where(p => p[4] == "ANA1").Select(p => p[5]));
             }
         }
 
