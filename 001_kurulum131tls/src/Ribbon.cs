@@ -1,17 +1,14 @@
 using System;
-using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
-using Microsoft.Win32;
 namespace RenbeRo {
 internal static class RibbonFiles {
   internal static bool Valid(string path) {
     try {
-      using (ZipArchive z=ZipFile.OpenRead(path)) foreach(string f in new[]{"MenuGroup.cui","RibbonRoot.cui","WorkspaceRoot.cui"}) { ZipArchiveEntry n=z.GetEntry(f); if(n==null) return false; using(Stream s=n.Open()) if(!XDocument.Load(s).ToString().Contains("BSH_")) return false; }
+      using (ZipArchive z=ZipFile.OpenRead(path)) foreach(string f in new[]{"MenuGroup.cui","RibbonRoot.cui","WorkspaceRoot.cui"}) { ZipArchiveEntry entry=z.GetEntry(f); if(entry==null) return false; using(Stream s=entry.Open()) if(!XDocument.Load(s).ToString().Contains("BSH_")) return false; }
       return true;
     } catch(IOException) { return false; } catch(InvalidDataException) { return false; } catch(XmlException) { return false; }
   }
@@ -54,9 +51,9 @@ public static class RibbonMaker {
         ribbon.Root.Element("RibbonPanelSourceCollection").Add(source);
         tab.Add(new XElement("RibbonPanelSourceReference",new XAttribute("UID","BSH_REF_"+i),new XAttribute("PanelId",panel),new XAttribute("ResizeStyle","Default"),Rev()));
         for(int b=1;b<Groups[i].Length;b++) {
-          string[] p=Groups[i][b].Split('|'); string id="BSH_"+p[1];
-          macros.Add(new XElement("MenuMacro",new XAttribute("UID",id),new XElement("Macro",new XAttribute("type","Any"),Rev(),new XElement("Name",p[0]),new XElement("Command","^C^C"+p[1]+" "),new XElement("HelpString",p[0]),new XElement("SmallImage",new XAttribute("Name",Path.Combine(iconFolder,p[1]+".png"))),new XElement("LargeImage",new XAttribute("Name",Path.Combine(iconFolder,p[1]+".png"))))));
-          source.Add(new XElement("RibbonRow",new XAttribute("UID",id+"_ROW"),Rev(),new XElement("RibbonCommandButton",new XAttribute("UID",id+"_BTN"),new XAttribute("Id","AcRibbonCommandButton"),new XAttribute("Text",p[0]),new XAttribute("ButtonStyle","SmallWithText"),new XAttribute("MenuMacroID",id),new XElement("TooltipTitle",p[0]),Rev())));
+          string[] item=Groups[i][b].Split('|'); string id="BSH_"+item[1];
+          macros.Add(new XElement("MenuMacro",new XAttribute("UID",id),new XElement("Macro",new XAttribute("type","Any"),Rev(),new XElement("Name",item[0]),new XElement("Command","^C^C"+item[1]+" "),new XElement("HelpString",item[0]),new XElement("SmallImage",new XAttribute("Name",Path.Combine(iconFolder,item[1]+".png"))),new XElement("LargeImage",new XAttribute("Name",Path.Combine(iconFolder,item[1]+".png"))))));
+          source.Add(new XElement("RibbonRow",new XAttribute("UID",id+"_ROW"),Rev(),new XElement("RibbonCommandButton",new XAttribute("UID",id+"_BTN"),new XAttribute("Id","AcRibbonCommandButton"),new XAttribute("Text",item[0]),new XAttribute("ButtonStyle","SmallWithText"),new XAttribute("MenuMacroID",id),new XElement("TooltipTitle",item[0]),Rev())));
         }
       }
       foreach(XElement root in space.Descendants("WSRibbonRoot")) {
@@ -69,36 +66,7 @@ public static class RibbonMaker {
     }
   }
   private static XElement Rev() { return new XElement("ModifiedRev",new XAttribute("MajorVersion",0),new XAttribute("MinorVersion",0),new XAttribute("UserVersion",1)); }
-  private static XDocument Read(ZipArchive z,string n) { using(Stream s=z.GetEntry(n).Open()) return XDocument.Load(s); }
-  private static void Write(ZipArchive z,string n,XDocument x) { z.GetEntry(n).Delete(); using(Stream s=z.CreateEntry(n).Open()) x.Save(s); }
-}
-internal sealed class ProfileGuard {
-  private const string Own="RenbeRo-2025";
-  private readonly Dictionary<string,string> originals=new Dictionary<string,string>();
-  public static ProfileGuard Capture(string folder) {
-    ProfileGuard guard=new ProfileGuard();
-    using(RegistryKey g=Registry.CurrentUser.OpenSubKey(@"Software\Gstarsoft\GstarCAD\R25")) {
-      if(g==null) throw new Exception("GstarCAD 2025'i önce normal kısayolundan bir kez açıp kapatın.");
-      foreach(string n in g.GetSubKeyNames()) {
-        string path=@"Software\Gstarsoft\GstarCAD\R25\"+n+@"\Profiles";
-        using(RegistryKey k=Registry.CurrentUser.OpenSubKey(path,true)) {
-          if(k==null) continue; string current=k.GetValue("") as string; if(string.IsNullOrEmpty(current)) continue;
-          string backup=Path.Combine(folder,"normal-profile-"+n+".txt");
-          if(current==Own) {
-            if(!File.Exists(backup)) throw new Exception("GstarCAD seçeneklerinden normal profilinizi etkinleştirip kapatın; ardından MELVANIA CalriRio'i açın.");
-            current=File.ReadAllText(backup);
-            using(RegistryKey p=k.OpenSubKey(current)) if(p==null || current==Own) throw new Exception("Önceki GstarCAD profili bulunamadı.");
-          } else File.WriteAllText(backup,current);
-          guard.originals.Add(path,current);
-        }
-      }
-    }
-    if(guard.originals.Count==0) throw new Exception("GstarCAD normal profili bulunamadı.");
-    return guard;
-  }
-  private void Restore() {
-    foreach(KeyValuePair<string,string> item in originals) using(RegistryKey k=Registry.CurrentUser.OpenSubKey(item.Key,true)) { if(k!=null && string.Equals(k.GetValue("") as string,Own,StringComparison.Ordinal)) k.SetValue("",item.Value,RegistryValueKind.String); }
-  }
-  public void Watch(Process process) { try { while(!process.WaitForExit(100)) Restore(); } finally { Restore(); } }
+  private static XDocument Read(ZipArchive z,string name) { using(Stream s=z.GetEntry(name).Open()) return XDocument.Load(s); }
+  private static void Write(ZipArchive z,string name,XDocument document) { z.GetEntry(name).Delete(); using(Stream s=z.CreateEntry(name).Open()) document.Save(s); }
 }
 }
