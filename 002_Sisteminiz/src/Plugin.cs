@@ -1,164 +1,429 @@
-using Gssoft.Gscad.Runtime;
-using Gssoft.Gscad.ApplicationServices;
-using Gssoft.Gscad.DatabaseServices;
-using Gssoft.Gscad.Geometry;
-using Gssoft.Gscad.EditorInput;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using Gssoft.Gscad.ApplicationServices;
+using Gssoft.Gscad.DatabaseServices;
+using Gssoft.Gscad.EditorInput;
+using Gssoft.Gscad.Geometry;
+using Gssoft.Gscad.Runtime;
+using Gssoft.Gscad.Windows;
+using Application = Gssoft.Gscad.ApplicationServices.Application;
 namespace Sebeke
 {
- public partial class Plugin : IExtensionApplication
- {
-  static Image CommandIcon(string command) {
-   if (command=="SBPARSELEKLE") command="SBEKLE";
-   if (command=="SBPARSELBOL") command="SBHATBOL";
-   if (command=="SBPARSELBIRLESTIR") command="SBHATBIRLESTIR";
-   if (command=="SBPARSELTERS") command="SBTERS";
-   Image cached; if (commandIcons.TryGetValue(command, out cached)) return cached;
-   var bmp = new Bitmap(28, 28);
-   using (var g = Graphics.FromImage(bmp)) {
-    g.SmoothingMode = SmoothingMode.AntiAlias;
-    g.Clear(Color.Transparent);
-    using (var pen = new Pen(BrandOrange, 2f)) using (var accent = new Pen(Color.FromArgb(255, 205, 150), 2f)) using (var brush = new SolidBrush(BrandOrange)) {
-     pen.EndCap = pen.StartCap = LineCap.Round;
-     Action<float, float, float, float> line = (x1, y1, x2, y2) => g.DrawLine(pen, x1, y1, x2, y2);
-     Action<float, float> node = (x, y) => g.FillEllipse(Brushes.White, x - 2, y - 2, 4, 4);
-     if (command == "SBCAPKATALOG" || command == "SBCAPTASARIM") {
-      g.DrawEllipse(pen, 2, 12, 8, 8);
-      g.DrawEllipse(pen, 13, 7, 13, 13);
-      if (command == "SBCAPKATALOG") { g.DrawLine(accent, 15, 24, 18, 26); g.DrawLine(accent, 18, 26, 25, 21); }
-      else { line(3, 6, 12, 6); line(8, 3, 12, 6); line(8, 9, 12, 6); }
-     }
-     else if (command == "SBHATBOL") { line(2, 14, 10, 14); line(18, 14, 26, 14); g.DrawLine(accent, 17, 3, 11, 25); node(3, 14); node(25, 14); }
-     else if (command == "SBHATBIRLESTIR" || command == "SBATAMA") { line(3, 5, 14, 14); line(3, 23, 14, 14); line(14, 14, 25, 14); node(3, 5); node(3, 23); node(14, 14); node(25, 14); }
-     else if (command == "SBEKLE") { line(2, 15, 26, 15); node(14, 15); g.DrawLine(accent, 19, 3, 19, 9); g.DrawLine(accent, 16, 6, 22, 6); }
-     else if (command == "SBTASI" || command == "SBETIKET") { line(14, 2, 14, 26); line(2, 14, 26, 14); line(14, 2, 10, 6); line(14, 2, 18, 6); line(26, 14, 22, 10); line(26, 14, 22, 18); node(14, 14); }
-     else if (command == "SBTERS") { line(3, 8, 24, 8); line(24, 8, 20, 4); line(24, 8, 20, 12); line(25, 20, 4, 20); line(4, 20, 8, 16); line(4, 20, 8, 24); }
-     else if (command == "SBYENILE") { g.DrawArc(pen, 4, 4, 20, 20, 40, 280); line(25, 9, 21, 3); line(21, 3, 17, 8); }
-     else if (command == "SBARAZI" || command == "SBARAZIKES") { g.DrawLines(pen, new[] { new Point(2, 23), new Point(10, 7), new Point(16, 16), new Point(21, 11), new Point(26, 23) }); line(2, 23, 26, 23); if (command == "SBARAZIKES") { g.DrawLine(accent, 18, 2, 26, 10); g.DrawLine(accent, 26, 2, 18, 10); } }
-     else if (command == "SBYAGIS") { g.DrawArc(pen, 4, 3, 12, 11, 170, 180); g.DrawArc(pen, 13, 5, 11, 9, 180, 180); line(3, 13, 25, 13); line(8, 18, 6, 24); line(15, 18, 13, 24); line(22, 18, 20, 24); }
-     else if (command == "SBATIKSU") { g.DrawEllipse(pen, 9, 2, 9, 9); g.DrawArc(pen, 4, 12, 20, 19, 180, 180); line(4, 22, 24, 22); }
-     else if (command == "SBHAVZA") { g.FillPolygon(brush, new[] { new Point(3, 7), new Point(19, 3), new Point(25, 20), new Point(7, 25) }); g.DrawPolygon(pen, new[] { new Point(3, 7), new Point(19, 3), new Point(25, 20), new Point(7, 25) }); line(8, 12, 20, 12); line(10, 17, 21, 17); }
-     else if (command == "SBPROFIL" || command == "SBPROFILKOT" || command == "SBPROFILAYAR") { line(3, 3, 3, 25); line(3, 25, 26, 25); g.DrawLines(pen, new[] { new Point(4, 8), new Point(11, 11), new Point(18, 10), new Point(25, 17) }); g.DrawLine(accent, 5, 16, 24, 22); if (command == "SBPROFILKOT") { line(17, 4, 25, 10); line(16, 5, 24, 11); } }
-     else if (command == "SBPAFTA" || command == "SBPAFTALAYOUT" || command == "SBPLANAYAR") { g.DrawRectangle(pen, 3, 4, 22, 20); line(5, 19, 23, 19); line(17, 19, 17, 24); g.DrawLines(accent, new[] { new Point(6, 10), new Point(12, 14), new Point(21, 12) }); }
-     else if (command == "SBHATALAR" || command == "SBKONTROL") { g.DrawPolygon(accent, new[] { new Point(14, 3), new Point(26, 24), new Point(2, 24) }); line(14, 10, 14, 16); g.FillEllipse(brush, 13, 19, 2, 2); }
-     else if (command == "SBHESAP" || command == "SBCSV" || command == "SBEXCEL" || command == "SBDAGILIM") { g.DrawRectangle(pen, 3, 3, 22, 22); line(3, 10, 25, 10); line(3, 17, 25, 17); line(11, 3, 11, 25); if (command == "SBEXCEL" || command == "SBCSV") { g.DrawLine(accent, 17, 20, 26, 20); g.DrawLine(accent, 23, 17, 26, 20); g.DrawLine(accent, 23, 23, 26, 20); } }
-     else if (command == "SBREVIZYON") { g.DrawArc(pen, 3, 3, 22, 22, 25, 310); line(14, 6, 14, 14); line(14, 14, 20, 18); }
-     else if (command == "SBOZELLIK" || command == "SBTOPLU" || command == "SBKRITER" || command == "SBKURUM" || command == "SBHATAYAR" || command == "SBBORU" || command == "SBTASARIM") { for (int y = 6; y <= 22; y += 8) { line(3, y, 25, y); int x = y == 14 ? 18 : 9; g.FillRectangle(Brushes.Black, x - 2, y - 3, 4, 6); g.DrawRectangle(pen, x - 2, y - 3, 4, 6); } }
-     else { line(4, 22, 14, 13); line(14, 13, 24, 6); line(5, 4, 14, 13); node(4, 22); node(14, 13); node(24, 6); node(5, 4); }
+    public partial class Plugin : IExtensionApplication
+    {
+        [CommandMethod("SBPANEL")]
+        public void Panel()
+        {
+            if (!RequireLicense())
+                return;
+            Hook(Doc);
+
+            if (palette == null)
+            {
+                palette = new PaletteSet("MELVANIA CalriRio • v13.1");
+                palette.MinimumSize = new Size(340, 560);
+
+                TabControl tabs = new TabControl { Dock = DockStyle.Fill };
+                Tab(tabs, "Şebeke", new[] {
+                    "Ana / yan hat çiz|SBHAT", "Polyline dönüştür|SBPOLY",
+                    "Araya baca ekle|SBEKLE", "Baca taşı|SBTASI",
+                    "Baca sil ve hattı tamamla|SBBACASIL", "Özellik formu|SBOZELLIK",
+                    "Toplu / aralık özellikleri|SBTOPLU", "Hattı ikiye böl|SBHATBOL",
+                    "Hatları birleştir|SBHATBIRLESTIR", "Hat adı ve türü|SBHATAYAR", "Hat isimleri tablosu|SBHATLAR",
+                    "Hat seç|SBHATSEC", "Geçici hat renkleri|SBHATRENK",
+                    "Hat yönetimi / görünürlük|SBHATYONET",
+                    "Baca yeniden numaralandır|SBNUMARA", "Hat / boru / baca sil|SBSIL",
+                    "Şematik şebeke krokisi|SBKROKI", "Parsel hattı çiz|SBPARSEL",
+                    "Parsel polyline dönüştür|SBPARSELPOLY",
+                    "Parsel kot / eğim düzenle|SBPARSELAYAR",
+                    "Parsel baca ekle|SBPARSELEKLE",
+                    "Parsel baca sil / tamamla|SBPARSELBACASIL",
+                    "Parsel hattı ters çevir|SBPARSELTERS",
+                    "Parsel hattı böl|SBPARSELBOL",
+                    "Parsel hatlarını birleştir|SBPARSELBIRLESTIR",
+                    "Plan ölçeği / kurum etiketi|SBPLANAYAR",
+                    "Akış yönünü ters çevir|SBTERS",
+                    "Baca etiketini taşı|SBETIKET", "Yenile|SBYENILE"});
+                Tab(tabs, "Sistemler", new[] {
+                    "Etkin sistem / görünürlük|SBSISTEM",
+                    "Hattan diğer sistemi oluştur|SBOFSETSISTEM",
+                    "Atıksu aç / kapat|SBATIKSUACIKAPAT",
+                    "Yağmursuyu aç / kapat|SBYAGMURACIKAPAT",
+                    "Mevcut sistem türünü değiştir|SBSISTEMTURU" });
+                Tab(tabs, "Yönetim", new[] {
+                    "Lisans / aktivasyon|SBLISANS", "Çap / eğim / düşü kriterleri|SBKRITER13", "Derinlikten akar kotu|SBDERINLIK",
+                    "Otomatik ara baca / düşü|SBDUSUTASARIM", "Sistem çakışmaları|SBSISTEMCAKIS", "3B şebeke modeli|SB3B",
+                    "Sürüm / günlük bilgisi|SBSURUM", "Arazi yöneticisi|SBARAZIYONET",
+                    "Arazi sınırı / kırık çizgi|SBARAZISINIR",
+                    "Seçim özellik paneli|SBSECIMPANEL",
+                    "Hesap güncelliği|SBDURUM",
+                    "Boru hesabı açıklaması|SBBORUHESAP",
+                    "Çizim sağlık kontrolü|SBSAGLIK",
+                    "Onarım önizlemesi|SBONAR",
+                    "Etiket konumu kilitle / aç|SBETIKETKILIT",
+                    "Çapa bağlı kurum kuralları|SBKURUMTABLO",
+                    "Parsel bağlantı kontrolü|SBPARSELKONTROL",
+                    "Altyapı geçişi tanımla|SBGECIS",
+                    "Altyapı geçişlerini kontrol et|SBGECISKONTROL",
+                    "Altyapı kayıtlarını yönet|SBGECISYONET",
+                    "Tarihli revizyon arşivi|SBARSIV",
+                    "Revizyonları planda işaretle|SBARSIVISARET",
+                    "Teslim ve pafta kontrolü|SBTESLIM",
+                    "Pafta bilgileri / antet|SBANTET"});
+                Tab(tabs, "Havza", new[] {
+                    "Havza tanımla / düzenle|SBHAVZA", "Nüfustan atıksu debisi|SBATIKSU",
+                    "IDF yağış senaryosu|SBYAGIS", "Havzaya boru ata|SBATAMA", "Havza dağılım tablosu|SBDAGILIM" });
+                Tab(tabs, "Profil", new[] {
+                    "Profil oluştur|SBPROFIL", "Profilde akar çiz / uç taşı|SBPROFILKOT", "Toplu profil paftaları|SBPAFTA", "Baskı yerleşimleri oluştur|SBPAFTALAYOUT",
+                    "Profil ölçeği / kıyas kotu|SBPROFILAYAR",
+                    "Boru / baca özellikleri|SBOZELLIK", "Boru uç kotları|SBBORU", "Yenile|SBYENILE" });
+                Tab(tabs, "Arazi / Tasarım", new[] {
+                    "Arazi seç / bağla|SBARAZI", "Arazi bağlantısını kaldır|SBARAZIKES",
+					"Tasarım sınırları|SBKRITER", "Kurum kuralları ve kaynak|SBKURUM",
+					"Kot tasarım önerisi|SBTASARIM", "Çap kataloğu ve kilitler|SBCAPKATALOG",
+					"Yetersiz çapları büyüt|SBCAPTASARIM",
+					"Proje hata listesi|SBHATALAR" });
+                Tab(tabs, "Hesap", new[] {
+                    "Hesapla / çapları kontrol et|SBHESAP", "Çap kataloğu ve kilitler|SBCAPKATALOG",
+					"CSV hesap cetveli|SBCSV", "Excel ve metraj|SBEXCEL",
+					"Revizyon kaydet / karşılaştır|SBREVIZYON", "Proje hata listesi|SBHATALAR",
+					"Bağlantı denetle|SBKONTROL", "Örnek oluştur|SBORNEK"});
+                Tab(tabs, "Yardım", new[] {
+                    "Kullanım kılavuzu|SBYARDIM", "Hakkında|SBHAKKINDA", "Lisans / aktivasyon|SBLISANS" });
+                ApplyBrand(tabs);
+                palette.Add("MELVANIA CalriRio", tabs);
+            }
+            palette.Visible = true;
+            // Palet ilk açılışta sekmeleri gösterecek genişlikte başlasın;
+            // daha sonra kullanıcı boyutunu değiştirebilir.
+            palette.Size = new Size(370, 650);
+            // Taşınmış çalışma alanında önceki palet konumu monitör dışına kalmış olabilir.
+            // Görünür monitör yoksa paleti ekranın içine, sol-orta başlangıç noktasına al.
+            if(!Screen.AllScreens.Any(screen => screen.WorkingArea.Contains(new Rectangle(palette.Location, palette.Size))))
+                palette.Location = new Point(30, 180);
+        }
+
+        static void Tab(TabControl tabs, string title, string[] commands)
+        {
+            if (title == "Şebeke")
+            {
+                GroupedNetworkTab(tabs, commands);
+                return;
+            }
+
+            TabPage page = new TabPage(title);
+            FlowLayoutPanel panel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(8) };
+            panel.Controls.Add(new Label { Text = "MELVANIA CalriRio  /  MELVANIA MÜHENDİSLİK\nv13.1 • metre / L/s", Width = 310, Height = 54, ForeColor = BrandOrange, Font = new Font("Segoe UI", 10F, FontStyle.Bold) });
+            foreach (var item in commands)
+            {
+                string[] parts = item.Split('|'); string cmd = parts[1];
+                Button b = CommandButton(parts[0], cmd); b.Click += (sender, e) => Doc.SendStringToExecute(cmd + "\n", true, false, false); panel.Controls.Add(b);
+            }
+            page.Controls.Add(panel); tabs.TabPages.Add(page);
+        }
+        [CommandMethod("SBHAT")]
+        public void Draw()
+        {
+            if (!RequireLicense())
+                return;
+            Run((t, b, m) =>
+            {
+                DrawDefaults defaults = DrawSettings(t, m, false); if (defaults == null) return;
+                SaveDrawSettings(t, b, defaults);
+                PromptPointResult first = Doc.Editor.GetPoint("\nİlk baca (mevcut bacaya 1.5 m içinde bağlanır): ");
+                if (first.Status != PromptStatus.OK) return;
+                Node from = Near(m, first.Value) ?? NewNode(t, b, m, first.Value, defaults.Ground, defaults.Depth);
+                FlushRouteGraphics();
+                for (; ; )
+                {
+                    var p = new PromptPointOptions("\nSonraki baca; bitirmek için Enter: ") { UseBasePoint = true, BasePoint = from.P, AllowNone = true };
+                    var q = Doc.Editor.GetPoint(p); if (q.Status != PromptStatus.OK) break;
+                    Node to = Near(m, q.Value) ?? NewNode(t, b, m, q.Value, defaults.Ground, defaults.Depth);
+                    if (to.Key == from.Key) continue;
+                    Pipe pipe = defaults.Reverse
+                        ? NewPipe(t, b, m, to, from, defaults.Diameter, defaults.Name, to.Invert, from.Invert)
+                        : NewPipe(t, b, m, from, to, defaults.Diameter, defaults.Name, from.Invert, to.Invert);
+                    pipe.Material = defaults.Material; SavePipe(t, pipe);
+                    from = to;
+                    FlushRouteGraphics();
+                }
+            });
+        }
+        [CommandMethod("SBPOLY")]
+        public void Poly()
+        {
+            if (!RequireLicense())
+                return;
+            ObjectId id = Pick("Düz parçalardan oluşan polyline seçin: ", typeof(Polyline));
+            if (!id.IsNull) Run((t, b, m) =>
+            {
+                var line = (Polyline)t.GetObject(id, OpenMode.ForWrite);
+                DrawDefaults defaults = DrawSettings(t, m, true); if (defaults == null) return;
+                SaveDrawSettings(t, b, defaults);
+                // Açık veya kapalı fark etmez; ilk modelde yalnız çizgi biçiminde korunur.
+                var points = Enumerable.Range(0, line.NumberOfVertices).Select(i => line.GetPoint3dAt(i)).ToList(); if (line.Closed) points.Add(points[0]);
+                if (defaults.Reverse) points.Reverse();
+                // Bilgi kaybetmemek için satır satır değil toplu dönüşüm.
+                Node from = Near(m, points[0]) ?? NewNode(t, b, m, points[0], defaults.Ground, defaults.Depth);
+                for (int i = 1; i < points.Count; i++)
+                    for (int k = 1, parts = Math.Max(1, (int)Math.Ceiling(points[i - 1].DistanceTo(points[i]) / defaults.Spacing - 1e-9)); k <= parts; k++)
+                    {
+                        Point3d q = points[i - 1] + (points[i] - points[i - 1]) * ((double)k / parts);
+                        Node to = Near(m, q) ?? NewNode(t, b, m, q, defaults.Ground, defaults.Depth); if (to.Key == from.Key) continue;
+                        NewPipe(t, b, m, from, to, defaults.Diameter, defaults.Name, from.Invert, to.Invert, defaults.Material); from = to;
+                    }
+                line.Erase();
+            });
+        }
+        [CommandMethod("SBTASI")]
+        public void Move()
+        {
+            if (!RequireLicense())
+                return;
+            ObjectId id = Pick("Taşınacak baca: ", typeof(Circle));
+            if (id.IsNull) return;
+            Run((t, b, m) =>
+            {
+                Node n = m.Nodes.FirstOrDefault(x => x.Id == id); if (n == null) return;
+                List<Pipe> pipes = m.Pipes.Where(p => p.A == n.Key || p.B == n.Key).ToList();
+                PromptPointResult pr = Doc.Editor.GetPoint("\nYeni konum: ");
+                if (pr.Status != PromptStatus.OK) return;
+                n.P = pr.Value;
+                // Gerçek modeldeki baca etiket konumunu koru (fare orijinine ışınlanma)
+                n.Label = n.P + new Vector3d(1.6, 1.6, 0);
+                var c = (Circle)t.GetObject(n.Id, OpenMode.ForWrite); c.Center = new Point3d(n.P.X, n.P.Y, 0);
+                MoveLabel(t, n);
+                // Bağlı boru uca senkronla
+                foreach (var p in pipes) MoveEndpoint(t, p, n);
+            });
+        }
+        [CommandMethod("SBKOT")]
+        public void Elev()
+        {
+            if (!RequireLicense())
+                return;
+            ObjectId id = Pick("Kotu düzenlenecek plan bacası: ", typeof(Circle));
+            if (id.IsNull) return; Run((t, b, m) => { Node n = m.Nodes.FirstOrDefault(x => x.Id == id); if (n == null) return; Prompt("Zemin kotu", n.Ground, out double g); Prompt("Dip kotu", n.Invert, out double w); n.Ground = g; n.Invert = w; SaveNode(t, m, n); });
+        }
+        [CommandMethod("SBBORU")]
+        public void PipeEdit()
+        {
+            if (!RequireLicense())
+                return;
+            ObjectId id = Pick("Boru seçin: ", typeof(Line));
+            if (id.IsNull) return; Run((t, _, m) => { Pipe p = ResolvePipe(t, m, id); if (p == null) return; Prompt("Çap DN when 300", p.Diameter, out double d); Prompt("Başlangıç boru ucu kotu", p.Za, out double za); Prompt("Bitiş boru ucu kotu", p.Zb, out double zb); Prompt("Malzeme", p.Material, out string ms); p.Diameter = d; p.Za = za; p.Zb = zb; p.Material = ms; SavePipe(t, p); });
+        }
+        [CommandMethod("SBEKLE")]
+        public void Split()
+        {
+            if (!RequireLicense())
+                return;
+            ObjectId id = Pick("Baca eklenecek plan borusu: ", typeof(Line));
+            if (id.IsNull) return; Run((t, b, m) =>
+            {
+                Pipe p = ResolvePipe(t, m, id); if (p == null) return; PromptPointResult pr = Doc.Editor.GetPoint("\nAra baca: "); if (pr.Status != PromptStatus.OK) return;
+                Line line = (Line)t.GetObject(p.Id, OpenMode.ForWrite);
+                Point3d nearest = line.GetClosestPointTo(pr.Value, false); if (pr.Value.DistanceTo(nearest) > 3) { Note("Boru üzerine seçin."); return; }
+                Node a = m.Nodes.FirstOrDefault(x => x.Key == p.A), c = m.Nodes.FirstOrDefault(x => x.Key == p.B); double r = Math.Max(0.1, Math.Min(.9, line.GetParameterAtPoint(nearest) / line.EndParam)); Point3d mid = new Point3d(a.P.X + (c.P.X - a.P.X) * r, a.P.Y + (c.P.Y - a.P.Y) * r, 0);
+                double midGround = a.Ground + (c.Ground - a.Ground) * r, midInvert = a.Invert + (c.Invert - a.Invert) * r;
+                Node n = NewNode(t, b, m, mid, midGround, midGround - midInvert);
+                // Mevcut boru uçlarını aynen koru; iki yeni boru ara bacada
+                // bölme oranıyla bulunan ara dip kotunda birleşir.
+                line.Erase(); m.Pipes.Remove(p);
+                NewPipe(t, b, m, a, n, p.Diameter, p.Route, p.Za, midInvert, p.Material);
+                NewPipe(t, b, m, n, c, p.Diameter, p.Route, midInvert, p.Zb, p.Material);
+            });
+        }
+        [CommandMethod("SBPROFIL")]
+        public void Profile()
+        {
+            if (!RequireLicense())
+                return;
+            ObjectId id = Pick("Profili oluşturulacak hattan bir boru seçin: ", typeof(Line));
+            if (id.IsNull) return;
+            Run((t, b, m) =>
+            {
+                ProfileSettings settings = ProfileOptions(Doc);
+                if (!settings.Accepted) return;
+                Pipe start = ResolvePipe(t, m, id); if (start == null) return; List<Pipe> route = Ordered(m.Pipes.Where(p => p.Route == start.Route).ToList()); double along = 0, first = m.Nodes.FirstOrDefault(x => x.Key == route[0].A)?.Ground ?? 0;
+                // Horizontal scaling changes the drawn station spacing only.
+                // Elevation values and slopes remain the measured hydraulic data.
+                double hRatio = settings.HorizontalScale / settings.VerticalScale;
+                Line axis = (Line)t.GetObject(ProfileAxis(t, b, route[0].A, 0, settings.ChartX, settings.BaseY), OpenMode.ForWrite);
+                CleanupProfileVertexLabels(t, b, route.Select(p => p.Id));
+                double compareGround = settings.ComparisonAtStart ? first : 0.0;
+                DrawProfilePaper(t, b, settings.ChartX, settings.BaseY, MaxLength(route),
+                    first, first, settings.VerticalScale, Math.Max(route.Count * 10.0, hRatio), route[0], compareGround, settings.TitleBlock);
+                DrawProfileVertexLabel(t, b, route[0], settings.ChartX, settings.BaseY,
+                    settings.VerticalScale, hRatio, first, compareGround);
+                double previousX = settings.ChartX, previousZ = first; int labelCounter = 1;
+                foreach (var p in route)
+                {
+                    axis.UpgradeOpen(); axis.EndPoint = ((Line)t.GetObject(ProfileAxis(t, b, p.B, along, settings.ChartX, settings.BaseY), OpenMode.ForRead)).EndPoint;
+                    double to = (m.Nodes.FirstOrDefault(x => x.Key == p.B)?.Ground ?? 0) - settings.AxisGround;
+                    double previousInvert = (m.Nodes.FirstOrDefault(x => x.Key == p.A)?.Invert ?? p.Za) - settings.BaseInvert;
+                    Line prev = (Line)t.GetObject(PPipe(t, b, p.A, previousX, previousZ, settings.ChartX, settings.BaseY, settings.VerticalScale, hRatio), OpenMode.ForWrite);
+                    if (p.Route == "UNMATCHED_PIPES")
+                    {
+                        // Eşleşmeyen plan boruları aynı kot hattında çizilmez.
+                        var xy = (Line)t.GetObject(p.Id, OpenMode.ForRead);
+                        double lowX = Math.Min(xy.StartPoint.X, xy.EndPoint.X);
+                        double rawTop = first + (Math.Max(xy.StartPoint.Y, xy.EndPoint.Y) - first) / hRatio;
+                        prev.UpgradeOpen(); prev.StartPoint = new Point3d(prev.StartPoint.X, prev.StartPoint.Y, rawTop - settings.AxisGround); prev.EndPoint = new Point3d(prev.EndPoint.X, prev.EndPoint.Y, rawTop - settings.AxisGround);
+                        prev.StartPoint = new Point3d(xy.StartPoint.X - lowX + previousX, prev.StartPoint.Y, prev.StartPoint.Z); prev.EndPoint = new Point3d(xy.EndPoint.X - lowX + settings.ChartX + along, settings.BaseY - settings.BaseInvert + (xy.EndPoint.Y - first) / hRatio, prev.EndPoint.Z);
+                        continue;
+                    }
+                    double aInvert = (m.Nodes.FirstOrDefault(x => x.Key == p.A)?.Invert ?? p.Za) - settings.BaseInvert, bInvert = (m.Nodes.FirstOrDefault(x => x.Key == p.B)?.Invert ?? p.Zb) - settings.BaseInvert;
+                    previousX = settings.ChartX + along * hRatio;
+                    Line axisLine = (Line)t.GetObject(ProfileAxis(t, b, p.B, along, settings.ChartX, settings.BaseY), OpenMode.ForWrite);
+                    double axisStation = (axisLine.StartPoint.X - settings.ChartX) / hRatio;
+                    prev.UpgradeOpen(); prev.EndPoint = new Point3d(prev.EndPoint.X, prev.EndPoint.Y, previousInvert);
+                    DrawVerticalTicks(t, b, settings.ChartX, settings.BaseY, settings.VerticalScale, Math.Max(route.Count * 10.0, hRatio));
+                    DrawDitchProfile(t, b, settings.ChartX + along * hRatio, settings.BaseY + aInvert * settings.VerticalScale,
+                        settings.ChartX + (along + p.Length) * hRatio, settings.BaseY + bInvert * settings.VerticalScale,
+                        p.Za, p.Zb, first, settings.AxisGround, settings.BaseY + compareGround * settings.VerticalScale,
+                        settings.ChartX, settings.BaseY, settings.VerticalScale, hRatio, p);
+                    labelCounter = DrawIntermediateVertices(t, b, p, settings.ChartX, settings.BaseY,
+                        settings.VerticalScale, hRatio, first, settings.AxisGround, settings.BaseY + compareGround * settings.VerticalScale,
+                        labelCounter);
+                    // Baca üzerindeki boru ucu borunun kendi dip kotuna aittir;
+                    // her boru için yalnız kendi uçları etiketlenir.
+                    DrawPipeStationLabel(t, b, settings.ChartX, settings.BaseY, axisStation, p.Za, settings.AxisGround, "Baca");
+                    DrawPipeStationLabel(t, b, settings.ChartX, settings.BaseY, axisStation + p.Length, p.Zb, settings.AxisGround, "Sonraki baca");
+                    DrawProfileVertexLabel(t, b, p, settings.ChartX, settings.BaseY,
+                        settings.VerticalScale, hRatio, first, compareGround);
+                    double tc = CriticalInvert(settings.CriticalDepth - first + settings.AxisGround);
+                    if (settings.ComparisonAtStart && tc > to)
+                    {
+                        double x = settings.ChartX + (along + p.Length) * hRatio;
+                        DrawProfileLine(t, b, x, settings.BaseY + compareGround * settings.VerticalScale, x, settings.BaseY + tc * settings.VerticalScale, 1);
+                        Circle c = new Circle(new Point3d(x, settings.BaseY + tc * settings.VerticalScale, 0), Vector3d.ZAxis, .35); c.Layer = "0"; c.ColorIndex = p.Za < to ? 2 : 1; Add(t, b, c, CommandLayer(t, "0", 1));
+                    }
+                    along += p.Length;
+                }
+                Line last = (Line)t.GetObject(ProfileAxis(t, b, route[route.Count - 1].B, along, settings.ChartX, settings.BaseY), OpenMode.ForWrite);
+                last.EndPoint = new Point3d(settings.ChartX + MaxLength(route), settings.BaseY, 0);
+                double lastInvert = (m.Nodes.FirstOrDefault(x => x.Key == route[route.Count - 1].B)?.Invert ?? route[route.Count - 1].Zb) - settings.BaseInvert;
+                Line final = (Line)t.GetObject(PPipe(t, b, route[route.Count - 1].B, previousX, previousZ, settings.ChartX, settings.BaseY, settings.VerticalScale, hRatio), OpenMode.ForWrite);
+                final.UpgradeOpen(); final.EndPoint = new Point3d(settings.ChartX + along * hRatio, settings.BaseY + lastInvert * settings.VerticalScale, 0);
+                DrawVerticalTicks(t, b, settings.ChartX, settings.BaseY, settings.VerticalScale, Math.Max(route.Count * 10.0, hRatio));
+            });
+        }
+        [CommandMethod("SBYENILE")]
+        public void Update()
+        {
+            if (!RequireLicense())
+                return;
+            Refresh(Doc);
+        }
+        [CommandMethod("SBORNEK")]
+        public void Example()
+        {
+            if (!RequireLicense())
+                return;
+            Run((t, b, m) =>
+            {
+                if (m.Nodes.Count > 0) throw new System.Exception("Örnek için şebeke içermeyen boş çizim kullanın.");
+                Node n0 = NewNode(t, b, m, new Point3d(0, 0, 0), 102, 2), n1 = NewNode(t, b, m, new Point3d(50, 0, 0), 101, 2), n2 = NewNode(t, b, m, new Point3d(100, 0, 0), 100, 2), n3 = NewNode(t, b, m, new Point3d(50, 40, 0), 102, 2);
+                NewPipe(t, b, m, n0, n1, 300, "ANA1", 100, 99); NewPipe(t, b, m, n1, n2, 300, "ANA1", 99, 98); NewPipe(t, b, m, n3, n1, 250, "YAN1", 100, 99.2);
+                var marker = new DBPoint(new Point3d(0, -160, 0)); Add(t, b, marker, "SB_VERI"); Put(marker, "R", "ANA1", "95", "5");
+            });
+            Doc.SendStringToExecute("_.ZOOM _E ", true, false, false);
+        }
+        [CommandMethod("SBTEST")]
+        public void Test()
+        {
+            if(!RequireLicense()) return; var r=new List<string>(); var d=Doc;
+            try{
+                using(var t=d.Database.TransactionManager.StartTransaction()){
+                    var m=Read(t,d.Database); if(m.Nodes.Count!=4||m.Pipes.Count!=3) throw new System.Exception("Önce boş çizimde SBORNEK çalıştırın.");
+                    var node=m.Nodes.First(n=>n.Name=="B-02"); ((Circle)t.GetObject(node.Id,OpenMode.ForWrite)).Center=new Point3d(55,5,0); t.Commit();
+                } Refresh(d);
+                using(var t=d.Database.TransactionManager.StartTransaction()){
+                    var m=Read(t,d.Database); var node=m.Nodes.First(n=>n.Name=="B-02"); var enabled=m.Pipes.Where(p=>p.Route!="UNMATCHED_PIPES"&&(p.A==node.Key||p.B==node.Key));
+                    foreach(var p in enabled){var ln=(Line)t.GetObject(p.Id,OpenMode.ForRead); var end=(p.A==node.Key?ln.StartPoint:ln.EndPoint); if(ln.GetClosestPointTo(node.P,true).DistanceTo(node.P)>1e-8||end.DistanceTo(node.P)>3) throw new System.Exception("Baca taşıma bağlantısı güncellenmedi.");}
+                    r.Add("PASS: Baca tasima -> bagli uc borunun geometrisi guncellendi.");
+                    Line profilePipe=Space(t,d.Database).Cast<ObjectId>().Select(oid=>t.GetObject(oid,OpenMode.ForRead) as Line).FirstOrDefault(line=>line!=null&&Data(line)!=null&&Data(line).Length==3&&Data(line)[1]=="PIPE");
+                    if(profilePipe==null) throw new System.Exception("Profil borusu bulunamadı.");
+                    Pipe resolved=ResolvePipe(t,m,profilePipe.ObjectId);
+                    if(resolved==null) throw new System.Exception("Profil-plan kimlik bağı yok.");
+                    resolved.Za=100.25; SavePipe(t,resolved);
+                    r.Add("PASS: Profil borusu plan borusuna cozuldu ve kotu kaydedildi.");
+                    t.Commit();
+                } Refresh(d);
+                using(var t=d.Database.TransactionManager.StartTransaction()){
+                    var m=Read(t,d.Database); var space=Space(t,d.Database); var pipe=m.Pipes.First(x=>x.Route=="ANA1");
+                    Node a=m.Nodes.First(n=>n.Key==pipe.A), c=m.Nodes.First(n=>n.Key==pipe.B);
+                    double ground=(a.Ground+c.Ground)/2, invert=(pipe.Za+pipe.Zb)/2;
+                    Node mid=NewNode(t,space,m,a.P+(c.P-a.P)*0.5,ground,ground-invert);
+                    ((Entity)t.GetObject(pipe.Id,OpenMode.ForWrite)).Erase(); m.Pipes.Remove(pipe);
+                    Pipe upper=NewPipe(t,space,m,a,mid,pipe.Diameter,pipe.Route,pipe.Za,invert), lower=NewPipe(t,space,m,mid,c,pipe.Diameter,pipe.Route,invert,pipe.Zb);
+                    upper.N=lower.N=pipe.N; upper.LockA=pipe.LockA; lower.LockB=pipe.LockB;
+                    SavePipe(t,upper); SavePipe(t,lower); TransferBasins(t,m,pipe,upper,lower);
+                    var route=Ordered(m.Pipes.Where(x=>x.Route=="ANA1").ToList());
+                    if(route.Count!=3||route[0].B!=route[1].A||route[1].B!=route[2].A) throw new System.Exception("Bölme sonrası güzergâh sırası hatalı.");
+                    r.Add("PASS: Araya baca ekleme ve profil baglanti sirasi.");
+                    t.Commit();
+                } Refresh(d);
+                using(var t=d.Database.TransactionManager.StartTransaction()){
+                    var m=Read(t,d.Database);
+                    if(m.Nodes.Count!=5||m.Pipes.Count!=4) throw new System.Exception("Son eleman sayısı yanlış.");
+                    if(!m.Pipes.Any(p=>Math.Abs(p.Za-100.25)<1e-8)) throw new System.Exception("Düzenlenen kot korunmadı.");
+                    r.Add("PASS: Yenileme sonrasi 5 baca, 4 boru ve duzenlenen kot korundu.");
+                }
+                r.Add("Hidrolik ve kurum uygunlugu bu testin kapsami disindadir.");
+            }catch(System.Exception e){r.Add("FAIL: "+e);}
+            string folder=Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
+            File.WriteAllLines(Path.Combine(folder,"test-sonuclari.txt"),r,Encoding.UTF8);d.Editor.WriteMessage("\n"+string.Join("\n",r));
+        }
+        [CommandMethod("SBKONTROL")]
+        public void Check()
+        {
+            if (!RequireLicense())
+                return;
+            Run((t, _, m) =>
+            {
+                int issues = 0;
+                foreach (var n in m.Nodes.GroupBy(n => n.Key).Where(g => g.Count() > 1))
+                {
+                    Doc.Editor.WriteMessage("\nKopyalanmış baca kimliği: " + n.First().Name + ". COPY yerine şebeke komutlarını kullanın."); issues++;
+                }
+                foreach (Pipe p in m.Pipes)
+                {
+                    Node
+                        a = m.Nodes.FirstOrDefault(n => n.Key == p.A),
+                        b = m.Nodes.FirstOrDefault(n => n.Key == p.B);
+                    if (a == null || b == null)
+                    {
+                        issues++; Doc.Editor.WriteMessage("\n" + p.Route + ": eksik baca bağlantısı.");
+                    }
+                    else if (p.Za <= p.Zb)
+                    {
+                        issues++; Doc.Editor.WriteMessage("\n" + p.Route + ": sıfır/ters eğim.");
+                    }
+                }
+                Doc.Editor.WriteMessage("\n" + m.Nodes.Count + " baca, " + m.Pipes.Count + " boru; " + issues + " uyarı. Bu kontrol hidrolik/kurum uygunluk hesabı değildir.");
+            });
+        }
+        static string NextName(Model m)
+        {
+            int i = 1;
+            while (m.Nodes.Any(n => n.Name == "B" + i.ToString("000"))) i++;
+            return "B" + i.ToString("000");
+        }
+        static void ReadBasin(Model m, Entity e, string[] x)
+        {
+            if (x[0] != "H" || !(e is Polyline) || x.Length < 9) return;
+            Polyline outline = (Polyline)e;
+            m.Basins.Add(new Basin { Id = e.ObjectId, Input = new BasinInput { Id = x[1], Name = x[2], Kind = x[3], AreaM2 = outline.Closed ? outline.Area : 0, DirectLs = Num(x[4]), Runoff = Num(x[5]), IntensityMmH = Num(x[6]), DurationMin = Num(x[7]), Pipes = ReadBasinPipes(e, x) } });
+        }
     }
-   }
-   commandIcons[command] = bmp;
-   return bmp;
-  }
-  static DialogResult ShowBrandedDialog(Form form) {
-   ApplyBrand(form);
-   return Gssoft.Gscad.ApplicationServices.Application.ShowModalDialog(form);
-  }
-  static void ApplyBrand(Control control) {
-   control.BackColor = BrandBackground;
-   control.ForeColor = BrandText;
-   var form = control as Form;
-   if (form != null && !form.Text.StartsWith("MELVANIA CalriRio")) form.Text = "MELVANIA CalriRio | " + form.Text;
-   var button = control as Button;
-   if (button != null) {
-    button.UseVisualStyleBackColor = false;
-    button.FlatStyle = FlatStyle.Flat;
-    button.BackColor = BrandSurface;
-    button.FlatAppearance.BorderColor = Color.FromArgb(92, 70, 48);
-    button.FlatAppearance.MouseOverBackColor = Color.FromArgb(76, 47, 23);
-    button.FlatAppearance.MouseDownBackColor = Color.FromArgb(110, 59, 17);
-    if (button.DialogResult == DialogResult.OK || button.Text == "Kaydet") {
-     button.BackColor = BrandOrange;
-     button.ForeColor = Color.Black;
-    }
-   }
-   if (control is TextBoxBase || control is ListBox || control is ComboBox || control is NumericUpDown) {
-    control.BackColor = BrandSurface;
-    control.ForeColor = BrandText;
-   }
-   var grid = control as DataGridView;
-   if (grid != null) {
-    grid.BackgroundColor = BrandBackground;
-    grid.EnableHeadersVisualStyles = false;
-    grid.GridColor = Color.FromArgb(69, 69, 73);
-    grid.ColumnHeadersDefaultCellStyle.BackColor = BrandOrange;
-    grid.ColumnHeadersDefaultCellStyle.ForeColor = Color.Black;
-    grid.RowHeadersDefaultCellStyle.BackColor = BrandSurface;
-    grid.RowHeadersDefaultCellStyle.ForeColor = BrandText;
-    grid.DefaultCellStyle.BackColor = BrandSurface;
-    grid.DefaultCellStyle.ForeColor = BrandText;
-    grid.DefaultCellStyle.SelectionBackColor = Color.FromArgb(110, 59, 17);
-    grid.DefaultCellStyle.SelectionForeColor = Color.White;
-    grid.AlternatingRowsDefaultCellStyle.BackColor = Color.FromArgb(29, 29, 32);
-   }
-   var tabs = control as TabControl;
-   if (tabs != null && tabs.DrawMode != TabDrawMode.OwnerDrawFixed) {
-    tabs.DrawMode = TabDrawMode.OwnerDrawFixed;
-    tabs.Padding = new Point(10, 7);
-    tabs.DrawItem += (sender, e) => {
-     using (var back = new SolidBrush(BrandSurface)) e.Graphics.FillRectangle(back, e.Bounds);
-     var selected = e.State.HasFlag(DrawItemState.Selected);
-     using (var border = new Pen(selected ? BrandOrange : Color.FromArgb(68, 68, 72))) e.Graphics.DrawRectangle(border, e.Bounds.X, e.Bounds.Y, e.Bounds.Width - 1, e.Bounds.Height - 1);
-     TextRenderer.DrawText(e.Graphics, tabs.TabPages[e.Index].Text, e.Font, e.Bounds, selected ? BrandOrange : BrandText, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
-    };
-   }
-   foreach (Control child in control.Controls) ApplyBrand(child);
-  }
-  [CommandMethod("SBTESTV6")]
-  public void TestV6()
-  {
-    if (!RequireLicense()) return;
-    TestV5();
-    var lines=new List<string>();
-    string dir=Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
-    try{using(var t=Doc.Database.TransactionManager.StartTransaction()){var ms=Space(t,Doc.Database);
-    SaveDiameterSettings(t,ms,new DiameterOptions{Sizes=new double[]{200,300,400,500,600,800,1000,1200},AutoGrow=true,DownstreamLock=true});
-    AssertTest(DiameterSettings(t).Sizes.Contains(800)&&!DiameterSettings(t).Sizes.Contains(700),"İSKİ kataloğu seçili çapları saklar",lines);
-    StoreSetting(t,ms,"STYLE",new[]{"500","ILBANK","Test"});SaveDiameterSettings(t,ms,new DiameterOptions{Sizes=new double[]{300,600,900},AutoGrow=false,DownstreamLock=false});
-    AssertTest(DiameterSettings(t).Sizes.Contains(900)&&!DiameterSettings(t).AutoGrow,"İLBANK kataloğu ve seçenekleri bağımsız",lines);
-    StoreSetting(t,ms,"STYLE",new[]{"1000","ISKI","Kullanıcı İSKİ.dxf örneği"});
-    AssertTest(!DiameterSettings(t).Sizes.Contains(900)&&DiameterSettings(t).DownstreamLock,"Kurum değişiminde önceki katalog geri gelir",lines);t.Commit();}
-    using(var t=Doc.Database.TransactionManager.StartTransaction()){var m=Read(t,Doc.Database);var old=DiameterRelations(m);var p=m.Pipes.First(q=>q.StartNode.Equals(m.Pipes.First().StartNode));var ds=p.Diameter;p.Diameter=100;bool blocked=false;
-    try{GuardDiameterRelations(t,m,old);}catch{blocked=true;}AssertTest(!blocked,"Manuel çap daralması düzenlemeyi engellemeden uyarılır",lines);p.Diameter=ds;
-    AssertTest(DiameterRelations(m).All(kv=>kv.Value<1e-8),"Değişmeyen bağlantı kilidi ihlal etmez",lines);}
-    using(var t=Doc.Database.TransactionManager.StartTransaction()){var m=Read(t,Doc.Database);var settings=DiameterSettings(t);
-    var proposal=DiameterDesigner.Propose(DiameterEdges(m),m.Pipes.Select(p=>p.Key),new string[0],settings.Sizes,true,.75,20,0,(edges,set)=>ComputeMethod(t,m,edges,set),false);
-    AssertTest(proposal.Count==m.Pipes.Count,"CAD modelinden tüm çap önerileri hesaplanır",lines);
-    AssertTest(proposal.All(r=>r.Pipe.DiameterMm>=r.Pipe.OriginalDiameterMm),"CAD önerisinde hiçbir çap küçülmez",lines);
-    AssertTest(DiameterDesigner.Reductions(proposal.Select(r=>r.Pipe)).All(x=>x.Value<1e-8),"CAD önerisi akış yönünde küçülmez",lines);
-    foreach(var r in proposal){var p=m.Pipes.First(x=>DkKey(x.Key)==r.Pipe.Key);p.Diameter=r.Pipe.DiameterMm;SavePipe(t,p);}
-    t.Commit();}
-    Refresh(Doc);
-    using(var t=Doc.Database.TransactionManager.StartTransaction()){var m=Read(t,Doc.Database);
-    AssertTest(DiameterRelations(m).All(x=>x.Value<1e-8),"Kaydedilen çaplar yeniden okumada korunur",lines);
-    AssertTest(m.Labels.Select(id=>id.GetObject(OpenMode.ForRead)).OfType<DBText>().Any(tx=>tx.TextString.Contains("400")),"Çap sonrası çizim etiketleri yeniden üretildi",lines);}
-    var path=Path.Combine(dir,"Ornek-v09.dwg");Doc.Database.SaveAs(path,DwgVersion.Current);
-    using(var db=new Database(false,true)){db.ReadDwgFile(path,FileOpenMode.OpenForReadAndAllShare,true,"");db.CloseInput(true);
-     using(var t=db.TransactionManager.StartTransaction()){var cats=Space(t,db).Cast<ObjectId>().Select(id=>id.GetObject(OpenMode.ForRead)).OfType<DBPoint>().Select(Data).Where(x=>x!=null&&x[0].StartsWith("DIAMETERS:")).ToList();
-      AssertTest(cats.Count==2,"İki kurumun çap kataloğu DWG yeniden açmada korunur",lines);
-      AssertTest(cats.First(x=>x[0]=="DIAMETERS:ISKI")[2]=="1","Çap geçiş kilidi DWG içinde korunur",lines);}}
-    lines.Add("TAMAMLANDI: v0.10 çap kataloğu CAD testleri.");
-   }catch(System.Exception x){lines.Add("FAIL: "+x);}File.WriteAllLines(Path.Combine(dir,"cap-cad-test-v09.txt"),lines,Encoding.UTF8);Doc.Editor.WriteMessage("\n"+string.Join("\n",lines));
-  }
-  static void FlushRouteGraphics() { Doc.Database.TransactionManager.QueueForGraphicsFlush(); Doc.Editor.UpdateScreen(); }
-  static DBText CenteredDraftText(Transaction t,BlockTableRecord b,string value,Point3d center,double height,string layer,double angle,string key,double fitRadius)
-  {layer=SeparateLabelLayer(t,layer,key);var text=new DBText{TextString=value,Position=Point3d.Origin,Height=height,WidthFactor=.8,TextStyleId=StableTextStyle13(t)};
-   Add(t,b,text,layer);Extents3d e=text.GeometricExtents;double w=e.MaxPoint.X-e.MinPoint.X,h=e.MaxPoint.Y-e.MinPoint.Y;
-   if(fitRadius>0){double actual=Math.Sqrt(w*w+h*h)/2;if(actual>fitRadius){text.Height*=fitRadius/actual;e=text.GeometricExtents;}}
-   Point3d mid=new Point3d((e.MinPoint.X+e.MaxPoint.X)/2,(e.MinPoint.Y+e.MaxPoint.Y)/2,0);
-   text.TransformBy(Matrix3d.Displacement(Point3d.Origin-mid));text.TransformBy(Matrix3d.Rotation(angle,Vector3d.ZAxis,Point3d.Origin));
-   Vector3d offset;if(!labelOffsets.TryGetValue(key, out offset)) offset = new Vector3d(0,0,0);
-   text.TransformBy(Matrix3d.Displacement(center-Point3d.Origin+offset));
-   Put(text,new[]{"L","TEXT",key,F(text.Position.X),F(text.Position.Y),F(offset.X),F(offset.Y)});return text;}
- static void CalloutLeader(Transaction t,BlockTableRecord b,Point3d node,Point3d center,double nodeRadius,double radius,string layer,string key)
- {Vector3d v=center-node;double d=v.Length;if(d<=nodeRadius+radius)return;Vector3d u=v/d;var line=new Line(node+u*nodeRadius,center-u*radius);Add(t,b,line,layer);Put(line,new[]{"L","LEADER",key});}
- }
 }

@@ -83,7 +83,7 @@ namespace Sebeke.Tests
                 // All 150 L/s leave B-02: the 300 mm pipe (full 137 L/s) grows to 400 mm, the others carry 83 and 67 L/s.
                 var calc = h.Run("SBHESAP", "Tumu", "");
                 Assert.Contains("| 300 | 400 |", calc);
-                Assert.Null(typeof(Plugin).GetField("crownScope131", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)); // later alignments not limited to this scope
+                Assert.Null(typeof(Plugin).GetField("crownScope", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)); // later alignments not limited to this scope
                 Assert.Equal(new[] { "300", "400", "250" }, new[] { Pipe(h, "ANA1", "100")[5], Pipe(h, "ANA1", "99")[5], Pipe(h, "YAN1", "100")[5] });
                 Assert.Contains("** Güncel", h.Run("SBDURUM"));
                 var explain = h.Run("SBBORUHESAP", "75,0", "");

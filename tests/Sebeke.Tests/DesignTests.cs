@@ -61,14 +61,14 @@ namespace Sebeke.Tests
         public void DropPlanNeedsThreeReachesForTenMetres()
         {
             // Eğimle en çok 0.05·100 = 5 m iner; iki parçada bir düşü (≤4 m) ile 9 m, üç parçada iki düşüyle 13 m.
-            var r = DropPlanner131.Plan(100, 100, 90, .005, .05, 50, x => 102, 1, 13);
+            var r = DropPlanner.Plan(100, 100, 90, .005, .05, 50, x => 102, 1, 13);
             Assert.Equal(3, r.Count); Assert.Equal(100, r[0].Za, 6); Assert.Equal(90, r[2].Zb, 6); Assert.Equal(100, r[2].End, 6);
             for (int k = 0; k < 3; k++)
             {
                 Assert.InRange((r[k].Za - r[k].Zb) / (r[k].End - r[k].Start), .005 - 1e-9, .05 + 1e-9);
                 if (k > 0) { Assert.Equal(r[k - 1].End, r[k].Start, 6); Assert.InRange(r[k - 1].Zb - r[k].Za, 1 - 1e-7, 4 + 1e-7); }
             }
-            Assert.Contains("minimum eğime", Assert.Throws<InvalidOperationException>(() => DropPlanner131.Plan(100, 100, 99.9, .005, .05, 50, x => 102, 1, 13)).Message);
+            Assert.Contains("minimum eğime", Assert.Throws<InvalidOperationException>(() => DropPlanner.Plan(100, 100, 99.9, .005, .05, 50, x => 102, 1, 13)).Message);
         }
 
         [Fact]
@@ -88,16 +88,16 @@ namespace Sebeke.Tests
             var edges = new List<EdgeInput> { E("p1", "a", "b"), E("p2", "b", "c", 50) };
             var names = new Dictionary<string, string> { { "a", "K1" }, { "b", "K2" }, { "c", "K3" } };
             var empty = B("Atiksu"); empty.Name = "Boş";
-            var t = Distribution121.Build(new List<BasinInput> { B("Atiksu", "p1", "p2"), empty }, edges, names, null, false, "");
+            var t = DistributionReport.Build(new List<BasinInput> { B("Atiksu", "p1", "p2"), empty }, edges, names, null, false, "");
             Func<int, int, double> n = (row, col) => double.Parse((string)t.Rows[row][col]);
             Assert.Equal("K1 → K2", t.Rows[0]["Boru"]); Assert.Equal(66.667, n(0, 7)); Assert.Equal(20, n(0, 8)); Assert.Equal(10, n(1, 8));
             Assert.Equal("Atama geçerli", t.Rows[1]["Durum"]); Assert.Contains("Boru atanmamış", (string)t.Rows[2]["Durum"]);
             // Yağmur: sabit şiddette .5·72·3600/3600 = 36 L/s; süreli yöntemde satırın IDF şiddeti (100) ile 50 L/s.
             var rain = new List<BasinInput> { B("Yagmur", "p1") };
-            Assert.Equal("36", Distribution121.Build(rain, edges, names, null, false, "").Rows[0][3]);
+            Assert.Equal("36", DistributionReport.Build(rain, edges, names, null, false, "").Rows[0][3]);
             var timed = new List<EdgeResult> { new EdgeResult { Pipe = edges[0], RainIntensity = 100 } };
-            Assert.Equal("50", Distribution121.Build(rain, edges, names, timed, true, "").Rows[0][3]);
-            var untimed = Distribution121.Build(rain, edges, names, new List<EdgeResult> { new EdgeResult { Pipe = edges[0] } }, true, "");
+            Assert.Equal("50", DistributionReport.Build(rain, edges, names, timed, true, "").Rows[0][3]);
+            var untimed = DistributionReport.Build(rain, edges, names, new List<EdgeResult> { new EdgeResult { Pipe = edges[0] } }, true, "");
             Assert.Contains("IDF debisi hesaplanamadı", (string)untimed.Rows[0]["Durum"]);
         }
     }

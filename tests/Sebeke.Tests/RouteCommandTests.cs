@@ -12,7 +12,7 @@ namespace Sebeke.Tests
     {
         static PluginHost Example() { var h = new PluginHost(); h.Run("SBORNEK"); return h; }
         static string[] Routes(PluginHost h) => h.Records("P").Select(p => p[4]).OrderBy(r => r).ToArray();
-        static string[] Record(PluginHost h, string key) => h.Read(t => (string[])PluginHost.Call("ReadRecord10", t, h.Database, key));
+        static string[] Record(PluginHost h, string key) => h.Read(t => (string[])PluginHost.Call("ReadRecord", t, h.Database, key));
         static void Outline(PluginHost h, params double[] xy) => h.Read(t =>
         {
             var pl = new Polyline(); for (int i = 0; i < xy.Length; i += 2) pl.AddVertexAt(i / 2, new Point2d(xy[i], xy[i + 1]), 0, 0, 0); pl.Closed = true;

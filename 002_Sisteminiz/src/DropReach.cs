@@ -1,0 +1,5 @@
+namespace Sebeke
+{
+    public class DropReach
+    { public double Start, End, Za, Zb; }
+}

@@ -1,5 +1,0 @@
-namespace Sebeke
-{
-    public class DropReach131
-    { public double Start, End, Za, Zb; }
-}
