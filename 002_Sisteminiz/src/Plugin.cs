@@ -125,7 +125,7 @@ namespace Sebeke
             foreach (var item in commands)
             {
                 string[] parts = item.Split('|'); string cmd = parts[1];
-                Button b = CommandButton(parts[0], cmd); b.Click += (sender, e) => Doc.SendStringToExecute(cmd + "\n", true, false, false); panel.Controls.Add(b);
+                Button button = CommandButton(parts[0], cmd); button.Click += (sender, e) => Doc.SendStringToExecute(cmd + "\n", true, false, false); panel.Controls.Add(button);
             }
             page.Controls.Add(panel); tabs.TabPages.Add(page);
         }
@@ -144,9 +144,9 @@ namespace Sebeke
                 FlushRouteGraphics();
                 for (; ; )
                 {
-                    var p = new PromptPointOptions("\nSonraki baca; bitirmek için Enter: ") { UseBasePoint = true, BasePoint = from.P, AllowNone = true };
-                    var q = Doc.Editor.GetPoint(p); if (q.Status != PromptStatus.OK) break;
-                    Node to = Near(m, q.Value) ?? NewNode(t, b, m, q.Value, defaults.Ground, defaults.Depth);
+                    var options = new PromptPointOptions("\nSonraki baca; bitirmek için Enter: ") { UseBasePoint = true, BasePoint = from.P, AllowNone = true };
+                    var next = Doc.Editor.GetPoint(options); if (next.Status != PromptStatus.OK) break;
+                    Node to = Near(m, next.Value) ?? NewNode(t, b, m, next.Value, defaults.Ground, defaults.Depth);
                     if (to.Key == from.Key) continue;
                     Pipe pipe = defaults.Reverse
                         ? NewPipe(t, b, m, to, from, defaults.Diameter, defaults.Name, to.Invert, from.Invert)
@@ -199,7 +199,7 @@ namespace Sebeke
                 n.P = pr.Value;
                 // Gerçek modeldeki baca etiket konumunu koru (fare orijinine ışınlanma)
                 n.Label = n.P + new Vector3d(1.6, 1.6, 0);
-                var c = (Circle)t.GetObject(n.Id, OpenMode.ForWrite); c.Center = new Point3d(n.P.X, n.P.Y, 0);
+                var circle = (Circle)t.GetObject(n.Id, OpenMode.ForWrite); circle.Center = new Point3d(n.P.X, n.P.Y, 0);
                 MoveLabel(t, n);
                 // Bağlı boru uca senkronla
                 foreach (var p in pipes) MoveEndpoint(t, p, n);
@@ -211,7 +211,7 @@ namespace Sebeke
             if (!RequireLicense())
                 return;
             ObjectId id = Pick("Kotu düzenlenecek plan bacası: ", typeof(Circle));
-            if (id.IsNull) return; Run((t, b, m) => { Node n = m.Nodes.FirstOrDefault(x => x.Id == id); if (n == null) return; Prompt("Zemin kotu", n.Ground, out double g); Prompt("Dip kotu", n.Invert, out double w); n.Ground = g; n.Invert = w; SaveNode(t, m, n); });
+            if (id.IsNull) return; Run((t, b, m) => { Node n = m.Nodes.FirstOrDefault(x => x.Id == id); if (n == null) return; Prompt("Zemin kotu", n.Ground, out double ground); Prompt("Dip kotu", n.Invert, out double invert); n.Ground = ground; n.Invert = invert; SaveNode(t, m, n); });
         }
         [CommandMethod("SBBORU")]
         public void PipeEdit()
@@ -219,7 +219,7 @@ namespace Sebeke
             if (!RequireLicense())
                 return;
             ObjectId id = Pick("Boru seçin: ", typeof(Line));
-            if (id.IsNull) return; Run((t, _, m) => { Pipe p = ResolvePipe(t, m, id); if (p == null) return; Prompt("Çap DN when 300", p.Diameter, out double d); Prompt("Başlangıç boru ucu kotu", p.Za, out double za); Prompt("Bitiş boru ucu kotu", p.Zb, out double zb); Prompt("Malzeme", p.Material, out string ms); p.Diameter = d; p.Za = za; p.Zb = zb; p.Material = ms; SavePipe(t, p); });
+            if (id.IsNull) return; Run((t, _, m) => { Pipe p = ResolvePipe(t, m, id); if (p == null) return; Prompt("Çap DN when 300", p.Diameter, out double diameter); Prompt("Başlangıç boru ucu kotu", p.Za, out double za); Prompt("Bitiş boru ucu kotu", p.Zb, out double zb); Prompt("Malzeme", p.Material, out string material); p.Diameter = diameter; p.Za = za; p.Zb = zb; p.Material = material; SavePipe(t, p); });
         }
         [CommandMethod("SBEKLE")]
         public void Split()
@@ -232,14 +232,14 @@ namespace Sebeke
                 Pipe p = ResolvePipe(t, m, id); if (p == null) return; PromptPointResult pr = Doc.Editor.GetPoint("\nAra baca: "); if (pr.Status != PromptStatus.OK) return;
                 Line line = (Line)t.GetObject(p.Id, OpenMode.ForWrite);
                 Point3d nearest = line.GetClosestPointTo(pr.Value, false); if (pr.Value.DistanceTo(nearest) > 3) { Note("Boru üzerine seçin."); return; }
-                Node a = m.Nodes.FirstOrDefault(x => x.Key == p.A), c = m.Nodes.FirstOrDefault(x => x.Key == p.B); double r = Math.Max(0.1, Math.Min(.9, line.GetParameterAtPoint(nearest) / line.EndParam)); Point3d mid = new Point3d(a.P.X + (c.P.X - a.P.X) * r, a.P.Y + (c.P.Y - a.P.Y) * r, 0);
-                double midGround = a.Ground + (c.Ground - a.Ground) * r, midInvert = a.Invert + (c.Invert - a.Invert) * r;
-                Node n = NewNode(t, b, m, mid, midGround, midGround - midInvert);
+                Node from = m.Nodes.FirstOrDefault(x => x.Key == p.A), to = m.Nodes.FirstOrDefault(x => x.Key == p.B); double ratio = Math.Max(0.1, Math.Min(.9, line.GetParameterAtPoint(nearest) / line.EndParam)); Point3d mid = new Point3d(from.P.X + (to.P.X - from.P.X) * ratio, from.P.Y + (to.P.Y - from.P.Y) * ratio, 0);
+                double midGround = from.Ground + (to.Ground - from.Ground) * ratio, midInvert = from.Invert + (to.Invert - from.Invert) * ratio;
+                Node midNode = NewNode(t, b, m, mid, midGround, midGround - midInvert);
                 // Mevcut boru uçlarını aynen koru; iki yeni boru ara bacada
                 // bölme oranıyla bulunan ara dip kotunda birleşir.
                 line.Erase(); m.Pipes.Remove(p);
-                NewPipe(t, b, m, a, n, p.Diameter, p.Route, p.Za, midInvert, p.Material);
-                NewPipe(t, b, m, n, c, p.Diameter, p.Route, midInvert, p.Zb, p.Material);
+                NewPipe(t, b, m, from, midNode, p.Diameter, p.Route, p.Za, midInvert, p.Material);
+                NewPipe(t, b, m, midNode, to, p.Diameter, p.Route, midInvert, p.Zb, p.Material);
             });
         }
         [CommandMethod("SBPROFIL")]
@@ -253,32 +253,32 @@ namespace Sebeke
             {
                 ProfileSettings settings = ProfileOptions(Doc);
                 if (!settings.Accepted) return;
-                Pipe start = ResolvePipe(t, m, id); if (start == null) return; List<Pipe> route = Ordered(m.Pipes.Where(p => p.Route == start.Route).ToList()); double along = 0, first = m.Nodes.FirstOrDefault(x => x.Key == route[0].A)?.Ground ?? 0;
+                Pipe start = ResolvePipe(t, m, id); if (start == null) return; List<Pipe> route = Ordered(m.Pipes.Where(p => p.Route == start.Route).ToList()); double along = 0, firstGround = m.Nodes.FirstOrDefault(x => x.Key == route[0].A)?.Ground ?? 0;
                 // Horizontal scaling changes the drawn station spacing only.
                 // Elevation values and slopes remain the measured hydraulic data.
                 double hRatio = settings.HorizontalScale / settings.VerticalScale;
                 Line axis = (Line)t.GetObject(ProfileAxis(t, b, route[0].A, 0, settings.ChartX, settings.BaseY), OpenMode.ForWrite);
                 CleanupProfileVertexLabels(t, b, route.Select(p => p.Id));
-                double compareGround = settings.ComparisonAtStart ? first : 0.0;
+                double compareGround = settings.ComparisonAtStart ? firstGround : 0.0;
                 DrawProfilePaper(t, b, settings.ChartX, settings.BaseY, MaxLength(route),
-                    first, first, settings.VerticalScale, Math.Max(route.Count * 10.0, hRatio), route[0], compareGround, settings.TitleBlock);
+                    firstGround, firstGround, settings.VerticalScale, Math.Max(route.Count * 10.0, hRatio), route[0], compareGround, settings.TitleBlock);
                 DrawProfileVertexLabel(t, b, route[0], settings.ChartX, settings.BaseY,
-                    settings.VerticalScale, hRatio, first, compareGround);
-                double previousX = settings.ChartX, previousZ = first; int labelCounter = 1;
+                    settings.VerticalScale, hRatio, firstGround, compareGround);
+                double previousX = settings.ChartX, previousZ = firstGround; int labelCounter = 1;
                 foreach (var p in route)
                 {
                     axis.UpgradeOpen(); axis.EndPoint = ((Line)t.GetObject(ProfileAxis(t, b, p.B, along, settings.ChartX, settings.BaseY), OpenMode.ForRead)).EndPoint;
-                    double to = (m.Nodes.FirstOrDefault(x => x.Key == p.B)?.Ground ?? 0) - settings.AxisGround;
+                    double endGround = (m.Nodes.FirstOrDefault(x => x.Key == p.B)?.Ground ?? 0) - settings.AxisGround;
                     double previousInvert = (m.Nodes.FirstOrDefault(x => x.Key == p.A)?.Invert ?? p.Za) - settings.BaseInvert;
                     Line prev = (Line)t.GetObject(PPipe(t, b, p.A, previousX, previousZ, settings.ChartX, settings.BaseY, settings.VerticalScale, hRatio), OpenMode.ForWrite);
                     if (p.Route == "UNMATCHED_PIPES")
                     {
                         // Eşleşmeyen plan boruları aynı kot hattında çizilmez.
-                        var xy = (Line)t.GetObject(p.Id, OpenMode.ForRead);
-                        double lowX = Math.Min(xy.StartPoint.X, xy.EndPoint.X);
-                        double rawTop = first + (Math.Max(xy.StartPoint.Y, xy.EndPoint.Y) - first) / hRatio;
+                        var planLine = (Line)t.GetObject(p.Id, OpenMode.ForRead);
+                        double lowX = Math.Min(planLine.StartPoint.X, planLine.EndPoint.X);
+                        double rawTop = firstGround + (Math.Max(planLine.StartPoint.Y, planLine.EndPoint.Y) - firstGround) / hRatio;
                         prev.UpgradeOpen(); prev.StartPoint = new Point3d(prev.StartPoint.X, prev.StartPoint.Y, rawTop - settings.AxisGround); prev.EndPoint = new Point3d(prev.EndPoint.X, prev.EndPoint.Y, rawTop - settings.AxisGround);
-                        prev.StartPoint = new Point3d(xy.StartPoint.X - lowX + previousX, prev.StartPoint.Y, prev.StartPoint.Z); prev.EndPoint = new Point3d(xy.EndPoint.X - lowX + settings.ChartX + along, settings.BaseY - settings.BaseInvert + (xy.EndPoint.Y - first) / hRatio, prev.EndPoint.Z);
+                        prev.StartPoint = new Point3d(planLine.StartPoint.X - lowX + previousX, prev.StartPoint.Y, prev.StartPoint.Z); prev.EndPoint = new Point3d(planLine.EndPoint.X - lowX + settings.ChartX + along, settings.BaseY - settings.BaseInvert + (planLine.EndPoint.Y - firstGround) / hRatio, prev.EndPoint.Z);
                         continue;
                     }
                     double aInvert = (m.Nodes.FirstOrDefault(x => x.Key == p.A)?.Invert ?? p.Za) - settings.BaseInvert, bInvert = (m.Nodes.FirstOrDefault(x => x.Key == p.B)?.Invert ?? p.Zb) - settings.BaseInvert;
@@ -289,23 +289,23 @@ namespace Sebeke
                     DrawVerticalTicks(t, b, settings.ChartX, settings.BaseY, settings.VerticalScale, Math.Max(route.Count * 10.0, hRatio));
                     DrawDitchProfile(t, b, settings.ChartX + along * hRatio, settings.BaseY + aInvert * settings.VerticalScale,
                         settings.ChartX + (along + p.Length) * hRatio, settings.BaseY + bInvert * settings.VerticalScale,
-                        p.Za, p.Zb, first, settings.AxisGround, settings.BaseY + compareGround * settings.VerticalScale,
+                        p.Za, p.Zb, firstGround, settings.AxisGround, settings.BaseY + compareGround * settings.VerticalScale,
                         settings.ChartX, settings.BaseY, settings.VerticalScale, hRatio, p);
                     labelCounter = DrawIntermediateVertices(t, b, p, settings.ChartX, settings.BaseY,
-                        settings.VerticalScale, hRatio, first, settings.AxisGround, settings.BaseY + compareGround * settings.VerticalScale,
+                        settings.VerticalScale, hRatio, firstGround, settings.AxisGround, settings.BaseY + compareGround * settings.VerticalScale,
                         labelCounter);
                     // Baca üzerindeki boru ucu borunun kendi dip kotuna aittir;
                     // her boru için yalnız kendi uçları etiketlenir.
                     DrawPipeStationLabel(t, b, settings.ChartX, settings.BaseY, axisStation, p.Za, settings.AxisGround, "Baca");
                     DrawPipeStationLabel(t, b, settings.ChartX, settings.BaseY, axisStation + p.Length, p.Zb, settings.AxisGround, "Sonraki baca");
                     DrawProfileVertexLabel(t, b, p, settings.ChartX, settings.BaseY,
-                        settings.VerticalScale, hRatio, first, compareGround);
-                    double tc = CriticalInvert(settings.CriticalDepth - first + settings.AxisGround);
-                    if (settings.ComparisonAtStart && tc > to)
+                        settings.VerticalScale, hRatio, firstGround, compareGround);
+                    double criticalInvert = CriticalInvert(settings.CriticalDepth - firstGround + settings.AxisGround);
+                    if (settings.ComparisonAtStart && criticalInvert > endGround)
                     {
                         double x = settings.ChartX + (along + p.Length) * hRatio;
-                        DrawProfileLine(t, b, x, settings.BaseY + compareGround * settings.VerticalScale, x, settings.BaseY + tc * settings.VerticalScale, 1);
-                        Circle c = new Circle(new Point3d(x, settings.BaseY + tc * settings.VerticalScale, 0), Vector3d.ZAxis, .35); c.Layer = "0"; c.ColorIndex = p.Za < to ? 2 : 1; Add(t, b, c, CommandLayer(t, "0", 1));
+                        DrawProfileLine(t, b, x, settings.BaseY + compareGround * settings.VerticalScale, x, settings.BaseY + criticalInvert * settings.VerticalScale, 1);
+                        Circle marker = new Circle(new Point3d(x, settings.BaseY + criticalInvert * settings.VerticalScale, 0), Vector3d.ZAxis, .35); marker.Layer = "0"; marker.ColorIndex = p.Za < endGround ? 2 : 1; Add(t, b, marker, CommandLayer(t, "0", 1));
                     }
                     along += p.Length;
                 }
@@ -341,40 +341,40 @@ namespace Sebeke
         [CommandMethod("SBTEST")]
         public void Test()
         {
-            if(!RequireLicense()) return; var r=new List<string>(); var d=Doc;
+            if(!RequireLicense()) return; var r=new List<string>(); var doc=Doc;
             try{
-                using(var t=d.Database.TransactionManager.StartTransaction()){
-                    var m=Read(t,d.Database); if(m.Nodes.Count!=4||m.Pipes.Count!=3) throw new System.Exception("Önce boş çizimde SBORNEK çalıştırın.");
+                using(var t=doc.Database.TransactionManager.StartTransaction()){
+                    var m=Read(t,doc.Database); if(m.Nodes.Count!=4||m.Pipes.Count!=3) throw new System.Exception("Önce boş çizimde SBORNEK çalıştırın.");
                     var node=m.Nodes.First(n=>n.Name=="B-02"); ((Circle)t.GetObject(node.Id,OpenMode.ForWrite)).Center=new Point3d(55,5,0); t.Commit();
-                } Refresh(d);
-                using(var t=d.Database.TransactionManager.StartTransaction()){
-                    var m=Read(t,d.Database); var node=m.Nodes.First(n=>n.Name=="B-02"); var enabled=m.Pipes.Where(p=>p.Route!="UNMATCHED_PIPES"&&(p.A==node.Key||p.B==node.Key));
+                } Refresh(doc);
+                using(var t=doc.Database.TransactionManager.StartTransaction()){
+                    var m=Read(t,doc.Database); var node=m.Nodes.First(n=>n.Name=="B-02"); var enabled=m.Pipes.Where(p=>p.Route!="UNMATCHED_PIPES"&&(p.A==node.Key||p.B==node.Key));
                     foreach(var p in enabled){var ln=(Line)t.GetObject(p.Id,OpenMode.ForRead); var end=(p.A==node.Key?ln.StartPoint:ln.EndPoint); if(ln.GetClosestPointTo(node.P,true).DistanceTo(node.P)>1e-8||end.DistanceTo(node.P)>3) throw new System.Exception("Baca taşıma bağlantısı güncellenmedi.");}
                     r.Add("PASS: Baca tasima -> bagli uc borunun geometrisi guncellendi.");
-                    Line profilePipe=Space(t,d.Database).Cast<ObjectId>().Select(oid=>t.GetObject(oid,OpenMode.ForRead) as Line).FirstOrDefault(line=>line!=null&&Data(line)!=null&&Data(line).Length==3&&Data(line)[1]=="PIPE");
+                    Line profilePipe=Space(t,doc.Database).Cast<ObjectId>().Select(oid=>t.GetObject(oid,OpenMode.ForRead) as Line).FirstOrDefault(line=>line!=null&&Data(line)!=null&&Data(line).Length==3&&Data(line)[1]=="PIPE");
                     if(profilePipe==null) throw new System.Exception("Profil borusu bulunamadı.");
                     Pipe resolved=ResolvePipe(t,m,profilePipe.ObjectId);
                     if(resolved==null) throw new System.Exception("Profil-plan kimlik bağı yok.");
                     resolved.Za=100.25; SavePipe(t,resolved);
                     r.Add("PASS: Profil borusu plan borusuna cozuldu ve kotu kaydedildi.");
                     t.Commit();
-                } Refresh(d);
-                using(var t=d.Database.TransactionManager.StartTransaction()){
-                    var m=Read(t,d.Database); var space=Space(t,d.Database); var pipe=m.Pipes.First(x=>x.Route=="ANA1");
-                    Node a=m.Nodes.First(n=>n.Key==pipe.A), c=m.Nodes.First(n=>n.Key==pipe.B);
-                    double ground=(a.Ground+c.Ground)/2, invert=(pipe.Za+pipe.Zb)/2;
-                    Node mid=NewNode(t,space,m,a.P+(c.P-a.P)*0.5,ground,ground-invert);
+                } Refresh(doc);
+                using(var t=doc.Database.TransactionManager.StartTransaction()){
+                    var m=Read(t,doc.Database); var space=Space(t,doc.Database); var pipe=m.Pipes.First(x=>x.Route=="ANA1");
+                    Node from=m.Nodes.First(n=>n.Key==pipe.A), to=m.Nodes.First(n=>n.Key==pipe.B);
+                    double ground=(from.Ground+to.Ground)/2, invert=(pipe.Za+pipe.Zb)/2;
+                    Node mid=NewNode(t,space,m,from.P+(to.P-from.P)*0.5,ground,ground-invert);
                     ((Entity)t.GetObject(pipe.Id,OpenMode.ForWrite)).Erase(); m.Pipes.Remove(pipe);
-                    Pipe upper=NewPipe(t,space,m,a,mid,pipe.Diameter,pipe.Route,pipe.Za,invert), lower=NewPipe(t,space,m,mid,c,pipe.Diameter,pipe.Route,invert,pipe.Zb);
+                    Pipe upper=NewPipe(t,space,m,from,mid,pipe.Diameter,pipe.Route,pipe.Za,invert), lower=NewPipe(t,space,m,mid,to,pipe.Diameter,pipe.Route,invert,pipe.Zb);
                     upper.N=lower.N=pipe.N; upper.LockA=pipe.LockA; lower.LockB=pipe.LockB;
                     SavePipe(t,upper); SavePipe(t,lower); TransferBasins(t,m,pipe,upper,lower);
                     var route=Ordered(m.Pipes.Where(x=>x.Route=="ANA1").ToList());
                     if(route.Count!=3||route[0].B!=route[1].A||route[1].B!=route[2].A) throw new System.Exception("Bölme sonrası güzergâh sırası hatalı.");
                     r.Add("PASS: Araya baca ekleme ve profil baglanti sirasi.");
                     t.Commit();
-                } Refresh(d);
-                using(var t=d.Database.TransactionManager.StartTransaction()){
-                    var m=Read(t,d.Database);
+                } Refresh(doc);
+                using(var t=doc.Database.TransactionManager.StartTransaction()){
+                    var m=Read(t,doc.Database);
                     if(m.Nodes.Count!=5||m.Pipes.Count!=4) throw new System.Exception("Son eleman sayısı yanlış.");
                     if(!m.Pipes.Any(p=>Math.Abs(p.Za-100.25)<1e-8)) throw new System.Exception("Düzenlenen kot korunmadı.");
                     r.Add("PASS: Yenileme sonrasi 5 baca, 4 boru ve duzenlenen kot korundu.");
@@ -382,7 +382,7 @@ namespace Sebeke
                 r.Add("Hidrolik ve kurum uygunlugu bu testin kapsami disindadir.");
             }catch(System.Exception e){r.Add("FAIL: "+e);}
             string folder=Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
-            File.WriteAllLines(Path.Combine(folder,"test-sonuclari.txt"),r,Encoding.UTF8);d.Editor.WriteMessage("\n"+string.Join("\n",r));
+            File.WriteAllLines(Path.Combine(folder,"test-sonuclari.txt"),r,Encoding.UTF8);doc.Editor.WriteMessage("\n"+string.Join("\n",r));
         }
         [CommandMethod("SBKONTROL")]
         public void Check()
@@ -392,16 +392,16 @@ namespace Sebeke
             Run((t, _, m) =>
             {
                 int issues = 0;
-                foreach (var n in m.Nodes.GroupBy(n => n.Key).Where(g => g.Count() > 1))
+                foreach (var group in m.Nodes.GroupBy(n => n.Key).Where(g => g.Count() > 1))
                 {
-                    Doc.Editor.WriteMessage("\nKopyalanmış baca kimliği: " + n.First().Name + ". COPY yerine şebeke komutlarını kullanın."); issues++;
+                    Doc.Editor.WriteMessage("\nKopyalanmış baca kimliği: " + group.First().Name + ". COPY yerine şebeke komutlarını kullanın."); issues++;
                 }
                 foreach (Pipe p in m.Pipes)
                 {
                     Node
-                        a = m.Nodes.FirstOrDefault(n => n.Key == p.A),
-                        b = m.Nodes.FirstOrDefault(n => n.Key == p.B);
-                    if (a == null || b == null)
+                        from = m.Nodes.FirstOrDefault(n => n.Key == p.A),
+                        to = m.Nodes.FirstOrDefault(n => n.Key == p.B);
+                    if (from == null || to == null)
                     {
                         issues++; Doc.Editor.WriteMessage("\n" + p.Route + ": eksik baca bağlantısı.");
                     }
@@ -419,11 +419,11 @@ namespace Sebeke
             while (m.Nodes.Any(n => n.Name == "B" + i.ToString("000"))) i++;
             return "B" + i.ToString("000");
         }
-        static void ReadBasin(Model m, Entity e, string[] x)
+        static void ReadBasin(Model m, Entity e, string[] data)
         {
-            if (x[0] != "H" || !(e is Polyline) || x.Length < 9) return;
+            if (data[0] != "H" || !(e is Polyline) || data.Length < 9) return;
             Polyline outline = (Polyline)e;
-            m.Basins.Add(new Basin { Id = e.ObjectId, Input = new BasinInput { Id = x[1], Name = x[2], Kind = x[3], AreaM2 = outline.Closed ? outline.Area : 0, DirectLs = Num(x[4]), Runoff = Num(x[5]), IntensityMmH = Num(x[6]), DurationMin = Num(x[7]), Pipes = ReadBasinPipes(e, x) } });
+            m.Basins.Add(new Basin { Id = e.ObjectId, Input = new BasinInput { Id = data[1], Name = data[2], Kind = data[3], AreaM2 = outline.Closed ? outline.Area : 0, DirectLs = Num(data[4]), Runoff = Num(data[5]), IntensityMmH = Num(data[6]), DurationMin = Num(data[7]), Pipes = ReadBasinPipes(e, data) } });
         }
     }
 }
