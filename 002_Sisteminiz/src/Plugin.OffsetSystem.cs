@@ -41,8 +41,8 @@ namespace Sebeke
                     double den = a.X * b.Y - a.Y * b.X;
                     if (Math.Abs(den) > 1e-10)
                     {
-                        var target2 = (nb - na) * distance;
-                        double t = (target2.X * b.Y - target2.Y * b.X) / den;
+                        var delta = (nb - na) * distance;
+                        double t = (delta.X * b.Y - delta.Y * b.X) / den;
                         p += a * t;
                     }
                     if (p.DistanceTo(points[i]) > Math.Max(0.001, Math.Abs(distance) * 10))
@@ -73,7 +73,7 @@ namespace Sebeke
                         sourceNodes[i + 1].P - sourceNodes[i].P);
                     if (d.Length > 1e-8) points[i] += d.GetNormal() * shift;
                 }
-            var ds = DrawingStyle(t);
+            var style = DrawingStyle(t);
             SetActive(t, Doc.Database, target);
             try
             {
@@ -87,26 +87,26 @@ namespace Sebeke
                 int reused = 0;
                 for (int i = 0; i < sourceNodes.Count; i++)
                 {
-                    Node target2 = null;
+                    Node node = null;
                     string existingKey;
                     if (connect && sharedMap.TryGetValue(sourceNodes[i].Key, out existingKey))
-                        byKey.TryGetValue(existingKey, out target2);
-                    if (target2 == null)
+                        byKey.TryGetValue(existingKey, out node);
+                    if (node == null)
                     {
-                        var n = sourceNodes[i];
-                        target2 = NewNode(t, b, m, points[i], n.Ground, n.Ground - (n.Invert + dz));
-                        target2.GroundAuto = Setting(t, "T") != null;
-                        target2.GroundStatus = target2.GroundAuto ? "Arazi" : "Ofset: kaynak zemin kopyası; arazi ile kontrol edin";
-                        SaveNode(t, target2);
-                        if (connect) sharedMap[n.Key] = target2.Key;
+                        var sourceNode = sourceNodes[i];
+                        node = NewNode(t, b, m, points[i], sourceNode.Ground, sourceNode.Ground - (sourceNode.Invert + dz));
+                        node.GroundAuto = Setting(t, "T") != null;
+                        node.GroundStatus = node.GroundAuto ? "Arazi" : "Ofset: kaynak zemin kopyası; arazi ile kontrol edin";
+                        SaveNode(t, node);
+                        if (connect) sharedMap[sourceNode.Key] = node.Key;
                     }
                     else
                     {
                         reused++;
-                        Doc.Editor.WriteMessage("\nOrtak hedef baca kullanıldı: " + target2.Name +
-                            "; ofset noktasından fark " + S(target2.P.DistanceTo(points[i])) + " m.");
+                        Doc.Editor.WriteMessage("\nOrtak hedef baca kullanıldı: " + node.Name +
+                            "; ofset noktasından fark " + S(node.P.DistanceTo(points[i])) + " m.");
                     }
-                    nodes.Add(target2);
+                    nodes.Add(node);
                 }
                 for (int i = 0; i < chain.Count; i++)
                 {
@@ -115,8 +115,8 @@ namespace Sebeke
                     if (m.Pipes.Any(x => x.A == a.Key && x.B == z.Key)) throw new Exception("Hedefte mükerrer boru oluşuyor.");
                     if (m.Pipes.Any(x => x.B == a.Key && x.A == z.Key)) throw new Exception("Ortak baca ikinci mansap çıkışı oluşturuyor. Bağlantı yönlerini kontrol edin.");
                     var p = chain[i];
-                    var p2 = NewPipe(t, b, m, a, z, p.Diameter, name, p.Za + dz, p.Zb + dz);
-                    p2.Material = p.Material; p2.N = p.N; p2.Role = p.Role; SavePipe(t, p2);
+                    var copy = NewPipe(t, b, m, a, z, p.Diameter, name, p.Za + dz, p.Zb + dz);
+                    copy.Material = p.Material; copy.N = p.N; copy.Role = p.Role; SavePipe(t, copy);
                 }
                 foreach (var n in m.Nodes)
                 {
@@ -130,8 +130,8 @@ namespace Sebeke
                     }
                 }
                 WriteRecord(t, Doc.Database, "BSH_OFFSET12", sharedMap.Select(kv => kv.Key + "|" + kv.Value));
-                if (Setting(t, "STYLE") == null) StoreSetting(t, b, "STYLE", ds.Scale.ToString(),
-                    ds.Institution, ds.Source, ds.WholeNumbers ? "1" : "0");
+                if (Setting(t, "STYLE") == null) StoreSetting(t, b, "STYLE", style.Scale.ToString(),
+                    style.Institution, style.Source, style.WholeNumbers ? "1" : "0");
                 SyncInverts(t, m);
                 RefreshInTransaction(Doc, t, m);
                 Doc.Editor.WriteMessage("\n" + SystemName(target) + " / " + name + ": " +
@@ -155,13 +155,13 @@ namespace Sebeke
                 using (var dlg = new GForm("Ofsetli Hat Oluştur", 560, 300)) {
                 var source = new TextBox { Text = picked.Route };
                 var name = new TextBox { Text = picked.Route == "SEBEKE" ? picked.Route + "_OFSET" : picked.Route };
-                var off = new TextBox { Text = "2.00" };
+                var offset = new TextBox { Text = "2.00" };
                 var shift = new TextBox { Text = "0.00" };
                 var dz = new TextBox { Text = "-1.00" };
                 var connect = new CheckBox { Text = "Ortak giriş/çıkış bacalarını kopyala", Checked = true };
                 dlg.Add("Kaynak hat", 20, 20, 145, 24, source, 160);
                 dlg.Add("Diğer sistem hattı", 20, 58, 170, 24, name, 160);
-                dlg.Add("Yatay mesafe, m", 20, 96, 145, 24, off, 100);
+                dlg.Add("Yatay mesafe, m", 20, 96, 145, 24, offset, 100);
                 dlg.Add("Ana güzergâh + / sol − m", 20, 134, 190, 24, shift, 100);
                 dlg.Add("Hedef kot farkı dz, m", 20, 172, 145, 24, dz, 100);
                 dlg.Add("", 20, 210, 1, 1, connect, 500);
@@ -174,7 +174,7 @@ namespace Sebeke
                 dlg.Controls.Add(ok); dlg.Controls.Add(cancel);
                 if (dlg.ShowDialog() != DialogResult.OK) return;
                 CopyOffset(t, b, m, source.Text.Trim(), name.Text.Trim(),
-                    Num(off.Text), Num(dz.Text), connect.Checked, Num(shift.Text)); }
+                    Num(offset.Text), Num(dz.Text), connect.Checked, Num(shift.Text)); }
             });
         }
 
@@ -190,32 +190,32 @@ namespace Sebeke
                     Setup(t, Doc.Database); var b = Space(t, Doc.Database);
                     SetActive(t, Doc.Database, "AT");
                     Model m = new Model();
-                    var a = NewNode(t, b, m, new Point3d(30000, 30000, 0), 110, 10);
-                    var c = NewNode(t, b, m, new Point3d(30010, 30000, 0), 109, 10);
-                    var d = NewNode(t, b, m, new Point3d(30010, 30010, 0), 108, 10);
+                    var first = NewNode(t, b, m, new Point3d(30000, 30000, 0), 110, 10);
+                    var middle = NewNode(t, b, m, new Point3d(30010, 30000, 0), 109, 10);
+                    var last = NewNode(t, b, m, new Point3d(30010, 30010, 0), 108, 10);
                     var sideNode = NewNode(t, b, m, new Point3d(30020, 30000, 0), 110, 10);
-                    var w = NewPipe(t, b, m, a, c, 300, "TEST12", 100, 99);
-                    var r = NewPipe(t, b, m, c, d, 400, "TEST12", 99, 98);
-                    var side = NewPipe(t, b, m, sideNode, c, 300, "SIDE12", 100, 99);
-                    w.Material = "BB"; w.N = 0.014; SavePipe(t, w);
+                    var upper = NewPipe(t, b, m, first, middle, 300, "TEST12", 100, 99);
+                    var lower = NewPipe(t, b, m, middle, last, 400, "TEST12", 99, 98);
+                    var side = NewPipe(t, b, m, sideNode, middle, 300, "SIDE12", 100, 99);
+                    upper.Material = "BB"; upper.N = 0.014; SavePipe(t, upper);
                     WriteRecord(t, Doc.Database, "BSH_CALC10", "AT-only");
                     StoreSetting(t, b, "DRAW08", "110", "10", "300", "50", "A", "BB", "0");
-                    var r2 = new Polyline();
-                    r2.AddVertexAt(0, new Point2d(29990, 29990), 0, 0, 0);
-                    r2.AddVertexAt(1, new Point2d(30030, 29990), 0, 0, 0);
-                    r2.AddVertexAt(2, new Point2d(30030, 30030), 0, 0, 0);
-                    r2.AddVertexAt(3, new Point2d(29990, 30030), 0, 0, 0);
-                    r2.Closed = true;
-                    Basin bas = new Basin();
-                    bas.Id = Add(t, b, r2, "SB_VERI");
-                    bas.Input = new BasinInput { Id = Guid.NewGuid().ToString("N"), Name = "AT-H", Kind = "Atiksu", DirectLs = 12,
-                        Pipes = new List<string> { w.Key } };
-                    SaveBasin(t, bas); m.Basins.Add(bas);
-                    AssertTest(Compute(t, Read(t, Doc.Database)).First(x => x.Id == w.Key).TotalLs == 12,
+                    var outline = new Polyline();
+                    outline.AddVertexAt(0, new Point2d(29990, 29990), 0, 0, 0);
+                    outline.AddVertexAt(1, new Point2d(30030, 29990), 0, 0, 0);
+                    outline.AddVertexAt(2, new Point2d(30030, 30030), 0, 0, 0);
+                    outline.AddVertexAt(3, new Point2d(29990, 30030), 0, 0, 0);
+                    outline.Closed = true;
+                    Basin basin = new Basin();
+                    basin.Id = Add(t, b, outline, "SB_VERI");
+                    basin.Input = new BasinInput { Id = Guid.NewGuid().ToString("N"), Name = "AT-H", Kind = "Atiksu", DirectLs = 12,
+                        Pipes = new List<string> { upper.Key } };
+                    SaveBasin(t, basin); m.Basins.Add(basin);
+                    AssertTest(Compute(t, Read(t, Doc.Database)).First(x => x.Id == upper.Key).TotalLs == 12,
                         "Kaynak sistemde gerçek 12 L/s debi var", results);
                     var original = Snapshot(m);
 
-                    var pts = new List<Point3d> { a.P, c.P, d.P };
+                    var pts = new List<Point3d> { first.P, middle.P, last.P };
                     var left = OffsetPoints(pts, 2);
                     AssertTest(left[0].DistanceTo(new Point3d(30000, 30002, 0)) < 1e-8 &&
                         left[1].DistanceTo(new Point3d(30008, 30002, 0)) < 1e-8,
@@ -226,7 +226,7 @@ namespace Sebeke
                     bool bad = false;
                     try { OffsetPoints(pts, 20); } catch { bad = true; } AssertTest(bad, "Boruyu ters döndüren büyük ofset reddedilir", results);
                     bad = false;
-                    try { OffsetPoints(new List<Point3d> { a.P, c.P, a.P }, 2); } catch { bad = true; }
+                    try { OffsetPoints(new List<Point3d> { first.P, middle.P, first.P }, 2); } catch { bad = true; }
                     AssertTest(bad, "180 derece geri dönüş reddedilir", results);
 
                     CopyOffset(t, b, m, "TEST12", "Y-TEST12", 2, -1, true, 0);
@@ -234,27 +234,27 @@ namespace Sebeke
                     AssertTest(m.Pipes.All(p => Snapshot(m)["P" + p.Key] == original["P" + p.Key]),
                         "Kaynak borular değiştirilmez", results);
                     SetActive(t, Doc.Database, "YS");
-                    var ym = Read(t, Doc.Database);
-                    var ype = ym.Pipes.Where(e => e.Route == "Y-TEST12").ToList();
-                    AssertTest(ype.Count == 2, "Diğer sistemde iki boru oluşturulur", results);
-                    AssertTest(ype.All(p => p.Key != w.Key && p.Key != r.Key) &&
-                        ym.Nodes.All(n => !m.Nodes.Any(x => x.Key == n.Key)),
+                    var targetModel = Read(t, Doc.Database);
+                    var targetPipes = targetModel.Pipes.Where(e => e.Route == "Y-TEST12").ToList();
+                    AssertTest(targetPipes.Count == 2, "Diğer sistemde iki boru oluşturulur", results);
+                    AssertTest(targetPipes.All(p => p.Key != upper.Key && p.Key != lower.Key) &&
+                        targetModel.Nodes.All(n => !m.Nodes.Any(x => x.Key == n.Key)),
                         "İki sistemin baca ve boru kimlikleri ayrıdır", results);
-                    var ons = Ordered(ype);
-                    AssertTest(ons[0].Za == 99 && ons[0].Zb == 98 && ons[1].Zb == 97,
+                    var targetChain = Ordered(targetPipes);
+                    AssertTest(targetChain[0].Za == 99 && targetChain[0].Zb == 98 && targetChain[1].Zb == 97,
                         "Negatif kot farkı iki boru ucuna da uygulanır", results);
-                    AssertTest(ons[0].N == 0.014 && ons[0].Material == "BB" && ons[1].Diameter == 400,
+                    AssertTest(targetChain[0].N == 0.014 && targetChain[0].Material == "BB" && targetChain[1].Diameter == 400,
                         "Çap malzeme pürüzlülük korunur", results);
-                    AssertTest(ym.Basins.Count == 0, "Havza ve debi kopyalanmaz", results);
+                    AssertTest(targetModel.Basins.Count == 0, "Havza ve debi kopyalanmaz", results);
                     AssertTest(ReadRecord(t, Doc.Database, "BSH_CALC10").Length == 0 &&
                         Setting(t, "DRAW08") == null, "Hesap kaydı ve çizim ayarları sistemlere özeldir", results);
-                    AssertTest(Compute(t, ym).All(x => x.TotalLs == 0), "Hedef sistem hesabına kaynak debisi girmez", results);
+                    AssertTest(Compute(t, targetModel).All(x => x.TotalLs == 0), "Hedef sistem hesabına kaynak debisi girmez", results);
                     AssertTest(Read(t, Doc.Database).Basins.Count == 0, "Kaynak havzası hedef sisteme sızmaz", results);
-                    AssertTest(Data((Entity)t.GetObject(w.Id, OpenMode.ForRead)) == null,
+                    AssertTest(Data((Entity)t.GetObject(upper.Id, OpenMode.ForRead)) == null,
                         "Etkin olmayan sistem elemanı düzenleme modelinden saklanır", results);
-                    AssertTest(RainPipeKeys(ym).Count == ym.Pipes.Count, "Havza girilmeden yağmursuyu tipi bellidir", results);
+                    AssertTest(RainPipeKeys(targetModel).Count == targetModel.Pipes.Count, "Havza girilmeden yağmursuyu tipi bellidir", results);
                     WriteRecord(t, Doc.Database, "BSH_CALC10", "YS-only");
-                    var labels = ym.Labels.ToArray();
+                    var labels = targetModel.Labels.ToArray();
                     SetActive(t, Doc.Database, "AT");
                     AssertTest(ReadRecord(t, Doc.Database, "BSH_CALC10")[0] == "AT-only",
                         "Kaynak hesap kaydı hedef kaydıyla ezilmez", results);
@@ -263,18 +263,18 @@ namespace Sebeke
 
                     CopyOffset(t, b, m, "SIDE12", "Y-SIDE12", -3, 0.5, true, 0);
                     SetActive(t, Doc.Database, "YS");
-                    ym = Read(t, Doc.Database);
-                    var sid = ym.Pipes.First(e => e.Route == "Y-SIDE12");
-                    var commonDown = ons[0].B;
-                    AssertTest(sid.B == commonDown, "Farklı ofsetli yan kol ortak hedef bacaya bağlanır", results);
-                    AssertTest(sid.Za == 100.5 && sid.Zb == 99.5, "Yan kolun bağımsız pozitif kot farkı korunur", results);
-                    AssertTest(ym.Nodes.Count == 4, "Ortak baca ikinci kez oluşturulmaz", results);
+                    targetModel = Read(t, Doc.Database);
+                    var targetSide = targetModel.Pipes.First(e => e.Route == "Y-SIDE12");
+                    var commonDown = targetChain[0].B;
+                    AssertTest(targetSide.B == commonDown, "Farklı ofsetli yan kol ortak hedef bacaya bağlanır", results);
+                    AssertTest(targetSide.Za == 100.5 && targetSide.Zb == 99.5, "Yan kolun bağımsız pozitif kot farkı korunur", results);
+                    AssertTest(targetModel.Nodes.Count == 4, "Ortak baca ikinci kez oluşturulmaz", results);
                     SetActive(t, Doc.Database, "AT");
                     CopyOffset(t, b, m, "TEST12", "Y-INDEPENDENT12", -2, 0.25, false, 0);
                     SetActive(t, Doc.Database, "YS");
-                    ym = Read(t, Doc.Database);
-                    var indep = Ordered(ym.Pipes.Where(e => e.Route == "Y-INDEPENDENT12").ToList());
-                    AssertTest(indep[0].Za == 100.25 && ym.Nodes.Count == 7,
+                    targetModel = Read(t, Doc.Database);
+                    var indep = Ordered(targetModel.Pipes.Where(e => e.Route == "Y-INDEPENDENT12").ToList());
+                    AssertTest(indep[0].Za == 100.25 && targetModel.Nodes.Count == 7,
                         "Bağlama kapalıyken bağımsız hat ve kendi kot farkı oluşur", results);
                     SetActive(t, Doc.Database, "AT");
                     bad = false;
@@ -283,14 +283,14 @@ namespace Sebeke
                     AssertTest(bad && Active(t, Doc.Database) == "AT", "Mükerrer ad reddedilir; etkin sistem geri yüklenir", results);
                     WriteRaw(t, Doc.Database, "BSH_SYS_VISIBLE12", "0", "1");
                     SystemLayers(t, Doc.Database);
-                    var atLayer = (LayerTableRecord)t.GetObject(((Entity)t.GetObject(a.Id, OpenMode.ForRead)).LayerId, OpenMode.ForRead);
-                    var ysLayer = (LayerTableRecord)t.GetObject(((Entity)t.GetObject(ons[0].Id, OpenMode.ForRead)).LayerId, OpenMode.ForRead);
+                    var atLayer = (LayerTableRecord)t.GetObject(((Entity)t.GetObject(first.Id, OpenMode.ForRead)).LayerId, OpenMode.ForRead);
+                    var ysLayer = (LayerTableRecord)t.GetObject(((Entity)t.GetObject(targetChain[0].Id, OpenMode.ForRead)).LayerId, OpenMode.ForRead);
                     AssertTest(atLayer.IsOff && !ysLayer.IsOff, "Atıksu kapalıyken yağmursuyu görünür kalır", results);
-                    AssertTest(Read(t, Doc.Database).Pipes.Any(p => p.Key == w.Key), "Gizlenen sistemin verisi ve hesap modeli korunur", results);
+                    AssertTest(Read(t, Doc.Database).Pipes.Any(p => p.Key == upper.Key), "Gizlenen sistemin verisi ve hesap modeli korunur", results);
                     WriteRaw(t, Doc.Database, "BSH_SYS_VISIBLE12", "1", "0");
                     SystemLayers(t, Doc.Database);
                     AssertTest(!atLayer.IsOff && ysLayer.IsOff, "Yağmursuyu bağımsız kapatılabilir", results);
-                    AssertTest(EntitySystem((Entity)t.GetObject(ons[0].Id, OpenMode.ForRead)) == "YS",
+                    AssertTest(EntitySystem((Entity)t.GetObject(targetChain[0].Id, OpenMode.ForRead)) == "YS",
                         "Yenileme sistem kimliğini korur", results);
                     SetActive(t, Doc.Database, "YS");
                     AssertTest(ReadRecord(t, Doc.Database, "BSH_CALC10")[0] == "YS-only",
