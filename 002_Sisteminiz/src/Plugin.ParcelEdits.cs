@@ -22,9 +22,9 @@ namespace Sebeke
             if (!RequireLicense()) return;
             var r = Doc.Editor.GetEntity("\nAraya baca eklenecek parsel borusu: ");
             if (r.Status != PromptStatus.OK) return;
-            var p = Doc.Editor.GetPoint("\nYeni baca yeri (boruya izdüşürülür): ");
-            if (p.Status != PromptStatus.OK) return;
-            Run((t, b, m) => ParcelInsert(t, b, m, r, p.Value));
+            var point = Doc.Editor.GetPoint("\nYeni baca yeri (boruya izdüşürülür): ");
+            if (point.Status != PromptStatus.OK) return;
+            Run((t, b, m) => ParcelInsert(t, b, m, r, point.Value));
         }
 
         [CommandMethod("SBPARSELBACASIL")] // Parsel hattındaki ara bacayı kopmadan sil
@@ -51,10 +51,10 @@ namespace Sebeke
             if (!RequireLicense()) return;
             var r = Doc.Editor.GetEntity("\nMenba bacasında bölünecek parsel borusu: ");
             if (r.Status != PromptStatus.OK) return;
-            var p = Doc.Editor.GetString(new PromptStringOptions(
+            var reply = Doc.Editor.GetString(new PromptStringOptions(
                 "\nYeni menba hattı ön eki <P>: ") { AllowSpaces = false });
-            if (p.Status != PromptStatus.OK && p.Status != PromptStatus.None) return;
-            string prefix = string.IsNullOrWhiteSpace(p.StringResult) ? "P" : p.StringResult;
+            if (reply.Status != PromptStatus.OK && reply.Status != PromptStatus.None) return;
+            string prefix = string.IsNullOrWhiteSpace(reply.StringResult) ? "P" : reply.StringResult;
             Run((t, b, m) => ParcelSplit(t, b, m, r, prefix));
         }
 
@@ -151,7 +151,7 @@ namespace Sebeke
         static void ValidateParcel(ParcelModel m)
         {
             var keys = new HashSet<string>(m.Nodes.Select(n => n.Key));
-            var dg = new Dictionary<string, string>();
+            var downstreamOf = new Dictionary<string, string>();
             var pairs = new HashSet<string>();
             foreach (var e in m.Edges)
             {
@@ -159,9 +159,9 @@ namespace Sebeke
                     throw new System.Exception("Geçersiz parsel bağlantısı.");
                 if (FindParcelNode(m, e.A).P.DistanceTo(FindParcelNode(m, e.B).P) < 1e-6)
                     throw new System.Exception("Sıfır uzunluklu parsel borusu oluşturulamaz.");
-                if (dg.ContainsKey(e.A))
+                if (downstreamOf.ContainsKey(e.A))
                     throw new System.Exception("Bu işlem ikinci mansap çıkışı oluşturur. Önce ilgili kolu ayırın.");
-                dg[e.A] = e.B;
+                downstreamOf[e.A] = e.B;
                 string pair = string.CompareOrdinal(e.A, e.B) < 0 ? e.A + e.B : e.B + e.A;
                 if (!pairs.Add(pair)) throw new System.Exception("Mükerrer parsel borusu.");
             }
@@ -169,10 +169,10 @@ namespace Sebeke
             {
                 var seen = new HashSet<string>();
                 string cur = n.Key;
-                while (dg.ContainsKey(cur)) {
+                while (downstreamOf.ContainsKey(cur)) {
                     if (!seen.Add(cur))
                         throw new System.Exception("Parsel akışında çevrim oluşturulamaz.");
-                    cur = dg[cur];
+                    cur = downstreamOf[cur];
                 }
             }
             var rest = new HashSet<string>(keys);
@@ -211,12 +211,12 @@ namespace Sebeke
             var a = FindParcelNode(m, e.A);
             var z = FindParcelNode(m, e.B);
             var axis = z.P - a.P;
-            double f = (p - a.P).DotProduct(axis) / axis.LengthSqrd;
-            if (f <= 1e-6 || f >= 1 - 1e-6)
+            double fraction = (p - a.P).DotProduct(axis) / axis.LengthSqrd;
+            if (fraction <= 1e-6 || fraction >= 1 - 1e-6)
                 throw new System.Exception("Boru uçlarından uzakta, boru içinde bir nokta seçin.");
             var n = new ParcelNode {
                 Key = Guid.NewGuid().ToString("N"), Group = e.Group,
-                P = a.P + axis * f, Z = a.Z + (z.Z - a.Z) * f
+                P = a.P + axis * fraction, Z = a.Z + (z.Z - a.Z) * fraction
             };
             n.Id = Add(t, b, new BlockReference(n.P, ParcelBlock(t)), "BC-baca");
             m.Nodes.Add(n);
@@ -272,12 +272,12 @@ namespace Sebeke
                     if (upstream.Add(e.A)) changed = true;
                 }
             }
-            var old = m.Edges.Where(e => upstream.Contains(e.A) && upstream.Contains(e.B)).ToList();
-            if (old.Count == 0)
+            var upstreamEdges = m.Edges.Where(e => upstream.Contains(e.A) && upstream.Contains(e.B)).ToList();
+            if (upstreamEdges.Count == 0)
                 throw new System.Exception("Bu borunun menba ucunda bölünecek önceki boru yok.");
             string sourceGroup = downstream.Group;
             var group = CreateParcelGroup(t, b, m, prefix);
-            foreach (var e in old) { e.Group = group.Key; SaveParcelEdge(t, e); }
+            foreach (var e in upstreamEdges) { e.Group = group.Key; SaveParcelEdge(t, e); }
             foreach (var n in m.Nodes.Where(n => upstream.Contains(n.Key) && n.Key != boundary.Key))
                 if (!m.Edges.Any(e => e.Group == sourceGroup && (e.A == n.Key || e.B == n.Key))) {
                     n.Group = group.Key;
@@ -310,14 +310,14 @@ namespace Sebeke
             if (first.Group == second.Group)
                 throw new System.Exception("İki farklı parsel hattı seçin.");
             string keep = second.Group; string merge = first.Group;
-            var a = GroupMembers(m, merge); var z = GroupMembers(m, keep);
-            var shared = a.Select(n => n.Key).Intersect(z.Select(n => n.Key)).ToList();
+            var mergeNodes = GroupMembers(m, merge); var keepNodes = GroupMembers(m, keep);
+            var shared = mergeNodes.Select(n => n.Key).Intersect(keepNodes.Select(n => n.Key)).ToList();
             if (shared.Count > 1)
                 throw new System.Exception("Hatlar birden fazla ortak baca içeriyor.");
             if (shared.Count == 0)
             {
-                var left = a.Where(n => !m.Edges.Any(e => e.A == n.Key)).ToList();
-                var right = z.Where(n => !m.Edges.Any(e => e.B == n.Key)).ToList();
+                var left = mergeNodes.Where(n => !m.Edges.Any(e => e.A == n.Key)).ToList();
+                var right = keepNodes.Where(n => !m.Edges.Any(e => e.B == n.Key)).ToList();
                 if (left.Count != 1 || right.Count != 1)
                     throw new System.Exception(
                         "Ayrık hatlarda ilk hattın tek mansabı ve ikinci hattın tek menbası olmalı. " +
@@ -343,8 +343,8 @@ namespace Sebeke
                 var other = m.Edges.FirstOrDefault(e => e.A == n.Key || e.B == n.Key);
                 if (other != null) { n.Group = other.Group; SaveParcelNode(t, n); }
                 else {
-                    foreach (var c in m.Nodes.Where(x => x.Parent == n.Key))
-                    { c.Parent = ""; SaveParcelNode(t, c); }
+                    foreach (var child in m.Nodes.Where(x => x.Parent == n.Key))
+                    { child.Parent = ""; SaveParcelNode(t, child); }
                     t.GetObject(n.Id, OpenMode.ForWrite).Erase();
                     m.Nodes.Remove(n);
                 }
