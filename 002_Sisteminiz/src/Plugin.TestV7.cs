@@ -157,13 +157,13 @@ namespace Sebeke {
             eraseLog.Clear();
             Run((t, b, m) => {
                 if (m.Pipes.Any(p => p.Route == eraseRoute)) throw new System.Exception("Bu test çiziminde ERASE testi zaten var.");
-                Node a = NewNode(t, b, m, new Point3d(20000, 0, 0), 102, 2);
-                Node c = NewNode(t, b, m, new Point3d(20025, 0, 0), 101, 2);
-                Node d = NewNode(t, b, m, new Point3d(20050, 0, 0), 100, 2);
-                NewPipe(t, b, m, a, c, 300, eraseRoute, 100, 99);
-                NewPipe(t, b, m, c, d, 300, eraseRoute, 99, 98);
-                eraseTestKey = c.Key;
-                Doc.SendStringToExecute("_.ERASE (handent \"" + c.Id.Handle.ToString() + "\") \nSBTESTERASECHECK\n", true, false, false);
+                Node first = NewNode(t, b, m, new Point3d(20000, 0, 0), 102, 2);
+                Node middle = NewNode(t, b, m, new Point3d(20025, 0, 0), 101, 2);
+                Node last = NewNode(t, b, m, new Point3d(20050, 0, 0), 100, 2);
+                NewPipe(t, b, m, first, middle, 300, eraseRoute, 100, 99);
+                NewPipe(t, b, m, middle, last, 300, eraseRoute, 99, 98);
+                eraseTestKey = middle.Key;
+                Doc.SendStringToExecute("_.ERASE (handent \"" + middle.Id.Handle.ToString() + "\") \nSBTESTERASECHECK\n", true, false, false);
             });
         }
 
@@ -217,18 +217,18 @@ namespace Sebeke {
             Run((t, b, m) => {
                 if (m.Nodes.Count > 0) throw new System.Exception("Boş test çizimi kullanın.");
                 StoreSetting(t, b, "STYLE", new string[] { "500", "ILBANK", "Kullanıcının 18.09.2026 görseli", "1" });
-                Node a = NewNode(t, b, m, new Point3d(-20, -12, 0), 775, 2);
-                Node c = NewNode(t, b, m, new Point3d(0, 0, 0), 774.01, 1.5);
-                Node d = NewNode(t, b, m, new Point3d(36.3, 7, 0), 774.78, 1.5);
-                Node e = NewNode(t, b, m, new Point3d(65, 32, 0), 775.5, 1.5);
-                c.Name = "Y1-5";
-                d.Name = "Y1-6";
-                SaveNode(t, c);
-                SaveNode(t, d);
+                Node outlet = NewNode(t, b, m, new Point3d(-20, -12, 0), 775, 2);
+                Node third = NewNode(t, b, m, new Point3d(0, 0, 0), 774.01, 1.5);
+                Node second = NewNode(t, b, m, new Point3d(36.3, 7, 0), 774.78, 1.5);
+                Node first = NewNode(t, b, m, new Point3d(65, 32, 0), 775.5, 1.5);
+                third.Name = "Y1-5";
+                second.Name = "Y1-6";
+                SaveNode(t, third);
+                SaveNode(t, second);
                 Pipe[] pipes = {
-                    NewPipe(t, b, m, e, d, 300, "Y1", 774.08, 773.28),
-                    NewPipe(t, b, m, d, c, 300, "Y1", 773.28, 772.51),
-                    NewPipe(t, b, m, c, a, 300, "Y1", 772.51, 772.39)
+                    NewPipe(t, b, m, first, second, 300, "Y1", 774.08, 773.28),
+                    NewPipe(t, b, m, second, third, 300, "Y1", 773.28, 772.51),
+                    NewPipe(t, b, m, third, outlet, 300, "Y1", 772.51, 772.39)
                 };
                 foreach (Pipe p in pipes) {
                     p.Material = "BB";
