@@ -50,8 +50,8 @@ namespace Sebeke
                     propertyTargets = pipeIds.ToArray();
                     propertiesDocument = Doc;
                     propertiesGrid.DataSource = table;
-                    System.Windows.Forms.Label @as = propertiesStatus;
-                    @as.Text = table.Rows.Count + " eleman; toplu alan değişikliği " +
+                    System.Windows.Forms.Label status = propertiesStatus;
+                    status.Text = table.Rows.Count + " eleman; toplu alan değişikliği " +
                         pipeIds.Count + " boruya uygulanır.\n" + CalculationStatus(tr, model);
                 }
             }
