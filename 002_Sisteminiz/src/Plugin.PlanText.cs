@@ -68,15 +68,15 @@ var flow=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.Top
 flow.Controls.Add(new Label{Text="Kuzey CalriRio / KUZEY TEKNİK\nv13.1 • metre / L/s",Width=310,Height=48});
 var groups=new[]{new[]{"Hat çizimi","SBHAT","SBPOLY","SBEKLE"},new[]{"Düzenleme","SBTASI","SBOZELLIK","SBTOPLU","SBTERS"},new[]{"Hatlar ve numaralar","SBHATSEC","SBHATYONET","SBHATRENK","SBHATBOL","SBHATBIRLESTIR","SBHATAYAR","SBHATLAR","SBNUMARA"},new[]{"Parsel hatları","SBPARSEL","SBPARSELPOLY","SBPARSELAYAR","SBPARSELEKLE","SBPARSELBACASIL","SBPARSELTERS","SBPARSELBOL","SBPARSELBIRLESTIR"},new[]{"Etiket ve görünüm","SBPLANAYAR","SBETIKET","SBKROKI","SBYENILE"},new[]{"Silme","SBBACASIL","SBSIL"}};
 var labels=commands.Select(c=>c.Split('|')).ToDictionary(c=>c[1],c=>c[0]);
-foreach(var g in groups){
+foreach(var group in groups){
 var card=new FlowLayoutPanel{Width=312,AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,FlowDirection=FlowDirection.TopDown,WrapContents=false,Margin=new Padding(0,2,0,2)};
 var body=new FlowLayoutPanel{Width=308,AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,FlowDirection=FlowDirection.TopDown,WrapContents=false,Margin=new Padding(0)};
-bool expanded=g[0]=="Hat çizimi";
-string title=g[0];
+bool expanded=group[0]=="Hat çizimi";
+string title=group[0];
 var header=new Button{Width=306,Height=35,Text=(expanded?"▼  ":"▶  ")+title,TextAlign=ContentAlignment.MiddleLeft,Font=new Font("Segoe UI",10f,FontStyle.Bold),AccessibleName=title+" grubu"};
-foreach(var c in g.Skip(1)){
-var b=CommandButton(labels[c],c);b.Tag=c;b.Click+=delegate(object sender,EventArgs e){Doc.SendStringToExecute(c+"\n",true,false,false);};
-body.Controls.Add(b);
+foreach(var command in group.Skip(1)){
+var button=CommandButton(labels[command],command);button.Tag=command;button.Click+=delegate(object sender,EventArgs e){Doc.SendStringToExecute(command+"\n",true,false,false);};
+body.Controls.Add(button);
 }
 body.Visible=expanded;
 header.Click+=delegate{expanded=!expanded;body.Visible=expanded;header.Text=(expanded?"▼  ":"▶  ")+title;};
