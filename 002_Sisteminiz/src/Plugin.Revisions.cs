@@ -50,7 +50,7 @@ namespace Sebeke
                     propertyTargets = pipeIds.ToArray();
                     propertiesDocument = Doc;
                     propertiesGrid.DataSource = table;
-                    System.Windows.Forms.Label status = propertiesStatus;
+                    Label status = propertiesStatus;
                     status.Text = table.Rows.Count + " eleman; toplu alan değişikliği " +
                         pipeIds.Count + " boruya uygulanır.\n" + CalculationStatus(tr, model);
                 }
