@@ -57,16 +57,16 @@ namespace Sebeke
         }
         static void SplitPipe(Transaction t, BlockTableRecord b, Model m, Pipe p, Point3d pos)
         {
-            Node us = m.Nodes.First(n=>n.Key==p.UpperNode), ds = m.Nodes.First(n=>n.Key==p.DownstreamNode);
-            double L = us.P.DistanceTo(ds.P); if (L<1e-6) throw new Exception("Sıfır uzunluk.");
-            double a = us.P.DistanceTo(pos)/L;
-            if(a<.01 || a>.99) throw new Exception("Boru uçlarından uzakta konum seçin.");
-            double den = p.Za + (p.Zb-p.Za)*a, ground = us.Ground + (ds.Ground-us.Ground)*a;
-            Node mid=NewNode(t,b,m,pos,ground,ground-den);
+            Node upstream = m.Nodes.First(n=>n.Key==p.UpperNode), downstream = m.Nodes.First(n=>n.Key==p.DownstreamNode);
+            double length = upstream.P.DistanceTo(downstream.P); if (length<1e-6) throw new Exception("Sıfır uzunluk.");
+            double fraction = upstream.P.DistanceTo(pos)/length;
+            if(fraction<.01 || fraction>.99) throw new Exception("Boru uçlarından uzakta konum seçin.");
+            double invert = p.Za + (p.Zb-p.Za)*fraction, ground = upstream.Ground + (downstream.Ground-upstream.Ground)*fraction;
+            Node mid=NewNode(t,b,m,pos,ground,ground-invert);
             ((Entity)t.GetObject(p.Id,OpenMode.ForWrite)).Erase(); m.Pipes.Remove(p);
-            Pipe a1=NewPipe(t,b,m,us,mid,p.Diameter,p.Route,p.Za,den), a2=NewPipe(t,b,m,mid,ds,p.Diameter,p.Route,den,p.Zb);
-            a1.Material=a2.Material=p.Material; a1.LockDiameter=a2.LockDiameter=p.LockDiameter; a1.Role=a2.Role=p.Role; a1.N=a2.N=p.N; a1.LockA=p.LockA; a2.LockB=p.LockB; SavePipe(t,a1); SavePipe(t,a2);
-            TransferBasins(t,m,p,a1,a2);
+            Pipe upperPipe=NewPipe(t,b,m,upstream,mid,p.Diameter,p.Route,p.Za,invert), lowerPipe=NewPipe(t,b,m,mid,downstream,p.Diameter,p.Route,invert,p.Zb);
+            upperPipe.Material=lowerPipe.Material=p.Material; upperPipe.LockDiameter=lowerPipe.LockDiameter=p.LockDiameter; upperPipe.Role=lowerPipe.Role=p.Role; upperPipe.N=lowerPipe.N=p.N; upperPipe.LockA=p.LockA; lowerPipe.LockB=p.LockB; SavePipe(t,upperPipe); SavePipe(t,lowerPipe);
+            TransferBasins(t,m,p,upperPipe,lowerPipe);
         }
         static void AssertTest(bool condition, string message, System.Collections.Generic.List<string> log)
         {
@@ -84,16 +84,16 @@ namespace Sebeke
                 {
                     Setup(t, doc.Database); var m=Read(t,doc.Database);
                     if(m.Nodes.Count>0) throw new Exception("SBTESTV2 boş çizimde çalıştırılmalı.");
-                    var s=Space(t,doc.Database);
-                    var n1=NewNode(t,s,m,new Point3d(0,0,0),102,2); var n2=NewNode(t,s,m,new Point3d(50,0,0),101,2); var n3=NewNode(t,s,m,new Point3d(100,0,0),100,2); var y=NewNode(t,s,m,new Point3d(50,40,0),102,2);
-                    var main=NewPipe(t,s,m,n1,n2,300,"ANA1",100,99); NewPipe(t,s,m,n2,n3,400,"ANA1",99,98); var branch=NewPipe(t,s,m,y,n2,300,"YAN1",100,99);
+                    var space=Space(t,doc.Database);
+                    var n1=NewNode(t,space,m,new Point3d(0,0,0),102,2); var n2=NewNode(t,space,m,new Point3d(50,0,0),101,2); var n3=NewNode(t,space,m,new Point3d(100,0,0),100,2); var branchNode=NewNode(t,space,m,new Point3d(50,40,0),102,2);
+                    var main=NewPipe(t,space,m,n1,n2,300,"ANA1",100,99); NewPipe(t,space,m,n2,n3,400,"ANA1",99,98); var branch=NewPipe(t,space,m,branchNode,n2,300,"YAN1",100,99);
                     main.LockA=true; main.N=.015; SavePipe(t,main);
-                    var pl=new Polyline(); pl.AddVertexAt(0,new Point2d(-5,10),0,0,0); pl.AddVertexAt(1,new Point2d(45,10),0,0,0); pl.AddVertexAt(2,new Point2d(45,30),0,0,0); pl.AddVertexAt(3,new Point2d(-5,30),0,0,0); pl.Closed=true; var basin=new Basin{Id=Add(t,s,pl,"SB_VERI"),Input=new BasinInput{Id=Guid.NewGuid().ToString("N"),Name="H1",AreaM2=1000,DirectLs=18,Pipes=new System.Collections.Generic.List<string>{main.Key,branch.Key}}}; SaveBasin(t,basin); m.Basins.Add(basin);
+                    var pl=new Polyline(); pl.AddVertexAt(0,new Point2d(-5,10),0,0,0); pl.AddVertexAt(1,new Point2d(45,10),0,0,0); pl.AddVertexAt(2,new Point2d(45,30),0,0,0); pl.AddVertexAt(3,new Point2d(-5,30),0,0,0); pl.Closed=true; var basin=new Basin{Id=Add(t,space,pl,"SB_VERI"),Input=new BasinInput{Id=Guid.NewGuid().ToString("N"),Name="H1",AreaM2=1000,DirectLs=18,Pipes=new System.Collections.Generic.List<string>{main.Key,branch.Key}}}; SaveBasin(t,basin); m.Basins.Add(basin);
                     var calcs=Compute(t,m);
                     AssertTest(Math.Abs(calcs.Last().TotalLs-18)<1e-8,"Yan kol debileri 18 L/s olarak çıkışta korunur",log);
                     AssertTest(Math.Abs(calcs.First(x=>x.Pipe.Id==main.Key).LocalLs-10)<1e-8,"50/90 uzunluk payı 10 L/s",log);
-                    var src=new DBPoint(new Point3d(0,-160,0)); Add(t,s,src,"SB_VERI"); Put(src,new[]{"R","ANA1","95","5"});
-                    SplitPipe(t,s,m,main,new Point3d(25,0,0));
+                    var profile=new DBPoint(new Point3d(0,-160,0)); Add(t,space,profile,"SB_VERI"); Put(profile,new[]{"R","ANA1","95","5"});
+                    SplitPipe(t,space,m,main,new Point3d(25,0,0));
                     AssertTest(basin.Input.Pipes.Count==3,"Bölme sonrası havza iki yeni boruya bağlandı",log);
                     AssertTest(Math.Abs(Compute(t,m).Last().TotalLs-18)<1e-8,"Bölme toplam debiyi korudu",log);
                     AssertTest(m.Pipes.Any(p=>p.LockA && Math.Abs(p.N-.015)<1e-10),"Bölme kot kilidi ve pürüzlülüğü korudu",log);
@@ -113,7 +113,7 @@ namespace Sebeke
                     var n=m.Nodes.First(x=>x.Name=="B-02"); AssertTest(m.Pipes.Where(p=>p.UpperNode==n.Key || p.DownstreamNode==n.Key).All(p=>((Line)t.GetObject(p.Id,OpenMode.ForRead)).GetClosestPointTo(n.P,true).DistanceTo(n.P)<1e-6),"Bağlı plan geometrisi güncellendi",log);
                     var pick=Space(t,doc.Database).Cast<ObjectId>().Select(id=>t.GetObject(id,OpenMode.ForRead) as Line).First(l=>l!=null && Data(l)!=null && Data(l).Length==3 && Data(l)[1]=="PIPE");
                     AssertTest(ResolvePipe(t,m,pick.ObjectId)!=null,"Profil-plan boru kimliği çözüldü",log);
-                    var data=Results(m,Compute(t,m)); AssertTest(data.Rows.Count==4,"Hesap tablosu dört boruyu içeriyor",log);
+                    var table=Results(m,Compute(t,m)); AssertTest(table.Rows.Count==4,"Hesap tablosu dört boruyu içeriyor",log);
                 }
                 string dest=Path.Combine(folder,"Ornek-v09.dwg"); doc.Database.SaveAs(dest,DwgVersion.AC1032);
                 using(Database db=new Database(false,true)){ db.ReadDwgFile(dest,FileOpenMode.OpenForReadAndAllShare,true,""); db.CloseInput(true);
@@ -178,20 +178,20 @@ namespace Sebeke
 
         static DataTable Results(Model m, List<EdgeResult> results)
         {
-            var d = new DataTable();
-            foreach(var c in new[]{"Hat","Menba","Mansap","Uzunluk m","İç çap mm","Eğim %","Manning n","Yerel L/s","Menba L/s","Toplam L/s","Tam dolu L/s","y/D","Hız m/s","Durum"}) d.Columns.Add(c);
+            var table = new DataTable();
+            foreach(var c in new[]{"Hat","Menba","Mansap","Uzunluk m","İç çap mm","Eğim %","Manning n","Yerel L/s","Menba L/s","Toplam L/s","Tam dolu L/s","y/D","Hız m/s","Durum"}) table.Columns.Add(c);
             foreach(var r in results) {
-                Pipe p=m.Pipes.First(x=>x.Key==r.Pipe.Id); d.Rows.Add(p.Route, m.Nodes.First(n=>n.Key==p.UpperNode).Name, m.Nodes.First(n=>n.Key==p.DownstreamNode).Name, S(p.Length), S(p.DiameterMm), S(100*(p.UpInvert-p.DownInvert)/p.Length), p.Roughness.ToString("0.0000"), S(r.LocalLs), S(r.UpstreamLs), S(r.TotalLs), S(r.Hydraulic.FullLs), S(r.Hydraulic.DepthRatio), S(r.Hydraulic.Velocity), string.IsNullOrEmpty(r.Hydraulic.Warning) ? "Ön hesap; kurum kontrolü yok" : r.Hydraulic.Warning);
+                Pipe p=m.Pipes.First(x=>x.Key==r.Pipe.Id); table.Rows.Add(p.Route, m.Nodes.First(n=>n.Key==p.UpperNode).Name, m.Nodes.First(n=>n.Key==p.DownstreamNode).Name, S(p.Length), S(p.DiameterMm), S(100*(p.UpInvert-p.DownInvert)/p.Length), p.Roughness.ToString("0.0000"), S(r.LocalLs), S(r.UpstreamLs), S(r.TotalLs), S(r.Hydraulic.FullLs), S(r.Hydraulic.DepthRatio), S(r.Hydraulic.Velocity), string.IsNullOrEmpty(r.Hydraulic.Warning) ? "Ön hesap; kurum kontrolü yok" : r.Hydraulic.Warning);
             }
-            return d;
+            return table;
         }
         static string S(double v) { return NetworkEngine.Finite(v)?v.ToString("0.###"):"—"; }
         static void Table(string title, DataTable data)
         {
-            using(Form f=new Form(){Text=title,Width=1250,Height=600,StartPosition=FormStartPosition.CenterParent})
+            using(Form form=new Form(){Text=title,Width=1250,Height=600,StartPosition=FormStartPosition.CenterParent})
             {
-                DataGridView grid=new DataGridView(){Dock=DockStyle.Fill,ReadOnly=true,AllowUserToAddRows=false,AllowUserToDeleteRows=false,AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.AllCells,DataSource=data}; f.Controls.Add(grid);
-                f.Controls.Add(new System.Windows.Forms.Label(){Dock=DockStyle.Top,Height=48,Text="Bu rapor açıldığı andaki veriyi gösterir; revizyondan sonra yeniden açın."}); ShowBrandedDialog(f);
+                DataGridView grid=new DataGridView(){Dock=DockStyle.Fill,ReadOnly=true,AllowUserToAddRows=false,AllowUserToDeleteRows=false,AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.AllCells,DataSource=data}; form.Controls.Add(grid);
+                form.Controls.Add(new System.Windows.Forms.Label(){Dock=DockStyle.Top,Height=48,Text="Bu rapor açıldığı andaki veriyi gösterir; revizyondan sonra yeniden açın."}); ShowBrandedDialog(form);
             }
         }
         [CommandMethod("SBHESAP")] public void Calculate()

@@ -32,24 +32,24 @@ namespace Sebeke
             if (!RequireLicense()) return;
             Run((t, b, m) =>
             {
-                var c = Criteria(t);
+                var criteria = Criteria(t);
                 using (var f = new Fields("Tasarım sınırları — kullanıcı kriterleri"))
                 {
                     f.Height = 800;
                     var pdf = f.Flag("PDF çap tablosunu bütün olarak uygula", PdfEnabled(t));
-                    var minSlope = f.Number("Minimum eğim 1 /", 1 / c.MinSlope, 1, 100000, 1);
-                    var maxSlope = f.Number("Maksimum eğim 1 /", 1 / c.MaxSlope, 1, 100000, 1);
-                    var cover = f.Number("En az dış tepe örtüsü (m)", c.MinCover, 0, 100, 2);
-                    var depth = f.Number("En fazla taban derinliği (m)", c.MaxDepth, 0.1, 1000, 2);
-                    var wall = f.Number("Varsayılan et kalınlığı (m)", c.Wall, 0, 5, 3);
-                    var minV = f.Number("En küçük hız (m/s)", c.MinVelocity, 0, 100, 2);
-                    var maxV = f.Number("En büyük hız (m/s)", c.MaxVelocity, 0.01, 100, 2);
-                    var fill = f.Number("En fazla doluluk (%)", c.MaxFill * 100, 1, 100, 1);
-                    var step = f.Number("Ara kontrol aralığı (m)", c.SampleStep, 0.1, 100, 1);
+                    var minSlope = f.Number("Minimum eğim 1 /", 1 / criteria.MinSlope, 1, 100000, 1);
+                    var maxSlope = f.Number("Maksimum eğim 1 /", 1 / criteria.MaxSlope, 1, 100000, 1);
+                    var cover = f.Number("En az dış tepe örtüsü (m)", criteria.MinCover, 0, 100, 2);
+                    var depth = f.Number("En fazla taban derinliği (m)", criteria.MaxDepth, 0.1, 1000, 2);
+                    var wall = f.Number("Varsayılan et kalınlığı (m)", criteria.Wall, 0, 5, 3);
+                    var minV = f.Number("En küçük hız (m/s)", criteria.MinVelocity, 0, 100, 2);
+                    var maxV = f.Number("En büyük hız (m/s)", criteria.MaxVelocity, 0.01, 100, 2);
+                    var fill = f.Number("En fazla doluluk (%)", criteria.MaxFill * 100, 1, 100, 1);
+                    var step = f.Number("Ara kontrol aralığı (m)", criteria.SampleStep, 0.1, 100, 1);
                     f.Add("Kriter kaynağı", new Label { Text = "PDF açıkken eğim/doluluk/aralık için çap tablosu kullanılır (SBKRITER13). Kapalıyken elle girilen kriterler geçerlidir. Hızlar yalnız kontrol edilir.", AutoSize = true });
                     if (ShowBrandedDialog(f) != DialogResult.OK) return;
                     StoreSetting(t, b, "CRITERIA13", pdf.Checked ? "1" : "0", "4", Standards.Source, "1");
-                    c.MinSlope = 1 / (double)minSlope.Value; c.MaxSlope = 1 / (double)maxSlope.Value; c.MinCover = (double)cover.Value; c.MaxDepth = (double)depth.Value; c.Wall = (double)wall.Value; c.MinVelocity = (double)minV.Value; c.MaxVelocity = (double)maxV.Value; c.MaxFill = (double)fill.Value / 100; c.SampleStep = (double)step.Value; c.Validate(); SaveCriteria(t, b, c);
+                    criteria.MinSlope = 1 / (double)minSlope.Value; criteria.MaxSlope = 1 / (double)maxSlope.Value; criteria.MinCover = (double)cover.Value; criteria.MaxDepth = (double)depth.Value; criteria.Wall = (double)wall.Value; criteria.MinVelocity = (double)minV.Value; criteria.MaxVelocity = (double)maxV.Value; criteria.MaxFill = (double)fill.Value / 100; criteria.SampleStep = (double)step.Value; criteria.Validate(); SaveCriteria(t, b, criteria);
                 }
             });
         }
@@ -60,9 +60,9 @@ namespace Sebeke
             return p.Route + " / " + (a == null ? "?" : a.Name) + " → " + (b == null ? "?" : b.Name);
         }
 
-        static List<ProjectIssue> Audit(Transaction t, Model m, DesignCriteria c)
+        static List<ProjectIssue> Audit(Transaction t, Model m, DesignCriteria criteria)
         {
-            c.Validate();
+            criteria.Validate();
             var issues = new List<ProjectIssue>();
             if (!PdfEnabled(t)) { InstitutionAudit(t, m, issues); RuleAudit(t, m, issues); }
             DiameterAudit(t, m, issues);
@@ -86,36 +86,36 @@ namespace Sebeke
                 var a = m.Nodes.FirstOrDefault(n => n.Key == p.NodeA); var b = m.Nodes.FirstOrDefault(n => n.Key == p.NodeB);
                 var title = PipeTitle(m, p);
                 if (a == null || b == null) { issues.Add(new ProjectIssue(p.Id, "Engel", title, "Eksik baca bağlantısı.")); continue; }
-                double l = a.P.DistanceTo(b.P); if (l < 1e-6) { issues.Add(new ProjectIssue(p.Id, "Engel", title, "Sıfır boru uzunluğu.")); continue; }
-                var i = (p.Za - p.Zb) / l; var r = PipeRule(t, p, 0);
-                var minSlope = r == null ? c.MinSlope : r.MinSlope;
-                var maxSlope = r == null ? c.MaxSlope : r.MaxSlope;
-                if (i < minSlope - 1e-8 || i > maxSlope + 1e-8) issues.Add(new ProjectIssue(p.Id, "Engel", title, "Eğim sınır dışında: " + Reciprocal(l, p.Za - p.Zb, false)));
-                var ext = p.Diameter / 1000 + c.Wall;
+                double length = a.P.DistanceTo(b.P); if (length < 1e-6) { issues.Add(new ProjectIssue(p.Id, "Engel", title, "Sıfır boru uzunluğu.")); continue; }
+                var slope = (p.Za - p.Zb) / length; var rule = PipeRule(t, p, 0);
+                var minSlope = rule == null ? criteria.MinSlope : rule.MinSlope;
+                var maxSlope = rule == null ? criteria.MaxSlope : rule.MaxSlope;
+                if (slope < minSlope - 1e-8 || slope > maxSlope + 1e-8) issues.Add(new ProjectIssue(p.Id, "Engel", title, "Eğim sınır dışında: " + Reciprocal(length, p.Za - p.Zb, false)));
+                var ext = p.Diameter / 1000 + criteria.Wall;
                 double cover = Math.Min(a.Ground - p.Za - ext, b.Ground - p.Zb - ext), depth = Math.Max(a.Ground - p.Za, b.Ground - p.Zb);
-                if (cover < c.MinCover - 1e-6) issues.Add(new ProjectIssue(p.Id, "Engel", title, "Uçlarda dış tepe örtüsü yetersiz: " + S(cover) + " m"));
-                if (depth > c.MaxDepth + 1e-6) issues.Add(new ProjectIssue(p.Id, "Engel", title, "Uçlarda taban derinliği fazla: " + S(depth) + " m"));
+                if (cover < criteria.MinCover - 1e-6) issues.Add(new ProjectIssue(p.Id, "Engel", title, "Uçlarda dış tepe örtüsü yetersiz: " + S(cover) + " m"));
+                if (depth > criteria.MaxDepth + 1e-6) issues.Add(new ProjectIssue(p.Id, "Engel", title, "Uçlarda taban derinliği fazla: " + S(depth) + " m"));
                 // Arazi yüzeyi varsa her boru uçlar dışında da kontrol edilir.
                 // Aralık SBKRITER'deki "Ara kontrol aralığı" değeridir; en fazla 10000 örnek denenir.
                 if (activeTerrain != null)
                 {
-                    int samples = Math.Max(1, (int)Math.Ceiling(l / c.SampleStep));
+                    int samples = Math.Max(1, (int)Math.Ceiling(length / criteria.SampleStep));
                     if (samples > 10000) { issues.Add(new ProjectIssue(p.Id, "Engel", title, "Ara kontrol 10000 örneği aşıyor; örnek aralığını artırın.")); continue; }
-                    bool ground = false, cov = false, dep = false;
+                    bool offGround = false, lowCover = false, tooDeep = false;
                     for (int i2 = 0; i2 <= samples; i2++)
                     {
-                        double f = (double)i2 / samples;
-                        var q = a.P + (b.P - a.P) * f;
+                        double fraction = (double)i2 / samples;
+                        var point = a.P + (b.P - a.P) * fraction;
                         double z;
-                        try { if (!activeTerrain.Height(q.X, q.Y, out z)) { ground = true; continue; } }
-                        catch { ground = true; continue; }
-                        double invert = p.Za + (p.Zb - p.Za) * f;
-                        cov |= z - invert - ext < c.MinCover - 1e-6;
-                        dep |= z - invert > c.MaxDepth + 1e-6;
+                        try { if (!activeTerrain.Height(point.X, point.Y, out z)) { offGround = true; continue; } }
+                        catch { offGround = true; continue; }
+                        double invert = p.Za + (p.Zb - p.Za) * fraction;
+                        lowCover |= z - invert - ext < criteria.MinCover - 1e-6;
+                        tooDeep |= z - invert > criteria.MaxDepth + 1e-6;
                     }
-                    if (ground) issues.Add(new ProjectIssue(p.Id, "Engel", title, "Güzergâh boyunca arazi kotu boşluğu / çelişkisi var."));
-                    if (cov) issues.Add(new ProjectIssue(p.Id, "Engel", title, "Güzergâh örneklerinde örtü sınırı sağlanmıyor."));
-                    if (dep) issues.Add(new ProjectIssue(p.Id, "Engel", title, "Güzergâh örneklerinde derinlik sınırı aşılıyor."));
+                    if (offGround) issues.Add(new ProjectIssue(p.Id, "Engel", title, "Güzergâh boyunca arazi kotu boşluğu / çelişkisi var."));
+                    if (lowCover) issues.Add(new ProjectIssue(p.Id, "Engel", title, "Güzergâh örneklerinde örtü sınırı sağlanmıyor."));
+                    if (tooDeep) issues.Add(new ProjectIssue(p.Id, "Engel", title, "Güzergâh örneklerinde derinlik sınırı aşılıyor."));
                 }
             }
             if (!string.IsNullOrEmpty(terrainError)) issues.Add(new ProjectIssue(ObjectId.Null, "Engel", "Arazi", terrainError));
@@ -128,12 +128,12 @@ namespace Sebeke
                     var p = m.Pipes.First(x => x.Key == r.Edge.Id); var title = PipeTitle(m, p);
                     if (!string.IsNullOrEmpty(r.Hydraulic.Warning)) issues.Add(new ProjectIssue(p.Id, "Engel", title, r.Hydraulic.Warning));
                     // PDF 13 borular için satırdaki doluluk sınırı SBKRITER'deki genel üst sınırdan önceliklidir.
-                    if (r.Hydraulic.DepthRatio > FillLimit(t, m, p.Key, p.Diameter, c.MaxFill) + 1e-8) issues.Add(new ProjectIssue(p.Id, "Engel", title, "Doluluk sınırı aşılıyor: %" + S(r.Hydraulic.DepthRatio * 100)));
-                    if (r.Hydraulic.Velocity > c.MaxVelocity) issues.Add(new ProjectIssue(p.Id, "Engel", title, "Hız üst sınırı aşılıyor: " + S(r.Hydraulic.Velocity) + " m/s"));
-                    if (r.TotalLs > 0 && r.Hydraulic.Velocity < c.MinVelocity) issues.Add(new ProjectIssue(p.Id, "Uyarı", title, "Hız alt sınırın altında: " + S(r.Hydraulic.Velocity) + " m/s"));
+                    if (r.Hydraulic.DepthRatio > FillLimit(t, m, p.Key, p.Diameter, criteria.MaxFill) + 1e-8) issues.Add(new ProjectIssue(p.Id, "Engel", title, "Doluluk sınırı aşılıyor: %" + S(r.Hydraulic.DepthRatio * 100)));
+                    if (r.Hydraulic.Velocity > criteria.MaxVelocity) issues.Add(new ProjectIssue(p.Id, "Engel", title, "Hız üst sınırı aşılıyor: " + S(r.Hydraulic.Velocity) + " m/s"));
+                    if (r.TotalLs > 0 && r.Hydraulic.Velocity < criteria.MinVelocity) issues.Add(new ProjectIssue(p.Id, "Uyarı", title, "Hız alt sınırın altında: " + S(r.Hydraulic.Velocity) + " m/s"));
                 }
             }
-            catch (Exception e) { issues.Add(new ProjectIssue(ObjectId.Null, "Engel", "Şebeke hesabı", e.Message)); }
+            catch (Exception ex) { issues.Add(new ProjectIssue(ObjectId.Null, "Engel", "Şebeke hesabı", ex.Message)); }
             return issues;
         }
 
@@ -148,7 +148,7 @@ namespace Sebeke
                 using (var t = Doc.Database.TransactionManager.StartTransaction()) { var m = Read(t, Doc.Database); issues = Audit(t, m, Criteria(t)); }
                 ShowIssues(issues, "Proje hata listesi");
             }
-            catch (Exception e) { Notice(e.Message); }
+            catch (Exception ex) { Notice(ex.Message); }
         }
 
         static void ZoomIssue(ObjectId id)
@@ -156,15 +156,15 @@ namespace Sebeke
             using (var t = Doc.Database.TransactionManager.StartTransaction())
             {
                 var e = (Entity)t.GetObject(id, OpenMode.ForRead);
-                var b = e.GeometricExtents;
+                var extents = e.GeometricExtents;
                 using (var view = Doc.Editor.GetCurrentView())
                 {
                     view.ViewDirection = Vector3d.ZAxis;
                     view.Target = Point3d.Origin;
                     view.ViewTwist = 0;
-                    view.CenterPoint = new Point2d((b.MinPoint.X + b.MaxPoint.X) / 2, (b.MinPoint.Y + b.MaxPoint.Y) / 2);
+                    view.CenterPoint = new Point2d((extents.MinPoint.X + extents.MaxPoint.X) / 2, (extents.MinPoint.Y + extents.MaxPoint.Y) / 2);
                     var ratio = view.Width / view.Height;
-                    view.Height = Math.Max(15, Math.Max((b.MaxPoint.Y - b.MinPoint.Y) * 1.5, (b.MaxPoint.X - b.MinPoint.X) * 1.5 / ratio));
+                    view.Height = Math.Max(15, Math.Max((extents.MaxPoint.Y - extents.MinPoint.Y) * 1.5, (extents.MaxPoint.X - extents.MinPoint.X) * 1.5 / ratio));
                     view.Width = view.Height * ratio;
                     Doc.Editor.SetCurrentView(view);
                 }
@@ -187,42 +187,42 @@ namespace Sebeke
                 Run((t, b, m) =>
                 {
                     var pick = PickScope(t, m);
-                    var c = Criteria(t);
-                    var use = ScopedElevations(t, m, c, pick);
+                    var criteria = Criteria(t);
+                    var proposals = ScopedElevations(t, m, criteria, pick);
                     var old = m.Pipes.ToDictionary(p => p.Key, p => new[] { p.Za, p.Zb });
-                    foreach (var p in pick) { var e = use.First(d => d.EdgeId == p.Key); p.Za = e.Za; p.Zb = e.Zb; }
-                    var post = Audit(t, m, c);
-                    bool a = true;
+                    foreach (var p in pick) { var proposal = proposals.First(d => d.EdgeId == p.Key); p.Za = proposal.Za; p.Zb = proposal.Zb; }
+                    var issues = Audit(t, m, criteria);
+                    bool allowed = true;
                     var table = new DataTable();
                     foreach (var h in new[] { "Boru", "Eski menba", "Yeni menba", "Menba kilit", "Eski mansap", "Yeni mansap", "Mansap kilit", "Kontrol" }) table.Columns.Add(h);
-                    foreach (var p in pick) table.Rows.Add(PipeTitle(m, p), S(old[p.Key][0]), S(p.Za), p.LockA ? "Evet" : "Hayır", S(old[p.Key][1]), S(p.Zb), p.LockB ? "Evet" : "Hayır", string.Join("; ", post.Where(i => i.Id == p.Id).Select(i => i.Message)));
-                    string text = "Çaplar korunur. Kot önerisi, uçlarda izin verilen en sığ çözümü arar; hidrolik optimizasyon değildir.\n" + post.Count(i => i.Level == "Engel") + " engel, " + post.Count(i => i.Level == "Uyarı") + " uyarı. Kriter aşımları uyarıdır; öneri uygulanabilir. SBHATALAR ile inceleyin.";
-                    if (!Preview("Kot tasarım önerisi", table, text, a)) return;
+                    foreach (var p in pick) table.Rows.Add(PipeTitle(m, p), S(old[p.Key][0]), S(p.Za), p.LockA ? "Evet" : "Hayır", S(old[p.Key][1]), S(p.Zb), p.LockB ? "Evet" : "Hayır", string.Join("; ", issues.Where(i => i.Id == p.Id).Select(i => i.Message)));
+                    string text = "Çaplar korunur. Kot önerisi, uçlarda izin verilen en sığ çözümü arar; hidrolik optimizasyon değildir.\n" + issues.Count(i => i.Level == "Engel") + " engel, " + issues.Count(i => i.Level == "Uyarı") + " uyarı. Kriter aşımları uyarıdır; öneri uygulanabilir. SBHATALAR ile inceleyin.";
+                    if (!Preview("Kot tasarım önerisi", table, text, allowed)) return;
                     foreach (var p in pick) SavePipe(t, p);
-                    foreach (var n in m.Nodes) { var vals = m.Pipes.Where(p => p.NodeA == n.Key).Select(p => p.Za).ToList(); if (vals.Count > 0) { n.Invert = vals.Min(); SaveNode(t, n); } }
-                    SaveCriteria(t, b, c);
+                    foreach (var n in m.Nodes) { var inverts = m.Pipes.Where(p => p.NodeA == n.Key).Select(p => p.Za).ToList(); if (inverts.Count > 0) { n.Invert = inverts.Min(); SaveNode(t, n); } }
+                    SaveCriteria(t, b, criteria);
                 });
             }
-            catch (Exception e) { Notice(e.Message); }
+            catch (Exception ex) { Notice(ex.Message); }
         }
 
         static PlanOptions DrawingStyle(Transaction t)
         {
-            var r = Setting(t, "STYLE"); if (r == null) return new PlanOptions(); var v = Data(r);
-            return new PlanOptions { Scale = (int)Num(v[1]), Institution = v[2], Source = v.Length > 3 ? v[3] : "", WholeNumbers = v.Length > 4 && v[4] == "1" };
+            var setting = Setting(t, "STYLE"); if (setting == null) return new PlanOptions(); var data = Data(setting);
+            return new PlanOptions { Scale = (int)Num(data[1]), Institution = data[2], Source = data.Length > 3 ? data[3] : "", WholeNumbers = data.Length > 4 && data[4] == "1" };
         }
         static void StoreSetting(Transaction t, BlockTableRecord b, string code, params string[] values)
         {
-            var r = Setting(t, code);
-            if (r == null) { r = new DBPoint(Point3d.Origin); r.Visible = false; Add(t, b, r, "SB_VERI"); }
-            Put(r, new[] { code }.Concat(values).ToArray());
+            var setting = Setting(t, code);
+            if (setting == null) { setting = new DBPoint(Point3d.Origin); setting.Visible = false; Add(t, b, setting, "SB_VERI"); }
+            Put(setting, new[] { code }.Concat(values).ToArray());
         }
         static EdgeInput RouteEdge(Pipe p) { return new EdgeInput { Id = p.Key, From = p.A, To = p.B, Route = p.Route }; }
         static string NewRouteName(Model m, string prompt, string value, IEnumerable<string> allowed)
         {
-            var o = new PromptStringOptions("\n" + prompt + ": ") { AllowSpaces = true, DefaultValue = value, UseDefaultValue = true };
-            var r = Doc.Editor.GetString(o); if (r.Status != PromptStatus.OK) throw new OperationCanceledException();
-            var n = r.StringResult.Trim(); if (n.Length == 0 || n.Length > 80) throw new Exception("Hat adı 1–80 karakter olmalı."); if (m.Pipes.Any(p => p.Route == n) && !allowed.Contains(n)) throw new Exception("Bu hat adı zaten kullanılıyor."); return n;
+            var options = new PromptStringOptions("\n" + prompt + ": ") { AllowSpaces = true, DefaultValue = value, UseDefaultValue = true };
+            var r = Doc.Editor.GetString(options); if (r.Status != PromptStatus.OK) throw new OperationCanceledException();
+            var name = r.StringResult.Trim(); if (name.Length == 0 || name.Length > 80) throw new Exception("Hat adı 1–80 karakter olmalı."); if (m.Pipes.Any(p => p.Route == name) && !allowed.Contains(name)) throw new Exception("Bu hat adı zaten kullanılıyor."); return name;
         }
     }
 }

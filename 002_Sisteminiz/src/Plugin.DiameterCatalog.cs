@@ -53,12 +53,12 @@ namespace Sebeke
                     }
                     Viewport vp = e as Viewport;
                     if (vp == null) continue;
-                    DBPoint o = m.Profiles.FirstOrDefault(p => p.Handle.ToString() == sd[1]);
-                    if (o == null) { e.UpgradeOpen(); vp.On = false; continue; }
+                    DBPoint profile = m.Profiles.FirstOrDefault(p => p.Handle.ToString() == sd[1]);
+                    if (profile == null) { e.UpgradeOpen(); vp.On = false; continue; }
                     try
                     {
                         Point2d center; double w, h;
-                        SheetBounds(m, o, out center, out w, out h);
+                        SheetBounds(m, profile, out center, out w, out h);
                         e.UpgradeOpen();
                         vp.Locked = false; vp.Width = w; vp.Height = h; vp.CenterPoint = new Point3d(15 + w / 2, 20 + h / 2, 0);
                         vp.ViewCenter = center; vp.ViewHeight = h / 2; vp.CustomScale = 2; vp.On = true; vp.Locked = true;
@@ -70,13 +70,13 @@ namespace Sebeke
         static string DiameterCode(Transaction t) { return "DIAMETERS:" + DrawingStyle(t).Institution; }
         static DiameterOptions DiameterSettings(Transaction t)
         {
-            DiameterOptions o = new DiameterOptions(); DBPoint p = Setting(t, DiameterCode(t)); if (p == null) return o; string[] d = Data(p);
-            o.AutoGrow = d[1] == "1";
-            o.DownstreamLock = d[2] == "1"; o.Sizes = DiameterDesigner.Catalog(d.Skip(3).Select(Num)); return o;
+            DiameterOptions options = new DiameterOptions(); DBPoint setting = Setting(t, DiameterCode(t)); if (setting == null) return options; string[] data = Data(setting);
+            options.AutoGrow = data[1] == "1";
+            options.DownstreamLock = data[2] == "1"; options.Sizes = DiameterDesigner.Catalog(data.Skip(3).Select(Num)); return options;
         }
-        static void SaveDiameterSettings(Transaction t, BlockTableRecord b, DiameterOptions o)
+        static void SaveDiameterSettings(Transaction t, BlockTableRecord b, DiameterOptions options)
         {
-            StoreSetting(t, b, DiameterCode(t), new[] { o.AutoGrow ? "1" : "0", o.DownstreamLock ? "1" : "0" }.Concat(o.Sizes.Select(F)).ToArray());
+            StoreSetting(t, b, DiameterCode(t), new[] { options.AutoGrow ? "1" : "0", options.DownstreamLock ? "1" : "0" }.Concat(options.Sizes.Select(F)).ToArray());
         }
         [CommandMethod("SBCAPKATALOG")]
         public void DiameterCatalog()
@@ -135,11 +135,11 @@ namespace Sebeke
         }
         static void DiameterAudit(Transaction t, Model m, List<ProjectIssue> issues)
         {
-            DiameterOptions o = DiameterSettings(t); Dictionary<string, double> required = DiameterRelations(m);
+            DiameterOptions options = DiameterSettings(t); Dictionary<string, double> required = DiameterRelations(m);
             foreach (Pipe p in m.Pipes)
             {
-                if (!o.Sizes.Contains(p.Diameter)) issues.Add(new ProjectIssue(p.Id, "Uyarı", PipeTitle(m, p), "İç çap seçili kurum kataloğunda yok: " + S(p.Diameter) + " mm"));
-                if (o.DownstreamLock && required[p.Key] > 0.00000001) issues.Add(new ProjectIssue(p.Id, "Engel", PipeTitle(m, p), "Mansap çapı gelen borulardan küçük; çap geçiş kilidi etkin."));
+                if (!options.Sizes.Contains(p.Diameter)) issues.Add(new ProjectIssue(p.Id, "Uyarı", PipeTitle(m, p), "İç çap seçili kurum kataloğunda yok: " + S(p.Diameter) + " mm"));
+                if (options.DownstreamLock && required[p.Key] > 0.00000001) issues.Add(new ProjectIssue(p.Id, "Engel", PipeTitle(m, p), "Mansap çapı gelen borulardan küçük; çap geçiş kilidi etkin."));
             }
         }
         static void ProposeDiameters(Transaction t, BlockTableRecord b, Model m, List<Pipe> selected)
@@ -150,8 +150,8 @@ namespace Sebeke
             Dictionary<string, string> reasons = new Dictionary<string, string>();
             foreach (EdgeResult proposed in proposals)
             {
-                EdgeInput edge = DiameterEdges(m).First(e => e.Id == proposed.Pipe.Id); HydraulicResult h = NetworkEngine.Hydraulics(edge, proposed.TotalLs); Pipe original = m.Pipes.First(q => q.Key == proposed.Pipe.Id); List<string> why = new List<string>(); if (h.Warning != "" && !string.IsNullOrEmpty(h.Warning)) why.Add(h.Warning);
-                if (h.DepthRatio > FillLimit(t, m, original.Key, original.Diameter, criteria.MaxFill)) why.Add("Doluluk üst sınırı"); if (original.Diameter < minimumDiameter) why.Add("Kurum minimum çapı");
+                EdgeInput edge = DiameterEdges(m).First(e => e.Id == proposed.Pipe.Id); HydraulicResult hydraulic = NetworkEngine.Hydraulics(edge, proposed.TotalLs); Pipe original = m.Pipes.First(q => q.Key == proposed.Pipe.Id); List<string> why = new List<string>(); if (hydraulic.Warning != "" && !string.IsNullOrEmpty(hydraulic.Warning)) why.Add(hydraulic.Warning);
+                if (hydraulic.DepthRatio > FillLimit(t, m, original.Key, original.Diameter, criteria.MaxFill)) why.Add("Doluluk üst sınırı"); if (original.Diameter < minimumDiameter) why.Add("Kurum minimum çapı");
                 if (options.DownstreamLock && m.Pipes.Any(q => q.A == original.B && original.A != original.B && q.B != original.B))
                     why.Add("Mansap çap devamlılığı");
                 if (why.Count == 0) why.Add("Katalog / birleşim / yinelemeli debi kontrolü"); reasons[original.Key] = string.Join("; ", why);

@@ -18,8 +18,8 @@ using Exception = System.Exception;
 
 namespace Sebeke {
  public partial class Plugin:IExtensionApplication {
-  [CommandMethod("SBDAGILIM")] public void Distribution() { if(!RequireLicense()) return; try { using(Transaction t=Doc.Database.TransactionManager.StartTransaction()){ var m=Read(t,Doc.Database); if(m.Basins.Count==0) { Notice("Etkin sistem: "+SystemName(Active(t,Doc.Database))+". Bu sistemde havza bulunamadı. SBSISTEM ile kaynak sistemi kontrol edin; SBHAVZA ile havza tanımlayın. Ofset işlemi havzaları diğer sisteme kopyalamaz."); return;} var nodes=m.Nodes.GroupBy(n=>n.Key).ToDictionary(g=>g.Key,g=>g.First()); var edges=m.Pipes.Select(p=>new EdgeInput{Id=p.Key,From=p.A,To=p.B,Route=p.Route,UpInvert=p.Za,DownInvert=p.Zb,DiameterMm=p.Diameter,Length=p.Length,Roughness=p.Roughness}).ToList(); List<EdgeResult> r=null; var err=""; try{r=Compute(t,m);}catch(Exception x){err=x.Message; Log("Distribution",x.ToString());} var table=DistributionReport.Build(m.Basins.Select(h=>h.Input).ToList(),edges,nodes.ToDictionary(n=>n.Key,n=>n.Value.Name),r,Setting(t,"RAIN")!=null,err); Table(SystemName(Active(t,Doc.Database))+" — Havza–boru atamaları ve dağılım",table); } }catch(Exception ex){Notice(ex.Message);} }
-  [CommandMethod("SBCSV")] public void Csv() { if(!RequireLicense()) return; try { using(Transaction t=Doc.Database.TransactionManager.StartTransaction()){ var m=Read(t,Doc.Database); if(m.Basins.Count==0) throw new Exception("Havza ve debi ataması yok."); var pko=new PromptKeywordOptions("\nCetvel [Atiksu/Yagmur] <Atiksu>: ");pko.Keywords.Add("Atiksu");pko.Keywords.Add("Yagmur");pko.Keywords.Default="Atiksu";pko.AllowNone=true; var pkr=Doc.Editor.GetKeywords(pko); if(pkr.Status==PromptStatus.Cancel)return; var r=ReferenceResults(m,Compute(t,m),pkr.StringResult=="Yagmur"); using(var dlg=new SaveFileDialog{Filter="CSV hesap cetveli|*.csv",FileName="Sebeke-hesap.csv"}){ if(dlg.ShowDialog()!=DialogResult.OK)return; var lines=new List<string>{"\"ÖN HESAP — Kurum uygunluğu doğrulanmadı; sabit debi / Manning\""}; lines.Add(string.Join(";",r.Columns.Cast<DataColumn>().Select(c=>Quote(c.ColumnName)))); foreach(DataRow row in r.Rows)lines.Add(string.Join(";",row.ItemArray.Select(v=>Quote(Convert.ToString(v)))));File.WriteAllLines(dlg.FileName,lines,Encoding.UTF8);Doc.Editor.WriteMessage("\nCSV kaydedildi: "+dlg.FileName);}}}catch(Exception ex){Notice(ex.Message);} }
+  [CommandMethod("SBDAGILIM")] public void Distribution() { if(!RequireLicense()) return; try { using(Transaction t=Doc.Database.TransactionManager.StartTransaction()){ var m=Read(t,Doc.Database); if(m.Basins.Count==0) { Notice("Etkin sistem: "+SystemName(Active(t,Doc.Database))+". Bu sistemde havza bulunamadı. SBSISTEM ile kaynak sistemi kontrol edin; SBHAVZA ile havza tanımlayın. Ofset işlemi havzaları diğer sisteme kopyalamaz."); return;} var nodes=m.Nodes.GroupBy(n=>n.Key).ToDictionary(g=>g.Key,g=>g.First()); var edges=m.Pipes.Select(p=>new EdgeInput{Id=p.Key,From=p.A,To=p.B,Route=p.Route,UpInvert=p.Za,DownInvert=p.Zb,DiameterMm=p.Diameter,Length=p.Length,Roughness=p.Roughness}).ToList(); List<EdgeResult> r=null; var err=""; try{r=Compute(t,m);}catch(Exception failure){err=failure.Message; Log("Distribution",failure.ToString());} var table=DistributionReport.Build(m.Basins.Select(h=>h.Input).ToList(),edges,nodes.ToDictionary(n=>n.Key,n=>n.Value.Name),r,Setting(t,"RAIN")!=null,err); Table(SystemName(Active(t,Doc.Database))+" — Havza–boru atamaları ve dağılım",table); } }catch(Exception ex){Notice(ex.Message);} }
+  [CommandMethod("SBCSV")] public void Csv() { if(!RequireLicense()) return; try { using(Transaction t=Doc.Database.TransactionManager.StartTransaction()){ var m=Read(t,Doc.Database); if(m.Basins.Count==0) throw new Exception("Havza ve debi ataması yok."); var pko=new PromptKeywordOptions("\nCetvel [Atiksu/Yagmur] <Atiksu>: ");pko.Keywords.Add("Atiksu");pko.Keywords.Add("Yagmur");pko.Keywords.Default="Atiksu";pko.AllowNone=true; var pkr=Doc.Editor.GetKeywords(pko); if(pkr.Status==PromptStatus.Cancel)return; var table=ReferenceResults(m,Compute(t,m),pkr.StringResult=="Yagmur"); using(var dlg=new SaveFileDialog{Filter="CSV hesap cetveli|*.csv",FileName="Sebeke-hesap.csv"}){ if(dlg.ShowDialog()!=DialogResult.OK)return; var lines=new List<string>{"\"ÖN HESAP — Kurum uygunluğu doğrulanmadı; sabit debi / Manning\""}; lines.Add(string.Join(";",table.Columns.Cast<DataColumn>().Select(c=>Quote(c.ColumnName)))); foreach(DataRow row in table.Rows)lines.Add(string.Join(";",row.ItemArray.Select(v=>Quote(Convert.ToString(v)))));File.WriteAllLines(dlg.FileName,lines,Encoding.UTF8);Doc.Editor.WriteMessage("\nCSV kaydedildi: "+dlg.FileName);}}}catch(Exception ex){Notice(ex.Message);} }
   static string Quote(string v){return "\"" + v.Replace("\"", "\"\"") + "\"";}
   static string D2(double x) { return x.ToString("0.00",DraftCulture); }
   static string LabelNumber(double value,bool whole,string format) { return whole?Math.Round(value,0,MidpointRounding.AwayFromZero).ToString("0",DraftCulture):value.ToString(format,DraftCulture); }
@@ -32,27 +32,27 @@ namespace Sebeke {
   static DBText DraftText(Transaction t,BlockTableRecord b,string value,Point3d p,double h,string layer,double angle,string key=null) { Vector3d off; if(key==null || !labelOffsets.TryGetValue(key,out off))off=new Vector3d(0,0,0);layer=SeparateLabelLayer(t,layer,key);var txt=new DBText{TextString=value,Position=p+off,Height=h,Rotation=angle,WidthFactor=.8,TextStyleId=StableTextStyle(t)}; Add(t,b,txt,layer);if(key==null)Put(txt,"L");else Put(txt,"L","TEXT",key,F(txt.Position.X),F(txt.Position.Y),F(off.X),F(off.Y));return txt; }
   static void DraftLine(Transaction t,BlockTableRecord b,Point3d a,Point3d z,string layer,Pipe pipe=null) { var l=new Line(a,z);Add(t,b,l,layer);if(pipe==null)Put(l,"L");else Put(l,"L","PIPE",pipe.Id.Handle.ToString()); }
   static void RenderReference(Transaction t,BlockTableRecord b,Model m) { try { RenderReferenceBody(t,b,m); DrawSystemCrossings(t,b,m); } finally { renderOwner=null; } }
-  static void RenderReferenceBody(Transaction t,BlockTableRecord b,Model m) { var o=DrawingStyle(t); if(o.Institution=="ISKI"&&!renderingIski){RenderIski(t,b,m,o);return;} var scale=o.Scale/500.0; var nodes=m.Nodes.GroupBy(n=>n.Key).ToDictionary(g=>g.Key,g=>g.First());
-   foreach(var n in m.Nodes) { if(!NeedsRender("N:"+n.Key)) continue; renderOwner="N:"+n.Key; var c=(Circle)t.GetObject(n.Id,OpenMode.ForWrite);c.Layer="baca";c.Center=n.P;c.Radius=.5;var p=Math.Abs(n.LabelX-5)<1e-8&&Math.Abs(n.LabelY+.8)<1e-8?n.P+new Vector3d(1.7*scale,-5.2*scale,0):n.P+new Vector3d(n.LabelX,n.LabelY,0);var cir=new Circle(p,Vector3d.ZAxis,2*scale);Add(t,b,cir,"bacacirc");Put(cir,"L","CALLOUT",n.Key,F(p.X),F(p.Y),F(n.P.X),F(n.P.Y));var angle=0.0;var normal=new Vector3d(-Math.Sin(angle),Math.Cos(angle),0);
-    CenteredDraftText(t,b,n.Name,p,scale,"bacano",angle,"N:"+n.Key,1.8*scale);
-    CenteredDraftText(t,b,"("+D2(n.Ground)+")",p+normal*(3*scale),scale,"bacakapak",angle,"G:"+n.Key,0); }
+  static void RenderReferenceBody(Transaction t,BlockTableRecord b,Model m) { var style=DrawingStyle(t); if(style.Institution=="ISKI"&&!renderingIski){RenderIski(t,b,m,style);return;} var scale=style.Scale/500.0; var nodes=m.Nodes.GroupBy(n=>n.Key).ToDictionary(g=>g.Key,g=>g.First());
+   foreach(var n in m.Nodes) { if(!NeedsRender("N:"+n.Key)) continue; renderOwner="N:"+n.Key; var c=(Circle)t.GetObject(n.Id,OpenMode.ForWrite);c.Layer="baca";c.Center=n.P;c.Radius=.5;var callout=Math.Abs(n.LabelX-5)<1e-8&&Math.Abs(n.LabelY+.8)<1e-8?n.P+new Vector3d(1.7*scale,-5.2*scale,0):n.P+new Vector3d(n.LabelX,n.LabelY,0);var cir=new Circle(callout,Vector3d.ZAxis,2*scale);Add(t,b,cir,"bacacirc");Put(cir,"L","CALLOUT",n.Key,F(callout.X),F(callout.Y),F(n.P.X),F(n.P.Y));var angle=0.0;var normal=new Vector3d(-Math.Sin(angle),Math.Cos(angle),0);
+    CenteredDraftText(t,b,n.Name,callout,scale,"bacano",angle,"N:"+n.Key,1.8*scale);
+    CenteredDraftText(t,b,"("+D2(n.Ground)+")",callout+normal*(3*scale),scale,"bacakapak",angle,"G:"+n.Key,0); }
    foreach(var p in m.Pipes) { if(!NeedsRender("P:"+p.Key)) continue; renderOwner="P:"+p.Key; if(!nodes.ContainsKey(p.A)||!nodes.ContainsKey(p.B))continue;var a=nodes[p.A].P;var z=nodes[p.B].P;var l=(Line)t.GetObject(p.Id,OpenMode.ForWrite);l.StartPoint=a;l.EndPoint=z;l.Layer="Boru";
     var len=a.DistanceTo(z);if(len<1e-8) continue;var u=(z-a)/len;double ang=Math.Atan2(u.Y,u.X);if(ang>Math.PI/2)ang-=Math.PI;if(ang<-Math.PI/2)ang+=Math.PI;var w=new Vector3d(Math.Cos(ang),Math.Sin(ang),0);var normal=new Vector3d(-w.Y,w.X,0);var mid=a+(z-a)*.5;
     CenteredDraftText(t,b,"Ø"+p.Diameter.ToString("0.#",DraftCulture)+p.Material,mid+normal*scale,scale,"cap",ang,"D:"+p.Key,0);
-    CenteredDraftText(t,b,"L="+LabelNumber(len,o.WholeNumbers,"0.00"),mid-w*(len*.23)-normal*(1.1*scale),scale,"Egim",ang,"L:"+p.Key,0);
-    CenteredDraftText(t,b,Reciprocal(len,p.Za-p.Zb,o.WholeNumbers),mid+w*(len*.23)-normal*(1.1*scale),scale,"Egim",ang,"S:"+p.Key,0);
+    CenteredDraftText(t,b,"L="+LabelNumber(len,style.WholeNumbers,"0.00"),mid-w*(len*.23)-normal*(1.1*scale),scale,"Egim",ang,"L:"+p.Key,0);
+    CenteredDraftText(t,b,Reciprocal(len,p.Za-p.Zb,style.WholeNumbers),mid+w*(len*.23)-normal*(1.1*scale),scale,"Egim",ang,"S:"+p.Key,0);
     double inv=Math.Min(4.5*scale,len*.23);double clear=1.0*scale;
     AdaptiveInvert(t,b,D2(p.Za),a+u*inv+normal*clear,scale,"akar1",ang,"A:"+p.Key,Math.Max(.1,len*.35),normal);
     AdaptiveInvert(t,b,D2(p.Zb),z-u*inv+normal*clear,scale,"akar1",ang,"B:"+p.Key,Math.Max(.1,len*.35),normal);
-    if(len<=1) { l.Visible=false; continue; } l.Visible=true;l.StartPoint=a+u*.5;var end=z-u*.5;var b2=end-u*Math.Min(1.7*scale,len*.15);var side=new Vector3d(-u.Y,u.X,0)*Math.Min(.5*scale,len*.05);l.EndPoint=b2;FlowTriangle(t,b,end,b2+side,b2-side,"Boru",p.Key,false); }
+    if(len<=1) { l.Visible=false; continue; } l.Visible=true;l.StartPoint=a+u*.5;var end=z-u*.5;var arrowBase=end-u*Math.Min(1.7*scale,len*.15);var side=new Vector3d(-u.Y,u.X,0)*Math.Min(.5*scale,len*.05);l.EndPoint=arrowBase;FlowTriangle(t,b,end,arrowBase+side,arrowBase-side,"Boru",p.Key,false); }
    foreach(var n in m.Nodes) { if(!NeedsRender("N:"+n.Key)) continue; renderOwner="N:"+n.Key; DropHatch(t,b,m,n); }
    foreach(var marker in m.Profiles) { if(!NeedsRender("R:"+marker.Handle)) continue; renderOwner="R:"+marker.Handle; RenderProfile(t,b,m,nodes,marker); }
   }
   static void RenderProfile(Transaction t,BlockTableRecord b,Model m,Dictionary<string,Node> nodes,DBPoint marker) {
-   AutoDatum(t,m,marker); var d=Data(marker); if(d.Length<4)return;double datum=Num(d[2]),vs=Num(d[3]),hs=d.Length>4?Num(d[4]):.5;var title=d[1];
+   AutoDatum(t,m,marker); var data=Data(marker); if(data.Length<4)return;double datum=Num(data[2]),vs=Num(data[3]),hs=data.Length>4?Num(data[4]):.5;var title=data[1];
    var origin=marker.Position;var key="R:"+marker.ObjectId.Handle+":";
    List<Pipe> route;
-   try{route=ProfilePipes(m,d);if(route.Any(r=>!nodes.ContainsKey(r.A)||!nodes.ContainsKey(r.B)))throw new Exception("Eksik baca bağlantısı");}catch(Exception e){DraftText(t,b,e.Message,origin,1.3,"TurProfTxt",0,key+"ERROR");return;}
+   try{route=ProfilePipes(m,data);if(route.Any(r=>!nodes.ContainsKey(r.A)||!nodes.ContainsKey(r.B)))throw new Exception("Eksik baca bağlantısı");}catch(Exception ex){DraftText(t,b,ex.Message,origin,1.3,"TurProfTxt",0,key+"ERROR");return;}
    if(route.Count==0)return;
    Func<double,double,Point3d> p=(x,y)=>origin+new Vector3d(x,y,0);
    var width=route.Sum(r=>nodes[r.A].P.DistanceTo(nodes[r.B].P));var w=width*hs;
@@ -80,8 +80,8 @@ namespace Sebeke {
     if(i==route.Count-1)DrawProfileNode(t,b,m,route,z,end,station+len,datum,vs,origin,key);
     station+=len;
    } }
-  static void DrawProfileNode(Transaction t,BlockTableRecord b,Model m,List<Pipe> route,Node n,double xx,double station,double datum,double vs,Point3d origin,string key) {
-   Func<double,double,Point3d> p=(x,y)=>origin+new Vector3d(xx+x,y,0);
+  static void DrawProfileNode(Transaction t,BlockTableRecord b,Model m,List<Pipe> route,Node n,double position,double station,double datum,double vs,Point3d origin,string key) {
+   Func<double,double,Point3d> p=(x,y)=>origin+new Vector3d(position+x,y,0);
    var levels=route.Where(r=>r.A==n.Key||r.B==n.Key).Select(r=>r.A==n.Key?r.Za:r.Zb).Distinct().OrderBy(v=>v).ToList();
    var invert=levels.Min();
    double ground=36+(n.Ground-datum)*vs,bottom=36+(invert-datum)*vs;
@@ -106,17 +106,17 @@ namespace Sebeke {
    var id=entity.ObjectId;Node node=null;
    foreach(var n in m.Nodes){if(n.Id==id){node=n;break;}}
    if(node==null){
-    node=m.Nodes.FirstOrDefault(n=>{try{using(var bt=(BlockTableRecord)t.GetObject(n.Id,OpenMode.ForRead)){return bt.GetBlockReferenceIds(true,false).Cast<ObjectId>().Contains(id);}}catch{return false;}});
+    node=m.Nodes.FirstOrDefault(n=>{try{using(var block=(BlockTableRecord)t.GetObject(n.Id,OpenMode.ForRead)){return block.GetBlockReferenceIds(true,false).Cast<ObjectId>().Contains(id);}}catch{return false;}});
     if(node==null){ string key=null;
      var tag=Data((Entity)t.GetObject(id,OpenMode.ForRead));if(tag.Length>=3&&tag[0]=="L"&&tag[1]=="CALLOUT")key=tag[2];
      node=m.Nodes.FirstOrDefault(n=>n.Key==key);
     }
    if(node==null)return;
    }
-   var normal=Doc.Editor.GetPoint(new PromptPointOptions("\nTanzim edilen ölçü yerini gösterin: "){BasePoint=node.P,UseBasePoint=true});
-   if(normal.Status!=PromptStatus.OK)return;
+   var pick=Doc.Editor.GetPoint(new PromptPointOptions("\nTanzim edilen ölçü yerini gösterin: "){BasePoint=node.P,UseBasePoint=true});
+   if(pick.Status!=PromptStatus.OK)return;
    var current=((Circle)t.GetObject(node.Id,OpenMode.ForRead)).Center;
-   var p=normal.Value;
+   var p=pick.Value;
    double ratio=DrawingStyle(t).Scale/500.0;
    var v=new Vector3d(p.X-current.X-node.LabelX,p.Y-current.Y-node.LabelY,0);
    var c=(Circle)t.GetObject(node.Id,OpenMode.ForWrite);
@@ -124,8 +124,8 @@ namespace Sebeke {
    c.Center=p+new Vector3d(2*ratio,0,0);
    MoveAdjacentPipes(t,c,old,p);
    node.LabelX+=v.X;node.LabelY+=v.Y;
-   foreach(ObjectId textId in ((BlockTableRecord)t.GetObject(m.Drawing,OpenMode.ForWrite))) { DBText dt=t.GetObject(textId,OpenMode.ForWrite) as DBText; if(dt==null)continue;var o=Data(dt);if(o.Length>=5&&o[0]=="L"&&o[1]=="TEXT"&&(o[2]=="N:"+node.Key||o[2]=="G:"+node.Key))dt.Position+=v; }
-   foreach(ObjectId circleId in ((BlockTableRecord)t.GetObject(m.Drawing,OpenMode.ForWrite))) { Circle dc=t.GetObject(circleId,OpenMode.ForWrite) as Circle;if(dc==null)continue;var o=Data(dc);if(o.Length>=7&&o[0]=="L"&&o[1]=="CALLOUT"&&o[2]==node.Key){dc.Center=dc.Center+v;o[3]=F(dc.Center.X);o[4]=F(dc.Center.Y);o[5]=F(p.X);o[6]=F(p.Y);Put(dc,o);} }
+   foreach(ObjectId textId in ((BlockTableRecord)t.GetObject(m.Drawing,OpenMode.ForWrite))) { DBText dt=t.GetObject(textId,OpenMode.ForWrite) as DBText; if(dt==null)continue;var data=Data(dt);if(data.Length>=5&&data[0]=="L"&&data[1]=="TEXT"&&(data[2]=="N:"+node.Key||data[2]=="G:"+node.Key))dt.Position+=v; }
+   foreach(ObjectId circleId in ((BlockTableRecord)t.GetObject(m.Drawing,OpenMode.ForWrite))) { Circle dc=t.GetObject(circleId,OpenMode.ForWrite) as Circle;if(dc==null)continue;var data=Data(dc);if(data.Length>=7&&data[0]=="L"&&data[1]=="CALLOUT"&&data[2]==node.Key){dc.Center=dc.Center+v;data[3]=F(dc.Center.X);data[4]=F(dc.Center.Y);data[5]=F(p.X);data[6]=F(p.Y);Put(dc,data);} }
    Store(t,Doc.Database,m);
    RenderReference(t,(BlockTableRecord)t.GetObject(m.Drawing,OpenMode.ForWrite),m);
    });
@@ -136,17 +136,17 @@ namespace Sebeke {
    Run((t,b,m)=>{
    var l=(Line)t.GetObject(id,OpenMode.ForRead);
    Point3d marker=l.GeometricExtents.MinPoint;
-   var z=Value(t,"Profil kıyas kotu","Z");if(z==null)return;
-   if(Math.Abs(z.Value-Math.Round(z.Value))>1e-9){Notice("Profil kotu tamsayi olmalidir.");return;}
-   var v=Value(t,"Düşey ölçek 1:500 de","VS");if(v==null)return;double vs=v.Value;
+   var datum=Value(t,"Profil kıyas kotu","Z");if(datum==null)return;
+   if(Math.Abs(datum.Value-Math.Round(datum.Value))>1e-9){Notice("Profil kotu tamsayi olmalidir.");return;}
+   var vertical=Value(t,"Düşey ölçek 1:500 de","VS");if(vertical==null)return;double vs=vertical.Value;
    if(Math.Abs(500/vs-Math.Round(500/vs))>1e-9){Notice("Düşey ölçek tamsayı olmalıdır.");return;}
-   var h=Value(t,"Yatay ölçek 1:500 de","HS");if(h==null)return;
-   if(Math.Abs(500/h.Value-Math.Round(500/h.Value))>1e-9){Notice("Yatay ölçek tamsayı olmalıdır.");return;}
+   var horizontal=Value(t,"Yatay ölçek 1:500 de","HS");if(horizontal==null)return;
+   if(Math.Abs(500/horizontal.Value-Math.Round(500/horizontal.Value))>1e-9){Notice("Yatay ölçek tamsayı olmalıdır.");return;}
    var units=Doc.Editor.GetInteger(new PromptIntegerOptions("\nProfil koordinatları [Mm] <0>: "){LowerLimit=0,UpperLimit=1,DefaultValue=0,AllowNone=true});
    if(units.Status!=PromptStatus.OK && units.Status!=PromptStatus.None)return;
-   var p=new Dictionary<string,string>{{"DATUM",F(z.Value)},{"VS",F(vs)},{"HS",F(h.Value)}};
-   p["UNITS"]=units.Status==PromptStatus.OK&&units.Value==1?"Metre":"Millimetre";
-   Tagged(marker,p);Store(t,Doc.Database,m);
+   var settings=new Dictionary<string,string>{{"DATUM",F(datum.Value)},{"VS",F(vs)},{"HS",F(horizontal.Value)}};
+   settings["UNITS"]=units.Status==PromptStatus.OK&&units.Value==1?"Metre":"Millimetre";
+   Tagged(marker,settings);Store(t,Doc.Database,m);
    RenderReference(t,(BlockTableRecord)t.GetObject(m.Drawing,OpenMode.ForWrite),m);
    });
   }

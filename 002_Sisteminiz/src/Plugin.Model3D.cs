@@ -27,30 +27,30 @@ namespace Sebeke
             if (setting == null) return;
             EnsurePlanLayer(t, "SB_CAKISMA13", 1);
             double limit = Num(Data(setting)[1]);
-            foreach (SystemCrossing c in SystemCrossings(t, m))
+            foreach (SystemCrossing crossing in SystemCrossings(t, m))
             {
                 renderOwner = null;
-                Circle mark = new Circle(c.Point, Vector3d.ZAxis, 1.2);
+                Circle mark = new Circle(crossing.Point, Vector3d.ZAxis, 1.2);
                 Add(t, b, mark, "SB_CAKISMA13");
-                mark.ColorIndex = c.Gap < limit ? 1 : 3;
+                mark.ColorIndex = crossing.Gap < limit ? 1 : 3;
                 Put(mark, "L");
-                DraftText(t, b, c.Other.Route + " / açıklık " + D2(c.Gap) + " m", c.Point + Vector3d.YAxis * 2, 0.8, "SB_CAKISMA13", 0, null);
+                DraftText(t, b, crossing.Other.Route + " / açıklık " + D2(crossing.Gap) + " m", crossing.Point + Vector3d.YAxis * 2, 0.8, "SB_CAKISMA13", 0, null);
                 foreach (DBPoint profile in m.Profiles)
                 {
                     List<Pipe> pipes;
                     try { pipes = ProfilePipes(m, ProfileData(profile)); }
                     catch { continue; }
-                    if (!pipes.Contains(c.Pipe)) continue;
+                    if (!pipes.Contains(crossing.Pipe)) continue;
                     string[] data = ProfileData(profile);
-                    double station = pipes.TakeWhile(p => p != c.Pipe).Sum(p => Length(m, p)) + Length(m, c.Pipe) * c.Fraction;
+                    double station = pipes.TakeWhile(p => p != crossing.Pipe).Sum(p => Length(m, p)) + Length(m, crossing.Pipe) * crossing.Fraction;
                     double x = profile.Position.X + station * Num(data[4]);
-                    double y = profile.Position.Y + 36 + (c.OtherZ - Num(data[2])) * Num(data[3]);
-                    double height = c.Other.Diameter / 1000.0 * Num(data[3]);
+                    double y = profile.Position.Y + 36 + (crossing.OtherZ - Num(data[2])) * Num(data[3]);
+                    double height = crossing.Other.Diameter / 1000.0 * Num(data[3]);
                     DraftLine(t, b, new Point3d(x - .6, y, 0), new Point3d(x + .6, y, 0), "SB_CAKISMA13", null);
                     DraftLine(t, b, new Point3d(x - .6, y + height, 0), new Point3d(x + .6, y + height, 0), "SB_CAKISMA13", null);
                     DraftLine(t, b, new Point3d(x - .6, y, 0), new Point3d(x - .6, y + height, 0), "SB_CAKISMA13", null);
                     DraftLine(t, b, new Point3d(x + .6, y, 0), new Point3d(x + .6, y + height, 0), "SB_CAKISMA13", null);
-                    DraftText(t, b, c.Other.Route + " Ø" + S(c.Other.Diameter) + " / " + D2(c.Gap) + " m", new Point3d(x + 1, y + height + 1, 0), 0.8, "SB_CAKISMA13", Math.PI / 2, null);
+                    DraftText(t, b, crossing.Other.Route + " Ø" + S(crossing.Other.Diameter) + " / " + D2(crossing.Gap) + " m", new Point3d(x + 1, y + height + 1, 0), 0.8, "SB_CAKISMA13", Math.PI / 2, null);
                 }
             }
         }
@@ -59,8 +59,8 @@ namespace Sebeke
         // derinlikler elle girilen ortak proje kriterlerinden gelir.
         private static bool PdfEnabled(Transaction t)
         {
-            DBPoint s = Setting(t, "CRITERIA13");
-            return s != null && Data(s)[1] == "1";
+            DBPoint setting = Setting(t, "CRITERIA13");
+            return setting != null && Data(setting)[1] == "1";
         }
         private static double[] EligibleSizes(Transaction t, double[] catalog)
         {
@@ -78,35 +78,35 @@ namespace Sebeke
                 {
                     System.Data.DataTable table = new System.Data.DataTable();
                     foreach (string column in new[] { "Çap mm", "Min eğim 1/n", "Max eğim 1/n", "AS doluluk %", "YS doluluk %", "Baca aralığı m", "İstisnai min 1/n", "İstisnai max 1/n" }) table.Columns.Add(column);
-                    foreach (Rule r in Standards.Defaults()) table.Rows.Add(r.Diameter, r.MinDen, r.MaxDen, r.FillAt, r.FillYs, r.Spacing, r.ExceptionalMinDen, r.ExceptionalMaxDen);
-                    var cb = new CheckBox { Text = "PDF tablosunu bütün olarak uygula: çapa göre eğim, AS/YS doluluğu ve baca aralığı", Checked = PdfEnabled(t), Dock = DockStyle.Top, Height = 48 };
-                    var lab = new Label { Dock = DockStyle.Top, Height = 110, Text = "Kullanıcı PDF: OSB/KSS beton ve betonarme boru kriterleri, 20.04.2004\nSeçili: tablonun normal eğimleri, aktif sistemin doluluğu ve baca aralığı birlikte kullanılır; tüm boru malzemelerine proje tercihinizle uygulanır. Tabloda olmayan çaplar otomatik tasarımda kullanılmaz.\nKapalı: SBKRITER / SBKURUM / SBKURUMTABLO ile girilen değerler geçerlidir; bu değerler silinmez. PDF'de bulunmayan hız, örtü ve derinlik sınırları elle girilir.\nİstisnai eğimler bilgi amaçlı gösterilir; PDF'nin koşullu istisnaları otomatik açılmaz. Hız uyarısı çap büyütmez. Düşü tasarımı ayrı komutla, isteğe bağlı 1–4 m uygulanır." };
+                    foreach (Rule rule in Standards.Defaults()) table.Rows.Add(rule.Diameter, rule.MinDen, rule.MaxDen, rule.FillAt, rule.FillYs, rule.Spacing, rule.ExceptionalMinDen, rule.ExceptionalMaxDen);
+                    var usePdf = new CheckBox { Text = "PDF tablosunu bütün olarak uygula: çapa göre eğim, AS/YS doluluğu ve baca aralığı", Checked = PdfEnabled(t), Dock = DockStyle.Top, Height = 48 };
+                    var note = new Label { Dock = DockStyle.Top, Height = 110, Text = "Kullanıcı PDF: OSB/KSS beton ve betonarme boru kriterleri, 20.04.2004\nSeçili: tablonun normal eğimleri, aktif sistemin doluluğu ve baca aralığı birlikte kullanılır; tüm boru malzemelerine proje tercihinizle uygulanır. Tabloda olmayan çaplar otomatik tasarımda kullanılmaz.\nKapalı: SBKRITER / SBKURUM / SBKURUMTABLO ile girilen değerler geçerlidir; bu değerler silinmez. PDF'de bulunmayan hız, örtü ve derinlik sınırları elle girilir.\nİstisnai eğimler bilgi amaçlı gösterilir; PDF'nin koşullu istisnaları otomatik açılmaz. Hız uyarısı çap büyütmez. Düşü tasarımı ayrı komutla, isteğe bağlı 1–4 m uygulanır." };
                     var grid = new DataGridView { Dock = DockStyle.Fill, DataSource = table, ReadOnly = true, AllowUserToAddRows = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
                     var keep = new Button { Text = "Seçimi kaydet", Dock = DockStyle.Bottom, Height = 42, DialogResult = DialogResult.OK };
                     dialog.Controls.Add(grid);
-                    dialog.Controls.Add(lab);
-                    dialog.Controls.Add(cb);
+                    dialog.Controls.Add(note);
+                    dialog.Controls.Add(usePdf);
                     dialog.Controls.Add(keep);
                     if (ShowBrandedDialog(dialog) != DialogResult.OK) throw new OperationCanceledException();
-                    StoreSetting(t, b, "CRITERIA13", cb.Checked ? "1" : "0", "4", Standards.Source, "1");
-                    Doc.Editor.WriteMessage("\nKriter kaynağı: " + (cb.Checked ? "PDF tablosu (normal eğimler)" : "Elle girilen kriterler") + ". Uygulamak için kot / çap / düşü tasarımı komutunu çalıştırın.");
+                    StoreSetting(t, b, "CRITERIA13", usePdf.Checked ? "1" : "0", "4", Standards.Source, "1");
+                    Doc.Editor.WriteMessage("\nKriter kaynağı: " + (usePdf.Checked ? "PDF tablosu (normal eğimler)" : "Elle girilen kriterler") + ". Uygulamak için kot / çap / düşü tasarımı komutunu çalıştırın.");
                 }
             });
         }
-        private static List<DesignProposal> ScopedElevations(Transaction t, Model m, DesignCriteria c, List<Pipe> selected)
+        private static List<DesignProposal> ScopedElevations(Transaction t, Model m, DesignCriteria criteria, List<Pipe> selected)
         {
             if (selected.Count == 0) throw new InvalidOperationException("Boru seçilmedi.");
             var keys = new HashSet<string>(selected.Select(p => p.Key));
             var edges = DesignInput(m);
             foreach (DesignEdge e in edges)
             {
-                Pipe p = m.Pipes.First(x => x.Key == e.Key); Rule r = PipeRule(t, p, 0);
-                if (keys.Contains(e.Key) && PdfEnabled(t) && r == null) throw new InvalidOperationException(PipeTitle(m, p) + ": çap PDF tablosunda yok; elle kriteri seçin veya çapı düzenleyin.");
-                if (r != null) { e.MinSlope13 = r.MinSlope; e.MaxSlope13 = r.MaxSlope; }
+                Pipe p = m.Pipes.First(x => x.Key == e.Key); Rule rule = PipeRule(t, p, 0);
+                if (keys.Contains(e.Key) && PdfEnabled(t) && rule == null) throw new InvalidOperationException(PipeTitle(m, p) + ": çap PDF tablosunda yok; elle kriteri seçin veya çapı düzenleyin.");
+                if (rule != null) { e.MinSlope13 = rule.MinSlope; e.MaxSlope13 = rule.MaxSlope; }
                 e.MaxDrop13 = 4; if (!keys.Contains(e.Key)) e.LockA = e.LockB = true;
             }
             List<DesignProposal> proposals;
-            try { proposals = ElevationDesigner.Propose(edges, c); }
+            try { proposals = ElevationDesigner.Propose(edges, criteria); }
             catch (InvalidOperationException ex)
             {
                 Doc.Editor.WriteMessage("\nTam kısıtlı çözüm bulunamadı: " + ex.Message + ". Seçili borularda aynı kriter kaynağıyla sınırlı öneri hazırlanıyor; çözülemeyen koşullar önizlemede gösterilir.");
@@ -116,14 +116,14 @@ namespace Sebeke
         }
         private static double Spacing(Transaction t, Pipe p)
         {
-            Rule b = PipeRule(t, p, 0); if (b != null) return b.Spacing;
+            Rule rule = PipeRule(t, p, 0); if (rule != null) return rule.Spacing;
             double value = double.PositiveInfinity;
-            DBPoint d = Setting(t, "RULE:" + DrawingStyle(t).Institution);
-            if (d != null && Num(Data(d)[3]) > 0) value = Num(Data(d)[3]);
+            DBPoint setting = Setting(t, "RULE:" + DrawingStyle(t).Institution);
+            if (setting != null && Num(Data(setting)[3]) > 0) value = Num(Data(setting)[3]);
             foreach (string entry in ReadRecord(t, Doc.Database, "BSH_RULES10"))
             {
-                string[] f = entry.Split('\t');
-                if (f.Length >= 10 && f[0] == DrawingStyle(t).Institution && (f[2] == "*" || f[2].Equals(p.Material, StringComparison.OrdinalIgnoreCase)) && p.Diameter >= Num(f[3]) && p.Diameter <= Num(f[4]) && Num(f[5]) > 0) value = Math.Min(value, Num(f[5]));
+                string[] fields = entry.Split('\t');
+                if (fields.Length >= 10 && fields[0] == DrawingStyle(t).Institution && (fields[2] == "*" || fields[2].Equals(p.Material, StringComparison.OrdinalIgnoreCase)) && p.Diameter >= Num(fields[3]) && p.Diameter <= Num(fields[4]) && Num(fields[5]) > 0) value = Math.Min(value, Num(fields[5]));
             }
             return value;
         }
@@ -143,27 +143,27 @@ namespace Sebeke
                 // Borular iç çapla, eksenleri akış kotunun bir yarıçap üstünde olacak şekilde çizilir.
                 foreach (Pipe p in m.Pipes)
                 {
-                    Node a = m.Nodes.First(x => x.Key == p.A); Node bnode = m.Nodes.First(x => x.Key == p.B);
-                    double r = p.Diameter / 2000.0; Point3d start = new Point3d(a.P.X, a.P.Y, p.Za + r), end = new Point3d(bnode.P.X, bnode.P.Y, p.Zb + r);
-                    Vector3d d = end - start; if (d.Length < 1e-6) continue;
-                    using (Solid3d s = new Solid3d())
+                    Node upstream = m.Nodes.First(x => x.Key == p.A); Node downstream = m.Nodes.First(x => x.Key == p.B);
+                    double radius = p.Diameter / 2000.0; Point3d start = new Point3d(upstream.P.X, upstream.P.Y, p.Za + radius), end = new Point3d(downstream.P.X, downstream.P.Y, p.Zb + radius);
+                    Vector3d direction = end - start; if (direction.Length < 1e-6) continue;
+                    using (Solid3d solid = new Solid3d())
                     {
-                        s.CreateFrustum(d.Length, r, r, r);
-                        s.TransformBy(Matrix3d.Displacement(new Vector3d(0, 0, d.Length / 2)));
-                        Vector3d axis = Vector3d.ZAxis.CrossProduct(d);
-                        if (axis.Length > 1e-8) s.TransformBy(Matrix3d.Rotation(Vector3d.ZAxis.GetAngleTo(d), axis, Point3d.Origin));
-                        else if (d.Z < 0) s.TransformBy(Matrix3d.Rotation(Math.PI, Vector3d.XAxis, Point3d.Origin));
-                        s.TransformBy(Matrix3d.Displacement(start - Point3d.Origin));
-                        Add(t, b, s, layer); Put(s, "MODEL13", p.Key);
+                        solid.CreateFrustum(direction.Length, radius, radius, radius);
+                        solid.TransformBy(Matrix3d.Displacement(new Vector3d(0, 0, direction.Length / 2)));
+                        Vector3d axis = Vector3d.ZAxis.CrossProduct(direction);
+                        if (axis.Length > 1e-8) solid.TransformBy(Matrix3d.Rotation(Vector3d.ZAxis.GetAngleTo(direction), axis, Point3d.Origin));
+                        else if (direction.Z < 0) solid.TransformBy(Matrix3d.Rotation(Math.PI, Vector3d.XAxis, Point3d.Origin));
+                        solid.TransformBy(Matrix3d.Displacement(start - Point3d.Origin));
+                        Add(t, b, solid, layer); Put(solid, "MODEL13", p.Key);
                     }
                 }
                 // Baca görseli, temsili 1 m çap.
                 foreach (Node n in m.Nodes)
                 {
                     double height = n.Ground - n.Invert; if (height <= 0) continue;
-                    Solid3d s = new Solid3d(); s.CreateFrustum(height, .5, .5, .5);
-                    s.TransformBy(Matrix3d.Displacement(new Vector3d(n.P.X, n.P.Y, n.Invert + height / 2)));
-                    Add(t, b, s, layer); Put(s, "MODEL13", n.Key);
+                    Solid3d solid = new Solid3d(); solid.CreateFrustum(height, .5, .5, .5);
+                    solid.TransformBy(Matrix3d.Displacement(new Vector3d(n.P.X, n.P.Y, n.Invert + height / 2)));
+                    Add(t, b, solid, layer); Put(solid, "MODEL13", n.Key);
                 }
                 Doc.Editor.WriteMessage("\nEtkin sistemin 3B sunum modeli oluşturuldu. Borular iç çap, bacalar temsili 1 m çapla çizildi. Kot/çap değişince SB3B ile yeniden üretin. Diğer sistem için sistemi değiştirip SB3B çalıştırın.");
             });

@@ -25,7 +25,7 @@ namespace Sebeke
                 BlockTableRecord space = Space(t, Doc.Database); Node sample = model.Nodes.First(); Point3d origin = sample.P;
                 var ids = new List<ObjectId>(); foreach (Point3d p in new[] { new Point3d(-100, -100, 105), new Point3d(200, -100, 102), new Point3d(200, 200, 101), new Point3d(-100, 200, 104) }) ids.Add(Add(t, space, new DBPoint(p), "SB_VERI"));
                 DBPoint setting = Setting(t, "T"); if (setting == null) { setting = new DBPoint(Point3d.Origin) { Visible = false }; Add(t, space, setting, "SB_VERI"); }
-                SaveTerrainValues(t, setting, new[] { "T", "500", "5" }.Concat(ids.Select(i => i.Handle.ToString())).ToArray());
+                SaveTerrainValues(t, setting, new[] { "T", "500", "5" }.Concat(ids.Select(id => id.Handle.ToString())).ToArray());
                 foreach (Node node in model.Nodes) { node.GroundAuto = true; SaveNode(t, node); }
                 for (int i = 0; i < 30; ++i) {
                     ((Circle)t.GetObject(sample.Id, OpenMode.ForWrite)).Center = origin + new Vector3d(i % 3, 0, 0);
@@ -71,12 +71,12 @@ namespace Sebeke
                 WriteRecord(t, Doc.Database, "BSH_SCHEMA", "99"); bool ahead = false; try { Schema(t, Doc.Database); } catch { ahead = true; }
                 AssertTest(ahead, "Bilinmeyen ileri veri sürümü reddedilir", results);
                 WriteRecord(t, Doc.Database, "BSH_SCHEMA", "12", Version); loaded = Read(t, Doc.Database); RefreshInTransaction(Doc, t, loaded);
-                loaded = Read(t, Doc.Database); var before2 = loaded.Labels; var firstCreatedLabel = before2.Where(i => !i.IsErased).ToArray();
+                loaded = Read(t, Doc.Database); var priorLabels = loaded.Labels; var firstCreatedLabel = priorLabels.Where(i => !i.IsErased).ToArray();
                 RefreshInTransaction(Doc, t, loaded);
                 AssertTest(firstCreatedLabel.Length > 0 && firstCreatedLabel.All(id => !id.IsErased), "Değişmeyen ana şebeke ve profil elemanları yeniden üretilmez", results);
-                loaded = Read(t, Doc.Database); Pipe changed2 = loaded.Pipes.First(); string key = "P:" + changed2.Key;
+                loaded = Read(t, Doc.Database); Pipe editedPipe = loaded.Pipes.First(); string key = "P:" + editedPipe.Key;
                 ObjectId[] replacedLabels = loaded.Labels.Where(id => OwnerMatches((Entity)t.GetObject(id, OpenMode.ForRead), key)).ToArray();
-                changed2.Material = "TEST10"; SavePipe(t, changed2); RefreshInTransaction(Doc, t, Read(t, Doc.Database));
+                editedPipe.Material = "TEST10"; SavePipe(t, editedPipe); RefreshInTransaction(Doc, t, Read(t, Doc.Database));
                 AssertTest(replacedLabels.Length > 0 && replacedLabels.All(id => id.IsErased), "Değişen borunun etiketleri yeniden üretilir", results);
                 var altCenter = new Line(new Point3d(5000, 5000, 0), new Point3d(5010, 5000, 0)); Add(t, space, altCenter, "SB_VERI");
                 WriteRecord(t, Doc.Database, "BSH_CROSS10", altCenter.Handle + "\tDeneme\t100\t101\t.3\t1\t.5");

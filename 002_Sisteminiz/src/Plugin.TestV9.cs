@@ -55,14 +55,14 @@ namespace Sebeke
                     AssertTest(image.Nodes.All(x =>
                         t.GetObject(x.Id, OpenMode.ForRead) is BlockReference),
                         "Parsel bacaları merkez tutamaklı blok", failures);
-                    foreach (var item in image.Edges)
+                    foreach (var edge in image.Edges)
                     {
-                        ParcelNode start = image.Nodes.First(x => x.Key == item.Start);
-                        ParcelNode end = image.Nodes.First(x => x.Key == item.End);
+                        ParcelNode start = image.Nodes.First(x => x.Key == edge.Start);
+                        ParcelNode end = image.Nodes.First(x => x.Key == edge.End);
                         Vector3d direction = (end.P - start.P).GetNormal();
-                        Line boundaryLine = (Line)t.GetObject(item.Id, OpenMode.ForRead);
+                        Line boundaryLine = (Line)t.GetObject(edge.Id, OpenMode.ForRead);
                         Polyline flow = image.Labels.Select(x => t.GetObject(x, OpenMode.ForRead))
-                            .OfType<Polyline>().First(x => Data(x)[1] == "ARROW" && Data(x)[2] == item.Key);
+                            .OfType<Polyline>().First(x => Data(x)[1] == "ARROW" && Data(x)[2] == edge.Key);
                         AssertTest(Math.Abs(boundaryLine.StartPoint.DistanceTo(start.P) -
                             ParcelClearance(t, start, direction, null)) < 1e-8,
                             "Bacadan çıkan çizgi kare sınırında başlar", failures);
@@ -138,14 +138,14 @@ namespace Sebeke
                         .All(tx => centers.ContainsKey(Data(tx)[2]) &&
                         TextCenter(tx).DistanceTo(centers[Data(tx)[2]]) < 1e-8),
                         "Yenileme etiket yerleşimini kaydırmaz", failures);
-                    DBText z = AdaptiveInvert(t, space, "100.00", new Point3d(2200, 2000, 0),
+                    DBText invertLabel = AdaptiveInvert(t, space, "100.00", new Point3d(2200, 2000, 0),
                         1, "ILBANK_AkarKotu", 0.0, "A:TEST09", 2.0, Vector3d.YAxis);
-                    AssertTest(Math.Abs(z.Rotation - Math.PI / 2) < 1e-8 && z.Height == 1,
+                    AssertTest(Math.Abs(invertLabel.Rotation - Math.PI / 2) < 1e-8 && invertLabel.Height == 1,
                         "Kot etiketinde küçültmeden önce 90 derece dönüş", failures);
-                    DBText draft = CenteredDraftText(t, space, "100.00", TextCenter(z), 1,
+                    DBText draft = CenteredDraftText(t, space, "100.00", TextCenter(invertLabel), 1,
                         "ILBANK_AkarKotu", 0.0, "D:TEST09", 0.0);
                     ResolvePlanTextCollisions(t, space);
-                    AssertTest(!TextBoxesOverlap(z.GeometricExtents, ((Entity)draft).GeometricExtents, 0.0),
+                    AssertTest(!TextBoxesOverlap(invertLabel.GeometricExtents, ((Entity)draft).GeometricExtents, 0.0),
                         "Şebeke kotu komşu yazıdan ayrılır", failures);
                     Node a3 = NewNode(t, space, m, new Point3d(2300, 2000, 0), 103, 3);
                     Node b3 = NewNode(t, space, m, new Point3d(2320, 2000, 0), 102, 3);
@@ -219,32 +219,32 @@ namespace Sebeke
 
         private static string[] ReadRaw(GssoftTransaction t, GssoftDatabase db, string key)
         {
-            DBDictionary n = (DBDictionary)t.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForRead);
-            if (!n.Contains(key)) return new string[0];
-            Xrecord r = (Xrecord)t.GetObject(n.GetAt(key), OpenMode.ForRead);
-            ResultBuffer b = r.Data;
+            DBDictionary dictionary = (DBDictionary)t.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForRead);
+            if (!dictionary.Contains(key)) return new string[0];
+            Xrecord record = (Xrecord)t.GetObject(dictionary.GetAt(key), OpenMode.ForRead);
+            ResultBuffer buffer = record.Data;
             try
             {
-                string[] values = b == null ? new string[0] :
-                    b.AsArray().Select(v => Convert.ToString(v.Value)).ToArray();
+                string[] values = buffer == null ? new string[0] :
+                    buffer.AsArray().Select(v => Convert.ToString(v.Value)).ToArray();
                 return values.Length == 1 && values[0] == "__BSH_EMPTY10__" ? new string[0] : values;
             }
-            finally { if (b != null) b.Dispose(); }
+            finally { if (buffer != null) buffer.Dispose(); }
         }
         private static void WriteRaw(GssoftTransaction t, GssoftDatabase db, string key, IEnumerable<string> values)
         {
-            DBDictionary n = (DBDictionary)t.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForWrite);
-            Xrecord r;
-            if (n.Contains(key)) r = (Xrecord)t.GetObject(n.GetAt(key), OpenMode.ForWrite);
+            DBDictionary dictionary = (DBDictionary)t.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForWrite);
+            Xrecord record;
+            if (dictionary.Contains(key)) record = (Xrecord)t.GetObject(dictionary.GetAt(key), OpenMode.ForWrite);
             else
             {
-                r = new Xrecord(); n.SetAt(key, r); t.AddNewlyCreatedDBObject(r, true);
+                record = new Xrecord(); dictionary.SetAt(key, record); t.AddNewlyCreatedDBObject(record, true);
             }
             string[] list = values.ToArray();
             if (list.Length == 0) list = new[] { "__BSH_EMPTY10__" };
-            ResultBuffer b = new ResultBuffer(list.Select(v => new TypedValue(1, v)).ToArray());
-            try { r.Data = b; }
-            finally { if (b != null) b.Dispose(); }
+            ResultBuffer buffer = new ResultBuffer(list.Select(v => new TypedValue(1, v)).ToArray());
+            try { record.Data = buffer; }
+            finally { if (buffer != null) buffer.Dispose(); }
         }
         private static void Schema(GssoftTransaction t, GssoftDatabase db)
         {
