@@ -102,9 +102,9 @@ namespace Sebeke
                     int samples = Math.Max(1, (int)Math.Ceiling(length / criteria.SampleStep));
                     if (samples > 10000) { issues.Add(new ProjectIssue(p.Id, "Engel", title, "Ara kontrol 10000 örneği aşıyor; örnek aralığını artırın.")); continue; }
                     bool offGround = false, lowCover = false, tooDeep = false;
-                    for (int i2 = 0; i2 <= samples; i2++)
+                    for (int i = 0; i <= samples; i++)
                     {
-                        double fraction = (double)i2 / samples;
+                        double fraction = (double)i / samples;
                         var point = a.P + (b.P - a.P) * fraction;
                         double z;
                         try { if (!activeTerrain.Height(point.X, point.Y, out z)) { offGround = true; continue; } }
