@@ -20,7 +20,7 @@ namespace Sebeke
     public partial class Plugin : IExtensionApplication
     {
         static Document Doc => CoreApp.DocumentManager.MdiActiveDocument;
-        static System.Collections.Generic.List<string> ReadBasinPipes(Entity entity, string[] data)
+        static List<string> ReadBasinPipes(Entity entity, string[] data)
         {
             if (data[8]!="XRECORD_V1") return data.Skip(9).ToList();
             Transaction t=entity.Database.TransactionManager.TopTransaction;
@@ -29,7 +29,7 @@ namespace Sebeke
             if(!dictionary.Contains(BasinRecord)) throw new Exception("Havzanın boru listesi bulunamadı: "+data[2]);
             var record=(Xrecord)t.GetObject(dictionary.GetAt(BasinRecord),OpenMode.ForRead);
             using(ResultBuffer buffer=record.Data)
-            return buffer==null?new System.Collections.Generic.List<string>():buffer.AsArray().Select(v=>Convert.ToString(v.Value)).Where(v=>v!="__EMPTY122__").ToList();
+            return buffer==null?new List<string>():buffer.AsArray().Select(v=>Convert.ToString(v.Value)).Where(v=>v!="__EMPTY122__").ToList();
         }
         static void SaveBasin(Transaction t, Basin basin)
         {
@@ -68,7 +68,7 @@ namespace Sebeke
             upperPipe.Material=lowerPipe.Material=p.Material; upperPipe.LockDiameter=lowerPipe.LockDiameter=p.LockDiameter; upperPipe.Role=lowerPipe.Role=p.Role; upperPipe.N=lowerPipe.N=p.N; upperPipe.LockA=p.LockA; lowerPipe.LockB=p.LockB; SavePipe(t,upperPipe); SavePipe(t,lowerPipe);
             TransferBasins(t,m,p,upperPipe,lowerPipe);
         }
-        static void AssertTest(bool condition, string message, System.Collections.Generic.List<string> log)
+        static void AssertTest(bool condition, string message, List<string> log)
         {
             if(!condition) throw new Exception(message);
             log.Add("PASS: " + message);
@@ -76,7 +76,7 @@ namespace Sebeke
         [CommandMethod("SBTESTV2")] public void TestV2()
         {
             if(!RequireLicense()) return;
-            var log=new System.Collections.Generic.List<string>();
+            var log=new List<string>();
             Document doc=Doc; string folder=Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
             try
             {
@@ -88,7 +88,7 @@ namespace Sebeke
                     var n1=NewNode(t,space,m,new Point3d(0,0,0),102,2); var n2=NewNode(t,space,m,new Point3d(50,0,0),101,2); var n3=NewNode(t,space,m,new Point3d(100,0,0),100,2); var branchNode=NewNode(t,space,m,new Point3d(50,40,0),102,2);
                     var main=NewPipe(t,space,m,n1,n2,300,"ANA1",100,99); NewPipe(t,space,m,n2,n3,400,"ANA1",99,98); var branch=NewPipe(t,space,m,branchNode,n2,300,"YAN1",100,99);
                     main.LockA=true; main.N=.015; SavePipe(t,main);
-                    var pl=new Polyline(); pl.AddVertexAt(0,new Point2d(-5,10),0,0,0); pl.AddVertexAt(1,new Point2d(45,10),0,0,0); pl.AddVertexAt(2,new Point2d(45,30),0,0,0); pl.AddVertexAt(3,new Point2d(-5,30),0,0,0); pl.Closed=true; var basin=new Basin{Id=Add(t,space,pl,"SB_VERI"),Input=new BasinInput{Id=Guid.NewGuid().ToString("N"),Name="H1",AreaM2=1000,DirectLs=18,Pipes=new System.Collections.Generic.List<string>{main.Key,branch.Key}}}; SaveBasin(t,basin); m.Basins.Add(basin);
+                    var pl=new Polyline(); pl.AddVertexAt(0,new Point2d(-5,10),0,0,0); pl.AddVertexAt(1,new Point2d(45,10),0,0,0); pl.AddVertexAt(2,new Point2d(45,30),0,0,0); pl.AddVertexAt(3,new Point2d(-5,30),0,0,0); pl.Closed=true; var basin=new Basin{Id=Add(t,space,pl,"SB_VERI"),Input=new BasinInput{Id=Guid.NewGuid().ToString("N"),Name="H1",AreaM2=1000,DirectLs=18,Pipes=new List<string>{main.Key,branch.Key}}}; SaveBasin(t,basin); m.Basins.Add(basin);
                     var calcs=Compute(t,m);
                     AssertTest(Math.Abs(calcs.Last().TotalLs-18)<1e-8,"Yan kol debileri 18 L/s olarak çıkışta korunur",log);
                     AssertTest(Math.Abs(calcs.First(x=>x.Pipe.Id==main.Key).LocalLs-10)<1e-8,"50/90 uzunluk payı 10 L/s",log);
@@ -191,7 +191,7 @@ namespace Sebeke
             using(Form form=new Form(){Text=title,Width=1250,Height=600,StartPosition=FormStartPosition.CenterParent})
             {
                 DataGridView grid=new DataGridView(){Dock=DockStyle.Fill,ReadOnly=true,AllowUserToAddRows=false,AllowUserToDeleteRows=false,AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.AllCells,DataSource=data}; form.Controls.Add(grid);
-                form.Controls.Add(new System.Windows.Forms.Label(){Dock=DockStyle.Top,Height=48,Text="Bu rapor açıldığı andaki veriyi gösterir; revizyondan sonra yeniden açın."}); ShowBrandedDialog(form);
+                form.Controls.Add(new Label(){Dock=DockStyle.Top,Height=48,Text="Bu rapor açıldığı andaki veriyi gösterir; revizyondan sonra yeniden açın."}); ShowBrandedDialog(form);
             }
         }
         [CommandMethod("SBHESAP")] public void Calculate()

@@ -99,12 +99,12 @@ namespace Sebeke
                     add.Click += delegate { double value = Math.Round((double)number.Value, 1); bool found = false; for (int i = 0; i < list.Items.Count; i++) if (Math.Abs((double)list.Items[i] - value) < 0.0001) { list.SetItemChecked(i, true); found = true; } if (!found) { int i = list.Items.Add(value); list.SetItemChecked(i, true); list.SelectedIndex = i; } };
                     custom.Controls.Add(number); custom.Controls.Add(add);
                     root.Controls.Add(custom, 0, 2);
-                    FlowLayoutPanel checks = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = System.Windows.Forms.FlowDirection.TopDown, WrapContents = false };
+                    FlowLayoutPanel checks = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false };
                     CheckBox grow = new CheckBox { Text = "Hesapla komutunda yetersiz çapları büyütme önerisi hazırla", Checked = options.AutoGrow, AutoSize = true };
                     CheckBox lockDown = new CheckBox { Text = "Akış yönünde çap küçülmesini denetle", Checked = options.DownstreamLock, AutoSize = true };
                     checks.Controls.Add(grow); checks.Controls.Add(lockDown); checks.Controls.Add(new Label { Text = "Sabit çap kilitleri korunur. Değişiklikler önizlemede Uygula ile kaydedilir.", AutoSize = true });
                     root.Controls.Add(checks, 0, 3);
-                    FlowLayoutPanel footer = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = System.Windows.Forms.FlowDirection.RightToLeft };
+                    FlowLayoutPanel footer = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft };
                     Button save = new Button { Text = "Kaydet", Width = 110, Height = 36 }; Button cancel = new Button { Text = "İptal", Width = 100, Height = 36, DialogResult = DialogResult.Cancel };
                     footer.Controls.Add(save); footer.Controls.Add(cancel); root.Controls.Add(footer, 0, 4); form.Controls.Add(root); form.CancelButton = cancel; form.AcceptButton = save;
                     save.Click += delegate

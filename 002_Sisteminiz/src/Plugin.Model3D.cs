@@ -76,7 +76,7 @@ namespace Sebeke
             {
                 using (Form dialog = new Form { Text = "Kriter kaynağı — PDF profili / elle girilen kriterler", Width = 1180, Height = 650, StartPosition = FormStartPosition.CenterParent })
                 {
-                    System.Data.DataTable table = new System.Data.DataTable();
+                    DataTable table = new DataTable();
                     foreach (string column in new[] { "Çap mm", "Min eğim 1/n", "Max eğim 1/n", "AS doluluk %", "YS doluluk %", "Baca aralığı m", "İstisnai min 1/n", "İstisnai max 1/n" }) table.Columns.Add(column);
                     foreach (Rule rule in Standards.Defaults()) table.Rows.Add(rule.Diameter, rule.MinDen, rule.MaxDen, rule.FillAt, rule.FillYs, rule.Spacing, rule.ExceptionalMinDen, rule.ExceptionalMaxDen);
                     var usePdf = new CheckBox { Text = "PDF tablosunu bütün olarak uygula: çapa göre eğim, AS/YS doluluğu ve baca aralığı", Checked = PdfEnabled(t), Dock = DockStyle.Top, Height = 48 };
@@ -198,7 +198,7 @@ namespace Sebeke
                     AssertTest(texts.Where(x => Data(x) != null && Data(x).Length > 2 && (Data(x)[2].StartsWith("N:") || Data(x)[2].StartsWith("G:"))).All(x => Math.Abs(x.Rotation) < 1e-10), "Plan baca adı ve kapak açısı 0", results);
                     AssertTest(texts.All(x => x.TextStyleId.ObjectClass.Name == "AcDbTextStyleTableRecord"), "Sabit yazı stili", results);
                     var rows = Compute(t, m); AssertTest(Tables(m, rows, false).Columns.Count == 25, "AS örneği 25 sütun", results); AssertTest(Tables(m, rows, true).Columns.Count == 26, "YS örneği 26 sütun", results);
-                    WriteXlsx(Path.Combine(outDir, "Rev13-Test-Hesap.xlsx"), new List<System.Data.DataTable>{Tables(m, rows, false),Tables(m, rows, true)}); t.Commit();
+                    WriteXlsx(Path.Combine(outDir, "Rev13-Test-Hesap.xlsx"), new List<DataTable>{Tables(m, rows, false),Tables(m, rows, true)}); t.Commit();
                 }
                 Layouts(); Model3D();
                 using (Transaction t = Doc.Database.TransactionManager.StartTransaction())

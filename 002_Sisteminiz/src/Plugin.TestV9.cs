@@ -145,7 +145,7 @@ namespace Sebeke
                     DBText draft = CenteredDraftText(t, space, "100.00", TextCenter(invertLabel), 1,
                         "ILBANK_AkarKotu", 0.0, "D:TEST09", 0.0);
                     ResolvePlanTextCollisions(t, space);
-                    AssertTest(!TextBoxesOverlap(invertLabel.GeometricExtents, ((Entity)draft).GeometricExtents, 0.0),
+                    AssertTest(!TextBoxesOverlap(invertLabel.GeometricExtents, draft.GeometricExtents, 0.0),
                         "Şebeke kotu komşu yazıdan ayrılır", failures);
                     Node a3 = NewNode(t, space, m, new Point3d(2300, 2000, 0), 103, 3);
                     Node b3 = NewNode(t, space, m, new Point3d(2320, 2000, 0), 102, 3);
