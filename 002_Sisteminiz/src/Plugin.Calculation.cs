@@ -49,10 +49,10 @@ namespace Sebeke
         }
         static void TransferBasins(Transaction t, Model m, Pipe old, Pipe left, Pipe right)
         {
-            foreach(Basin b in m.Basins.Where(b=>b.Input.Pipes.Contains(old.Key)))
+            foreach(Basin basin in m.Basins.Where(b=>b.Input.Pipes.Contains(old.Key)))
             {
-                b.Input.Pipes.RemoveAll(k=>k==old.Key);
-                b.Input.Pipes.Add(left.Key); b.Input.Pipes.Add(right.Key); SaveBasin(t,b);
+                basin.Input.Pipes.RemoveAll(k=>k==old.Key);
+                basin.Input.Pipes.Add(left.Key); basin.Input.Pipes.Add(right.Key); SaveBasin(t,basin);
             }
         }
         static void SplitPipe(Transaction t, BlockTableRecord b, Model m, Pipe p, Point3d pos)
