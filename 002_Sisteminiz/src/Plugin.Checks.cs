@@ -96,11 +96,11 @@ namespace Sebeke
                     double horizontalGap=SurveyGeometry.SegmentDistance(Survey(pa),Survey(pb),Survey(line.StartPoint),Survey(line.EndPoint),out ratio,out lineRatio)-p.Diameter/2000-Criteria(t).Wall-(fields.Length>5?Num(fields[5]):Num(fields[3])-Num(fields[2]))/2;
                     var invert=p.Za+(p.Zb-p.Za)*ratio;
                     var pipeBottom=invert-Criteria(t).Wall;
-                    var top=invert+p.Diameter/1000+Criteria(t).Wall;
-                    var bottom=Num(fields[2]);
+                    var pipeTop=invert+p.Diameter/1000+Criteria(t).Wall;
+                    var otherBottom=Num(fields[2]);
                     var otherTop=Num(fields[3]);
-                    var gap=Math.Max(bottom-top,pipeBottom-otherTop);
-                    list.Add(new Crossing{Pipe=p,Name=fields[1],Point=pa+(pb-pa)*ratio,Ratio=ratio,Bottom=bottom,Top=otherTop,Gap=gap,Required=Num(fields[4]),IsCrossing=crosses,HorizontalGap=horizontalGap,RequiredHorizontal=fields.Length>6?Num(fields[6]):0});
+                    var gap=Math.Max(otherBottom-pipeTop,pipeBottom-otherTop);
+                    list.Add(new Crossing{Pipe=p,Name=fields[1],Point=pa+(pb-pa)*ratio,Ratio=ratio,Bottom=otherBottom,Top=otherTop,Gap=gap,Required=Num(fields[4]),IsCrossing=crosses,HorizontalGap=horizontalGap,RequiredHorizontal=fields.Length>6?Num(fields[6]):0});
                 }
             }
             return list;
