@@ -103,9 +103,9 @@ namespace Sebeke
         {
             try
             {
-                string help=System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location),"Help","Kilavuz.html");
-                if(!System.IO.File.Exists(help))throw new System.IO.IOException("Kılavuz bulunamadı. Güncel kurulumu yeniden çalıştırın.");
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(help){UseShellExecute=true});
+                string help=Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),"Help","Kilavuz.html");
+                if(!File.Exists(help))throw new IOException("Kılavuz bulunamadı. Güncel kurulumu yeniden çalıştırın.");
+                Process.Start(new ProcessStartInfo(help){UseShellExecute=true});
             }
             catch(Exception ex){Gssoft.Gscad.ApplicationServices.Core.Application.ShowAlertDialog(ex.Message);}
         }
@@ -115,7 +115,7 @@ namespace Sebeke
             using(var f=new Form{Text="RenbeRo — Hakkında",ClientSize=new Size(650,480),StartPosition=FormStartPosition.CenterScreen,BackColor=Color.FromArgb(22,23,26),ForeColor=Color.White,Font=new Font("Segoe UI",10f),FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false})
             {
                 var title=new Label{Text="RenbeRo",Left=24,Top=20,Width=595,Height=48,Font=new Font("Segoe UI",25f,FontStyle.Bold),ForeColor=Color.FromArgb(255,133,0)};
-                string licence;try{var c=LicenseInstance();c.Check(false,false);licence=c.Message;}catch(Exception ex){licence=ex.Message;}
+                string licence;try{var client=LicenseInstance();client.Check(false,false);licence=client.Message;}catch(Exception ex){licence=ex.Message;}
                 var text=new TextBox{Left=24,Top=82,Width=595,Height=310,Multiline=true,ReadOnly=true,BorderStyle=BorderStyle.None,BackColor=f.BackColor,ForeColor=f.ForeColor,ScrollBars=ScrollBars.Vertical,Text="Sürüm: 13.1 • GstarCAD 2025\r\nAtıksu ve yağmursuyu şebeke tasarımı\r\n\r\nProje sahibi ve mühendislik tasarımı\r\nDeniz Aksoy — QuasaNor\r\n\r\nYazılım geliştirme\r\nDeniz Aksoy yönlendirmesiyle, OpenAI Codex desteğiyle\r\n\r\nProgram / lisans hak sahibi: QuasaNor\r\nBu oturumun Windows kullanıcısı: "+Environment.UserName+"\r\nLisans durumu: "+licence+"\r\nÇevrimdışı kullanım: son doğrulamadan itibaren en fazla 72 saat."};
                 var help=new Button{Text="Kullanım kılavuzu",Left=24,Top=416,Width=185,Height=38};help.Click+=(s,e)=>HelpOpen();
                 var lic=new Button{Text="Lisans bilgileri",Left=225,Top=416,Width=185,Height=38};lic.Click+=(s,e)=>LicensePanel();
@@ -129,7 +129,7 @@ namespace Sebeke
         {
             if (!RequireLicense()) return;
             var r = new List<string>();
-            string d = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string folder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             try {
             using (var tr = Doc.Database.TransactionManager.StartTransaction()) {
                 Setup(tr, Doc.Database);
@@ -137,94 +137,94 @@ namespace Sebeke
                 var m = Read(tr, Doc.Database);
                 if (m.Nodes.Count > 0 || m.Pipes.Count > 0)
                     throw new InvalidOperationException("Test yalnız boş çizimde çalışır.");
-                var a = NewNode(tr, s, m, new Point3d(0, 0, 0), 105, 2);
-                var b = NewNode(tr, s, m, new Point3d(50, 0, 0), 104, 2);
-                var c = NewNode(tr, s, m, new Point3d(100, 0, 0), 103, 2);
-                var p = NewPipe(tr, s, m, a, b, 300, "TEST-01", 103, 102);
-                var q = NewPipe(tr, s, m, b, c, 300, "TEST-01", 102, 101);
-                p.Material = q.Material = "PVC"; SavePipe(tr, p); SavePipe(tr, q);
+                var upper = NewNode(tr, s, m, new Point3d(0, 0, 0), 105, 2);
+                var middle = NewNode(tr, s, m, new Point3d(50, 0, 0), 104, 2);
+                var lower = NewNode(tr, s, m, new Point3d(100, 0, 0), 103, 2);
+                var upperPipe = NewPipe(tr, s, m, upper, middle, 300, "TEST-01", 103, 102);
+                var lowerPipe = NewPipe(tr, s, m, middle, lower, 300, "TEST-01", 102, 101);
+                upperPipe.Material = lowerPipe.Material = "PVC"; SavePipe(tr, upperPipe); SavePipe(tr, lowerPipe);
 
                 var criteria = new DesignCriteria();
                 SaveCriteria(tr, s, criteria);
                 StoreSetting(tr, s, "CRITERIA13", "1", "4",
                     Standards.Source, "1");
-                AssertTest(PipeRule(tr, p, 0) != null &&
-                    PipeRule(tr, p, 0).Spacing == 60,
+                AssertTest(PipeRule(tr, upperPipe, 0) != null &&
+                    PipeRule(tr, upperPipe, 0).Spacing == 60,
                     "PDF açık: malzemeden bağımsız bütün profil", r);
                 AssertTest(EligibleSizes(tr, new[] { 250D, 300D, 500D, 1800D })
                     .SequenceEqual(new[] { 300D, 500D }),
                     "PDF dışı katalog çapları otomatik seçilmez", r);
                 StoreSetting(tr, s, "CRITERIA13", "0", "4",
                     Standards.Source, "1");
-                AssertTest(PipeRule(tr, p, 0) == null &&
+                AssertTest(PipeRule(tr, upperPipe, 0) == null &&
                     Criteria(tr).MinSlope == criteria.MinSlope,
                     "PDF kapalı: elle kriterler korunur", r);
 
-                var rows = ScopedElevations(tr, m, criteria, new List<Pipe> { p });
-                AssertTest(rows.First(v => v.Pipe == q.Key).Za == q.Za &&
-                    rows.First(v => v.Pipe == q.Key).Zb == q.Zb,
+                var rows = ScopedElevations(tr, m, criteria, new List<Pipe> { upperPipe });
+                AssertTest(rows.First(v => v.Pipe == lowerPipe.Key).Za == lowerPipe.Za &&
+                    rows.First(v => v.Pipe == lowerPipe.Key).Zb == lowerPipe.Zb,
                     "Kot önerisinde seçim dışı boru değişmez", r);
-                p.LockA = true; rows = ScopedElevations(tr, m, criteria, new List<Pipe> { p });
-                AssertTest(rows.First(v => v.Pipe == p.Key).Za == p.Za,
-                    "Seçili borunun kot kilidi korunur", r); p.LockA = false;
+                upperPipe.LockA = true; rows = ScopedElevations(tr, m, criteria, new List<Pipe> { upperPipe });
+                AssertTest(rows.First(v => v.Pipe == upperPipe.Key).Za == upperPipe.Za,
+                    "Seçili borunun kot kilidi korunur", r); upperPipe.LockA = false;
 
                 var old = m.Pipes.ToDictionary(v => v.Key, v => v.Diameter);
-                crownScope = new HashSet<string> { p.Key };
-                double qa = q.Za, qb = q.Zb; p.Diameter = 500;
+                crownScope = new HashSet<string> { upperPipe.Key };
+                double lowerZa = lowerPipe.Za, lowerZb = lowerPipe.Zb; upperPipe.Diameter = 500;
                 AlignChangedCrowns(tr, m, old, true);
-                AssertTest(q.Za == qa && q.Zb == qb,
+                AssertTest(lowerPipe.Za == lowerZa && lowerPipe.Zb == lowerZb,
                     "Toplu çapta seçim dışı kotlar korunur", r);
                 crownScope = null;
 
                 var map = new Dictionary<string, double[]>();
-                var af = new List<Pipe>();
-                ProfileChanges(m, new List<Pipe> { p, q }, Point3d.Origin,
+                var affected = new List<Pipe>();
+                ProfileChanges(m, new List<Pipe> { upperPipe, lowerPipe }, Point3d.Origin,
                     .5, 5, 90, new List<Point3d> {
                         new Point3d(0,86,0), new Point3d(25,81,0),
-                        new Point3d(25,71,0), new Point3d(50,66,0) }, af, map);
-                AssertTest(Math.Abs(map[p.Key][1] - 99) < 1e-8 &&
-                    Math.Abs(map[q.Key][0] - 97) < 1e-8,
+                        new Point3d(25,71,0), new Point3d(50,66,0) }, affected, map);
+                AssertTest(Math.Abs(map[upperPipe.Key][1] - 99) < 1e-8 &&
+                    Math.Abs(map[lowerPipe.Key][0] - 97) < 1e-8,
                     "Profil düşüsü giriş ve çıkışa ayrı aktarılır", r);
 
                 StoreSetting(tr, s, "STYLE", "500", "ILBANK", "Test131", "0");
                 RefreshInTransaction(Doc, tr, m);
-                var dbt = s.Cast<ObjectId>().Where(id => !id.IsErased)
+                var entities = s.Cast<ObjectId>().Where(id => !id.IsErased)
                     .Select(id => tr.GetObject(id, OpenMode.ForWrite) as Entity)
                     .Where(e => e != null).ToList();
-                var txt = dbt.OfType<DBText>()
-                    .First(v => Get(Data(v), 2) == "D:" + p.Key && v.TextString.StartsWith("Ø500"));
+                var txt = entities.OfType<DBText>()
+                    .First(v => Get(Data(v), 2) == "D:" + upperPipe.Key && v.TextString.StartsWith("Ø500"));
                 Point3d containedAtStart = TextCenter(txt);
-                a.LabelX = containedAtStart.X - a.P.X;
-                a.LabelY = containedAtStart.Y - a.P.Y;
-                SaveNode(tr, a);
+                upper.LabelX = containedAtStart.X - upper.P.X;
+                upper.LabelY = containedAtStart.Y - upper.P.Y;
+                SaveNode(tr, upper);
                 m = Read(tr, Doc.Database); RefreshInTransaction(Doc, tr, m);
-                var dbc = s.Cast<ObjectId>().Where(id => !id.IsErased)
+                var callout = s.Cast<ObjectId>().Where(id => !id.IsErased)
                     .Select(id => tr.GetObject(id, OpenMode.ForWrite) as DBObject)
-                    .OfType<Circle>().First(v => Get(Data(v), 1) == "CALLOUT" && Get(Data(v), 2) == a.Key);
-                AssertTest(dbc.Center.DistanceTo(containedAtStart) > 1,
+                    .OfType<Circle>().First(v => Get(Data(v), 1) == "CALLOUT" && Get(Data(v), 2) == upper.Key);
+                AssertTest(callout.Center.DistanceTo(containedAtStart) > 1,
                     "Çakışan baca balonu otomatik taşınır", r);
-                AssertTest(!TextBoxesOverlap(dbc.GeometricExtents, txt.GeometricExtents, 0),
+                AssertTest(!TextBoxesOverlap(callout.GeometricExtents, txt.GeometricExtents, 0),
                     "Baca balonu çap etiketinden ayrılır", r);
-                Point3d moved = dbc.Center;
+                Point3d moved = callout.Center;
                 m = Read(tr, Doc.Database); RefreshInTransaction(Doc, tr, m);
-                dbc = s.Cast<ObjectId>().Where(id => !id.IsErased)
+                callout = s.Cast<ObjectId>().Where(id => !id.IsErased)
                     .Select(id => tr.GetObject(id, OpenMode.ForWrite) as DBObject)
-                    .OfType<Circle>().First(v => Get(Data(v), 1) == "CALLOUT" && Get(Data(v), 2) == a.Key);
-                AssertTest(dbc.Center.DistanceTo(moved) < 1e-6,
+                    .OfType<Circle>().First(v => Get(Data(v), 1) == "CALLOUT" && Get(Data(v), 2) == upper.Key);
+                AssertTest(callout.Center.DistanceTo(moved) < 1e-6,
                     "Yenilemede otomatik balon konumu sabit kalır", r);
 
-                var iz = new DBPoint(new Point3d(0, -100, 0));
-                Add(tr, s, iz, "SB_VERI");
-                Put(iz, "R", "TEST-01", "95", "5", ".5");
+                var marker = new DBPoint(new Point3d(0, -100, 0));
+                Add(tr, s, marker, "SB_VERI");
+                Put(marker, "R", "TEST-01", "95", "5", ".5");
                 m = Read(tr, Doc.Database); RefreshInTransaction(Doc, tr, m);
                 tr.Commit();
             }
-            Doc.Database.SaveAs(Path.Combine(d, "Rev131-Test.dwg"),
+            Doc.Database.SaveAs(Path.Combine(folder, "Rev131-Test.dwg"),
                 DwgVersion.Newest);
             Doc.SendStringToExecute("_.ZOOM _E ", true, false, false);
             } catch (Exception ex) { r.Add("FAIL " + ex); }
             finally { crownScope = null; }
-            File.WriteAllLines(Path.Combine(d, "Rev131-Test.txt"), r, Encoding.UTF8);
+            File.WriteAllLines(Path.Combine(folder, "Rev131-Test.txt"), r, Encoding.UTF8);
             Doc.Editor.WriteMessage("\n" + string.Join("\n", r));
         }
     }
