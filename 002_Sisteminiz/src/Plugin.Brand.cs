@@ -126,8 +126,8 @@ namespace Sebeke
     AssertTest(DiameterSettings(t).Sizes.Contains(900)&&!DiameterSettings(t).AutoGrow,"İLBANK kataloğu ve seçenekleri bağımsız",lines);
     StoreSetting(t,ms,"STYLE",new[]{"1000","ISKI","Kullanıcı İSKİ.dxf örneği"});
     AssertTest(!DiameterSettings(t).Sizes.Contains(900)&&DiameterSettings(t).DownstreamLock,"Kurum değişiminde önceki katalog geri gelir",lines);t.Commit();}
-    using(var t=Doc.Database.TransactionManager.StartTransaction()){var m=Read(t,Doc.Database);var old=DiameterRelations(m);var p=m.Pipes.First(q=>q.StartNode.Equals(m.Pipes.First().StartNode));var ds=p.Diameter;p.Diameter=100;bool blocked=false;
-    try{GuardDiameterRelations(t,m,old);}catch{blocked=true;}AssertTest(!blocked,"Manuel çap daralması düzenlemeyi engellemeden uyarılır",lines);p.Diameter=ds;
+    using(var t=Doc.Database.TransactionManager.StartTransaction()){var m=Read(t,Doc.Database);var old=DiameterRelations(m);var p=m.Pipes.First(q=>q.StartNode.Equals(m.Pipes.First().StartNode));var oldDiameter=p.Diameter;p.Diameter=100;bool blocked=false;
+    try{GuardDiameterRelations(t,m,old);}catch{blocked=true;}AssertTest(!blocked,"Manuel çap daralması düzenlemeyi engellemeden uyarılır",lines);p.Diameter=oldDiameter;
     AssertTest(DiameterRelations(m).All(kv=>kv.Value<1e-8),"Değişmeyen bağlantı kilidi ihlal etmez",lines);}
     using(var t=Doc.Database.TransactionManager.StartTransaction()){var m=Read(t,Doc.Database);var settings=DiameterSettings(t);
     var proposal=DiameterDesigner.Propose(DiameterEdges(m),m.Pipes.Select(p=>p.Key),new string[0],settings.Sizes,true,.75,20,0,(edges,set)=>ComputeMethod(t,m,edges,set),false);
@@ -142,18 +142,18 @@ namespace Sebeke
     AssertTest(m.Labels.Select(id=>id.GetObject(OpenMode.ForRead)).OfType<DBText>().Any(tx=>tx.TextString.Contains("400")),"Çap sonrası çizim etiketleri yeniden üretildi",lines);}
     var path=Path.Combine(dir,"Ornek-v09.dwg");Doc.Database.SaveAs(path,DwgVersion.Current);
     using(var db=new Database(false,true)){db.ReadDwgFile(path,FileOpenMode.OpenForReadAndAllShare,true,"");db.CloseInput(true);
-     using(var t=db.TransactionManager.StartTransaction()){var cats=Space(t,db).Cast<ObjectId>().Select(id=>id.GetObject(OpenMode.ForRead)).OfType<DBPoint>().Select(Data).Where(x=>x!=null&&x[0].StartsWith("DIAMETERS:")).ToList();
-      AssertTest(cats.Count==2,"İki kurumun çap kataloğu DWG yeniden açmada korunur",lines);
-      AssertTest(cats.First(x=>x[0]=="DIAMETERS:ISKI")[2]=="1","Çap geçiş kilidi DWG içinde korunur",lines);}}
+     using(var t=db.TransactionManager.StartTransaction()){var catalogs=Space(t,db).Cast<ObjectId>().Select(id=>id.GetObject(OpenMode.ForRead)).OfType<DBPoint>().Select(Data).Where(x=>x!=null&&x[0].StartsWith("DIAMETERS:")).ToList();
+      AssertTest(catalogs.Count==2,"İki kurumun çap kataloğu DWG yeniden açmada korunur",lines);
+      AssertTest(catalogs.First(x=>x[0]=="DIAMETERS:ISKI")[2]=="1","Çap geçiş kilidi DWG içinde korunur",lines);}}
     lines.Add("TAMAMLANDI: v0.10 çap kataloğu CAD testleri.");
-   }catch(System.Exception x){lines.Add("FAIL: "+x);}File.WriteAllLines(Path.Combine(dir,"cap-cad-test-v09.txt"),lines,Encoding.UTF8);Doc.Editor.WriteMessage("\n"+string.Join("\n",lines));
+   }catch(System.Exception ex){lines.Add("FAIL: "+ex);}File.WriteAllLines(Path.Combine(dir,"cap-cad-test-v09.txt"),lines,Encoding.UTF8);Doc.Editor.WriteMessage("\n"+string.Join("\n",lines));
   }
   static void FlushRouteGraphics() { Doc.Database.TransactionManager.QueueForGraphicsFlush(); Doc.Editor.UpdateScreen(); }
   static DBText CenteredDraftText(Transaction t,BlockTableRecord b,string value,Point3d center,double height,string layer,double angle,string key,double fitRadius)
   {layer=SeparateLabelLayer(t,layer,key);var text=new DBText{TextString=value,Position=Point3d.Origin,Height=height,WidthFactor=.8,TextStyleId=StableTextStyle(t)};
-   Add(t,b,text,layer);Extents3d e=text.GeometricExtents;double w=e.MaxPoint.X-e.MinPoint.X,h=e.MaxPoint.Y-e.MinPoint.Y;
-   if(fitRadius>0){double actual=Math.Sqrt(w*w+h*h)/2;if(actual>fitRadius){text.Height*=fitRadius/actual;e=text.GeometricExtents;}}
-   Point3d mid=new Point3d((e.MinPoint.X+e.MaxPoint.X)/2,(e.MinPoint.Y+e.MaxPoint.Y)/2,0);
+   Add(t,b,text,layer);Extents3d extents=text.GeometricExtents;double w=extents.MaxPoint.X-extents.MinPoint.X,h=extents.MaxPoint.Y-extents.MinPoint.Y;
+   if(fitRadius>0){double actual=Math.Sqrt(w*w+h*h)/2;if(actual>fitRadius){text.Height*=fitRadius/actual;extents=text.GeometricExtents;}}
+   Point3d mid=new Point3d((extents.MinPoint.X+extents.MaxPoint.X)/2,(extents.MinPoint.Y+extents.MaxPoint.Y)/2,0);
    text.TransformBy(Matrix3d.Displacement(Point3d.Origin-mid));text.TransformBy(Matrix3d.Rotation(angle,Vector3d.ZAxis,Point3d.Origin));
    Vector3d offset;if(!labelOffsets.TryGetValue(key, out offset)) offset = new Vector3d(0,0,0);
    text.TransformBy(Matrix3d.Displacement(center-Point3d.Origin+offset));
