@@ -10,6 +10,7 @@ using System.Linq;
 using System.Text;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using Exception = System.Exception;
 
 namespace Sebeke
 {
@@ -20,10 +21,10 @@ public partial class Plugin : IExtensionApplication
     {
         if (!RequireLicense()) return;
         TestV2();
-        var r=new List<string>(); string baca=System.IO.Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
+        var r=new List<string>(); string dir=Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
         try
         {
-            Point3dHolder first=new Point3dHolder();
+            Point3dHolder moved=new Point3dHolder();
             string labelKey=null;
             using(Transaction t=Doc.Database.TransactionManager.StartTransaction())
             {
@@ -36,7 +37,7 @@ public partial class Plugin : IExtensionApplication
                 AssertTest(Math.Abs(double.Parse(Convert.ToString(rain.Rows[rain.Rows.Count-1][5]))-0.07)<1e-8,"Kümülatif izafi havza alanı 0.07 ha",r);
                 var label=m.Labels.Select(id=>t.GetObject(id,OpenMode.ForRead)).OfType<DBText>().First(e=>BaseLayer(e.Layer)=="ILBANK_BacaKotu");
                 labelKey=Data(label)[2];
-                label.UpgradeOpen();label.Position=label.Position+new Vector3d(3,4,0);first.P=label.Position;
+                label.UpgradeOpen();label.Position=label.Position+new Vector3d(3,4,0);moved.P=label.Position;
                 t.Commit();
             }
             Refresh(Doc);Refresh(Doc);
@@ -45,17 +46,17 @@ public partial class Plugin : IExtensionApplication
                 var m=Read(t,Doc.Database);
                 var labels=m.Labels.Select(id=>t.GetObject(id,OpenMode.ForRead)).OfType<DBText>().ToList();
                 var label=labels.First(e=>BaseLayer(e.Layer)=="ILBANK_BacaKotu"&&Data(e)[2]==labelKey);
-                AssertTest(label.Position.DistanceTo(first.P)<1e-8,"Elle taşınan yazı iki yenilemede korunur",r);
+                AssertTest(label.Position.DistanceTo(moved.P)<1e-8,"Elle taşınan yazı iki yenilemede korunur",r);
                 AssertTest(labels.Count(e=>BaseLayer(e.Layer)=="ILBANK_AkarKotu")==m.Pipes.Count*2,"Her boruda iki bağımsız akar kotu etiketi",r);
                 AssertTest(labels.Any(e=>e.TextString=="BACA NO")&&labels.Any(e=>e.TextString=="KAPAK ÜST KOTU")&&labels.Any(e=>e.TextString=="KESİT VE TİPİ"),"Boykesit referans bant başlıkları",r);
                 AssertTest(labels.Any(e=>e.TextString=="1:1000")&&labels.Any(e=>e.TextString=="1:100"),"Profil yatay/düşey ölçekleri",r);
                 AssertTest(labels.Any(e=>e.TextString.Contains("BACASINDAN GELEN KOL")),"Yan kol bağlantı notu",r);
                 AssertTest(labels.Any(e=>BaseLayer(e.Layer)=="TurProfTxt"&&e.TextString=="B-03"),"Profil son bacası etiketlenir",r);
             }
-            Doc.Database.SaveAs(Path.Combine(baca,"Ornek-v09.dwg"),DwgVersion.Current);
+            Doc.Database.SaveAs(Path.Combine(dir,"Ornek-v09.dwg"),DwgVersion.Current);
         }
-        catch(System.Exception ex){r.Add("FAIL: "+ex);}
-        File.WriteAllLines(Path.Combine(baca,"referans-test-v09.txt"),r,Encoding.UTF8); Doc.Editor.WriteMessage("\n"+string.Join("\n",r));
+        catch(Exception ex){r.Add("FAIL: "+ex);}
+        File.WriteAllLines(Path.Combine(dir,"referans-test-v09.txt"),r,Encoding.UTF8); Doc.Editor.WriteMessage("\n"+string.Join("\n",r));
     }
     static DataTable ReferenceResults(Model m, List<EdgeResult> results, bool rain)
     {
@@ -74,38 +75,38 @@ public partial class Plugin : IExtensionApplication
         {
             var edge=result.Pipe;var from=m.Nodes.First(n=>n.Key==edge.From);
             var to=m.Nodes.First(n=>n.Key==edge.To);
-            double local=0,pack=0;
-            var inherited=new HashSet<string>(kinds[edge.From]);var q=new HashSet<double>(flows[edge.From]);
-            foreach(var b in m.Basins.Where(b=>b.Input.Pipes.Contains(edge.Id)))
+            double local=0,runoffArea=0;
+            var inherited=new HashSet<string>(kinds[edge.From]);var intensities=new HashSet<double>(flows[edge.From]);
+            foreach(var basin in m.Basins.Where(b=>b.Input.Pipes.Contains(edge.Id)))
             {
-                var input=b.Input;inherited.Add(input.Kind);
+                var input=basin.Input;inherited.Add(input.Kind);
                 if(input.Kind=="Yagmur")
                 {
                     double area=input.AreaM2/10000*edge.Length/input.Pipes.Sum(p=>byName[p].Length);
-                    local+=area;pack+=area*input.Runoff;q.Add(input.IntensityMmH);
+                    local+=area;runoffArea+=area*input.Runoff;intensities.Add(input.IntensityMmH);
                 }
             }
             double totalRain=upstream[edge.From]+local;
             upstream[edge.To]=upstream[edge.To]+totalRain;
             kinds[edge.To].UnionWith(inherited);
-            flows[edge.To].UnionWith(q);
+            flows[edge.To].UnionWith(intensities);
             if ((rain && !inherited.Contains("Yagmur")) || (!rain && inherited.Contains("Yagmur"))) continue;
             double depth=result.Hydraulic.DepthRatio*edge.DiameterMm/1000;
-            string fullFroude=edge.UpInvert>edge.DownInvert?S(result.Hydraulic.FullLs):"—";
-            string criticalDischarge=edge.UpInvert>edge.DownInvert?S(result.Hydraulic.FullLs/2):"—";
-            string residence=Reciprocal(edge.Length,edge.UpInvert-edge.DownInvert,false);
-            double rainIntensity=NetworkEngine.Finite(result.RainIntensity)?result.RainIntensity:(q.Count==1?q.First():double.NaN);
+            string fullFlow=edge.UpInvert>edge.DownInvert?S(result.Hydraulic.FullLs):"—";
+            string halfFlow=edge.UpInvert>edge.DownInvert?S(result.Hydraulic.FullLs/2):"—";
+            string slope=Reciprocal(edge.Length,edge.UpInvert-edge.DownInvert,false);
+            double rainIntensity=NetworkEngine.Finite(result.RainIntensity)?result.RainIntensity:(intensities.Count==1?intensities.First():double.NaN);
             if(rain)
             {
                 table.Rows.Add(
-                    from.Name,to.Name,S(local),local>0?S(pack/local):"—",
+                    from.Name,to.Name,S(local),local>0?S(runoffArea/local):"—",
                     NetworkEngine.Finite(result.RainDuration)?S(result.RainDuration):"Hesaplanmadı",
                     S(rainIntensity),S(rainIntensity*10000/3600),
                     result.Hydraulic.Velocity>0?S(edge.Length/result.Hydraulic.Velocity/60):"—",
-                    S(pack),S(totalRain),S(edge.DiameterMm),S(result.TotalLs),residence,S(depth),
-                    S(result.Hydraulic.Velocity),S(edge.Length),fullFroude,S(result.Hydraulic.DepthRatio*100),
+                    S(runoffArea),S(totalRain),S(edge.DiameterMm),S(result.TotalLs),slope,S(depth),
+                    S(result.Hydraulic.Velocity),S(edge.Length),fullFlow,S(result.Hydraulic.DepthRatio*100),
                     S(from.Ground),S(to.Ground),S(edge.UpInvert),S(edge.DownInvert),
-                    S(from.Ground-edge.UpInvert),S(to.Ground-edge.DownInvert),criticalDischarge);
+                    S(from.Ground-edge.UpInvert),S(to.Ground-edge.DownInvert),halfFlow);
             }
             else
             {
@@ -113,8 +114,8 @@ public partial class Plugin : IExtensionApplication
                     from.Name,to.Name,S(edge.Length),S(result.LocalLs),S(result.UpstreamLs),
                     S(result.TotalLs),S(from.Ground),S(to.Ground),S(edge.UpInvert),S(edge.DownInvert),
                     S(from.Ground-edge.UpInvert),S(to.Ground-edge.DownInvert),S(edge.UpInvert-edge.DownInvert),
-                    residence,S(edge.DiameterMm),S(result.Hydraulic.DepthRatio*100),criticalDischarge,
-                    fullFroude,S(result.Hydraulic.Velocity),S(depth));
+                    slope,S(edge.DiameterMm),S(result.Hydraulic.DepthRatio*100),halfFlow,
+                    fullFlow,S(result.Hydraulic.Velocity),S(depth));
             }
         }
         return table;
@@ -156,9 +157,9 @@ public partial class Plugin : IExtensionApplication
     {
         double planar=Math.Sqrt((a.X-z.X)*(a.X-z.X)+(a.Y-z.Y)*(a.Y-z.Y));
         double intervals=Math.Max(1,Math.Ceiling(planar/step));
-        if(intervals+1>10000-points.Count)throw new System.Exception("Arazi 10000 örnek sınırını aşıyor; daha büyük örnek aralığı seçin.");
+        if(intervals+1>10000-points.Count)throw new Exception("Arazi 10000 örnek sınırını aşıyor; daha büyük örnek aralığı seçin.");
         int n=(int)intervals;
-        if(points.Count+n+1>10000)throw new System.Exception("Arazi 10000 örnek sınırını aşıyor; daha büyük örnek aralığı seçin.");
+        if(points.Count+n+1>10000)throw new Exception("Arazi 10000 örnek sınırını aşıyor; daha büyük örnek aralığı seçin.");
         for(int i=0;i<=n;i++)points.Add(Survey(a+(z-a)*((double)i/n)));
     }
     static TerrainSurface BuildTerrain(Transaction t,IEnumerable<ObjectId>ids,double span,double step)
@@ -167,45 +168,45 @@ public partial class Plugin : IExtensionApplication
         foreach(var id in ids)
         {
             sourceCount++;
-            var e=t.GetObject(id,OpenMode.ForRead) as Entity;if(e==null||Data(e)!=null)throw new System.Exception("Şebeke elemanları arazi kaynağı olarak seçilemez.");
-            var dbPoint=e as DBPoint;if(dbPoint!=null){points.Add(Survey(dbPoint.Position));continue;}
-            var face=e as Face;
+            var entity=t.GetObject(id,OpenMode.ForRead) as Entity;if(entity==null||Data(entity)!=null)throw new Exception("Şebeke elemanları arazi kaynağı olarak seçilemez.");
+            var dbPoint=entity as DBPoint;if(dbPoint!=null){points.Add(Survey(dbPoint.Position));continue;}
+            var face=entity as Face;
             if(face!=null)
             {
                 var a=Survey(face.GetVertexAt(0));var b=Survey(face.GetVertexAt(1));var c=Survey(face.GetVertexAt(2));var d=Survey(face.GetVertexAt(3));
                 triangles.Add(new SurveyTriangle(a,b,c));if(SurveyTriangle.Distance(c,d)>1e-8)triangles.Add(new SurveyTriangle(a,c,d));continue;
             }
-            var poly=e as Polyline;
+            var poly=entity as Polyline;
             if(poly!=null)
             {
                 for(int i=0;i<poly.NumberOfVertices-(poly.Closed?0:1);i++)
                 {
-                    if(Math.Abs(poly.GetBulgeAt(i))>1e-10)throw new System.Exception("Arazi polyline yay içeriyor; düz segmentler kullanın.");
+                    if(Math.Abs(poly.GetBulgeAt(i))>1e-10)throw new Exception("Arazi polyline yay içeriyor; düz segmentler kullanın.");
                     SampleSegment(inputLines,poly.GetPoint3dAt(i),poly.GetPoint3dAt((i+1)%poly.NumberOfVertices),step);
                 }
                 continue;
             }
-            var line3 = e as Polyline3d;
+            var line3 = entity as Polyline3d;
             if(line3!=null){var vertices=line3.Cast<ObjectId>().Select(vertexId=>((PolylineVertex3d)t.GetObject(vertexId,OpenMode.ForRead)).Position).ToList();for(int i=0;i<vertices.Count-(line3.Closed?0:1);i++)SampleSegment(inputLines,vertices[i],vertices[(i+1)%vertices.Count],step);continue;}
-            throw new System.Exception("Desteklenen kaynaklar: POINT, düz 2B/3B POLYLINE, 3DFACE. Civil 3D özel yüzey nesnesini önce 3DFACE olarak dışa aktarın.");
+            throw new Exception("Desteklenen kaynaklar: POINT, düz 2B/3B POLYLINE, 3DFACE. Civil 3D özel yüzey nesnesini önce 3DFACE olarak dışa aktarın.");
         }
         points.AddRange(inputLines);
-        if(triangles.Count>0&&points.Count>0)throw new System.Exception("3DFACE yüzeyleri ile nokta/polyline kaynaklarını aynı seçimde karıştırmayın.");
+        if(triangles.Count>0&&points.Count>0)throw new Exception("3DFACE yüzeyleri ile nokta/polyline kaynaklarını aynı seçimde karıştırmayın.");
         if(triangles.Count==0)
         {
             foreach(var link in ReadTerrainConstraints(t).Where(v=>v.StartsWith("BREAK|")))points.AddRange(ConstraintPoints(link));
             return CachedTerrain(t,points,triangles,span,step,sourceCount);
         }
-        if(triangles.Any(f=>new[]{f.A,f.B,f.C}.Any(p=>!NetworkEngine.Finite(p.X)||!NetworkEngine.Finite(p.Y)||!NetworkEngine.Finite(p.Z))))throw new System.Exception("Yüzeyde geçersiz koordinat.");
+        if(triangles.Any(triangle=>new[]{triangle.A,triangle.B,triangle.C}.Any(p=>!NetworkEngine.Finite(p.X)||!NetworkEngine.Finite(p.Y)||!NetworkEngine.Finite(p.Z))))throw new Exception("Yüzeyde geçersiz koordinat.");
         return CachedTerrain(t,points,triangles,span,step,sourceCount);
     }
     static string[] TerrainValues(Transaction t,DBPoint marker)
     {
-        var v=Data(marker);if(v.Length<4||v[3]!="XRECORD_V1")return v;
-        if(marker.ExtensionDictionary.IsNull)throw new System.Exception("Arazi kaynak kaydı bulunamadı; SBARAZI ile yeniden bağlayın.");
+        var values=Data(marker);if(values.Length<4||values[3]!="XRECORD_V1")return values;
+        if(marker.ExtensionDictionary.IsNull)throw new Exception("Arazi kaynak kaydı bulunamadı; SBARAZI ile yeniden bağlayın.");
         var dict=(DBDictionary)t.GetObject(marker.ExtensionDictionary,OpenMode.ForRead);
         var record=(Xrecord)t.GetObject(dict.GetAt("SB_TERRAIN_SOURCES"),OpenMode.ForRead);
-        using(var data=record.Data)return v.Take(3).Concat(data.AsArray().Select(x=>Convert.ToString(x.Value))).ToArray();
+        using(var data=record.Data)return values.Take(3).Concat(data.AsArray().Select(x=>Convert.ToString(x.Value))).ToArray();
     }
 }
 }
