@@ -27,41 +27,41 @@ namespace Sebeke
             var edges=results.ToDictionary(r=>r.Pipe.Id,r=>r.Pipe);
             var accumulated=m.Nodes.ToDictionary(n=>n.Key,n=>0.0);
             var rainIds=RainPipeKeys(m);
-            foreach(var c in results)
+            foreach(var result in results)
             {
-                var e=c.Pipe;
-                var p=m.Pipes.First(q=>q.Key==e.Id);
-                var up=m.Nodes.First(n=>n.Key==e.From);
-                var down=m.Nodes.First(n=>n.Key==e.To);
+                var edge=result.Pipe;
+                var pipe=m.Pipes.First(q=>q.Key==edge.Id);
+                var up=m.Nodes.First(n=>n.Key==edge.From);
+                var down=m.Nodes.First(n=>n.Key==edge.To);
                 double area=0,inflow=0;
-                var basins=m.Basins.Where(h=>h.Input.Pipes.Contains(e.Id)).Select(h=>h.Input).ToList();
-                foreach(var h in basins)
+                var basins=m.Basins.Where(h=>h.Input.Pipes.Contains(edge.Id)).Select(h=>h.Input).ToList();
+                foreach(var basin in basins)
                 {
-                    var ids=h.Pipes.Where(edges.ContainsKey);
+                    var ids=basin.Pipes.Where(edges.ContainsKey);
                     double totalLength=ids.Sum(id=>edges[id].Length);
                     if(totalLength<=0)continue;
-                    double haPart=h.AreaM2/10000*e.Length/totalLength;
+                    double haPart=basin.AreaM2/10000*edge.Length/totalLength;
                     area+=haPart;
-                    inflow+=haPart*h.Runoff;
+                    inflow+=haPart*basin.Runoff;
                 }
-                double total=accumulated[e.From]+inflow; accumulated[e.To]+=total;
-                if(rain!=rainIds.Contains(e.Id))continue;
-                double d=e.DiameterMm/1000,iu=e.UpInvert+d,il=e.DownInvert+d;
-                double fullVelocity=c.Hydraulic.FullLs/1000/(Math.PI*d*d/4);
-                string slope=Reciprocal(e.Length,e.UpInvert-e.DownInvert,false);
+                double total=accumulated[edge.From]+inflow; accumulated[edge.To]+=total;
+                if(rain!=rainIds.Contains(edge.Id))continue;
+                double diameter=edge.DiameterMm/1000,crownUp=edge.UpInvert+diameter,crownDown=edge.DownInvert+diameter;
+                double fullVelocity=result.Hydraulic.FullLs/1000/(Math.PI*diameter*diameter/4);
+                string slope=Reciprocal(edge.Length,edge.UpInvert-edge.DownInvert,false);
                 if(rain)
                 {
-                    double intensity=NetworkEngine.Finite(c.RainIntensity)?c.RainIntensity:basins.Select(h=>h.IntensityMmH).DefaultIfEmpty(double.NaN).First();
+                    double intensity=NetworkEngine.Finite(result.RainIntensity)?result.RainIntensity:basins.Select(h=>h.IntensityMmH).DefaultIfEmpty(double.NaN).First();
                     if(!NetworkEngine.Finite(intensity)){var values=m.Basins.Where(h=>h.Input.Kind=="Yagmur").Select(h=>h.Input.IntensityMmH).Distinct().ToList(); if(values.Count==1)intensity=values[0];}
-                    double duration=NetworkEngine.Finite(c.RainDuration)?c.RainDuration:basins.Select(h=>h.DurationMin).DefaultIfEmpty(double.NaN).Max();
-                    sheet.Rows.Add(up.Name,down.Name,S(area),area>0?S(inflow/area):"—",S(inflow),S(total),NetworkEngine.Finite(duration)?S(duration):"—",NetworkEngine.Finite(intensity)?S(intensity/0.36):"—","0",S(c.TotalLs),slope,Reciprocal(e.Length,up.Ground-down.Ground,false),S(e.DiameterMm),p.Material,S(c.Hydraulic.Velocity),S(c.Hydraulic.DepthRatio*100),S(e.Length),c.Hydraulic.Velocity>0?S(e.Length/c.Hydraulic.Velocity/60):"—",S(c.Hydraulic.FullLs),S(fullVelocity),S(up.Ground),S(down.Ground),S(e.UpInvert),S(e.DownInvert),S(up.Ground-e.UpInvert),S(down.Ground-e.DownInvert));
+                    double duration=NetworkEngine.Finite(result.RainDuration)?result.RainDuration:basins.Select(h=>h.DurationMin).DefaultIfEmpty(double.NaN).Max();
+                    sheet.Rows.Add(up.Name,down.Name,S(area),area>0?S(inflow/area):"—",S(inflow),S(total),NetworkEngine.Finite(duration)?S(duration):"—",NetworkEngine.Finite(intensity)?S(intensity/0.36):"—","0",S(result.TotalLs),slope,Reciprocal(edge.Length,up.Ground-down.Ground,false),S(edge.DiameterMm),pipe.Material,S(result.Hydraulic.Velocity),S(result.Hydraulic.DepthRatio*100),S(edge.Length),result.Hydraulic.Velocity>0?S(edge.Length/result.Hydraulic.Velocity/60):"—",S(result.Hydraulic.FullLs),S(fullVelocity),S(up.Ground),S(down.Ground),S(edge.UpInvert),S(edge.DownInvert),S(up.Ground-edge.UpInvert),S(down.Ground-edge.DownInvert));
                     continue;
                 }
-                sheet.Rows.Add(up.Name,down.Name,S(e.Length),string.Join(" / ",m.Pipes.Where(q=>q.To==e.From).Select(q=>S(q.DiameterMm))),S(c.LocalLs),S(c.UpstreamLs),S(c.TotalLs),S(up.Ground),S(down.Ground),S(iu),S(il),S(e.UpInvert),S(e.DownInvert),S(up.Ground-e.UpInvert),S(down.Ground-e.DownInvert),S(up.Ground-iu),S(down.Ground-il),S(e.UpInvert-e.DownInvert),slope,S(e.DiameterMm),p.Material,S(c.Hydraulic.DepthRatio*100),S(c.Hydraulic.FullLs),S(c.Hydraulic.Velocity),S(fullVelocity));
+                sheet.Rows.Add(up.Name,down.Name,S(edge.Length),string.Join(" / ",m.Pipes.Where(q=>q.To==edge.From).Select(q=>S(q.DiameterMm))),S(result.LocalLs),S(result.UpstreamLs),S(result.TotalLs),S(up.Ground),S(down.Ground),S(crownUp),S(crownDown),S(edge.UpInvert),S(edge.DownInvert),S(up.Ground-edge.UpInvert),S(down.Ground-edge.DownInvert),S(up.Ground-crownUp),S(down.Ground-crownDown),S(edge.UpInvert-edge.DownInvert),slope,S(edge.DiameterMm),pipe.Material,S(result.Hydraulic.DepthRatio*100),S(result.Hydraulic.FullLs),S(result.Hydraulic.Velocity),S(fullVelocity));
             }
             return sheet;
         }
-        static void ProfileAll(){var p=Doc.Editor.GetPoint("\nToplu profil başlangıcı: ");if(p.Status!=PromptStatus.OK)return;Run((t,b,m)=>{double x=p.Value.X,y=p.Value.Y;foreach(var e in m.Pipes.OrderBy(q=>q.Id)){ if(m.Node(e.A).P.X<=m.Node(e.To).P.X)BuildProfile(t,m,e.Id,x,y);else BuildProfile(t,m,e.Id,x+1950,y);if(m.Pipes.Min(q=>q.Id)==e.Id)y-=120;else y-=128;}});Layouts();}
+        static void ProfileAll(){var pick=Doc.Editor.GetPoint("\nToplu profil başlangıcı: ");if(pick.Status!=PromptStatus.OK)return;Run((t,b,m)=>{double x=pick.Value.X,y=pick.Value.Y;foreach(var pipe in m.Pipes.OrderBy(q=>q.Id)){ if(m.Node(pipe.A).P.X<=m.Node(pipe.To).P.X)BuildProfile(t,m,pipe.Id,x,y);else BuildProfile(t,m,pipe.Id,x+1950,y);if(m.Pipes.Min(q=>q.Id)==pipe.Id)y-=120;else y-=128;}});Layouts();}
         static void Layouts()
         {
             try
@@ -87,7 +87,7 @@ namespace Sebeke
                         {
                             var layout=(Layout)t.GetObject(layoutId,OpenMode.ForWrite);
                             var btr=(BlockTableRecord)t.GetObject(layout.BlockTableRecordId,OpenMode.ForWrite);
-                            foreach(ObjectId id in btr){ var entity=t.GetObject(id,OpenMode.ForRead) as Entity;if(entity==null)continue;var d=Data(entity);if((d!=null&&(d[0].StartsWith("SHEET13"))) ||(entity is Viewport && d!=null && d[0]=="V13")){entity.UpgradeOpen();entity.Erase();}}
+                            foreach(ObjectId id in btr){ var entity=t.GetObject(id,OpenMode.ForRead) as Entity;if(entity==null)continue;var data=Data(entity);if((data!=null&&(data[0].StartsWith("SHEET13"))) ||(entity is Viewport && data!=null && data[0]=="V13")){entity.UpgradeOpen();entity.Erase();}}
                             var border=new Polyline();border.AddVertexAt(0,new Point2d(0,0),0,0,0);border.AddVertexAt(1,new Point2d(900,0),0,0,0);border.AddVertexAt(2,new Point2d(900,600),0,0,0);border.AddVertexAt(3,new Point2d(0,600),0,0,0);border.Closed=true;btr.AppendEntity(border);t.AddNewlyCreatedDBObject(border,true);Put(border,"SHEET13");
                             var vp=new Viewport();vp.CenterPoint=new Point3d(450,310,0);vp.Width=850;vp.Height=520;vp.ViewDirection=Vector3d.ZAxis;vp.ViewTarget=Point3d.Origin;btr.AppendEntity(vp);t.AddNewlyCreatedDBObject(vp,true);Put(vp,"V13",profileId.Handle.ToString(),column.ToString(),row.ToString());
                             var m=Read(t,Doc.Database);UpdateViewport(t,m,vp,Data(vp));
@@ -101,21 +101,21 @@ namespace Sebeke
         }
         static void UpdateViewport(Transaction t,Model m,Entity e,string[] data)
         {
-            var vp=e as Viewport;if(vp==null||data.Length<4)return;var p=m.Profiles.FirstOrDefault(x=>x.ObjectId.Handle.ToString()==data[1]);vp.UpgradeOpen();
-            if(p==null){vp.On=false;return;}
-            Point2d min;double width,height;SheetBounds(m,p,out min,out width,out height);int column=int.Parse(data[2]),row=int.Parse(data[3]);
+            var vp=e as Viewport;if(vp==null||data.Length<4)return;var profile=m.Profiles.FirstOrDefault(x=>x.ObjectId.Handle.ToString()==data[1]);vp.UpgradeOpen();
+            if(profile==null){vp.On=false;return;}
+            Point2d min;double width,height;SheetBounds(m,profile,out min,out width,out height);int column=int.Parse(data[2]),row=int.Parse(data[3]);
             vp.Locked=false;vp.ViewCenter=new Point2d(min.X-width/4+212.5+column*425,min.Y-height/4+130+row*260);vp.ViewHeight=260;
             vp.CustomScale=2;vp.On=true;vp.Locked=true;
         }
         [CommandMethod("SBSISTEMCAKIS")]public void SystemCrossingsCommand()
         {
             if(!RequireLicense())return;Run((t,b,m)=>{double clearance=Ask("Gerekli düşey açıklık m",.3);if(clearance<0)throw new System.Exception("Açıklık negatif olamaz.");StoreSetting(t,b,"CROSS13",F(clearance));
-                var issues=SystemCrossings(t,m).Select(c=>new ProjectIssue{
+                var issues=SystemCrossings(t,m).Select(crossing=>new ProjectIssue{
                     File="Planda seçim",
-                    Pipe=c.Pipe.Id+" × "+c.Other.Id,
-                    Value=c.Fraction*c.Pipe.Length,
-                    Level=c.Gap+1e-6<clearance?"Gerekli açıklık sağlanmıyor":"Belirtilen açıklık",
-                    Message="Dış kot farkı "+(c.Gap*100).ToString("0")+" cm; gerekli düşey açıklık "+(clearance*100).ToString("0")+" cm. X "+F(c.Point.X)+", Y "+F(c.Point.Y)
+                    Pipe=crossing.Pipe.Id+" × "+crossing.Other.Id,
+                    Value=crossing.Fraction*crossing.Pipe.Length,
+                    Level=crossing.Gap+1e-6<clearance?"Gerekli açıklık sağlanmıyor":"Belirtilen açıklık",
+                    Message="Dış kot farkı "+(crossing.Gap*100).ToString("0")+" cm; gerekli düşey açıklık "+(clearance*100).ToString("0")+" cm. X "+F(crossing.Point.X)+", Y "+F(crossing.Point.Y)
                 }).ToList();
                 ShowIssues(issues,"İki sistemin plandaki kesişimleri — dış kot açıklığı");WriteRecord(t,Doc.Database,"BSH_RENDER10");});
         }
@@ -125,16 +125,16 @@ namespace Sebeke
                 WriteRaw(t,Doc.Database,"BSH_SYS_ACTIVE12",active=="AT"?"YS":"AT");Model other;
                 try{other=Read(t,Doc.Database);}finally{WriteRaw(t,Doc.Database,"BSH_SYS_ACTIVE12",active);}
                 var nodes=m.Nodes.ToDictionary(n=>n.Key);
-                var sortedOther=other.Nodes.ToDictionary(n=>n.Key);
-                var otherPipes=other.Pipes.Where(em=>sortedOther.ContainsKey(em.A)&&sortedOther.ContainsKey(em.B)).OrderBy(em=>Math.Min(sortedOther[em.A].P.X,sortedOther[em.B].P.X)).ToList();
-                foreach(var im in m.Pipes)
+                var otherNodes=other.Nodes.ToDictionary(n=>n.Key);
+                var otherPipes=other.Pipes.Where(em=>otherNodes.ContainsKey(em.A)&&otherNodes.ContainsKey(em.B)).OrderBy(em=>Math.Min(otherNodes[em.A].P.X,otherNodes[em.B].P.X)).ToList();
+                foreach(var pipe in m.Pipes)
                 {
-                    if(!nodes.ContainsKey(im.A)||!nodes.ContainsKey(im.B))continue;
-                    var a=nodes[im.A].P;var b=nodes[im.B].P;
+                    if(!nodes.ContainsKey(pipe.A)||!nodes.ContainsKey(pipe.B))continue;
+                    var a=nodes[pipe.A].P;var b=nodes[pipe.B].P;
                     double minX=Math.Min(a.X,b.X),maxX=Math.Max(a.X,b.X);
-                    foreach(var q in otherPipes)
+                    foreach(var otherPipe in otherPipes)
                     {
-                        var c=sortedOther[q.A].P;var d=sortedOther[q.B].P;
+                        var c=otherNodes[otherPipe.A].P;var d=otherNodes[otherPipe.B].P;
                         if(Math.Min(c.X,d.X)>maxX)break;
                         if(Math.Max(c.X,d.X)<minX||Math.Max(c.Y,d.Y)<Math.Min(a.Y,b.Y)||Math.Min(c.Y,d.Y)>Math.Max(a.Y,b.Y))continue;
                         double dx1=b.X-a.X,dy1=b.Y-a.Y;
@@ -144,11 +144,11 @@ namespace Sebeke
                         double u=((c.X-a.X)*dy2-(c.Y-a.Y)*dx2)/den;
                         double v=((c.X-a.X)*dy1-(c.Y-a.Y)*dx1)/den;
                         if(u<0||u>1||v<0||v>1)continue;
-                        double f=im.Za+(im.Zb-im.Za)*u;
-                        double g=q.Za+(q.Zb-q.Za)*v;
+                        double pipeZ=pipe.Za+(pipe.Zb-pipe.Za)*u;
+                        double otherZ=otherPipe.Za+(otherPipe.Zb-otherPipe.Za)*v;
                         double cover=Criteria(t).Wall;
-                        double gap=Math.Max(f-cover,g-cover)-Math.Min(f+im.Diameter/1000+cover,g+q.Diameter/1000+cover);
-                        crossings.Add(new SystemCrossing{Pipe=im,Other=q,Point=a+(b-a)*u,Fraction=u,OtherZ=g,Gap=gap});
+                        double gap=Math.Max(pipeZ-cover,otherZ-cover)-Math.Min(pipeZ+pipe.Diameter/1000+cover,otherZ+otherPipe.Diameter/1000+cover);
+                        crossings.Add(new SystemCrossing{Pipe=pipe,Other=otherPipe,Point=a+(b-a)*u,Fraction=u,OtherZ=otherZ,Gap=gap});
                     }
                 }
             return crossings;
