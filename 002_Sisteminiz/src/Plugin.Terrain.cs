@@ -13,6 +13,7 @@ using Gssoft.Gscad.EditorInput;
 using Gssoft.Gscad.Geometry;
 using Gssoft.Gscad.Runtime;
 using Gssoft.Gscad.Colors;
+using Exception = System.Exception;
 
 namespace Sebeke
 {
@@ -22,46 +23,46 @@ namespace Sebeke
   {
    if(!marker.IsWriteEnabled)marker.UpgradeOpen();
    if(marker.ExtensionDictionary.IsNull)marker.CreateExtensionDictionary();
-   DBDictionary xd=(DBDictionary)t.GetObject(marker.ExtensionDictionary,OpenMode.ForWrite);Xrecord x;
-   if(xd.Contains("SB_TERRAIN_SOURCES"))x=(Xrecord)t.GetObject(xd.GetAt("SB_TERRAIN_SOURCES"),OpenMode.ForWrite);
-   else{x=new Xrecord();xd.SetAt("SB_TERRAIN_SOURCES",x);t.AddNewlyCreatedDBObject(x,true);}
-   using(var b=new ResultBuffer(values.Skip(3).Select(v=>new TypedValue(1,v)).ToArray()))x.Data=b;
+   DBDictionary dict=(DBDictionary)t.GetObject(marker.ExtensionDictionary,OpenMode.ForWrite);Xrecord record;
+   if(dict.Contains("SB_TERRAIN_SOURCES"))record=(Xrecord)t.GetObject(dict.GetAt("SB_TERRAIN_SOURCES"),OpenMode.ForWrite);
+   else{record=new Xrecord();dict.SetAt("SB_TERRAIN_SOURCES",record);t.AddNewlyCreatedDBObject(record,true);}
+   using(var buffer=new ResultBuffer(values.Skip(3).Select(v=>new TypedValue(1,v)).ToArray()))record.Data=buffer;
    Put(marker,new[]{values[0],values[1],values[2],"XRECORD_V1"});
   }
   static TerrainSurface LoadTerrain(Transaction t)
   {
-   terrainError="";var m=Setting(t,"T");if(m==null)return null;
-   string[] d=TerrainValues(t,m);terrainStep=Num(d[2]);
+   terrainError="";var marker=Setting(t,"T");if(marker==null)return null;
+   string[] values=TerrainValues(t,marker);terrainStep=Num(values[2]);
    var ids=new List<ObjectId>();
-   foreach(string h in d.Skip(3)){
-    try{var id=Doc.Database.GetObjectId(false,new Handle(long.Parse(h,System.Globalization.NumberStyles.HexNumber)),0);
-     if(id.IsNull||id.IsErased)throw new System.Exception();ids.Add(id);
-    }catch{throw new System.Exception("Arazi kaynak nesnesi silinmiş veya bulunamıyor: "+h+". SBARAZI ile yeniden bağlayın.");}}
-   return BuildTerrain(t,ids,Num(d[1]),terrainStep);
+   foreach(string handle in values.Skip(3)){
+    try{var id=Doc.Database.GetObjectId(false,new Handle(long.Parse(handle,System.Globalization.NumberStyles.HexNumber)),0);
+     if(id.IsNull||id.IsErased)throw new Exception();ids.Add(id);
+    }catch{throw new Exception("Arazi kaynak nesnesi silinmiş veya bulunamıyor: "+handle+". SBARAZI ile yeniden bağlayın.");}}
+   return BuildTerrain(t,ids,Num(values[1]),terrainStep);
   }
   static void UpdateTerrain(Transaction t,Model m)
   {
    activeTerrain=null;
    try{activeTerrain=LoadTerrain(t);}catch(OperationCanceledException){throw;}
-   catch(System.Exception ex){terrainError=ex.Message;Log("Terrain",ex.ToString());}
+   catch(Exception ex){terrainError=ex.Message;Log("Terrain",ex.ToString());}
    foreach(Node n in m.Nodes.Where(n=>n.GroundAuto)){
     double z;string status;
     try{if(activeTerrain==null)status=string.IsNullOrEmpty(terrainError)?"Arazi bağlantısı yok":terrainError;
      else if(activeTerrain.Height(n.P.X,n.P.Y,out z)){n.Ground=z;status="Arazi";}
      else status="Arazi kaynağı dışında / üçgen aralığı sınırı aşıldı";}
-    catch(System.Exception ex){status=ex.Message;}
+    catch(Exception ex){status=ex.Message;}
     n.GroundStatus=status;SaveNode(t,n);
    }
   }
   static bool Preview(string title,DataTable table,string note,bool allowed=true)
   {
    using(var f=new Form{Text=title,Width=1100,Height=620,StartPosition=FormStartPosition.CenterParent}){
-    var g=new DataGridView{Dock=DockStyle.Fill,DataSource=table,ReadOnly=true,AllowUserToAddRows=false,AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.AllCells};
+    var grid=new DataGridView{Dock=DockStyle.Fill,DataSource=table,ReadOnly=true,AllowUserToAddRows=false,AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.AllCells};
     var lab=new Label{Text=note,Dock=DockStyle.Top,Height=64};
     var panel=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=50,FlowDirection=FlowDirection.RightToLeft};
     var cancel=new Button{Text="Vazgeç",DialogResult=DialogResult.Cancel,Width=110};
     var ok=new Button{Text="Değişiklikleri uygula",DialogResult=DialogResult.OK,Width=180,Enabled=allowed};
-    panel.Controls.Add(cancel);panel.Controls.Add(ok);f.Controls.Add(g);f.Controls.Add(lab);f.Controls.Add(panel);f.CancelButton=cancel;
+    panel.Controls.Add(cancel);panel.Controls.Add(ok);f.Controls.Add(grid);f.Controls.Add(lab);f.Controls.Add(panel);f.CancelButton=cancel;
     return ShowBrandedDialog(f)==DialogResult.OK;
    }
   }
@@ -80,7 +81,7 @@ namespace Sebeke
      activeTerrain=BuildTerrain(t,ids,span,step);
      int ok=0,bad=0;foreach(Node n in m.Nodes){n.GroundAuto=true;double z;bool good=activeTerrain.Height(n.P.X,n.P.Y,out z);if(good){n.Ground=z;ok++;}else bad++;n.GroundStatus=good?"Arazi":"Yüzey dışında";SaveNode(t,n);}
      Doc.Editor.WriteMessage("\nArazi aktarıldı: "+ok+" nokta güncellendi, "+bad+" nokta yüzey dışında.");});
-   }catch(System.Exception ex){Notice(ex.Message);}
+   }catch(Exception ex){Notice(ex.Message);}
   }
   [CommandMethod("SBARAZIKES")]public void TerrainOff()
   {
@@ -89,14 +90,14 @@ namespace Sebeke
     foreach(Node n in m.Nodes){n.GroundAuto=false;n.GroundStatus="Manuel (araziden alınan son kot)";SaveNode(t,n);}
     Doc.Editor.WriteMessage("\nArazi bağlantısı kaldırıldı; son kapak kotları korundu.");});
   }
-  static void DrawTerrainProfile(Transaction t,BlockTableRecord b,Node a,Node z,double xx,double hs,double vs,double datum,Point3d origin)
+  static void DrawTerrainProfile(Transaction t,BlockTableRecord b,Node start,Node end,double offsetX,double hs,double vs,double datum,Point3d origin)
   {
    if(activeTerrain==null&&!string.IsNullOrEmpty(terrainError))return;
-   if(activeTerrain==null){DraftLine(t,b,origin+new Vector3d(xx,36+(a.Ground-datum)*vs,0),origin+new Vector3d(xx+a.P.DistanceTo(z.P)*hs,36+(z.Ground-datum)*vs,0),"TurProfZemin",null);return;}
-   double total=a.P.DistanceTo(z.P);int n=Math.Min(2000,Math.Max(1,(int)Math.Ceiling(total/Math.Min(terrainStep,5))));
-   Point3d? prev=null;for(int i=0;i<=n;i++){double f=(double)i/n;Point3d pt=a.P+(z.P-a.P)*f;double g;bool ok=false;try{ok=activeTerrain.Height(pt.X,pt.Y,out g);}catch{g=0;}
-    if(!ok){prev=null;continue;}Point3d c=origin+new Vector3d(xx+total*f*hs,36+(g-datum)*vs,0);
-    if(prev!=null)DraftLine(t,b,prev.Value,c,"TurProfZemin",null);prev=c;}
+   if(activeTerrain==null){DraftLine(t,b,origin+new Vector3d(offsetX,36+(start.Ground-datum)*vs,0),origin+new Vector3d(offsetX+start.P.DistanceTo(end.P)*hs,36+(end.Ground-datum)*vs,0),"TurProfZemin",null);return;}
+   double total=start.P.DistanceTo(end.P);int samples=Math.Min(2000,Math.Max(1,(int)Math.Ceiling(total/Math.Min(terrainStep,5))));
+   Point3d? prev=null;for(int i=0;i<=samples;i++){double fraction=(double)i/samples;Point3d pt=start.P+(end.P-start.P)*fraction;double height;bool ok=false;try{ok=activeTerrain.Height(pt.X,pt.Y,out height);}catch{height=0;}
+    if(!ok){prev=null;continue;}Point3d plotted=origin+new Vector3d(offsetX+total*fraction*hs,36+(height-datum)*vs,0);
+    if(prev!=null)DraftLine(t,b,prev.Value,plotted,"TurProfZemin",null);prev=plotted;}
   }
   [CommandMethod("SBTESTV4")]public void TestV4()
   {
@@ -106,7 +107,7 @@ namespace Sebeke
     using(var t=Doc.Database.TransactionManager.StartTransaction()){
      Setup(t,Doc.Database);var sp=Space(t,Doc.Database);var m=Read(t,Doc.Database);var ids=new List<ObjectId>();
      var corners=new[]{new[]{-10.0,-10.0},new[]{110.0,-10.0},new[]{110.0,60.0},new[]{-10.0,60.0}};
-     foreach(var c in corners){var p=new DBPoint(new Point3d(c[0],c[1],102-.02*c[0]+.01*c[1]));ids.Add(Add(t,sp,p,"SB_VERI"));}
+     foreach(var corner in corners){var point=new DBPoint(new Point3d(corner[0],corner[1],102-.02*corner[0]+.01*corner[1]));ids.Add(Add(t,sp,point,"SB_VERI"));}
      var marker=new DBPoint(Point3d.Origin);Add(t,sp,marker,"SB_VERI");marker.Visible=false;
      var data=new List<string>{"T","200","5"};data.AddRange(ids.Select(id=>id.Handle.ToString()));Put(marker,data.ToArray());
      foreach(Node n in m.Nodes){n.GroundAuto=true;SaveNode(t,n);}
@@ -124,21 +125,21 @@ namespace Sebeke
      ((Circle)t.GetObject(outside.Id,OpenMode.ForWrite)).Center=new Point3d(100,0,0);t.Commit();}
     Refresh(Doc);
     using(var t=Doc.Database.TransactionManager.StartTransaction()){
-     var m=Read(t,Doc.Database);var c=Criteria(t);var before=m.Pipes.Where(p=>p.LockA).ToDictionary(p=>p.Key,p=>p.Za);
-     var designed=ElevationDesigner.Propose(DesignInput(m),c);
-     foreach(var p in m.Pipes){var x=designed.First(d=>d.Key==p.Key);p.Za=x.Za;p.Zb=x.Zb;SavePipe(t,p);}
+     var m=Read(t,Doc.Database);var criteria=Criteria(t);var before=m.Pipes.Where(p=>p.LockA).ToDictionary(p=>p.Key,p=>p.Za);
+     var designed=ElevationDesigner.Propose(DesignInput(m),criteria);
+     foreach(var p in m.Pipes){var row=designed.First(d=>d.Key==p.Key);p.Za=row.Za;p.Zb=row.Zb;SavePipe(t,p);}
      AssertTest(m.Pipes.Where(p=>p.LockA).All(p=>before[p.Key]==p.Za),"CAD tasarım uygulaması kilitli uçları korur",results);
-     var issues=Audit(t,m,c);AssertTest(!issues.Any(i=>i.Message.Contains("Eğim sınır")||i.Message.Contains("örtüsü yetersiz")||i.Message.Contains("kot eşiği")),"Tasarım eğim örtü ve birleşim kontrollerini sağlar",results);
+     var issues=Audit(t,m,criteria);AssertTest(!issues.Any(i=>i.Message.Contains("Eğim sınır")||i.Message.Contains("örtüsü yetersiz")||i.Message.Contains("kot eşiği")),"Tasarım eğim örtü ve birleşim kontrollerini sağlar",results);
      foreach(var n in m.Nodes){n.Invert=m.Pipes.Where(p=>p.A==n.Key||p.B==n.Key).Select(p=>(p.A==n.Key?p.Za:p.Zb)-p.Diameter/2).Min();SaveNode(t,n);}
      t.Commit();}
     Refresh(Doc);
     using(var t=Doc.Database.TransactionManager.StartTransaction()){
-     DBPoint mp=Setting(t,"T");foreach(string h in Data(mp).Skip(3)){ObjectId id=Doc.Database.GetObjectId(false,new Handle(long.Parse(h,System.Globalization.NumberStyles.HexNumber)),0);var pt=(DBPoint)t.GetObject(id,OpenMode.ForWrite);pt.Position+=Vector3d.ZAxis;}t.Commit();}
+     DBPoint sourceMarker=Setting(t,"T");foreach(string handle in Data(sourceMarker).Skip(3)){ObjectId id=Doc.Database.GetObjectId(false,new Handle(long.Parse(handle,System.Globalization.NumberStyles.HexNumber)),0);var pt=(DBPoint)t.GetObject(id,OpenMode.ForWrite);pt.Position+=Vector3d.ZAxis;}t.Commit();}
     Refresh(Doc);
     using(var t=Doc.Database.TransactionManager.StartTransaction()){
      var m=Read(t,Doc.Database);
      AssertTest(m.Nodes.All(n=>Math.Abs(n.Ground-(103-.02*n.P.X+.01*n.P.Y))<1e-8),"Kaynak noktası revizyonu kapak kotlarını güncelledi",results);
-     AssertTest(Space(t,Doc.Database).Cast<ObjectId>().Select(id=>(DBObject)t.GetObject(id,OpenMode.ForRead)).OfType<Line>().Count(l=>BaseLayer(l.Layer)=="TurProfZemin")>m.Pipes.Count,"Profil arazisi ara noktalardan örneklendi",results);
+     AssertTest(Space(t,Doc.Database).Cast<ObjectId>().Select(id=>t.GetObject(id,OpenMode.ForRead)).OfType<Line>().Count(l=>BaseLayer(l.Layer)=="TurProfZemin")>m.Pipes.Count,"Profil arazisi ara noktalardan örneklendi",results);
      ZoomIssue(m.Nodes[0].Id);AssertTest(Doc.Editor.SelectImplied().Value.GetObjectIds().Contains(m.Nodes[0].Id),"Hata listesi nesneye yakınlaştırma ve seçim",results);
     }
     string savepath=Path.Combine(folder,"Ornek-v09.dwg");
@@ -150,25 +151,25 @@ namespace Sebeke
       AssertTest(Space(t,db).Cast<ObjectId>().Select(id=>(Entity)t.GetObject(id,OpenMode.ForRead)).Any(e=>e!=null&&Data(e)!=null&&Data(e)[0]=="C"),"Tasarım kriterleri DWG içinde saklandı",results);
      }
     }
-   }catch(System.Exception e){results.Add("FAIL: "+e);}
+   }catch(Exception ex){results.Add("FAIL: "+ex);}
    File.WriteAllLines(Path.Combine(folder,"tasarim-cad-test-v09.txt"),results,Encoding.UTF8);Doc.Editor.WriteMessage("\n"+string.Join("\n",results));Doc.SendStringToExecute("_.ZOOM _E ",true,false,false);
   }
   static DesignCriteria Criteria(Transaction t)
   {
-   string ins=DrawingStyle(t).Institution;
-   DBPoint marker=Setting(t,"C:"+ins)??(ins=="ILBANK"?Setting(t,"C"):null);if(marker==null)return new DesignCriteria();
-   string[] d=Data(marker);
-   return new DesignCriteria{MinSlope=Num(d[1]),MaxSlope=Num(d[2]),MinCover=Num(d[3]),MaxDepth=Num(d[4]),Wall=Num(d[5]),
-    MinVelocity=Num(d[6]),MaxVelocity=Num(d[7]),MaxFill=Num(d[8]),SampleStep=Num(d[9])};
+   string institution=DrawingStyle(t).Institution;
+   DBPoint marker=Setting(t,"C:"+institution)??(institution=="ILBANK"?Setting(t,"C"):null);if(marker==null)return new DesignCriteria();
+   string[] values=Data(marker);
+   return new DesignCriteria{MinSlope=Num(values[1]),MaxSlope=Num(values[2]),MinCover=Num(values[3]),MaxDepth=Num(values[4]),Wall=Num(values[5]),
+    MinVelocity=Num(values[6]),MaxVelocity=Num(values[7]),MaxFill=Num(values[8]),SampleStep=Num(values[9])};
   }
-  static void SaveCriteria(Transaction t,BlockTableRecord b,DesignCriteria c)
+  static void SaveCriteria(Transaction t,BlockTableRecord b,DesignCriteria criteria)
   {
    var marker=Setting(t,"C");
    if(marker==null){marker=new DBPoint(Point3d.Origin);Add(t,b,marker,"SB_VERI");marker.Visible=false;}
-   Put(marker,new[]{"C",F(c.MinSlope),F(c.MaxSlope),F(c.MinCover),
-    F(c.MaxDepth),F(c.Wall),F(c.MinVelocity),F(c.MaxVelocity),F(c.MaxFill),F(c.SampleStep)});
-   StoreSetting(t,b,"C:"+DrawingStyle(t).Institution,new[]{F(c.MinSlope),F(c.MaxSlope),F(c.MinCover),
-    F(c.MaxDepth),F(c.Wall),F(c.MinVelocity),F(c.MaxVelocity),F(c.MaxFill),F(c.SampleStep)});
+   Put(marker,new[]{"C",F(criteria.MinSlope),F(criteria.MaxSlope),F(criteria.MinCover),
+    F(criteria.MaxDepth),F(criteria.Wall),F(criteria.MinVelocity),F(criteria.MaxVelocity),F(criteria.MaxFill),F(criteria.SampleStep)});
+   StoreSetting(t,b,"C:"+DrawingStyle(t).Institution,new[]{F(criteria.MinSlope),F(criteria.MaxSlope),F(criteria.MinCover),
+    F(criteria.MaxDepth),F(criteria.Wall),F(criteria.MinVelocity),F(criteria.MaxVelocity),F(criteria.MaxFill),F(criteria.SampleStep)});
   }
  }
 }
