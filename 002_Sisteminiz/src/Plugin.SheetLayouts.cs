@@ -36,21 +36,21 @@ namespace Sebeke
             {
                 using (Transaction t = Doc.Database.TransactionManager.StartTransaction())
                 {
-                    Model m0 = Read(t, Doc.Database);
+                    Model model = Read(t, Doc.Database);
                     BlockTableRecord space = Space(t, Doc.Database);
-                    string[] before = m0.Pipes.Select(p => p.Key).OrderBy(k => k).ToArray();
-                    double totalBefore = Compute(t, m0).Last().TotalLs;
-                    List<Pipe> ana1 = Ordered(m0.Pipes.Where(p => p.Route == "ANA1").ToList());
-                    SplitRouteAt(t, space, m0, "ANA1", ana1[1].Key, "ANA2");
-                    AssertTest(m0.Pipes.Count(p => p.Route == "ANA1") == 1, "Hat bölme menba parçasını korur", log);
-                    AssertTest(m0.Profiles.Any(p => Data(p)[1] == "ANA2"), "Hat bölme mansap profili oluşturur", log);
-                    AssertTest(before.SequenceEqual(m0.Pipes.Select(p => p.Key).OrderBy(k => k)), "Hat bölme boru kimliklerini korur", log);
-                    AssertTest(Math.Abs(Compute(t, m0).Last().TotalLs - totalBefore) < 1e-8, "Hat bölme havza debisini korur", log);
-                    MergeRoutes(t, m0, "ANA1", "ANA2", "ANA-BIRLESIK");
-                    AssertTest(m0.Pipes.Count(p => p.Route == "ANA-BIRLESIK") == 3, "Hat birleştirme üç borulu ana güzergah", log);
-                    AssertTest(m0.Profiles.Count(p => Data(p)[1] == "ANA-BIRLESIK") == 1, "Birleşimde tek profil korunur", log);
-                    AssertTest(m0.Pipes.Any(p => p.Route == "YAN1"), "Birleşim dışındaki yan hat korunur", log);
-                    Pipe ana = m0.Pipes.First(p => p.Route == "ANA-BIRLESIK"); ana.Role = "Ana"; ana.LockDiameter = true; ana.Material = "MBB"; SavePipe(t, ana);
+                    string[] before = model.Pipes.Select(p => p.Key).OrderBy(k => k).ToArray();
+                    double totalBefore = Compute(t, model).Last().TotalLs;
+                    List<Pipe> ana1 = Ordered(model.Pipes.Where(p => p.Route == "ANA1").ToList());
+                    SplitRouteAt(t, space, model, "ANA1", ana1[1].Key, "ANA2");
+                    AssertTest(model.Pipes.Count(p => p.Route == "ANA1") == 1, "Hat bölme menba parçasını korur", log);
+                    AssertTest(model.Profiles.Any(p => Data(p)[1] == "ANA2"), "Hat bölme mansap profili oluşturur", log);
+                    AssertTest(before.SequenceEqual(model.Pipes.Select(p => p.Key).OrderBy(k => k)), "Hat bölme boru kimliklerini korur", log);
+                    AssertTest(Math.Abs(Compute(t, model).Last().TotalLs - totalBefore) < 1e-8, "Hat bölme havza debisini korur", log);
+                    MergeRoutes(t, model, "ANA1", "ANA2", "ANA-BIRLESIK");
+                    AssertTest(model.Pipes.Count(p => p.Route == "ANA-BIRLESIK") == 3, "Hat birleştirme üç borulu ana güzergah", log);
+                    AssertTest(model.Profiles.Count(p => Data(p)[1] == "ANA-BIRLESIK") == 1, "Birleşimde tek profil korunur", log);
+                    AssertTest(model.Pipes.Any(p => p.Route == "YAN1"), "Birleşim dışındaki yan hat korunur", log);
+                    Pipe ana = model.Pipes.First(p => p.Route == "ANA-BIRLESIK"); ana.Role = "Ana"; ana.LockDiameter = true; ana.Material = "MBB"; SavePipe(t, ana);
                     StoreSetting(t, space, "STYLE", "1000", "ISKI", "Kullanıcı İSKİ.dxf örneği");
                     t.Commit();
                 }
@@ -87,9 +87,9 @@ namespace Sebeke
                     WriteXlsx(output, sheets);
                     AssertTest(File.Exists(output), "Gerçek XLSX dosyası oluşturuldu", log);
 
-                    string[] genuine = ProfileData(m.Profiles.First());
-                    List<Pipe> ownPipes = Ordered(m.Pipes.Where(p => p.Route == genuine[1]).ToList());
-                    Put(m.Profiles.First(), genuine.Take(5).Concat(new[] { ownPipes[1].Key, ownPipes[2].Key, "1" }).ToArray());
+                    string[] original = ProfileData(m.Profiles.First());
+                    List<Pipe> ownPipes = Ordered(m.Pipes.Where(p => p.Route == original[1]).ToList());
+                    Put(m.Profiles.First(), original.Take(5).Concat(new[] { ownPipes[1].Key, ownPipes[2].Key, "1" }).ToArray());
                     AssertTest(ProfilePipes(m, Data(m.Profiles.First())).Count == 2, "Pafta aralığı sadece iki boruyu gösterir", log);
                     StoreSetting(t, Space(t, Doc.Database), "STYLE", "1000", "ISKI", "Kullanıcı İSKİ.dxf örneği"); t.Commit();
                 }
@@ -97,19 +97,19 @@ namespace Sebeke
                 SheetLayouts();
                 using (Transaction t = Doc.Database.TransactionManager.StartTransaction())
                 {
-                    DBDictionary ld = (DBDictionary)t.GetObject(Doc.Database.LayoutDictionaryId, OpenMode.ForRead);
-                    AssertTest(ld.Cast<DBDictionaryEntry>().Any(e => e.Key.StartsWith("SB-")), "Profil baskı yerleşimi oluşturuldu", log);
+                    DBDictionary layouts = (DBDictionary)t.GetObject(Doc.Database.LayoutDictionaryId, OpenMode.ForRead);
+                    AssertTest(layouts.Cast<DBDictionaryEntry>().Any(e => e.Key.StartsWith("SB-")), "Profil baskı yerleşimi oluşturuldu", log);
                 }
 
                 string dwg = Path.Combine(dir, "Ornek-v09.dwg");
                 Doc.Database.SaveAs(dwg, DwgVersion.Current);
-                using (Database d = new Database(false, true))
+                using (Database db = new Database(false, true))
                 {
-                    d.ReadDwgFile(dwg, FileOpenMode.OpenForReadAndAllShare, true, "");
-                    d.CloseInput(true);
-                    using (Transaction t = d.TransactionManager.StartTransaction())
+                    db.ReadDwgFile(dwg, FileOpenMode.OpenForReadAndAllShare, true, "");
+                    db.CloseInput(true);
+                    using (Transaction t = db.TransactionManager.StartTransaction())
                     {
-                        Model m = Read(t, d);
+                        Model m = Read(t, db);
                         AssertTest(m.Pipes.Any(p => p.LockDiameter) && m.Profiles.Any(p => Data(p).Length >= 7), "DWG yeniden açmada çap kilidi ve pafta aralığı korunur", log);
                     }
                 }
@@ -126,12 +126,12 @@ namespace Sebeke
             string[] data = ProfileData(marker);
             List<Pipe> pipes = ProfilePipes(m, data);
             if (pipes.Count == 0) throw new System.Exception("Pafta profili boş.");
-            double hStep = Num(data[4]), start = Num(data[3]), datum = Num(data[2]);
+            double hScale = Num(data[4]), vScale = Num(data[3]), datum = Num(data[2]);
             var nodes = pipes.SelectMany(p => new[] { p.A, p.B }).Distinct().Select(id => m.Node(id)).ToList();
             double left = marker.Position.X - 32.0;
-            double right = marker.Position.X + pipes.Sum(p => p.PlainLength) * hStep + 12.0;
+            double right = marker.Position.X + pipes.Sum(p => p.PlainLength) * hScale + 12.0;
             double bottom = marker.Position.Y - 4.0;
-            double top = marker.Position.Y + Math.Max(58.0, 42.0 + (nodes.Max(n => n.Ground) - datum) * start);
+            double top = marker.Position.Y + Math.Max(58.0, 42.0 + (nodes.Max(n => n.Ground) - datum) * vScale);
             width = (right - left) * 2.0;
             height = (top - bottom) * 2.0;
             center = new Point2d((left + right) / 2.0, (bottom + top) / 2.0);
