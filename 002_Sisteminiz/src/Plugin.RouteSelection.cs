@@ -30,8 +30,8 @@ namespace Sebeke
                 WriteRaw(t,db,"BSH_SYS_VISIBLE12",new[]{"0","1"}); SystemLayers(t,db); t.Commit(); } db.SaveAs(path, DwgVersion.Current); }
                 using (var db = new Database(false, true)) { db.ReadDwgFile(path, FileOpenMode.OpenForReadAndAllShare, true, ""); db.CloseInput(true); using (var t = db.TransactionManager.StartTransaction()) {
                 AssertTest(Active(t,db)=="YS", "DWG yeniden açmada etkin sistem korunur", notes); var m=Read(t,db); AssertTest(m.Nodes.Count==1 && m.Nodes[0].Key=="YS-node" && m.Nodes[0].Invert==99, "DWG yağmursuyu modeli ve kotu ayrı okunur", notes); AssertTest(ReadRecord(t,db,"BSH_CALC10")[0]=="YS-test", "Yağmursuyu hesap kaydı yeniden açılır", notes);
-                AssertTest(!Shown(t,db,"AT") && Shown(t,db,"YS"), "İki sistemin görünürlük tercihi DWG içinde kalır", notes); SetActive(t,db,"AT"); var a=Read(t,db); AssertTest(a.Nodes.Count==1 && a.Nodes[0].Key=="AT-node" && a.Nodes[0].Invert==100, "DWG atıksu modeli ve kotu ayrı okunur", notes); AssertTest(ReadRecord(t,db,"BSH_CALC10")[0]=="AT-test", "Atıksu hesap kaydı yeniden açılır", notes);
-                var layer=(LayerTableRecord)t.GetObject(((Entity)t.GetObject(a.Nodes[0].Id, OpenMode.ForRead)).LayerId, OpenMode.ForRead); AssertTest(layer.IsOff, "Kapalı sistem katmanı yeniden açmada kapalı kalır", notes); WriteRaw(t,db,"BSH_SCHEMA",new[]{"11"}); Schema(t,db); AssertTest(ReadRaw(t,db,"BSH_SCHEMA")[0]=="12", "v11 veri şeması v12'ye yükselir", notes); }}
+                AssertTest(!Shown(t,db,"AT") && Shown(t,db,"YS"), "İki sistemin görünürlük tercihi DWG içinde kalır", notes); SetActive(t,db,"AT"); var wasteModel=Read(t,db); AssertTest(wasteModel.Nodes.Count==1 && wasteModel.Nodes[0].Key=="AT-node" && wasteModel.Nodes[0].Invert==100, "DWG atıksu modeli ve kotu ayrı okunur", notes); AssertTest(ReadRecord(t,db,"BSH_CALC10")[0]=="AT-test", "Atıksu hesap kaydı yeniden açılır", notes);
+                var layer=(LayerTableRecord)t.GetObject(((Entity)t.GetObject(wasteModel.Nodes[0].Id, OpenMode.ForRead)).LayerId, OpenMode.ForRead); AssertTest(layer.IsOff, "Kapalı sistem katmanı yeniden açmada kapalı kalır", notes); WriteRaw(t,db,"BSH_SCHEMA",new[]{"11"}); Schema(t,db); AssertTest(ReadRaw(t,db,"BSH_SCHEMA")[0]=="12", "v11 veri şeması v12'ye yükselir", notes); }}
             } catch(System.Exception ex){notes.Add("FAIL: "+ex);}
             PlanLog("v12-kayit-test.txt",notes);
         }
@@ -43,7 +43,7 @@ namespace Sebeke
             var lines=new List<string>(); using(var t=Doc.Database.TransactionManager.StartTransaction()){lines.Add("FILE="+Doc.Name);var active=Active(t,Doc.Database);lines.Add("ACTIVE="+active);
             foreach(var key in new[]{"AT","YS"}){ SetActive(t,Doc.Database,key); var sw=Stopwatch.StartNew(); var m=Read(t,Doc.Database);
                 lines.Add(key+" nodes="+m.Nodes.Count+" pipes="+m.Pipes.Count+" basins="+m.Basins.Count+" read_ms="+sw.ElapsedMilliseconds);
-                foreach(var b in m.Basins) lines.Add("BASIN="+b.Input.Name+" kind="+b.Input.Kind+" pipes="+b.Input.Pipes.Count+" missing="+b.Input.Pipes.Count(x=>!m.Pipes.Any(p=>p.Key==x)));
+                foreach(var basin in m.Basins) lines.Add("BASIN="+basin.Input.Name+" kind="+basin.Input.Kind+" pipes="+basin.Input.Pipes.Count+" missing="+basin.Input.Pipes.Count(x=>!m.Pipes.Any(p=>p.Key==x)));
                 try{sw.Restart(); var rows=Compute(t,m); lines.Add("CALC="+rows.Count+" ms="+sw.ElapsedMilliseconds);}catch(System.Exception ex){lines.Add("CALC_ERROR="+ex.Message);}
             }
             SetActive(t,Doc.Database,active);}
@@ -98,14 +98,14 @@ namespace Sebeke
             double height = DrawingStyle(t).Scale / 500.0;
             var nodes = m.Nodes.ToDictionary(n => n.Key);
             foreach (var pipe in m.Pipes.Where(p => enabled.Contains(p.Route))) {
-                Node a, c; if (!nodes.TryGetValue(pipe.A, out a) || !nodes.TryGetValue(pipe.B, out c)) continue;
-                var delta = c.P - a.P; if (delta.Length < .00000001) continue;
+                Node start, end; if (!nodes.TryGetValue(pipe.A, out start) || !nodes.TryGetValue(pipe.B, out end)) continue;
+                var delta = end.P - start.P; if (delta.Length < .00000001) continue;
                 double angle = Math.Atan2(delta.Y, delta.X);
                 if (angle > Math.PI / 2) angle -= Math.PI; if (angle < -Math.PI / 2) angle += Math.PI;
                 var normal = new Vector3d(-Math.Sin(angle), Math.Cos(angle), 0);
                 DBText text; if (!labels.TryGetValue(pipe.Key, out text)) { text = new DBText(); Add(t, b, text, "SB_HAT_ADI"); Put(text, "LN123", pipe.Key); } else text.UpgradeOpen();
                 text.TextString = pipe.Route; text.Height = height; text.WidthFactor = .8; text.Rotation = angle;
-                text.Position = a.P + delta * .5 + normal * (3 * height);
+                text.Position = start.P + delta * .5 + normal * (3 * height);
             }
         }
         private static void ApplyRouteVisibility(Transaction t,Model m)
