@@ -21,22 +21,22 @@ namespace Sebeke
         // The chart being drawn: the settings SBPROFIL last accepted; a station stands at ChartX + station * ChartRatio.
         static ProfileSettings profileChart = new ProfileSettings();
         static double ChartRatio { get { return profileChart.HorizontalScale / profileChart.VerticalScale; } }
-        static ProfileSettings ProfileOptions(Document d)
+        static ProfileSettings ProfileOptions(Document doc)
         {
-            var s = new ProfileSettings(); Transaction t = d.Database.TransactionManager.TopTransaction;
-            Model m = t == null ? null : Read(t, d.Database); if (m != null && m.Nodes.Count > 0) s.BaseInvert = Standards.Datum(m.Nodes.Select(n => n.Invert));
+            var settings = new ProfileSettings(); Transaction t = doc.Database.TransactionManager.TopTransaction;
+            Model m = t == null ? null : Read(t, doc.Database); if (m != null && m.Nodes.Count > 0) settings.BaseInvert = Standards.Datum(m.Nodes.Select(n => n.Invert));
             using (var f = new Fields("Profil oluştur"))
             {
-                var h = f.Number("Yatay ölçek çarpanı", s.HorizontalScale, .001, 1000, 3); var v = f.Number("Düşey ölçek çarpanı", s.VerticalScale, .001, 1000, 3);
-                var x = f.Number("Profil başlangıcı X", s.ChartX, -1e7, 1e7, 2); var y = f.Number("Profil başlangıcı Y", s.BaseY, -1e7, 1e7, 2);
-                var bi = f.Number("Kıyas akar kotu", s.BaseInvert, -10000, 100000, 3); var ag = f.Number("Eksen zemin kotu", s.AxisGround, -10000, 100000, 3);
-                var cd = f.Number("Kritik derinlik m", s.CriticalDepth, -10000, 100000, 3);
-                var cmp = f.Flag("İlk baca zeminiyle karşılaştır", s.ComparisonAtStart); var title = f.Flag("Antet çiz", s.TitleBlock);
-                s.Accepted = ShowBrandedDialog(f) == System.Windows.Forms.DialogResult.OK;
-                s.HorizontalScale = (double)h.Value; s.VerticalScale = (double)v.Value; s.ChartX = (double)x.Value; s.BaseY = (double)y.Value;
-                s.BaseInvert = (double)bi.Value; s.AxisGround = (double)ag.Value; s.CriticalDepth = (double)cd.Value; s.ComparisonAtStart = cmp.Checked; s.TitleBlock = title.Checked;
+                var horizontal = f.Number("Yatay ölçek çarpanı", settings.HorizontalScale, .001, 1000, 3); var vertical = f.Number("Düşey ölçek çarpanı", settings.VerticalScale, .001, 1000, 3);
+                var x = f.Number("Profil başlangıcı X", settings.ChartX, -1e7, 1e7, 2); var y = f.Number("Profil başlangıcı Y", settings.BaseY, -1e7, 1e7, 2);
+                var baseInvert = f.Number("Kıyas akar kotu", settings.BaseInvert, -10000, 100000, 3); var axisGround = f.Number("Eksen zemin kotu", settings.AxisGround, -10000, 100000, 3);
+                var criticalDepth = f.Number("Kritik derinlik m", settings.CriticalDepth, -10000, 100000, 3);
+                var compare = f.Flag("İlk baca zeminiyle karşılaştır", settings.ComparisonAtStart); var title = f.Flag("Antet çiz", settings.TitleBlock);
+                settings.Accepted = ShowBrandedDialog(f) == System.Windows.Forms.DialogResult.OK;
+                settings.HorizontalScale = (double)horizontal.Value; settings.VerticalScale = (double)vertical.Value; settings.ChartX = (double)x.Value; settings.BaseY = (double)y.Value;
+                settings.BaseInvert = (double)baseInvert.Value; settings.AxisGround = (double)axisGround.Value; settings.CriticalDepth = (double)criticalDepth.Value; settings.ComparisonAtStart = compare.Checked; settings.TitleBlock = title.Checked;
             }
-            return profileChart = s;
+            return profileChart = settings;
         }
         // Profile graphics carry "SP", kind, key (plan pipe handle); a profile line "SP","PIPE",handle resolves to its plan pipe.
         // Station labels, ticks, axis and ground lines carry the profile's key, then ";" and their station, index or manhole key, so that drawing
@@ -44,7 +44,7 @@ namespace Sebeke
         static Entity ProfileItem(Transaction t, BlockTableRecord b, string kind, string key, Func<Entity> make, string layer)
         {
             foreach (ObjectId id in b) { var e = t.GetObject(id, OpenMode.ForRead) as Entity; var d = Data(e); if (d != null && d.Length == 3 && d[0] == "SP" && d[1] == kind && d[2] == key) return e; }
-            Entity n = make(); Add(t, b, n, layer); Put(n, "SP", kind, key); return n;
+            Entity item = make(); Add(t, b, item, layer); Put(item, "SP", kind, key); return item;
         }
         static Line ProfileLine(Transaction t, BlockTableRecord b, string kind, string key, Point3d a, Point3d z, string layer)
         {
@@ -52,7 +52,7 @@ namespace Sebeke
         }
         static void ProfileText(Transaction t, BlockTableRecord b, string kind, string key, string text, Point3d p, double angle)
         {
-            var x = new DBText { TextString = text, Position = p, Height = 1, Rotation = angle }; Add(t, b, x, "TurProfTxt"); Put(x, "SP", kind, key);
+            var label = new DBText { TextString = text, Position = p, Height = 1, Rotation = angle }; Add(t, b, label, "TurProfTxt"); Put(label, "SP", kind, key);
         }
         static void CleanupProfileVertexLabels(Transaction t, BlockTableRecord b, IEnumerable<ObjectId> pipes)
         {
@@ -94,8 +94,8 @@ namespace Sebeke
         // The frame: width drawn along the chart, height metres of level over the datum (a tick a metre).
         static void DrawProfilePaper(Transaction t, BlockTableRecord b, double x0, double y0, double width, double startGround, double endGround, double vs, double height, Pipe first, double compareGround, bool titleBlock)
         {
-            string key = first.Id.Handle.ToString(); height *= vs; var c = new[] { new Point3d(x0, y0, 0), new Point3d(x0 + width, y0, 0), new Point3d(x0 + width, y0 + height, 0), new Point3d(x0, y0 + height, 0) };
-            for (int i = 0; i < 4; i++) ProfileLine(t, b, "PAPER", key, c[i], c[(i + 1) % 4], "TurProfTablo");
+            string key = first.Id.Handle.ToString(); height *= vs; var corners = new[] { new Point3d(x0, y0, 0), new Point3d(x0 + width, y0, 0), new Point3d(x0 + width, y0 + height, 0), new Point3d(x0, y0 + height, 0) };
+            for (int i = 0; i < 4; i++) ProfileLine(t, b, "PAPER", key, corners[i], corners[(i + 1) % 4], "TurProfTablo");
             if (compareGround != 0) ProfileText(t, b, "DATUM", key, "Kıyas kotu=" + compareGround.ToString("0.000", DraftCulture), new Point3d(x0, y0 - 2.5, 0), 0);
             if (titleBlock) ProfileText(t, b, "TITLE", key, "BOYKESİT — " + first.Route, new Point3d(x0, y0 + height + 2, 0), 0);
         }
