@@ -1,92 +1,97 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Web.Script.Serialization;
+using Gssoft.Gscad.DatabaseServices;
+using Gssoft.Gscad.Geometry;
+using Gssoft.Gscad.Runtime;
+using Exception = System.Exception;
 
 namespace Sebeke {
-public partial class Plugin : Gssoft.Gscad.Runtime.IExtensionApplication {
+public partial class Plugin : IExtensionApplication {
 
-  static void SheetTitles(Gssoft.Gscad.DatabaseServices.Transaction t,Model m){
+  static void SheetTitles(Transaction t,Model m){
     string[] d=ReadRecord(t,Doc.Database,"BSH_TITLE10");
     if(d.Length<4)return;
-    var dict=(Gssoft.Gscad.DatabaseServices.DBDictionary)t.GetObject(Doc.Database.LayoutDictionaryId,Gssoft.Gscad.DatabaseServices.OpenMode.ForRead);
-    foreach(Gssoft.Gscad.DatabaseServices.DBDictionaryEntry e in dict){
-      var lay=(Gssoft.Gscad.DatabaseServices.Layout)t.GetObject(e.Value,Gssoft.Gscad.DatabaseServices.OpenMode.ForRead);
+    var dict=(DBDictionary)t.GetObject(Doc.Database.LayoutDictionaryId,OpenMode.ForRead);
+    foreach(DBDictionaryEntry e in dict){
+      var lay=(Layout)t.GetObject(e.Value,OpenMode.ForRead);
       if(lay.ModelType||!lay.LayoutName.StartsWith("SB-"))continue;
-      var bt=(Gssoft.Gscad.DatabaseServices.BlockTableRecord)t.GetObject(lay.BlockTableRecordId,Gssoft.Gscad.DatabaseServices.OpenMode.ForWrite);
-      Gssoft.Gscad.DatabaseServices.ObjectId profileId=Gssoft.Gscad.DatabaseServices.ObjectId.Null;foreach(Gssoft.Gscad.DatabaseServices.ObjectId id in bt){
-        var x=t.GetObject(id,Gssoft.Gscad.DatabaseServices.OpenMode.ForRead)as Gssoft.Gscad.DatabaseServices.Entity;if(x==null)continue;
+      var bt=(BlockTableRecord)t.GetObject(lay.BlockTableRecordId,OpenMode.ForWrite);
+      ObjectId profileId=ObjectId.Null;foreach(ObjectId id in bt){
+        var x=t.GetObject(id,OpenMode.ForRead)as Entity;if(x==null)continue;
         var xd=Data(x);
         if(xd!=null&&xd.Length>0&&xd[0]=="TITLE10"){x.UpgradeOpen();x.Erase();}
         if(xd!=null&&xd.Length>1&&xd[0]=="V"){var owner=m.Profiles.FirstOrDefault(v=>string.Equals(v.Handle.ToString(),xd[1],StringComparison.OrdinalIgnoreCase));if(owner!=null)profileId=owner.ObjectId;}}
       if(profileId.IsNull)continue;
       var profile=m.Profiles.First(v=>v.ObjectId==profileId);
-      Gssoft.Gscad.Geometry.Point2d size;double width,height;SheetBounds(m,profile,out size,out width,out height);
+      Point2d size;double width,height;SheetBounds(m,profile,out size,out width,out height);
       var pd=ProfileData(profile);
       string title=(d[0]+" | "+d[1]+" | "+d[2]+"\\P"+lay.LayoutName+" | Profil: "+pd[1]+" | Yatay 1/"+S(500.0/Num(pd[4]))+" Düşey 1/"+S(500.0/Num(pd[3]))+"\\P"+d[3]+" | MELVANIA CalriRio 13.1");
-      var mt=new Gssoft.Gscad.DatabaseServices.MText{Contents=title,Location=new Gssoft.Gscad.Geometry.Point3d(15,17,0),TextHeight=2.5,Width=Math.Max(100,width)};
+      var mt=new MText{Contents=title,Location=new Point3d(15,17,0),TextHeight=2.5,Width=Math.Max(100,width)};
       bt.AppendEntity(mt);t.AddNewlyCreatedDBObject(mt,true);Put(mt,"TITLE10");}}
 
-  [Gssoft.Gscad.Runtime.CommandMethod("SBTESLIM")]
+  [CommandMethod("SBTESLIM")]
   public void DeliveryCheck(){
     if(!RequireLicense())return;
     try{Refresh(Doc);using(var t=Doc.Database.TransactionManager.StartTransaction()){
       var m=Read(t,Doc.Database);var issues=SafeAudit(t,m);ParcelAudit(t,m,issues);
-      if(!CalculationStatus(t,m).StartsWith("Güncel"))issues.Add(new ProjectIssue(Gssoft.Gscad.DatabaseServices.ObjectId.Null,"Engel","Hesap",CalculationStatus(t,m)));
-      if(ReadRecord(t,Doc.Database,"BSH_TITLE10").Length<4)issues.Add(new ProjectIssue(Gssoft.Gscad.DatabaseServices.ObjectId.Null,"Uyarı","Antet","SBANTET ile proje bilgilerini girin."));
-      foreach(var r in m.Pipes.Select(p=>p.Route).Distinct())if(!m.Profiles.Any(v=>ProfileData(v)[1]==r))issues.Add(new ProjectIssue(Gssoft.Gscad.DatabaseServices.ObjectId.Null,"Uyarı",r,"Bu hat için profil bulunmuyor."));
+      if(!CalculationStatus(t,m).StartsWith("Güncel"))issues.Add(new ProjectIssue(ObjectId.Null,"Engel","Hesap",CalculationStatus(t,m)));
+      if(ReadRecord(t,Doc.Database,"BSH_TITLE10").Length<4)issues.Add(new ProjectIssue(ObjectId.Null,"Uyarı","Antet","SBANTET ile proje bilgilerini girin."));
+      foreach(var r in m.Pipes.Select(p=>p.Route).Distinct())if(!m.Profiles.Any(v=>ProfileData(v)[1]==r))issues.Add(new ProjectIssue(ObjectId.Null,"Uyarı",r,"Bu hat için profil bulunmuyor."));
       CrossingSourceIssues(t,issues);
       foreach(var c in Crossings(t,m))if(c.Violates)issues.Add(new ProjectIssue(c.Pipe.Id,"Engel",PipeTitle(m,c.Pipe),CrossingMessage(c)));
-      var dict=(Gssoft.Gscad.DatabaseServices.DBDictionary)t.GetObject(Doc.Database.LayoutDictionaryId,Gssoft.Gscad.DatabaseServices.OpenMode.ForRead);
-      foreach(Gssoft.Gscad.DatabaseServices.DBDictionaryEntry entry in dict){
-        var lay=(Gssoft.Gscad.DatabaseServices.Layout)t.GetObject(entry.Value,Gssoft.Gscad.DatabaseServices.OpenMode.ForRead);
+      var dict=(DBDictionary)t.GetObject(Doc.Database.LayoutDictionaryId,OpenMode.ForRead);
+      foreach(DBDictionaryEntry entry in dict){
+        var lay=(Layout)t.GetObject(entry.Value,OpenMode.ForRead);
         if(lay.ModelType||!lay.LayoutName.StartsWith("SB-"))continue;
-        var pageSize=lay.PlotPaperSize;var bt=(Gssoft.Gscad.DatabaseServices.BlockTableRecord)t.GetObject(lay.BlockTableRecordId,Gssoft.Gscad.DatabaseServices.OpenMode.ForRead);
-        foreach(Gssoft.Gscad.DatabaseServices.ObjectId id in bt){
-          var vp=t.GetObject(id,Gssoft.Gscad.DatabaseServices.OpenMode.ForRead)as Gssoft.Gscad.DatabaseServices.Viewport;if(vp==null||Data(vp)==null)continue;
-          if(!vp.On||!vp.Locked||Math.Abs(vp.CustomScale-2.0)>1e-8)issues.Add(new ProjectIssue(Gssoft.Gscad.DatabaseServices.ObjectId.Null,"Engel",lay.LayoutName,"Profil görünüşü kapalı, kilitsiz veya ölçeği değişmiş."));
-          if(pageSize.X>0&&pageSize.Y>0&&(vp.CenterPoint.X+vp.Width/2.0>Math.Max(pageSize.X,pageSize.Y)||vp.CenterPoint.Y+vp.Height/2.0>Math.Max(pageSize.X,pageSize.Y)))issues.Add(new ProjectIssue(Gssoft.Gscad.DatabaseServices.ObjectId.Null,"Uyarı",lay.LayoutName,"Görünüş seçili kağıdı aşabilir; PLOT önizlemesinde kağıt yönü ve baskı alanını kontrol edin."));
+        var pageSize=lay.PlotPaperSize;var bt=(BlockTableRecord)t.GetObject(lay.BlockTableRecordId,OpenMode.ForRead);
+        foreach(ObjectId id in bt){
+          var vp=t.GetObject(id,OpenMode.ForRead)as Viewport;if(vp==null||Data(vp)==null)continue;
+          if(!vp.On||!vp.Locked||Math.Abs(vp.CustomScale-2.0)>1e-8)issues.Add(new ProjectIssue(ObjectId.Null,"Engel",lay.LayoutName,"Profil görünüşü kapalı, kilitsiz veya ölçeği değişmiş."));
+          if(pageSize.X>0&&pageSize.Y>0&&(vp.CenterPoint.X+vp.Width/2.0>Math.Max(pageSize.X,pageSize.Y)||vp.CenterPoint.Y+vp.Height/2.0>Math.Max(pageSize.X,pageSize.Y)))issues.Add(new ProjectIssue(ObjectId.Null,"Uyarı",lay.LayoutName,"Görünüş seçili kağıdı aşabilir; PLOT önizlemesinde kağıt yönü ve baskı alanını kontrol edin."));
         }
       }
       ShowIssues(issues,"Plan–profil–hesap teslim kontrolü");
     }}catch(Exception e){Notice(e.Message);}
   }
 
-  static void DrawCrossings(Gssoft.Gscad.DatabaseServices.Transaction t,Gssoft.Gscad.DatabaseServices.BlockTableRecord b,Model m){
+  static void DrawCrossings(Transaction t,BlockTableRecord b,Model m){
     var crossings=Crossings(t,m).Where(c=>c.IsCrossing||c.Violates).ToList();if(crossings.Count==0)return;
     EnsurePlanLayer(t,"SB_ALTYAPI_GECIS",3);
     foreach(var c in crossings){
-      var pt=new Gssoft.Gscad.DatabaseServices.Circle(c.Point,Gssoft.Gscad.Geometry.Vector3d.ZAxis,0.8);
+      var pt=new Circle(c.Point,Vector3d.ZAxis,0.8);
       Add(t,b,pt,"SB_ALTYAPI_GECIS");Put(pt,"L");
-      DraftText(t,b,c.Name+(c.IsCrossing?" düşey=":" yatay=")+S(c.IsCrossing?c.Gap:c.HorizontalGap),c.Point+new Gssoft.Gscad.Geometry.Vector3d(1,1,0),.7,"SB_ALTYAPI_GECIS",0);
+      DraftText(t,b,c.Name+(c.IsCrossing?" düşey=":" yatay=")+S(c.IsCrossing?c.Gap:c.HorizontalGap),c.Point+new Vector3d(1,1,0),.7,"SB_ALTYAPI_GECIS",0);
       if(!c.IsCrossing)continue;
       foreach(var prof in m.Profiles){
         var raw=ProfileData(prof);var pipes=ProfilePipes(m,raw);if(!pipes.Contains(c.Pipe))continue;
         double chain=0;foreach(var p in pipes){if(p==c.Pipe){chain+=Length(m,p)*c.Ratio;break;}chain+=Length(m,p);}
         double hs=Num(raw[4]),vs=Num(raw[3]),d=Num(raw[2]);
-        var o=prof.Position+new Gssoft.Gscad.Geometry.Vector3d(chain*hs,36,0);
-        DraftLine(t,b,o+new Gssoft.Gscad.Geometry.Vector3d(-1,(c.Bottom-d)*vs,0),o+new Gssoft.Gscad.Geometry.Vector3d(1,(c.Bottom-d)*vs,0),"SB_ALTYAPI_GECIS");
-        DraftLine(t,b,o+new Gssoft.Gscad.Geometry.Vector3d(-1,(c.Top-d)*vs,0),o+new Gssoft.Gscad.Geometry.Vector3d(1,(c.Top-d)*vs,0),"SB_ALTYAPI_GECIS");
-        DraftText(t,b,c.Name,o+new Gssoft.Gscad.Geometry.Vector3d(2,(c.Top-d)*vs,0),.8,"SB_ALTYAPI_GECIS",0);
+        var o=prof.Position+new Vector3d(chain*hs,36,0);
+        DraftLine(t,b,o+new Vector3d(-1,(c.Bottom-d)*vs,0),o+new Vector3d(1,(c.Bottom-d)*vs,0),"SB_ALTYAPI_GECIS");
+        DraftLine(t,b,o+new Vector3d(-1,(c.Top-d)*vs,0),o+new Vector3d(1,(c.Top-d)*vs,0),"SB_ALTYAPI_GECIS");
+        DraftText(t,b,c.Name,o+new Vector3d(2,(c.Top-d)*vs,0),.8,"SB_ALTYAPI_GECIS",0);
       }
     }
   }
 
   static bool NeedsRender(string key){return dirtyRender==null||dirtyRender.Contains(key);}
 
-  static string RenderOwner(Gssoft.Gscad.DatabaseServices.Entity e){
+  static string RenderOwner(Entity e){
     using(var b=e.GetXDataForApplication(OwnerApp)){if(b==null)return null;
       var values=b.AsArray();return values.Length>1?Convert.ToString(values[1].Value):null;}
   }
 
-  static void RegisterOwner(Gssoft.Gscad.DatabaseServices.Transaction t,Gssoft.Gscad.DatabaseServices.Database db){
-    var rats=(Gssoft.Gscad.DatabaseServices.RegAppTable)t.GetObject(db.RegAppTableId,Gssoft.Gscad.DatabaseServices.OpenMode.ForRead);
-    if(!rats.Has(OwnerApp)){rats.UpgradeOpen();var rec=new Gssoft.Gscad.DatabaseServices.RegAppTableRecord{Name=OwnerApp};
+  static void RegisterOwner(Transaction t,Database db){
+    var rats=(RegAppTable)t.GetObject(db.RegAppTableId,OpenMode.ForRead);
+    if(!rats.Has(OwnerApp)){rats.UpgradeOpen();var rec=new RegAppTableRecord{Name=OwnerApp};
       rats.Add(rec);t.AddNewlyCreatedDBObject(rec,true);}
   }
 
-  static void PrepareRender(Gssoft.Gscad.DatabaseServices.Transaction t,Model m){
+  static void PrepareRender(Transaction t,Model m){
     var old=ReadRecord(t,Doc.Database,"BSH_RENDER10").Select(s=>s.Split('|')).Where(a=>a.Length==3).ToDictionary(a=>a[0],a=>a);
-    var now=new System.Collections.Generic.Dictionary<string,string>();
+    var now=new Dictionary<string,string>();
     var st=DrawingStyle(t);var style="rev131|"+st.Institution+"|"+F(st.Scale)+"|"+st.WholeNumbers;
     var rain=RainPipeKeys(m);
     var geo=Snapshot(m);
@@ -106,17 +111,17 @@ public partial class Plugin : Gssoft.Gscad.Runtime.IExtensionApplication {
     foreach(var pr in m.Profiles){
       var data=allGeo;
       try{var raw=ProfileData(pr);var pipes=ProfilePipes(m,raw);
-        var nset=new System.Collections.Generic.HashSet<string>(pipes.SelectMany(v=>new[]{v.A,v.B}));
+        var nset=new HashSet<string>(pipes.SelectMany(v=>new[]{v.A,v.B}));
         data=string.Join(";",geo.Where(v=>(v.Key.StartsWith("P")&&pipes.Any(q=>v.Key=="P"+q.Key))||(v.Key.StartsWith("N")&&nset.Contains(v.Key.Substring(1)))).OrderBy(v=>v.Key).Select(v=>v.Value));
       }catch{}
       now["R:"+pr.Handle]=Hash(style+string.Join("|",ProfileData(pr))+pr.Position.ToString()+data+terrainHash);
     }
     bool forced=Doc.CommandInProgress.ToUpperInvariant().Contains("SBYENILE");
-    var labelCounts=new System.Collections.Generic.Dictionary<string,int>();
+    var labelCounts=new Dictionary<string,int>();
     foreach(var id in m.Labels){
-      var e=(Gssoft.Gscad.DatabaseServices.Entity)t.GetObject(id,Gssoft.Gscad.DatabaseServices.OpenMode.ForRead);
+      var e=(Entity)t.GetObject(id,OpenMode.ForRead);
       var owner=RenderOwner(e);if(owner!=null){if(!labelCounts.ContainsKey(owner))labelCounts[owner]=0;labelCounts[owner]++;}}
-    dirtyRender=new System.Collections.Generic.HashSet<string>();
+    dirtyRender=new HashSet<string>();
     foreach(var kv in now){
       int actualLabels;labelCounts.TryGetValue(kv.Key,out actualLabels);
       string[] c;if(forced||!old.TryGetValue(kv.Key,out c)||c[1]!=kv.Value||c[2]!=actualLabels.ToString())dirtyRender.Add(kv.Key);
@@ -124,7 +129,7 @@ public partial class Plugin : Gssoft.Gscad.Runtime.IExtensionApplication {
     foreach(string key in old.Keys.Except(now.Keys))dirtyRender.Add(key);
     pendingRender=now;
     foreach(var id in m.Labels){
-      var e=(Gssoft.Gscad.DatabaseServices.Entity)t.GetObject(id,Gssoft.Gscad.DatabaseServices.OpenMode.ForRead);
+      var e=(Entity)t.GetObject(id,OpenMode.ForRead);
       var owner=RenderOwner(e);
       if(owner==null||dirtyRender.Contains(owner)||!now.ContainsKey(owner)){
         e.UpgradeOpen();e.Erase();}
