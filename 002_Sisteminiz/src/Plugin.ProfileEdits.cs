@@ -9,20 +9,20 @@ using G = Gssoft.Gscad.Geometry;
 namespace Sebeke {
  public partial class Plugin : Gssoft.Gscad.Runtime.IExtensionApplication {
   void PipeProfile(PromptEntityResult pick,Transaction t,BlockTableRecord b,Model m){
-   var a=t.GetObject(pick.ObjectId,OpenMode.ForRead) as Line;var d=a==null?null:Data(a);if(d==null||d.Length!=3||d[0]!="L"||d[1]!="PIPE")throw new Exception("Plan yerine boykesit borusu seçilmeli.");
+   var line=t.GetObject(pick.ObjectId,OpenMode.ForRead) as Line;var data=line==null?null:Data(line);if(data==null||data.Length!=3||data[0]!="L"||data[1]!="PIPE")throw new Exception("Plan yerine boykesit borusu seçilmeli.");
    var p=ResolvePipe(t,m,pick.ObjectId);if(p==null)throw new Exception("Profil kaynak borusu bulunamadı.");
-   var same=m.Profiles.Where(x=>Data(x)[1]==p.Route).ToList();
+   var routeProfiles=m.Profiles.Where(x=>Data(x)[1]==p.Route).ToList();
    var candidates=new List<Tuple<DBPoint,List<Pipe>,double>>();
-   foreach(var item in same){var chain=ProfilePipes(m,Data(item));if(!chain.Any(q=>q.Key==p.Key))continue;double start=0;foreach(var x in chain){if(x.Key==p.Key)break;start+=Length(m,x);}
-    var xd=Data(item);double scale=xd.Length>4?Num(xd[4]):0.5;double score=Math.Abs(a.StartPoint.X-(item.Position.X+start*scale))+Math.Abs(a.StartPoint.Y-(item.Position.Y+36+(p.Za-Num(xd[2]))*Num(xd[3])));candidates.Add(Tuple.Create(item,chain,score));}
+   foreach(var item in routeProfiles){var chain=ProfilePipes(m,Data(item));if(!chain.Any(q=>q.Key==p.Key))continue;double start=0;foreach(var pipe in chain){if(pipe.Key==p.Key)break;start+=Length(m,pipe);}
+    var xd=Data(item);double scale=xd.Length>4?Num(xd[4]):0.5;double score=Math.Abs(line.StartPoint.X-(item.Position.X+start*scale))+Math.Abs(line.StartPoint.Y-(item.Position.Y+36+(p.Za-Num(xd[2]))*Num(xd[3])));candidates.Add(Tuple.Create(item,chain,score));}
    var owner=candidates.OrderBy(q=>q.Item3).FirstOrDefault();if(owner==null)throw new Exception("Profil işareti bulunamadı.");
-   var marker=owner.Item1;var chainToEdit=owner.Item2;var sd=Data(marker);double datum=Num(sd[2]),scaleY=Num(sd[3]),scaleX=sd.Length>4?Num(sd[4]):0.5;
+   var marker=owner.Item1;var chainToEdit=owner.Item2;var markerData=Data(marker);double datum=Num(markerData[2]),scaleY=Num(markerData[3]),scaleX=markerData.Length>4?Num(markerData[4]):0.5;
    var origin=marker.Position;
-   var keys=new PromptKeywordOptions("\nDüzenleme [Uc/Cizgi] <Uc>: ");keys.Keywords.Add("Uc");keys.Keywords.Add("Cizgi");keys.Keywords.Default="Uc";keys.AllowNone=true;
-   var mode=Doc.Editor.GetKeywords(keys);if(mode.Status==PromptStatus.Cancel)return;
+   var options=new PromptKeywordOptions("\nDüzenleme [Uc/Cizgi] <Uc>: ");options.Keywords.Add("Uc");options.Keywords.Add("Cizgi");options.Keywords.Default="Uc";options.AllowNone=true;
+   var mode=Doc.Editor.GetKeywords(options);if(mode.Status==PromptStatus.Cancel)return;
    var changes=new Dictionary<string,double[]>();var changed=new List<Pipe>();
    if(mode.StringResult!="Cizgi"){
-    bool gripA=pick.PickedPoint.DistanceTo(a.StartPoint)<=pick.PickedPoint.DistanceTo(a.EndPoint);
+    bool gripA=pick.PickedPoint.DistanceTo(line.StartPoint)<=pick.PickedPoint.DistanceTo(line.EndPoint);
     var second=Doc.Editor.GetPoint("\nYeni akar kotunun profil konumunu seçin (X sabit, Y kotu belirler): ");if(second.Status!=PromptStatus.OK)return;
     double newDatum=datum+(second.Value.Y-origin.Y-36)/scaleY;changes[p.Key]=new[]{gripA?newDatum:p.Za,gripA?p.Zb:newDatum};changed.Add(p);
    } else {
@@ -32,29 +32,29 @@ namespace Sebeke {
    ApplyProfilePoints(t,m,changed,changes);
   }
   void BasinWaste(ObjectId id,Transaction t,BlockTableRecord b,Model m){
-   var a=m.Basins.FirstOrDefault(x=>x.Id==id);if(a==null||a.Input.Kind!="Atiksu")throw new Exception("Önce atıksu havzası tanımlayın.");
-   var old=Setting(t,"W:"+a.Input.Id);var d=old==null?new[]{"","0","150","0.8","2","0"}:Data(old);
+   var basin=m.Basins.FirstOrDefault(x=>x.Id==id);if(basin==null||basin.Input.Kind!="Atiksu")throw new Exception("Önce atıksu havzası tanımlayın.");
+   var old=Setting(t,"W:"+basin.Input.Id);var stored=old==null?new[]{"","0","150","0.8","2","0"}:Data(old);
    using(var f=new Fields("Nüfustan atıksu debisi")){
-    var people=f.Number("Tasarım nüfusu",Num(d[1]),0,1e8,0);var use=f.Number("Tüketim (L/kişi/gün)",Num(d[2]),0,1e5,3);var ret=f.Number("Atıksuya dönüş oranı",Num(d[3]),0,1,4);var peak=f.Number("Pik katsayısı",Num(d[4]),1,100,4);var fixedq=f.Number("Toplam sızma (L/s)",Num(d[5]),0,1e5,4);
+    var people=f.Number("Tasarım nüfusu",Num(stored[1]),0,1e8,0);var consumption=f.Number("Tüketim (L/kişi/gün)",Num(stored[2]),0,1e5,3);var returnRatio=f.Number("Atıksuya dönüş oranı",Num(stored[3]),0,1,4);var peak=f.Number("Pik katsayısı",Num(stored[4]),1,100,4);var infiltration=f.Number("Toplam sızma (L/s)",Num(stored[5]),0,1e5,4);
     f.Add("Yöntem",new Label(){Text="Q = N × tüketim × dönüş × pik / 86400 + sızma. Katsayılar kullanıcı girdisidir; kurum varsayımı değildir.",AutoSize=true});
     if(ShowBrandedDialog(f)!=DialogResult.OK)return;
-    a.Input.DirectLs=DemandMethods.Waste((double)people.Value,(double)use.Value,(double)ret.Value,(double)peak.Value,(double)fixedq.Value);SaveBasin(t,a);
-    StoreSetting(t,b,"W:"+a.Input.Id,F((double)people.Value),F((double)use.Value),F((double)ret.Value),F((double)peak.Value),F((double)fixedq.Value));
-    Doc.Editor.WriteMessage("\nHavza debisi: "+S(a.Input.DirectLs)+" L/s");
+    basin.Input.DirectLs=DemandMethods.Waste((double)people.Value,(double)consumption.Value,(double)returnRatio.Value,(double)peak.Value,(double)infiltration.Value);SaveBasin(t,basin);
+    StoreSetting(t,b,"W:"+basin.Input.Id,F((double)people.Value),F((double)consumption.Value),F((double)returnRatio.Value),F((double)peak.Value),F((double)infiltration.Value));
+    Doc.Editor.WriteMessage("\nHavza debisi: "+S(basin.Input.DirectLs)+" L/s");
    }
   }
   void ProfileBooks(PromptPointResult first,Transaction t,BlockTableRecord b,Model m){
-   double h=Ask("Yatay ölçek paydası",1000),v=Ask("Düşey ölçek paydası",100),maxl=Ask("Bir profil parçasındaki en fazla güzergâh uzunluğu (m)",300);
-   if(h<=0||v<=0||maxl<=0)throw new Exception("Ölçek ve uzunluk pozitif olmalı.");
-   double y=first.Value.Y;foreach(var g in m.Pipes.GroupBy(p=>p.Route).OrderBy(g=>g.Key)){
-    var ordered=Ordered(g.ToList());var sections=new List<List<Pipe>>();var cur=new List<Pipe>();double length=0;
-    foreach(var p in ordered){double pl=Length(m,p);if(pl>maxl)throw new Exception("Tek boru pafta sınırından uzun; araya baca ekleyin: "+PipeTitle(m,p));
-     if(cur.Count>0&&length+pl>maxl){sections.Add(cur);cur=new List<Pipe>();length=0;}cur.Add(p);length+=pl;}
-    if(cur.Count>0)sections.Add(cur);int counter=0;
-    foreach(var s in sections){var ids=s.SelectMany(p=>new[]{p.A,p.B}).Distinct();var nodes=ids.Select(k=>m.Nodes.First(n=>n.Key==k)).ToList();
-     double datum=Math.Floor(s.Min(p=>Math.Min(p.Za,p.Zb)))-2;var o=new DBPoint(new G.Point3d(first.Value.X,y,0));Add(t,b,o,"SB_VERI");
-     Put(o,"R",g.Key,F(datum),F(500/v),F(500/h),s.First().Key,s.Last().Key,(++counter).ToString());m.Profiles.Add(o);
-     double height=60+(nodes.Max(n=>n.Ground)-datum)*500/v;y-=height+30;
+   double horizontal=Ask("Yatay ölçek paydası",1000),vertical=Ask("Düşey ölçek paydası",100),maxLength=Ask("Bir profil parçasındaki en fazla güzergâh uzunluğu (m)",300);
+   if(horizontal<=0||vertical<=0||maxLength<=0)throw new Exception("Ölçek ve uzunluk pozitif olmalı.");
+   double y=first.Value.Y;foreach(var route in m.Pipes.GroupBy(p=>p.Route).OrderBy(g=>g.Key)){
+    var ordered=Ordered(route.ToList());var sections=new List<List<Pipe>>();var current=new List<Pipe>();double length=0;
+    foreach(var p in ordered){double pipeLength=Length(m,p);if(pipeLength>maxLength)throw new Exception("Tek boru pafta sınırından uzun; araya baca ekleyin: "+PipeTitle(m,p));
+     if(current.Count>0&&length+pipeLength>maxLength){sections.Add(current);current=new List<Pipe>();length=0;}current.Add(p);length+=pipeLength;}
+    if(current.Count>0)sections.Add(current);int counter=0;
+    foreach(var section in sections){var ids=section.SelectMany(p=>new[]{p.A,p.B}).Distinct();var nodes=ids.Select(k=>m.Nodes.First(n=>n.Key==k)).ToList();
+     double datum=Math.Floor(section.Min(p=>Math.Min(p.Za,p.Zb)))-2;var marker=new DBPoint(new G.Point3d(first.Value.X,y,0));Add(t,b,marker,"SB_VERI");
+     Put(marker,"R",route.Key,F(datum),F(500/vertical),F(500/horizontal),section.First().Key,section.Last().Key,(++counter).ToString());m.Profiles.Add(marker);
+     double height=60+(nodes.Max(n=>n.Ground)-datum)*500/vertical;y-=height+30;
     }
    }
    Doc.Editor.WriteMessage("\nProfil parçaları model alanına yerleştirildi. Ölçek tabanı 1/500; baskı için model pencerelerini seçin. Mevcut profiller korunur.");
