@@ -24,39 +24,39 @@ namespace Sebeke
   {
     static void FlowTriangle(Transaction t,BlockTableRecord b,Point3d tip,Point3d left,Point3d right,string layer,string key,bool useMask=true)
     {
-      Point2dCollection pt=new Point2dCollection(new[]{
+      Point2dCollection points=new Point2dCollection(new[]{
         new Point2d(tip.X,tip.Y),new Point2d(left.X,left.Y),new Point2d(right.X,right.Y),new Point2d(tip.X,tip.Y)});
       Wipeout mask=null;
       if(useMask){
-        mask=new Wipeout();mask.SetFrom(pt,Vector3d.ZAxis);Add(t,b,mask,layer);Put(mask,"L","ARROW_MASK",key);
+        mask=new Wipeout();mask.SetFrom(points,Vector3d.ZAxis);Add(t,b,mask,layer);Put(mask,"L","ARROW_MASK",key);
       }
-      var pl=new Polyline();pl.AddVertexAt(0,pt[0],0,0,0);pl.AddVertexAt(1,pt[1],0,0,0);pl.AddVertexAt(2,pt[2],0,0,0);
+      var pl=new Polyline();pl.AddVertexAt(0,points[0],0,0,0);pl.AddVertexAt(1,points[1],0,0,0);pl.AddVertexAt(2,points[2],0,0,0);
       pl.Closed=true;Add(t,b,pl,layer);Put(pl,"L","ARROW",key);
       var order=(DrawOrderTable)t.GetObject(b.DrawOrderTableId,OpenMode.ForWrite);
       order.MoveToTop(new ObjectIdCollection(mask==null?new[]{pl.ObjectId}:new[]{mask.ObjectId,pl.ObjectId}));
     }
     static void ClearDeletion(object sender,CommandEventArgs e)
-    {var d=sender as Document;if(d!=null)deletionSnapshots.Remove(d);}
+    {var doc=sender as Document;if(doc!=null)deletionSnapshots.Remove(doc);}
     static void BeforeCommand(object sender,CommandEventArgs e)
     {
       Log("Command",e.GlobalCommandName);
-      var d=sender as Document;if(d==null||busy)return;
+      var doc=sender as Document;if(doc==null||busy)return;
       if(e.GlobalCommandName.TrimStart('_','.').ToUpperInvariant()!="ERASE")return;
-      try{using(var t=d.Database.TransactionManager.StartTransaction()){
-        var m=Read(t,d.Database);deletionSnapshots[d]=new DeletionSnapshot{Nodes=m.Nodes,Pipes=m.Pipes};
-      }}catch(Exception ex){d.Editor.WriteMessage("\nBaca silme ön kontrolü: "+ex.Message);}
+      try{using(var t=doc.Database.TransactionManager.StartTransaction()){
+        var m=Read(t,doc.Database);deletionSnapshots[doc]=new DeletionSnapshot{Nodes=m.Nodes,Pipes=m.Pipes};
+      }}catch(Exception ex){doc.Editor.WriteMessage("\nBaca silme ön kontrolü: "+ex.Message);}
     }
-    static void RepairNativeDeletion(Document d)
+    static void RepairNativeDeletion(Document doc)
     {
-      DeletionSnapshot s;if(!deletionSnapshots.TryGetValue(d,out s))return;deletionSnapshots.Remove(d);
-      var erased=s.Nodes.Where(delegate(Node n){return n.Id.IsErased;}).ToList();if(erased.Count==0)return;
+      DeletionSnapshot snapshot;if(!deletionSnapshots.TryGetValue(doc,out snapshot))return;deletionSnapshots.Remove(doc);
+      var erased=snapshot.Nodes.Where(delegate(Node n){return n.Id.IsErased;}).ToList();if(erased.Count==0)return;
       var keys=new HashSet<string>(erased.Select(delegate(Node n){return n.Key;}));
-      using(var t=d.Database.TransactionManager.StartTransaction()){foreach(var n in erased)t.GetObject(n.Id,OpenMode.ForWrite,true).Erase(false);
-        foreach(var p in s.Pipes.Where(delegate(Pipe p){return keys.Contains(p.Key1) || keys.Contains(p.Key2);}))if(p.Id.IsErased)t.GetObject(p.Id,OpenMode.ForWrite,true).Erase(false);
-        using(var repair=d.Database.TransactionManager.StartTransaction()){try{var m=Read(repair,d.Database);var diameters=DiameterRelations(m);RemoveManholes(repair,Space(repair,d.Database),m,keys);
+      using(var t=doc.Database.TransactionManager.StartTransaction()){foreach(var n in erased)t.GetObject(n.Id,OpenMode.ForWrite,true).Erase(false);
+        foreach(var p in snapshot.Pipes.Where(delegate(Pipe p){return keys.Contains(p.Key1) || keys.Contains(p.Key2);}))if(p.Id.IsErased)t.GetObject(p.Id,OpenMode.ForWrite,true).Erase(false);
+        using(var repair=doc.Database.TransactionManager.StartTransaction()){try{var m=Read(repair,doc.Database);var diameters=DiameterRelations(m);RemoveManholes(repair,Space(repair,doc.Database),m,keys);
           GuardDiameterRelations(repair,m,diameters);SyncInverts(repair,m);repair.Commit();
-          d.Editor.WriteMessage("\n"+erased.Count+" baca silindi; komşu bacalar bağlandı. Hidrolik hesabı yenileyin.");}
-        catch(Exception ex){d.Editor.WriteMessage("\nBaca silinmedi, bağlantılar korundu: "+ex.Message);}}
+          doc.Editor.WriteMessage("\n"+erased.Count+" baca silindi; komşu bacalar bağlandı. Hidrolik hesabı yenileyin.");}
+        catch(Exception ex){doc.Editor.WriteMessage("\nBaca silinmedi, bağlantılar korundu: "+ex.Message);}}
         t.Commit();}
     }
     static void RemoveManholes(Transaction t,BlockTableRecord b,Model m,IEnumerable<string> keys)
@@ -84,9 +84,9 @@ namespace Sebeke
           basin.Input.Pipes=basin.Input.Pipes.Where(delegate(string p){return p!=first.Key && p!=last.Key;}).Concat(new[]{created.Key}).Distinct().ToList();
           SaveBasin(t,basin);}
         foreach(var profile in m.Profiles){
-          var d=ProfileData(profile);bool touched=false;
-          for(int i=5;i<Math.Min(7,d.Length);i++) if(d[i]==first.Key || d[i]==last.Key){d[i]=created.Key;touched=true;}
-          if(touched)Put(profile,d);
+          var data=ProfileData(profile);bool touched=false;
+          for(int i=5;i<Math.Min(7,data.Length);i++) if(data[i]==first.Key || data[i]==last.Key){data[i]=created.Key;touched=true;}
+          if(touched)Put(profile,data);
         }
         t.GetObject(first.Id,OpenMode.ForWrite).Erase();t.GetObject(last.Id,OpenMode.ForWrite).Erase();
         t.GetObject(node.Id,OpenMode.ForWrite).Erase();m.Pipes.Remove(first);m.Pipes.Remove(last);m.Nodes.Remove(node);

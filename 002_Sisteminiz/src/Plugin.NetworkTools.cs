@@ -13,25 +13,25 @@ namespace Sebeke {
    var s=ReadDrawSettings(t);
    using(var f=new Fields(poly?"Polyline → hat ayarları":"Yeni hat ayarları")){
     f.Height=650;
-    var gr=f.Number("Varsayılan kapak kotu",s.Ground,-10000,100000,3);
+    var ground=f.Number("Varsayılan kapak kotu",s.Ground,-10000,100000,3);
     var depth=f.Number("Başlangıç derinliği m",s.Depth,.01,1000,2);
     var dia=f.Number("İç çap mm",s.Diameter,1,20000,0);
     var mat=f.String("Boru malzemesi",s.Material);
     var prefix=f.String("Hat ön eki",s.Prefix);
     var ndPrefix=f.String("Baca ön eki",s.NodePrefix);
-    var rev=f.Flag("Mansaptan menbaya çiz",s.Reverse);
+    var reverse=f.Flag("Mansaptan menbaya çiz",s.Reverse);
     var spacing=f.Number("Polyline en fazla aralık m",s.Spacing,1,10000,1);spacing.Enabled=poly;
     f.Add("Otomatik ad",new Label{Text="Örn. A-01, A-02… Kullanılmış adlar tekrarlanmaz. Ayarlar bu çizimde saklanır.",AutoSize=true});
     if(ShowBrandedDialog(f)!=DialogResult.OK)return null;
-    s.Ground=(double)gr.Value;s.Depth=(double)depth.Value;s.Diameter=(double)dia.Value;s.Spacing=(double)spacing.Value;
-    s.Material=mat.Text.Trim();s.Prefix=prefix.Text.Trim().TrimEnd('-');s.NodePrefix=ndPrefix.Text.Trim().TrimEnd('-');s.Reverse=rev.Checked;
+    s.Ground=(double)ground.Value;s.Depth=(double)depth.Value;s.Diameter=(double)dia.Value;s.Spacing=(double)spacing.Value;
+    s.Material=mat.Text.Trim();s.Prefix=prefix.Text.Trim().TrimEnd('-');s.NodePrefix=ndPrefix.Text.Trim().TrimEnd('-');s.Reverse=reverse.Checked;
     s.Name=NumberedName(m.Pipes.Select(p=>p.Route),s.Prefix);NumberedName(new string[0],s.NodePrefix);
     return s;
    }
   }
-  static void SaveDrawSettings(Transaction t,BlockTableRecord b,DrawDefaults o){
-   StoreSetting(t,b,"DRAW08",F(o.Ground),F(o.Depth),F(o.Diameter),F(o.Spacing),o.Prefix,o.Material,o.Reverse?"1":"0");
-   StoreSetting(t,b,"NAMING",o.NodePrefix);}
+  static void SaveDrawSettings(Transaction t,BlockTableRecord b,DrawDefaults settings){
+   StoreSetting(t,b,"DRAW08",F(settings.Ground),F(settings.Depth),F(settings.Diameter),F(settings.Spacing),settings.Prefix,settings.Material,settings.Reverse?"1":"0");
+   StoreSetting(t,b,"NAMING",settings.NodePrefix);}
   static List<Node> LogicalNodes(Model m){
    var result=new List<Node>();var seen=new HashSet<string>();
    Action<Node> visit=null;
@@ -47,12 +47,12 @@ namespace Sebeke {
     var start=f.Number("Başlangıç numarası",1,1,1000000,0);
     f.Add("Sıra",new Label{Text="Mansaptan menbaya; önce ana hat, sonra yan kollar. Her baca bir kez numaralanır; bağlantı kimlikleri korunur.",AutoSize=true});
     if(ShowBrandedDialog(f)!=DialogResult.OK)return;
-    var prefix0=prefix.Text.Trim().TrimEnd('-');NumberedName(new string[0],prefix0);
+    var nodePrefix=prefix.Text.Trim().TrimEnd('-');NumberedName(new string[0],nodePrefix);
     var nodes=LogicalNodes(m);var table=new DataTable();table.Columns.Add("Eski ad");table.Columns.Add("Yeni ad");
-    for(int i=0;i<nodes.Count;i++)table.Rows.Add(nodes[i].Name,prefix0+"-"+((int)start.Value+i).ToString("00"));
+    for(int i=0;i<nodes.Count;i++)table.Rows.Add(nodes[i].Name,nodePrefix+"-"+((int)start.Value+i).ToString("00"));
     if(!Preview("Baca numara değişiklikleri",table,"Tüm bacalar bu sırayla yeniden adlandırılacak.",true))return;
     for(int i=0;i<nodes.Count;i++){nodes[i].Name=(string)table.Rows[i][1];SaveNode(t,nodes[i]);}
-    StoreSetting(t,b,"NAMING",prefix0);}});
+    StoreSetting(t,b,"NAMING",nodePrefix);}});
   }
   [CommandMethod("SBHATLAR")] public void RouteManager(){
    if(!RequireLicense())return;
@@ -63,18 +63,18 @@ namespace Sebeke {
     try{var grid=new DataGridView{Dock=DockStyle.Fill,DataSource=table,AllowUserToAddRows=false,AllowUserToDeleteRows=false,AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill};
      var apply=new Button{Text="İsimleri uygula",Dock=DockStyle.Bottom,Height=40};
      f.Controls.Add(grid);f.Controls.Add(apply);
-     f.Shown+=(x,y)=>{foreach(DataGridViewColumn c in grid.Columns)if(c.Name!="Yeni hat adı")c.ReadOnly=true;};
-     apply.Click+=(a,o)=>{
+     f.Shown+=(s,e)=>{foreach(DataGridViewColumn c in grid.Columns)if(c.Name!="Yeni hat adı")c.ReadOnly=true;};
+     apply.Click+=(s,e)=>{
       grid.EndEdit();
       f.DialogResult=DialogResult.OK;};
      if(ShowBrandedDialog(f)!=DialogResult.OK)return;
-     var ren=table.Rows.Cast<DataRow>().ToDictionary(r=>(string)r[0],r=>Convert.ToString(r[1]).Trim());
-     RenameRouteState(t,ren);
-     foreach(var p in m.Pipes){p.Route=ren[p.Route];SavePipe(t,p);}
-     foreach(var d in m.Profiles){var data=ProfileData(d);if(ren.ContainsKey(data[1])){data[1]=ren[data[1]];Put(d,data);}}
+     var renames=table.Rows.Cast<DataRow>().ToDictionary(r=>(string)r[0],r=>Convert.ToString(r[1]).Trim());
+     RenameRouteState(t,renames);
+     foreach(var p in m.Pipes){p.Route=renames[p.Route];SavePipe(t,p);}
+     foreach(var profile in m.Profiles){var data=ProfileData(profile);if(renames.ContainsKey(data[1])){data[1]=renames[data[1]];Put(profile,data);}}
     }finally{if(f!=null)f.Dispose();}});
   }
-  static void ReportIssues(List<ProjectIssue>issues){if(issues.Count==0)return;Doc.Editor.WriteMessage("\nDüzenleme uygulanabilir; "+issues.Count+" kontrol uyarısı (ayrıntı: SBHATALAR).");foreach(var i in issues.Take(15))Doc.Editor.WriteMessage("\n• "+i.Element+": "+i.Message);}
+  static void ReportIssues(List<ProjectIssue>issues){if(issues.Count==0)return;Doc.Editor.WriteMessage("\nDüzenleme uygulanabilir; "+issues.Count+" kontrol uyarısı (ayrıntı: SBHATALAR).");foreach(var issue in issues.Take(15))Doc.Editor.WriteMessage("\n• "+issue.Element+": "+issue.Message);}
   static List<ProjectIssue> SafeAudit(Transaction t,Model m){try{return Audit(t,m,Criteria(t));}catch(System.Exception ex){return new List<ProjectIssue>{new ProjectIssue(ObjectId.Null,"Uyarı","Kontrol",ex.Message)};}}
   static List<DesignProposal> RelaxedElevations(Model m,DesignCriteria c){
    var edges=DesignInput(m);
@@ -82,10 +82,10 @@ namespace Sebeke {
     var results=NetworkEngine.Calculate(m.Nodes.Select(n=>n.Key),DiameterEdges(m),new List<BasinInput>());
     var proposed=new Dictionary<string,DesignProposal>();
     foreach(var r in results){
-     var p=m.Pipes.First(x=>x.Key==r.Key);var u=m.Node(p.A);var d=m.Node(p.B);
-     double limit=p.LockA?p.Za:u.Ground-c.MinCover-p.Diameter/1000-c.Wall;
-     var set=m.Pipes.Where(o=>o.B==u.Key).ToList();if(!p.LockA&&set.Count>0)limit=Math.Min(limit,set.Min(o=>o.Zb));
-     double zb=p.LockB?p.Zb:Math.Min(d.Ground-c.MinCover-p.Diameter/1000-c.Wall,limit-c.MinSlope*Length(m,p));
+     var p=m.Pipes.First(x=>x.Key==r.Key);var upstream=m.Node(p.A);var downstream=m.Node(p.B);
+     double limit=p.LockA?p.Za:upstream.Ground-c.MinCover-p.Diameter/1000-c.Wall;
+     var inflows=m.Pipes.Where(o=>o.B==upstream.Key).ToList();if(!p.LockA&&inflows.Count>0)limit=Math.Min(limit,inflows.Min(o=>o.Zb));
+     double zb=p.LockB?p.Zb:Math.Min(downstream.Ground-c.MinCover-p.Diameter/1000-c.Wall,limit-c.MinSlope*Length(m,p));
      if(p.LockB&&!p.LockA)limit=Math.Max(limit,zb+c.MinSlope*Length(m,p));
      proposed[p.Key]=new DesignProposal{Key=p.Key,Za=limit,Zb=zb};}
     Doc.Editor.WriteMessage("\nKatı kriter çözümü bulunamadı; kilitleri koruyan öneri hazırlanıyor: "+ex.Message);
@@ -95,25 +95,25 @@ namespace Sebeke {
    if(changed.Count==0)return;
    var nodes=LogicalNodes(m);nodes.Reverse();
    foreach(var node in nodes){
-    var inp=m.Pipes.Where(p=>p.B==node.Key).ToList();var outs=m.Pipes.Where(p=>p.A==node.Key).ToList();
-    if(!inp.Any(p=>changed.Contains(p.Key))&&!outs.Any(p=>changed.Contains(p.Key)))continue;
-    var groupIn=inp.Where(p=>p.LockB).ToList();if(groupIn.Count==0)groupIn=inp;
-    double zi=groupIn.Count>0?groupIn.Min(p=>p.Zb+(old.ContainsKey(p.Key)?old[p.Key]:p.Diameter)/1000):outs.Min(p=>p.Za+(old.ContainsKey(p.Key)?old[p.Key]:p.Diameter)/1000);
-    foreach(var p in inp.Concat(outs)){
+    var incoming=m.Pipes.Where(p=>p.B==node.Key).ToList();var outgoing=m.Pipes.Where(p=>p.A==node.Key).ToList();
+    if(!incoming.Any(p=>changed.Contains(p.Key))&&!outgoing.Any(p=>changed.Contains(p.Key)))continue;
+    var groupIn=incoming.Where(p=>p.LockB).ToList();if(groupIn.Count==0)groupIn=incoming;
+    double crown=groupIn.Count>0?groupIn.Min(p=>p.Zb+(old.ContainsKey(p.Key)?old[p.Key]:p.Diameter)/1000):outgoing.Min(p=>p.Za+(old.ContainsKey(p.Key)?old[p.Key]:p.Diameter)/1000);
+    foreach(var p in incoming.Concat(outgoing)){
      if (crownScope!=null && !crownScope.Contains(p.Key)) continue;
-     bool own=p.A==node.Key;double target=zi-p.Diameter/1000;
-     bool locked=own?p.LockA:p.LockB;double current=own?p.Za:p.Zb;
+     bool atStart=p.A==node.Key;double target=crown-p.Diameter/1000;
+     bool locked=atStart?p.LockA:p.LockB;double current=atStart?p.Za:p.Zb;
      if(locked&&Math.Abs(current-target)>0.0000001){Doc.Editor.WriteMessage("\nÜst iç kot hizalama uyarısı: "+node.Name+" / "+p.Route+" kot kilidi korunuyor.");continue;}
-     if(own)p.Za=target;else p.Zb=target;if(persist)SavePipe(t,p);
+     if(atStart)p.Za=target;else p.Zb=target;if(persist)SavePipe(t,p);
     }}
   }
   static void DeletePipes(Transaction t,Model m,List<Pipe> selected,bool removeOrphans){
    var keys=new HashSet<string>(selected.Select(p=>p.Key));var touched=new HashSet<string>(selected.SelectMany(p=>new[]{p.A,p.B}));
    foreach(var p in selected){t.GetObject(p.Id,OpenMode.ForWrite).Erase();m.Pipes.Remove(p);}
    foreach(var basin in m.Basins.Where(b=>b.Input.Pipes.Any(keys.Contains))){basin.Input.Pipes.RemoveAll(keys.Contains);SaveBasin(t,basin);if(basin.Input.Pipes.Count==0)Doc.Editor.WriteMessage("\n"+basin.Input.Name+": havzanın boru ataması kalmadı; SBATAMA ile düzenleyin.");}
-   foreach(var d in m.Profiles.ToList()){var data=ProfileData(d);
-    if(!m.Pipes.Any(p=>p.Route==data[1])){d.UpgradeOpen();d.Erase();m.Profiles.Remove(d);}
-    else if(data.Skip(5).Take(2).Any(keys.Contains))Put(d,data.Take(5).ToArray());}
+   foreach(var profile in m.Profiles.ToList()){var data=ProfileData(profile);
+    if(!m.Pipes.Any(p=>p.Route==data[1])){profile.UpgradeOpen();profile.Erase();m.Profiles.Remove(profile);}
+    else if(data.Skip(5).Take(2).Any(keys.Contains))Put(profile,data.Take(5).ToArray());}
    if(removeOrphans)foreach(var n in m.Nodes.Where(n=>touched.Contains(n.Key)&&!m.Pipes.Any(p=>p.A==n.Key||p.B==n.Key)).ToList()){t.GetObject(n.Id,OpenMode.ForWrite).Erase();m.Nodes.Remove(n);}
   }
   [CommandMethod("SBSIL")] public void DeleteElements(){
@@ -133,6 +133,6 @@ namespace Sebeke {
      if(MessageBox.Show(p.Name+" elemanı silinsin mi?","Silme",MessageBoxButtons.YesNo)!=DialogResult.Yes)return;
      DeletePipes(t,m,new List<Pipe>{p},false);}});
   }
-  [CommandMethod("SBKROKI")] public void Sketch(){if(!RequireLicense())return;var p=Doc.Editor.GetPoint("\nŞematik kroki başlangıcı: ");if(p.Status!=PromptStatus.OK)return;Run((t,b,m)=>LayoutDraft(t,m,new Point3d(p.Value.X,p.Value.Y,0)));}
+  [CommandMethod("SBKROKI")] public void Sketch(){if(!RequireLicense())return;var start=Doc.Editor.GetPoint("\nŞematik kroki başlangıcı: ");if(start.Status!=PromptStatus.OK)return;Run((t,b,m)=>LayoutDraft(t,m,new Point3d(start.Value.X,start.Value.Y,0)));}
  }
 }

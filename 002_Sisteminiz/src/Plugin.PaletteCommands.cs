@@ -46,9 +46,9 @@ namespace Sebeke
             if (!RequireLicense()) return;
             Run((t, b, m) =>
             {
-                DBPoint rain = Setting(t, "RAIN"); double[] v = rain == null ? new double[0] : Data(rain).Skip(1).Select(Num).ToArray();
+                DBPoint rain = Setting(t, "RAIN"); double[] stored = rain == null ? new double[0] : Data(rain).Skip(1).Select(Num).ToArray();
                 var table = new DataTable(); table.Columns.Add("Süre dk", typeof(double)); table.Columns.Add("Şiddet mm/h", typeof(double));
-                for (int i = 0; i + 1 < v.Length; i += 2) table.Rows.Add(v[i], v[i + 1]);
+                for (int i = 0; i + 1 < stored.Length; i += 2) table.Rows.Add(stored[i], stored[i + 1]);
                 using (var f = new Form { Text = "IDF yağış senaryosu", Width = 520, Height = 520, StartPosition = FormStartPosition.CenterParent })
                 {
                     var grid = new DataGridView { Dock = DockStyle.Fill, DataSource = table, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
@@ -58,7 +58,7 @@ namespace Sebeke
                 }
                 var rows = table.Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Deleted && !(r[0] is DBNull) && !(r[1] is DBNull)).ToList();
                 if (rows.Count == 0) { if (rain != null) { rain.UpgradeOpen(); rain.Erase(); } Note("IDF senaryosu kaldırıldı; sabit yağış şiddeti kullanılır."); return; }
-                double[] d = rows.Select(r => (double)r[0]).ToArray(), q = rows.Select(r => (double)r[1]).ToArray(); DemandMethods.Intensity(d[0], d, q);
+                double[] durations = rows.Select(r => (double)r[0]).ToArray(), intensities = rows.Select(r => (double)r[1]).ToArray(); DemandMethods.Intensity(durations[0], durations, intensities);
                 StoreSetting(t, b, "RAIN", rows.SelectMany(r => new[] { F((double)r[0]), F((double)r[1]) }).ToArray());
                 Note("IDF senaryosu kaydedildi: " + rows.Count + " nokta. Yağmursuyu debileri süreye bağlı hesaplanır.");
             });
@@ -68,22 +68,22 @@ namespace Sebeke
         public void RouteColors()
         {
             if (!RequireLicense()) return;
-            Document d = Doc; RouteView v; if (!routeViews.TryGetValue(d, out v)) routeViews[d] = v = new RouteView();
-            v.Enabled = !v.Enabled; if (visualHooks.Add(d)) d.CommandEnded += (s, e) => PaintRoutes(d);
-            PaintRoutes(d); d.Editor.Regen();
-            Note(v.Enabled ? "Geçici hat renkleri açık; çizimdeki renkler değişmez. Kapatmak için SBHATRENK." : "Geçici hat renkleri kapalı.");
+            Document doc = Doc; RouteView view; if (!routeViews.TryGetValue(doc, out view)) routeViews[doc] = view = new RouteView();
+            view.Enabled = !view.Enabled; if (visualHooks.Add(doc)) doc.CommandEnded += (s, e) => PaintRoutes(doc);
+            PaintRoutes(doc); doc.Editor.Regen();
+            Note(view.Enabled ? "Geçici hat renkleri açık; çizimdeki renkler değişmez. Kapatmak için SBHATRENK." : "Geçici hat renkleri kapalı.");
         }
         // The colour of every pipe, manhole and label of each route, kept per route as the drawing changes.
-        static void PaintRoutes(Document d)
+        static void PaintRoutes(Document doc)
         {
-            RouteView v; if (!routeViews.TryGetValue(d, out v) || !v.Enabled) return;
-            v.Drawables.Clear();
-            using (var t = d.Database.TransactionManager.StartTransaction())
-                foreach (var pair in RouteObjects(t, Read(t, d.Database)))
+            RouteView view; if (!routeViews.TryGetValue(doc, out view) || !view.Enabled) return;
+            view.Drawables.Clear();
+            using (var t = doc.Database.TransactionManager.StartTransaction())
+                foreach (var pair in RouteObjects(t, Read(t, doc.Database)))
                 {
-                    string route = pair.Value.OrderBy(r => r).FirstOrDefault(); Color c; if (route == null) continue;
-                    if (!v.Colors.TryGetValue(route, out c)) { do c = Color.FromColorIndex(ColorMethod.ByAci, (short)v.Random.Next(1, 255)); while (v.Colors.ContainsValue(c) && v.Colors.Count < 254); v.Colors[route] = c; }
-                    v.Drawables[pair.Key] = c;
+                    string route = pair.Value.OrderBy(r => r).FirstOrDefault(); Color color; if (route == null) continue;
+                    if (!view.Colors.TryGetValue(route, out color)) { do color = Color.FromColorIndex(ColorMethod.ByAci, (short)view.Random.Next(1, 255)); while (view.Colors.ContainsValue(color) && view.Colors.Count < 254); view.Colors[route] = color; }
+                    view.Drawables[pair.Key] = color;
                 }
         }
         // SBHATYONET: the routes of both systems in one table: shown on the plan or hidden, named along their pipes or not;
@@ -108,10 +108,10 @@ namespace Sebeke
                 using (dialog.form)
                 {
                     var grid = new DataGridView { Dock = DockStyle.Fill, DataSource = state.table, AllowUserToAddRows = false, AllowUserToDeleteRows = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
-                    var h = new RouteTableHandlers { dialog = dialog, state = state, grid = grid }; h.finish = h.Finish; grid.DataBindingComplete += h.OnBound;
+                    var handlers = new RouteTableHandlers { dialog = dialog, state = state, grid = grid }; handlers.finish = handlers.Finish; grid.DataBindingComplete += handlers.OnBound;
                     var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 48 };
-                    foreach (var x in new[] { Tuple.Create("Uygula", (EventHandler)h.OnOk), Tuple.Create("Seç ve göster", (EventHandler)h.OnSelect), Tuple.Create("Tümünü göster", (EventHandler)h.OnShowAll), Tuple.Create("Hat adlarını gizle", (EventHandler)h.OnHideNames) })
-                    { var button = new Button { Text = x.Item1, AutoSize = true }; button.Click += x.Item2; buttons.Controls.Add(button); }
+                    foreach (var entry in new[] { Tuple.Create("Uygula", (EventHandler)handlers.OnOk), Tuple.Create("Seç ve göster", (EventHandler)handlers.OnSelect), Tuple.Create("Tümünü göster", (EventHandler)handlers.OnShowAll), Tuple.Create("Hat adlarını gizle", (EventHandler)handlers.OnHideNames) })
+                    { var button = new Button { Text = entry.Item1, AutoSize = true }; button.Click += entry.Item2; buttons.Controls.Add(button); }
                     dialog.form.Controls.Add(grid); dialog.form.Controls.Add(buttons);
                     if (ShowBrandedDialog(dialog.form) != DialogResult.OK) return;
                 }
