@@ -39,22 +39,22 @@ namespace Sebeke
             var rainBasins=basins.Select(h=>new BasinInput{Id=h.Id,Name=h.Name,Kind=h.Kind,AreaM2=h.AreaM2,DirectLs=h.DirectLs,Runoff=h.Runoff,IntensityMmH=1,DurationMin=1,Pipes=new List<string>(h.Pipes)}).ToList();
             var results=NetworkEngine.Calculate(nodes,edges,rainBasins);
             var byId=edges.ToDictionary(e=>e.Id);
-            var rain=nodes.ToDictionary(n=>n,n=>0.0);
+            var upstreamArea=nodes.ToDictionary(n=>n,n=>0.0);
             var duration=nodes.ToDictionary(n=>n,n=>0.0);
-            var area=new HashSet<string>();
+            var reached=new HashSet<string>();
             foreach(var r in results)
             {
                 var local=0.0;var maxDuration=0.0;
-                foreach(var h in basins.Where(h=>h.Kind=="Yagmur"&&h.Pipes.Contains(r.Pipe.Id)))
+                foreach(var basin in basins.Where(h=>h.Kind=="Yagmur"&&h.Pipes.Contains(r.Pipe.Id)))
                 {
-                    if(!NetworkEngine.Finite(h.DurationMin)||h.DurationMin<=0)throw new InvalidOperationException("Yüzeysel giriş süresi pozitif olmalı: "+h.Name);
-                    local+=h.AreaM2*h.Runoff*r.Pipe.Length/h.Pipes.Sum(k=>byId[k].Length);
-                    maxDuration=Math.Max(maxDuration,h.DurationMin);
-                    area.Add(r.Pipe.From);
+                    if(!NetworkEngine.Finite(basin.DurationMin)||basin.DurationMin<=0)throw new InvalidOperationException("Yüzeysel giriş süresi pozitif olmalı: "+basin.Name);
+                    local+=basin.AreaM2*basin.Runoff*r.Pipe.Length/basin.Pipes.Sum(k=>byId[k].Length);
+                    maxDuration=Math.Max(maxDuration,basin.DurationMin);
+                    reached.Add(r.Pipe.From);
                 }
-                if(!area.Contains(r.Pipe.From)){if(ensure!=null){ensure(r.Pipe,r.TotalLs);r.Hydraulic=NetworkEngine.Hydraulics(r.Pipe,r.TotalLs);}continue;}
-                area.Add(r.Pipe.To);
-                var totalArea=rain[r.Pipe.From]+local;rain[r.Pipe.To]+=totalArea;
+                if(!reached.Contains(r.Pipe.From)){if(ensure!=null){ensure(r.Pipe,r.TotalLs);r.Hydraulic=NetworkEngine.Hydraulics(r.Pipe,r.TotalLs);}continue;}
+                reached.Add(r.Pipe.To);
+                var totalArea=upstreamArea[r.Pipe.From]+local;upstreamArea[r.Pipe.To]+=totalArea;
                 var pathDuration=Math.Max(duration[r.Pipe.From],maxDuration);
                 if(totalArea<=0)
                 {
@@ -64,24 +64,24 @@ namespace Sebeke
                     r.RainDuration=pathDuration;r.RainIntensity=DemandMethods.Intensity(Math.Max(pathDuration,durations[0]),durations,intensities);
                     duration[r.Pipe.To]=Math.Max(duration[r.Pipe.To],pathDuration);continue;
                 }
-                var d=Math.Max(pathDuration,durations[0]);
+                var rainMinutes=Math.Max(pathDuration,durations[0]);
                 var solved=false;HydraulicResult hydraulic=null;var intensity=0.0;
                 for(var pass=0;pass<100;pass++)
                 {
-                    intensity=DemandMethods.Intensity(d,durations,intensities);
+                    intensity=DemandMethods.Intensity(rainMinutes,durations,intensities);
                     var q=totalArea*intensity/3600.0;
                     if(ensure!=null)ensure(r.Pipe,q);
                     hydraulic=NetworkEngine.Hydraulics(r.Pipe,q);
                     if(!NetworkEngine.Finite(hydraulic.Velocity)||hydraulic.Velocity<=0||!string.IsNullOrEmpty(hydraulic.Warning))throw new InvalidOperationException("Yağış süresi çözümü için geçerli serbest akım gerekli: "+r.Pipe.Route);
                     var next=pathDuration+r.Pipe.Length/hydraulic.Velocity/60.0;
-                    if(Math.Abs(next-d)<0.00001){solved=true;break;}
-                    d=(d+next)/2;
+                    if(Math.Abs(next-rainMinutes)<0.00001){solved=true;break;}
+                    rainMinutes=(rainMinutes+next)/2;
                 }
                 if(!solved)throw new InvalidOperationException("Yağış süresi iterasyonu yakınsamadı: "+r.Pipe.Route);
-                r.RainDuration=d;r.RainIntensity=intensity;
-                r.LocalLs=local*intensity/3600.0;r.UpstreamLs=rain[r.Pipe.From]*intensity/3600.0;r.TotalLs=r.LocalLs+r.UpstreamLs;
+                r.RainDuration=rainMinutes;r.RainIntensity=intensity;
+                r.LocalLs=local*intensity/3600.0;r.UpstreamLs=upstreamArea[r.Pipe.From]*intensity/3600.0;r.TotalLs=r.LocalLs+r.UpstreamLs;
                 r.Hydraulic=hydraulic;
-                duration[r.Pipe.To]=Math.Max(duration[r.Pipe.To],d);
+                duration[r.Pipe.To]=Math.Max(duration[r.Pipe.To],rainMinutes);
             }
             return results;
         }

@@ -8,8 +8,8 @@ namespace Sebeke
         public double MinSlope = 0.003, MaxSlope = 0.15, MinCover = 1, MaxDepth = 6, Wall = 0.05, MinVelocity = 0.5, MaxVelocity = 5, MaxFill = .8, SampleStep = 5;
         public void Validate()
         {
-            double[] c = { MinSlope, MaxSlope, MinCover, MaxDepth, Wall, MinVelocity, MaxVelocity, MaxFill, SampleStep };
-            if (c.Any(v => !NetworkEngine.Finite(v)) || MinSlope <= 0 || MaxSlope < MinSlope || MinCover < 0 || MaxDepth <= MinCover || Wall < 0 || MinVelocity < 0 || MaxVelocity <= MinVelocity || MaxFill <= 0 || MaxFill > 1 || SampleStep <= 0)
+            double[] values = { MinSlope, MaxSlope, MinCover, MaxDepth, Wall, MinVelocity, MaxVelocity, MaxFill, SampleStep };
+            if (values.Any(v => !NetworkEngine.Finite(v)) || MinSlope <= 0 || MaxSlope < MinSlope || MinCover < 0 || MaxDepth <= MinCover || Wall < 0 || MinVelocity < 0 || MaxVelocity <= MinVelocity || MaxFill <= 0 || MaxFill > 1 || SampleStep <= 0)
                 throw new InvalidOperationException("Tasarım sınırları geçersiz.");
         }
     }

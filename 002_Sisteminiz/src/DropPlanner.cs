@@ -51,16 +51,16 @@ namespace Sebeke
                         {
                             if (zb>=lo-1e-8 && zb<=hi+1e-8)
                             {
-                                var reaches=new List<DropReach>(); double out2=zb; State cur=s;
+                                var reaches=new List<DropReach>(); double outlet=zb; State cur=s;
                                 for(int k=n;k>=1;k--)
                                 {
-                                    double upper=Math.Min(cur.Hi,out2+maxSlope*run); double inv=Math.Max(upper,Math.Max(cur.Lo,out2+minSlope*run));
-                                    reaches.Add(new DropReach{Start=(k-1)*run,End=k*run,Za=inv,Zb=out2});
-                                    if(k>1){ out2=cur.Drop?Math.Max(cur.InLo,inv+minDrop):inv; if(out2>cur.InHi+1e-7 || (cur.Drop && out2-inv>maxDrop+1e-7)) throw new InvalidOperationException("Düşü geri çözüm hatası."); cur=cur.Parent; }
+                                    double upper=Math.Min(cur.Hi,outlet+maxSlope*run); double inlet=Math.Max(upper,Math.Max(cur.Lo,outlet+minSlope*run));
+                                    reaches.Add(new DropReach{Start=(k-1)*run,End=k*run,Za=inlet,Zb=outlet});
+                                    if(k>1){ outlet=cur.Drop?Math.Max(cur.InLo,inlet+minDrop):inlet; if(outlet>cur.InHi+1e-7 || (cur.Drop && outlet-inlet>maxDrop+1e-7)) throw new InvalidOperationException("Düşü geri çözüm hatası."); cur=cur.Parent; }
                                 }
                                 reaches.Reverse();
-                                bool ok2=true; foreach(var r in reaches) for(int j=0;j<=10;j++){ double f=j/10.0; if(!ok(r.Start+(r.End-r.Start)*f,r.Za+(r.Zb-r.Za)*f)) ok2=false; }
-                                if(ok2) return reaches;
+                                bool allFit=true; foreach(var r in reaches) for(int j=0;j<=10;j++){ double f=j/10.0; if(!ok(r.Start+(r.End-r.Start)*f,r.Za+(r.Zb-r.Za)*f)) allFit=false; }
+                                if(allFit) return reaches;
                             }
                         }
                         else

@@ -45,14 +45,14 @@ namespace Sebeke
             for (var i = 0; i < edges.Count; i++)
             {
                 var e = edges[i];
-                var total = e.DiameterMm / 1000.0 + criteria.Wall;
-                upper[2 * i] = e.LockA ? e.Za : e.GroundA - criteria.MinCover - total;
-                upper[2 * i + 1] = e.LockB ? e.Zb : e.GroundB - criteria.MinCover - total;
+                var pipeHeight = e.DiameterMm / 1000.0 + criteria.Wall;
+                upper[2 * i] = e.LockA ? e.Za : e.GroundA - criteria.MinCover - pipeHeight;
+                upper[2 * i + 1] = e.LockB ? e.Zb : e.GroundB - criteria.MinCover - pipeHeight;
                 lower[2 * i] = e.LockA ? e.Za : e.GroundA - criteria.MaxDepth;
                 lower[2 * i + 1] = e.LockB ? e.Zb : e.GroundB - criteria.MaxDepth;
                 if (!NetworkEngine.Finite(e.GroundA) || !NetworkEngine.Finite(e.GroundB)) throw new InvalidOperationException("Geçersiz kapak kotu.");
-                if (e.LockA && (e.GroundA - e.Za < total + criteria.MinCover - 1e-8 || e.GroundA - e.Za > criteria.MaxDepth + 1e-8) ||
-                    e.LockB && (e.GroundB - e.Zb < total + criteria.MinCover - 1e-8 || e.GroundB - e.Zb > criteria.MaxDepth + 1e-8))
+                if (e.LockA && (e.GroundA - e.Za < pipeHeight + criteria.MinCover - 1e-8 || e.GroundA - e.Za > criteria.MaxDepth + 1e-8) ||
+                    e.LockB && (e.GroundB - e.Zb < pipeHeight + criteria.MinCover - 1e-8 || e.GroundB - e.Zb > criteria.MaxDepth + 1e-8))
                     throw new InvalidOperationException("Kilitli kot örtü/derinlik sınırı dışında: " + e.Key);
                 constraints.Add(new Constraint(2 * i, 2 * i + 1, -(e.MinSlope13 > 0 ? e.MinSlope13 : criteria.MinSlope) * e.Length));
                 constraints.Add(new Constraint(2 * i + 1, 2 * i, (e.MaxSlope13 > 0 ? e.MaxSlope13 : criteria.MaxSlope) * e.Length));

@@ -10,7 +10,7 @@ namespace Sebeke
         static void Require(bool condition, string message) { if (!condition) throw new InvalidOperationException(message); }
         public static List<EdgeResult> Calculate(IEnumerable<string> nodeIds, List<EdgeInput> edges, List<BasinInput> basins)
         {
-            var node=nodeIds.ToList(); Require(node.Distinct().Count()==node.Count,"Baca kimlikleri yineleniyor; kopyalanmış elemanları düzeltin."); var ids=new HashSet<string>(node);
+            var nodeList=nodeIds.ToList(); Require(nodeList.Distinct().Count()==nodeList.Count,"Baca kimlikleri yineleniyor; kopyalanmış elemanları düzeltin."); var ids=new HashSet<string>(nodeList);
             Require(edges.Select(e=>e.Id).Distinct().Count()==edges.Count,"Boru kimlikleri yineleniyor.");
             foreach (var e in edges){Require(ids.Contains(e.From)&&ids.Contains(e.To),"Eksik baca bağlantısı: "+e.Route);Require(e.From!=e.To,"Boru aynı bacaya dönüyor.");Require(Finite(e.Length)&&e.Length>.000001,"Sıfır/geçersiz boru uzunluğu: "+e.Route);Require(Finite(e.DiameterMm)&&e.DiameterMm>0&&Finite(e.Roughness)&&e.Roughness>0,"Çap ve pürüzlülük pozitif olmalı.");Require(Finite(e.UpInvert)&&Finite(e.DownInvert),"Geçersiz uç kotu.");}
             Require(!edges.GroupBy(e=>e.From).Any(g=>g.Count()>1),"Bir bacadan birden çok mansap çıkışı var. Dal şebeke hesabı akış bölünmesini desteklemez.");
@@ -20,12 +20,12 @@ namespace Sebeke
                 Require(b.Kind=="Atiksu"||b.Kind=="Yagmur","Bilinmeyen havza türü.");Require(Finite(b.AreaM2)&&b.AreaM2>0,"Havza alanı pozitif olmalı: "+b.Name);Require(Finite(b.DirectLs)&&b.DirectLs>=0,"Havza debisi negatif/geçersiz: "+b.Name);if(b.Kind=="Yagmur")Require(Finite(b.Runoff)&&b.Runoff>=0&&b.Runoff<=1&&Finite(b.IntensityMmH)&&b.IntensityMmH>0&&Finite(b.DurationMin)&&b.DurationMin>0,"Yağış girdileri geçersiz: "+b.Name);
                 Require(b.Pipes.Count>0,"Boru atanmamış havza: "+b.Name);Require(b.Pipes.Distinct().Count()==b.Pipes.Count,"Havzada yinelenen boru ataması: "+b.Name);Require(b.Pipes.All(byId.ContainsKey),"Havzanın atanmış borusu silinmiş: "+b.Name+". Yeniden boru atayın.");double length=b.Pipes.Sum(id=>byId[id].Length);foreach(var p in b.Pipes) local[p]+=b.FlowLs*byId[p].Length/length;
             }
-            var incoming=ids.ToDictionary(n=>n,n=>0); var upstream=ids.ToDictionary(n=>n,n=>0.0); var from=edges.ToDictionary(e=>e.From); foreach(var e in edges) incoming[e.To]++;
+            var incoming=ids.ToDictionary(n=>n,n=>0); var upstream=ids.ToDictionary(n=>n,n=>0.0); var byFrom=edges.ToDictionary(e=>e.From); foreach(var e in edges) incoming[e.To]++;
             var queue=new Queue<string>(ids.Where(n=>incoming[n]==0)); var results=new List<EdgeResult>();
-            while(queue.Count>0){var n=queue.Dequeue();EdgeInput e; if(!from.TryGetValue(n,out e))continue;double total=upstream[n]+local[e.Id];var r=new EdgeResult{Pipe=e,LocalLs=local[e.Id],UpstreamLs=upstream[n],TotalLs=total,Hydraulic=Hydraulics(e,total)};results.Add(r);upstream[e.To]+=total;if(--incoming[e.To]==0)queue.Enqueue(e.To);}            
+            while(queue.Count>0){var n=queue.Dequeue();EdgeInput e; if(!byFrom.TryGetValue(n,out e))continue;double total=upstream[n]+local[e.Id];var r=new EdgeResult{Pipe=e,LocalLs=local[e.Id],UpstreamLs=upstream[n],TotalLs=total,Hydraulic=Hydraulics(e,total)};results.Add(r);upstream[e.To]+=total;if(--incoming[e.To]==0)queue.Enqueue(e.To);}            
             Require(results.Count==edges.Count,"Şebekede çevrim var; akış yönlerini düzeltin.");
-            var coll=ids.ToDictionary(n=>n,n=>new HashSet<string>()); foreach(var r in results){var set=new HashSet<string>(coll[r.Pipe.From]);foreach(var b in basins.Where(b=>b.Pipes.Contains(r.Pipe.Id)))set.Add(b.Kind);Require(set.Count<=1,"Atıksu ve yağmursuyu aynı hatta birleşiyor: "+r.Pipe.Route);coll[r.Pipe.To].UnionWith(set);}
-            Require(!coll.Values.Any(set=>set.Count>1),"Atıksu ve yağmursuyu ortak çıkış bacasında birleşiyor.");
+            var kinds=ids.ToDictionary(n=>n,n=>new HashSet<string>()); foreach(var r in results){var set=new HashSet<string>(kinds[r.Pipe.From]);foreach(var b in basins.Where(b=>b.Pipes.Contains(r.Pipe.Id)))set.Add(b.Kind);Require(set.Count<=1,"Atıksu ve yağmursuyu aynı hatta birleşiyor: "+r.Pipe.Route);kinds[r.Pipe.To].UnionWith(set);}
+            Require(!kinds.Values.Any(set=>set.Count>1),"Atıksu ve yağmursuyu ortak çıkış bacasında birleşiyor.");
             return results;
         }
         public static double Area(double d,double ratio){if(ratio<=0)return 0;if(ratio>=1)return Math.PI*d*d/4;var a=2*Math.Acos(1-2*ratio);return d*d*(a-Math.Sin(a))/8;}

@@ -31,14 +31,14 @@ namespace Sebeke
             var edges = source.ToList();
             if (!edges.Any(e => e.Id == first) || !edges.Any(e => e.Id == last)) throw new InvalidOperationException("Aralık uçları bulunamadı.");
             bool fork = false;
-            Func<string, string, List<string>> walk = delegate (string a, string b)
+            Func<string, string, List<string>> walk = delegate (string startId, string endId)
             {
                 var route = new List<string>();
-                var e = edges.First(x => x.Id == a);
+                var e = edges.First(x => x.Id == startId);
                 while (e != null && !route.Contains(e.Id))
                 {
                     route.Add(e.Id);
-                    if (e.Id == b) return route;
+                    if (e.Id == endId) return route;
                     var next = edges.Where(x => x.From == e.To).ToList();
                     if (next.Count > 1) { fork = true; return null; }
                     e = next.FirstOrDefault();

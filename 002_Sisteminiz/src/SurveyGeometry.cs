@@ -8,16 +8,16 @@ namespace Sebeke
         public static double SegmentDistance(SurveyPoint a, SurveyPoint b, SurveyPoint c, SurveyPoint d, out double t, out double u)
         {
             if (Crossing(a, b, c, d, out t, out u)) return 0;
-            var best = double.MaxValue; double bt = 0, bu = 0;
+            var best = double.MaxValue; double bestT = 0, bestU = 0;
             Action<SurveyPoint,SurveyPoint,SurveyPoint,bool,double> less = (p, s, e, onFirst, endRatio) =>
             {
                 double dx = e.X - s.X, dy = e.Y - s.Y, den = dx*dx + dy*dy;
                 double r = den < 1e-20 ? 0 : Math.Max(0, Math.Min(1, ((p.X - s.X) * dx + (p.Y - s.Y) * dy) / den));
                 double ex = s.X + r * dx - p.X, ey = s.Y + r * dy - p.Y, d2 = ex*ex + ey*ey;
-                if (d2 < best) { best = d2; bt = onFirst ? endRatio : r; bu = onFirst ? r : endRatio; }
+                if (d2 < best) { best = d2; bestT = onFirst ? endRatio : r; bestU = onFirst ? r : endRatio; }
             };
             less(a, c, d, true, 0); less(b, c, d, true, 1); less(c, a, b, false, 0); less(d, a, b, false, 1);
-            t = bt; u = bu; return Math.Sqrt(best);
+            t = bestT; u = bestU; return Math.Sqrt(best);
         }
 
         public static double Cross(SurveyPoint a, SurveyPoint b, SurveyPoint c)

@@ -61,7 +61,7 @@ namespace Sebeke
                 var edges=new Dictionary<string,int[]>();
                 foreach(Tri t in bad)
                 {
-                    Tri x=t; foreach(int[] e in new[]{new[]{x.A,x.B},new[]{x.B,x.C},new[]{x.C,x.A}})
+                    Tri tri=t; foreach(int[] e in new[]{new[]{tri.A,tri.B},new[]{tri.B,tri.C},new[]{tri.C,tri.A}})
                     {
                         string key=Math.Min(e[0],e[1])+":"+Math.Max(e[0],e[1]);
                         if(edges.ContainsKey(key)) edges.Remove(key); else edges[key]=e;
@@ -165,20 +165,20 @@ namespace Sebeke
                 Y1=faces.Max(f=>Math.Max(f.A.Y,Math.Max(f.B.Y,f.C.Y)))
             };
             if(faces.Count<=12) { result.Items=faces; return result; }
-            bool x=result.X1-result.X0>=result.Y1-result.Y0;
-            var ordered=faces.OrderBy(f=>x?f.A.X+f.B.X+f.C.X:f.A.Y+f.B.Y+f.C.Y).ToList();
+            bool alongX=result.X1-result.X0>=result.Y1-result.Y0;
+            var ordered=faces.OrderBy(f=>alongX?f.A.X+f.B.X+f.C.X:f.A.Y+f.B.Y+f.C.Y).ToList();
             int half=ordered.Count/2;
             result.Left=MakeBox(ordered.Take(half).ToList(),depth+1);
             result.Right=MakeBox(ordered.Skip(half).ToList(),depth+1);
             return result;
         }
-        private static IEnumerable<SurveyTriangle> SearchBox(Box b,double x,double y)
+        private static IEnumerable<SurveyTriangle> SearchBox(Box box,double x,double y)
         {
-            if(b==null) yield break; double tol=1e-8*Math.Max(1,Math.Max(b.X1-b.X0,b.Y1-b.Y0));
-            if(x<b.X0-tol||x>b.X1+tol||y<b.Y0-tol||y>b.Y1+tol) yield break;
-            if(b.Items!=null){foreach(SurveyTriangle f in b.Items)yield return f;yield break;}
-            foreach(SurveyTriangle f in SearchBox(b.Left,x,y))yield return f;
-            foreach(SurveyTriangle f in SearchBox(b.Right,x,y))yield return f;
+            if(box==null) yield break; double tol=1e-8*Math.Max(1,Math.Max(box.X1-box.X0,box.Y1-box.Y0));
+            if(x<box.X0-tol||x>box.X1+tol||y<box.Y0-tol||y>box.Y1+tol) yield break;
+            if(box.Items!=null){foreach(SurveyTriangle f in box.Items)yield return f;yield break;}
+            foreach(SurveyTriangle f in SearchBox(box.Left,x,y))yield return f;
+            foreach(SurveyTriangle f in SearchBox(box.Right,x,y))yield return f;
         }
         private int indexedCount=-1;
         private IEnumerable<SurveyTriangle> QueryFaces(double x,double y)
