@@ -37,7 +37,7 @@ namespace Sebeke
         private sealed class jz
         {
             public System.Windows.Forms.Form f;
-            public void bun(object a, System.EventArgs e) => f.DialogResult = System.Windows.Forms.DialogResult.OK;
+            public void bun(object s, System.EventArgs e) => f.DialogResult = System.Windows.Forms.DialogResult.OK;
         }
         private sealed class ka
         {
@@ -226,12 +226,12 @@ namespace Sebeke
         private sealed class kz
         {
             public Gssoft.Gscad.DatabaseServices.ObjectId id;
-            public bool bwg(Plugin.ParcelEdge p) => p.Id == id;
+            public bool bwg(Plugin.ParcelEdge e) => e.Id == id;
         }
         private sealed class lc
         {
             public Gssoft.Gscad.DatabaseServices.ObjectId id;
-            public bool bwh(Plugin.ParcelNode p) => p.Id == id;
+            public bool bwh(Plugin.ParcelNode n) => n.Id == id;
         }
         private sealed class ld
         {
@@ -347,18 +347,18 @@ namespace Sebeke
             public bool bxt(Plugin.ParcelEdge p) => p.A == original[p.Key];
             public bool bxu(Plugin.ParcelNode n) => n.Key == z.Key;
             public bool bxv(Plugin.ParcelEdge p) => p.A == z.Key && p.B == c.Key;
-            public bool bxw(Plugin.ParcelNode n) => persisted.Nodes.Any(p => p.Key == n.Key);
-            public bool bxx(Plugin.ParcelEdge n) => persisted.Edges.Any(p => p.Key == n.Key && p.A == n.A && p.B == n.B);
+            public bool bxw(Plugin.ParcelNode n) => persisted.Nodes.Any(x => x.Key == n.Key);
+            public bool bxx(Plugin.ParcelEdge e) => persisted.Edges.Any(x => x.Key == e.Key && x.A == e.A && x.B == e.B);
         }
         private sealed class ly
         {
             public string system;
             public void byc(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model m)
             {
-                bool a = Plugin.Shown(t, Plugin.Doc.Database, "AT");
-                bool c = Plugin.Shown(t, Plugin.Doc.Database, "YS");
-                if (system == "AT") a = !a; else c = !c;
-                Plugin.WriteRaw(t, Plugin.Doc.Database, "BSH_SYS_VISIBLE12", new string[] { a ? "1" : "0", c ? "1" : "0" });
+                bool wasteShown = Plugin.Shown(t, Plugin.Doc.Database, "AT");
+                bool rainShown = Plugin.Shown(t, Plugin.Doc.Database, "YS");
+                if (system == "AT") wasteShown = !wasteShown; else rainShown = !rainShown;
+                Plugin.WriteRaw(t, Plugin.Doc.Database, "BSH_SYS_VISIBLE12", new string[] { wasteShown ? "1" : "0", rainShown ? "1" : "0" });
                 Plugin.SystemLayers(t, Plugin.Doc.Database);
             }
         }

@@ -14,7 +14,7 @@ namespace Sebeke
         static void Run(Action<Transaction, BlockTableRecord, Model> action) { Run(Doc, action); }
         static void Run(Document d, Action<Transaction, BlockTableRecord, Model> action)
         {
-            if (d == null) return; bool old = busy; busy = true;
+            if (d == null) return; bool wasBusy = busy; busy = true;
             try
             {
                 using (d.LockDocument())
@@ -27,7 +27,7 @@ namespace Sebeke
             }
             catch (OperationCanceledException) { }
             catch (System.Exception ex) { Log("Run", ex.ToString()); Notice(ex.Message); }
-            finally { busy = old; }
+            finally { busy = wasBusy; }
         }
         static void Refresh(Document d) { Run(d, null); }
         // Redraws every label, profile and sketch of the model that changed since the last drawing.

@@ -22,13 +22,13 @@ namespace Sebeke
             {
                 Pipe p = m.Pipes.FirstOrDefault(x => x.Id == id);
                 if (p == null) return;
-                PromptPointResult s = Doc.Editor.GetPoint("\nProfil yerleşim başlangıcı: ");
-                if (s.Status != PromptStatus.OK) return;
-                double z = Ask("Referans kotu", Standards.Datum(m.Pipes.Where(q => q.Route == p.Route).Select(q => q.Zb))), d = Ask("Düşey ölçek paydası (1/100 için 100)", 100), yy = Ask("Yatay ölçek paydası (1/1000 için 1000)", 1000);
-                if (d <= 0 || yy <= 0) throw new Exception("Büyütme pozitif olmalı.");
-                DBPoint o = new DBPoint(new Point3d(s.Value.X, s.Value.Y, 0));
-                Add(t, b, o, "SB_VERI");
-                Put(o, "R", p.Route, F(z), F(500 / d), F(500 / yy));
+                PromptPointResult start = Doc.Editor.GetPoint("\nProfil yerleşim başlangıcı: ");
+                if (start.Status != PromptStatus.OK) return;
+                double datum = Ask("Referans kotu", Standards.Datum(m.Pipes.Where(q => q.Route == p.Route).Select(q => q.Zb))), vertical = Ask("Düşey ölçek paydası (1/100 için 100)", 100), horizontal = Ask("Yatay ölçek paydası (1/1000 için 1000)", 1000);
+                if (vertical <= 0 || horizontal <= 0) throw new Exception("Büyütme pozitif olmalı.");
+                DBPoint marker = new DBPoint(new Point3d(start.Value.X, start.Value.Y, 0));
+                Add(t, b, marker, "SB_VERI");
+                Put(marker, "R", p.Route, F(datum), F(500 / vertical), F(500 / horizontal));
             }
         }
         private sealed class LineReader
@@ -91,8 +91,8 @@ namespace Sebeke
             {
                 Line l = (Line)fetcher.t.GetObject(p.Id, OpenMode.ForRead);
                 Point3d a = m.Nodes.First(v => v.Key == p.A).P, b = m.Nodes.First(v => v.Key == p.B).P;
-                Vector3d n = (b - a).GetNormal();
-                return (l.StartPoint - a).CrossProduct(n).Length < 1e-8 && (l.EndPoint - a).CrossProduct(n).Length < 1e-8
+                Vector3d axis = (b - a).GetNormal();
+                return (l.StartPoint - a).CrossProduct(axis).Length < 1e-8 && (l.EndPoint - a).CrossProduct(axis).Length < 1e-8
                 && l.StartPoint.DistanceTo(a) < Length(m, p) && l.EndPoint.DistanceTo(b) < Length(m, p);
             }
         }
@@ -106,7 +106,7 @@ namespace Sebeke
                 if (n != null)
                 {
                     using (Fields f = new Fields("Baca özellikleri — " + n.Name)) { var name = f.String("Baca numarası", n.Name); var ground = f.Number("Zemin kotu (m)", n.Ground, -10000, 100000, 3); var auto = f.Flag("Kapak kotunu araziden güncelle", n.GroundAuto); var inv = f.Number("Referans taban kotu (m)", n.Invert, -10000, 100000, 3); var dep = DepthField(f, "↕ Baca derinliği (m)", () => ground.Value, inv); ground.ValueChanged += (s, e) => dep.Value = ground.Value - inv.Value; f.Add("Bağlı uç kotları", new Label { Text = "Kilitli uçlar korunur; diğerleri kot farkıyla ötelenir.", AutoSize = true }); if (ShowBrandedDialog(f) != DialogResult.OK) return;
-                    if (string.IsNullOrWhiteSpace(name.Text) || m.Nodes.Any(x => x.Key != n.Key && x.Name == name.Text.Trim())) throw new Exception("Baca numarası boş veya kullanımda."); var d = (double)inv.Value - n.Invert; n.Name = name.Text.Trim(); n.GroundAuto = auto.Checked; n.GroundStatus = auto.Checked ? "Yenilenecek" : "Manuel"; n.Ground = (double)ground.Value; n.Invert = (double)inv.Value; SaveNode(t, n); foreach (var e in m.Pipes.Where(x => x.A == n.Key || x.B == n.Key)) { if (e.A == n.Key && !e.LockA) e.Za += d; if (e.B == n.Key && !e.LockB) e.Zb += d; SavePipe(t, e); } }
+                    if (string.IsNullOrWhiteSpace(name.Text) || m.Nodes.Any(x => x.Key != n.Key && x.Name == name.Text.Trim())) throw new Exception("Baca numarası boş veya kullanımda."); var shift = (double)inv.Value - n.Invert; n.Name = name.Text.Trim(); n.GroundAuto = auto.Checked; n.GroundStatus = auto.Checked ? "Yenilenecek" : "Manuel"; n.Ground = (double)ground.Value; n.Invert = (double)inv.Value; SaveNode(t, n); foreach (var q in m.Pipes.Where(x => x.A == n.Key || x.B == n.Key)) { if (q.A == n.Key && !q.LockA) q.Za += shift; if (q.B == n.Key && !q.LockB) q.Zb += shift; SavePipe(t, q); } }
                 }
                 else if (p != null) { using (Fields f = new Fields("Boru özellikleri — " + p.Route)) { var route = f.String("Hat / kol adı", p.Route); var dia = f.Number("İç çap (mm)", p.Diameter, 1, 20000, 1); var pipeType = f.String("Boru tipi (ör. BB)", p.Material); var manning = f.Number("Manning n (kullanıcı girdisi)", p.N, 0.001, 1, 4); var za = f.Number("Menba taban kotu (m)", p.Za, -10000, 100000, 3); var zb = f.Number("Mansap taban kotu (m)", p.Zb, -10000, 100000, 3); DepthField(f, "↕ Menba derinliği (m)", () => (decimal)m.Nodes.First(v => v.Key == p.A).Ground, za); DepthField(f, "↕ Mansap derinliği (m)", () => (decimal)m.Nodes.First(v => v.Key == p.B).Ground, zb); var la = f.Flag("Menba kotunu kilitle", p.LockA); var lb = f.Flag("Mansap kotunu kilitle", p.LockB); za.Enabled = !la.Checked; zb.Enabled = !lb.Checked; la.CheckedChanged += (s, e) => za.Enabled = !la.Checked; lb.CheckedChanged += (s, e) => zb.Enabled = !lb.Checked; if (ShowBrandedDialog(f) != DialogResult.OK) return; if (string.IsNullOrWhiteSpace(route.Text)) throw new Exception("Hat adı boş olamaz."); p.Material = pipeType.Text.Trim(); p.Route = route.Text.Trim(); if (!p.LockDiameter) p.Diameter = (double)dia.Value; p.N = (double)manning.Value; if (!p.LockA || !la.Checked) p.Za = (double)za.Value; if (!p.LockB || !lb.Checked) p.Zb = (double)zb.Value; p.LockA = la.Checked; p.LockB = lb.Checked; SavePipe(t, p); } }
                 else throw new Exception("Bir şebeke elemanı seçin.");
@@ -119,27 +119,27 @@ namespace Sebeke
             {
                 Pipe p = ResolvePipe(t, m, id);
                 if (p == null) return;
-                PromptKeywordOptions o = new PromptKeywordOptions(
+                PromptKeywordOptions options = new PromptKeywordOptions(
     "\nKapsam [Hat/Boru] <Hat>: ");
-                o.Keywords.Add("Hat");
-                o.Keywords.Add("Boru");
-                o.Keywords.Default = "Hat";
-                o.AllowNone = true;
-                PromptResult r = Doc.Editor.GetKeywords(o);
+                options.Keywords.Add("Hat");
+                options.Keywords.Add("Boru");
+                options.Keywords.Default = "Hat";
+                options.AllowNone = true;
+                PromptResult r = Doc.Editor.GetKeywords(options);
                 if (r.Status == PromptStatus.Cancel) return;
-                foreach (Pipe c in m.Pipes.Where(x => r.StringResult ==
+                foreach (Pipe pipe in m.Pipes.Where(x => r.StringResult ==
     "Boru" ? x.Key == p.Key : x.Route == p.Route))
                 {
-                    var oldA = c.A;
-                    c.A = c.B;
-                    c.B = oldA;
-                    var oldZ = c.Za;
-                    c.Za = c.Zb;
-                    c.Zb = oldZ;
-                    bool oldLock = c.LockA;
-                    c.LockA = c.LockB;
-                    c.LockB = oldLock;
-                    SavePipe(t, c);
+                    var oldA = pipe.A;
+                    pipe.A = pipe.B;
+                    pipe.B = oldA;
+                    var oldZ = pipe.Za;
+                    pipe.Za = pipe.Zb;
+                    pipe.Zb = oldZ;
+                    bool oldLock = pipe.LockA;
+                    pipe.LockA = pipe.LockB;
+                    pipe.LockB = oldLock;
+                    SavePipe(t, pipe);
                 }
             }
         }
@@ -148,11 +148,11 @@ namespace Sebeke
             public ObjectId id;
             public void Edit(Transaction t, BlockTableRecord b, Model m)
             {
-                Polyline p = (Polyline)t.GetObject(id, OpenMode.ForRead); ValidateBoundary(p); Basin b2 = m.Basins.FirstOrDefault(candidate => candidate.Id == id) ?? new Basin { Id = id, Input = new BasinInput { Id = Guid.NewGuid().ToString("N"), Name = "H" + (m.Basins.Count + 1), AreaM2 = p.Area } }; BasinInput h = b2.Input;
-                bool timedRain = Setting(t, "RAIN") != null; using (Fields f = new Fields("Havza özellikleri")) { f.Height = 650; var name = f.String("Havza adı", h.Name); var kind = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList }; kind.Items.AddRange(new object[] { "Atıksu — doğrudan debi", "Yağmursuyu — proje yağış yöntemi" }); kind.SelectedIndex = Active(t, Doc.Database) == "YS" ? 1 : 0; kind.Enabled = false; f.Add("Sistem / yöntem", kind); f.Add("Sınır alanı (m²)", new Label { Text = p.Area.ToString("N2") }); var q = f.Number("Atıksu toplam debisi (L/s)", h.DirectLs, 0, 1e7, 3); var c = f.Number("Yağmursuyu akış katsayısı C", h.Runoff, 0, 1, 3); var intensity = f.Number("Sabit yağış şiddeti (mm/h)", h.IntensityMmH, .001, 100000, 3); var duration = f.Number(timedRain ? "Yüzeysel giriş süresi (dakika)" : "Senaryo süresi (dakika)", h.DurationMin, .001, 100000, 2); Action enabled = () => { q.Enabled = kind.SelectedIndex == 0; c.Enabled = duration.Enabled = kind.SelectedIndex == 1; intensity.Enabled = kind.SelectedIndex == 1 && !timedRain; }; kind.SelectedIndexChanged += (s, e) => enabled(); enabled(); f.Add("Hesap sınırı", new Label { Text = timedRain ? "IDF proje tablosundan alınır. Süre alanı bu havzanın yüzeysel giriş süresidir." : "Sabit yağış: aynı şiddet ve süre. Süreye bağlı yöntem için SBYAGIS.", AutoSize = true });
+                Polyline boundary = (Polyline)t.GetObject(id, OpenMode.ForRead); ValidateBoundary(boundary); Basin basin = m.Basins.FirstOrDefault(candidate => candidate.Id == id) ?? new Basin { Id = id, Input = new BasinInput { Id = Guid.NewGuid().ToString("N"), Name = "H" + (m.Basins.Count + 1), AreaM2 = boundary.Area } }; BasinInput input = basin.Input;
+                bool timedRain = Setting(t, "RAIN") != null; using (Fields f = new Fields("Havza özellikleri")) { f.Height = 650; var name = f.String("Havza adı", input.Name); var kind = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList }; kind.Items.AddRange(new object[] { "Atıksu — doğrudan debi", "Yağmursuyu — proje yağış yöntemi" }); kind.SelectedIndex = Active(t, Doc.Database) == "YS" ? 1 : 0; kind.Enabled = false; f.Add("Sistem / yöntem", kind); f.Add("Sınır alanı (m²)", new Label { Text = boundary.Area.ToString("N2") }); var flow = f.Number("Atıksu toplam debisi (L/s)", input.DirectLs, 0, 1e7, 3); var runoff = f.Number("Yağmursuyu akış katsayısı C", input.Runoff, 0, 1, 3); var intensity = f.Number("Sabit yağış şiddeti (mm/h)", input.IntensityMmH, .001, 100000, 3); var duration = f.Number(timedRain ? "Yüzeysel giriş süresi (dakika)" : "Senaryo süresi (dakika)", input.DurationMin, .001, 100000, 2); Action enabled = () => { flow.Enabled = kind.SelectedIndex == 0; runoff.Enabled = duration.Enabled = kind.SelectedIndex == 1; intensity.Enabled = kind.SelectedIndex == 1 && !timedRain; }; kind.SelectedIndexChanged += (s, e) => enabled(); enabled(); f.Add("Hesap sınırı", new Label { Text = timedRain ? "IDF proje tablosundan alınır. Süre alanı bu havzanın yüzeysel giriş süresidir." : "Sabit yağış: aynı şiddet ve süre. Süreye bağlı yöntem için SBYAGIS.", AutoSize = true });
                     if (ShowBrandedDialog(f) != DialogResult.OK) return;
                     if (string.IsNullOrWhiteSpace(name.Text)) throw new Exception("Havza adı boş olamaz.");
-                    h.Name = name.Text.Trim(); h.Kind = kind.SelectedIndex == 1 ? "Yagmur" : "Atiksu"; h.AreaM2 = p.Area; h.DirectLs = (double)q.Value; h.Runoff = (double)c.Value; h.IntensityMmH = (double)intensity.Value; h.DurationMin = (double)duration.Value; SaveBasin(t, b2); Doc.Editor.WriteMessage("\nHavza kaydedildi. Boru ataması: SBATAMA."); }
+                    input.Name = name.Text.Trim(); input.Kind = kind.SelectedIndex == 1 ? "Yagmur" : "Atiksu"; input.AreaM2 = boundary.Area; input.DirectLs = (double)flow.Value; input.Runoff = (double)runoff.Value; input.IntensityMmH = (double)intensity.Value; input.DurationMin = (double)duration.Value; SaveBasin(t, basin); Doc.Editor.WriteMessage("\nHavza kaydedildi. Boru ataması: SBATAMA."); }
             }
         }
         private sealed class BasinAssignment
@@ -160,7 +160,7 @@ namespace Sebeke
             public ObjectId id;
             public void Assign(Transaction t, BlockTableRecord b, Model m)
             {
-                Basin b2 = m.Basins.FirstOrDefault(h => h.Id == id) ?? throw new Exception("Önce SBHAVZA ile havza tanımlayın."); PromptSelectionResult s = Doc.Editor.GetSelection(new PromptSelectionOptions { MessageForAdding = "\nDebi dağıtılacak boruları seçin (önceki atama değiştirilir): " }, new SelectionFilter(new[] { new TypedValue((int)DxfCode.Start, "LINE") })); if (s.Status != PromptStatus.OK) return; List<String> keys = new List<string>(); foreach (ObjectId x in s.Value.GetObjectIds()) { Pipe p = ResolvePipe(t, m, x); if (p != null && !keys.Contains(p.Key)) keys.Add(p.Key); } if (keys.Count == 0) throw new Exception("Şebeke borusu seçilmedi."); b2.Input.Pipes = keys; SaveBasin(t, b2); Doc.Editor.WriteMessage("\n" + keys.Count + " boruya uzunluk oranında atama kaydedildi.");
+                Basin basin = m.Basins.FirstOrDefault(h => h.Id == id) ?? throw new Exception("Önce SBHAVZA ile havza tanımlayın."); PromptSelectionResult selection = Doc.Editor.GetSelection(new PromptSelectionOptions { MessageForAdding = "\nDebi dağıtılacak boruları seçin (önceki atama değiştirilir): " }, new SelectionFilter(new[] { new TypedValue((int)DxfCode.Start, "LINE") })); if (selection.Status != PromptStatus.OK) return; List<String> keys = new List<string>(); foreach (ObjectId picked in selection.Value.GetObjectIds()) { Pipe p = ResolvePipe(t, m, picked); if (p != null && !keys.Contains(p.Key)) keys.Add(p.Key); } if (keys.Count == 0) throw new Exception("Şebeke borusu seçilmedi."); basin.Input.Pipes = keys; SaveBasin(t, basin); Doc.Editor.WriteMessage("\n" + keys.Count + " boruya uzunluk oranında atama kaydedildi.");
             }
         }
         private sealed class EdgeInputBuilder
@@ -207,7 +207,7 @@ namespace Sebeke
         private sealed class CalloutMover
         {
             public PromptEntityResult r;
-            public void Move(Transaction t, BlockTableRecord b, Model m) { Node n = m.Nodes.FirstOrDefault(a => a.Id == r.ObjectId); if (n == null) { string[] x = Data((Entity)t.GetObject(r.ObjectId, OpenMode.ForRead)); if (x != null && x.Length >= 3 && x[1] == "CALLOUT") n = m.Nodes.FirstOrDefault(a => a.Key == x[2]); } if (n == null) throw new Exception("Baca gövdesi / numara dairesi seçilmeli."); var p = Doc.Editor.GetPoint("\nNumara dairesinin yeni merkezi: "); if (p.Status != PromptStatus.OK) return; n.LabelX = p.Value.X - n.P.X; n.LabelY = p.Value.Y - n.P.Y; SaveNode(t, n); }
+            public void Move(Transaction t, BlockTableRecord b, Model m) { Node n = m.Nodes.FirstOrDefault(a => a.Id == r.ObjectId); if (n == null) { string[] data = Data((Entity)t.GetObject(r.ObjectId, OpenMode.ForRead)); if (data != null && data.Length >= 3 && data[1] == "CALLOUT") n = m.Nodes.FirstOrDefault(a => a.Key == data[2]); } if (n == null) throw new Exception("Baca gövdesi / numara dairesi seçilmeli."); var p = Doc.Editor.GetPoint("\nNumara dairesinin yeni merkezi: "); if (p.Status != PromptStatus.OK) return; n.LabelX = p.Value.X - n.P.X; n.LabelY = p.Value.Y - n.P.Y; SaveNode(t, n); }
         }
         private sealed partial class ObjectScope
         {

@@ -61,9 +61,9 @@ namespace Sebeke
                 AcceptButton = ok; CancelButton = cancel;
             }
             public void Add(string label, Control c) { table.RowStyles.Add(new RowStyle(SizeType.Absolute, c is TextBox && ((TextBox)c).Multiline ? 140 : (c is Label && c.AutoSize ? 88 : 44))); table.Controls.Add(new Label { Text = label, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }, 0, row); c.Dock = DockStyle.Fill; table.Controls.Add(c, 1, row++); }
-            public NumericUpDown Number(string label, double value, double min, double max, int digits) { NumericUpDown n = new NumericUpDown { Minimum = (decimal)min, Maximum = (decimal)max, DecimalPlaces = digits, Value = (decimal)Math.Max(min, Math.Min(max, value)), Increment = digits > 0 ? new decimal(1, 0, 0, false, 2) : new decimal(1) }; Add(label, n); return n; }
-            public TextBox String(string label, string value) { TextBox t = new TextBox { Text = value, MaxLength = 100 }; Add(label, t); return t; }
-            public CheckBox Flag(string label, bool value) { CheckBox c = new CheckBox { Checked = value }; Add(label, c); return c; }
+            public NumericUpDown Number(string label, double value, double min, double max, int digits) { NumericUpDown box = new NumericUpDown { Minimum = (decimal)min, Maximum = (decimal)max, DecimalPlaces = digits, Value = (decimal)Math.Max(min, Math.Min(max, value)), Increment = digits > 0 ? new decimal(1, 0, 0, false, 2) : new decimal(1) }; Add(label, box); return box; }
+            public TextBox String(string label, string value) { TextBox box = new TextBox { Text = value, MaxLength = 100 }; Add(label, box); return box; }
+            public CheckBox Flag(string label, bool value) { CheckBox box = new CheckBox { Checked = value }; Add(label, box); return box; }
             public bool Checked { get { return table.Controls.OfType<CheckBox>().Select(c => c.Checked).LastOrDefault(); } }
         }
         private class Point3dHolder { public Point3d P; }
@@ -128,11 +128,11 @@ namespace Sebeke
             public InvertJig(List<Point3d> points, double[] stations, double vs, double datum, double baseY, double tolerance) { Points = points; Stations = stations; Vs = vs; Datum = datum; BaseY = baseY; Tolerance = tolerance; Current = points.LastOrDefault(); }
             protected override SamplerStatus Sampler(JigPrompts prompts)
             {
-                JigPromptPointOptions o = new JigPromptPointOptions(Points.Count == 0 ? "\nYeni akar çizgisinin ilk noktası: " : "\nSonraki nokta veya [Dusu], bitirmek için Enter: ");
-                o.UserInputControls = UserInputControls.Accept3dCoordinates;
-                if (Points.Count >= 2) o.UserInputControls |= UserInputControls.UseBasePointElevation;
-                if (Points.Count > 0) { o.Keywords.Add("Dusu"); o.UseBasePoint = true; o.BasePoint = Points.Last(); }
-                PromptPointResult r = prompts.AcquirePoint(o);
+                JigPromptPointOptions options = new JigPromptPointOptions(Points.Count == 0 ? "\nYeni akar çizgisinin ilk noktası: " : "\nSonraki nokta veya [Dusu], bitirmek için Enter: ");
+                options.UserInputControls = UserInputControls.Accept3dCoordinates;
+                if (Points.Count >= 2) options.UserInputControls |= UserInputControls.UseBasePointElevation;
+                if (Points.Count > 0) { options.Keywords.Add("Dusu"); options.UseBasePoint = true; options.BasePoint = Points.Last(); }
+                PromptPointResult r = prompts.AcquirePoint(options);
                 if (r.Status == PromptStatus.Keyword) { RequestedDrop = (r.StringResult == "Dusu"); return SamplerStatus.Cancel; }
                 if (r.Status == PromptStatus.None) { Finished = true; return SamplerStatus.Cancel; }
                 if (r.Status != PromptStatus.OK) return SamplerStatus.Cancel;
@@ -147,8 +147,8 @@ namespace Sebeke
                 Point3d[] pts = Points.Concat(new[] { Current }).ToArray();
                 for (int i = 1; i < pts.Length; i++) { draw.SubEntityTraits.Color = (short)(Math.Abs(pts[i].X - pts[i-1].X) < .0000001 ? 1 : 3); draw.Geometry.WorldLine(pts[i-1], pts[i]); }
                 if (Points.Count > 0) { double drop = (Points.Last().Y - Current.Y) / Vs;
-                    using (DBText t = new DBText { Position = Current + new Vector3d(.5, .5, 0), Height = .8, TextString = Math.Abs(Current.X - Points.Last().X) < .0000001 ? "Düşü: " + drop.ToString("0.000") + " m" : "Akar: " + (Datum + (Current.Y - BaseY) / Vs).ToString("0.000") })
-                        draw.Geometry.Draw(t); }
+                    using (DBText text = new DBText { Position = Current + new Vector3d(.5, .5, 0), Height = .8, TextString = Math.Abs(Current.X - Points.Last().X) < .0000001 ? "Düşü: " + drop.ToString("0.000") + " m" : "Akar: " + (Datum + (Current.Y - BaseY) / Vs).ToString("0.000") })
+                        draw.Geometry.Draw(text); }
                 return true;
             }
         }

@@ -16,18 +16,18 @@ namespace Sebeke
             var m = new Model(); BlockTableRecord b = Space(t, db); m.Drawing = b.ObjectId;
             foreach (ObjectId id in b)
             {
-                var e = t.GetObject(id, OpenMode.ForRead) as Entity; string[] x = Data(e);
-                if (x == null || x.Length == 0) continue;
-                if (x[0] == "N" && e is Circle && x.Length >= 5)
-                    m.Nodes.Add(new Node { Id = id, Key = x[1], P = ((Circle)e).Center, Ground = Num(x[2]), Invert = Num(x[3]), Name = x[4],
-                        LabelX = x.Length > 6 ? Num(x[5]) : 5, LabelY = x.Length > 6 ? Num(x[6]) : -.8, GroundAuto = x.Length > 7 && x[7] == "1", GroundStatus = x.Length > 8 ? x[8] : "Manuel" });
-                else if (x[0] == "P" && e is Line && x.Length >= 8)
-                    m.Pipes.Add(new Pipe { Id = id, Key = x[1], A = x[2], B = x[3], Route = x[4], Diameter = Num(x[5]), Za = Num(x[6]), Zb = Num(x[7]),
-                        N = x.Length > 8 ? Num(x[8]) : .013, Role = x.Length > 9 ? x[9] : "Ana", Material = x.Length > 10 ? x[10] : "",
-                        LockA = x.Length > 11 && x[11] == "1", LockB = x.Length > 12 && x[12] == "1", LockDiameter = x.Length > 13 && x[13] == "1", Length = ((Line)e).Length });
-                else if (x[0] == "L") m.Labels.Add(id);
-                else if (x[0] == "R" && e is DBPoint) m.Profiles.Add((DBPoint)e);
-                else ReadBasin(m, e, x);
+                var e = t.GetObject(id, OpenMode.ForRead) as Entity; string[] data = Data(e);
+                if (data == null || data.Length == 0) continue;
+                if (data[0] == "N" && e is Circle && data.Length >= 5)
+                    m.Nodes.Add(new Node { Id = id, Key = data[1], P = ((Circle)e).Center, Ground = Num(data[2]), Invert = Num(data[3]), Name = data[4],
+                        LabelX = data.Length > 6 ? Num(data[5]) : 5, LabelY = data.Length > 6 ? Num(data[6]) : -.8, GroundAuto = data.Length > 7 && data[7] == "1", GroundStatus = data.Length > 8 ? data[8] : "Manuel" });
+                else if (data[0] == "P" && e is Line && data.Length >= 8)
+                    m.Pipes.Add(new Pipe { Id = id, Key = data[1], A = data[2], B = data[3], Route = data[4], Diameter = Num(data[5]), Za = Num(data[6]), Zb = Num(data[7]),
+                        N = data.Length > 8 ? Num(data[8]) : .013, Role = data.Length > 9 ? data[9] : "Ana", Material = data.Length > 10 ? data[10] : "",
+                        LockA = data.Length > 11 && data[11] == "1", LockB = data.Length > 12 && data[12] == "1", LockDiameter = data.Length > 13 && data[13] == "1", Length = ((Line)e).Length });
+                else if (data[0] == "L") m.Labels.Add(id);
+                else if (data[0] == "R" && e is DBPoint) m.Profiles.Add((DBPoint)e);
+                else ReadBasin(m, e, data);
             }
             var nodes = m.Nodes.GroupBy(n => n.Key).ToDictionary(g => g.Key, g => g.First());
             foreach (var p in m.Pipes) if (nodes.ContainsKey(p.A) && nodes.ContainsKey(p.B)) p.Length = nodes[p.A].P.DistanceTo(nodes[p.B].P);
@@ -40,10 +40,10 @@ namespace Sebeke
             var n = new Node { Key = Guid.NewGuid().ToString("N"), P = new Point3d(p.X, p.Y, 0), Ground = ground, Invert = ground - depth, Name = NextNodeName(t, m) };
             n.Id = Add(t, b, new Circle(n.P, Vector3d.ZAxis, .5), "baca"); m.Nodes.Add(n); SaveNode(t, n); return n;
         }
-        static Pipe NewPipe(Transaction t, BlockTableRecord b, Model m, Node a, Node c, double diameter, string route, double za, double zb, string material = "")
+        static Pipe NewPipe(Transaction t, BlockTableRecord b, Model m, Node start, Node end, double diameter, string route, double za, double zb, string material = "")
         {
-            var p = new Pipe { Key = Guid.NewGuid().ToString("N"), A = a.Key, B = c.Key, Route = route, Diameter = diameter, Za = za, Zb = zb, Material = material ?? "", Length = a.P.DistanceTo(c.P) };
-            p.Id = Add(t, b, new Line(a.P, c.P), "Boru"); m.Pipes.Add(p); SavePipe(t, p); return p;
+            var p = new Pipe { Key = Guid.NewGuid().ToString("N"), A = start.Key, B = end.Key, Route = route, Diameter = diameter, Za = za, Zb = zb, Material = material ?? "", Length = start.P.DistanceTo(end.P) };
+            p.Id = Add(t, b, new Line(start.P, end.P), "Boru"); m.Pipes.Add(p); SavePipe(t, p); return p;
         }
         static void SaveNode(Transaction t, Node n)
         {

@@ -49,7 +49,7 @@ namespace Sebeke
         static void ParcelRecalculateFrom(ParcelModel m, ParcelNode n)
         {
             var open = new Queue<ParcelNode>(new[] { n }); var seen = new HashSet<string> { n.Key };
-            while (open.Count > 0) { var p = open.Dequeue(); foreach (var c in m.Nodes.Where(x => x.Parent == p.Key && seen.Add(x.Key)).ToList()) { c.Z = p.Z + c.Sign * p.P.DistanceTo(c.P) / c.Denom; open.Enqueue(c); } }
+            while (open.Count > 0) { var parent = open.Dequeue(); foreach (var child in m.Nodes.Where(x => x.Parent == parent.Key && seen.Add(x.Key)).ToList()) { child.Z = parent.Z + child.Sign * parent.P.DistanceTo(child.P) / child.Denom; open.Enqueue(child); } }
         }
         static void Save(Transaction t, ParcelModel m)
         {
@@ -63,7 +63,7 @@ namespace Sebeke
         {
             var n = m.FindNode(key);
             if (n == null || n.Network != "" || m.Edges.Any(e => e.A == key || e.B == key)) return;
-            foreach (var c in m.Nodes.Where(x => x.Parent == key)) { c.Parent = ""; SaveParcelNode(t, c); }
+            foreach (var child in m.Nodes.Where(x => x.Parent == key)) { child.Parent = ""; SaveParcelNode(t, child); }
             Del(t, n.Id); m.Nodes.Remove(n); ParcelDeleteCascade(t, m, n.Parent);
         }
 
@@ -80,20 +80,20 @@ namespace Sebeke
         // SBPAFTA: one profile marker for the pipe, its datum two metres under its lower invert, 1/100 by 1/1000.
         static void BuildProfile(Transaction t, Model m, ObjectId id, double x, double y)
         {
-            Pipe p = m.Pipes.First(q => q.Id == id); var o = new DBPoint(new Point3d(x, y, 0)); Add(t, Space(t, Doc.Database), o, "SB_VERI");
-            Put(o, "R", p.Route, F(Math.Floor(Math.Min(p.Za, p.Zb)) - 2), "5", ".5", p.Key, p.Key); m.Profiles.Add(o);
+            Pipe p = m.Pipes.First(q => q.Id == id); var marker = new DBPoint(new Point3d(x, y, 0)); Add(t, Space(t, Doc.Database), marker, "SB_VERI");
+            Put(marker, "R", p.Route, F(Math.Floor(Math.Min(p.Za, p.Zb)) - 2), "5", ".5", p.Key, p.Key); m.Profiles.Add(marker);
         }
         // Excel: the waste and rain calculation sheets and the quantities (trench = outer diameter + working width, bedding under the pipe).
-        static List<DataTable> ExportSheets(Transaction t, Model m, List<EdgeResult> results, DesignCriteria c, double workWidth, double bedding)
+        static List<DataTable> ExportSheets(Transaction t, Model m, List<EdgeResult> results, DesignCriteria criteria, double workWidth, double bedding)
         {
-            var q = Sheet("METRAJ", new[] { "Hat", "Baca başta", "Baca sonda", "Çap mm", "Cins", "Uzunluk m", "Ortalama kazı derinliği m", "Hendek genişliği m", "Kazı m3", "Yatak m3" });
+            var quantities = Sheet("METRAJ", new[] { "Hat", "Baca başta", "Baca sonda", "Çap mm", "Cins", "Uzunluk m", "Ortalama kazı derinliği m", "Hendek genişliği m", "Kazı m3", "Yatak m3" });
             foreach (var p in m.Pipes.OrderBy(x => x.Route))
             {
                 Node a = m.Node(p.A), z = m.Node(p.B); if (a == null || z == null) continue;
-                double width = p.Diameter / 1000 + 2 * c.Wall + workWidth, depth = (a.Ground - p.Za + z.Ground - p.Zb) / 2 + c.Wall + bedding;
-                q.Rows.Add(p.Route, a.Name, z.Name, S(p.Diameter), p.Material, S(p.Length), S(depth), S(width), S(p.Length * width * depth), S(p.Length * width * bedding));
+                double width = p.Diameter / 1000 + 2 * criteria.Wall + workWidth, depth = (a.Ground - p.Za + z.Ground - p.Zb) / 2 + criteria.Wall + bedding;
+                quantities.Rows.Add(p.Route, a.Name, z.Name, S(p.Diameter), p.Material, S(p.Length), S(depth), S(width), S(p.Length * width * depth), S(p.Length * width * bedding));
             }
-            return new List<DataTable> { Tables(m, results, false), Tables(m, results, true), q };
+            return new List<DataTable> { Tables(m, results, false), Tables(m, results, true), quantities };
         }
         // SBGECIS: the other utility's line kept as one BSH_CROSS10 row: handle, name, bottom, top, vertical clearance, outer width, horizontal clearance.
         static void WriteIdentifier(Transaction t, ObjectId owner, ObjectId id, string kind, string name)

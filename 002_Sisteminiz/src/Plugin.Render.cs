@@ -24,7 +24,7 @@ namespace Sebeke
         // Field i of one Snapshot line.
         static string Piece(Dictionary<string, string> snapshot, string key, int i)
         {
-            string v; if (!snapshot.TryGetValue(key, out v)) return ""; var parts = v.Split('|'); return i < parts.Length ? parts[i] : "";
+            string line; if (!snapshot.TryGetValue(key, out line)) return ""; var parts = line.Split('|'); return i < parts.Length ? parts[i] : "";
         }
         static string LengthText(Pipe p) { return F(p.Length); }
         static bool Overlap(Extents3d a, Extents3d b, double gapX, double gapY)
@@ -52,8 +52,8 @@ namespace Sebeke
         {
             var styles = (TextStyleTable)t.GetObject(Doc.Database.TextStyleTableId, OpenMode.ForRead);
             if (styles.Has("SB_YAZI")) return styles["SB_YAZI"];
-            styles.UpgradeOpen(); var s = new TextStyleTableRecord { Name = "SB_YAZI", FileName = "txt.shx" };
-            ObjectId id = styles.Add(s); t.AddNewlyCreatedDBObject(s, true); return id;
+            styles.UpgradeOpen(); var style = new TextStyleTableRecord { Name = "SB_YAZI", FileName = "txt.shx" };
+            ObjectId id = styles.Add(style); t.AddNewlyCreatedDBObject(style, true); return id;
         }
         // Snapshot keys: N+node key, P+pipe key.
         static bool NodeMatchesKey(Node n, string key) { return key == "N" + n.Key; }

@@ -16,30 +16,30 @@ namespace Sebeke
         {
             public void CreateOtherSystem(Transaction t, BlockTableRecord b, Model m)
             {
-                Pipe a = ResolvePipe(t, m, id);
-                if (a == null) throw new System.Exception("Etkin sistemden boru seçin. Sistem seçimi: SBSISTEM.");
-                string c = Active(t, Doc.Database);
-                string d = c == "AT" ? "YS" : "AT";
-                SetActive(t, Doc.Database, d);
-                List<string> e = Read(t, Doc.Database).Pipes.Select(p => p.Route).Distinct().ToList();
-                SetActive(t, Doc.Database, c);
+                Pipe pipe = ResolvePipe(t, m, id);
+                if (pipe == null) throw new System.Exception("Etkin sistemden boru seçin. Sistem seçimi: SBSISTEM.");
+                string current = Active(t, Doc.Database);
+                string target = current == "AT" ? "YS" : "AT";
+                SetActive(t, Doc.Database, target);
+                List<string> targetRoutes = Read(t, Doc.Database).Pipes.Select(p => p.Route).Distinct().ToList();
+                SetActive(t, Doc.Database, current);
                 using (Fields f = new Fields("Hattan diğer sistemi oluştur"))
                 {
                     f.Height = 690;
-                    f.Add("Kaynak → hedef", new Label() { AutoSize = true, Text = SystemName(c) + " / " + a.Route + " → " + SystemName(d) });
-                    TextBox g = f.String("Yeni hat adı", NumberedName(e, d == "YS" ? "Y" : "A"));
-                    ComboBox h = new ComboBox() { DropDownStyle = ComboBoxStyle.DropDownList };
-                    h.Items.AddRange(new object[] { "Akış yönüne göre sol", "Akış yönüne göre sağ" });
-                    h.SelectedIndex = 0;
-                    f.Add("Ofset yönü", h);
-                    NumericUpDown i = f.Number("Ofset mesafesi (m)", 2d, 0d, 1000d, 3);
-                    NumericUpDown k = f.Number("Akar kot farkı (+ / − m)", 0d, -1000d, 1000d, 3);
-                    NumericUpDown l = f.Number("Hat boyunca kaydırma (+ mansap / − menba m)", 0d, -1000d, 1000d, 3);
-                    CheckBox n = f.Flag("Önceki kopyadaki ortak bacaya bağla", true);
+                    f.Add("Kaynak → hedef", new Label() { AutoSize = true, Text = SystemName(current) + " / " + pipe.Route + " → " + SystemName(target) });
+                    TextBox nameBox = f.String("Yeni hat adı", NumberedName(targetRoutes, target == "YS" ? "Y" : "A"));
+                    ComboBox sideBox = new ComboBox() { DropDownStyle = ComboBoxStyle.DropDownList };
+                    sideBox.Items.AddRange(new object[] { "Akış yönüne göre sol", "Akış yönüne göre sağ" });
+                    sideBox.SelectedIndex = 0;
+                    f.Add("Ofset yönü", sideBox);
+                    NumericUpDown offsetBox = f.Number("Ofset mesafesi (m)", 2d, 0d, 1000d, 3);
+                    NumericUpDown dropBox = f.Number("Akar kot farkı (+ / − m)", 0d, -1000d, 1000d, 3);
+                    NumericUpDown shiftBox = f.Number("Hat boyunca kaydırma (+ mansap / − menba m)", 0d, -1000d, 1000d, 3);
+                    CheckBox connectBox = f.Flag("Önceki kopyadaki ortak bacaya bağla", true);
                     f.Add("Kot ve bağlantı", new Label() { AutoSize = true, Text = "+ değer yükseltir; − değer düşürür. Ortak baca varsa onun plan konumu korunur; bu hattın uç kotları kendi kot farkını kullanır. Zemin kotları başlangıçta kaynaktan alınır. Havza / debi kopyalanmaz." });
                     if (ShowBrandedDialog(f) != DialogResult.OK) return;
-                    if (string.IsNullOrWhiteSpace(g.Text)) throw new System.Exception("Hat adı boş olamaz.");
-                    CopyOffset(t, b, m, a.Route, g.Text.Trim(), (double)i.Value * (h.SelectedIndex == 0 ? 1 : -1), (double)k.Value, n.Checked, (double)l.Value);
+                    if (string.IsNullOrWhiteSpace(nameBox.Text)) throw new System.Exception("Hat adı boş olamaz.");
+                    CopyOffset(t, b, m, pipe.Route, nameBox.Text.Trim(), (double)offsetBox.Value * (sideBox.SelectedIndex == 0 ? 1 : -1), (double)dropBox.Value, connectBox.Checked, (double)shiftBox.Value);
                 }
             }
         }
@@ -123,7 +123,7 @@ namespace Sebeke
 
             public void OnBound(object s, EventArgs e)
             {
-                foreach (DataGridViewColumn a in grid.Columns) a.ReadOnly = a.Name != "Görünür" && a.Name != "Hat adı yaz";
+                foreach (DataGridViewColumn column in grid.Columns) column.ReadOnly = column.Name != "Görünür" && column.Name != "Hat adı yaz";
                 grid.Columns["Sistem kodu"].Visible = false;
             }
 
@@ -139,23 +139,23 @@ namespace Sebeke
             public void OnSelect(object s, EventArgs e)
             {
                 if (grid.CurrentRow == null) return;
-                System.Data.DataRow a = ((System.Data.DataRowView)grid.CurrentRow.DataBoundItem).Row;
-                state.selectSystem = (string)a[0];
-                state.selectName = (string)a[2];
-                a[3] = true;
+                System.Data.DataRow row = ((System.Data.DataRowView)grid.CurrentRow.DataBoundItem).Row;
+                state.selectSystem = (string)row[0];
+                state.selectName = (string)row[2];
+                row[3] = true;
                 finish();
             }
 
             public void OnShowAll(object s, EventArgs e)
             {
                 grid.EndEdit();
-                foreach (System.Data.DataRow a in state.table.Rows) a[3] = true;
+                foreach (System.Data.DataRow row in state.table.Rows) row[3] = true;
             }
 
             public void OnHideNames(object s, EventArgs e)
             {
                 grid.EndEdit();
-                foreach (System.Data.DataRow a in state.table.Rows) a[4] = false;
+                foreach (System.Data.DataRow row in state.table.Rows) row[4] = false;
             }
         }
 
@@ -196,13 +196,13 @@ namespace Sebeke
 
             public void Clear()
             {
-                using (Transaction a = doc.Database.TransactionManager.StartTransaction())
+                using (Transaction t = doc.Database.TransactionManager.StartTransaction())
                 {
-                    foreach (ObjectId b in lit)
+                    foreach (ObjectId id in lit)
                     {
-                        if (b.IsErased) continue;
-                        Entity c = a.GetObject(b, OpenMode.ForRead) as Entity;
-                        if (c != null) c.Unhighlight();
+                        if (id.IsErased) continue;
+                        Entity entity = t.GetObject(id, OpenMode.ForRead) as Entity;
+                        if (entity != null) entity.Unhighlight();
                     }
                 }
                 lit.Clear();
@@ -213,38 +213,38 @@ namespace Sebeke
             {
                 try
                 {
-                    HashSet<string> a = new HashSet<string>();
-                    foreach (FullSubentityPath b in e.Context.GetPickedEntities())
+                    HashSet<string> hovered = new HashSet<string>();
+                    foreach (FullSubentityPath path in e.Context.GetPickedEntities())
                     {
-                        foreach (ObjectId c in b.GetObjectIds())
+                        foreach (ObjectId id in path.GetObjectIds())
                         {
-                            HashSet<string> f;
-                            if (owners.TryGetValue(c, out f)) a.UnionWith(f);
+                            HashSet<string> names;
+                            if (owners.TryGetValue(id, out names)) hovered.UnionWith(names);
                         }
                     }
-                    string g = string.Join(" | ", a.OrderBy(x => x));
-                    if (g == last) return;
+                    string text = string.Join(" | ", hovered.OrderBy(x => x));
+                    if (text == last) return;
                     clear();
-                    last = g;
-                    if (a.Count == 0) return;
-                    using (Transaction h = doc.Database.TransactionManager.StartTransaction())
+                    last = text;
+                    if (hovered.Count == 0) return;
+                    using (Transaction t = doc.Database.TransactionManager.StartTransaction())
                     {
-                        foreach (ObjectId c in a.SelectMany(r => routes[r]).Distinct())
+                        foreach (ObjectId id in hovered.SelectMany(r => routes[r]).Distinct())
                         {
-                            if (c.IsErased) continue;
-                            Entity i = h.GetObject(c, OpenMode.ForRead) as Entity;
-                            if (i != null && i.Visible)
+                            if (id.IsErased) continue;
+                            Entity entity = t.GetObject(id, OpenMode.ForRead) as Entity;
+                            if (entity != null && entity.Visible)
                             {
-                                i.Highlight();
-                                lit.Add(c);
+                                entity.Highlight();
+                                lit.Add(id);
                             }
                         }
                     }
-                    e.AppendToolTipText("Hat: " + g + (a.Count > 1 ? " (ortak baca; seçim için boruya gelin)" : ""));
+                    e.AppendToolTipText("Hat: " + text + (hovered.Count > 1 ? " (ortak baca; seçim için boruya gelin)" : ""));
                 }
-                catch (System.Exception k)
+                catch (System.Exception ex)
                 {
-                    Log("RouteHover", k.Message);
+                    Log("RouteHover", ex.Message);
                 }
             }
         }
@@ -255,8 +255,8 @@ namespace Sebeke
 
             public string Describe(ObjectId id)
             {
-                Entity a = t.GetObject(id, OpenMode.ForRead) as Entity;
-                return a == null ? "" : id.Handle + ":" + a.Color;
+                Entity entity = t.GetObject(id, OpenMode.ForRead) as Entity;
+                return entity == null ? "" : id.Handle + ":" + entity.Color;
             }
         }
 
@@ -277,10 +277,10 @@ namespace Sebeke
             public void OnDepthChanged(object s, EventArgs e)
             {
                 if (changing) return;
-                decimal a = ground() - depth.Value;
-                if (a < invert.Minimum || a > invert.Maximum) return;
+                decimal invertValue = ground() - depth.Value;
+                if (invertValue < invert.Minimum || invertValue > invert.Maximum) return;
                 changing = true;
-                invert.Value = a;
+                invert.Value = invertValue;
                 changing = false;
             }
 
@@ -329,19 +329,19 @@ namespace Sebeke
                     form.Height = 650;
                     form.Add("Referans", new Label() { Text = "Derinlik = kapak kotu − ilgili boru akar kotu. Her uç ayrı; kilitli uçlar korunur.", AutoSize = true });
                     List<NumericUpDown> boxes = new List<NumericUpDown>();
-                    foreach (Pipe f in pipes)
+                    foreach (Pipe pipe in pipes)
                     {
-                        NumericUpDown g = form.Number(f.Route + " / " + (f.A == n.Key ? "Çıkış" : "Giriş") + " derinlik m", n.Ground - (f.A == n.Key ? f.Za : f.Zb), -1000d, 1000d, 3);
-                        g.Enabled = !(f.A == n.Key ? f.LockA : f.LockB);
-                        boxes.Add(g);
+                        NumericUpDown box = form.Number(pipe.Route + " / " + (pipe.A == n.Key ? "Çıkış" : "Giriş") + " derinlik m", n.Ground - (pipe.A == n.Key ? pipe.Za : pipe.Zb), -1000d, 1000d, 3);
+                        box.Enabled = !(pipe.A == n.Key ? pipe.LockA : pipe.LockB);
+                        boxes.Add(box);
                     }
                     if (ShowBrandedDialog(form) != DialogResult.OK) return;
-                    for (int h = 0; h < pipes.Count; h++)
+                    for (int i = 0; i < pipes.Count; i++)
                     {
-                        if (!boxes[h].Enabled) continue;
-                        Pipe f = pipes[h];
-                        if (f.A == n.Key) f.Za = n.Ground - (double)boxes[h].Value; else f.Zb = n.Ground - (double)boxes[h].Value;
-                        SavePipe(t, f);
+                        if (!boxes[i].Enabled) continue;
+                        Pipe pipe = pipes[i];
+                        if (pipe.A == n.Key) pipe.Za = n.Ground - (double)boxes[i].Value; else pipe.Zb = n.Ground - (double)boxes[i].Value;
+                        SavePipe(t, pipe);
                     }
                 }
             }
@@ -375,50 +375,50 @@ namespace Sebeke
 
             public void DrawProfiles(Transaction t, BlockTableRecord b, Model m)
             {
-                nn r = new nn();
-                r.owner = this;
-                r.m = m;
-                double a = 500d / Ask("Yatay ölçek 1 /", 1000d);
-                double c = 500d / Ask("Düşey ölçek 1 /", 100d);
-                if (a <= 0d || c <= 0d || double.IsInfinity(a) || double.IsInfinity(c)) throw new System.Exception("Ölçek pozitif olmalı.");
-                double d = point.Value.Y;
-                var groups = r.m.Pipes.GroupBy(p => p.Route)
+                nn shared = new nn();
+                shared.owner = this;
+                shared.m = m;
+                double horizontal = 500d / Ask("Yatay ölçek 1 /", 1000d);
+                double vertical = 500d / Ask("Düşey ölçek 1 /", 100d);
+                if (horizontal <= 0d || vertical <= 0d || double.IsInfinity(horizontal) || double.IsInfinity(vertical)) throw new System.Exception("Ölçek pozitif olmalı.");
+                double y = point.Value.Y;
+                var groups = shared.m.Pipes.GroupBy(p => p.Route)
                     .OrderBy(g => g.Any(p => p.Role == "Ana") ? 0 : 1)
-                    .ThenBy(g => r.LastNodeName(g), StringComparer.OrdinalIgnoreCase);
+                    .ThenBy(g => shared.LastNodeName(g), StringComparer.OrdinalIgnoreCase);
                 foreach (IGrouping<string, Pipe> group in groups)
                 {
-                    nq o = new nq();
-                    o.context = r;
-                    o.owner = this;
-                    o.g = group;
-                    nr l = new nr();
-                    l.cce = o;
-                    l.ccf = r;
-                    l.ccg = this;
-                    List<Pipe> f = Ordered(o.g.ToList());
-                    l.marker = r.m.Profiles.FirstOrDefault(o.ccd);
-                    foreach (DBPoint h in r.m.Profiles.Where(l.cch).ToList())
+                    nq groupScope = new nq();
+                    groupScope.context = shared;
+                    groupScope.owner = this;
+                    groupScope.g = group;
+                    nr markerScope = new nr();
+                    markerScope.cce = groupScope;
+                    markerScope.ccf = shared;
+                    markerScope.ccg = this;
+                    List<Pipe> pipes = Ordered(groupScope.g.ToList());
+                    markerScope.marker = shared.m.Profiles.FirstOrDefault(groupScope.ccd);
+                    foreach (DBPoint profile in shared.m.Profiles.Where(markerScope.cch).ToList())
                     {
-                        h.UpgradeOpen();
-                        h.Erase();
-                        r.m.Profiles.Remove(h);
+                        profile.UpgradeOpen();
+                        profile.Erase();
+                        shared.m.Profiles.Remove(profile);
                     }
-                    if (l.marker == null)
+                    if (markerScope.marker == null)
                     {
-                        l.marker = new DBPoint(new Point3d(point.Value.X, d, 0d));
-                        Add(t, b, l.marker, "SB_VERI");
-                        r.m.Profiles.Add(l.marker);
+                        markerScope.marker = new DBPoint(new Point3d(point.Value.X, y, 0d));
+                        Add(t, b, markerScope.marker, "SB_VERI");
+                        shared.m.Profiles.Add(markerScope.marker);
                     }
                     else
                     {
-                        l.marker.UpgradeOpen();
-                        l.marker.Position = new Point3d(point.Value.X, d, 0d);
+                        markerScope.marker.UpgradeOpen();
+                        markerScope.marker.Position = new Point3d(point.Value.X, y, 0d);
                     }
-                    l.marker.Visible = false;
-                    double i = Standards.Datum(f.Select(p => p.Zb));
-                    Put(l.marker, new string[] { "R", o.g.Key, F(i), F(c), F(a) });
-                    double k = f.SelectMany(p => new string[] { p.A, p.B }).Distinct().Max(key => r.GroundOf(key));
-                    d -= Math.Max(90d, 60d + (k - i) * c) + 30d;
+                    markerScope.marker.Visible = false;
+                    double datum = Standards.Datum(pipes.Select(p => p.Zb));
+                    Put(markerScope.marker, new string[] { "R", groupScope.g.Key, F(datum), F(vertical), F(horizontal) });
+                    double top = pipes.SelectMany(p => new string[] { p.A, p.B }).Distinct().Max(key => shared.GroundOf(key));
+                    y -= Math.Max(90d, 60d + (top - datum) * vertical) + 30d;
                 }
                 Doc.Editor.WriteMessage("\nAna ve yan hatlar kesintisiz profillendi. 60×90 paftalar için SBPAFTALAYOUT kullanın; uzun profiller paftada devam pencerelerine ayrılır.");
             }

@@ -38,17 +38,17 @@ namespace Sebeke
             var pipes = m.Pipes.Where(p => Norm(p.Route) == Norm(route)).ToList();
             using (var f = new Fields("Hat adı ve türü — " + route))
             {
-                var n = f.String("Yeni hat adı", name); var pre = f.String("Hat ön eki", prefix); var rev = f.Flag("Akış yönünü ters çevir", reverse);
+                var nameBox = f.String("Yeni hat adı", name); var pre = f.String("Hat ön eki", prefix); var rev = f.Flag("Akış yönünü ters çevir", reverse);
                 var role = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList }; role.Items.AddRange(new object[] { "Ana", "Yan" }); role.SelectedItem = pipes[0].Role == "Yan" ? "Yan" : "Ana"; f.Add("Hat türü", role);
                 if (ShowBrandedDialog(f) != DialogResult.OK) return;
-                LastRoutePrefix = pre.Text.Trim(); LastRouteReverse = rev.Checked; LastRouteName = n.Text.Trim() == "" ? NumberedName(m.Pipes.Select(p => p.Route), LastRoutePrefix) : n.Text.Trim();
+                LastRoutePrefix = pre.Text.Trim(); LastRouteReverse = rev.Checked; LastRouteName = nameBox.Text.Trim() == "" ? NumberedName(m.Pipes.Select(p => p.Route), LastRoutePrefix) : nameBox.Text.Trim();
                 if (Norm(LastRouteName) != Norm(route) && m.Pipes.Any(p => Norm(p.Route) == Norm(LastRouteName))) throw new Exception("Bu hat adı zaten kullanılıyor.");
                 RenameRouteState(t, m.Pipes.Select(p => p.Route).Distinct().ToDictionary(r => r, r => Norm(r) == Norm(route) ? LastRouteName : r));
                 RenameMarkers(t, m, new[] { route }, LastRouteName);
                 foreach (var p in pipes)
                 {
                     p.Route = LastRouteName; p.Role = (string)role.SelectedItem;
-                    if (rev.Checked) { string a = p.A; p.A = p.B; p.B = a; double z = p.Za; p.Za = p.Zb; p.Zb = z; bool l = p.LockA; p.LockA = p.LockB; p.LockB = l; }
+                    if (rev.Checked) { string oldA = p.A; p.A = p.B; p.B = oldA; double oldZ = p.Za; p.Za = p.Zb; p.Zb = oldZ; bool oldLock = p.LockA; p.LockA = p.LockB; p.LockB = oldLock; }
                     SavePipe(t, p);
                 }
             }
@@ -69,19 +69,19 @@ namespace Sebeke
         // The demand a basin boundary stands for, when the basin drains into pipes (given a pipe, a basin without pipes drains into it).
         static ObjectId ResolveDemand(Transaction t, Model m, Pipe pipe, ObjectId boundary)
         {
-            var d = m.Demands.FirstOrDefault(x => x.Id == boundary); if (d == null) return ObjectId.Null;
-            if (pipe != null && d.Basin.Input.Pipes.Count == 0) d.Basin.Input.Pipes.Add(pipe.Key);
-            return d.Basin.Input.Pipes.Count > 0 ? d.Id : ObjectId.Null;
+            var demand = m.Demands.FirstOrDefault(x => x.Id == boundary); if (demand == null) return ObjectId.Null;
+            if (pipe != null && demand.Basin.Input.Pipes.Count == 0) demand.Basin.Input.Pipes.Add(pipe.Key);
+            return demand.Basin.Input.Pipes.Count > 0 ? demand.Id : ObjectId.Null;
         }
-        static void SaveDemand(Transaction t, HydraulicDemand d)
+        static void SaveDemand(Transaction t, HydraulicDemand demand)
         {
-            d.Basin.Input.DirectLs = (double)d.Throughput * d.Basin.Input.AreaM2 / 10000 * d.Peaking; SaveBasin(t, d.Basin);
+            demand.Basin.Input.DirectLs = (double)demand.Throughput * demand.Basin.Input.AreaM2 / 10000 * demand.Peaking; SaveBasin(t, demand.Basin);
         }
         static void DeleteRoute(Transaction t, Model m, string route) { DeletePipes(t, m, m.Pipes.Where(p => p.Route == route).ToList(), true); }
         // A schematic sketch: a hidden marker the redraw (UpdateSketches) draws the network at.
         static void LayoutDraft(Transaction t, Model m, Point3d at)
         {
-            var p = new DBPoint(at) { Visible = false }; Add(t, Space(t, Doc.Database), p, "SB_VERI"); Put(p, "SKETCH08");
+            var marker = new DBPoint(at) { Visible = false }; Add(t, Space(t, Doc.Database), marker, "SB_VERI"); Put(marker, "SKETCH08");
         }
         // SBHATSEC's pick: while the cursor moves, the route(s) under it are highlighted and named in the tool tip.
         static PromptEntityResult PickRouteHover()
@@ -99,7 +99,7 @@ namespace Sebeke
                 {
                     last = now; unlight();
                     using (var t = d.Database.TransactionManager.StartTransaction())
-                        foreach (var id in names.SelectMany(r => routes[r]).Distinct().Where(i => !i.IsErased)) { var x = (Entity)t.GetObject(id, OpenMode.ForRead); if (x.Visible) { x.Highlight(); lit.Add(id); } }
+                        foreach (var id in names.SelectMany(r => routes[r]).Distinct().Where(i => !i.IsErased)) { var entity = (Entity)t.GetObject(id, OpenMode.ForRead); if (entity.Visible) { entity.Highlight(); lit.Add(id); } }
                 }
                 if (names.Count > 0) e.AppendToolTipText("Hat: " + now + (names.Count > 1 ? " (ortak baca; seçim için boruya gelin)" : ""));
             };
@@ -160,9 +160,9 @@ namespace Sebeke
                 var heading = Regex.Match(d[2], @"^R:.*:H(\d)$"); var text = e as DBText;
                 if (d[1] == "CALLOUT")
                 {
-                    var c = (Circle)e; var node = new Point3d(Num(d[5]), Num(d[6]), 0);
-                    if (node.DistanceTo(c.Center) > .5 + c.Radius) CalloutLeader(t, b, node, c.Center, .5, c.Radius, e.Layer, d[2]);
-                    else { var l = new Line(node, c.Center) { Visible = false }; Add(t, b, l, e.Layer); Put(l, "L", "LEADER", d[2]); } // shown by ResolveCallouts once the balloon leaves the manhole
+                    var balloon = (Circle)e; var node = new Point3d(Num(d[5]), Num(d[6]), 0);
+                    if (node.DistanceTo(balloon.Center) > .5 + balloon.Radius) CalloutLeader(t, b, node, balloon.Center, .5, balloon.Radius, e.Layer, d[2]);
+                    else { var leader = new Line(node, balloon.Center) { Visible = false }; Add(t, b, leader, e.Layer); Put(leader, "L", "LEADER", d[2]); } // shown by ResolveCallouts once the balloon leaves the manhole
                 }
                 else if (d[1] == "ARROW") { var pl = (Polyline)e; FlowTriangle(t, b, pl.GetPoint3dAt(0), pl.GetPoint3dAt(1), pl.GetPoint3dAt(2), e.Layer, d[2]); e.UpgradeOpen(); e.Erase(); }
                 else if (text != null && d[2].StartsWith("S:")) { text.UpgradeOpen(); text.TextString = text.TextString.Replace("1/", "1:"); }
@@ -184,8 +184,8 @@ namespace Sebeke
         // A number asked on the command line, offering the last one given for the same key in this drawing; null when not given.
         static double? Value(Transaction t, string label, string key)
         {
-            DBPoint s = Setting(t, "VALUE:" + key); var o = new PromptDoubleOptions("\n" + label + ": ") { AllowNone = true, UseDefaultValue = s != null, DefaultValue = s == null ? 0 : Num(Data(s)[1]) };
-            var r = Doc.Editor.GetDouble(o); if (r.Status != PromptStatus.OK) return null;
+            DBPoint stored = Setting(t, "VALUE:" + key); var options = new PromptDoubleOptions("\n" + label + ": ") { AllowNone = true, UseDefaultValue = stored != null, DefaultValue = stored == null ? 0 : Num(Data(stored)[1]) };
+            var r = Doc.Editor.GetDouble(options); if (r.Status != PromptStatus.OK) return null;
             StoreSetting(t, Space(t, Doc.Database), "VALUE:" + key, F(r.Value)); return r.Value;
         }
         // SBPROFILAYAR: datum (kept from then on, with the units), vertical and horizontal scale of the profile whose chart holds the point.

@@ -40,14 +40,14 @@ namespace Sebeke
                     NumericUpDown vertical = dialog.Number("Düşey ölçek: 1 /", 500d / Num(data[3]), 1d, 100000d, 1);
                     dialog.Add("Uygulama", new System.Windows.Forms.Label { Text = "Aynı hattın tüm profilleri güncellenir. Çizim birimi: metre; pafta temel ölçeği 1/500.", AutoSize = true });
                     if (ShowBrandedDialog(dialog) != DialogResult.OK) return;
-                    foreach (DBPoint h in profiles)
+                    foreach (DBPoint marker in profiles)
                     {
-                        StoreSetting(t, b, "DATUM_MANUAL13:" + h.Handle, new[] { "1" });
-                        string[] values = ProfileData(h);
+                        StoreSetting(t, b, "DATUM_MANUAL13:" + marker.Handle, new[] { "1" });
+                        string[] values = ProfileData(marker);
                         values[2] = F((double)datum.Value);
                         values[3] = F(500d / (double)vertical.Value);
                         values[4] = F(500d / (double)horizontal.Value);
-                        Put(h, values);
+                        Put(marker, values);
                     }
                 }
             }
@@ -147,7 +147,7 @@ namespace Sebeke
         {
             public Node node;
 
-            public bool IsBlocking(ProjectIssue i) => i.Id == node.Id && i.Level == "Engel";
+            public bool IsBlocking(ProjectIssue issue) => issue.Id == node.Id && issue.Level == "Engel";
         }
 
         private sealed class BeforeLevelsScope
@@ -273,10 +273,10 @@ namespace Sebeke
             public ModelScope Model;
             public Pipe p;
 
-            public bool Concerns(ProjectIssue i)
+            public bool Concerns(ProjectIssue issue)
             {
-                return i.Id == p.Id || i.Id.IsNull
-                    || Model.m.Nodes.Any(n => n.Id == i.Id && (n.Key == p.A || n.Key == p.B));
+                return issue.Id == p.Id || issue.Id.IsNull
+                    || Model.m.Nodes.Any(n => n.Id == issue.Id && (n.Key == p.A || n.Key == p.B));
             }
         }
 
@@ -319,7 +319,7 @@ namespace Sebeke
         {
             public IEnumerable<string> oldNames;
 
-            public bool OnOldRoute(DBPoint a) => oldNames.Contains(Data(a)[1]);
+            public bool OnOldRoute(DBPoint marker) => oldNames.Contains(Data(marker)[1]);
         }
 
         private sealed class RouteRenameScope
@@ -339,11 +339,11 @@ namespace Sebeke
                     role.SelectedIndex = pipe.Role == "Yan" ? 1 : 0;
                     dialog.Add("Hat türü", role);
                     if (ShowBrandedDialog(dialog) != DialogResult.OK) return;
-                    foreach (Pipe f in m.Pipes.Where(q => q.Route == old))
+                    foreach (Pipe routePipe in m.Pipes.Where(q => q.Route == old))
                     {
-                        f.Route = name;
-                        f.Role = (string)role.SelectedItem;
-                        SavePipe(t, f);
+                        routePipe.Route = name;
+                        routePipe.Role = (string)role.SelectedItem;
+                        SavePipe(t, routePipe);
                     }
                     RenameRouteState(t, new Dictionary<string, string> { { old, name } });
                     RenameMarkers(t, m, new[] { old }, name);
@@ -360,7 +360,7 @@ namespace Sebeke
             public bool OnRoute(Pipe p) => p.Route == route;
             public bool IsFirstDownstream(Pipe p) => p.Key == firstDownstream;
             public bool OnNewRoute(Pipe p) => p.Route == newName;
-            public bool MarksRoute(DBPoint a) => Data(a)[1] == route;
+            public bool MarksRoute(DBPoint marker) => Data(marker)[1] == route;
         }
 
         private sealed class RouteSplitCommandScope
@@ -384,8 +384,8 @@ namespace Sebeke
 
             public bool OnEither(Pipe p) => p.Route == first || p.Route == second;
             public bool OnFirst(Pipe p) => p.Route == first;
-            public bool MarksEither(DBPoint a) => Data(a)[1] == first || Data(a)[1] == second;
-            public bool MarksFirst(DBPoint a) => Data(a)[1] == first;
+            public bool MarksEither(DBPoint marker) => Data(marker)[1] == first || Data(marker)[1] == second;
+            public bool MarksFirst(DBPoint marker) => Data(marker)[1] == first;
         }
 
         private sealed class RouteMergeCommandScope
@@ -429,10 +429,10 @@ namespace Sebeke
             public IssueModelScope Model;
             public Pipe p;
 
-            public bool Concerns(ProjectIssue i)
+            public bool Concerns(ProjectIssue issue)
             {
-                return i.Id == p.Id || i.Id.IsNull
-                    || Model.m.Nodes.Any(n => n.Id == i.Id && (n.Key == p.A || n.Key == p.B));
+                return issue.Id == p.Id || issue.Id.IsNull
+                    || Model.m.Nodes.Any(n => n.Id == issue.Id && (n.Key == p.A || n.Key == p.B));
             }
         }
     }

@@ -17,8 +17,8 @@ namespace Sebeke
         static string[] Data(Entity e)
         {
             if (e == null || !InSystem(e)) return null;
-            using (ResultBuffer b = e.GetXDataForApplication(AppName))
-                return b == null ? null : b.AsArray().Skip(1).Select(v => Convert.ToString(v.Value, CultureInfo.InvariantCulture)).ToArray();
+            using (ResultBuffer buffer = e.GetXDataForApplication(AppName))
+                return buffer == null ? null : buffer.AsArray().Skip(1).Select(v => Convert.ToString(v.Value, CultureInfo.InvariantCulture)).ToArray();
         }
         static void Put(Entity e, params string[] values)
         {
@@ -26,13 +26,13 @@ namespace Sebeke
             if (t != null) RegisterApp(t, e.Database, AppName);
             if (!e.IsWriteEnabled) e.UpgradeOpen();
             TagSystem(e);
-            using (var b = new ResultBuffer(new[] { new TypedValue(1001, AppName) }.Concat(values.Select(v => new TypedValue(1000, v ?? ""))).ToArray())) e.XData = b;
+            using (var buffer = new ResultBuffer(new[] { new TypedValue(1001, AppName) }.Concat(values.Select(v => new TypedValue(1000, v ?? ""))).ToArray())) e.XData = buffer;
         }
         static void RegisterApp(Transaction t, Database db, string name)
         {
             var apps = (RegAppTable)t.GetObject(db.RegAppTableId, OpenMode.ForRead);
             if (apps.Has(name)) return;
-            apps.UpgradeOpen(); var r = new RegAppTableRecord { Name = name }; apps.Add(r); t.AddNewlyCreatedDBObject(r, true);
+            apps.UpgradeOpen(); var record = new RegAppTableRecord { Name = name }; apps.Add(record); t.AddNewlyCreatedDBObject(record, true);
         }
         static BlockTableRecord Space(Transaction t, Database db)
         {
@@ -48,7 +48,7 @@ namespace Sebeke
             if (renderOwner != null)
             {
                 RegisterOwner(t, b.Database);
-                using (var o = new ResultBuffer(new TypedValue(1001, OwnerApp), new TypedValue(1000, renderOwner))) e.XData = o;
+                using (var buffer = new ResultBuffer(new TypedValue(1001, OwnerApp), new TypedValue(1000, renderOwner))) e.XData = buffer;
             }
             return id;
         }
@@ -56,7 +56,7 @@ namespace Sebeke
         {
             var layers = (LayerTable)t.GetObject(db.LayerTableId, OpenMode.ForRead);
             if (layers.Has(name)) return;
-            layers.UpgradeOpen(); var r = new LayerTableRecord { Name = name, IsPlottable = name != "SB_VERI" }; layers.Add(r); t.AddNewlyCreatedDBObject(r, true);
+            layers.UpgradeOpen(); var record = new LayerTableRecord { Name = name, IsPlottable = name != "SB_VERI" }; layers.Add(record); t.AddNewlyCreatedDBObject(record, true);
         }
         static void Setup(Transaction t, Database db)
         {
