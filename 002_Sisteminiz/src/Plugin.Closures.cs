@@ -11,9 +11,9 @@ namespace Sebeke
 {
     public partial class Plugin : Gssoft.Gscad.Runtime.IExtensionApplication
     {
-        private sealed partial class jy
+        private sealed partial class CrossingEdit
         {
-            public void bul(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model m)
+            public void Edit(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model m)
             {
                 using (Plugin.Fields fields = new Plugin.Fields("Altyapı geçişi — dış kot ve açıklık"))
                 {
@@ -34,59 +34,59 @@ namespace Sebeke
                 }
             }
         }
-        private sealed class jz
+        private sealed class CrossingListDialog
         {
             public System.Windows.Forms.Form f;
-            public void bun(object s, System.EventArgs e) => f.DialogResult = System.Windows.Forms.DialogResult.OK;
+            public void OnOk(object s, System.EventArgs e) => f.DialogResult = System.Windows.Forms.DialogResult.OK;
         }
-        private sealed class ka
+        private sealed class CrossingRowFilter
         {
-            public Plugin.jz buo;
+            public Plugin.CrossingListDialog dialog;
             public System.Collections.Generic.HashSet<int> @remove;
-            public bool bup(string v, int i) => !@remove.Contains(i);
+            public bool IsKept(string v, int i) => !@remove.Contains(i);
         }
-        private sealed class kb
+        private sealed class PipeEndNodes
         {
             public Plugin.Pipe p;
-            public bool buq(Plugin.Node n) => n.Key == p.A;
-            public bool bur(Plugin.Node n) => n.Key == p.B;
+            public bool IsStart(Plugin.Node n) => n.Key == p.A;
+            public bool IsEnd(Plugin.Node n) => n.Key == p.B;
         }
-        private sealed class kc
+        private sealed class CrossingIssues
         {
             public Plugin.Model m;
-            public Plugin.ProjectIssue bus(Plugin.Crossing c) => new Plugin.ProjectIssue(c.Pipe.Id, c.Violates ? "Engel" : "Bilgi", Plugin.PipeTitle(m, c.Pipe), Plugin.CrossingMessage(c));
+            public Plugin.ProjectIssue ToIssue(Plugin.Crossing c) => new Plugin.ProjectIssue(c.Pipe.Id, c.Violates ? "Engel" : "Bilgi", Plugin.PipeTitle(m, c.Pipe), Plugin.CrossingMessage(c));
         }
-        private sealed class kd
+        private sealed class RenderedCheck
         {
             public Gssoft.Gscad.DatabaseServices.Transaction t;
-            public bool but(Gssoft.Gscad.DatabaseServices.ObjectId id) => Plugin.RenderOwner((Gssoft.Gscad.DatabaseServices.Entity)t.GetObject(id, Gssoft.Gscad.DatabaseServices.OpenMode.ForRead)) != null;
+            public bool IsRendered(Gssoft.Gscad.DatabaseServices.ObjectId id) => Plugin.RenderOwner((Gssoft.Gscad.DatabaseServices.Entity)t.GetObject(id, Gssoft.Gscad.DatabaseServices.OpenMode.ForRead)) != null;
         }
-        private sealed class ke
+        private sealed class OwnerStages
         {
-            public Plugin.kd buu;
+            public Plugin.RenderedCheck check;
             public string owner;
             public int completedStages;
-            public bool buv(Gssoft.Gscad.DatabaseServices.ObjectId id) => Plugin.RenderOwner((Gssoft.Gscad.DatabaseServices.Entity)buu.t.GetObject(id, Gssoft.Gscad.DatabaseServices.OpenMode.ForRead)) == owner;
-            public void buw() => completedStages++;
+            public bool IsOwned(Gssoft.Gscad.DatabaseServices.ObjectId id) => Plugin.RenderOwner((Gssoft.Gscad.DatabaseServices.Entity)check.t.GetObject(id, Gssoft.Gscad.DatabaseServices.OpenMode.ForRead)) == owner;
+            public void CompleteStage() => completedStages++;
         }
-        private sealed class kf
+        private sealed class CancelStage
         {
-            public Plugin.ke bux;
-            public Plugin.kd buy;
+            public Plugin.OwnerStages stages;
+            public Plugin.RenderedCheck check;
             public Gssoft.Gscad.DatabaseServices.Transaction nested;
-            public void buz()
+            public void RunStage()
             {
                 Plugin.WriteRecord(nested, Plugin.Doc.Database, "BSH_CANCEL_TEST10", new string[] { "değişiklik" });
-                bux.completedStages++;
+                stages.completedStages++;
                 foreach (System.Windows.Forms.Form form in System.Windows.Forms.Application.OpenForms) if (form.Text.EndsWith("Şebeke yenileniyor")) foreach (System.Windows.Forms.Control control in form.Controls) { System.Windows.Forms.Button button = control as System.Windows.Forms.Button; if (button != null) button.PerformClick(); }
             }
         }
-        private sealed class kg
+        private sealed class HandleCheck
         {
             public Gssoft.Gscad.DatabaseServices.Database db;
-            public bool bva(string h) => !db.GetObjectId(false, new Gssoft.Gscad.DatabaseServices.Handle(long.Parse(h, System.Globalization.NumberStyles.HexNumber)), 0).IsNull;
+            public bool Exists(string h) => !db.GetObjectId(false, new Gssoft.Gscad.DatabaseServices.Handle(long.Parse(h, System.Globalization.NumberStyles.HexNumber)), 0).IsNull;
         }
-        private sealed class kh
+        private sealed class PropertiesPanelHandlers
         {
             public System.Windows.Forms.CheckBox dc;
             public System.Windows.Forms.NumericUpDown dv;
@@ -95,27 +95,27 @@ namespace Sebeke
             public System.Windows.Forms.CheckBox mc;
             public System.Windows.Forms.TextBox mv;
             public System.Windows.Forms.Timer timer;
-            public void bvb(object s, System.EventArgs e)
+            public void OnApply(object s, System.EventArgs e)
             {
                 if (Plugin.Doc == null || Plugin.Doc != Plugin.propertiesDocument || Plugin.propertyTargets.Length == 0) { Plugin.propertiesStatus.Text = "Önce bu çizimden boru seçin."; return; }
                 Plugin.changeDiameter = dc.Checked; Plugin.changeN = nc.Checked; Plugin.changeMaterial = mc.Checked;
                 Plugin.diameterValue = (double)dv.Value; Plugin.nValue = (double)nv.Value; Plugin.materialValue = mv.Text;
                 Plugin.Doc.SendStringToExecute("SBSECIMUYGULA ", true, false, false);
             }
-            public void bvc(object s, System.Windows.Forms.FormClosedEventArgs e)
+            public void OnClosed(object s, System.Windows.Forms.FormClosedEventArgs e)
             {
                 timer.Stop(); timer.Dispose(); Plugin.propertiesDocument = null; Plugin.propertyTargets = new Gssoft.Gscad.DatabaseServices.ObjectId[0];
             }
         }
-        private sealed class ki
+        private sealed class NodeIdMatch
         {
             public Gssoft.Gscad.DatabaseServices.ObjectId id;
-            public bool bvd(Plugin.Node v) => v.Id == id;
+            public bool Matches(Plugin.Node v) => v.Id == id;
         }
-        private sealed class kj
+        private sealed class SelectionTargetsEdit
         {
             public Gssoft.Gscad.DatabaseServices.ObjectId[] ids;
-            public void bve(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model m)
+            public void Apply(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model m)
             {
                 System.Collections.Generic.List<Plugin.Pipe> pipes = m.Pipes.Where(p => ids.Contains(p.Id)).ToList();
                 if (pipes.Count == 0) throw new System.Exception("Seçili boru kalmadı.");
@@ -124,11 +124,11 @@ namespace Sebeke
                 Plugin.Doc.Editor.WriteMessage("\n" + pipes.Count + " boru güncellendi.");
             }
         }
-        private sealed class kk
+        private sealed class LabelLockEdit
         {
             public Gssoft.Gscad.EditorInput.PromptSelectionResult selected;
             public Gssoft.Gscad.EditorInput.PromptResult choice;
-            public void bvh(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model m)
+            public void Apply(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model m)
             {
                 System.Collections.Generic.Dictionary<string, string[]> locks = Plugin.LabelLocks(t);
                 int count = 0;
@@ -150,188 +150,188 @@ namespace Sebeke
                 Plugin.Doc.Editor.WriteMessage("\n" + count + " etiket: " + choice.StringResult + ". Kilit yalnız konum/dönüş/boyutu korur; kot metni güncellenir.");
             }
         }
-        private sealed class kl
+        private sealed class SnapshotKeyMatch
         {
             public string key;
-            public bool bvj(Plugin.Node n) => "N" + n.Key == key;
-            public bool bvk(Plugin.Pipe p) => "P" + p.Key == key;
+            public bool IsNode(Plugin.Node n) => "N" + n.Key == key;
+            public bool IsPipe(Plugin.Pipe p) => "P" + p.Key == key;
         }
-        private sealed class km
+        private sealed class RevisionMarkEdit
         {
             public Gssoft.Gscad.EditorInput.PromptResult result;
-            public void bvl(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model m)
+            public void Apply(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model m)
             {
                 if (result.StringResult != "Kapat" && Plugin.ReadRecord(t, Plugin.Doc.Database, "BSH_ARCHIVES10").Length == 0) throw new System.Exception("Önce SBARSIV Kaydet ile karşılaştırma kaydı oluşturun.");
                 Plugin.WriteRecord(t, Plugin.Doc.Database, "BSH_REVISION_MARK10", new string[] { result.StringResult == "Kapat" ? "0" : "1" });
             }
         }
-        private sealed class kn
+        private sealed class SnapshotPipeMatch
         {
             public string key;
             public Plugin.Pipe p;
-            public bool bvm(Plugin.Node v) => "N" + v.Key == key;
-            public bool bvn(Plugin.Pipe v) => "P" + v.Key == key;
-            public bool bvo(Plugin.Node v) => v.Key == p.A;
-            public bool bvp(Plugin.Node v) => v.Key == p.B;
+            public bool IsNode(Plugin.Node v) => "N" + v.Key == key;
+            public bool IsPipe(Plugin.Pipe v) => "P" + v.Key == key;
+            public bool IsStart(Plugin.Node v) => v.Key == p.A;
+            public bool IsEnd(Plugin.Node v) => v.Key == p.B;
         }
-        private sealed class ko
+        private sealed class ProfileIdMatch
         {
             public Gssoft.Gscad.DatabaseServices.ObjectId profileId;
-            public bool bvq(Gssoft.Gscad.DatabaseServices.DBPoint p) => p.ObjectId == profileId;
+            public bool IsProfile(Gssoft.Gscad.DatabaseServices.DBPoint p) => p.ObjectId == profileId;
         }
-        private sealed class kp
+        private sealed class ProfileHandleMatch
         {
-            public Plugin.ko bvr;
+            public Plugin.ProfileIdMatch idMatch;
             public string[] d;
-            public bool bvs(Gssoft.Gscad.DatabaseServices.DBPoint p) => p.Handle.ToString() == d[1];
+            public bool Matches(Gssoft.Gscad.DatabaseServices.DBPoint p) => p.Handle.ToString() == d[1];
         }
-        private sealed class kq
+        private sealed class ProfileRouteMatch
         {
             public string route;
-            public bool bvt(Gssoft.Gscad.DatabaseServices.DBPoint p) => Plugin.ProfileData(p)[1] == route;
+            public bool IsRoute(Gssoft.Gscad.DatabaseServices.DBPoint p) => Plugin.ProfileData(p)[1] == route;
         }
-        private sealed class ks
+        private sealed class PipeSnapshot
         {
             public System.Collections.Generic.HashSet<string> rain;
             public System.Collections.Generic.Dictionary<string, string> snapshot;
             public Plugin.Model m;
-            public string bvw(Plugin.Pipe p) => snapshot["P" + p.Key] + (snapshot.ContainsKey("N" + p.A) ? snapshot["N" + p.A] : "") + (snapshot.ContainsKey("N" + p.B) ? snapshot["N" + p.B] : "") + " rain=" + rain.Contains(p.Key);
+            public string Describe(Plugin.Pipe p) => snapshot["P" + p.Key] + (snapshot.ContainsKey("N" + p.A) ? snapshot["N" + p.A] : "") + (snapshot.ContainsKey("N" + p.B) ? snapshot["N" + p.B] : "") + " rain=" + rain.Contains(p.Key);
         }
-        private sealed class kt
+        private sealed class SnapshotNodeFilter
         {
-            public Plugin.ks bvx;
+            public Plugin.PipeSnapshot pipeSnapshot;
             public System.Collections.Generic.HashSet<string> nodes;
-            public bool bvy(System.Collections.Generic.KeyValuePair<string, string> v)
+            public bool Touches(System.Collections.Generic.KeyValuePair<string, string> v)
             {
-                return v.Key.StartsWith("N") ? nodes.Contains(v.Key.Substring(1)) : bvx.m.Pipes.Any(p => "P" + p.Key == v.Key && (nodes.Contains(p.A) || nodes.Contains(p.B)));
+                return v.Key.StartsWith("N") ? nodes.Contains(v.Key.Substring(1)) : pipeSnapshot.m.Pipes.Any(p => "P" + p.Key == v.Key && (nodes.Contains(p.A) || nodes.Contains(p.B)));
             }
         }
-        private sealed class kw
+        private sealed class RowCounts
         {
             public System.Collections.Generic.Dictionary<string, int> counts;
-            public string bwc(System.Collections.Generic.KeyValuePair<string, string> kv) => kv.Key + "|" + kv.Value + "|" + (counts.ContainsKey(kv.Key) ? counts[kv.Key] : 0);
+            public string Format(System.Collections.Generic.KeyValuePair<string, string> kv) => kv.Key + "|" + kv.Value + "|" + (counts.ContainsKey(kv.Key) ? counts[kv.Key] : 0);
         }
-        private sealed class kx
+        private sealed class ParcelKeyMatch
         {
             public string key;
-            public bool bwd(Plugin.ParcelNode n) => n.Key == key;
+            public bool Matches(Plugin.ParcelNode n) => n.Key == key;
         }
-        private sealed class ky
+        private sealed class GroupMembersScope
         {
             public System.Collections.Generic.HashSet<string> keys;
             public string group;
-            public bool bwe(Plugin.ParcelEdge e) => e.Group == group;
-            public bool bwf(Plugin.ParcelNode n) => keys.Contains(n.Key) || n.Group == group;
+            public bool IsGroupEdge(Plugin.ParcelEdge e) => e.Group == group;
+            public bool IsMember(Plugin.ParcelNode n) => keys.Contains(n.Key) || n.Group == group;
         }
-        private sealed class kz
+        private sealed class ParcelEdgeIdMatch
         {
             public Gssoft.Gscad.DatabaseServices.ObjectId id;
-            public bool bwg(Plugin.ParcelEdge e) => e.Id == id;
+            public bool Matches(Plugin.ParcelEdge e) => e.Id == id;
         }
-        private sealed class lc
+        private sealed class ParcelNodeIdMatch
         {
             public Gssoft.Gscad.DatabaseServices.ObjectId id;
-            public bool bwh(Plugin.ParcelNode n) => n.Id == id;
+            public bool Matches(Plugin.ParcelNode n) => n.Id == id;
         }
-        private sealed class ld
+        private sealed class ParcelComponentScope
         {
             public System.Collections.Generic.HashSet<string> component;
-            public bool bwi(Plugin.ParcelNode n) => component.Contains(n.Key) && n.Network != "";
+            public bool IsLinked(Plugin.ParcelNode n) => component.Contains(n.Key) && n.Network != "";
         }
-        private sealed class le
+        private sealed class ParcelComponentEdges
         {
-            public Plugin.ld bwj;
+            public Plugin.ParcelComponentScope componentScope;
             public string key;
-            public bool bwk(Plugin.ParcelEdge e) => e.A == key || e.B == key;
+            public bool Touches(Plugin.ParcelEdge e) => e.A == key || e.B == key;
         }
-        private sealed class lf
+        private sealed class ParcelSlopeCheck
         {
             public Plugin.ParcelModel m;
-            public bool bwl(Plugin.ParcelEdge e) => Plugin.FindParcelNode(m, e.A).Z <= Plugin.FindParcelNode(m, e.B).Z;
+            public bool RisesOrFlat(Plugin.ParcelEdge e) => Plugin.FindParcelNode(m, e.A).Z <= Plugin.FindParcelNode(m, e.B).Z;
         }
-        private sealed class lg
+        private sealed class ParcelNodeLinks
         {
             public Plugin.ParcelNode n;
-            public bool bwm(Plugin.ParcelEdge e) => e.B == n.Key;
-            public bool bwn(Plugin.ParcelEdge e) => e.A == n.Key;
-            public bool bwo(Plugin.ParcelNode x) => x.Parent == n.Key;
+            public bool EndsAt(Plugin.ParcelEdge e) => e.B == n.Key;
+            public bool StartsAt(Plugin.ParcelEdge e) => e.A == n.Key;
+            public bool IsChild(Plugin.ParcelNode x) => x.Parent == n.Key;
         }
-        private sealed class lh
+        private sealed class ParcelSplitScope
         {
             public System.Collections.Generic.HashSet<string> upstream;
             public string old;
             public Plugin.ParcelEdge downstream;
             public Plugin.ParcelNode boundary;
-            public bool bwp(Plugin.ParcelEdge e) => e.Group == downstream.Group && upstream.Contains(e.B);
-            public bool bwq(Plugin.ParcelEdge e) => e.Group == downstream.Group && upstream.Contains(e.B);
-            public bool bwr(Plugin.ParcelNode n) => n.Group == old && n.Key != boundary.Key && upstream.Contains(n.Key);
+            public bool IsUpstreamEdge(Plugin.ParcelEdge e) => e.Group == downstream.Group && upstream.Contains(e.B);
+            public bool IsMovedEdge(Plugin.ParcelEdge e) => e.Group == downstream.Group && upstream.Contains(e.B);
+            public bool IsMovedNode(Plugin.ParcelNode n) => n.Group == old && n.Key != boundary.Key && upstream.Contains(n.Key);
         }
-        private sealed class li
+        private sealed class ParcelSplitNodeScope
         {
-            public Plugin.lh bws;
+            public Plugin.ParcelSplitScope split;
             public Plugin.ParcelNode n;
-            public bool bwt(Plugin.ParcelEdge e) => e.Group == bws.old && (e.A == n.Key || e.B == n.Key);
+            public bool TouchesOldGroup(Plugin.ParcelEdge e) => e.Group == split.old && (e.A == n.Key || e.B == n.Key);
         }
-        private sealed class lj
+        private sealed class ParcelReverseScope
         {
             public string group;
-            public bool bwu(Plugin.ParcelEdge e) => e.Group == group;
+            public bool InGroup(Plugin.ParcelEdge e) => e.Group == group;
         }
-        private sealed class lk
+        private sealed class ParcelReverseNodeScope
         {
-            public Plugin.lj bwv;
+            public Plugin.ParcelReverseScope reverse;
             public Plugin.ParcelNode n;
-            public bool bww(Plugin.ParcelEdge e) => e.A == n.Key || e.B == n.Key;
+            public bool Touches(Plugin.ParcelEdge e) => e.A == n.Key || e.B == n.Key;
         }
-        private sealed class ll
+        private sealed class ParcelJoinScope
         {
             public Plugin.ParcelModel m;
-            public bool bwx(Plugin.ParcelNode n) => !m.Edges.Any(e => e.A == n.Key);
-            public bool bwy(Plugin.ParcelNode n) => !m.Edges.Any(e => e.B == n.Key);
+            public bool IsDownstreamEnd(Plugin.ParcelNode n) => !m.Edges.Any(e => e.A == n.Key);
+            public bool IsUpstreamEnd(Plugin.ParcelNode n) => !m.Edges.Any(e => e.B == n.Key);
         }
-        private sealed class lo
+        private sealed class ParcelGroupScope
         {
             public string group;
-            public bool bxd(Plugin.ParcelEdge e) => e.Group == group;
-            public bool bxe(Plugin.ParcelNode n) => n.Group == group;
-            public bool bxf(Plugin.ParcelGroup x) => x.Key == group;
+            public bool IsGroupEdge(Plugin.ParcelEdge e) => e.Group == group;
+            public bool IsGroupNode(Plugin.ParcelNode n) => n.Group == group;
+            public bool IsGroup(Plugin.ParcelGroup x) => x.Key == group;
         }
-        private sealed class lp
+        private sealed class ParcelGroupNodeScope
         {
-            public Plugin.lo bxg;
+            public Plugin.ParcelGroupScope groupScope;
             public Plugin.ParcelNode n;
-            public bool bxh(Plugin.ParcelEdge e) => e.A == n.Key || e.B == n.Key;
-            public bool bxi(Plugin.ParcelNode x) => x.Parent == n.Key;
+            public bool Touches(Plugin.ParcelEdge e) => e.A == n.Key || e.B == n.Key;
+            public bool IsChild(Plugin.ParcelNode x) => x.Parent == n.Key;
         }
-        private sealed class lq
+        private sealed class ParcelInsertEdit
         {
             public Gssoft.Gscad.EditorInput.PromptEntityResult r;
             public Gssoft.Gscad.EditorInput.PromptPointResult p;
-            public void bxj(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model network) { Plugin.ParcelModel m = Plugin.ReadParcels(t, b); Plugin.InsertParcel(t, b, m, Plugin.PickEdge(m, r.ObjectId), p.Value); Plugin.ValidateParcel(m); Plugin.ParcelWarning(m); }
+            public void Edit(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model network) { Plugin.ParcelModel m = Plugin.ReadParcels(t, b); Plugin.InsertParcel(t, b, m, Plugin.PickEdge(m, r.ObjectId), p.Value); Plugin.ValidateParcel(m); Plugin.ParcelWarning(m); }
         }
-        private sealed class lr
+        private sealed class ParcelRemoveEdit
         {
             public Gssoft.Gscad.EditorInput.PromptEntityResult r;
-            public void bxk(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model network) { Plugin.ParcelModel m = Plugin.ReadParcels(t, b); Plugin.RemoveParcelNode(t, b, m, Plugin.PickNode(m, r.ObjectId)); Plugin.ValidateParcel(m); Plugin.ParcelWarning(m); }
+            public void Edit(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model network) { Plugin.ParcelModel m = Plugin.ReadParcels(t, b); Plugin.RemoveParcelNode(t, b, m, Plugin.PickNode(m, r.ObjectId)); Plugin.ValidateParcel(m); Plugin.ParcelWarning(m); }
         }
-        private sealed class ls
+        private sealed class ParcelReverseEdit
         {
             public Gssoft.Gscad.EditorInput.PromptEntityResult r;
-            public void bxl(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model network) { Plugin.ParcelModel m = Plugin.ReadParcels(t, b); Plugin.ReverseParcel(t, m, Plugin.PickEdge(m, r.ObjectId).Group); Plugin.ParcelWarning(m); }
+            public void Edit(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model network) { Plugin.ParcelModel m = Plugin.ReadParcels(t, b); Plugin.ReverseParcel(t, m, Plugin.PickEdge(m, r.ObjectId).Group); Plugin.ParcelWarning(m); }
         }
-        private sealed class lt
+        private sealed class ParcelSplitEdit
         {
             public Gssoft.Gscad.EditorInput.PromptEntityResult r;
             public string prefix;
-            public void bxm(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model network) { Plugin.ParcelModel m = Plugin.ReadParcels(t, b); Plugin.ParcelEdge edge = Plugin.PickEdge(m, r.ObjectId); Plugin.SplitParcel(t, b, m, edge, Plugin.FindParcelNode(m, edge.A), prefix); Plugin.ValidateParcel(m); Plugin.ParcelWarning(m); }
+            public void Edit(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model network) { Plugin.ParcelModel m = Plugin.ReadParcels(t, b); Plugin.ParcelEdge edge = Plugin.PickEdge(m, r.ObjectId); Plugin.SplitParcel(t, b, m, edge, Plugin.FindParcelNode(m, edge.A), prefix); Plugin.ValidateParcel(m); Plugin.ParcelWarning(m); }
         }
-        private sealed class lu
+        private sealed class ParcelJoinEdit
         {
             public Gssoft.Gscad.EditorInput.PromptEntityResult a;
             public Gssoft.Gscad.EditorInput.PromptEntityResult z;
-            public void bxn(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model network) { Plugin.ParcelModel m = Plugin.ReadParcels(t, b); Plugin.JoinParcel(t, b, m, Plugin.PickEdge(m, a.ObjectId), Plugin.PickEdge(m, z.ObjectId)); Plugin.ParcelWarning(m); }
+            public void Edit(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model network) { Plugin.ParcelModel m = Plugin.ReadParcels(t, b); Plugin.JoinParcel(t, b, m, Plugin.PickEdge(m, a.ObjectId), Plugin.PickEdge(m, z.ObjectId)); Plugin.ParcelWarning(m); }
         }
-        private sealed class lv
+        private sealed class ParcelTestScope
         {
             public Plugin.ParcelGroup g;
             public Plugin.ParcelNode z;
@@ -339,21 +339,21 @@ namespace Sebeke
             public System.Collections.Generic.Dictionary<string, string> original;
             public Plugin.ParcelNode c;
             public Plugin.ParcelModel persisted;
-            public bool bxo(Plugin.ParcelNode n) => n.Parent == inserted.Key;
-            public bool bxp(Plugin.ParcelNode n) => n.Key == z.Key;
-            public bool bxq(Plugin.ParcelNode n) => n.Key == z.Key;
-            public bool bxr(Plugin.ParcelEdge p) => p.Group == g.Key;
-            public bool bxs(Plugin.ParcelEdge p) => p.B == original[p.Key];
-            public bool bxt(Plugin.ParcelEdge p) => p.A == original[p.Key];
-            public bool bxu(Plugin.ParcelNode n) => n.Key == z.Key;
-            public bool bxv(Plugin.ParcelEdge p) => p.A == z.Key && p.B == c.Key;
-            public bool bxw(Plugin.ParcelNode n) => persisted.Nodes.Any(x => x.Key == n.Key);
-            public bool bxx(Plugin.ParcelEdge e) => persisted.Edges.Any(x => x.Key == e.Key && x.A == e.A && x.B == e.B);
+            public bool IsInsertedChild(Plugin.ParcelNode n) => n.Parent == inserted.Key;
+            public bool IsTailInSplit(Plugin.ParcelNode n) => n.Key == z.Key;
+            public bool IsTailInOld(Plugin.ParcelNode n) => n.Key == z.Key;
+            public bool InOldGroup(Plugin.ParcelEdge p) => p.Group == g.Key;
+            public bool IsReversed(Plugin.ParcelEdge p) => p.B == original[p.Key];
+            public bool IsRestored(Plugin.ParcelEdge p) => p.A == original[p.Key];
+            public bool IsTailKept(Plugin.ParcelNode n) => n.Key == z.Key;
+            public bool IsJoinLink(Plugin.ParcelEdge p) => p.A == z.Key && p.B == c.Key;
+            public bool IsReloadedNode(Plugin.ParcelNode n) => persisted.Nodes.Any(x => x.Key == n.Key);
+            public bool IsReloadedEdge(Plugin.ParcelEdge e) => persisted.Edges.Any(x => x.Key == e.Key && x.A == e.A && x.B == e.B);
         }
-        private sealed class ly
+        private sealed class SystemToggle
         {
             public string system;
-            public void byc(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model m)
+            public void Toggle(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model m)
             {
                 bool wasteShown = Plugin.Shown(t, Plugin.Doc.Database, "AT");
                 bool rainShown = Plugin.Shown(t, Plugin.Doc.Database, "YS");
@@ -362,36 +362,36 @@ namespace Sebeke
                 Plugin.SystemLayers(t, Plugin.Doc.Database);
             }
         }
-        private sealed class lz
+        private sealed class OffsetCopyScope
         {
             public Plugin.Model source;
             public string route;
             public string name;
-            public bool byd(Plugin.Pipe p) => p.Route == route;
-            public Plugin.Node bye(string k)
+            public bool IsSourcePipe(Plugin.Pipe p) => p.Route == route;
+            public Plugin.Node SourceNode(string k)
             {
                 return source.Nodes.First(n => n.Key == k);
             }
-            public bool byf(Plugin.Pipe p) => string.Equals(p.Route, name, System.StringComparison.OrdinalIgnoreCase);
+            public bool HasTargetName(Plugin.Pipe p) => string.Equals(p.Route, name, System.StringComparison.OrdinalIgnoreCase);
         }
-        private sealed class mb
+        private sealed class OffsetLinkScope
         {
-            public Plugin.lz byi;
+            public Plugin.OffsetCopyScope copy;
             public Plugin.Node a;
             public Plugin.Node z;
-            public bool byj(Plugin.Pipe p) => (p.A == a.Key && p.B == z.Key) || (p.A == z.Key && p.B == a.Key);
-            public bool byk(Plugin.Pipe p) => p.A == a.Key;
+            public bool Joins(Plugin.Pipe p) => (p.A == a.Key && p.B == z.Key) || (p.A == z.Key && p.B == a.Key);
+            public bool StartsAtFirst(Plugin.Pipe p) => p.A == a.Key;
         }
-        private sealed class md
+        private sealed class OffsetKeyScope
         {
-            public Plugin.lz byl;
+            public Plugin.OffsetCopyScope copy;
             public string key;
-            public bool bym(Plugin.Pipe e) => e.A == key;
+            public bool StartsAt(Plugin.Pipe e) => e.A == key;
         }
-        private sealed partial class me
+        private sealed partial class OtherSystemCommand
         {
             public Gssoft.Gscad.DatabaseServices.ObjectId id;
-            private static System.Func<Plugin.Pipe, string> byn;
+            private static System.Func<Plugin.Pipe, string> routeOf;
         }
     }
 }

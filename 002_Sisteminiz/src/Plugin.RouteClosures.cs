@@ -12,7 +12,7 @@ namespace Sebeke
 {
     public partial class Plugin : IExtensionApplication
     {
-        private sealed partial class me
+        private sealed partial class OtherSystemCommand
         {
             public void CreateOtherSystem(Transaction t, BlockTableRecord b, Model m)
             {
@@ -369,13 +369,13 @@ namespace Sebeke
             public bool IsUpstream(Pipe q) => q.B == p.A;
         }
 
-        private sealed partial class nm
+        private sealed partial class ProfilesCommand
         {
             public PromptPointResult point;
 
             public void DrawProfiles(Transaction t, BlockTableRecord b, Model m)
             {
-                nn shared = new nn();
+                ProfilesContext shared = new ProfilesContext();
                 shared.owner = this;
                 shared.m = m;
                 double horizontal = 500d / Ask("Yatay ölçek 1 /", 1000d);
@@ -387,17 +387,17 @@ namespace Sebeke
                     .ThenBy(g => shared.LastNodeName(g), StringComparer.OrdinalIgnoreCase);
                 foreach (IGrouping<string, Pipe> group in groups)
                 {
-                    nq groupScope = new nq();
+                    ProfileGroupScope groupScope = new ProfileGroupScope();
                     groupScope.context = shared;
                     groupScope.owner = this;
                     groupScope.g = group;
-                    nr markerScope = new nr();
-                    markerScope.cce = groupScope;
-                    markerScope.ccf = shared;
-                    markerScope.ccg = this;
+                    ProfileMarkerScope markerScope = new ProfileMarkerScope();
+                    markerScope.groupScope = groupScope;
+                    markerScope.context = shared;
+                    markerScope.owner = this;
                     List<Pipe> pipes = Ordered(groupScope.g.ToList());
-                    markerScope.marker = shared.m.Profiles.FirstOrDefault(groupScope.ccd);
-                    foreach (DBPoint profile in shared.m.Profiles.Where(markerScope.cch).ToList())
+                    markerScope.marker = shared.m.Profiles.FirstOrDefault(groupScope.IsGroupProfile);
+                    foreach (DBPoint profile in shared.m.Profiles.Where(markerScope.IsOtherProfile).ToList())
                     {
                         profile.UpgradeOpen();
                         profile.Erase();
@@ -423,9 +423,9 @@ namespace Sebeke
                 Doc.Editor.WriteMessage("\nAna ve yan hatlar kesintisiz profillendi. 60×90 paftalar için SBPAFTALAYOUT kullanın; uzun profiller paftada devam pencerelerine ayrılır.");
             }
 
-            internal sealed class nn
+            internal sealed class ProfilesContext
             {
-                public nm owner;
+                public ProfilesCommand owner;
                 public Model m;
 
                 public string LastNodeName(IGrouping<string, Pipe> g) => m.Nodes.First(n => n.Key == Ordered(g.ToList()).Last().B).Name;
@@ -433,10 +433,10 @@ namespace Sebeke
                 public double GroundOf(string k) => m.Nodes.First(n => n.Key == k).Ground;
             }
 
-            internal sealed partial class nq
+            internal sealed partial class ProfileGroupScope
             {
-                public nn context;
-                public nm owner;
+                public ProfilesContext context;
+                public ProfilesCommand owner;
                 public IGrouping<string, Pipe> g;
             }
         }

@@ -202,11 +202,11 @@ namespace Sebeke
         static string EntityKey(Transaction t, ObjectId id) { return Get(Data(t.GetObject(id, OpenMode.ForRead) as Entity), 1); }
 
         // Compiler-generated closures of other files, completed so that they compile.
-        private sealed partial class jy { public ObjectId id; }
-        private sealed partial class nm
+        private sealed partial class CrossingEdit { public ObjectId id; }
+        private sealed partial class ProfilesCommand
         {
-            internal sealed partial class nq { public bool ccd(DBPoint p) { return ProfileData(p)[1] == g.Key; } }
-            internal sealed class nr { public nq cce; public nn ccf; public nm ccg; public DBPoint marker; public bool cch(DBPoint p) { return p != marker && ProfileData(p)[1] == cce.g.Key; } }
+            internal sealed partial class ProfileGroupScope { public bool IsGroupProfile(DBPoint p) { return ProfileData(p)[1] == g.Key; } }
+            internal sealed class ProfileMarkerScope { public ProfileGroupScope groupScope; public ProfilesContext context; public ProfilesCommand owner; public DBPoint marker; public bool IsOtherProfile(DBPoint p) { return p != marker && ProfileData(p)[1] == groupScope.g.Key; } }
         }
     }
 }
