@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using System.Windows.Forms;
 using Gssoft.Gscad.ApplicationServices;
@@ -104,7 +105,7 @@ namespace Sebeke
 
         private sealed class RouteTableState
         {
-            public System.Data.DataTable table;
+            public DataTable table;
             public string selectSystem;
             public string selectName;
         }
@@ -139,7 +140,7 @@ namespace Sebeke
             public void OnSelect(object s, EventArgs e)
             {
                 if (grid.CurrentRow == null) return;
-                System.Data.DataRow row = ((System.Data.DataRowView)grid.CurrentRow.DataBoundItem).Row;
+                DataRow row = ((DataRowView)grid.CurrentRow.DataBoundItem).Row;
                 state.selectSystem = (string)row[0];
                 state.selectName = (string)row[2];
                 row[3] = true;
@@ -149,13 +150,13 @@ namespace Sebeke
             public void OnShowAll(object s, EventArgs e)
             {
                 grid.EndEdit();
-                foreach (System.Data.DataRow row in state.table.Rows) row[3] = true;
+                foreach (DataRow row in state.table.Rows) row[3] = true;
             }
 
             public void OnHideNames(object s, EventArgs e)
             {
                 grid.EndEdit();
-                foreach (System.Data.DataRow row in state.table.Rows) row[4] = false;
+                foreach (DataRow row in state.table.Rows) row[4] = false;
             }
         }
 
@@ -164,7 +165,7 @@ namespace Sebeke
             public RouteTableState state;
             public string system;
 
-            public bool Matches(System.Data.DataRow r) => (string)r[0] == system;
+            public bool Matches(DataRow r) => (string)r[0] == system;
         }
 
         private sealed class TextReader
@@ -182,7 +183,7 @@ namespace Sebeke
             public DBPoint marker;
 
             public bool IsRendered(ObjectId id) => RenderOwner((Entity)texts.t.GetObject(id, OpenMode.ForRead)) == "R:" + marker.Handle;
-            public bool IsRoute(System.Data.DataRow r) => (string)r[2] == p.Route;
+            public bool IsRoute(DataRow r) => (string)r[2] == p.Route;
         }
 
         private sealed class RouteHover

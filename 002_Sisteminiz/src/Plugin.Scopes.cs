@@ -38,7 +38,7 @@ namespace Sebeke
                     NumericUpDown datum = dialog.Number("Kıyas kotu", Num(data[2]), -10000d, 100000d, 3);
                     NumericUpDown horizontal = dialog.Number("Yatay ölçek: 1 /", data.Length > 4 ? 500d / Num(data[4]) : 1000d, 1d, 100000d, 1);
                     NumericUpDown vertical = dialog.Number("Düşey ölçek: 1 /", 500d / Num(data[3]), 1d, 100000d, 1);
-                    dialog.Add("Uygulama", new System.Windows.Forms.Label { Text = "Aynı hattın tüm profilleri güncellenir. Çizim birimi: metre; pafta temel ölçeği 1/500.", AutoSize = true });
+                    dialog.Add("Uygulama", new Label { Text = "Aynı hattın tüm profilleri güncellenir. Çizim birimi: metre; pafta temel ölçeği 1/500.", AutoSize = true });
                     if (ShowBrandedDialog(dialog) != DialogResult.OK) return;
                     foreach (DBPoint marker in profiles)
                     {
