@@ -387,7 +387,7 @@ namespace Sebeke
         {
             public OffsetCopyScope copy;
             public string key;
-            public bool StartsAt(Pipe e) => e.A == key;
+            public bool StartsAt(Pipe p) => p.A == key;
         }
         private sealed partial class OtherSystemCommand
         {
