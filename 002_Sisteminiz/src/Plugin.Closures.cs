@@ -4,394 +4,395 @@ using System.Linq;
 using System.Windows.Forms;
 using Gssoft.Gscad.ApplicationServices;
 using Gssoft.Gscad.DatabaseServices;
+using Gssoft.Gscad.EditorInput;
 using Gssoft.Gscad.Geometry;
 using Gssoft.Gscad.Runtime;
 
 namespace Sebeke
 {
-    public partial class Plugin : Gssoft.Gscad.Runtime.IExtensionApplication
+    public partial class Plugin : IExtensionApplication
     {
-        private sealed partial class jy
+        private sealed partial class CrossingEdit
         {
-            public void bul(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model m)
+            public void Edit(Transaction t, BlockTableRecord b, Model m)
             {
-                using (Plugin.Fields fields = new Plugin.Fields("Altyapı geçişi — dış kot ve açıklık"))
+                using (Fields fields = new Fields("Altyapı geçişi — dış kot ve açıklık"))
                 {
-                    System.Windows.Forms.TextBox nameBox = fields.String("Altyapı adı", "İçmesuyu");
-                    System.Windows.Forms.NumericUpDown topBox = fields.Number("Üst dış kot", 100d, -10000d, 100000d, 3);
-                    System.Windows.Forms.NumericUpDown bottomBox = fields.Number("Alt dış kot", 99.8, -10000d, 100000d, 3);
-                    System.Windows.Forms.NumericUpDown verticalBox = fields.Number("Gerekli düşey açıklık m", 0.3, 0d, 100d, 3);
-                    System.Windows.Forms.NumericUpDown widthBox = fields.Number("Diğer altyapı dış genişliği m", 0.2, 0.001, 100d, 3);
-                    System.Windows.Forms.NumericUpDown horizontalBox = fields.Number("Gerekli yatay açıklık m", 0.5, 0d, 100d, 3);
-                    fields.Add("Tanım", new System.Windows.Forms.Label() { Text = "Kotlar çizgi boyunca sabittir. Yatay kontrol kesişmeyen hatlara uygulanır.\nGerekli açıklıkları proje şartnamesinden girin.", AutoSize = true });
-                    if (Plugin.ShowBrandedDialog(fields) != System.Windows.Forms.DialogResult.OK) return;
+                    TextBox nameBox = fields.String("Altyapı adı", "İçmesuyu");
+                    NumericUpDown topBox = fields.Number("Üst dış kot", 100d, -10000d, 100000d, 3);
+                    NumericUpDown bottomBox = fields.Number("Alt dış kot", 99.8, -10000d, 100000d, 3);
+                    NumericUpDown verticalBox = fields.Number("Gerekli düşey açıklık m", 0.3, 0d, 100d, 3);
+                    NumericUpDown widthBox = fields.Number("Diğer altyapı dış genişliği m", 0.2, 0.001, 100d, 3);
+                    NumericUpDown horizontalBox = fields.Number("Gerekli yatay açıklık m", 0.5, 0d, 100d, 3);
+                    fields.Add("Tanım", new Label() { Text = "Kotlar çizgi boyunca sabittir. Yatay kontrol kesişmeyen hatlara uygulanır.\nGerekli açıklıkları proje şartnamesinden girin.", AutoSize = true });
+                    if (ShowBrandedDialog(fields) != DialogResult.OK) return;
                     if (bottomBox.Value > topBox.Value) throw new System.Exception("Alt kot üst kottan büyük olamaz.");
                     if (string.IsNullOrWhiteSpace(nameBox.Text) || nameBox.Text.Contains("\t")) throw new System.Exception("Geçerli bir altyapı adı girin.");
-                    string[] existing = Plugin.ReadRecord(t, Plugin.Doc.Database, "BSH_CROSS10");
-                    System.Collections.Generic.List<string> rows = existing.Where(v => v.Split('\t')[0] != id.Handle.ToString()).ToList();
-                    rows.Add(string.Join("\t", new string[] { id.Handle.ToString(), nameBox.Text, Plugin.F((double)bottomBox.Value), Plugin.F((double)topBox.Value), Plugin.F((double)verticalBox.Value), Plugin.F((double)widthBox.Value), Plugin.F((double)horizontalBox.Value) }));
-                    Plugin.WriteRecord(t, Plugin.Doc.Database, "BSH_CROSS10", rows);
+                    string[] existing = ReadRecord(t, Doc.Database, "BSH_CROSS10");
+                    List<string> rows = existing.Where(v => v.Split('\t')[0] != id.Handle.ToString()).ToList();
+                    rows.Add(string.Join("\t", new string[] { id.Handle.ToString(), nameBox.Text, F((double)bottomBox.Value), F((double)topBox.Value), F((double)verticalBox.Value), F((double)widthBox.Value), F((double)horizontalBox.Value) }));
+                    WriteRecord(t, Doc.Database, "BSH_CROSS10", rows);
                 }
             }
         }
-        private sealed class jz
+        private sealed class CrossingListDialog
         {
-            public System.Windows.Forms.Form f;
-            public void bun(object a, System.EventArgs e) => f.DialogResult = System.Windows.Forms.DialogResult.OK;
+            public Form f;
+            public void OnOk(object s, EventArgs e) => f.DialogResult = DialogResult.OK;
         }
-        private sealed class ka
+        private sealed class CrossingRowFilter
         {
-            public Plugin.jz buo;
-            public System.Collections.Generic.HashSet<int> @remove;
-            public bool bup(string v, int i) => !@remove.Contains(i);
+            public CrossingListDialog dialog;
+            public HashSet<int> @remove;
+            public bool IsKept(string v, int i) => !@remove.Contains(i);
         }
-        private sealed class kb
+        private sealed class PipeEndNodes
         {
-            public Plugin.Pipe p;
-            public bool buq(Plugin.Node n) => n.Key == p.A;
-            public bool bur(Plugin.Node n) => n.Key == p.B;
+            public Pipe p;
+            public bool IsStart(Node n) => n.Key == p.A;
+            public bool IsEnd(Node n) => n.Key == p.B;
         }
-        private sealed class kc
+        private sealed class CrossingIssues
         {
-            public Plugin.Model m;
-            public Plugin.ProjectIssue bus(Plugin.Crossing c) => new Plugin.ProjectIssue(c.Pipe.Id, c.Violates ? "Engel" : "Bilgi", Plugin.PipeTitle(m, c.Pipe), Plugin.CrossingMessage(c));
+            public Model m;
+            public ProjectIssue ToIssue(Crossing c) => new ProjectIssue(c.Pipe.Id, c.Violates ? "Engel" : "Bilgi", PipeTitle(m, c.Pipe), CrossingMessage(c));
         }
-        private sealed class kd
+        private sealed class RenderedCheck
         {
-            public Gssoft.Gscad.DatabaseServices.Transaction t;
-            public bool but(Gssoft.Gscad.DatabaseServices.ObjectId id) => Plugin.RenderOwner((Gssoft.Gscad.DatabaseServices.Entity)t.GetObject(id, Gssoft.Gscad.DatabaseServices.OpenMode.ForRead)) != null;
+            public Transaction t;
+            public bool IsRendered(ObjectId id) => RenderOwner((Entity)t.GetObject(id, OpenMode.ForRead)) != null;
         }
-        private sealed class ke
+        private sealed class OwnerStages
         {
-            public Plugin.kd buu;
+            public RenderedCheck check;
             public string owner;
             public int completedStages;
-            public bool buv(Gssoft.Gscad.DatabaseServices.ObjectId id) => Plugin.RenderOwner((Gssoft.Gscad.DatabaseServices.Entity)buu.t.GetObject(id, Gssoft.Gscad.DatabaseServices.OpenMode.ForRead)) == owner;
-            public void buw() => completedStages++;
+            public bool IsOwned(ObjectId id) => RenderOwner((Entity)check.t.GetObject(id, OpenMode.ForRead)) == owner;
+            public void CompleteStage() => completedStages++;
         }
-        private sealed class kf
+        private sealed class CancelStage
         {
-            public Plugin.ke bux;
-            public Plugin.kd buy;
-            public Gssoft.Gscad.DatabaseServices.Transaction nested;
-            public void buz()
+            public OwnerStages stages;
+            public RenderedCheck check;
+            public Transaction nested;
+            public void RunStage()
             {
-                Plugin.WriteRecord(nested, Plugin.Doc.Database, "BSH_CANCEL_TEST10", new string[] { "değişiklik" });
-                bux.completedStages++;
-                foreach (System.Windows.Forms.Form form in System.Windows.Forms.Application.OpenForms) if (form.Text.EndsWith("Şebeke yenileniyor")) foreach (System.Windows.Forms.Control control in form.Controls) { System.Windows.Forms.Button button = control as System.Windows.Forms.Button; if (button != null) button.PerformClick(); }
+                WriteRecord(nested, Doc.Database, "BSH_CANCEL_TEST10", new string[] { "değişiklik" });
+                stages.completedStages++;
+                foreach (Form form in System.Windows.Forms.Application.OpenForms) if (form.Text.EndsWith("Şebeke yenileniyor")) foreach (Control control in form.Controls) { Button button = control as Button; if (button != null) button.PerformClick(); }
             }
         }
-        private sealed class kg
+        private sealed class HandleCheck
         {
-            public Gssoft.Gscad.DatabaseServices.Database db;
-            public bool bva(string h) => !db.GetObjectId(false, new Gssoft.Gscad.DatabaseServices.Handle(long.Parse(h, System.Globalization.NumberStyles.HexNumber)), 0).IsNull;
+            public Database db;
+            public bool Exists(string h) => !db.GetObjectId(false, new Handle(long.Parse(h, System.Globalization.NumberStyles.HexNumber)), 0).IsNull;
         }
-        private sealed class kh
+        private sealed class PropertiesPanelHandlers
         {
-            public System.Windows.Forms.CheckBox dc;
-            public System.Windows.Forms.NumericUpDown dv;
-            public System.Windows.Forms.CheckBox nc;
-            public System.Windows.Forms.NumericUpDown nv;
-            public System.Windows.Forms.CheckBox mc;
-            public System.Windows.Forms.TextBox mv;
-            public System.Windows.Forms.Timer timer;
-            public void bvb(object s, System.EventArgs e)
+            public CheckBox dc;
+            public NumericUpDown dv;
+            public CheckBox nc;
+            public NumericUpDown nv;
+            public CheckBox mc;
+            public TextBox mv;
+            public Timer timer;
+            public void OnApply(object s, EventArgs e)
             {
-                if (Plugin.Doc == null || Plugin.Doc != Plugin.propertiesDocument || Plugin.propertyTargets.Length == 0) { Plugin.propertiesStatus.Text = "Önce bu çizimden boru seçin."; return; }
-                Plugin.changeDiameter = dc.Checked; Plugin.changeN = nc.Checked; Plugin.changeMaterial = mc.Checked;
-                Plugin.diameterValue = (double)dv.Value; Plugin.nValue = (double)nv.Value; Plugin.materialValue = mv.Text;
-                Plugin.Doc.SendStringToExecute("SBSECIMUYGULA ", true, false, false);
+                if (Doc == null || Doc != propertiesDocument || propertyTargets.Length == 0) { propertiesStatus.Text = "Önce bu çizimden boru seçin."; return; }
+                changeDiameter = dc.Checked; changeN = nc.Checked; changeMaterial = mc.Checked;
+                diameterValue = (double)dv.Value; nValue = (double)nv.Value; materialValue = mv.Text;
+                Doc.SendStringToExecute("SBSECIMUYGULA ", true, false, false);
             }
-            public void bvc(object s, System.Windows.Forms.FormClosedEventArgs e)
+            public void OnClosed(object s, FormClosedEventArgs e)
             {
-                timer.Stop(); timer.Dispose(); Plugin.propertiesDocument = null; Plugin.propertyTargets = new Gssoft.Gscad.DatabaseServices.ObjectId[0];
+                timer.Stop(); timer.Dispose(); propertiesDocument = null; propertyTargets = new ObjectId[0];
             }
         }
-        private sealed class ki
+        private sealed class NodeIdMatch
         {
-            public Gssoft.Gscad.DatabaseServices.ObjectId id;
-            public bool bvd(Plugin.Node v) => v.Id == id;
+            public ObjectId id;
+            public bool Matches(Node v) => v.Id == id;
         }
-        private sealed class kj
+        private sealed class SelectionTargetsEdit
         {
-            public Gssoft.Gscad.DatabaseServices.ObjectId[] ids;
-            public void bve(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model m)
+            public ObjectId[] ids;
+            public void Apply(Transaction t, BlockTableRecord b, Model m)
             {
-                System.Collections.Generic.List<Plugin.Pipe> pipes = m.Pipes.Where(p => ids.Contains(p.Id)).ToList();
+                List<Pipe> pipes = m.Pipes.Where(p => ids.Contains(p.Id)).ToList();
                 if (pipes.Count == 0) throw new System.Exception("Seçili boru kalmadı.");
-                if (!Plugin.changeDiameter && !Plugin.changeN && !Plugin.changeMaterial) throw new System.Exception("Değiştirilecek alanı işaretleyin.");
-                foreach (Plugin.Pipe pipe in pipes) { if (Plugin.changeDiameter) pipe.Diameter = Plugin.diameterValue; if (Plugin.changeN) pipe.N = Plugin.nValue; if (Plugin.changeMaterial) pipe.Material = Plugin.materialValue; Plugin.SavePipe(t, pipe); }
-                Plugin.Doc.Editor.WriteMessage("\n" + pipes.Count + " boru güncellendi.");
+                if (!changeDiameter && !changeN && !changeMaterial) throw new System.Exception("Değiştirilecek alanı işaretleyin.");
+                foreach (Pipe pipe in pipes) { if (changeDiameter) pipe.Diameter = diameterValue; if (changeN) pipe.N = nValue; if (changeMaterial) pipe.Material = materialValue; SavePipe(t, pipe); }
+                Doc.Editor.WriteMessage("\n" + pipes.Count + " boru güncellendi.");
             }
         }
-        private sealed class kk
+        private sealed class LabelLockEdit
         {
-            public Gssoft.Gscad.EditorInput.PromptSelectionResult selected;
-            public Gssoft.Gscad.EditorInput.PromptResult choice;
-            public void bvh(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model m)
+            public PromptSelectionResult selected;
+            public PromptResult choice;
+            public void Apply(Transaction t, BlockTableRecord b, Model m)
             {
-                System.Collections.Generic.Dictionary<string, string[]> locks = Plugin.LabelLocks(t);
+                Dictionary<string, string[]> locks = LabelLocks(t);
                 int count = 0;
-                foreach (Gssoft.Gscad.DatabaseServices.ObjectId objectId in selected.Value.GetObjectIds())
+                foreach (ObjectId objectId in selected.Value.GetObjectIds())
                 {
-                    Gssoft.Gscad.DatabaseServices.DBText text = t.GetObject(objectId, Gssoft.Gscad.DatabaseServices.OpenMode.ForRead) as Gssoft.Gscad.DatabaseServices.DBText;
+                    DBText text = t.GetObject(objectId, OpenMode.ForRead) as DBText;
                     if (text == null) continue;
-                    string key = Plugin.LabelKey(text);
+                    string key = LabelKey(text);
                     if (key == null) continue;
                     if (choice.StringResult == "Ac")
                     {
                         locks.Remove(key);
-                        if (key.StartsWith("PC:")) Plugin.labelOffsets.Remove(key); else { string[] data = Plugin.Data(text); if (data.Length == 7) { text.UpgradeOpen(); data[5] = "0"; data[6] = "0"; Plugin.Put(text, data); } }
+                        if (key.StartsWith("PC:")) labelOffsets.Remove(key); else { string[] data = Data(text); if (data.Length == 7) { text.UpgradeOpen(); data[5] = "0"; data[6] = "0"; Put(text, data); } }
                     }
-                    else locks[key] = Plugin.LabelState(text, key);
+                    else locks[key] = LabelState(text, key);
                     count++;
                 }
-                Plugin.WriteRecord(t, Plugin.Doc.Database, "BSH_LABEL_LOCKS10", locks.Values.Select(r => string.Join("|", r)));
-                Plugin.Doc.Editor.WriteMessage("\n" + count + " etiket: " + choice.StringResult + ". Kilit yalnız konum/dönüş/boyutu korur; kot metni güncellenir.");
+                WriteRecord(t, Doc.Database, "BSH_LABEL_LOCKS10", locks.Values.Select(r => string.Join("|", r)));
+                Doc.Editor.WriteMessage("\n" + count + " etiket: " + choice.StringResult + ". Kilit yalnız konum/dönüş/boyutu korur; kot metni güncellenir.");
             }
         }
-        private sealed class kl
+        private sealed class SnapshotKeyMatch
         {
             public string key;
-            public bool bvj(Plugin.Node n) => "N" + n.Key == key;
-            public bool bvk(Plugin.Pipe p) => "P" + p.Key == key;
+            public bool IsNode(Node n) => "N" + n.Key == key;
+            public bool IsPipe(Pipe p) => "P" + p.Key == key;
         }
-        private sealed class km
+        private sealed class RevisionMarkEdit
         {
-            public Gssoft.Gscad.EditorInput.PromptResult result;
-            public void bvl(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model m)
+            public PromptResult result;
+            public void Apply(Transaction t, BlockTableRecord b, Model m)
             {
-                if (result.StringResult != "Kapat" && Plugin.ReadRecord(t, Plugin.Doc.Database, "BSH_ARCHIVES10").Length == 0) throw new System.Exception("Önce SBARSIV Kaydet ile karşılaştırma kaydı oluşturun.");
-                Plugin.WriteRecord(t, Plugin.Doc.Database, "BSH_REVISION_MARK10", new string[] { result.StringResult == "Kapat" ? "0" : "1" });
+                if (result.StringResult != "Kapat" && ReadRecord(t, Doc.Database, "BSH_ARCHIVES10").Length == 0) throw new System.Exception("Önce SBARSIV Kaydet ile karşılaştırma kaydı oluşturun.");
+                WriteRecord(t, Doc.Database, "BSH_REVISION_MARK10", new string[] { result.StringResult == "Kapat" ? "0" : "1" });
             }
         }
-        private sealed class kn
+        private sealed class SnapshotPipeMatch
         {
             public string key;
-            public Plugin.Pipe p;
-            public bool bvm(Plugin.Node v) => "N" + v.Key == key;
-            public bool bvn(Plugin.Pipe v) => "P" + v.Key == key;
-            public bool bvo(Plugin.Node v) => v.Key == p.A;
-            public bool bvp(Plugin.Node v) => v.Key == p.B;
+            public Pipe p;
+            public bool IsNode(Node v) => "N" + v.Key == key;
+            public bool IsPipe(Pipe v) => "P" + v.Key == key;
+            public bool IsStart(Node v) => v.Key == p.A;
+            public bool IsEnd(Node v) => v.Key == p.B;
         }
-        private sealed class ko
+        private sealed class ProfileIdMatch
         {
-            public Gssoft.Gscad.DatabaseServices.ObjectId profileId;
-            public bool bvq(Gssoft.Gscad.DatabaseServices.DBPoint p) => p.ObjectId == profileId;
+            public ObjectId profileId;
+            public bool IsProfile(DBPoint p) => p.ObjectId == profileId;
         }
-        private sealed class kp
+        private sealed class ProfileHandleMatch
         {
-            public Plugin.ko bvr;
+            public ProfileIdMatch idMatch;
             public string[] d;
-            public bool bvs(Gssoft.Gscad.DatabaseServices.DBPoint p) => p.Handle.ToString() == d[1];
+            public bool Matches(DBPoint p) => p.Handle.ToString() == d[1];
         }
-        private sealed class kq
+        private sealed class ProfileRouteMatch
         {
             public string route;
-            public bool bvt(Gssoft.Gscad.DatabaseServices.DBPoint p) => Plugin.ProfileData(p)[1] == route;
+            public bool IsRoute(DBPoint p) => ProfileData(p)[1] == route;
         }
-        private sealed class ks
+        private sealed class PipeSnapshot
         {
-            public System.Collections.Generic.HashSet<string> rain;
-            public System.Collections.Generic.Dictionary<string, string> snapshot;
-            public Plugin.Model m;
-            public string bvw(Plugin.Pipe p) => snapshot["P" + p.Key] + (snapshot.ContainsKey("N" + p.A) ? snapshot["N" + p.A] : "") + (snapshot.ContainsKey("N" + p.B) ? snapshot["N" + p.B] : "") + " rain=" + rain.Contains(p.Key);
+            public HashSet<string> rain;
+            public Dictionary<string, string> snapshot;
+            public Model m;
+            public string Describe(Pipe p) => snapshot["P" + p.Key] + (snapshot.ContainsKey("N" + p.A) ? snapshot["N" + p.A] : "") + (snapshot.ContainsKey("N" + p.B) ? snapshot["N" + p.B] : "") + " rain=" + rain.Contains(p.Key);
         }
-        private sealed class kt
+        private sealed class SnapshotNodeFilter
         {
-            public Plugin.ks bvx;
-            public System.Collections.Generic.HashSet<string> nodes;
-            public bool bvy(System.Collections.Generic.KeyValuePair<string, string> v)
+            public PipeSnapshot pipeSnapshot;
+            public HashSet<string> nodes;
+            public bool Touches(KeyValuePair<string, string> v)
             {
-                return v.Key.StartsWith("N") ? nodes.Contains(v.Key.Substring(1)) : bvx.m.Pipes.Any(p => "P" + p.Key == v.Key && (nodes.Contains(p.A) || nodes.Contains(p.B)));
+                return v.Key.StartsWith("N") ? nodes.Contains(v.Key.Substring(1)) : pipeSnapshot.m.Pipes.Any(p => "P" + p.Key == v.Key && (nodes.Contains(p.A) || nodes.Contains(p.B)));
             }
         }
-        private sealed class kw
+        private sealed class RowCounts
         {
-            public System.Collections.Generic.Dictionary<string, int> counts;
-            public string bwc(System.Collections.Generic.KeyValuePair<string, string> kv) => kv.Key + "|" + kv.Value + "|" + (counts.ContainsKey(kv.Key) ? counts[kv.Key] : 0);
+            public Dictionary<string, int> counts;
+            public string Format(KeyValuePair<string, string> kv) => kv.Key + "|" + kv.Value + "|" + (counts.ContainsKey(kv.Key) ? counts[kv.Key] : 0);
         }
-        private sealed class kx
+        private sealed class ParcelKeyMatch
         {
             public string key;
-            public bool bwd(Plugin.ParcelNode n) => n.Key == key;
+            public bool Matches(ParcelNode n) => n.Key == key;
         }
-        private sealed class ky
+        private sealed class GroupMembersScope
         {
-            public System.Collections.Generic.HashSet<string> keys;
+            public HashSet<string> keys;
             public string group;
-            public bool bwe(Plugin.ParcelEdge e) => e.Group == group;
-            public bool bwf(Plugin.ParcelNode n) => keys.Contains(n.Key) || n.Group == group;
+            public bool IsGroupEdge(ParcelEdge e) => e.Group == group;
+            public bool IsMember(ParcelNode n) => keys.Contains(n.Key) || n.Group == group;
         }
-        private sealed class kz
+        private sealed class ParcelEdgeIdMatch
         {
-            public Gssoft.Gscad.DatabaseServices.ObjectId id;
-            public bool bwg(Plugin.ParcelEdge p) => p.Id == id;
+            public ObjectId id;
+            public bool Matches(ParcelEdge e) => e.Id == id;
         }
-        private sealed class lc
+        private sealed class ParcelNodeIdMatch
         {
-            public Gssoft.Gscad.DatabaseServices.ObjectId id;
-            public bool bwh(Plugin.ParcelNode p) => p.Id == id;
+            public ObjectId id;
+            public bool Matches(ParcelNode n) => n.Id == id;
         }
-        private sealed class ld
+        private sealed class ParcelComponentScope
         {
-            public System.Collections.Generic.HashSet<string> component;
-            public bool bwi(Plugin.ParcelNode n) => component.Contains(n.Key) && n.Network != "";
+            public HashSet<string> component;
+            public bool IsLinked(ParcelNode n) => component.Contains(n.Key) && n.Network != "";
         }
-        private sealed class le
+        private sealed class ParcelComponentEdges
         {
-            public Plugin.ld bwj;
+            public ParcelComponentScope componentScope;
             public string key;
-            public bool bwk(Plugin.ParcelEdge e) => e.A == key || e.B == key;
+            public bool Touches(ParcelEdge e) => e.A == key || e.B == key;
         }
-        private sealed class lf
+        private sealed class ParcelSlopeCheck
         {
-            public Plugin.ParcelModel m;
-            public bool bwl(Plugin.ParcelEdge e) => Plugin.FindParcelNode(m, e.A).Z <= Plugin.FindParcelNode(m, e.B).Z;
+            public ParcelModel m;
+            public bool RisesOrFlat(ParcelEdge e) => FindParcelNode(m, e.A).Z <= FindParcelNode(m, e.B).Z;
         }
-        private sealed class lg
+        private sealed class ParcelNodeLinks
         {
-            public Plugin.ParcelNode n;
-            public bool bwm(Plugin.ParcelEdge e) => e.B == n.Key;
-            public bool bwn(Plugin.ParcelEdge e) => e.A == n.Key;
-            public bool bwo(Plugin.ParcelNode x) => x.Parent == n.Key;
+            public ParcelNode n;
+            public bool EndsAt(ParcelEdge e) => e.B == n.Key;
+            public bool StartsAt(ParcelEdge e) => e.A == n.Key;
+            public bool IsChild(ParcelNode x) => x.Parent == n.Key;
         }
-        private sealed class lh
+        private sealed class ParcelSplitScope
         {
-            public System.Collections.Generic.HashSet<string> upstream;
+            public HashSet<string> upstream;
             public string old;
-            public Plugin.ParcelEdge downstream;
-            public Plugin.ParcelNode boundary;
-            public bool bwp(Plugin.ParcelEdge e) => e.Group == downstream.Group && upstream.Contains(e.B);
-            public bool bwq(Plugin.ParcelEdge e) => e.Group == downstream.Group && upstream.Contains(e.B);
-            public bool bwr(Plugin.ParcelNode n) => n.Group == old && n.Key != boundary.Key && upstream.Contains(n.Key);
+            public ParcelEdge downstream;
+            public ParcelNode boundary;
+            public bool IsUpstreamEdge(ParcelEdge e) => e.Group == downstream.Group && upstream.Contains(e.B);
+            public bool IsMovedEdge(ParcelEdge e) => e.Group == downstream.Group && upstream.Contains(e.B);
+            public bool IsMovedNode(ParcelNode n) => n.Group == old && n.Key != boundary.Key && upstream.Contains(n.Key);
         }
-        private sealed class li
+        private sealed class ParcelSplitNodeScope
         {
-            public Plugin.lh bws;
-            public Plugin.ParcelNode n;
-            public bool bwt(Plugin.ParcelEdge e) => e.Group == bws.old && (e.A == n.Key || e.B == n.Key);
+            public ParcelSplitScope split;
+            public ParcelNode n;
+            public bool TouchesOldGroup(ParcelEdge e) => e.Group == split.old && (e.A == n.Key || e.B == n.Key);
         }
-        private sealed class lj
-        {
-            public string group;
-            public bool bwu(Plugin.ParcelEdge e) => e.Group == group;
-        }
-        private sealed class lk
-        {
-            public Plugin.lj bwv;
-            public Plugin.ParcelNode n;
-            public bool bww(Plugin.ParcelEdge e) => e.A == n.Key || e.B == n.Key;
-        }
-        private sealed class ll
-        {
-            public Plugin.ParcelModel m;
-            public bool bwx(Plugin.ParcelNode n) => !m.Edges.Any(e => e.A == n.Key);
-            public bool bwy(Plugin.ParcelNode n) => !m.Edges.Any(e => e.B == n.Key);
-        }
-        private sealed class lo
+        private sealed class ParcelReverseScope
         {
             public string group;
-            public bool bxd(Plugin.ParcelEdge e) => e.Group == group;
-            public bool bxe(Plugin.ParcelNode n) => n.Group == group;
-            public bool bxf(Plugin.ParcelGroup x) => x.Key == group;
+            public bool InGroup(ParcelEdge e) => e.Group == group;
         }
-        private sealed class lp
+        private sealed class ParcelReverseNodeScope
         {
-            public Plugin.lo bxg;
-            public Plugin.ParcelNode n;
-            public bool bxh(Plugin.ParcelEdge e) => e.A == n.Key || e.B == n.Key;
-            public bool bxi(Plugin.ParcelNode x) => x.Parent == n.Key;
+            public ParcelReverseScope reverse;
+            public ParcelNode n;
+            public bool Touches(ParcelEdge e) => e.A == n.Key || e.B == n.Key;
         }
-        private sealed class lq
+        private sealed class ParcelJoinScope
         {
-            public Gssoft.Gscad.EditorInput.PromptEntityResult r;
-            public Gssoft.Gscad.EditorInput.PromptPointResult p;
-            public void bxj(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model network) { Plugin.ParcelModel m = Plugin.ReadParcels(t, b); Plugin.InsertParcel(t, b, m, Plugin.PickEdge(m, r.ObjectId), p.Value); Plugin.ValidateParcel(m); Plugin.ParcelWarning(m); }
+            public ParcelModel m;
+            public bool IsDownstreamEnd(ParcelNode n) => !m.Edges.Any(e => e.A == n.Key);
+            public bool IsUpstreamEnd(ParcelNode n) => !m.Edges.Any(e => e.B == n.Key);
         }
-        private sealed class lr
+        private sealed class ParcelGroupScope
         {
-            public Gssoft.Gscad.EditorInput.PromptEntityResult r;
-            public void bxk(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model network) { Plugin.ParcelModel m = Plugin.ReadParcels(t, b); Plugin.RemoveParcelNode(t, b, m, Plugin.PickNode(m, r.ObjectId)); Plugin.ValidateParcel(m); Plugin.ParcelWarning(m); }
+            public string group;
+            public bool IsGroupEdge(ParcelEdge e) => e.Group == group;
+            public bool IsGroupNode(ParcelNode n) => n.Group == group;
+            public bool IsGroup(ParcelGroup x) => x.Key == group;
         }
-        private sealed class ls
+        private sealed class ParcelGroupNodeScope
         {
-            public Gssoft.Gscad.EditorInput.PromptEntityResult r;
-            public void bxl(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model network) { Plugin.ParcelModel m = Plugin.ReadParcels(t, b); Plugin.ReverseParcel(t, m, Plugin.PickEdge(m, r.ObjectId).Group); Plugin.ParcelWarning(m); }
+            public ParcelGroupScope groupScope;
+            public ParcelNode n;
+            public bool Touches(ParcelEdge e) => e.A == n.Key || e.B == n.Key;
+            public bool IsChild(ParcelNode x) => x.Parent == n.Key;
         }
-        private sealed class lt
+        private sealed class ParcelInsertEdit
         {
-            public Gssoft.Gscad.EditorInput.PromptEntityResult r;
+            public PromptEntityResult r;
+            public PromptPointResult p;
+            public void Edit(Transaction t, BlockTableRecord b, Model network) { ParcelModel m = ReadParcels(t, b); InsertParcel(t, b, m, PickEdge(m, r.ObjectId), p.Value); ValidateParcel(m); ParcelWarning(m); }
+        }
+        private sealed class ParcelRemoveEdit
+        {
+            public PromptEntityResult r;
+            public void Edit(Transaction t, BlockTableRecord b, Model network) { ParcelModel m = ReadParcels(t, b); RemoveParcelNode(t, b, m, PickNode(m, r.ObjectId)); ValidateParcel(m); ParcelWarning(m); }
+        }
+        private sealed class ParcelReverseEdit
+        {
+            public PromptEntityResult r;
+            public void Edit(Transaction t, BlockTableRecord b, Model network) { ParcelModel m = ReadParcels(t, b); ReverseParcel(t, m, PickEdge(m, r.ObjectId).Group); ParcelWarning(m); }
+        }
+        private sealed class ParcelSplitEdit
+        {
+            public PromptEntityResult r;
             public string prefix;
-            public void bxm(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model network) { Plugin.ParcelModel m = Plugin.ReadParcels(t, b); Plugin.ParcelEdge edge = Plugin.PickEdge(m, r.ObjectId); Plugin.SplitParcel(t, b, m, edge, Plugin.FindParcelNode(m, edge.A), prefix); Plugin.ValidateParcel(m); Plugin.ParcelWarning(m); }
+            public void Edit(Transaction t, BlockTableRecord b, Model network) { ParcelModel m = ReadParcels(t, b); ParcelEdge edge = PickEdge(m, r.ObjectId); SplitParcel(t, b, m, edge, FindParcelNode(m, edge.A), prefix); ValidateParcel(m); ParcelWarning(m); }
         }
-        private sealed class lu
+        private sealed class ParcelJoinEdit
         {
-            public Gssoft.Gscad.EditorInput.PromptEntityResult a;
-            public Gssoft.Gscad.EditorInput.PromptEntityResult z;
-            public void bxn(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model network) { Plugin.ParcelModel m = Plugin.ReadParcels(t, b); Plugin.JoinParcel(t, b, m, Plugin.PickEdge(m, a.ObjectId), Plugin.PickEdge(m, z.ObjectId)); Plugin.ParcelWarning(m); }
+            public PromptEntityResult a;
+            public PromptEntityResult z;
+            public void Edit(Transaction t, BlockTableRecord b, Model network) { ParcelModel m = ReadParcels(t, b); JoinParcel(t, b, m, PickEdge(m, a.ObjectId), PickEdge(m, z.ObjectId)); ParcelWarning(m); }
         }
-        private sealed class lv
+        private sealed class ParcelTestScope
         {
-            public Plugin.ParcelGroup g;
-            public Plugin.ParcelNode z;
-            public Plugin.ParcelNode inserted;
-            public System.Collections.Generic.Dictionary<string, string> original;
-            public Plugin.ParcelNode c;
-            public Plugin.ParcelModel persisted;
-            public bool bxo(Plugin.ParcelNode n) => n.Parent == inserted.Key;
-            public bool bxp(Plugin.ParcelNode n) => n.Key == z.Key;
-            public bool bxq(Plugin.ParcelNode n) => n.Key == z.Key;
-            public bool bxr(Plugin.ParcelEdge p) => p.Group == g.Key;
-            public bool bxs(Plugin.ParcelEdge p) => p.B == original[p.Key];
-            public bool bxt(Plugin.ParcelEdge p) => p.A == original[p.Key];
-            public bool bxu(Plugin.ParcelNode n) => n.Key == z.Key;
-            public bool bxv(Plugin.ParcelEdge p) => p.A == z.Key && p.B == c.Key;
-            public bool bxw(Plugin.ParcelNode n) => persisted.Nodes.Any(p => p.Key == n.Key);
-            public bool bxx(Plugin.ParcelEdge n) => persisted.Edges.Any(p => p.Key == n.Key && p.A == n.A && p.B == n.B);
+            public ParcelGroup g;
+            public ParcelNode z;
+            public ParcelNode inserted;
+            public Dictionary<string, string> original;
+            public ParcelNode c;
+            public ParcelModel persisted;
+            public bool IsInsertedChild(ParcelNode n) => n.Parent == inserted.Key;
+            public bool IsTailInSplit(ParcelNode n) => n.Key == z.Key;
+            public bool IsTailInOld(ParcelNode n) => n.Key == z.Key;
+            public bool InOldGroup(ParcelEdge p) => p.Group == g.Key;
+            public bool IsReversed(ParcelEdge p) => p.B == original[p.Key];
+            public bool IsRestored(ParcelEdge p) => p.A == original[p.Key];
+            public bool IsTailKept(ParcelNode n) => n.Key == z.Key;
+            public bool IsJoinLink(ParcelEdge p) => p.A == z.Key && p.B == c.Key;
+            public bool IsReloadedNode(ParcelNode n) => persisted.Nodes.Any(x => x.Key == n.Key);
+            public bool IsReloadedEdge(ParcelEdge e) => persisted.Edges.Any(x => x.Key == e.Key && x.A == e.A && x.B == e.B);
         }
-        private sealed class ly
+        private sealed class SystemToggle
         {
             public string system;
-            public void byc(Gssoft.Gscad.DatabaseServices.Transaction t, Gssoft.Gscad.DatabaseServices.BlockTableRecord b, Plugin.Model m)
+            public void Toggle(Transaction t, BlockTableRecord b, Model m)
             {
-                bool a = Plugin.Shown(t, Plugin.Doc.Database, "AT");
-                bool c = Plugin.Shown(t, Plugin.Doc.Database, "YS");
-                if (system == "AT") a = !a; else c = !c;
-                Plugin.WriteRaw(t, Plugin.Doc.Database, "BSH_SYS_VISIBLE12", new string[] { a ? "1" : "0", c ? "1" : "0" });
-                Plugin.SystemLayers(t, Plugin.Doc.Database);
+                bool wasteShown = Shown(t, Doc.Database, "AT");
+                bool rainShown = Shown(t, Doc.Database, "YS");
+                if (system == "AT") wasteShown = !wasteShown; else rainShown = !rainShown;
+                WriteRaw(t, Doc.Database, "BSH_SYS_VISIBLE12", new string[] { wasteShown ? "1" : "0", rainShown ? "1" : "0" });
+                SystemLayers(t, Doc.Database);
             }
         }
-        private sealed class lz
+        private sealed class OffsetCopyScope
         {
-            public Plugin.Model source;
+            public Model source;
             public string route;
             public string name;
-            public bool byd(Plugin.Pipe p) => p.Route == route;
-            public Plugin.Node bye(string k)
+            public bool IsSourcePipe(Pipe p) => p.Route == route;
+            public Node SourceNode(string k)
             {
                 return source.Nodes.First(n => n.Key == k);
             }
-            public bool byf(Plugin.Pipe p) => string.Equals(p.Route, name, System.StringComparison.OrdinalIgnoreCase);
+            public bool HasTargetName(Pipe p) => string.Equals(p.Route, name, StringComparison.OrdinalIgnoreCase);
         }
-        private sealed class mb
+        private sealed class OffsetLinkScope
         {
-            public Plugin.lz byi;
-            public Plugin.Node a;
-            public Plugin.Node z;
-            public bool byj(Plugin.Pipe p) => (p.A == a.Key && p.B == z.Key) || (p.A == z.Key && p.B == a.Key);
-            public bool byk(Plugin.Pipe p) => p.A == a.Key;
+            public OffsetCopyScope copy;
+            public Node a;
+            public Node z;
+            public bool Joins(Pipe p) => (p.A == a.Key && p.B == z.Key) || (p.A == z.Key && p.B == a.Key);
+            public bool StartsAtFirst(Pipe p) => p.A == a.Key;
         }
-        private sealed class md
+        private sealed class OffsetKeyScope
         {
-            public Plugin.lz byl;
+            public OffsetCopyScope copy;
             public string key;
-            public bool bym(Plugin.Pipe e) => e.A == key;
+            public bool StartsAt(Pipe p) => p.A == key;
         }
-        private sealed partial class me
+        private sealed partial class OtherSystemCommand
         {
-            public Gssoft.Gscad.DatabaseServices.ObjectId id;
-            private static System.Func<Plugin.Pipe, string> byn;
+            public ObjectId id;
+            private static Func<Pipe, string> routeOf;
         }
     }
 }
