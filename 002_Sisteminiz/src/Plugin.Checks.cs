@@ -3,8 +3,6 @@ using Gssoft.Gscad.DatabaseServices;
 using Gssoft.Gscad.EditorInput;
 using Gssoft.Gscad.Geometry;
 using Gssoft.Gscad.Runtime;
-using Application = Gssoft.Gscad.ApplicationServices.Application;
-using RuntimeException = Gssoft.Gscad.Runtime.Exception;
 using System;using System.Collections.Generic;using System.Data;using System.Globalization;using System.Linq;using System.Windows.Forms;
 namespace Sebeke
 {

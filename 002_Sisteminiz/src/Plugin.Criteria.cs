@@ -8,8 +8,6 @@ using Gssoft.Gscad.Internal;
 using Gssoft.Gscad.DatabaseServices;
 
 using Gssoft.Gscad.Runtime;
-using DatabaseServices = Gssoft.Gscad.DatabaseServices;
-using ApplicationServices = Gssoft.Gscad.ApplicationServices;
 using System;
 using System.Collections.Generic;
 using System.Collections;

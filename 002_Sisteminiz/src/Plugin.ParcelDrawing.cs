@@ -10,7 +10,6 @@ using Gssoft.Gscad.ApplicationServices;
 using Gssoft.Gscad.DatabaseServices;
 using Gssoft.Gscad.Geometry;
 using Gssoft.Gscad.EditorInput;
-using DB = Gssoft.Gscad.DatabaseServices.Database;
 using Exception = System.Exception;
 namespace Sebeke
 {

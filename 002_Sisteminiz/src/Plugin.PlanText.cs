@@ -12,13 +12,6 @@ using Gssoft.Gscad.EditorInput;
 using Gssoft.Gscad.Geometry;
 using Gssoft.Gscad.Runtime;
 using Microsoft.Win32;
-using Exception = System.Exception;
-using Environment = System.Environment;
-using Path = System.IO.Path;
-using File = System.IO.File;
-using FileNotFoundException = System.IO.FileNotFoundException;
-using String = System.String;
-using Double = System.Double;
 
 namespace Sebeke {
  public partial class Plugin : IExtensionApplication {

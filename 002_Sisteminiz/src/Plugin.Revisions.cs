@@ -10,7 +10,6 @@ using Gssoft.Gscad.DatabaseServices;
 using Gssoft.Gscad.Geometry;
 using Gssoft.Gscad.EditorInput;
 using Gssoft.Gscad.Colors;
-using CadApp = Gssoft.Gscad.ApplicationServices.Application;
 
 namespace Sebeke
 {
@@ -42,16 +41,14 @@ namespace Sebeke
                                 S(pipe.Za), S(pipe.Zb), F(pipe.N), pipe.Material);
                             pipeIds.Add(pipe.Id);
                         }
-                        ObjectId current = id;
-                        Node node = model.Nodes.FirstOrDefault(item => item.Id == current);
+                        Node node = model.Nodes.FirstOrDefault(item => item.Id == id);
                         if (node != null)
                             table.Rows.Add("Baca", node.Name, "", S(node.Invert), S(node.Ground), "", "");
                     }
                     propertyTargets = pipeIds.ToArray();
                     propertiesDocument = Doc;
                     propertiesGrid.DataSource = table;
-                    Label status = propertiesStatus;
-                    status.Text = table.Rows.Count + " eleman; toplu alan değişikliği " +
+                    propertiesStatus.Text = table.Rows.Count + " eleman; toplu alan değişikliği " +
                         pipeIds.Count + " boruya uygulanır.\n" + CalculationStatus(tr, model);
                 }
             }

@@ -9,7 +9,6 @@ using Gssoft.Gscad.DatabaseServices;
 using Gssoft.Gscad.EditorInput;
 using Gssoft.Gscad.Geometry;
 using Gssoft.Gscad.Runtime;
-using R = Gssoft.Gscad.Runtime;
 using Exception = System.Exception;
 using Application = Gssoft.Gscad.ApplicationServices.Application;
 

@@ -201,7 +201,7 @@ namespace Sebeke
         static bool SameId(string a, string b) { return Norm(a) == Norm(b); }
         static string EntityKey(Transaction t, ObjectId id) { return Get(Data(t.GetObject(id, OpenMode.ForRead) as Entity), 1); }
 
-        // Compiler-generated closures of other files, completed so that they compile.
+        // The members of the crossing and profile closures (Plugin.Closures.cs, Plugin.RouteClosures.cs) that their other parts use.
         private sealed partial class CrossingEdit { public ObjectId id; }
         private sealed partial class ProfilesCommand
         {

@@ -13,11 +13,6 @@ using Gssoft.Gscad.EditorInput;
 using Gssoft.Gscad.Geometry;
 using Gssoft.Gscad.GraphicsInterface;
 using Gssoft.Gscad.Runtime;
-using Document = Gssoft.Gscad.ApplicationServices.Document;
-using BasicText = Gssoft.Gscad.DatabaseServices.Text;
-using GsDatabase = Gssoft.Gscad.DatabaseServices.Database;
-using Color = Gssoft.Gscad.Colors.Color;
-using Drawing = System.Drawing;
 
 namespace Sebeke
 {

@@ -9,8 +9,6 @@ using System.Text;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
-using GcCore = Gssoft.Gscad.Core;
-using GcMgd = Gssoft.Gscad.Colors;
 using Gssoft.Gscad.ApplicationServices;
 using Gssoft.Gscad.DatabaseServices;
 using Gssoft.Gscad.EditorInput;

@@ -10,11 +10,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using Brushes = System.Drawing.Brushes;
-using Font = System.Drawing.Font;
-using FontStyle = System.Drawing.FontStyle;
-using Point = System.Drawing.Point;
-using Rectangle = System.Drawing.Rectangle;
 
 namespace Sebeke {
     public partial class Plugin : IExtensionApplication {

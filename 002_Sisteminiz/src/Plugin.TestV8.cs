@@ -8,9 +8,6 @@ using Gssoft.Gscad.Colors;
 using Gssoft.Gscad.DatabaseServices;
 using Gssoft.Gscad.Geometry;
 using Gssoft.Gscad.Runtime;
-using Color = System.Drawing.Color;
-using GsDataTable = System.Data.DataTable;
-using OpenFileDlg = System.Windows.Forms.OpenFileDialog;
 
 namespace Sebeke
 {

@@ -14,7 +14,6 @@ using Gssoft.Gscad.EditorInput;
 using Gssoft.Gscad.Geometry;
 using Gssoft.Gscad.Runtime;
 using Gssoft.Gscad.Windows;
-using Application = Gssoft.Gscad.ApplicationServices.Application;
 namespace Sebeke
 {
     public partial class Plugin : IExtensionApplication

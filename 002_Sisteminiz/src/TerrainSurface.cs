@@ -59,14 +59,14 @@ namespace Sebeke
                 if(progress!=null && i%25==0) progress(i*100/n);
                 var bad=tris.Where(t=>InCircle(points[i],points[t.A],points[t.B],points[t.C])).ToList();
                 var edges=new Dictionary<string,int[]>();
-                foreach(Tri t in bad)
+                foreach(Tri tri in bad)
                 {
-                    Tri tri=t; foreach(int[] e in new[]{new[]{tri.A,tri.B},new[]{tri.B,tri.C},new[]{tri.C,tri.A}})
+                    foreach(int[] e in new[]{new[]{tri.A,tri.B},new[]{tri.B,tri.C},new[]{tri.C,tri.A}})
                     {
                         string key=Math.Min(e[0],e[1])+":"+Math.Max(e[0],e[1]);
                         if(edges.ContainsKey(key)) edges.Remove(key); else edges[key]=e;
                     }
-                    tris.Remove(t);
+                    tris.Remove(tri);
                 }
                 foreach(int[] e in edges.Values) tris.Add(new Tri(e[0],e[1],i));
             }
