@@ -43,8 +43,8 @@ namespace Sebeke
         private sealed class CrossingRowFilter
         {
             public CrossingListDialog dialog;
-            public HashSet<int> @remove;
-            public bool IsKept(string v, int i) => !@remove.Contains(i);
+            public HashSet<int> removed;
+            public bool IsKept(string v, int i) => !removed.Contains(i);
         }
         private sealed class PipeEndNodes
         {
